@@ -1,0 +1,10 @@
+/*
+ * Labels for the extension link's state, host requests, and incoming message kinds.
+ */
+namespace CalneTo.Core.Extension;
+
+public enum DoorKind { Open, Settling, Shut }
+
+public enum HostRequestKind { Adopt, Add, Open }
+
+public enum IncomingKind { Hello, Beat, Blocked, Bye, Adopt, Add, Open, Usage }

@@ -1,0 +1,28 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace CalneTo.Core.Policy;
+
+/// <summary>
+/// Source-generated serializer context for the policy payload.
+///
+/// Null values are omitted when writing, and the registered converters
+/// handle epoch-millisecond timestamps and nullable booleans.
+/// </summary>
+[JsonSourceGenerationOptions(
+    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+    Converters = [typeof(EpochMillisecondsJsonConverter), typeof(BoolOrNullJsonConverter)])]
+[JsonSerializable(typeof(PolicyDocument))]
+[JsonSerializable(typeof(Locks))]
+[JsonSerializable(typeof(Sleep))]
+[JsonSerializable(typeof(Cooldown))]
+[JsonSerializable(typeof(DailyWindow))]
+[JsonSerializable(typeof(MacKey))]
+[JsonSerializable(typeof(LockCopy))]
+[JsonSerializable(typeof(SignedUnlock))]
+[JsonSerializable(typeof(TimeToken))]
+[JsonSerializable(typeof(UnlockToken))]
+[JsonSerializable(typeof(SpentUnlocks))]
+[JsonSerializable(typeof(TimeAnchor))]
+[JsonSerializable(typeof(TimeProblem))]
+public sealed partial class PolicyJsonContext : JsonSerializerContext {}
