@@ -132,7 +132,7 @@ public sealed class GoogleLoopback : IDisposable
 
                 // Only the answer closes the door — a stray visit or a probe on the loopback
                 // must not cancel a sign-in that is still waiting on Google.
-                if (answer.Outcome is GoogleDesktop.Outcome.Signed or GoogleDesktop.Outcome.SignUp or GoogleDesktop.Outcome.Refused)
+                if (answer.Outcome is GoogleDesktop.Outcome.Code or GoogleDesktop.Outcome.Cancelled or GoogleDesktop.Outcome.Refused)
                     done.TrySetResult(answer);
             }
             catch (Exception) { /* a connection that died mid-request dies without an answer */ }

@@ -13,6 +13,9 @@ public static class SignInRandom
     private const string Alphabet =
         "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz-_";
 
+    /// <summary>A fresh random text of <paramref name="length"/> characters from the URL-safe alphabet.</summary>
+    public static string Make(int length) => RandomNumberGenerator.GetString(Alphabet, length);
+
     public static string Sha256Hex(string text) =>
         Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
 

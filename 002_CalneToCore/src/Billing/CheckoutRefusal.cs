@@ -33,7 +33,7 @@ public sealed record CheckoutRefusal(
 
         // Statuses 400 and 401 ignore the error code, while 403, 409 and 503 need their exact
         // code; any other pair, including a 403 with another code, becomes Unavailable. For
-        // example, status 409 with error "already_warrior" and lifetime true yields AlreadyWarrior
+        // example, status 409 with error "already_warrior" and lifetime true yields Already
         // with ManagedAt.Nothing.
         return (status, error) switch
         {
@@ -41,7 +41,7 @@ public sealed record CheckoutRefusal(
             (401, _) => SignIn,
             (403, "sign_in_required") => SignIn,
             (409, "already_warrior") => new CheckoutRefusal(
-                CheckoutRefusalKind.AlreadyWarrior,
+                CheckoutRefusalKind.Already,
                 ManagedPlace.FromServer(
                     WebBilling.Text(body?["manage"]),
                     body?["lifetime"] is JsonValue v && v.TryGetValue<bool>(out bool l) && l

@@ -2,7 +2,6 @@
  * Converts instants to local calendar dates in a given zone and back to the instant a local day
  * begins, so day counts follow the calendar rather than fixed 24-hour blocks.
  */
-using CalneTo.Core.Session;
 
 namespace CalneTo.Core.Challenges;
 

@@ -18,7 +18,7 @@ public static class ChallengeFormat
     static CultureInfo En => Lang.Current == "en" ? CultureInfo.InvariantCulture : CultureInfo.CurrentCulture;
 
     public static string Kind(Challenge c) => !c.Official
-        ? c.Role == Role.Mine ? Lang.T("Private · yours") : Lang.F("Private · by {0}", c.Creator ?? "")
+        ? c.Role == ChallengeRole.Creator ? Lang.T("Private · yours") : Lang.F("Private · by {0}", c.Creator ?? "")
         : Lang.F("Public · by {0}", Brand);
 
     public static string Number(int n) => n.ToString("N0", En);
@@ -137,7 +137,7 @@ public static class ChallengeFormat
         ? Lang.F("Best run {0} of {1} days", best, days)
         : Lang.F("Best run {0} of {1} days · {2}", best, days, Ordinal(rank));
 
-    public static string EndedLine(Challenge c, int onDay, int run) => c.Role == Role.Mine
+    public static string EndedLine(Challenge c, int onDay, int run) => c.Role == ChallengeRole.Creator
         ? Lang.F("You ended it on day {0} · your run: {1} days", onDay, run)
         : Lang.F("Ended early by {0} on day {1} · your run: {2} days", c.Creator ?? "", onDay, run);
 

@@ -82,7 +82,7 @@ public static class ChallengeForms
         // below finds them.
         var week = Enumerable.Range(0, 7).Select(i => AddDays(today, i, zone)).ToList();
         var name = form.Typed ? form.Name : suggest(days);
-        var start = offset == today ? StartWord.Today : offset == week[1] ? StartWord.Tomorrow : StartWord.Other;
+        var start = offset == today ? StartWord.Today : offset == week[1] ? StartWord.Tomorrow : StartWord.Date;
         // A start past the strip, such as a date two weeks out picked in the field, gives -1 and
         // so no highlighted day.
         var sel = week.IndexOf(offset);

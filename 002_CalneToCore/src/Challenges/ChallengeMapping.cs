@@ -5,6 +5,7 @@
  * adds members from Member and tie facts from Tie. Lookup decides what a visitor following a
  * challenge link sees; it takes a ready PageFacts for the found case, so Page is built before it.
  */
+using CalneTo.Core.Learn;
 using CalneTo.Core.Streak;
 
 namespace CalneTo.Core.Challenges;
@@ -89,7 +90,7 @@ public static class ChallengeMapping
             s.Official ? null : Named(s.CreatorName),
             Millis(s.CancelledAt) ?? (s.Cancelled ? end : null),
             s.Joined, null, s.Standing, s.YourRank, s.RankSharedWith,
-            new Immutable<Face>(s.Faces.Select(FaceOf).ToList()), false,
+            s.Faces.Select(FaceOf).ToValueList(), false,
             s.Official || s.CreatorName is null ? null : Face.Nobody);
     }
 
@@ -97,7 +98,7 @@ public static class ChallengeMapping
     /// Unreadable cards are left out, so the result can be shorter than the overview.
     /// </summary>
     public static IReadOnlyList<Challenge> Challenges(ChallengesOverview o) =>
-        new Immutable<Challenge>(o.All().Select(Challenge).OfType<Challenge>().ToList());
+        o.All().Select(Challenge).OfType<Challenge>().ToValueList();
 
     public static Challenge Challenge(ChallengeDetail d)
     {
@@ -178,7 +179,7 @@ public static class ChallengeMapping
             mapped = mapped with { SharedWith = shared, SharedAtLeast = false };
         // the detail carries no faces; take the overview's
         if (mapped.FaceList.Count == 0 && overview?.Faces is { Count: > 0 })
-            mapped = mapped with { Faces = new Immutable<Face>(overview.Faces.Select(FaceOf).ToList()) };
+            mapped = mapped with { Faces = overview.Faces.Select(FaceOf).ToValueList() };
         // a wrong-shape code must not read as shared
         return new(now, mapped, myStreaks, protectionOn, d.IsPublic,
             d.Description?.Trim() is { Length: > 0 } text ? text : null,
@@ -187,7 +188,7 @@ public static class ChallengeMapping
                 ? clean : null,
             d.LiveStats is { } live ? new(live.Surviving ?? 0, live.Fallen ?? 0,
                 live.Inactive ?? 0, live.Left ?? 0) : null,
-            new Immutable<Member>(d.Participants.Where(p => p.LeftAt is null && p.GameStatus != "left").Select(p => Member(p, me)).ToList()),
+            d.Participants.Where(p => p.LeftAt is null && p.GameStatus != "left").Select(p => Member(p, me)).ToValueList(),
             fetchedAt ?? now, offline, next);
     }
 }

@@ -62,26 +62,26 @@ public static class ChallengePageLogic
         var next = f.Next is { } n && c.Official && n.Challenge.Id != c.Id
             ? n with { Challenge = ChallengeWindow.Local(n.Challenge, zone) }
             : null;
-        // SlotsLeft never goes below zero, so a cap of 10 with 12 people gives 0; a blank note
-        // becomes null; WeekWins stays empty up to 120 days; NearlyEmpty treats a missing roster
+        // SpotsLeft never goes below zero, so a cap of 10 with 12 people gives 0; a blank note
+        // becomes null; MonthStarts stays empty up to 120 days; Solo treats a missing roster
         // as one person.
         return new ChallengePageModel(
             c, IsPublic: f.IsPublic ?? c.Official, days, stage, run,
             you, preview ? null : f.Cohort, result,
-            Writeup: f.Note?.Trim() switch { { Length: > 0 } t => t, _ => null },
+            Note: f.Note?.Trim() switch { { Length: > 0 } t => t, _ => null },
             CreatedAt: f.CreatedAt, Code: f.Code,
-            SlotsLeft: c.Cap is { } cap && c.People is { } n0 ? Math.Max(cap - n0, 0) : null,
-            AnyLeft: c.Role == ChallengeRole.Creator,
-            Ask: joined && ours && c.Role is not ChallengeRole.Creator,
-            Leave: joined && ours,
-            WeekWins: days <= 120 ? Array.Empty<int>() : ChallengesLogic.MonthStarts(c.Start, days, zone),
+            SpotsLeft: c.Cap is { } cap && c.People is { } n0 ? Math.Max(cap - n0, 0) : null,
+            Mine: c.Role == ChallengeRole.Creator,
+            CanLeave: joined && ours && c.Role is not ChallengeRole.Creator,
+            CanInvite: joined && ours,
+            MonthStarts: days <= 120 ? Array.Empty<int>() : ChallengesLogic.MonthStarts(c.Start, days, zone),
             Offline: f.Offline,
             FetchedAt: f.Offline ? f.FetchedAt : null,
-            ScopeOpen: !joined && ours,
-            At: endAt,
-            Day: CurrentDays(f.MyStreaks, endAt, zone),
-            Best: preview ? null : BestHours(c, f.MyStreaks, until),
-            NearlyEmpty: !c.Official && people is { } one && one <= 1
+            Outside: !joined && ours,
+            Now: endAt,
+            StreakDay: CurrentDays(f.MyStreaks, endAt, zone),
+            BestHours: preview ? null : BestHours(c, f.MyStreaks, until),
+            Solo: !c.Official && people is { } one && one <= 1
                 && (f.Roster?.Count ?? 1) <= 1,
             f.Roster, next, people);
     }

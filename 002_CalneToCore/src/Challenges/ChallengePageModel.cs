@@ -1,10 +1,3 @@
-using CalneTo.Core.Common;
-using CalneTo.Core.Models;
-using CalneTo.Core.Tools;
-using CalneTo.Core.You;
-using CalneTo.Core.Progression;
-using CalneTo.Core.Groups;
-
 namespace CalneTo.Core.Challenges;
 
 // Everything a challenge screen shows for one challenge, gathered into a single record.

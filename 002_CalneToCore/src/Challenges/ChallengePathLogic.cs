@@ -23,7 +23,7 @@ public static class ChallengePathLogic
     public static IReadOnlyList<PathDay> Days(ChallengePageModel m, TimeZoneInfo zone)
     {
         // Clean runs have inclusive ends, so a run from 3 to 5 adds days 3, 4 and 5.
-        var kept = m.Run.Clean.SelectMany(r => Enumerable.Range(r.From, r.To - r.From + 1)).ToHashSet();
+        var kept = m.Run.Clean.SelectMany(r => Enumerable.Range(r.Start, r.End - r.Start + 1)).ToHashSet();
         var landmark = Landmarks(m.Days);
         int? day = m.Stage is Stage.Active a ? a.Day : null;
         int? ended = m.Stage is Stage.Finished f ? f.EndedOnDay : null;

@@ -41,7 +41,7 @@ public sealed record ChallengeRibbon(IReadOnlyList<RibbonMark> Marks, IReadOnlyL
             foreach (var r in m.Run.Clean)
             {
                 // Runs are clipped to the ribbon's days, from 1 to n.
-                int from = Math.Max(r.From, 1), to = Math.Min(r.To, n);
+                int from = Math.Max(r.Start, 1), to = Math.Min(r.End, n);
                 // A run ending yesterday while a current run exists is stretched to today, so 2–6
                 // on day 7 becomes 2–7.
                 if (day is int d0 && to == d0 - 1 && m.Run.Current is not null)
@@ -55,7 +55,7 @@ public sealed record ChallengeRibbon(IReadOnlyList<RibbonMark> Marks, IReadOnlyL
         // A preview's first label carries the start's weekday and date, marked in the today tone.
         var labels = new List<RibbonLabel>
         {
-            preview ? new RibbonLabel(1, "Day 1 · " + ChallengeFormat.WeekdayDate(m.Challenge.Start, zone, brief: false), RibbonTone.Today)
+            preview ? new RibbonLabel(1, "Day 1 · " + ChallengeFormat.WeekdayDate(m.Challenge.Start, zone, year: false), RibbonTone.Today)
                     : new RibbonLabel(1, Languages.Lang.T("Day 1"))
         };
 

@@ -31,8 +31,8 @@ public static class ChallengesBoard
 
         if (m.Result is { } result)
             list.Add(new("result", null, [new BoardRow(RowTarget.Show(result.Id),
-                name: Over(ChallengeFormat.Name(result.Challenge, zone)), help: Lang.T("See how you did"),
-                lead: RowLead.Of(result.Challenge))]));
+                Title: Over(ChallengeFormat.Name(result.Challenge, zone)), Sub: Lang.T("See how you did"),
+                Lead: RowLead.Of(result.Challenge))]));
 
         // Row returns null for a card kind it does not map, and then no This month section is
         // added.
@@ -62,7 +62,7 @@ public static class ChallengesBoard
                 : [new BoardRow(RowTarget.Results, Lang.T("Your results"),
                     ChallengeFormat.Challenges(m.Results), new(LeadKind.Results))];
             list.Add(new("results", Lang.T("Results"), rows,
-                Action: Lang.F("All {0}", ChallengeFormat.Number(m.Results)), Target: RowTarget.Results));
+                Link: Lang.F("All {0}", ChallengeFormat.Number(m.Results)), LinkTarget: RowTarget.Results));
         }
 
         // Longest streaks ends the list on both paths.
@@ -108,10 +108,10 @@ public static class ChallengesBoard
         past.AddRange(m.Recent.Where(x => past.All(p => p.Id != x.Id)));
 
         return new(
-            Today: Rows(today, zone),
+            Now: Rows(today, zone),
             Next: Rows(next, zone),
-            Results: Rows(past, zone),
-            ResultsCount: Math.Max(m.Results, past.Count));
+            Past: Rows(past, zone),
+            Results: Math.Max(m.Results, past.Count));
     }
 
     /// <summary>
@@ -155,20 +155,20 @@ public static class ChallengesBoard
     /// The text is formatted once, on first use of the class, and every board shares this same row.
     /// </summary>
     public static BoardRow LongestRow { get; } = new(
-        target: RowTarget.Longest,
-        name: Lang.F("Longest streaks on {0}", ChallengeFormat.Brand),
-        help: Lang.T("Everyone’s current streak, the all-time board"),
-        lead: new(LeadKind.Longest));
+        Target: RowTarget.Longest,
+        Title: Lang.F("Longest streaks on {0}", ChallengeFormat.Brand),
+        Sub: Lang.T("Everyone’s current streak, the all-time board"),
+        Lead: new(LeadKind.Longest));
 
     public static BoardRow CreateRow { get; } = new(
-        target: RowTarget.Create,
-        name: Lang.T("Create a challenge"),
-        help: Lang.T("Set your own goal. Invite friends if you like."),
-        lead: new(LeadKind.Create));
+        Target: RowTarget.Create,
+        Title: Lang.T("Create a challenge"),
+        Sub: Lang.T("Set your own goal. Invite friends if you like."),
+        Lead: new(LeadKind.Create));
 
     public static BoardRow JoinRow { get; } = new(
-        target: RowTarget.Join,
-        name: Lang.T("Join with a code"),
-        help: Lang.T("A friend sent you one? Type it in."),
-        lead: new(LeadKind.Join));
+        Target: RowTarget.Join,
+        Title: Lang.T("Join with a code"),
+        Sub: Lang.T("A friend sent you one? Type it in."),
+        Lead: new(LeadKind.Join));
 }

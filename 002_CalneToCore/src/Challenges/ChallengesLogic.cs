@@ -91,17 +91,17 @@ public static class ChallengesLogic
             tab = Moment(run, last);
         }
         // The page is thin when signed out, or when the player is in no challenge and no month's
-        // card was found. ResultsCount counts every ended card, not just the recent ones.
+        // card was found. Results counts every ended card, not just the recent ones.
         return new ChallengesModel(
-            Thin: !f.SignedIn || (mine.Count == 0 && month is null),
+            FirstTime: !f.SignedIn || (mine.Count == 0 && month is null),
             Month: month,
-            Active: rest,
-            Upcoming: upcoming,
-            Held: fortnight.Where(r => r.Id != waiting?.Id).ToList(),
-            ResultsCount: held.Count,
-            MyDays: current,
-            Waiting: waiting,
-            Tab: tab);
+            Yours: rest,
+            NextUp: upcoming,
+            Recent: fortnight.Where(r => r.Id != waiting?.Id).ToList(),
+            Results: held.Count,
+            StreakDay: current,
+            Result: waiting,
+            TabMoment: tab);
     }
 
     // The cards a set of the player's challenges draws as: running, upcoming and ended. A

@@ -8,6 +8,7 @@
  */
 using System.Text.Json.Nodes;
 using CalneTo.Core.Kip;
+using CalneTo.Core.Learn;
 
 namespace CalneTo.Core.Challenges;
 
@@ -48,7 +49,7 @@ public static class ChallengesWire
             Wire.Int(o["standing_count"]),
             Wire.Bool(o["is_admin_created"], false),
             Wire.Bool(o["is_cancelled"], false),
-            new Immutable<string?>(faces),
+            faces.ToValueList(),
             Wire.Str(o["cancelled_at"]),
             Wire.Str(o["user_status"]),
             Wire.Int(o["your_rank"]),
@@ -92,7 +93,7 @@ public static class ChallengesWire
         Wire.Str(o["left_at"]),
         Wire.Bool(o["is_creator"], false),
         o["streaks"] is JsonArray sa
-            ? new Immutable<ChallengeStreakRow>(sa.OfType<JsonObject>().Select(StreakRow).ToList()) : null,
+            ? sa.OfType<JsonObject>().Select(StreakRow).ToValueList() : null,
         Wire.Int(o["rank"]),
         Wire.Int(o["longest_streak_days"]),
         Wire.Int(o["longest_streak_hours"]),
@@ -116,8 +117,7 @@ public static class ChallengesWire
             Wire.Str(o["cancelled_at"]),
             Wire.Str(o["created_at"]),
             Wire.Int(o["participant_count"]),
-            new Immutable<ChallengeParticipant>(
-                Objects(o["participants"]).Select(Participant).ToList()),
+            Objects(o["participants"]).Select(Participant).ToValueList(),
             cr is null ? null : Wire.Str(cr["name"]) ?? "",
             cr is null ? null : Wire.Str(cr["shown_photo"]),
             cr is not null,
@@ -148,7 +148,7 @@ public static class ChallengesWire
                 Wire.Str(r["user_name"]) ?? "", Wire.Str(r["shown_photo"]),
                 Wire.Int(r["duration_days"]) ?? 0);
         }).OrderByDescending(l => l.Days));
-        return new Immutable<StreakLeader>(rows);
+        return rows.ToValueList();
     }
 
     /// <summary>The community's size. Absent is unknown — not zero, and not failure.</summary>

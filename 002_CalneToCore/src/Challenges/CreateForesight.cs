@@ -5,12 +5,9 @@
  */
 using CalneTo.Core.Community;
 using CalneTo.Core.Languages;
-using CalneTo.Core.Session;
 using System.Text.Json.Nodes;
 
 namespace CalneTo.Core.Challenges;
-
-public enum StartPick { Now, Custom }
 
 public sealed record CreateForm
 {

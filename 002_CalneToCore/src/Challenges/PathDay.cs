@@ -1,10 +1,3 @@
-using CalneTo.Core.Api;
-using CalneTo.Core.Common;
-using CalneTo.Core.Groups;
-using CalneTo.Core.Models;
-using CalneTo.Core.Progression;
-using CalneTo.Core.Tools;
-
 namespace CalneTo.Core.Challenges;
 
 // One calendar day of a challenge path.

@@ -53,9 +53,6 @@ public enum CommunityClose
 
 public enum CommunityMediaKind { Image, Video, Audio }
 
-/// <summary>How a message already shown was changed.</summary>
-public enum CommunityMutationKind { Edited, Tombstoned, Hidden, Deleted }
-
 /// <summary>How the message box answers, said in words a screen can read.</summary>
 public enum CommunityRefusal
 {

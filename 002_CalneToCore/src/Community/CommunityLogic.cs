@@ -32,7 +32,7 @@ public static class CommunityLogic
             // Seq decides only when both messages have a positive seq and they differ, so seq 3
             // sorts before seq 5 even if its createdAt is later; a missing or zero seq on either
             // side falls through to the dates.
-            if (a.m.Seq is > 0 and var x && b.m.Seq is > 0 and var y && x != y) return x!.Value.CompareTo(y!.Value);
+            if (a.m.Seq is > 0 and var x && b.m.Seq is > 0 and var y && x != y) return x.CompareTo(y);
             // Dates decide only when both parsed and differ, so an unparseable timestamp falls
             // back to input order against its neighbour.
             if (a.d is { } d1 && b.d is { } d2 && d1 != d2) return d1.CompareTo(d2);

@@ -88,7 +88,7 @@ public static class CommunityMenu
     }
 
     // Deleted, hidden and closed lines publish nothing, so no menu opens on them.
-    public static bool Opens(ChatLine line) => line.Content == CommunityLineKind.Message && !line.Pending;
+    public static bool Opens(ChatLine line) => line.Content == ChatContent.Text && !line.Pending;
 
     // Which choices are destructive.
     public static bool Destructive(CommunityAction action)

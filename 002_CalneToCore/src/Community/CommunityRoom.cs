@@ -261,7 +261,7 @@ public sealed class CommunityRoom
                 return Follow.None;
 
             case CommunityEvent.Presence p:
-                Presence = p.Presence;
+                Presence = p.Value;
                 return Follow.None;
 
             // Returns CatchUp only while Live and when the server's cursor is ahead. Otherwise it
@@ -288,17 +288,14 @@ public sealed class CommunityRoom
     public void SetReaction(string? emoji, string id, string? me, string? name) =>
         Edit(id, m =>
         {
-            // The list is built fresh and assigned onto a copy, so the record already held in the
+            // The list is built fresh and set on a copy, so the record already held in the
             // window or Pinned is never mutated in place.
-            var next = m with { };
             var reactions = new List<CommunityReaction>();
             // Drops any earlier reaction from this user, so each user has at most one. A null
             // emoji then only removes it, and a null user gets an empty id on the new entry.
             reactions.AddRange(m.Reactions.Where(r => r.UserId != me));
             reactions.AddRange(emoji is null ? [] : [new CommunityReaction(me ?? "", emoji, name)]);
-            next.Reactions = reactions;
-            next.UserReaction = emoji;
-            return next;
+            return m with { Reactions = reactions, UserReaction = emoji };
         });
 
     /// <summary>Put back a whole held message, e.g. when a delete is rejected upstream.</summary>

@@ -8,7 +8,6 @@
  * and program names, and hold the extension ids, store and page links, and message names.
  */
 using System.Text.Json.Serialization;
-using CalneTo.Core.Browsers;
 using CalneTo.Core.Languages;
 using CalneTo.Core.Protect;
 

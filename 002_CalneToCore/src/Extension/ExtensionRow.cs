@@ -14,13 +14,13 @@ public sealed record ExtensionRow(
     RowMark Mark,
     ExtensionLine Line,
     string Text,
-    ExtensionAction? Primary,
+    ExtensionAction? Primary = null,
     ExtensionAction? Secondary = null,
     int Profiles = 0)
 {
     /// <summary>
     /// Looks only at Line, while NeedsAnything looks only at Mark, so the two can disagree.
     /// </summary>
-    public bool NeedsCalneTo => Line is ExtensionLine.NotThere or ExtensionLine.SwitchOff or ExtensionLine.SignIn;
-    public bool NeedsAnything => Mark.Kind is MarkKind.Needed or MarkKind.Growing;
+    public bool NeedsCalneTo => Line is ExtensionLine.AddAndConnect or ExtensionLine.SwitchedOff or ExtensionLine.NotConnected;
+    public bool NeedsAnything => Mark.Kind is MarkKind.Value or MarkKind.SetUp or MarkKind.Off;
 }

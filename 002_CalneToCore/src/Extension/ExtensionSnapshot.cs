@@ -5,6 +5,6 @@ namespace CalneTo.Core.Extension;
 
 public enum DoorKind { Open, Settling, Shut }
 
-public enum HostRequestKind { Adopt, Add, Open }
+public enum HostRequestKind { Adopt, Add, Open, Log }
 
 public enum IncomingKind { Hello, Beat, Blocked, Bye, Adopt, Add, Open, Usage }

@@ -81,6 +81,10 @@ public sealed partial record SitesToday
         [JsonPropertyName("restsUntil")]
         public long? RestsUntil { get; init; }
 
+        /// <summary>Whether the allowance is used up, so the host rests for the rest of the day.</summary>
+        [JsonIgnore]
+        public bool Rests => RestsUntil is not null;
+
         public void Deconstruct(out string Host, out int UsedSeconds, out int LimitSeconds, out long? RestsUntil)
         {
             Host = this.Host;

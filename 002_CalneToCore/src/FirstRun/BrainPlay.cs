@@ -9,14 +9,13 @@
  */
 namespace CalneTo.Core.FirstRun;
 
-using CalneTo.Core.Checker;
 using CalneTo.Core.Journey;
 using static CalneTo.Core.FirstRun.BrainStage;
 
 public sealed class BrainPlay
 {
     /// <summary>
-    /// Stage used in looks unless the shown frame is sparked, which switches to Full.
+    /// Stage used in looks unless the shown frame is sparked, which switches to Starfire, the full flame.
     /// </summary>
     public const EmberStage Stage = EmberStage.Flicker;
 
@@ -161,7 +160,7 @@ public sealed class BrainPlay
         if (playFrom is { } p && p != beat)
         {
             var showing = new ShownWords([], 0,
-                new Said(words[(int)p].Heading, 0));
+                new Said(words[(int)p].Heading, 0), null);
             if ((int)p < (int)beat)
             {
                 saidFirst.Add(beat);
@@ -355,7 +354,7 @@ public sealed class BrainPlay
     public EmberLook Look(double n)
     {
         var f = ShownFrame(n);
-        var stage = f.Sparked ? EmberStage.Full : Stage;
+        var stage = f.Sparked ? EmberStage.Starfire : Stage;
         var look = new EmberLook(f.Face, f.Gesture, stage, f.Done >= 0 ? 1 : 0);
         if (!SayFirst || Aside == null)
         {

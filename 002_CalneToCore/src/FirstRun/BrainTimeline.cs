@@ -36,6 +36,9 @@ public readonly record struct BrainSpread(BrainHue Hue, double Reach, Rgba Edge,
 /// <summary>The canvas mid-animation.</summary>
 public struct BrainFrame
 {
+    /// <summary>A frame with every field at its starting value.</summary>
+    public BrainFrame() { }
+
     /// <summary>
     /// Streams, HopAt, PillPop, Done and Sparkles hold -1 for "not running"; otherwise they hold a
     /// clock or moment in milliseconds.

@@ -2,7 +2,7 @@
  * Holds the first-run door as one of three kinds; each factory fills only the field its kind uses,
  * with a question when shut and an end time when settling.
  */
-namespace CalneTo.Core.FirstRun;
+namespace CalneTo.Core.Extension;
 
 /// <summary>
 /// What the pre-flight shows behind the bubble: open, shut with a question, or settling until a time.

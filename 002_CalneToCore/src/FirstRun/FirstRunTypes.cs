@@ -1,45 +1,10 @@
 /*
- * Lists the onboarding steps, maps some of them to a progress part, and converts each step to and
- * from a string key. Keys come from the enum names, so renaming a member changes its key.
+ * Maps some onboarding steps (FirstRunStep, in FirstRunFlow.cs) to a progress part, and converts
+ * each step to and from a string key. Keys come from the enum names, so renaming a member changes its key.
  */
 using System.Linq;
 
 namespace CalneTo.Core.FirstRun;
-
-public enum FirstRunStep
-{
-    Story,
-    Help,
-    Mistake,
-    Updates,
-
-    ChooseMap,
-    ChooseIntro,
-    Healthy,
-    Flooded,
-
-    SwitchOn,
-    MacScreen,
-    Permissions,
-    Ready,
-    OnGuard,
-
-    Test,
-    TestResult,
-    Noticing,
-    Healed,
-
-    SaveStreak,
-    Everywhere,
-    Reminders,
-    Family10,
-    HowMuchOne,
-    HowMuchTwo,
-    HowMuchThree,
-    AdvisoryPause,
-    Earn,
-    Symptoms
-}
 
 public static class FirstRunSteps
 {

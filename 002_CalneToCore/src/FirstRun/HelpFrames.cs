@@ -10,7 +10,6 @@
  */
 namespace CalneTo.Core.FirstRun;
 
-using CalneTo.Core.Daily;
 using CalneTo.Core.Journey;
 
 /// <summary>
@@ -252,7 +251,7 @@ public static class HelpTimes
         // The face goes Surprised before 1450, Neutral before 1700, Determined before 2650, then
         // Proud.
         f.Face = t < Surprise ? CalneTo.Core.Journey.EmberMood.Surprised : t < Jump ? CalneTo.Core.Journey.EmberMood.Neutral : t < Proud ? CalneTo.Core.Journey.EmberMood.Determined : CalneTo.Core.Journey.EmberMood.Proud;
-        f.Gesture = t is >= Jump and < Proud ? CalneTo.Core.Journey.EmberPose.Stopping : CalneTo.Core.Journey.EmberPose.Idle;
+        f.Gesture = t is >= Jump and < Proud ? CalneTo.Core.Journey.EmberPose.Stop : CalneTo.Core.Journey.EmberPose.Idle;
         // Bob drops over 1300..1500, stays 0 while the Kip acts, and returns over 2700..3100. Min
         // caps the sum at 1 before the first drop.
         f.Bob = Math.Min(1 - Time.Span(t, 1300, 1500) + Time.Span(t, 2700, 3100), 1);
@@ -310,7 +309,7 @@ public static class HelpTimes
         // The face is Proud for the first 160 ms, Calm through the growth, Excited from the cheer
         // at 2250, and Proud again once Beacon lands at 2950.
         f.Face = t < 160 ? CalneTo.Core.Journey.EmberMood.Proud : t < 2250 ? CalneTo.Core.Journey.EmberMood.Calm : t < 2950 ? CalneTo.Core.Journey.EmberMood.Excited : CalneTo.Core.Journey.EmberMood.Proud;
-        f.Gesture = t is >= 2250 and < 2950 ? CalneTo.Core.Journey.EmberPose.Cheering : CalneTo.Core.Journey.EmberPose.Idle;
+        f.Gesture = t is >= 2250 and < 2950 ? CalneTo.Core.Journey.EmberPose.Cheer : CalneTo.Core.Journey.EmberPose.Idle;
         // Bob rises over 760..1000, drops out during 2200..2300 for the cheer hop, and returns
         // over 2720..3000.
         f.Bob = Math.Min(Time.Span(t, 760, 1000) * (1 - Time.Span(t, 2200, Word)) + Time.Span(t, 2720, 3000), 1);

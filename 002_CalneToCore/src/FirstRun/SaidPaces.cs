@@ -1,5 +1,5 @@
 /*
- * Maps each SaidPace to its rise, stagger and fall-away times in milliseconds: Steady gets 620, 95
+ * Maps each SaidPace to its rise, stagger and fall-away times in milliseconds: Moment (the steadier pace) gets 620, 95
  * and 380, and any other pace gets 460, 65 and 260.
  */
 namespace CalneTo.Core.FirstRun;
@@ -9,7 +9,7 @@ namespace CalneTo.Core.FirstRun;
 /// steadier or brisker.</summary>
 public static class SaidPaces
 {
-	public static double WordMs(this SaidPace p) => p == SaidPace.Steady ? 620 : 460;
-	public static double StaggerMs(this SaidPace p) => p == SaidPace.Steady ? 95 : 65;
-	public static double ExitMs(this SaidPace p) => p == SaidPace.Steady ? 380 : 260;
+	public static double WordMs(this SaidPace p) => p == SaidPace.Moment ? 620 : 460;
+	public static double StaggerMs(this SaidPace p) => p == SaidPace.Moment ? 95 : 65;
+	public static double ExitMs(this SaidPace p) => p == SaidPace.Moment ? 380 : 260;
 }

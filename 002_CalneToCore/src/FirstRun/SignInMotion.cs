@@ -4,6 +4,8 @@
  * card was just busy, so a phase can ease out of the busy lift instead of jumping. Keys is the
  * shared keyframe interpolator behind the saved and guest bounces.
  */
+using CalneTo.Core.Journey;
+
 namespace CalneTo.Core.FirstRun;
 
 /// <summary>

@@ -4,7 +4,6 @@
  * its share of the best run and its rank. Of builds each value in turn and calls Mark last, so the
  * badge follows the same precedence wherever it appears.
  */
-using CalneTo.Core.Social;
 
 namespace CalneTo.Core.Garden;
 
@@ -83,13 +82,13 @@ public static class PotDetailLogic
         return new PotDetail(
             Days: pot.Days,
             Stage: pot.Stage,
-            StartedAt: start,
-            EndedAt: pot.Growing ? null : pot.EndedAt,
-            Time: time,
+            Start: start,
+            End: pot.Growing ? null : pot.EndedAt,
+            Hours: time,
             Rank: 1 + model.Pots.Count(p => p.Days > pot.Days),
-            Ranked: model.Pots.Count,
-            Best: best,
-            Milestones: reached,
+            Of: model.Pots.Count,
+            Share: best,
+            Reached: reached,
             Next: next,
             Mark: Mark(pot, isNew));
     }

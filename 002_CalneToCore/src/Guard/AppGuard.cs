@@ -93,7 +93,7 @@ public static class AppGuard
         switch (rule.Kind)
         {
             case RuleKind.Always:
-                return new(RestKind.AlwaysBlocked, null);
+                return new(RestKind.Always, null);
 
             case RuleKind.Limit:
                 // A limit rule without LimitMinutes is read as zero, so usage is never below it

@@ -9,6 +9,6 @@ public sealed record BrowserVerdict(BrowserKind Kind, string? Name = null)
     public static readonly BrowserVerdict NotBrowser = new(BrowserKind.NotBrowser);
 
     /// <summary>Whether the verdict is against it.</summary>
-    public bool Blocked => Kind is BrowserKind.BySignature
-        or BrowserKind.ByOriginalFile;
+    public bool Blocked => Kind is BrowserKind.Other
+        or BrowserKind.Tor;
 }

@@ -128,7 +128,7 @@ public sealed record ScheduleDraft
     }
 
     // Derived per call, not stored on the model.
-    public static IReadOnlyList<string> SiteUsageIds(string host) => ["site:" + host, .. BrowsingReach.Supported.Select(b => $"site:{host}|{b.identifier}")];
+    public static IReadOnlyList<string> SiteUsageIds(string host) => ["site:" + host, .. BrowsingReach.Supported.Select(b => $"site:{host}|{b.wire}")];
 
     /// <summary>
     /// Keeps only keys with the "site:host|" prefix and a positive value, and strips the prefix to
@@ -167,7 +167,7 @@ public sealed record ScheduleDraft
     /// <summary>
     /// Apps cap at 1439 minutes, one short of a full day.
     /// </summary>
-    public int MaxLimit => IsSite ? SiteRule.LimitRange.Max : 1439;
+    public int MaxLimit => IsSite ? SiteRule.LimitRange.High : 1439;
 
     // Treats any dotted text as a host even when https:// is missing, matching KeywordField.
     public static string? TypedSite(string text)
@@ -262,7 +262,7 @@ public sealed record ScheduleDraft
             if (Kind == RuleKind.Limit)
             {
                 var range = SiteRule.LimitRange;
-                if (LimitMinutes < range.Min || LimitMinutes > range.Max)
+                if (LimitMinutes < range.Low || LimitMinutes > range.High)
                 {
                     problems.Add(ScheduleRules.Problem.LimitOutOfRange);
                 }
@@ -388,7 +388,7 @@ public sealed record ScheduleDraft
             if (stretches.Count > 0 && stretch.From <= stretches[^1].To)
             {
                 var last = stretches[^1];
-                last.To = Math.Max(last.To, stretch.To);
+                last = last with { To = Math.Max(last.To, stretch.To) };
                 stretches[^1] = last;
             }
             else

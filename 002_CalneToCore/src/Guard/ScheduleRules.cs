@@ -32,7 +32,7 @@ public static class ScheduleRules
             case RuleKind.Limit when rule.LimitMinutes.GetValueOrDefault() is < MinLimit or > MaxLimit:
                 found.Add(Problem.LimitOutOfRange);
                 break;
-            case RuleKind.Block or RuleKind.Allow:
+            case RuleKind.BlockedAt or RuleKind.AllowedAt:
                 // An empty window list is reported instead of the full-day check. 1440 closed
                 // minutes is the whole day, and a null ClosedMinutes never counts as full.
                 if (rule.Windows.Count == 0) found.Add(Problem.NoWindows);

@@ -99,6 +99,9 @@ public sealed partial record DailyEntry
     [JsonPropertyName("slipAt")]
     public DateTimeOffset? SlipAt { get; init; }
 
+    /// <summary>Whether the day's pledge is made: set by its timestamp, never stored.</summary>
+    [JsonIgnore]
+    public bool Pledged => PledgedAt is not null;
     [JsonIgnore]
     public bool CheckedIn => CheckIn is not null;
     [JsonIgnore]

@@ -35,6 +35,9 @@ public sealed partial class CheckInDraft
     public int     Urges { get; private set; }
     public string  Note { get; private set; }
 
+    /// <summary>Whether the day has been said, clean or not; until then there is nothing to save.</summary>
+    public bool Answered => Clean is not null;
+
     /// <summary>Whether the last save did not take. The window decides what that looks like on its side.</summary>
     public bool Failed { get; private set; }
 

@@ -27,12 +27,14 @@ public enum EmberMood
     Worried, Proud, Love, Oops, Firm,
     Laugh, Determined, Wonder, Watch, Hopeful,
     Teary, Cry,
+    Neutral, Explain, Triumphant, Relieved, Pleased, Confused,
 }
 
 public enum EmberPose
 {
     Idle, Cheer, Point, Stop, Hug,
     Think, Shrug, Heart, Breathe, Wave,
+    Explain, Inspect, Reassure,
 }
 
 public enum EmberWear { None, Shades, Bow, Party, Scarf }

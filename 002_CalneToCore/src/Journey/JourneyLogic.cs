@@ -25,12 +25,12 @@ public static partial class JourneyLogic
         int end = End(day);
         (EmberStage, int)? nextStage = next is { } gate ? (gate, EmberStages.FromDay(gate)) : null;
         // Keeps only chapters that begin by the map's end. Each is Now, Locked if it starts after
-        // today, or Past, with its days-to-open floored at zero.
+        // today, or Done, with its days-to-open floored at zero.
         List<ChapterRow> rows = Chapters.All
             .Where(c => Chapters.First(c) <= end)
             .Select(c => new ChapterRow(
                 c,
-                c == chapter ? ChapterState.Now : Chapters.First(c) > day ? ChapterState.Locked : ChapterState.Past,
+                c == chapter ? ChapterState.Now : Chapters.First(c) > day ? ChapterState.Locked : ChapterState.Done,
                 Math.Max(0, Chapters.First(c) - day)))
             .ToList();
         // The best streak shows ahead only while it beats today and the streak is under a week
@@ -51,7 +51,7 @@ public static partial class JourneyLogic
         ChapterRow row = model.Chapters.FirstOrDefault(r => r.Chapter == chapter)
             ?? new ChapterRow(
                 chapter,
-                Chapters.First(chapter) > day ? ChapterState.Locked : ChapterState.Past,
+                Chapters.First(chapter) > day ? ChapterState.Locked : ChapterState.Done,
                 Math.Max(0, Chapters.First(chapter) - day));
         bool now = row.State == ChapterState.Now;
         bool locked = row.State == ChapterState.Locked;
@@ -90,18 +90,18 @@ public static partial class JourneyLogic
         int minute = f.Now.Hour * 60 + f.Now.Minute;
         bool open = minute >= rules.CheckInOpensMin;
         // The checks run in order. All three done is Golden. A missing pledge comes first, then an
-        // open unfinished check-in (late past LateMin), then reading. Otherwise it is Wait, e.g.
-        // pledged and read before check-in opens.
+        // open unfinished check-in (late past LateMin), then reading. Otherwise it is CheckInLater,
+        // e.g. pledged and read before check-in opens.
         Next next = f.Pledged && f.CheckedIn && f.ReadToday ? Next.Golden
             : !f.Pledged ? Next.Pledge
-            : open && !f.CheckedIn ? (minute >= rules.LateMin ? Next.LateCheckIn : Next.CheckIn)
+            : open && !f.CheckedIn ? (minute >= rules.LateMin ? Next.CheckInLate : Next.CheckIn)
             : !f.ReadToday ? Next.Read
-            : Next.Wait;
-        bool checkInNext = next is Next.CheckIn or Next.LateCheckIn;
+            : Next.CheckInLater;
+        bool checkInNext = next is Next.CheckIn or Next.CheckInLate;
         // The golden bonus counts only once all three are done.
         int earned = (f.Pledged ? rules.Pledge : 0) + (f.CheckedIn ? rules.CheckIn : 0)
             + (f.ReadToday ? rules.Read : 0) + (next == Next.Golden ? rules.Golden : 0);
-        // Golden shows the day's whole total. Check-in, late check-in and Wait all show the
+        // Golden shows the day's whole total. Check-in, late check-in and CheckInLater all show the
         // check-in reward.
         int earnable = next switch
         {
@@ -122,6 +122,47 @@ public static partial class JourneyLogic
     /// when there are no coins.</summary>
     public static Node? NextPay(JourneyModel model) =>
         model.Coins.HasValue ? model.Nodes.FirstOrDefault(n => IsNextPay(model, n)) : null;
+
+    /// <summary>Whether <paramref name="n"/> is a stop ahead of today that still pays coins.</summary>
+    public static bool IsNextPay(JourneyModel model, Node n) => n.Day > model.Day && n.Coins is > 0;
+
+    /// <summary>The trail's stops, one per day from day 0 to the map's end: days behind are Past
+    /// (Golden on a golden day, GateDone on a gate), today is Today, and days ahead are a Gate, a
+    /// Badge, a Chest or Future. A stop ahead carries the coins it will still pay (per
+    /// <see cref="TrailPay"/>) and the best streak's day is marked while today is under it.</summary>
+    public static IReadOnlyList<Node> Nodes(int day, JourneyFacts f)
+    {
+        CoinRules rules = f.RulesInForce;
+        TrailPay pay = f.TrailPay ?? new TrailPay();
+        int? best = f.Best > day && f.StreakDay.HasValue ? f.Best : null;
+        var nodes = new List<Node>();
+        for (int d = 0; d <= End(day); d++)
+        {
+            EmberStage? gate = GateStages.TryGetValue(d, out EmberStage s) ? s : null;
+            if (d < day)
+            {
+                Stop behind = gate is not null ? Stop.GateDone : f.GoldenDays?.Contains(d) == true ? Stop.Golden : Stop.Past;
+                nodes.Add(new Node(d, behind, gate));
+                continue;
+            }
+            if (d == day)
+            {
+                nodes.Add(new Node(d, Stop.Today, gate));
+                continue;
+            }
+            // A day ahead pays what each of its wins has not paid yet: a gate day that is also a
+            // badge day pays both.
+            int coins = (pay.GateWillPay(d, rules) ? rules.Gate(d) : 0)
+                + (pay.BadgeWillPay(d, rules) ? rules.Badge(d) : 0)
+                + (pay.ChestWillPay(d) ? rules.Chest(d) : 0);
+            Stop ahead = gate is not null ? Stop.Gate
+                : rules.Badges.ContainsKey(d) ? Stop.Badge
+                : rules.Chest(d) > 0 ? Stop.Chest
+                : Stop.Future;
+            nodes.Add(new Node(d, ahead, gate, coins > 0 ? coins : null, d == best));
+        }
+        return nodes;
+    }
 
     /// <summary>Days since the epoch for a "yyyy-MM-dd" date; null when it does not parse.</summary>
     public static int? DayNumber(string day) =>

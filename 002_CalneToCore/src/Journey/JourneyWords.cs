@@ -65,7 +65,7 @@ public static class JourneyWords
         ChapterState.Done => (Lang.T("Done"), 1.0),
         ChapterState.Locked => (BandOpens(row.OpensIn), 0.0),
         _ => (model.NextStage is { } n
-            ? NextStage(n.Stage, n.InDays - model.Day)
+            ? NextStage(n.Stage, n.Day - model.Day)
             : Year(model.Day), model.Progress),
     };
 
@@ -121,7 +121,7 @@ public static class JourneyWords
                 // The description joins the stage title with the day before adding coins and the
                 // best marker, for example "{title}, Day 7, 20 coins". Hue is taken from the
                 // number of the chapter that the day falls in.
-                return new(day, isGate ? TrailKind.Gate : TrailKind.Stage, number,
+                return new(day, isGate ? TrailKind.Gate : TrailKind.GateDone, number,
                     Best(Pays(EmberStages.Title(stage) + ", " + Lang.F("Day {0}", day))),
                     Stage: stage, Coins: coins,
                     Caption: isGate ? EmberStages.Title(stage) : null,

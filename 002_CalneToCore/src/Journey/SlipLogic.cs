@@ -41,6 +41,18 @@ public static class SlipLogic
     };
 
     /// <summary>
+    /// The Fix to offer after a slip: the first trigger, in the order given, that points at a Fix
+    /// not already on. Null when none does, and the flow then skips the offer step.
+    /// </summary>
+    public static SlipSuggestion? Suggestion(IReadOnlyList<SlipTrigger> triggers, SlipFacts f)
+    {
+        foreach (SlipTrigger t in triggers)
+            if (Fix(t) is { } fix && f.Fixes.GetValueOrDefault(fix) != true)
+                return new SlipSuggestion(fix, t);
+        return null;
+    }
+
+    /// <summary>
     /// Every trigger, in the order the list shows them, plus "Other": a
     /// person who lost a day to work stress is not lied to by a list that
     /// has no word for it.

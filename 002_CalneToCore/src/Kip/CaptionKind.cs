@@ -1,6 +1,7 @@
 /*
- * Names seven caption kinds; On, listed first, is the default value.
+ * Names eight caption kinds; On, listed first, is the default value. Out is a piece no longer
+ * on offer.
  */
 namespace CalneTo.Core.Kip;
 
-public enum CaptionKind { On, Yours, Free, Price, Opens, Gate, Warrior }
+public enum CaptionKind { On, Yours, Free, Price, Opens, Gate, Warrior, Out }

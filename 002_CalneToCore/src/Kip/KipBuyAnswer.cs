@@ -56,9 +56,9 @@ public static class KipOutcomes
     public static (KipBuyAnswer? Answer, Refusal? Refusal) Buy(int status, JsonNode? json)
     {
         // The status is checked before the body, so a readable refusal on a non-2xx answer is
-        // discarded; for example, 503 reads as RateLimited and 404 as Failed.
+        // discarded; for example, 503 reads as Server and 404 as Failed.
         if (status < 200 || status >= 300 || KipBuyAnswer.Parse(json) is not { } answer)
-            return (null, new Refusal(status == 429 || status >= 500 ? RefusalKind.RateLimited : RefusalKind.Failed));
+            return (null, new Refusal(status == 429 || status >= 500 ? RefusalKind.Server : RefusalKind.Failed));
         // owned_already counts as success so its wallet and closet get applied; any other result
         // goes through RefusalOf, where an unknown or missing reason becomes Failed.
         return answer.Result is "bought" or "owned_already" ? (answer, null) : (answer, RefusalOf(answer));

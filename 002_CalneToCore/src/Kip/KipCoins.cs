@@ -3,6 +3,7 @@
  * and works out how much of the goal's price that balance covers.
  */
 using CalneTo.Core.Journey;
+using JetBrains.Annotations;
 
 namespace CalneTo.Core.Kip;
 

@@ -315,11 +315,11 @@ public static class KipLogic
     public static IReadOnlyList<KipItem> Shelf(KipCatalogue? catalogue, IReadOnlySet<string> owned, bool warrior, DateTimeOffset now)
     {
         // && binds tighter than ||, so an item is listed when it is scripted or is a drop that is
-        // not over, and every other item is left off. Archived items stay only when owned, and a
+        // not over, and every other item is left off. Retired items stay only when owned, and a
         // null price sorts as 0.
         return [..(catalogue?.Items ?? [])
             .Where(i =>
-                (!i.Archived || owned.Contains(i.Id)) &&
+                (!i.Retired || owned.Contains(i.Id)) &&
                 (i.Scripted || i.Kind == "drop" && Drop(i, now) is not { Kind: DropPhaseKind.Ended }))
             .OrderBy(i => i.Sort)
             .ThenBy(i => i.Price ?? 0)];

@@ -82,6 +82,9 @@ public sealed record KipItem(
     string? DropFrom = null, string? DropUntil = null, string? DropName = null,
     bool Retired = false, int Sort = 0)
 {
+    /// <summary>Any piece that is not a drop: it stays on the shelf without a launch window.</summary>
+    public bool Scripted => Kind != "drop";
+
     public static KipItem? Parse(JsonNode? json)
     {
         // An object without an id is rejected, since every other field can fall back but the id

@@ -6,6 +6,7 @@
  * the same request.
  */
 using System.Text.Json.Nodes;
+using JetBrains.Annotations;
 
 namespace CalneTo.Core.Kip;
 

@@ -163,14 +163,14 @@ public static class MirrorLogic
             : IsMine(item, f) ? new Caption(CaptionKind.Yours, 0)
             : item.Kind == "warrior" ? new Caption(CaptionKind.Warrior, 0)
             : item.Kind is "trail" or "badge" or "milestone"
-                ? new Caption(CaptionKind.Trail, item.TrailDay ?? item.OpensAt ?? 0)
+                ? new Caption(CaptionKind.Gate, item.TrailDay ?? item.OpensAt ?? 0)
             : item.OpensAt is { } opens && opens > f.Best
                 ? new Caption(CaptionKind.Opens, opens)
-            : new Caption(CaptionKind.Kips, item.Price ?? 0);
+            : new Caption(CaptionKind.Price, item.Price ?? 0);
 
     /// <summary>Whether the piece is shown faded because it cannot be bought now.</summary>
     public static bool Dim(KipItem item, Facts f)
-        => CaptionOf(item, f).Kind is CaptionKind.Trail or CaptionKind.Opens or CaptionKind.Out;
+        => CaptionOf(item, f).Kind is CaptionKind.Gate or CaptionKind.Opens or CaptionKind.Out;
 
     // MARK: what a touch does
 

@@ -122,7 +122,7 @@ public sealed record CoinsSheetModel(
             PledgeMark mark =
                 pledged.Contains(Key(date)) || (isToday && coins.Pledged) ? PledgeMark.Pledged
                 : date < today.Date ? PledgeMark.Missed
-                : PledgeMark.None;
+                : PledgeMark.Ahead;
 
             // DayOfWeek casts to 0 for Sunday through 6 for Saturday.
             string letter = isToday

@@ -3,6 +3,7 @@
  * as absent.
  */
 using System.Globalization;
+using JetBrains.Annotations;
 
 namespace CalneTo.Core.Kip;
 

@@ -122,7 +122,7 @@ public sealed class LearnLessonCache
         var cached = index.Select(p => new LearnCachedFile(p.Key, p.Value.Bytes, p.Value.OpenedAt)).ToList();
         // The just-saved name goes in its own list, and every name Evict returns loses its file
         // and its entry before the index is written once.
-        foreach (var evicted in LearnLessonLru.Evict(cached, [name], 40, 4194304L))
+        foreach (var evicted in LearnLessonLru.Evict(cached, new HashSet<string> { name }, 40, 4194304L))
         {
             disk.Remove(Folder + "/" + evicted);
             index.Remove(evicted);

@@ -8,7 +8,6 @@
  */
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using CalneTo.Core.Routines;
 
 namespace CalneTo.Core.Learn;
 

@@ -13,6 +13,9 @@ public enum LearnUnlock
 
     /// <summary>This lesson opens at its day from an account that has not paid.</summary>
     NotYet,
+
+    /// <summary>The owed fetch was turned down while online.</summary>
+    Refused,
 }
 
 /// <summary>What shows above the lesson line on Learn's first page.</summary>

@@ -4,7 +4,6 @@
  */
 using System.Collections.Generic;
 using System.Linq;
-using CalneTo.Core.Glance;
 
 namespace CalneTo.Core.Learn;
 
@@ -24,7 +23,7 @@ public sealed record LearnCatalog(string Lang, string Fingerprint, bool Entitled
     {
         List<LearnLessonMeta> list = [];
         list.AddRange(Lessons.Where(l => l.Course == course));
-        return new LearnArray<LearnLessonMeta>(list);
+        return list.ToValueList();
     }
 
     /// <summary>The lesson after <paramref name="slug"/> along the flat course-by-course order; null when not found or at the end.</summary>

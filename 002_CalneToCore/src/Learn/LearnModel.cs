@@ -167,7 +167,7 @@ public sealed class LearnModel
         }
         // The progress load any workstation does on open: ahead only over the wire,
         // and always the ahead half of an unsynced device's merge (decision 18 §2b).
-        var synced = await Task.Run(() => _store.SyncAsync(forced: true));
+        var synced = await Task.Run(() => _store.SyncAsync(pull: true));
         // The synced rows replace memory only if no local change is still waiting in the chain.
         ShowRows(synced);
         // Runs last, when Source is settled, because prefetching happens only for a V2 source.
@@ -206,7 +206,7 @@ public sealed class LearnModel
         await RefreshAsync();
         // An ordinary return does an unforced sync, unlike the forced one on first appearance and
         // retry.
-        ShowRows(await Task.Run(() => _store.SyncAsync(forced: false)));
+        ShowRows(await Task.Run(() => _store.SyncAsync(pull: false)));
     }
 
     // The unavailable state's retry: it refreshes the catalog and forces a progress
@@ -216,7 +216,7 @@ public sealed class LearnModel
         if (Refreshing) return;
         DeviceWarrior = _readWarrior();
         await RefreshAsync();
-        ShowRows(await Task.Run(() => _store.SyncAsync(forced: true)));
+        ShowRows(await Task.Run(() => _store.SyncAsync(pull: true)));
         await PrefetchAsync();
     }
 
@@ -403,10 +403,10 @@ public sealed class LearnModel
             }
             if (cancel.IsCancellationRequested) return LearnUnlock.NotYet;
             var warrior = Warrior;
-            var (outcome, body) = await Task.Run(() => _store.FetchLessonAsync(slug, warrior, forced: true));
+            var (outcome, body) = await Task.Run(() => _store.FetchLessonAsync(slug, warrior, force: true));
             // A body that comes back is stored even when the outcome reports a failure.
             if (body != null) SetLesson(slug, body);
-            if (outcome.Failed) return outcome.Offline ? LearnUnlock.OwedOffline : LearnUnlock.Refused;
+            if (outcome.Failed) return outcome.Offline ? LearnUnlock.Offline : LearnUnlock.Refused;
             // Success is judged from the held body: once it is unlocked, the result is Fetching.
             using (_state.EnterScope()) if (_lessons.TryGetValue(slug, out var onLoad) && !onLoad.Locked) return LearnUnlock.Fetching;
         }

@@ -47,10 +47,10 @@ public static class LearnShelf
             : f.Day is { } day ? LearnWords.TodayOnDay(day)
             : LearnWords.Today;
         return new UpNextCard(
-            Lesson: lesson,
-            Also: also is null ? null : ResumeOf(f, also),
-            Label: label,
-            Description: LearnText.IsBlank(word) ? null : word,
+            Lead: lesson,
+            Inside: also is null ? null : ResumeOf(f, also),
+            Eyebrow: label,
+            Line: LearnText.IsBlank(word) ? null : word,
             Meta: Meta(lesson),
             Action: started ? LearnWords.KeepReading : LearnWords.StartLesson);
     }
@@ -200,7 +200,7 @@ public static class LearnShelf
         string homed = following is not null && course.Lessons.Any(l => l.Slug == following.Slug)
             ? following.Slug
             : null;
-        var stones = LessonLogic.Stones(course.Lessons, course.Progress, nextHomed: homed);
+        var stones = LessonLogic.Stones(course.Lessons, course.Progress, next: homed);
         // The lesson is found by slug, and a slug not in the course gives -1, which becomes a null
         // highlight.
         var position = new List<LessonRow>(course.Lessons).FindIndex(l => l.Slug == facts.Slug);

@@ -50,7 +50,7 @@ public static class LearnSteps
         // A body holding only sources sections falls back to one untitled step with the whole
         // trimmed body, and no separate sources.
         if(all.Count==0&&!LearnText.IsBlank(body))
-            return new(ValueList.Create(new LearnStep(null,body.Trim())),null);
+            return new([new LearnStep(null,body.Trim())],null);
         var cite=string.Join("\n",refs).Trim();
         return new(all.ToValueList(),cite.Length==0?null:cite);
     }

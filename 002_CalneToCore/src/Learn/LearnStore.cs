@@ -241,7 +241,7 @@ public sealed class LearnStore(
             // The source is decided per call: a cached v2 catalog for the current language sends
             // the read to the lesson cache, otherwise to the bundled fallback.
             return Source is LearnSource.V2
-                ? _lessons.Get(slug, _language(), warrior, _clock(), refresh: true)
+                ? _lessons.Get(slug, _language(), warrior, _clock(), touch: true)
                 : Fallback()?.Lessons.GetValueOrDefault(slug);
         }
     }
@@ -306,7 +306,7 @@ public sealed class LearnStore(
             recalled = _lessons.Own(slug, lang, warrior);
             // This copy is what the failure and not-modified branches hand back. The one found by
             // Own is preferred, and the plain cache read is used only without it.
-            lesson = recalled?.Lesson ?? _lessons.Get(slug, lang, warrior, now, refresh: false);
+            lesson = recalled?.Lesson ?? _lessons.Get(slug, lang, warrior, now, touch: false);
             // A forced fetch sends no validator, so the server cannot answer not-modified.
             validator = force ? null : recalled?.ETag;
         }

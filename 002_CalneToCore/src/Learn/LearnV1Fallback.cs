@@ -66,7 +66,7 @@ public static class LearnV1Fallback
         lessons[article.Slug] = lesson;
         metas.Add(new LearnLessonMeta(article.Slug, article.Category, article.Title, article.Subtitle,
           article.Minutes, article.Premium, article.SortOrder, "",
-          null, null, IsTryThis: false, lesson.StepCount, lesson.Rev, "en", article.Cta));
+          null, null, HasQuiz: false, lesson.StepCount, lesson.Rev, "en", article.Cta));
       }
 
     // A course is kept only if some meta's Course matches its key, so a category with no articles

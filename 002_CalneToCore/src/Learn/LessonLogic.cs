@@ -109,7 +109,7 @@ public static class LessonLogic
                         ? LessonBead.Warrior
                         : LessonBead.NotYet;
         }));
-        return new ValueList<LessonBead>(list);
+        return list.ToValueList();
     }
 
     /// <summary>
@@ -128,7 +128,7 @@ public static class LessonLogic
         list.AddRange(lessons.Select(lesson => (progress.GetValueOrDefault(lesson.Slug)?.Completed ?? false)
                 ? LessonStone.Read
                 : lesson.Slug == next ? LessonStone.Next : lesson.Locked ? LessonStone.Warrior : LessonStone.Upcoming));
-        return new ValueList<LessonStone>(list);
+        return list.ToValueList();
     }
 
     /// <summary>

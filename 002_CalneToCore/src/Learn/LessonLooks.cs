@@ -70,7 +70,7 @@ public static class LessonLooks
         // only if canOpen accepts it.
         return new LessonFacts(
             l.Slug,
-            course is { } crs && !IsBlank(crs.Title) ? crs.Title : null,
+            course is { } crs && !LearnText.IsBlank(crs.Title) ? crs.Title : null,
             index,
             l.Title, l.Subtitle, l.Summary, l.Minutes,
             parts,
@@ -83,7 +83,7 @@ public static class LessonLooks
             l.Takeaways,
             l.TryThis is { } t ? new LessonTryThis(t.Text, t.CtaKey is { } k && canOpen(k) ? k : null) : null,
             l.Locked, warrior, next,
-            IsBlank(l.Course) ? null : l.Course);
+            LearnText.IsBlank(l.Course) ? null : l.Course);
     }
 
     /// <summary>

@@ -1,5 +1,5 @@
 /*
- * Profile enums: badge tiers, profile cells, the leaving flow's route, reason, outcome and key,
+ * Profile enums: badge tiers, profile cells, the leaving flow's key,
  * appearance, plan, name checks and feedback kinds.
  */
 namespace CalneTo.Core.Me;
@@ -11,21 +11,6 @@ namespace CalneTo.Core.Me;
 public enum BadgeTier { Standard, Rare, Epic, Legendary }
 
 public enum ProfileCell { Day, NewSpark, Best, Badges, People }
-
-/// <summary>
-/// What a cancel may do here: back to tonight from the real screen and the
-/// preview, slip to the prompt's own line from the prompt proper (§2.3.5).
-/// </summary>
-public enum LeavingVia { Stop, Back, Reply }
-
-/// <summary>0.9.8 typed reasons; Price is its own option, not Other.</summary>
-public enum LeavingReason
-{
-    Urge, BlocksTooMuch, Slow, NotWorking, Privacy, Price, NotNeeded, Other,
-}
-
-/// <summary>What the exit chose at the end; the confirm pop reads it, nothing else.</summary>
-public enum LeavingOutcome { Stayed, SteppedAside, Wrote }
 
 /// <summary>0.9.8's typed styles; the first option on the list is what Stay wears.</summary>
 public enum LeavingKey { Stay, Write }

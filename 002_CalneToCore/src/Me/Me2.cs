@@ -52,10 +52,10 @@ public static class ProfileLayout
     /// </summary>
     public static IReadOnlyList<ProfileCell> Cells(int? day, Known<int> best, bool badges, bool people)
     {
-        // Only a day of exactly 0 shows Journey; null or any other value shows Day.
+        // Only a day of exactly 0 shows NewSpark; null or any other value shows Day.
         var cells = new List<ProfileCell>
         {
-            day == 0 ? ProfileCell.Journey : ProfileCell.Day,
+            day == 0 ? ProfileCell.NewSpark : ProfileCell.Day,
         };
         // Best shows unless it is Unavailable, so a count still loading keeps its place.
         if (best is not Known<int>.Unavailable) cells.Add(ProfileCell.Best);

@@ -85,6 +85,43 @@ public sealed partial class EmberDeck : IEquatable<EmberDeck?>
     }
 
     /// <summary>
+    /// The ember <paramref name="day"/> is dealt with <paramref name="random"/>: a signature day is
+    /// its own scene and leaves the deck as it is; any other day takes the next look from its
+    /// tier's pile, which is refilled in a fresh shuffle when empty (never opening on the look just
+    /// dealt) and takes in looks unlocked since it was filled. Null when the day offers no look.
+    /// </summary>
+    public (EmberScene Ember, EmberDeck Advanced)? Dealing(int day, IEmberRandom random)
+    {
+        var resolved = EmberDays.Resolve(day);
+        if (resolved.Signature is { } sig)
+            return (new EmberScene(day, sig.Id, sig.Name, sig.Tier, resolved.Stage), this);
+        var family = resolved.Family!.Value;
+        var ids = EmberDays.Available(family, resolved.Stage);
+        if (ids.Count == 0) return null;
+        string tier = resolved.Tier.Name();
+        var piles = _piles.ToDictionary(kv => kv.Key, kv => kv.Value.Copy());
+        var pile = piles.GetValueOrDefault(tier) ?? new Pile();
+        // Looks unlocked since the pile was filled join it; looks no longer offered leave it.
+        var fresh = ids.Where(id => !pile.Seen.Contains(id)).ToList();
+        pile.Seen.AddRange(fresh);
+        pile.Left.AddRange(Shuffled(fresh, random));
+        pile.Left.RemoveAll(id => !ids.Contains(id));
+        if (pile.Left.Count == 0)
+        {
+            pile.Left = Shuffled([.. ids], random);
+            if (pile.Left.Count > 1 && pile.Left[0] == pile.Last)
+                (pile.Left[0], pile.Left[^1]) = (pile.Left[^1], pile.Left[0]);
+        }
+        string look = pile.Left[0];
+        pile.Left.RemoveAt(0);
+        pile.Last = look;
+        pile.History.Add(look);
+        if (pile.History.Count > HistoryKept) pile.History.RemoveRange(0, pile.History.Count - HistoryKept);
+        piles[tier] = pile;
+        return (EmberDays.SceneOf(resolved, family, look), new EmberDeck(Seed, piles));
+    }
+
+    /// <summary>
     /// Fisher–Yates over a copy of <paramref name="items"/>. The clamp keeps the swap index at most i.
     /// </summary>
     internal static List<string> Shuffled(List<string> items, IEmberRandom random)

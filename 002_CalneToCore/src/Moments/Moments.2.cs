@@ -117,7 +117,7 @@ public static class MomentsPlanner
         var stageUp = day is int d
             && GateAtMost(d) > stageFloor
             && input.Gates.Kinds.Contains(MomentKind.Stage)
-            ? new MomentScene.Stage(stageFloor, d)
+            ? new MomentScene.Stage(stageFloor, d, null)
             : null;
 
         // With no look cursor, landed is false and no day scene can play.
@@ -132,16 +132,17 @@ public static class MomentsPlanner
 
         // A return reports growth from the look floor to today, or only up to the new gate when a
         // stage-up also plays. When the day is not past the floor, it reports the day as fresh.
-        // StageTo is today when there is no stage-up, otherwise the old floor, which leaves the
+        // StageDay is today when there is no stage-up, otherwise the old floor, which leaves the
         // climb to the stage scene.
         var backScene = away && head is long aw
             ? new MomentScene.Back(
-                Days: Math.Max((int)(aw / DayMs), 1),
+                AwayDays: Math.Max((int)(aw / DayMs), 1),
                 Streak: day is not int td ? new ReturnStreak.None()
                     : lookFloor is int kv && td > kv
                         ? new ReturnStreak.Grew(kv, stageUp is not null && GateAtMost(td) > kv ? GateAtMost(td) : td)
                         : new ReturnStreak.Fresh(td),
-                StageTo: day is int sd ? (stageUp is null ? sd : stageFloor) : null)
+                StageDay: day is int sd ? (stageUp is null ? sd : stageFloor) : null,
+                Rider: null)
             : null;
 
         // A stage-up replaces the day scene for the same beat. For example, day 150 past floor 149
@@ -262,7 +263,7 @@ public static class MomentsPlanner
         return new MomentPlan(
             show,
             next,
-            next is null ? null : next.Value with { StageDay = stageFloor });
+            next is null ? null : next with { StageDay = stageFloor });
     }
 }
 

@@ -13,6 +13,7 @@ namespace CalneTo.Core.Moments;
 using System.Text.Json.Nodes;
 using CalneTo.Core.Kip;
 using CalneTo.Core.Streak;
+using WireTime = CalneTo.Core.Streak.WireTime;
 
 /// <summary>
 /// The client half of the wire contract in moments.md: a cache of <c>/api/moments/state</c>,
@@ -93,7 +94,7 @@ public sealed class MomentsStore
       // Kind names that KindOf does not map are dropped, so a present list of only unknown names
       // yields an empty set rather than null.
       var kinds = s.Kinds == null ? null : s.Kinds.Select(MomentNames.KindOf).OfType<MomentKind>().ToHashSet();
-      return new(enabled: true, holdout: s.Holdout, kinds: kinds);
+      return new(Enabled: true, Holdout: s.Holdout, Kinds: kinds);
     }
   }
 

@@ -18,7 +18,7 @@ public static class LockHold
     /// Whether a field is held while locked instead of only waiting out a cooldown.
     /// </summary>
     public static bool IsHeld(PolicyField field) =>
-        field.Kind is PolicyFieldKind.Blocklist or PolicyFieldKind.Allowlist
+        field.Kind is PolicyFieldKind.Site or PolicyFieldKind.Keyword or PolicyFieldKind.Allow
         || field.Kind == PolicyFieldKind.Sleep
         || field.Kind is PolicyFieldKind.RegJson or PolicyFieldKind.Relock
             or PolicyFieldKind.Agent or PolicyFieldKind.Nag;

@@ -161,6 +161,10 @@ public enum PolicyFieldKind
     KnownApp,
     Video,
     SiteRule,
+    RegJson,
+    Relock,
+    Agent,
+    Nag,
 }
 
 public enum CountdownUnit { Days, Hours, Minutes }

@@ -69,11 +69,11 @@ public readonly record struct LockLimit(LockLimitKind Kind, DateTimeOffset? Late
     /// </summary>
     public static LockLimit Of(WarriorPlan plan, DateTimeOffset now) => plan.Kind switch
     {
-        WarriorPlanKind.Free => new LockLimit(LockLimitKind.Free),
+        WarriorPlanKind.Free => new LockLimit(LockLimitKind.NeedsWarrior),
         WarriorPlanKind.Lifetime => new LockLimit(LockLimitKind.NoLimit),
         WarriorPlanKind.PaymentProblem => new LockLimit(LockLimitKind.PaymentProblem),
         WarriorPlanKind.Until when plan.PaidUntil is { } until && until > now => new LockLimit(LockLimitKind.Until, until),
-        _ => new LockLimit(LockLimitKind.Unknown),
+        _ => new LockLimit(LockLimitKind.Checking),
     };
 
     /// <summary>

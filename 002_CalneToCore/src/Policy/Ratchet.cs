@@ -171,7 +171,7 @@ public static partial class Ratchet
                 // Example: a provisional wait set while the time was untrusted, seen at a trusted
                 // Monday 10:00, becomes Monday 10:00 to Thursday 10:00 and is not treated as
                 // finished.
-                next.Locks.Cooldowns[key] = new Cooldown(now.Date, headEnd, Provisional: false);
+                next.Locks.Cooldowns[key] = new Cooldown(now.Date, headEnd, provisional: false);
                 decidedAt = Max(decidedAt, headEnd);
                 waiting.Add(field);
                 Keep(field, current, next);
@@ -209,7 +209,7 @@ public static partial class Ratchet
                 var end = now.Date + Cooldown;
                 // Example: now Monday 10:00 gives an end of Thursday 10:00. Under untrusted time
                 // the wait is marked provisional and restarts at the first trusted call.
-                next.Locks.Cooldowns[key] = new Cooldown(now.Date, end, Provisional: !now.IsTrusted);
+                next.Locks.Cooldowns[key] = new Cooldown(now.Date, end, provisional: !now.IsTrusted);
                 decidedAt = Max(decidedAt, end);
             }
             // The field waits with its current value kept in next, so only a later proposal, after
@@ -451,10 +451,10 @@ public static partial class Ratchet
         // A team ID on the new rule must match the old rule's. After that, a block-all rule covers
         // anything.
         if (n.TeamID is { } t && t != o.TeamID) return false;
-        if (n.Kind == RuleKind.All) return true;
+        if (n.Kind == RuleKind.Always) return true;
 
-        bool nClose = n.Kind is RuleKind.Blocked or RuleKind.Windows;
-        bool oClose = o.Kind is RuleKind.Blocked or RuleKind.Windows;
+        bool nClose = n.Kind is RuleKind.BlockedAt or RuleKind.AllowedAt;
+        bool oClose = o.Kind is RuleKind.BlockedAt or RuleKind.AllowedAt;
 
         if (n.Kind == RuleKind.Limit && o.Kind == RuleKind.Limit)
             return (n.LimitMinutes ?? 0) <= (o.LimitMinutes ?? 0);
@@ -580,6 +580,13 @@ public static partial class Ratchet
             fields.Add(PolicyField.UninstallLock);
         return fields;
     }
+
+    /// <summary>
+    /// Whether the uninstall lock holds: it has an end, and that end is still ahead. Under a time
+    /// that is not trusted the end is never taken as passed.
+    /// </summary>
+    public static bool LockHolds(PolicyDocument policy, TrustedNow now) =>
+        policy.Locks.UninstallUntil is { } until && (until > now.Date || !now.IsTrusted);
 
     /// <summary>
     /// How a change to <paramref name="field"/> is handled right now under

@@ -32,10 +32,10 @@ public readonly record struct RemovalGate(
             // The test is strictly later, so a lock ending exactly at now.Date counts as passed.
             if (until > now.Date)
                 return new(RemovalGateKind.LockedUntil, until);
-            // ClockBack can only arise when a lock date exists; with no lock, an untrusted clock
-            // blocks nothing at this step.
+            // CheckingTime can only arise here when a lock date exists; with no lock, an untrusted
+            // clock blocks nothing at this step.
             if (!now.IsTrusted)
-                return new(RemovalGateKind.ClockBack);
+                return new(RemovalGateKind.CheckingTime);
         }
         if (policy.Sleep.HeldUntil(now) is { } slept)
             return new(RemovalGateKind.SleepStrictUntil, slept);

@@ -10,7 +10,7 @@ namespace CalneTo.Core.Protect;
 #region Day 0
 public sealed record BrowsingStatus(
     [property: JsonPropertyName("carried")] bool Carried,
-    [property: JsonPropertyName("browsers")] IReadOnlyList<Browser>? Browsers = null)
+    [property: JsonPropertyName("browsers")] IReadOnlyList<BrowsingStatus.Browser>? Browsers = null)
 {
     /// <summary>
     /// Each entry keeps its state as a raw string, whereas BrowserLink pairs a browser with a typed

@@ -29,20 +29,20 @@ public static class LockModel
         switch (reach)
         {
             case ProtectReach.Loading:
-                return new LockPhase(LockPhaseKind.Loading, TrustedTime: false, null, null, null, null);
+                return new LockPhase(LockPhaseKind.Loading, CanLock: false, null, null, null, null);
             case ProtectReach.Unreachable:
-                return new LockPhase(LockPhaseKind.Unreachable, TrustedTime: false, null, null, null, null);
+                return new LockPhase(LockPhaseKind.NotConnected, CanLock: false, null, null, null, null);
             case ProtectReach.CantRead:
-                return new LockPhase(LockPhaseKind.CantRead, TrustedTime: false, null, null, null, null);
+                return new LockPhase(LockPhaseKind.CantRead, CanLock: false, null, null, null, null);
         }
         // A reachable service with no policy yet still reads as Loading.
         if (policy is null)
-            return new LockPhase(LockPhaseKind.Loading, TrustedTime: false, null, null, null, null);
+            return new LockPhase(LockPhaseKind.Loading, CanLock: false, null, null, null, null);
         var locks = policy.Locks;
 
         // An uninstall lock without a date waits for its opener.
         if (locks.UninstallUntil is { } openAt && Locks.IsNoDate(openAt))
-            return new LockPhase(LockPhaseKind.DateLocked, false, null,
+            return new LockPhase(LockPhaseKind.LockedBy, false, null,
                 locks.Opener?.Form ?? OpenerForm.Key,
                 locks.Opener?.Tag, locks.UninstallStartedAt);
         // The no-date case has already returned, so this is a real date. A date equal to `now`
@@ -50,28 +50,28 @@ public static class LockModel
         // checks, so a pending lock shows even when there is no plan.
         if (locks.UninstallUntil is { } until)
         {
-            if (until <= now) return new LockPhase(LockPhaseKind.OpenLatch, false, until, null, null, null);
-            return new LockPhase(LockPhaseKind.Pending, false, until, null, null, locks.UninstallStartedAt);
+            if (until <= now) return new LockPhase(LockPhaseKind.Ended, false, until, null, null, null);
+            return new LockPhase(LockPhaseKind.Locked, false, until, null, null, locks.UninstallStartedAt);
         }
         // Without a plan, a signed-in user is still being checked; a signed-out one needs a plan.
         if (plan is not { } p)
-            return new LockPhase(signedIn ? LockPhaseKind.PlanPending : LockPhaseKind.NeedsWarrior,
+            return new LockPhase(signedIn ? LockPhaseKind.CheckingPlan : LockPhaseKind.Offer,
                 false, null, null, null, null);
         // Only the three limit kinds below end the method here; every other kind goes on to the
         // offer check.
         var limit = LockLimit.Of(p, now);
         switch (limit.Kind)
         {
-            case LockLimitKind.NeedsWarrior: return new LockPhase(LockPhaseKind.NeedsWarrior, false, null, null, null, null);
-            case LockLimitKind.Checking: return new LockPhase(LockPhaseKind.PlanPending, false, null, null, null, null);
-            case LockLimitKind.PaymentProblem: return new LockPhase(LockPhaseKind.PlanPayment, false, null, null, null, null);
+            case LockLimitKind.NeedsWarrior: return new LockPhase(LockPhaseKind.Offer, false, null, null, null, null);
+            case LockLimitKind.Checking: return new LockPhase(LockPhaseKind.CheckingPlan, false, null, null, null, null);
+            case LockLimitKind.PaymentProblem: return new LockPhase(LockPhaseKind.PaymentProblem, false, null, null, null, null);
         }
-        // The phase is ReadyWritable only when the plan has some first choice starting from Month,
-        // otherwise SetupShort. This is the only place `trustedTime` is passed through; every
+        // The phase is Picking only when the plan has some first choice starting from Month,
+        // otherwise TooSoon. This is the only place `trustedTime` is passed through; every
         // other phase carries false.
         var offers = NewPlan(p, now, zone).FirstChoice(LockLength.Month) is not null;
         return new LockPhase(
-            offers ? LockPhaseKind.ReadyWritable : LockPhaseKind.SetupShort,
+            offers ? LockPhaseKind.Picking : LockPhaseKind.TooSoon,
             trustedTime, null, null, null, null);
     }
 
@@ -190,7 +190,7 @@ public static class LockModel
     public static PolicyDocument? Opening(PolicyDocument current, DateTimeOffset now)
     {
         // Returns null when there is no uninstall date, when it is the no-date marker, or when it
-        // is still ahead. An until equal to `now` does open, matching the OpenLatch phase.
+        // is still ahead. An until equal to `now` does open, matching the Ended phase.
         if (current.Locks.UninstallUntil is not { } until) return null;
         if (Locks.IsNoDate(until) || until > now) return null;
         // The changes go on the result of `Copy`, not on `current`. Both the date and its start

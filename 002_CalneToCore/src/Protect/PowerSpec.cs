@@ -108,7 +108,7 @@ public static class PowerPages
         // any other kind, to Wait.
         return SleepMode.TurnOff.Of(spec.Field, policy, now).Kind switch
         {
-            SleepMode.TurnOffKind.AtOnce => spec.Confirm is null ? SwitchAsk.Off : SwitchAsk.Confirms,
+            SleepMode.TurnOffKind.AtOnce => spec.Confirm is null ? SwitchAsk.TurnOff : SwitchAsk.Confirm,
             SleepMode.TurnOffKind.Held => SwitchAsk.Held,
             _ => SwitchAsk.Wait,
         };

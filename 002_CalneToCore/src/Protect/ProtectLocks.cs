@@ -137,7 +137,7 @@ namespace CalneTo.Core.Protect
     {
         /// <summary>
         /// Derived on each read from Mark.Kind rather than stored, so a chip built with a different
-        /// mark gets its tone from that mark. On reads as good, while SetUp and Fix both ask for
+        /// mark gets its tone from that mark. On reads as good, while SetUp and Broken both ask for
         /// attention.
         /// </summary>
         public ChipTone Tone
@@ -148,7 +148,7 @@ namespace CalneTo.Core.Protect
                 {
                     case MarkKind.On: return ChipTone.Good;
                     case MarkKind.SetUp:
-                    case MarkKind.Fix: return ChipTone.Attention;
+                    case MarkKind.Broken: return ChipTone.Attention;
                     // Every other kind, such as Off, Checking or NotConnected, falls here and gets
                     // the quiet tone.
                     default: return ChipTone.Quiet;

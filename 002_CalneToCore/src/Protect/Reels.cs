@@ -65,7 +65,7 @@ public static class Reels
     /// reach lets it be read.
     /// </summary>
     public static RowMark Mark(ProtectInputs i) =>
-        ProtectRows.Switch(i, i.Reach is ProtectReach.Complete or ProtectReach.NoService
+        ProtectRows.Switch(i, i.Reach is ProtectReach.Ready
             ? i.Policy?.Video.AnyOn : null, SetupLayer.Routing);
 
     /// <summary>The Reels&amp;TikTok row's line, naming which of the video switches are on.</summary>

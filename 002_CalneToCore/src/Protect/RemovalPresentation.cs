@@ -68,7 +68,7 @@ public static class RemovalModel
     /// </summary>
     public static RemovalView Finished(int? exit) => new(
         RemovalStage.Removed, RemovalGate.Open,
-        exit is RestartStarted or RestartNeeded ? RemovalNote.Restarting : RemovalNote.None);
+        exit is RestartStarted or RestartNeeded ? RemovalNote.Restart : RemovalNote.None);
 
     /// <summary>Where the screen stands once the removal has been attempted and the status read again.</summary>
     public static RemovalView After(HandOverEnd end, RemovalGate? again, bool uninstallable) =>

@@ -122,7 +122,7 @@ public static class SiteList
     private static (string? Accepted, SiteRefusal? Refused, string? Already) Add(string typed, BlockList kind, PolicyDocument policy, bool? warrior)
     {
         var item = kind == BlockList.Sites ? Site(typed) : WordList.Word(typed);
-        if (item is null) return (null, kind == BlockList.Sites ? SiteRefusal.NotASite : SiteRefusal.NotAWord, null);
+        if (item is null) return (null, kind == BlockList.Sites ? SiteRefusal.NotASite : SiteRefusal.WordLength, null);
 
         var existing = Items(kind, policy);
         var already = existing.FirstOrDefault(s => Key(s) == Key(item));

@@ -139,7 +139,7 @@ public static class SitesWords
                 => Lang.F("Can go now · until {0}", SleepWords.ShortWithTime(can, now, culture, zone)),
             TurnOffKind.Held when row.Removal.Until is { } by
                 => SleepWords.LockedUntil(by, now, culture, zone),
-            _ => row.Kind == BlockKind.Site ? Lang.T("Blocked everywhere") : Lang.T("Blocked in browsers"),
+            _ => row.Kind == BlockList.Sites ? Lang.T("Blocked everywhere") : Lang.T("Blocked in browsers"),
         };
     }
 
@@ -309,10 +309,10 @@ public readonly record struct LockPhase(
     DateTimeOffset? Since = null)
 {
     /// <summary>
-    /// Derived from Kind alone: HeldForOther, Expired and Spent count as locked. CanLock, Until and
+    /// Derived from Kind alone: Locked, LockedBy and Ended count as locked. CanLock, Until and
     /// the other fields don't affect it.
     /// </summary>
-    public bool IsLocked => Kind is LockPhaseKind.HeldForOther or LockPhaseKind.Expired or LockPhaseKind.Spent;
+    public bool IsLocked => Kind is LockPhaseKind.Locked or LockPhaseKind.LockedBy or LockPhaseKind.Ended;
 }
 
 /// <summary>

@@ -13,12 +13,9 @@ public enum LockTime { Trusted, Checking, Offline, Unreachable }
 
 public enum ProofAnswer { Opened, Wrong, TooMany, NotNeeded, NotOpened, Unreachable }
 
-public enum EmergencyAnswerKind { Opened, Wrong, TooMany, WaitsForTime, Unreachable }
+public enum EmergencyAnswerKind { Opened, Wrong, TooMany, WaitsForTime, Unreachable, Wait }
 
 public enum EmergencyCodeAnswerKind { Opened, NotRight, Wait, SessionEnded, NoAnswer, Server }
-
-/// <summary>Which list a line is for.</summary>
-public enum BlockList { Sites, Words }
 
 public enum SiteRefusal { NotASite, WordLength, Already, NeedsWarrior, Full, Checking, NotCarried }
 

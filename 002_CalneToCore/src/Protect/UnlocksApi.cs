@@ -169,7 +169,7 @@ public static class UnlockInboxLogic
         ProposalDecisionKind.Opened => UnlockPullResult.Opened,
         ProposalDecisionKind.NotYet => UnlockPullResult.WaitsForTime,
         ProposalDecisionKind.RefusedForGood => soFar,
-        _ => soFar == UnlockPullResult.WaitsForTime ? soFar : UnlockPullResult.Unknown,
+        _ => soFar == UnlockPullResult.WaitsForTime ? soFar : UnlockPullResult.None,
     };
 
     /// <summary>What one decision reads as: a lock that opens, a thing to ask again, a thing

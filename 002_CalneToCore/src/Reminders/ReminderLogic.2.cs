@@ -231,9 +231,9 @@ public static class ReminderLogic
 
         var open = moment switch
         {
-            ReminderMoment.Morning => inputs.Journey ? ReminderOpen.Today : ReminderOpen.Summary,
-            ReminderMoment.Evening => inputs.Journey ? ReminderOpen.Check : ReminderOpen.Summary,
-            _ => inputs.Journey ? ReminderOpen.Pledge : ReminderOpen.Summary,
+            ReminderMoment.Morning => inputs.Journey ? ReminderOpen.Today : ReminderOpen.Today,
+            ReminderMoment.Evening => inputs.Journey ? ReminderOpen.CheckIn : ReminderOpen.Today,
+            _ => inputs.Journey ? ReminderOpen.Pledge : ReminderOpen.Today,
         };
         var day = streakDay.Value;
         // First milestone above the streak day, or null from day 365 on: day 10 gives 14.

@@ -5,7 +5,6 @@
  * ReminderMemory is mutable persisted state whose collections Copy duplicates.
  */
 using System.Text.Json.Serialization;
-using CalneTo.Core.Localization;
 
 namespace CalneTo.Core.Reminders;
 

@@ -9,7 +9,6 @@
  * counts whichever moments that collection lists.
  */
 using System.Text.Json.Serialization;
-using CalneTo.Core.Localization;
 
 namespace CalneTo.Core.Reminders;
 

@@ -27,7 +27,7 @@ public static class FixWords
             => states.TryGetValue(l, out var status) ? status : SetupStatus.Checking;
 
         var missing = WindowsSetup.Layers
-            .Where(l => StatusOf(l) is SetupStatus.Missing or SetupStatus.Off)
+            .Where(l => StatusOf(l) is SetupStatus.CantRead or SetupStatus.Off)
             .ToList();
         if (missing.Count > 0)
         {
@@ -64,10 +64,10 @@ public static class FixWords
             // A layer absent from the map takes SetupStatus's default value here, and is marked by
             // the same rules as any other.
             var status = states.TryGetValue(layer, out var found) ? found : default;
-            // On is ticked, Missing or Off is denied, and every other status shows as still
+            // On is ticked, CantRead or Off is denied, and every other status shows as still
             // working.
             var mark = status == SetupStatus.On ? StepMark.Done
-                : status is SetupStatus.Missing or SetupStatus.Off ? StepMark.Denied
+                : status is SetupStatus.CantRead or SetupStatus.Off ? StepMark.Denied
                 : StepMark.Working;
             var state = SetupWords.StateWord(status);
             // Steps count from 1, so the third of four layers reads "Step 3 of 4: title. state" to

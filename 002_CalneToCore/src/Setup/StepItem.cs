@@ -149,7 +149,7 @@ public static class SetupWords
                 ? s : SetupStatus.Checking;
             // Arm order matters. On is always Done. Every other layer that isn't the highlighted
             // one is Later, even if it is Off or CantRead. Only the highlighted layer can be
-            // Working (Checking or Starting) or Failed (Off or CantRead). With the example above
+            // Working (Checking or Starting) or Denied (Off or CantRead). With the example above
             // the marks are Done, Working, Later, Later, so Guard's Off stays hidden until Routing
             // and NetworkLock are On.
             StepMark mark = status switch
@@ -157,7 +157,7 @@ public static class SetupWords
                 SetupStatus.On => StepMark.Done,
                 _ when layer != current => StepMark.Later,
                 SetupStatus.Checking or SetupStatus.Starting => StepMark.Working,
-                _ => StepMark.Failed,
+                _ => StepMark.Denied,
             };
             // Only finished rows and the highlighted one carry a state word. Rows waiting their
             // turn get an empty string, so NetworkLock, Starting behind Routing, shows and speaks

@@ -20,9 +20,9 @@ public static class SleepModeRules
     /// </summary>
     public static SleepModeSwitch Mode(Sleep sleep, DateTimeOffset now)
     {
-        // The null check comes first, so IsLocked is never called on a missing record.
+        // The null check comes first, so HeldUntil is never called on a missing record.
         if (sleep is null || !sleep.On) return SleepModeSwitch.Off;
-        return sleep.IsLocked(TrustedNow.Trusted(now)) ? SleepModeSwitch.Strict : SleepModeSwitch.On;
+        return sleep.HeldUntil(TrustedNow.Trusted(now)) is not null ? SleepModeSwitch.Strict : SleepModeSwitch.On;
     }
 
     /// <summary>

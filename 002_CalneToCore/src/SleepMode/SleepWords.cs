@@ -175,6 +175,22 @@ public static partial class SleepWords
     }
 
     /// <summary>
+    /// The decision behind the status sentence: off; Strict while Sleep's own lock holds to a date;
+    /// Locked while it is locked on with no end date; each split by whether the night is resting
+    /// now at <paramref name="minute"/> or still ahead.
+    /// </summary>
+    private static StatusKind Status(Sleep sleep, int minute, DateTimeOffset now)
+    {
+        if (!sleep.On) return StatusKind.Off;
+        bool resting = SleepModeRules.Resting(sleep.Window.From, sleep.Window.To, minute);
+        bool strict = sleep.HeldUntil(TrustedNow.Trusted(now)) is not null;
+        bool locked = sleep.Locked && sleep.LockedUntil is null;
+        return strict ? (resting ? StatusKind.StrictResting : StatusKind.StrictBefore)
+            : locked ? (resting ? StatusKind.LockedResting : StatusKind.LockedBefore)
+            : resting ? StatusKind.Resting : StatusKind.Before;
+    }
+
+    /// <summary>
     /// The status panel's one sentence: <c>StatusKind</c>'s decision, put
     /// in words.
     /// </summary>

@@ -26,17 +26,17 @@ public readonly record struct SaveVerdict(SaveVerdictKind Kind, DateTimeOffset? 
         TrustedNow trusted = TrustedNow.Trusted(now);
         // Equality is checked first, so an unchanged document is ignored even when its field is
         // held.
-        if (current.Equals(next)) return new(SaveVerdictKind.Ignore);
+        if (current.Equals(next)) return new(SaveVerdictKind.Unchanged);
         // A change that loosens only other fields, or tightens this one, is applied without
         // consulting this field's lock rule.
-        if (!Ratchet.Loosenings(current, next, trusted).Contains(field)) return new(SaveVerdictKind.Apply);
+        if (!Ratchet.Loosenings(current, next, trusted).Contains(field)) return new(SaveVerdictKind.SavesNow);
         // Any rule besides Now and Wait refuses, and the date falls back to now when HeldUntil
         // gives none.
         return Ratchet.Rule(field, current, trusted) switch
         {
-            LockRule.Now => new(SaveVerdictKind.Apply),
-            LockRule.Wait => new(SaveVerdictKind.Wait),
-            _ => new(SaveVerdictKind.Refuse, Ratchet.HeldUntil(field, current, trusted) ?? now),
+            LockRule.Now => new(SaveVerdictKind.SavesNow),
+            LockRule.Wait => new(SaveVerdictKind.Waits),
+            _ => new(SaveVerdictKind.Held, Ratchet.HeldUntil(field, current, trusted) ?? now),
         };
     }
 }
@@ -86,19 +86,19 @@ public readonly record struct TurnOff(TurnOffKind Kind, DateTimeOffset? Until = 
         switch (Ratchet.Rule(field, policy, trusted))
         {
             case LockRule.Now:
-                return new(TurnOffKind.On);
+                return new(TurnOffKind.AtOnce);
             case LockRule.Held:
-                return new(TurnOffKind.UntilFiled, Ratchet.HeldUntil(field, policy, trusted) ?? now);
+                return new(TurnOffKind.Held, Ratchet.HeldUntil(field, policy, trusted) ?? now);
         }
 
         // This reads the raw now rather than the TrustedNow value, and both None and Lapsed end up
-        // as Locked.
+        // as StartsWait.
         WaitPhase wait = WaitPhase.Of(field, policy, now);
         return wait.Kind switch
         {
             WaitPhaseKind.Running => new(TurnOffKind.Waiting, wait.EndsAt),
             WaitPhaseKind.Ready => new(TurnOffKind.Ready, wait.LapsesAt),
-            _ => new(TurnOffKind.Locked),
+            _ => new(TurnOffKind.StartsWait),
         };
     }
 }

@@ -14,6 +14,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using CalneTo.Core.Kip;
 using CalneTo.Core.Streak;
+using WireTime = CalneTo.Core.Streak.WireTime;
 
 namespace CalneTo.Core.Slips;
 
@@ -126,7 +127,7 @@ public static class SlipTrackerLogic
     public static SlipBody Body(SlipsStore.Phase phase, int count)
         => phase switch
         {
-            SlipsStore.Phase.Idle => SlipBody.Guest,
+            SlipsStore.Phase.Guest => SlipBody.Guest,
             SlipsStore.Phase.Loading when count <= 0 => SlipBody.Skeleton,
             SlipsStore.Phase.Failed when count <= 0 => SlipBody.FailedEmpty,
             _ when count > 0 => SlipBody.List,

@@ -99,7 +99,7 @@ public sealed class SlipsStore
             Math.Min(at.ToUnixTimeMilliseconds(), NowMs),
             SlipTrackerLogic.Clean(trigger), SlipTrackerLogic.Clean(notes));
         Mark(account);
-        Enqueue(new PendingSlip(account, slip));
+        Enqueue(new PendingSlip(account, slip, false));
         Slips = Sorted(Slips.Prepend(slip));
         Tell();
         await FlushAsync(account).ConfigureAwait(true);

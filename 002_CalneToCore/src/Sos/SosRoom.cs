@@ -186,7 +186,7 @@ public sealed class SosRoom
         // The end time must match, so a refusal for an earlier window that has since been extended
         // leaves the newer locked claim alone.
         if (kept?.Session is not { Locked: true } session || session.LockEndsAt != until) return;
-        Commit(kept.Value with { Session = session with { Locked = false } });
+        Commit(kept with { Session = session with { Locked = false } });
     }
 
     /// <summary>
@@ -220,7 +220,7 @@ public sealed class SosRoom
         var locked = Engine.StartSos(until);
         // Kept is read again here, not the value matched above, so the count Settle just committed
         // is kept.
-        var kept = Kept.Value with
+        var kept = Kept! with
         {
             Session = session with
             {

@@ -321,7 +321,7 @@ public sealed class StreakLedger : IEquatable<StreakLedger> {
 
                     // Only a reset or end with a known time closes the local run. The run is
                     // appended as (mine, at) and a new one is started at that same moment.
-                    if (acceptaccount.At is long f && acceptaccount.Told is StreakAcross.Told.Reset or StreakAcross.Told.End) {
+                    if (acceptaccount.At is long f && acceptaccount.Told is StreakAcross.Told.Reset or StreakAcross.Told.Off) {
                         // The closing time is clamped between the local start and now. With mine
                         // 100 and now 900, a reported 50 becomes 100.
                         long at = Math.Min(Math.Max(f, mine), nowMs);

@@ -2,7 +2,6 @@
  * Pairs ladder positions with their wording as positional records that check none of their values.
  */
 using System.Collections.Generic;
-using CalneTo.Core.Ladder;
 
 namespace CalneTo.Core.Today;
 

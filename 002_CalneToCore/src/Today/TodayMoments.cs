@@ -1,7 +1,7 @@
 /*
  * Holds the words and timings for Today's small moments. The psst timer counts from the last touch
  * and fires only once per visit while the window is free. The morning greeting is owed before noon
- * local time, on a day not yet recorded, and only for a Fresh or Tipping status. DayKey writes the
+ * local time, on a day not yet recorded, and only for an OnGuard or Strict status. DayKey writes the
  * date in a fixed yyyy-MM-dd form with the invariant culture, so the stored day compares equal
  * whatever the user's culture. The stretch lifts to 1.1 for 700 ms and is given back at 800 ms.
  */
@@ -79,5 +79,5 @@ public static class TodayMoments
     /// <summary>
     /// Whether the status is one the morning greeting belongs over.
     /// </summary>
-    public static bool MorningStatus(TodayStatus status) => status is TodayStatus.Fresh or TodayStatus.Tipping;
+    public static bool MorningStatus(TodayStatus status) => status is TodayStatus.OnGuard or TodayStatus.Strict;
 }

@@ -56,15 +56,15 @@ public sealed record TodayReading(
         bool routed = status is not null && WindowsSetup.Routed(status);
         // Kept falls back from the live status, to the policy's adult flag, to the streak's own
         // memory. With no answer and no policy, a kept streak still reads as kept and gives
-        // Champion mode.
+        // On mode.
         bool kept = status?.AdultBlocker ?? policy?.Blocker.Adult ?? i.StreakKept;
         // The lock falls back from the agent's report, to the policy's lock checked at Now, to
         // unlocked. The lock's end time only ever comes from the policy.
         bool locked = status?.LockHolds ?? policy?.Locks.IsLocked(i.Now) ?? false;
         DateTimeOffset? lockedUntil = locked ? policy?.Locks.UninstallUntil : null;
-        // Kept and locked gives Warrior, kept and unlocked gives Champion, and not kept gives
-        // Paused, whatever the status turns out to be.
-        TodayMode mode = kept ? locked ? TodayMode.Warrior : TodayMode.Champion : TodayMode.Paused;
+        // Kept and locked gives Strict, kept and unlocked gives On, and not kept gives
+        // Off, whatever the status turns out to be.
+        TodayMode mode = kept ? locked ? TodayMode.Strict : TodayMode.On : TodayMode.Off;
 
         LostLayer? lost = null;
         SetupLayer? step = null;

@@ -55,7 +55,7 @@ public static class TodayWeek
             letters.Add(Letter(weekday));
             if (i == 0)
             {
-                days.Add(isProtected ? WeekDay.Protected : WeekDay.Today);
+                days.Add(isProtected ? WeekDay.Today : WeekDay.TodayOff);
                 spoken.Add(Lang.T("Today"));
             }
             else
@@ -65,7 +65,7 @@ public static class TodayWeek
                 // Two back-to-back runs that each cover half a day don't make the day clean,
                 // because one span must hold both ends.
                 var clean = spans.Any(sp => sp.Item1 <= from && sp.Item2 >= to);
-                days.Add(clean ? WeekDay.Clean : WeekDay.Miss);
+                days.Add(clean ? WeekDay.Clean : WeekDay.Slip);
                 spoken.Add(clean ? Lang.F("{0}, clean", Name(weekday)) : Name(weekday));
             }
         }

@@ -320,7 +320,7 @@ public static class TodayWords
         // Out-of-range counts are clamped, so -1 draws as 0 and 9 as 5.
         on = Math.Clamp(on, 0, 5);
         // Clamping to 5 - on keeps the borrowed rungs above the current one. With on 2 and
-        // warriorLocked 2, rungs 1 to 5 come out as Lit, Current, Off, Borrowed, Borrowed, since
+        // warriorLocked 2, rungs 1 to 5 come out as Reached, Here, Ahead, Warrior, Warrior, since
         // only rungs above 5 - 2 = 3 are borrowed.
         warriorLocked = Math.Clamp(warriorLocked, 0, 5 - on);
 
@@ -328,14 +328,14 @@ public static class TodayWords
         for (var rung = 1; rung <= 5; rung++)
         {
             var state = rung < on
-                ? LadderStep.Lit
+                ? LadderStep.Reached
                 : rung == on
-                    ? LadderStep.Current
+                    ? LadderStep.Here
                     : rung > 5 - warriorLocked
-                        ? LadderStep.Borrowed
-                        : LadderStep.Off;
+                        ? LadderStep.Warrior
+                        : LadderStep.Ahead;
             // Rung n is named with GuardName(n), so rung 1 says Light and rung 5 says Unshakeable.
-            // With on 0, no rung is Current.
+            // With on 0, no rung is Here.
             rungs[rung - 1] = new LadderRung(rung, GuardName(rung), state);
         }
 

@@ -3,7 +3,7 @@
  */
 namespace CalneTo.Core.Tray;
 
-public enum TrayDoor { None, Fix, TurnOn }
+public enum TrayDoor { None, Fix, TurnOn, OpenCalneToInstead }
 
 public enum TrayState { Loading, SettingUp, OnGuard, NeedsFix, Off, Unreachable }
 

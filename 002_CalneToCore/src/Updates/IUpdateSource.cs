@@ -1,6 +1,6 @@
 /*
  * An update contract whose AnswerAsync yields a nullable pair of an answer and an optional cached
- * build, plus install-count enums.
+ * build. (The install-count enums are in InstallCountReport.cs.)
  */
 namespace CalneTo.Core.Updates;
 
@@ -9,7 +9,3 @@ public interface IUpdateSource
 {
     Task<(AppVersionAnswer Answer, int? CachedBuild)?> AnswerAsync(string version, int build);
 }
-
-public enum InstallCountAnswer { Accepted, Refused, Later, Offline }
-
-public enum InstallCountKind { Install, Protected }

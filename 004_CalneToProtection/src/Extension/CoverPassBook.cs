@@ -50,7 +50,7 @@ public sealed class CoverPassBook {
     /// <summary>May this person's programmes through, right now?</summary>
     public bool IsOpen(string? person, LockedBrowser browser, PassNow now) {
         if (person is null) return false;
-        lock (_gate) return _pass.IsOpen(person, browser, now);
+        lock (_gate) return _pass.Closes(person, browser, now) is not null;
     }
 
     /// <summary>How much of the Pass is left – <c>null</c> for no person.</summary>
@@ -74,10 +74,10 @@ public sealed class CoverPassBook {
     /// </param>
     public PassResult Ask(string? person, LockedBrowser browser, bool shut, PassNow now, out bool saved) {
         saved = true;
-        // Null or unrecognised names are answered NotShut with no times before the lock is taken,
+        // Null or unrecognised names are answered Refused with no times before the lock is taken,
         // and saved stays true because nothing changed.
         if (person is null || !CoverPass.IsPerson(person))
-            return new PassResult(PassOutcome.NotShut, null, null);
+            return new PassResult(PassOutcome.Refused, null, null);
 
         lock (_gate) {
             TimeSpan? closes = _pass.Closes(person, browser, now);
@@ -88,12 +88,12 @@ public sealed class CoverPassBook {
             }
 
             if (!shut)
-                return new PassResult(PassOutcome.NotShut, null, _pass.Again(person, browser, now));
+                return new PassResult(PassOutcome.Refused, null, _pass.Again(person, browser, now));
 
-            // Grant returning false means NoRoom, and the pass is left unsaved because it did not
+            // Grant returning false means Used, and the pass is left unsaved because it did not
             // change.
             if (!_pass.Grant(person, browser, now))
-                return new PassResult(PassOutcome.NoRoom, null, _pass.Again(person, browser, now));
+                return new PassResult(PassOutcome.Used, null, _pass.Again(person, browser, now));
 
             // Remembered for the whole session, and written for the next one.
             saved = Save();

@@ -41,8 +41,8 @@ public sealed class DoorAddresses {
         foreach (DnsMessage.Record record in answer.Answers) {
             // Records whose data length does not match their type become null and are skipped.
             IPAddress? address = record.Type switch {
-                DnsMessage.TypeA    when record.Data.Length == 4  => new IPAddress(record.Data),
-                DnsMessage.TypeAAAA when record.Data.Length == 16 => new IPAddress(record.Data),
+                DnsMessage.Types.A    when record.Data.Length == 4  => new IPAddress(record.Data),
+                DnsMessage.Types.Aaaa when record.Data.Length == 16 => new IPAddress(record.Data),
                 _ => null,
             };
 

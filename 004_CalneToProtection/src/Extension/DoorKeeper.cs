@@ -127,7 +127,7 @@ public sealed class DoorKeeper
 
     // A door that no longer asks to close forgets when it was shut; one that newly asks to close starts its clock.
     foreach ((uint Session, LockedBrowser Browser) key in _quietSince.Keys
-               .Where(k => !doors.TryGetValue(k, out DoorState now) || now.Ask != DoorAsk.Close).ToList())
+               .Where(k => !doors.TryGetValue(k, out DoorState now) || now.Ask != DoorAsk.NotAnswering).ToList())
     {
       _quietSince.Remove(key);
     }
@@ -136,7 +136,7 @@ public sealed class DoorKeeper
     {
       (uint Session, LockedBrowser Browser) began = pair.Key;
       DoorState now2 = pair.Value;
-      if (now2.Ask == DoorAsk.Close && !_quietSince.ContainsKey(began))
+      if (now2.Ask == DoorAsk.NotAnswering && !_quietSince.ContainsKey(began))
       {
         _quietSince[began] = world.Now;
       }
@@ -152,7 +152,7 @@ public sealed class DoorKeeper
     if (Guard)
     {
       // Once any door stops asking to close, the guard has nothing left to hold.
-      if (doors.Values.Any(d => d.Ask != DoorAsk.Close))
+      if (doors.Values.Any(d => d.Ask != DoorAsk.NotAnswering))
       {
         Guard = false;
       }
@@ -231,7 +231,7 @@ public sealed class DoorKeeper
       return false;
     }
 
-    if (doors.Any(d => d.Value.Ask != DoorAsk.Close))
+    if (doors.Any(d => d.Value.Ask != DoorAsk.NotAnswering))
     {
       return false;
     }

@@ -60,8 +60,8 @@ public static class FirewallPlan
             // whenever anything is blocked, and any other reason is never blocked.
             bool block = address.Reason switch
             {
-                AddressReason.AdultWeb => rules.AdultBlockerOn,
-                AddressReason.AdultNetwork => rules.BlocksAnything,
+                AddressReason.TorRelay => rules.AdultBlockerOn,
+                AddressReason.EncryptedDns => rules.BlocksAnything,
                 _ => false,
             };
             if (!block)
@@ -69,7 +69,7 @@ public static class FirewallPlan
                 continue;
             }
             plans.Add(new FirewallRule(
-                address.Reason == AddressReason.AdultWeb ? "Tor relay" : "Encrypted DNS by address",
+                address.Reason == AddressReason.TorRelay ? "Tor relay" : "Encrypted DNS by address",
                 false, 9, address.FirstPort, address.LastPort, address.Network, address.Prefix));
         }
         return plans;

@@ -53,9 +53,9 @@ public sealed class PolicyAuthority
     private double? _removalAcceptedAt;
 
     /// <summary>
-    /// Stays Baked until Load records where the policy really came from.
+    /// Stays Fresh until Load records where the policy really came from.
     /// </summary>
-    public PolicyRecovery.Source LoadedFrom { get; private set; } = PolicyRecovery.Source.Baked;
+    public PolicyRecovery.Source LoadedFrom { get; private set; } = PolicyRecovery.Source.Fresh;
 
     /// <summary>Raised with a copy of the policy after an accepted or waiting change.</summary>
     public event Action<PolicyDocument>? Changed;
@@ -100,9 +100,9 @@ public sealed class PolicyAuthority
                 // Keep the bad bytes for forensics; they're never parsed again.
                 File.Move(PolicyPath, Path.Combine(_folder, "policy.unreadable.json"), overwrite: true);
             }
-            // Baked means none of the three sources gave a policy, so the daemon default is
+            // Fresh means none of the three sources gave a policy, so the daemon default is
             // applied here.
-            if (loaded.Source == PolicyRecovery.Source.Baked)
+            if (loaded.Source == PolicyRecovery.Source.Fresh)
             {
                 // Nothing on disk: the daemon's direct default is ADULT ON, SafeSearch ON.
                 _policy.Blocker.Adult = true;
@@ -110,8 +110,8 @@ public sealed class PolicyAuthority
                 _policy.UpdatedAt = DateTimeOffset.UtcNow;
             }
             // Rewrites policy, last-good copy and lock copy from the recovered document, repairing
-            // whichever was damaged; an Empty source writes nothing.
-            if (loaded.Source != PolicyRecovery.Source.Empty) Save(_policy);
+            // whichever was damaged; an Unknown source writes nothing.
+            if (loaded.Source != PolicyRecovery.Source.Unknown) Save(_policy);
             // A missing or undecodable marker file counts as no marker.
             _lockUnknown = Read(LockUnknownPath) is { } lu && PolicyJson.TryDecode(lu, AuthorityJson.Default.LockUnknownMarker, out var marker) ? marker : null;
             // A new marker is made only when recovery reports an unknown lock and none is on disk,
@@ -142,7 +142,7 @@ public sealed class PolicyAuthority
         // file and leaves UpdatedAt as recovered.
         var loaded = PolicyRecovery.Load(Read(Path.Combine(folder, "policy.json")), Read(Path.Combine(folder, "policy.last-good.json")), Read(Path.Combine(folder, "lock.json")));
         var policy = loaded.Policy;
-        if (loaded.Source == PolicyRecovery.Source.Baked)
+        if (loaded.Source == PolicyRecovery.Source.Fresh)
         {
             policy.Blocker.Adult = true;
             policy.Blocker.SafeSearch = true;
@@ -356,7 +356,7 @@ public sealed class PolicyAuthority
     {
         // The gate is read under the lock so it sees a complete policy.
         using var _ = _lock.EnterScope();
-        return CalneTo.Core.Policy.RemovalGate.Read(_policy, trustedClock: true, Clock.Now());
+        return CalneTo.Core.Policy.RemovalGate.Read(_policy, serviceInstalled: true, Clock.Now());
     }
 
     /// <summary>
@@ -383,11 +383,11 @@ public sealed class PolicyAuthority
         var clock = OfflineClock(folder, boot);
         // Only the marker file's presence matters here; its content is not read.
         var unknown = File.Exists(Path.Combine(folder, "lock-unknown.json"));
-        var gate = CalneTo.Core.Policy.RemovalGate.Read(policy, trustedClock: true, clock.Now());
+        var gate = CalneTo.Core.Policy.RemovalGate.Read(policy, serviceInstalled: true, clock.Now());
         // An unknown-lock marker overrides only a not-removing gate; any other gate kind is
         // returned unchanged.
-        return gate.Kind == RemovalGateKind.NotRemoving && unknown
-            ? new RemovalGate(RemovalGateKind.UnknownClock, null)
+        return gate.Kind == RemovalGateKind.Open && unknown
+            ? new RemovalGate(RemovalGateKind.CheckingTime, null)
             : gate;
     }
 
@@ -432,7 +432,7 @@ public sealed class PolicyAuthority
             }
             // Limited rules keep the smallest limit per host: limits 30 and 20 give 20, and a
             // missing limit counts as 0.
-            if (rule.Kind == RuleKind.Limited)
+            if (rule.Kind == RuleKind.Limit)
                 limitedMinutes[rule.Host] = Math.Min(
                     limitedMinutes.GetValueOrDefault(rule.Host, int.MaxValue),
                     rule.LimitMinutes ?? 0);

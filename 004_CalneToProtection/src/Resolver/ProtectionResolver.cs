@@ -147,8 +147,8 @@ public sealed class ProtectionResolver(
             {
                 // Stored with the blocked flag false, because a split-DNS answer is never judged
                 // by the family line.
-                cache.Store(question, UpstreamKind.Public, answered, DnsPolicy.CacheLife(answered), generation, false);
-                events.Answered(UpstreamKind.Public, fromCache: false);
+                cache.Store(question, UpstreamKind.Network, answered, DnsPolicy.CacheLife(answered), generation, false);
+                events.Answered(UpstreamKind.Network, fromCache: false);
                 return DnsPolicy.Respond(query, answered, forward.SafeSearchFrom);
             }
         }
@@ -169,11 +169,11 @@ public sealed class ProtectionResolver(
         else if (forward.Upstream == UpstreamKind.Family)
         {
             // A question the family line cannot answer with a block address is judged by the name's address record.
-            if (question.Type is not (DnsType.A or DnsType.Aaaa) && question.Class == DnsClass.Internet)
+            if (question.Type is not (DnsMessage.Types.A or DnsMessage.Types.Aaaa) && question.Class == DnsClass.Internet)
             {
                 // Example: an MX question for a name is settled by asking the family line for that
                 // name's A record, and a block verdict there makes the MX reply NXDOMAIN too.
-                var classes = new DnsMessage.Question(question.Name, DnsType.A, DnsClass.Internet);
+                var classes = new DnsMessage.Question(question.Name, DnsMessage.Types.A, DnsClass.Internet);
                 if (await ClassifyAsync(classes, generation, cancellation).ConfigureAwait(false) == true)        // only a positive verdict: an inconclusive lookup must never turn a healthy site away
                     return Blocked(query);
             }
@@ -197,20 +197,20 @@ public sealed class ProtectionResolver(
         }
 
         // A public ask carries no route, so its reply is never judged as a family block.
-        var accepted = await AskOnceAsync(UpstreamKind.Public, forward.Message, name, generation, cancellation).ConfigureAwait(false);
+        var accepted = await AskOnceAsync(UpstreamKind.Network, forward.Message, name, generation, cancellation).ConfigureAwait(false);
         if (accepted is not null)
         {
             // The reply is stored only when the public upstream was the intended one. A public
             // reply given in place of a family answer is served once and not remembered.
-            if (forward.Upstream == UpstreamKind.Public)
-                cache.Store(question, UpstreamKind.Public, accepted.Answer,
+            if (forward.Upstream == UpstreamKind.Network)
+                cache.Store(question, UpstreamKind.Network, accepted.Answer,
                     DnsPolicy.CacheLife(accepted.Answer), generation, false);
-            events.Answered(UpstreamKind.Public, fromCache: false);
+            events.Answered(UpstreamKind.Network, fromCache: false);
             return DnsPolicy.Respond(query, accepted.Answer, forward.SafeSearchFrom);
         }
 
         // The public upstream failed: use the family line anyway.
-        if (forward.Upstream == UpstreamKind.Public && !family.AllDown
+        if (forward.Upstream == UpstreamKind.Network && !family.AllDown
             && await AskOnceAsync(UpstreamKind.Family, forward.Message, name, generation, cancellation).ConfigureAwait(false) is { } lastResort)
         {
             // This last-resort reply is not cached, not judged for a block, and raises no Answered
@@ -301,7 +301,7 @@ public sealed class ProtectionResolver(
         var bytes = outgoing.Encode();
 
         // The public upstream gets one plain ask with no hedging, and its reply carries no route.
-        if (upstream == UpstreamKind.Public)
+        if (upstream == UpstreamKind.Network)
         {
             var one = Accept(await network.AskAsync(bytes, budget.Token).ConfigureAwait(false), outgoing);
             return one is null ? null : new Asked(one, null);
@@ -432,7 +432,7 @@ public sealed class ProtectionResolver(
     /// </summary>
     private DnsMessage Blocked(DnsMessage query)
     {
-        events.Blocked(BlockReason.Rule);
+        events.Blocked(BlockReason.AdultList);
         return query.NxDomain();
     }
 

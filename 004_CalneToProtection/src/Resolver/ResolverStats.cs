@@ -21,7 +21,7 @@ public sealed class ResolverStats : IResolverEvents
     {
         Interlocked.Increment(ref _blocked);
         // A family block raises both counters, so Blocked includes the family ones.
-        if (reason == BlockReason.Family)
+        if (reason == BlockReason.FamilyResolver)
         {
             Interlocked.Increment(ref _familyBlocked);
         }

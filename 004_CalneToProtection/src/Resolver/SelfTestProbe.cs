@@ -47,11 +47,11 @@ public sealed class SelfTestProbe
         var name = HostName.Normalised(query.Questions[0].Name);
         if (name == "health.probe.calneto.app")
         {
-            var health = query.Reply(Rcode.NoError);
+            var health = query.Reply(DnsMessage.Rcodes.NoError);
             // Only an A question gets the health address, and the zero TTL keeps the answer from
             // being cached downstream.
-            if (query.Questions[0].Type == DnsType.A)
-                health.Answers.Add(new(query.Questions[0].Name, DnsType.A, DnsClass.Internet, 0, HealthAddress));
+            if (query.Questions[0].Type == DnsMessage.Types.A)
+                health.Answers.Add(new(query.Questions[0].Name, DnsMessage.Types.A, DnsClass.Internet, 0, HealthAddress));
             return health;
         }
 
@@ -61,9 +61,9 @@ public sealed class SelfTestProbe
             return null;                                     // not for us, or issued too long ago and forgotten
 
         Interlocked.Increment(ref _seen);
-        var reply = query.Reply(Rcode.NoError);
-        if (query.Questions[0].Type == DnsType.A)                  // an A question gets the address; other record types get the presence
-            reply.Answers.Add(new(query.Questions[0].Name, DnsType.A, DnsClass.Internet, 0, Address));
+        var reply = query.Reply(DnsMessage.Rcodes.NoError);
+        if (query.Questions[0].Type == DnsMessage.Types.A)                  // an A question gets the address; other record types get the presence
+            reply.Answers.Add(new(query.Questions[0].Name, DnsMessage.Types.A, DnsClass.Internet, 0, Address));
         return reply;
     }
 }

@@ -58,7 +58,7 @@ public sealed class SplitDns
         _routes = routes
             .Select(r => (Suffix: HostName.Normalised(r.Suffix.TrimStart('.')), r.Authoritative))
             .Where(r => r.Suffix != null && r.Authoritative.Count > 0 && IsAcceptable(r.Suffix))
-            .Select(r => (r.Suffix!, r.Authoritative))
+            .Select(r => (Suffix: r.Suffix!, r.Authoritative))
             .OrderByDescending(r => r.Suffix.Length)
             .ToList()!;
 

@@ -32,6 +32,13 @@ public static class RulesDownload
     public static readonly TimeSpan FirstRetry = TimeSpan.FromMinutes(15);
 
     /// <summary>
+    /// The wait after <paramref name="failures"/> failures in a row: FirstRetry, doubled for each
+    /// failure after the first, never past Every (15 min, 30 min, 1 h, ... 6 h).
+    /// </summary>
+    private static TimeSpan Backoff(int failures) =>
+        TimeSpan.FromTicks(Math.Min(Every.Ticks, FirstRetry.Ticks << Math.Clamp(failures - 1, 0, 10)));
+
+    /// <summary>
     /// One answer from the manifest, and the intent it carries into the next
     /// step. The status stops here: <c>Unchanged</c> is <i>don't fetch</i>,
     /// not <i>keep trying</i>, and <c>Retry</c> is the only constructor that

@@ -58,6 +58,30 @@ public sealed class DnsServer : IAsyncDisposable
     /// </summary>
     public long Received => Interlocked.Read(ref _received);
 
+    /// <summary>
+    /// Binds every endpoint and starts a UDP receive loop and a TCP accept loop on each. An address
+    /// this machine doesn't have (no IPv6 loopback, say) is skipped; any other failure to bind, such
+    /// as the port being taken, throws, leaving what was bound for DisposeAsync to close.
+    /// </summary>
+    public void Start()
+    {
+        foreach (var endpoint in _endpoints)
+        {
+            try { Bind(endpoint); }
+            catch (SocketException e) when (e.SocketErrorCode is SocketError.AddressNotAvailable or SocketError.AddressFamilyNotSupported)
+            { SkippedEndpoints.Add(endpoint); }
+        }
+        for (var i = 0; i < _udp.Count; i++)
+        {
+            var (udp, tcp) = (_udp[i], _tcp[i]);
+            _loops.Add(Task.Run(() => UdpLoopAsync(udp)));
+            _loops.Add(Task.Run(() => TcpAcceptLoopAsync(tcp)));
+        }
+    }
+
+    /// <summary>The endpoints actually bound, with the port each received (the same for UDP and TCP).</summary>
+    public IReadOnlyList<IPEndPoint> Bound => [.. _udp.Select(s => (IPEndPoint)s.LocalEndPoint!)];
+
     private void Bind(IPEndPoint endpoint)
     {
         var udp = new Socket(endpoint.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
@@ -66,7 +90,8 @@ public sealed class DnsServer : IAsyncDisposable
             // Stops another socket from binding the same address and port alongside this one.
             udp.ExclusiveAddressUse = true;
             // Turn off SIO_UDP_CONNRESET so an ICMP port-unreachable cannot fail later receives.
-            udp.IOControl(unchecked((int)0x9800000C), [0, 0, 0, 0], null);
+            // The control code is Windows' own; elsewhere there is no such reset to turn off.
+            if (OperatingSystem.IsWindows()) udp.IOControl(unchecked((int)0x9800000C), [0, 0, 0, 0], null);
             // With DualMode off, an IPv6 loopback socket does not also take IPv4 traffic.
             if (endpoint.AddressFamily == AddressFamily.InterNetworkV6) udp.DualMode = false;
             udp.Bind(endpoint);

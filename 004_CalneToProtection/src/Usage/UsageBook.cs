@@ -110,7 +110,7 @@ public sealed class UsageBook(IBootClock boot)
             var now = NowLocked(trusted);
             // The day is named in the given zone, so a key warned late one evening can be warned
             // again after local midnight.
-            var today = _ledger.Day(now, zone).Name;
+            var today = _ledger.Day(now, zone, pin: false).Key;
             // A new day name replaces the set outright, so yesterday's warnings do not carry over.
             if (_warnedDay != today)
             {
@@ -174,10 +174,53 @@ public sealed class UsageBook(IBootClock boot)
         lock (_lock)
         {
             var now = NowLocked(trusted);
-            var (day, start) = _ledger.Day(now, zone);
+            var (day, start) = _ledger.Day(now, zone, pin: false);
             // Each site's use is read under its host-only key, so a browser-specific entry is not
             // counted twice here.
             return SiteBudget.Today(policy, day, start, host => _ledger.Used(SiteUsage.LedgerKey(host), now, zone).TotalSeconds);
+        }
+    }
+
+    /// <summary>
+    /// The app in front in one session, as its agent reports it. The stretch since that session's
+    /// last report goes to the key that was in front then, when the reports came no more than
+    /// MostGap apart and the person was not idle past IdleLimit; a trusted time is kept as the
+    /// last trusted instant.
+    /// </summary>
+    /// <param name="session">The session the agent runs in.</param>
+    /// <param name="key">What is in front now, or <c>null</c> for nothing counted.</param>
+    /// <param name="idle">How long the person has been idle.</param>
+    /// <param name="trusted">What the time service last said.</param>
+    /// <param name="zone">The timezone.</param>
+    public void Front(uint session, string? key, TimeSpan idle, TrustedNow trusted, TimeZoneInfo zone)
+    {
+        lock (_lock)
+        {
+            var seconds = _boot.SecondsSinceBoot();
+            var now = NowLocked(trusted);
+            if (trusted.IsTrusted)
+            {
+                _last = new Instant(trusted.Date, _boot.BootSession(), seconds);
+            }
+
+            // Example: a report at 100 s for "app" and the next at 105 s records 5 s for "app". A
+            // gap over MostGap, a reboot in between or an idle person records nothing.
+            if (_marks.TryGetValue(session, out var mark)
+                && seconds > mark.BootSeconds && seconds - mark.BootSeconds <= MostGap.TotalSeconds
+                && idle < IdleLimit)
+            {
+                _ledger.Record(mark.Key, now - TimeSpan.FromSeconds(seconds - mark.BootSeconds), now, zone);
+                _dirty = true;
+            }
+
+            if (key is null)
+            {
+                _marks.Remove(session);
+            }
+            else
+            {
+                _marks[session] = new Mark(key, seconds);
+            }
         }
     }
 
@@ -238,7 +281,7 @@ public sealed class UsageBook(IBootClock boot)
         lock (_lock)
         {
             // The ledger's day name is the key into Days; a day with no entry counts as 0.
-            return _ledger.Days.TryGetValue(_ledger.Day(now, zone).Name, out var day) ? day.Count : 0;
+            return _ledger.Days.TryGetValue(_ledger.Day(now, zone, pin: false).Key, out var day) ? day.Count : 0;
         }
     }
 

@@ -9,8 +9,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CalneTo.ACL;
-using CalneTo.Annotations;
 using CalneTo.Core.Kip;
 
 namespace CalneTo.Core.Community.People;

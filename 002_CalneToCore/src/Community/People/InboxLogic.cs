@@ -8,8 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using CalneTo.ACL;
-using CalneTo.Annotations;
 using CalneTo.Core.Kip;
 using CalneTo.Core.Languages;
 using static CalneTo.Core.Languages.Lang;

@@ -9,6 +9,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using CalneTo.Core.Kip;
 using CalneTo.Core.Streak;
+using WireTime = CalneTo.Core.Streak.WireTime;
 
 namespace CalneTo.Core.Community.People;
 

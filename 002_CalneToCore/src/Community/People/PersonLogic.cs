@@ -29,8 +29,8 @@ public static class PersonLogic
         }
         return new(
             Name: p.Name,
-            Joined: WireTime.Ms(p.CreatedAt),
-            Quit: quit,
+            SinceMs: WireTime.Ms(p.CreatedAt),
+            Streak: quit,
             Wear: Wear(p.Look),
             Photo: Photo(p.ShownPhoto));
     }
@@ -109,7 +109,7 @@ public static class PersonLogic
         List<PersonAsk> rows = [];
         // Blocked people return before this step. Block is always added last, so a friend who also
         // follows you gives Unfriend, Remove, Block.
-        if (r.YouFollow) rows.Add(r.Friends ? PersonAsk.Unfriend : PersonAsk.StopFollowing);
+        if (r.YouFollow) rows.Add(r.Friends ? PersonAsk.UnfollowFriends : PersonAsk.Unfollow);
         if (r.FollowsYou) rows.Add(PersonAsk.Remove);
         rows.Add(PersonAsk.Block);
         return rows;

@@ -5,8 +5,6 @@
  * worked out again each time rather than carried over from the server.
  */
 using System.Text.Json.Nodes;
-using CalneTo.ACL;
-using CalneTo.Annotations;
 using CalneTo.Core.Kip;
 
 namespace CalneTo.Core.Community.People;

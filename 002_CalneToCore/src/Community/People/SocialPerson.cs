@@ -4,10 +4,9 @@
  * Relationship uses.
  */
 using System.Text.Json.Nodes;
-using CalneTo.ACL;
-using CalneTo.Annotations;
 using CalneTo.Core.Kip;
 using CalneTo.Core.Streak;
+using WireTime = CalneTo.Core.Streak.WireTime;
 
 namespace CalneTo.Core.Community.People;
 

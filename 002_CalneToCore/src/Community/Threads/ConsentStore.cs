@@ -6,7 +6,6 @@
  * AgreeAsync calls from overlapping, and Invalidate clears Profile so the next AgreeAsync rereads
  * it first.
  */
-using CalneTo.Core.Community.Media;
 using CalneTo.Core.Community.Threads;
 using System;
 using System.Threading.Tasks;

@@ -48,9 +48,9 @@ public static class ThreadsRules
 
     /// My own post that is still pending or awaiting review.
     public static bool ShowsHeld(ThreadReply reply) =>
-        reply.Mine && reply.State is ThreadPostState.Pending or ThreadPostState.AwaitingReview;
+        reply.Mine && reply.State is ThreadPostState.Pending or ThreadPostState.Held;
     public static bool ShowsHeld(CommunityThread thread) =>
-        thread.Mine && thread.State is ThreadPostState.Pending or ThreadPostState.AwaitingReview;
+        thread.Mine && thread.State is ThreadPostState.Pending or ThreadPostState.Held;
 
     /// <summary>
     /// Applies a vote delta and clamps the result at zero, so Bumped(0, -1) is 0.

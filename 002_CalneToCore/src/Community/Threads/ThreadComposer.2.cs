@@ -16,17 +16,3 @@ public enum ThreadTextProblem
     ReplyTooLong,
     NoteTooLong,
 }
-
-/// <summary>Why the composer could not send what was written.</summary>
-public enum ComposerRefusalKind
-{
-    Contact,
-    LinksLocked,
-    LinkNotAllowed,
-    Duplicate,
-    Wording,
-    Wait,
-    Offline,
-    Restricted,
-    Failed,
-}

@@ -71,7 +71,7 @@ public sealed class ThreadStore : ThreadsStoreBase
     public bool HelpfulOn { get; set; }
     public bool Mine { get; private set; }
     public bool ServerCanReply { get; private set; }
-    public ThreadSubscription Subscription { get; private set; } = ThreadSubscription.Off;
+    public ThreadSubscription Subscription { get; private set; } = new(false, false);
     public string? NextCursor { get; private set; }
 
     /// <summary>True while there are more top-level replies to ask for.</summary>
@@ -432,11 +432,11 @@ public sealed class ThreadStore : ThreadsStoreBase
     public async Task<ReplyOutcome> SendReplyAsync(DateTimeOffset now)
     {
         // A second send while one is in flight is turned away rather than queued.
-        if (Posting) return new ReplyOutcome(ReplyOutcomeKind.Sending);
+        if (Posting) return new ReplyOutcome(ReplyOutcomeKind.Busy);
 
         var state = ReplyState(now);
-        if (state.Item1 == ReplyStateKind.Waiting) return new ReplyOutcome(ReplyOutcomeKind.Waiting, false, null, state.Item2);
-        if (state.Item1 != ReplyStateKind.Open) return new ReplyOutcome(ReplyOutcomeKind.Unavailable);
+        if (state.Item1 == ReplyStateKind.Waiting) return new ReplyOutcome(ReplyOutcomeKind.Wait, false, null, state.Item2);
+        if (state.Item1 != ReplyStateKind.Open) return new ReplyOutcome(ReplyOutcomeKind.Closed);
 
         // CheckReply gives either a Problem or a Body; Body is used below only when no Problem
         // came back.
@@ -457,7 +457,7 @@ public sealed class ThreadStore : ThreadsStoreBase
                 // When a Need is still present after loading, the send stops before any request
                 // goes out, and the finally block still clears Posting.
                 if (consent.Profile == null) await consent.LoadAsync().ConfigureAwait(true);
-                if (consent.Need != null) return new ReplyOutcome(ReplyOutcomeKind.NeedsProfile);
+                if (consent.Need != null) return new ReplyOutcome(ReplyOutcomeKind.NeedsConsent);
             }
 
             var request = ThreadsApi.Reply(Id, checkedReply.Body!, ReplyOpId, ReplyParent, _language);
@@ -496,7 +496,7 @@ public sealed class ThreadStore : ThreadsStoreBase
                     // No reply came back to put in place; read the thread again.
                     await LoadAsync().ConfigureAwait(true);
                 }
-                return new ReplyOutcome(held ? ReplyOutcomeKind.Held : ReplyOutcomeKind.Sent, write.Crisis);
+                return new ReplyOutcome(held ? ReplyOutcomeKind.Held : ReplyOutcomeKind.Published, write.Crisis);
             }
 
             var refusal = result.Refusal;
@@ -506,7 +506,7 @@ public sealed class ThreadStore : ThreadsStoreBase
             if (wait is not null)
             {
                 Wait = wait;
-                return new ReplyOutcome(ReplyOutcomeKind.Waiting, false, null, wait);
+                return new ReplyOutcome(ReplyOutcomeKind.Wait, false, null, wait);
             }
             if (refusal.Kind == ThreadsRefusalKind.Locked)
             {
@@ -514,12 +514,12 @@ public sealed class ThreadStore : ThreadsStoreBase
                 // load.
                 if (Thread is { } locked) Thread = locked with { Locked = true };
                 ServerCanReply = false;
-                return new ReplyOutcome(ReplyOutcomeKind.Unavailable);
+                return new ReplyOutcome(ReplyOutcomeKind.Closed);
             }
-            if (refusal.Kind is ThreadsRefusalKind.NeedsProfile or ThreadsRefusalKind.ProfileRefresh)
+            if (refusal.Kind is ThreadsRefusalKind.ConsentRequired or ThreadsRefusalKind.AdultRequired)
             {
                 _consent?.Invalidate();
-                return new ReplyOutcome(ReplyOutcomeKind.NeedsProfile);
+                return new ReplyOutcome(ReplyOutcomeKind.NeedsConsent);
             }
 
             AbsorbWrite(refusal);
@@ -581,7 +581,7 @@ public sealed class ThreadStore : ThreadsStoreBase
                 if (ReplyParent == replyId) ReplyTo(null);
 
                 // A reply that was not shown carried no count of its own.
-                var wasShown = !current.Removed && current.State is (null or ThreadPostState.Ok);
+                var wasShown = !current.Removed && current.State is (null or ThreadPostState.Published);
                 if (wasShown)
                 {
                     if (Thread is { } thread) Thread = thread with { ReplyCount = ThreadsRules.Bumped(thread.ReplyCount, -1) };

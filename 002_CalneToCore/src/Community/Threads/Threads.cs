@@ -6,8 +6,6 @@
  * applies. ThreadsWait turns a retry-after count into a deadline that later calls measure against
  * a fresh "now". Text flattening and view routes sit alongside.
  */
-using CalneTo.Core.Community.Net.Protocol;
-using CalneTo.Core.Models;
 
 namespace CalneTo.Core.Community.Threads;
 
@@ -141,7 +139,7 @@ public static class ThreadsComposerChecks
         ThreadsLimits limits) =>
         notice is { BlocksPost: true } ? notice.Text
         : problems.Count == 0 ? null
-        : ThreadComposer.Words(problems.FirstOrDefault(p => p != ThreadTextProblem.TooLarge,
+        : ThreadComposer.Words(problems.FirstOrDefault(p => p != ThreadTextProblem.NoCommunity,
             problems[0]), limits);
 
     /// <summary>

@@ -171,7 +171,7 @@ public sealed class ThreadsFeedStore : ThreadsStoreBase
         // once against the general feed. FellBack makes Request ask for ThreadFeed.All, including
         // for later pages. It is cleared at the start of each first-page read, so every reload
         // tries the special feed first.
-        if (Feed == ThreadFeed.SpaceX && result is { Ok: false } stalled
+        if (Feed == ThreadFeed.ForYou && result is { Ok: false } stalled
                 && stalled.Refusal!.Kind is not (ThreadsRefusalKind.Off or ThreadsRefusalKind.BadCursor
                     or ThreadsRefusalKind.Offline))
         {
@@ -188,7 +188,7 @@ public sealed class ThreadsFeedStore : ThreadsStoreBase
             NextCursor = result.Value.NextCursor;
             // Feed is the configured value, so after a fallback the counts come from the general
             // feed's reply.
-            if (Feed == ThreadFeed.SpaceX) LanguageCounts = result.Value.LanguageCounts;
+            if (Feed == ThreadFeed.ForYou) LanguageCounts = result.Value.LanguageCounts;
             Trouble = null; Failure = null;
             Phase = Threads.Count == 0 ? ThreadsPhase.Empty : ThreadsPhase.Ready;
         }
@@ -202,8 +202,8 @@ public sealed class ThreadsFeedStore : ThreadsStoreBase
     {
         // The time zone is sent only when the special feed is actually requested, and it is read
         // fresh on each request.
-        var feed = Feed == ThreadFeed.SpaceX && FellBack ? ThreadFeed.All : Feed;
-        string? here = feed == ThreadFeed.SpaceX ? _timeZone?.Invoke() : null;
+        var feed = Feed == ThreadFeed.ForYou && FellBack ? ThreadFeed.All : Feed;
+        string? here = feed == ThreadFeed.ForYou ? _timeZone?.Invoke() : null;
         return ThreadsApi.Threads(Topic, Sort, Languages, feed, cursor, here);
     }
 

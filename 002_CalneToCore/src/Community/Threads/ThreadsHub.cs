@@ -105,7 +105,7 @@ public sealed class ThreadsHub : ThreadsStoreBase {
                     Composer.Limits = Limits;
                     Say();
                 } else TurnOff();
-            } else if (r.Refusal.Kind == ThreadsRefusalKind.Unsupported) TurnOff();
+            } else if (r.Refusal.Kind == ThreadsRefusalKind.Off) TurnOff();
         } finally {
             _checking = false;
         }

@@ -6,7 +6,6 @@
  * flight discard its result. DeleteAsync sends one delete per row and drops the row only when the
  * server confirms it or reports it gone or not the member's.
  */
-using CalneTo.Core.Community.Media;
 using CalneTo.Core.Community.Threads;
 using System;
 using System.Collections.Generic;
@@ -122,7 +121,7 @@ public sealed class ThreadsMineStore : ThreadsStoreBase
             await ReadFirstPageAsync().ConfigureAwait(true);
             return;
         }
-        else if (result.Refusal.Kind == ThreadsRefusalKind.Stopped)
+        else if (result.Refusal.Kind == ThreadsRefusalKind.Off)
         {
             Phase = ThreadsPhase.Off;
         }
@@ -156,7 +155,7 @@ public sealed class ThreadsMineStore : ThreadsStoreBase
             Failure = null;
             Phase = Items.Count == 0 ? ThreadsPhase.Empty : ThreadsPhase.Ready;
         }
-        else if (result.Refusal.Kind == ThreadsRefusalKind.Stopped)
+        else if (result.Refusal.Kind == ThreadsRefusalKind.Off)
         {
             Items = Array.Empty<ThreadMineItem>();
             Phase = ThreadsPhase.Off;
@@ -194,14 +193,14 @@ public sealed class ThreadsMineStore : ThreadsStoreBase
             // A delete reply may carry no body, so a null JSON becomes an empty object for the
             // call to return.
             var result = await ThreadsCall.RunAsync(_send, request, json => json ?? new System.Text.Json.Nodes.JsonObject()).ConfigureAwait(true);
-            // NotFound and NotYours mean this member can't delete the row again, so it is removed
+            // NotFound and NotAuthor mean this member can't delete the row again, so it is removed
             // as on success.
-            if (result.Ok || result.Refusal.Kind is ThreadsRefusalKind.NotFound or ThreadsRefusalKind.NotYours)
+            if (result.Ok || result.Refusal.Kind is ThreadsRefusalKind.NotFound or ThreadsRefusalKind.NotAuthor)
             {
                 Remove(item);
                 return ThreadsOutcome.Done;
             }
-            if (result.Refusal.Kind == ThreadsRefusalKind.Stopped) Phase = ThreadsPhase.Off;
+            if (result.Refusal.Kind == ThreadsRefusalKind.Off) Phase = ThreadsPhase.Off;
             return new ThreadsOutcome(result.Refusal, false);
         }
         finally

@@ -12,16 +12,6 @@ using CalneTo.Core.Kip;
 
 namespace CalneTo.Core.Community.Threads;
 
-/// <summary>Which single sortable axis a listing uses — the For You feed runs on its own
-/// server-side ranking and ignores this.</summary>
-public enum ThreadSort
-{
-    /// <summary>Newest first.</summary>
-    Recent,
-    /// <summary>Most helpful first.</summary>
-    Helpful,
-}
-
 /// <summary>A closed refusal the threads surface names — every server refusal maps onto
 /// exactly one of these, or onto the local four.</summary>
 /// <example>

@@ -4,8 +4,6 @@
  * are given, and each check record carries the counted lengths and any problems found.
  */
 using System.Collections.Generic;
-using CalneTo.Core.Community.Media;
-using CalneTo.Core.Community.Moderation;
 using CalneTo.Core.Community.Threads;
 
 namespace CalneTo.Core.Community.Threads;

@@ -7,7 +7,6 @@
  * is saved through the trail. Every change to State, Planned or Incoming raises Changed, and
  * ConfigureAwait(true) resumes each await on the caller's context.
  */
-using CalneTo.Core.Journey.Trail;
 using CalneTo.Core.Policy;
 
 namespace CalneTo.Core.Journey.Friends;
@@ -208,7 +207,7 @@ public sealed class JourneyFriends
 
         _sending.Add(id);
         // Marked as sent before the await, so the page shows it at once.
-        State = FriendsState.On(FriendsLogic.Sparked(read, id, _now()));
+        State = FriendsState.On(FriendsLogic.Sparked(read, id, _now(), null));
         Changed?.Invoke();
 
         var (result, left) = await Trail.SparkAsync(id).ConfigureAwait(true);

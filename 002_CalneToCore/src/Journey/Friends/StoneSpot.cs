@@ -19,7 +19,7 @@ public readonly record struct StoneSpot(double X, double Cy, double Half, double
     {
         var X = TrailLayout.X(geo, width);
         var side = -TrailLayout.Side(geo, width);
-        var half = TrailKinds.Face(kind).Size / 2.0;
+        var half = TrailKinds.Face(kind).W / 2.0;
         // Out is the negated side. A positive Out puts the stones right of the trail, with Room
         // running from its right edge to width; otherwise Room runs from 0 to its left edge.
         // Example for Fits: Room 100 gives (100 − 8 − 44) / 17 = 2.8, which truncates to 2, plus 1

@@ -1,0 +1,6 @@
+using System.Collections.ObjectModel;
+
+namespace CalneTo.Protection.Extension;
+
+/// <summary>A list handed out that no one can change: a copy of the items taken when it is made.</summary>
+public sealed class SealedList<T>(IEnumerable<T> items) : ReadOnlyCollection<T>([.. items]);
