@@ -15,6 +15,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization.Metadata;
@@ -685,19 +686,19 @@ internal sealed partial class ProtectionHost
         }
         PassNow now = PassNow();
         PassResult result = _passes.Ask(PersonOf(session), browser, shut, now,
-            ref saved);
+            out saved);
         // Only a given pass and a refused early ask are logged; a given pass also wakes the door
         // loop so the door opens at once.
         switch (result.Outcome)
         {
-            case PassOutcome.Given:
+            case PassOutcome.Granted:
                 logger.LogInformation("A browser's 3-minute way in was given.");
                 if (!saved)
                     logger.LogWarning("The 3-minute way in couldn't be written "
                         + "to disk; it holds until CalneTo Service stops.");
                 WakeDoors();
                 break;
-            case PassOutcome.TooSoon:
+            case PassOutcome.Used:
                 logger.LogInformation("A browser's 3-minute way in was asked "
                     + "again within the hour; refused.");
                 break;

@@ -96,17 +96,13 @@ internal sealed partial class ProtectionHost : BackgroundService
     private static readonly TimeSpan BeatFresh = TimeSpan.FromSeconds(15);
     private static readonly string WindowsFolder = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
 
-    private static string DataRoot => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "CalneTo");
+    private static string DataRoot => ServiceSettings.DataFolder;
     private static string BrowsersFolder => Path.Combine(DataRoot, "browsers");
     private static string VpnFolder => Path.Combine(DataRoot, "vpn");
     /// <summary>
-    /// The same path as DataRoot plus "usage", spelled out in full; RemoveAll deletes it with the
-    /// other data folders.
+    /// DataRoot plus "usage"; RemoveAll deletes it with the other data folders.
     /// </summary>
-    private static string UsageFolder => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-        "CalneTo", "usage");
+    private static string UsageFolder => Path.Combine(ServiceSettings.DataFolder, "usage");
     private static string UsagePath => Path.Combine(UsageFolder, "usage.json");
 
     private readonly ServiceWatch _watch = new("CalneToWatch");
@@ -239,7 +235,7 @@ internal sealed partial class ProtectionHost : BackgroundService
             Timeout = TimeSpan.FromMinutes(2),
         };
         _updater = new RulesUpdater(http, _parts.Rules, ResolverParts.Files,
-            null, null, null);
+            null, null, ServiceSettings.ManifestUrl);
         // Each loop starts here and runs until stopping is cancelled; this method itself carries
         // the protection check loop.
         Task updates = _updater.RunAsync(stopping);
@@ -584,7 +580,7 @@ internal sealed partial class ProtectionHost : BackgroundService
             if (handedBack || _routing!.Mode != RoutingMode.None)
             {
                 var rules = FirewallPlan.For(
-                    _parts!.Rules.Current, servers: null);
+                    _parts!.Rules.Current, vpnDnsServers: null);
                 // The second rule set is either the hand-back permits or one permit per VPN DNS
                 // server that converts to a NetAddress; addresses that don't convert are dropped.
                 var handBack = handedBack
@@ -966,7 +962,7 @@ internal sealed partial class ProtectionHost : BackgroundService
                 PolicyProposal? proposal = null;
                 if (request.Body is null || !PolicyJson.TryDecode(
                     Encoding.UTF8.GetBytes(request.Body),
-                    AuthorityJson.Default.PolicyProposal, ref proposal))
+                    AuthorityJson.Default.PolicyProposal, out proposal))
                     return new(1, request.Id, false, "unreadable proposal",
                         null, null);
                 // HoldBack only decides whether this is logged; the proposal goes on either way.
@@ -1010,7 +1006,7 @@ internal sealed partial class ProtectionHost : BackgroundService
                 // device. Each removal gets a fresh id.
                 if (request.Body is not null && !PolicyJson.TryDecode(
                     Encoding.UTF8.GetBytes(request.Body),
-                    AuthorityJson.Default.PolicyProposal, ref removal))
+                    AuthorityJson.Default.PolicyProposal, out removal))
                     return new(1, request.Id, false, "unreadable removal",
                         null, null);
                 PolicyDecision decision = _authority!.ProposeRemoval(

@@ -145,7 +145,7 @@ public static class WebBilling
     /// owed, <c>null</c>, and a blank all read as no reply and fail
     /// the same shut way.
     /// </summary>
-    internal static string? Text(JsonNode? node) =>
+    public static string? Text(JsonNode? node) =>
         node is JsonValue value
         && value.TryGetValue<string>(out var text)
         && !string.IsNullOrWhiteSpace(text)

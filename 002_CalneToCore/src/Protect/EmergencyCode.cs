@@ -102,6 +102,31 @@ public static class EmergencyCodeText
         string joined = string.Concat(words);
         return joined[..Math.Min(joined.Length, Length)];
     }
+
+    /// <summary>
+    /// The cleaned code the boxes paint and a wrong answer writes back into the field; empty when
+    /// nothing is left after cleaning.
+    /// </summary>
+    public static string Normalize(string? typed) => Clean(typed) ?? "";
+
+    /// <summary>Whether the answer on screen marks the boxes wrong: only a wrong code does.</summary>
+    public static bool Wrong(EmergencyAnswer? answer) => answer?.Kind == EmergencyAnswerKind.Wrong;
+
+    /// <summary>
+    /// The spoken form of the boxes, read out with the field's label: how many of the six are
+    /// filled, then the characters one by one.
+    /// </summary>
+    public static string BoxesName(string code) =>
+        Lang.F("{0} of {1}: {2}", code.Length, Length, string.Join(" ", code.ToCharArray()));
+
+    /// <summary>Whether the code Enter would send is still the one last taken.</summary>
+    public static bool Enter(string? taken, string code) => taken == code;
+
+    /// <summary>
+    /// Whether nothing new is there to send on its own: the code is not full yet, or it is the
+    /// one already sent.
+    /// </summary>
+    public static bool EnterAutoSubmit(string? sent, string code) => code.Length < Length || code == sent;
 }
 
 /// <summary>
@@ -112,6 +137,16 @@ public readonly record struct EmergencyAnswer(EmergencyAnswerKind Kind, TimeSpan
 {
     public EmergencyAnswerKind Kind { get; init; } = Kind;
     public TimeSpan RetryAfter { get; init; } = RetryAfter;
+
+    /// <summary>
+    /// True when the answer ends the typing: the lock opened or waits for the time, or too many
+    /// wrong codes wait out their minutes. Edits leave it on screen and Enter sends nothing.
+    /// </summary>
+    public bool Locked => Kind is EmergencyAnswerKind.Opened or EmergencyAnswerKind.WaitsForTime
+        or EmergencyAnswerKind.TooMany;
+
+    /// <summary>Why the code was turned down, or null when it was not: a wrong code reads as a wrong phrase.</summary>
+    public EmergencyRefused? Reason => Kind == EmergencyAnswerKind.Wrong ? EmergencyRefused.WrongPhrase : null;
 
     /// <summary>
     /// What the window had to say. `pulled` is what the step did when the code was accepted: an
@@ -150,8 +185,14 @@ public static class EmergencyWords
     public static string Done => Lang.T("Done");
     public static string Cancel => Lang.T("Cancel");
     public static string FieldLabel => Lang.T("Support’s code");
+    /// <summary>The code box's placeholder and its tooltip.</summary>
+    public static string Placeholder => Lang.T("Six letters or digits");
+    public static string BoxHint => Lang.T("Type or paste the code support gave you.");
     public static string Wrong => Lang.T("That code isn’t right. Check it and try again.");
     public static string Unreachable => Lang.T("CalneTo can’t reach its server right now. Your code wasn’t used; try again in a moment.");
+
+    /// <summary>Whether the typed text may be sent: the same rule as the send button's.</summary>
+    public static bool Valid(string? typed) => EmergencyCodeText.Ready(typed);
 
     /// <summary>
     /// Minutes are rounded up and never shown below 1: a 61-second wait reads as 2 minutes, and a

@@ -153,6 +153,11 @@ public static class SitesWords
     public static string AddManyLine => Lang.T("Paste sites and words, one per line or with commas between them. You see them here before they go on.");
     public static string OnePerLine => Lang.T("One per line");
     public static string NothingYet => Lang.T("Nothing to add yet.");
+    /// <summary>The several-at-once step's title, line, eyebrow and the hint in its box.</summary>
+    public static string SitesPlaceholder => Lang.T("Add sites and words");
+    public static string H1 => Lang.T("Each one goes on its own list once you add it.");
+    public static string H2 => Lang.T("Several at once");
+    public static string BoxHint => Lang.T("example.com, another.com, a word");
     public static string Suggestions => Lang.T("Suggestions");
     // Searching the hidden words without opening them.
     public static string HiddenSearch(int n) => n == 1

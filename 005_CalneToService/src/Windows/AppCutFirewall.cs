@@ -88,9 +88,9 @@ internal partial class AppCutFirewall : IAppCut, IDisposable
     /// </summary>
     private static Guid LayerKey(AppCutLayer layer) => layer switch
     {
-        AppCutLayer.OutgoingV4 => PInvoke.FWPM_LAYER_ALE_AUTH_CONNECT_V4,
-        AppCutLayer.OutgoingV6 => PInvoke.FWPM_LAYER_ALE_AUTH_CONNECT_V6,
-        AppCutLayer.IncomingV4 => PInvoke.FWPM_LAYER_ALE_AUTH_RECV_ACCEPT_V4,
+        AppCutLayer.ConnectV4 => PInvoke.FWPM_LAYER_ALE_AUTH_CONNECT_V4,
+        AppCutLayer.ConnectV6 => PInvoke.FWPM_LAYER_ALE_AUTH_CONNECT_V6,
+        AppCutLayer.AcceptV4 => PInvoke.FWPM_LAYER_ALE_AUTH_RECV_ACCEPT_V4,
         _ => PInvoke.FWPM_LAYER_ALE_AUTH_RECV_ACCEPT_V6
     };
 

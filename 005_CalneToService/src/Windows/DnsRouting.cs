@@ -37,16 +37,16 @@ internal sealed class DnsRouting
     /// <summary>
     /// The DNS Client's own policy store; the rule is always written here.
     /// </summary>
-    private const string ServiceStore = @"SYSTEM\CurrentControlSet\Services\Dnscache\Parameters\DnsPolicyConfig";
+    internal const string ServiceStore = @"SYSTEM\CurrentControlSet\Services\Dnscache\Parameters\DnsPolicyConfig";
     /// <summary>
     /// The group-policy store; the rule is mirrored here only when it already holds other rules.
     /// </summary>
-    private const string MachineStore = @"SOFTWARE\Policies\Microsoft\Windows NT\DNSClient\DnsPolicyConfig";
+    internal const string MachineStore = @"SOFTWARE\Policies\Microsoft\Windows NT\DNSClient\DnsPolicyConfig";
     /// <summary>
     /// The key name of this service's rule in either store; HasRule, DeleteRule and
     /// PolicyStoreHasOtherRules all match on it.
     /// </summary>
-    private const string RuleName = "{6F2C1B9A-3D4E-4F70-8A1B-2C3D4E5F6071}";
+    internal const string RuleName = "{6F2C1B9A-3D4E-4F70-8A1B-2C3D4E5F6071}";
     /// <summary>
     /// One subkey per adapter id, holding its IPv4 and IPv6 servers from before the override; any
     /// subkey here is what AdaptersOverridden reads as an active override.

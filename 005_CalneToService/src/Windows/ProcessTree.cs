@@ -132,12 +132,12 @@ internal static class ProcessTree
     public static LockedBrowser? VerifiedProgram(string path)
     {
         var signature = AppIdentity.SignatureOf(path);
-        var verdict = BrowserIdentity.Judge(new ProgramFacts(path, Signer: signature.Signer, Product: signature.Product, OriginalFile: signature.OriginalFile),
+        var verdict = BrowserIdentity.Judge(new ProgramFacts(path, Signer: signature.Signer, Product: signature.Product, OriginalFile: signature.OriginalFile, HasEngine: false),
             false, CallerCheck.InstallFolder,
             Environment.GetFolderPath(Environment.SpecialFolder.Windows));
-        // Only a Vendor verdict names a browser, and FromName may still return nothing for that
+        // Only a Supported verdict names a browser, and FromName may still return nothing for that
         // name.
-        return verdict.Kind == BrowserKind.Vendor ? LockedBrowsers.FromName(verdict.Name) : null;
+        return verdict.Kind == BrowserKind.Supported ? LockedBrowsers.FromName(verdict.Name) : null;
     }
 
     /// <summary>Every named, verified browser with an INTERACTIVE process — what to close before an extension folder opens.</summary>

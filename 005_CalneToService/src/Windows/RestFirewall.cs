@@ -10,6 +10,7 @@
 using System.Net.Sockets;
 using System.Runtime.Versioning;
 using System.Runtime.InteropServices;
+using global::Windows.Win32;
 using global::Windows.Win32.Foundation;
 using global::Windows.Win32.NetworkManagement.WindowsFilteringPlatform;
 using static global::Windows.Win32.PInvoke;

@@ -1,0 +1,52 @@
+/*
+ * Policy changes over the service's pipe, decided by the running service's PolicyAuthority: a
+ * tightening is accepted and is the policy in force afterwards, while turning the adult blocker
+ * off inside an uninstall lock, with no unlock, is not accepted and leaves the blocker on.
+ */
+using System.Text.Json.Nodes;
+using CalneTo.Core.Ipc;
+using Xunit;
+
+namespace CalneTo.Tests.Service;
+
+[Collection("CalneTo.Service")]
+public sealed class ServicePolicyTests(ServiceFixture service) : IClassFixture<ServiceFixture>
+{
+    private static async Task<JsonObject> PolicyAsync()
+        => JsonNode.Parse((await ServiceClient.AskAsync("policy")).Answer!.Body!)!.AsObject();
+
+    private static async Task<JsonObject> ProposeAsync(JsonObject policy, string op)
+    {
+        var body = new JsonObject { ["policy"] = policy, ["op"] = op }.ToJsonString();
+        var (answer, _, error) = await ServiceClient.AskAsync("propose", body);
+        Assert.Null(error);
+        return JsonNode.Parse(answer!.Body!)!.AsObject();
+    }
+
+    [Fact]
+    public async Task ATighteningIsAcceptedAndKept()
+    {
+        JsonObject policy = await PolicyAsync();
+        policy["blocker"]!["strict"] = true;
+        JsonObject decision = await ProposeAsync(policy, "tighten-" + Guid.NewGuid().ToString("N"));
+        Assert.Equal("accepted", decision["outcome"]!.GetValue<string>());
+        Assert.True((await PolicyAsync())["blocker"]!["strict"]!.GetValue<bool>());
+    }
+
+    [Fact]
+    public async Task TurningTheAdultBlockerOffInsideALockIsNotAccepted()
+    {
+        Assert.True(service.First.AdultBlocker);
+        JsonObject locking = await PolicyAsync();
+        // Times go on the wire as Unix milliseconds.
+        locking["locks"]!["uninstallUntil"] = DateTimeOffset.UtcNow.AddDays(2).ToUnixTimeMilliseconds();
+        Assert.Equal("accepted", (await ProposeAsync(locking, "lock-" + Guid.NewGuid().ToString("N")))["outcome"]!.GetValue<string>());
+        Assert.True((await ServiceClient.StatusAsync())!.LockHolds);
+
+        JsonObject policy = await PolicyAsync();
+        policy["blocker"]!["adult"] = false;
+        JsonObject decision = await ProposeAsync(policy, "loosen-" + Guid.NewGuid().ToString("N"));
+        Assert.NotEqual("accepted", decision["outcome"]!.GetValue<string>());
+        Assert.True((await ServiceClient.StatusAsync())!.AdultBlocker);
+    }
+}
