@@ -95,9 +95,9 @@ public partial class App : Application
         if (!Services.AppInfo.Installed) return null;
         if (!Services.ReminderNotifier.Register()) return null;
         // A reminder carried by the launch wins; otherwise a notification-click command line gives
-        // Uninvited, and anything else gives null.
+        // Today, and anything else gives null.
         return Services.ReminderNotifier.FromLaunch()
                ?? (Services.ReminderNotifier.LaunchedForClick(Environment.GetCommandLineArgs().Skip(1))
-                       ? Core.Reminders.ReminderOpen.Uninvited : null);
+                       ? Core.Reminders.ReminderOpen.Today : null);
     }
 }

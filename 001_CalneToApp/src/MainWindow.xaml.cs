@@ -14,6 +14,8 @@
 using System.Linq;
 using System.Text.Json;
 using Microsoft.UI.Dispatching;
+using DispatcherQueuePriority = Microsoft.UI.Dispatching.DispatcherQueuePriority;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 using Microsoft.UI.Input;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
@@ -34,7 +36,6 @@ using CalneTo.App.Tray;
 using CalneTo.App.Updates;
 using CalneTo.Core.Billing;
 using CalneTo.Core.Challenges;
-using CalneTo.Core.Checkin;
 using CalneTo.Core.Community.People;
 using CalneTo.Core.Extension;
 using CalneTo.Core.FirstRun;
@@ -192,7 +193,7 @@ public sealed partial class MainWindow : Window
         {
             // A failed ask, a refusal or an empty body all end the take without touching the
             // policy.
-            var (answer, _) = await ServiceClient.AskAsync("browser-take", timeout: TimeSpan.FromSeconds(5));
+            var (answer, _, _) = await ServiceClient.AskAsync("browser-take", timeout: TimeSpan.FromSeconds(5));
             var body = answer is { Ok: true } ? answer.Body : null;
             if (body is null)
             {
@@ -217,7 +218,7 @@ public sealed partial class MainWindow : Window
 
             // Edits ride on the current copy.
             if (_watcher.Policy is { } current && taken.Requests.Any(r => r.Kind
-                is HostRequestKind.AddSite or HostRequestKind.AddKeyword))
+                is HostRequestKind.Adopt or HostRequestKind.Add))
             {
                 // Apply returns the edited policy, or null when there is nothing left to write,
                 // plus the ids of the requests it covered; only those ids are confirmed below.
@@ -238,7 +239,7 @@ public sealed partial class MainWindow : Window
                     // Each confirmed site addition from a browser that maps to a known locked
                     // browser posts a note with its site and keyword counts; unknown wire names
                     // post nothing.
-                    foreach (var r in taken.Requests.Where(r => r.Kind == HostRequestKind.AddSite
+                    foreach (var r in taken.Requests.Where(r => r.Kind == HostRequestKind.Adopt
                         && r.Id is not null && ids.Contains(r.Id)))
                     {
                         if (LockedBrowsers.FromWire(r.Browser) is {} browser)
@@ -251,7 +252,7 @@ public sealed partial class MainWindow : Window
 
             // Only the last open-page request that is still fresh is honored; earlier and stale
             // ones are dropped. This runs whether or not a policy edit happened above.
-            if (taken.Requests.LastOrDefault(r => r.Kind == HostRequestKind.OpenPage
+            if (taken.Requests.LastOrDefault(r => r.Kind == HostRequestKind.Open
                 && r.IsFresh(DateTimeOffset.UtcNow)) is { } ask)
             {
                 OpenRequestedPage(ask.Page);
@@ -298,7 +299,7 @@ public sealed partial class MainWindow : Window
                 OpenPower(PowerPage.Kind.NewApps);
                 break;
             default:
-                OpenLayer(LayerPageId.Default);
+                OpenLayer(LayerPageId.EveryBrowser);
                 break;
         }
     }
@@ -403,7 +404,7 @@ public sealed partial class MainWindow : Window
         // queue.
         SignInStartLink.Ensure();
         // Each change noted by the guard re-reads the setting.
-        OnGuardMemory.Noted += () => DispatcherQueue.TryEnqueue(SignInStartLink.Ensure);
+        OnGuardMemory.Noted += () => DispatcherQueue.TryEnqueue(() => SignInStartLink.Ensure());
     }
 
     internal void OpenReminder(Core.Reminders.ReminderOpen open)
@@ -414,14 +415,14 @@ public sealed partial class MainWindow : Window
         {
             return;
         }
-        // Journey and HelpPhone stop after the page change; every other open kind also lands on
+        // Journey and Today stop after the page change; every other open kind also lands on
         // Journey and then opens the pledge or the check-in panel.
         switch (open)
         {
             case Core.Reminders.ReminderOpen.Journey:
                 Go(Place.Journey);
                 return;
-            case Core.Reminders.ReminderOpen.HelpPhone:
+            case Core.Reminders.ReminderOpen.Today:
                 Go(Place.Today);
                 return;
         }
@@ -533,7 +534,7 @@ public sealed partial class MainWindow : Window
         // The journey's slip actions: reset the streak, read past days, offer the sleep schedule,
         // and turn sleep on.
         _journey.Slip = new SlipHost(
-            _streak.ResetStreak, () => _streak.PastDays, SleepForSlip, TurnOnSleepForSlipAsync);
+            () => _streak.Reset() is not null, () => _streak.PastDays, SleepForSlip, TurnOnSleepForSlipAsync);
         _garden = new GardenStore(_account, _streak);
         _journey.GardenFacts = _garden.Kept;
         // The streak link is an installed feature: a portable run never starts it.
@@ -634,7 +635,7 @@ public sealed partial class MainWindow : Window
         AddKeys();
         _learn = NewLearn();
         // Not awaited; the first sync runs in the background during startup.
-        _learn.Store.SyncAsync();
+        _ = _learn.Store.SyncAsync(true);
         // Back in front after some other app: pull again.
         var away = false;
         Activated += (_, e) =>
@@ -649,7 +650,7 @@ public sealed partial class MainWindow : Window
                 return;
             }
             away = false;
-            _ = _learn.Store.SyncAsync();
+            _ = _learn.Store.SyncAsync(true);
             // Back in front: the open page catches up with the version the cache holds now.
             if (_learnHost is not null && Pages.Content == _learnHost)
             {
@@ -891,7 +892,7 @@ public sealed partial class MainWindow : Window
         }
         // On completion the pane collapses only when this is still the latest run and the pane is
         // meant to be hidden, so reopening mid-slide is not undone.
-        _ = Tween.Run(220, Curve.Std, Progress, () =>
+        Tween.Run(220, Curve.Std, Progress, () =>
         {
             if (run == _sidebarRun && !_sidebarShown)
             {
@@ -942,8 +943,8 @@ public sealed partial class MainWindow : Window
     {
         // The foot is rebuilt whole on each account change.
         Foot.Children.Clear();
-        // A locked standing puts the offer on top of the sidebar foot.
-        if (_account.Standing.Kind == StandingKind.Locked)
+        // A free standing puts the offer on top of the sidebar foot.
+        if (_account.Standing.Kind == StandingKind.Free)
         {
             Foot.Children.Add(new Plans.SidebarOffer());
         }
@@ -1120,7 +1121,7 @@ public sealed partial class MainWindow : Window
     {
         switch (row)
         {
-            case ProtectRowId.ScheduledSleep:
+            case ProtectRowId.SleepMode:
                 // Most protection rows open pages whose return place is Protect, the page the row
                 // lives on.
                 OpenSleep(Place.Protect);
@@ -1131,7 +1132,7 @@ public sealed partial class MainWindow : Window
             case ProtectRowId.SafeSearch:
                 OpenPower(PowerPage.Kind.SafeSearch);
                 break;
-            case ProtectRowId.NewApps:
+            case ProtectRowId.BlockNewApps:
                 OpenPower(PowerPage.Kind.NewApps);
                 break;
             case ProtectRowId.OtherBrowsers:
@@ -1140,28 +1141,28 @@ public sealed partial class MainWindow : Window
             case ProtectRowId.VpnApps:
                 OpenPower(PowerPage.Kind.VpnApps);
                 break;
-            case ProtectRowId.SiteBlocker:
+            case ProtectRowId.Sites:
                 OpenSites();
                 break;
-            case ProtectRowId.AntiUninstall:
+            case ProtectRowId.UninstallLock:
                 OpenLock();
                 break;
             case ProtectRowId.Reels:
                 OpenPower(PowerPage.Kind.Reels);
                 break;
-            case ProtectRowId.LayerPage:
-                OpenLayer(LayerPageId.Default);
+            case ProtectRowId.EveryBrowser:
+                OpenLayer(LayerPageId.EveryBrowser);
                 break;
-            case ProtectRowId.LiveTv:
+            case ProtectRowId.NetworkLock:
             // Both rows lead to the same layer page.
-            case ProtectRowId.UzatvVideos:
-                OpenLayer(LayerPageId.Uzat);
+            case ProtectRowId.BackupGuard:
+                OpenLayer(LayerPageId.StaysOn);
                 break;
-            case ProtectRowId.SelfSafety:
+            case ProtectRowId.PanicMode:
                 // Opens the help room over the current page without pushing a page.
                 _sos?.Open();
                 break;
-            case ProtectRowId.TimeRules:
+            case ProtectRowId.AppSchedules:
                 OpenSchedules(Place.Protect);
                 break;
         }
@@ -1219,7 +1220,7 @@ public sealed partial class MainWindow : Window
     {
         var reopen = Push($"power:{kind}", from, () => OpenPower(kind, from));
         // The power page's second door opens the default layer page with the same return place.
-        Pages.Content = new PowerPage(_watcher, _account, kind, reopen, new Action(() => OpenLayer(LayerPageId.Default, from)));
+        Pages.Content = new PowerPage(_watcher, _account, kind, reopen, new Action(() => OpenLayer(LayerPageId.EveryBrowser, from)));
         Light();
     }
 
@@ -1236,7 +1237,7 @@ public sealed partial class MainWindow : Window
             () => OpenSites(Place.Today),
             () => OpenPower(PowerPage.Kind.AdultBlocker, Place.Today),
             () => OpenPower(PowerPage.Kind.SafeSearch, Place.Today),
-            () => OpenLayer(LayerPageId.Default, Place.Today),
+            () => OpenLayer(LayerPageId.EveryBrowser, Place.Today),
             () => OpenSleep(),
             () => OpenSchedules(Place.Today),
             () => OpenLearn(),
@@ -1472,7 +1473,7 @@ public sealed partial class MainWindow : Window
         var spans = local.Past.Select(p => new Core.Challenges.Span(p.StartMs, p.EndMs)).ToList();
         if (local.StartMs is { } livSt)
         {
-            spans.Add(new Core.Challenges.Span(livSt));
+            spans.Add(new Core.Challenges.Span(livSt, null));
         }
         IReadOnlyList<Core.Challenges.Span> ordered = [.. spans.OrderBy(s => s.Start)];
         // Current only while the guard answers with adult blocking on.
@@ -1511,7 +1512,7 @@ public sealed partial class MainWindow : Window
             Place.Protect => new ProtectPage(_watcher, _account, OpenProtectRow),
             Place.Community => Community.CommunityPlace.Page(_account, DispatcherQueue, SignIn),
             Place.SlipTracker => new Slips.SlipTrackerPage(_slips, SlipStreakStart,
-                () => SlipStreakStart() is not null && _streak.ResetStreak(), SignIn),
+                () => SlipStreakStart() is not null && _streak.Reset() is not null, SignIn),
             Place.Profile => new You.ProfilePage(_account, _profile, _garden,
                 new You.ProfileDoors(SignIn, () => Go(Place.Settings),
                     OpenBadges, () => OpenGarden(Place.Profile),
@@ -1615,7 +1616,7 @@ public sealed partial class MainWindow : Window
         _signingIn = false;
         _pushed = reopen;
         // The origin is created lazily from the return place.
-        _stack.Push(key, reopen, () => new PageOrigin(from));
+        _stack.Push(key, reopen, () => new PageOrigin(from, reopen));
         return Pop;
     }
 
@@ -1663,7 +1664,7 @@ public sealed partial class MainWindow : Window
     {
         switch (landing.Kind)
         {
-            case LandingKind.Door:
+            case LandingKind.Tab:
                 // Unknown door ids land on Today.
                 Go(landing.Id switch
                 {
@@ -1673,14 +1674,14 @@ public sealed partial class MainWindow : Window
                     _ => Place.Today,
                 });
                 break;
-            case LandingKind.You:
+            case LandingKind.Settings:
                 Go(Place.Settings);
                 break;
-            case LandingKind.BlockedLock:
+            case LandingKind.Challenge:
                 Go(Place.Challenges);
                 break;
-            case LandingKind.Reply
-                or LandingKind.Centered:
+            case LandingKind.Thread
+                or LandingKind.Chat:
                 Go(Place.Community);
                 break;
         }
@@ -1720,13 +1721,13 @@ public sealed partial class MainWindow : Window
             if (_leftAt is { } left && DateTimeOffset.UtcNow - left > SameVisit && _judgedOnce)
             {
                 // Time away, judged at the moment it returns.
-                _ = JudgeAsync(MomentEntry.Resume);
+                _ = JudgeAsync(MomentEntry.Warm);
             }
             _leftAt = null;
         };
         // First judgment at launch, after the first build.
         _ = DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low,
-            () => JudgeAsync(MomentEntry.Launch));
+            () => JudgeAsync(MomentEntry.Cold));
     }
 
     /// <summary>Nothing judges while a greeting, a sign-in or a moment is on screen.</summary>
@@ -1745,7 +1746,7 @@ public sealed partial class MainWindow : Window
         _judgedOnce = true;
         // Waits for whichever ends first, the refresh or 3000 ms; WhenAny does not rethrow a
         // failed refresh.
-        await Task.WhenAny(_moments.RefreshAsync(entry == MomentEntry.Resume), Task.Delay(3000));
+        await Task.WhenAny(_moments.RefreshAsync(entry == MomentEntry.Warm), Task.Delay(3000));
         // Checked after the wait, since a greeting, sign-in or moment may have opened meanwhile.
         if (MomentsBusy)
         {
@@ -1901,6 +1902,47 @@ public sealed partial class MainWindow : Window
         // Only the animations sleep; the window's state is left to the caller.
         Frames.SetAwake(false);
         EmberView.SetAwake(false);
+    }
+
+    /// <summary>
+    /// Opens the first run over the whole window while it isn't done, and Today otherwise. Someone
+    /// already on guard, or with a streak, and nothing saved, goes straight to Today.
+    /// </summary>
+    private void OpenFirstRunOrToday()
+    {
+        var progress = FirstRunProgress.Opening(FirstRunStore.Load()!, OnGuardMemory.Reached() is not null, _streak.Start is not null);
+        if (progress.IsDone)
+        {
+            Go(Place.Today);
+            return;
+        }
+        _firstRun = new FirstRunView(_account, _watcher, progress, true, _ => CloseFirstRun(), Passthrough)
+        {
+            Reminders = _reminders,
+            StreakSync = _streakLink,
+        };
+        // The greeting covers the frame; CloseFirstRun shows every child again.
+        foreach (var child in Root.Children.OfType<UIElement>())
+        {
+            child.Visibility = Visibility.Collapsed;
+        }
+        Grid.SetRowSpan(_firstRun, 2);
+        Grid.SetColumnSpan(_firstRun, 2);
+        Root.Children.Add(_firstRun);
+    }
+
+    /// <summary>What the tray shows now: the glance read from the same live values as Today, and the ember's stage.</summary>
+    private (TrayGlance Glance, int Stage) ReadTray()
+    {
+        var now = DateTimeOffset.Now;
+        var today = new Core.Today.TodayInputs(_watcher.Status!, _watcher.Asked, _watcher.AnsweredBefore,
+            AppInfo.Installed, _watcher.Policy!, _streak.Start is not null, _account.Warrior,
+            OnGuardMemory.Reached() is not null, now);
+        // The streak's day, or none while no streak runs.
+        int? days = _streak.Start is { } start ? Core.Streak.StreakMath.Days((long)(now - start).TotalMilliseconds) : null;
+        var glance = TrayGlance.Read(new TrayInputs(today, _firstRun is null, days,
+            _sos?.Room.StartMinutes ?? Core.Sos.SosLogic.StartMinutes(null)));
+        return (glance, (int)EmberStages.ForDay(days ?? 0));
     }
 
     private void DrawTray()

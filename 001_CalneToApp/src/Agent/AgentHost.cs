@@ -3,7 +3,7 @@
  * lead to LookAsync, which asks the service's "rest" question about the front process. The answer
  * either puts up _cover or updates the door cover and guide through DoorFront. The timer also
  * sends a heartbeat every third tick, sends browser copies more often while a door is up, and
- * re-checks whatever is covered. A sequence number drops stale answers, _standAside pauses usage
+ * re-checks whatever is covered. A sequence number drops stale answers, _standAside pauses new-app
  * covers per process, and End sets _ending so awaits that resume later show nothing.
  */
 using System.Diagnostics;
@@ -110,7 +110,7 @@ internal sealed class AgentHost
     /// </summary>
     int _copiesAt = -CopiesEvery;
     /// <summary>
-    /// Process id mapped to the time until which usage covers are not shown for it; expired entries
+    /// Process id mapped to the time until which new-app covers are not shown for it; expired entries
     /// are removed only on lookup.
     /// </summary>
     readonly Dictionary<uint, DateTimeOffset> _standAside = new();
@@ -185,9 +185,9 @@ internal sealed class AgentHost
         var reason = Reason(answer);
         if (reason is not null)
         {
-            // A usage cover is skipped for a process standing aside; every other kind covers it
+            // A new-app cover is skipped for a process standing aside; every other kind covers it
             // regardless.
-            if (reason.Kind == RestKind.Usage && StandsAside(process))
+            if (reason.Kind == RestKind.NewApp && StandsAside(process))
             {
                 Trace($"stands aside {process}");
                 return;
@@ -264,14 +264,14 @@ internal sealed class AgentHost
                 _doorCover.Hide();
                 OpenIn(browser, DoorWords.CoverLink(state.Ask, browser), fixProcess);
                 break;
-            case DoorCoverAction.Pass:
+            case DoorCoverAction.WayIn:
                 var covered = _doorCover.Covered;
                 // The pass question has a five-second limit; a failed, missing or unreadable
                 // answer leaves pass null and changes nothing.
                 var answered = await ServiceClient.AskAsync("browser-pass",
                     JsonSerializer.Serialize(new PassAsk(LockedBrowsers.Wire(browser)), CoverPassJson.Default.PassAsk), TimeSpan.FromSeconds(5));
                 PassAnswer? pass = null;
-                if (answered.answer is { Ok: true, Body: { } passBody })
+                if (answered.Answer is { Ok: true, Body: { } passBody })
                     try { pass = JsonSerializer.Deserialize(passBody, CoverPassJson.Default.PassAnswer); }
                     catch (JsonException) { }
                 Trace($"door pass {(pass is null ? "no answer" : pass.Open ? "open" : "used")}");
@@ -382,7 +382,7 @@ internal sealed class AgentHost
     {
         // The heartbeat has no body; no answer, a failed answer or unreadable JSON all count as
         // unanswered.
-        var answer = (await ServiceClient.AskAsync("agent", null, TimeSpan.FromSeconds(5))).answer;
+        var answer = (await ServiceClient.AskAsync("agent", null, TimeSpan.FromSeconds(5))).Answer;
         AgentBeat? beat = null;
         if (answer is { Ok: true, Body: { } body })
             try { beat = JsonSerializer.Deserialize(body, AgentJson.Default.AgentBeat); }
@@ -407,16 +407,16 @@ internal sealed class AgentHost
     {
         // Only a front question carries Front and the idle seconds.
         var body = JsonSerializer.Serialize(front
-            ? new RestAsk(process, Front: true, IdleSeconds: AgentNative.IdleSeconds())
+            ? new RestAsk(process, Front: true, Idle: AgentNative.IdleSeconds())
             : new RestAsk(process), AgentJson.Default.RestAsk);
-        var answer = (await ServiceClient.AskAsync("rest", body, TimeSpan.FromSeconds(5))).answer;
+        var answer = (await ServiceClient.AskAsync("rest", body, TimeSpan.FromSeconds(5))).Answer;
         if (answer is not { Ok: true, Body: { } text }) return null;
         try { return JsonSerializer.Deserialize(text, AgentJson.Default.RestAnswer); }
         catch (JsonException) { return null; }
     }
 
     /// <summary>
-    /// Parses Kind ignoring case, so "usage" gives RestKind.Usage; a missing or unknown kind means
+    /// Parses Kind ignoring case, so "newApp" gives RestKind.NewApp; a missing or unknown kind means
     /// no rest, and the app is free.
     /// </summary>
     static RestReason? Reason(RestAnswer answer) =>
@@ -439,7 +439,7 @@ internal sealed class AgentHost
 
     /// <summary>
     /// Closes the covered application: hides the cover, asks the process and its covered
-    /// window to close, and, when the usage rule asked for it, ends the process if it has
+    /// window to close, and, when the new-app rule asked for it, ends the process if it has
     /// not gone after a short wait.
     /// </summary>
     void CloseCovered()
@@ -447,12 +447,12 @@ internal sealed class AgentHost
         var pid = _cover.Covered;
         var frame = _coveredFrame;
         // Read before the cover is hidden.
-        var ruleClosed = _cover.Reason?.Kind == RestKind.Usage;
+        var ruleClosed = _cover.Reason?.Kind == RestKind.NewApp;
         _cover.Hide();
         AgentNative.AskToClose(pid);
         // Only a remembered frame that AgentNative.IsFrame still accepts is asked to close.
         if (frame != 0 && AgentNative.IsFrame(frame)) AgentNative.AskWindowToClose(frame);
-        // Only a usage cover goes on to ending the process, and that runs without being awaited.
+        // Only a new-app cover goes on to ending the process, and that runs without being awaited.
         if (ruleClosed && pid != 0) EndNewAppAsync(pid);
     }
 
@@ -491,11 +491,11 @@ internal sealed class AgentHost
         catch (Exception e) { Note(e); }
     }
 
-    // The cover's help button: the new-apps window for a usage rule, otherwise the SOS window.
+    // The cover's help button: the new-apps window for a new-app rule, otherwise the SOS window.
     void OpenCalneTo()
     {
         var pid = _cover.Covered;
-        var standsAside = _cover.Reason?.Kind == RestKind.Usage;
+        var standsAside = _cover.Reason?.Kind == RestKind.NewApp;
         _cover.Hide();
         if (!standsAside)
         {

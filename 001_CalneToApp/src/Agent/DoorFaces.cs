@@ -48,8 +48,8 @@ internal static class DoorFaces
     /// shortest card.</summary>
     public static double GuideHeight(DoorGuideState state) => state.Ask switch
     {
-        DoorAsk.AddProfile => 470,
-        DoorAsk.ConnectExtension => 390,
+        DoorAsk.Add => 470,
+        DoorAsk.Connect => 390,
         null => 310,
         _ => 320,
     };
@@ -109,7 +109,7 @@ internal static class DoorFaces
 
         // The primary action protects the browser; bare Enter takes it too.
         var coverPrimary = Kit.Primary(CoverFix(state.Ask, state.Browser),
-            (_, _) => perform(DoorCoverAction.ProtectBrowser));
+            (_, _) => perform(DoorCoverAction.Fix));
         // The pass button below gets the same 260 minimum width, so the stacked buttons line up at
         // one width.
         coverPrimary.MinWidth = 260;
@@ -121,13 +121,13 @@ internal static class DoorFaces
         // the primary action and the help link.
         if (state.PassAvailable)
         {
-            var pass = Kit.Secondary(WayIn(state.Browser), (_, _) => perform(DoorCoverAction.CoverWithAllowedSet));
+            var pass = Kit.Secondary(WayIn(state.Browser), (_, _) => perform(DoorCoverAction.WayIn));
             pass.MinWidth = 260;
             pass.HorizontalAlignment = HorizontalAlignment.Center;
             actions.Children.Add(pass);
         }
         // The help link is a plain-styled Ghost button, and clicking it sends the exit action.
-        var lost = Ghost(NeedHelp, () => perform(DoorCoverAction.ExitCalneTo));
+        var lost = Ghost(NeedHelp, () => perform(DoorCoverAction.Help));
         lost.HorizontalAlignment = HorizontalAlignment.Center;
         actions.Children.Add(lost);
         card.Children.Add(actions);
@@ -153,7 +153,7 @@ internal static class DoorFaces
                 // Marking Enter handled stops it from reaching any outer handler after the cover
                 // has acted on it.
                 e.Handled = true;
-                perform(DoorCoverAction.ProtectBrowser);
+                perform(DoorCoverAction.Fix);
             }
         };
         // Focus is requested on Loaded, because an element that is not yet in the live tree cannot
@@ -230,17 +230,17 @@ internal static class DoorFaces
         foreach (var button in Footer(state, browser))
         {
             var action = button.Action;
-            // Obvious maps to Kit's primary button and Secondary to Kit's secondary button. Every
-            // other kind, Quiet included, becomes a Ghost button.
+            // Primary maps to Kit's primary button and Secondary to Kit's secondary button. Every
+            // other kind, Link included, becomes a Ghost button.
             var control = button.Kind switch
             {
-                DoorGuideButtonKind.Obvious => Kit.Primary(button.Text, (_, _) => perform(action)),
+                DoorGuideButtonKind.Primary => Kit.Primary(button.Text, (_, _) => perform(action)),
                 DoorGuideButtonKind.Secondary => Kit.Secondary(button.Text, (_, _) => perform(action)),
                 _ => Ghost(button.Text, () => perform(action)),
             };
-            // Only Quiet keeps its natural width. Any other kind stretches across the card,
+            // Only Link keeps its natural width. Any other kind stretches across the card,
             // including a kind that fell through to Ghost.
-            if (button.Kind != DoorGuideButtonKind.Quiet) control.HorizontalAlignment = HorizontalAlignment.Stretch;
+            if (button.Kind != DoorGuideButtonKind.Link) control.HorizontalAlignment = HorizontalAlignment.Stretch;
             path2.Children.Add(control);
         }
         // An empty footer is left out, so the stack does not add its 12 spacing under the last
@@ -281,7 +281,7 @@ internal static class DoorFaces
         {
             Width = 26, Height = 26, CornerRadius = new CornerRadius(13),
             Background = new SolidColorBrush(mark switch { DoorStepMark.Current => Text, DoorStepMark.Done => DoneInk, _ => Card }),
-            BorderBrush = new SolidColorBrush(mark == DoorStepMark.Pending ? Line : Microsoft.UI.Colors.Transparent),
+            BorderBrush = new SolidColorBrush(mark == DoorStepMark.Later ? Line : Microsoft.UI.Colors.Transparent),
             BorderThickness = new Thickness(1.5),
             Child = marker,
             VerticalAlignment = VerticalAlignment.Top,
@@ -293,7 +293,7 @@ internal static class DoorFaces
 
         var text = new StackPanel { Spacing = 2 };
         var name = Kit.Nunito(title, 14, FontWeights.ExtraBold, "SXTextBrush", true);
-        name.Foreground = new SolidColorBrush(mark == DoorStepMark.Pending ? Text2 : Text);
+        name.Foreground = new SolidColorBrush(mark == DoorStepMark.Later ? Text2 : Text);
         text.Children.Add(name);
         // Once a step is done, its detail is dropped and only the title remains.
         if (mark != DoorStepMark.Done)

@@ -6,6 +6,8 @@
  */
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
+using DispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 using Microsoft.UI.Text;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
@@ -55,7 +57,7 @@ internal sealed class HeadsUp
 		var window = new Window { Content = Face(), Title = "CalneTo" };
 		var app = window.AppWindow;
 		app.IsShownInSwitchers = false;
-		AgentFrame.Keep(window);
+		AgentFrame.Keep(window, true);
 		if (app.Presenter is OverlappedPresenter p) p.IsAlwaysOnTop = true;
 
 		// bottom-right of the primary work area; the logical sizes scale to the window's DPI

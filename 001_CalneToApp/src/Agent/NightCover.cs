@@ -75,7 +75,7 @@ internal sealed class NightCover
 			var window = new Window { Content = Face(reason), Title = "CalneTo" };
 			var app = window.AppWindow;
 			app.IsShownInSwitchers = false;
-			AgentFrame.Keep(window, noActivate: false);  // the cover must take keys — it has a button
+			AgentFrame.Keep(window, false);  // square corners: the cover fills the display
 			if (app.Presenter is OverlappedPresenter p) p.IsAlwaysOnTop = true;
 			app.MoveAndResize(new Windows.Graphics.RectInt32(display.X, display.Y, display.Width, display.Height));
 
@@ -202,8 +202,8 @@ internal sealed class NightCover
 		// Two kinds get their own icon. Every other kind shares the last glyph.
 		var glyph = kind switch
 		{
-			RestKind.WindowsUpdate => "\uE708",
-			RestKind.StartedFromUefi => "\uE710",
+			RestKind.Sleep => "\uE708",
+			RestKind.NewApp => "\uE710",
 			_ => "\uE916",
 		};
 		var icon = new FontIcon { Glyph = glyph, FontSize = 14, Foreground = new SolidColorBrush(TagInk) };

@@ -60,7 +60,7 @@ public sealed partial class AppSchedulesPage : UserControl
     /// Ticks once a minute while the page is loaded, so use and the minute-based parts of the cards
     /// stay current.
     /// </summary>
-    private readonly DispatcherQueueTimer _minute;
+    private readonly Microsoft.UI.Dispatching.DispatcherQueueTimer _minute;
     private IReadOnlyList<PickableApp> _apps;
     /// <summary>
     /// Seconds used today by id, with websites under "site:" ids. Null means use is unknown, which
@@ -111,7 +111,7 @@ public sealed partial class AppSchedulesPage : UserControl
         KeyboardAccelerators.Add(find);
         // The timer comes from this thread's queue, so Tick runs on the UI thread and may touch
         // controls.
-        _minute = DispatcherQueue.GetForCurrentThread().CreateTimer();
+        _minute = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread().CreateTimer();
         _minute.Interval = TimeSpan.FromMinutes(1);
         _minute.Tick += (_, _) => RefreshUsageAsync();
         // Handlers are added on every load and removed on unload, so a page shown again doesn't
@@ -159,7 +159,7 @@ public sealed partial class AppSchedulesPage : UserControl
 
         var box = new Grid();
         box.Children.Add(_search);
-        var magnifier = SleepKit.Glyph(SearchGlyph, 13, SleepKit.B("SXText2Brush"), regular: true);
+        var magnifier = SleepKit.Glyph(SearchGlyph, 13, SleepKit.B("SXText2Brush"), bold: false);
         magnifier.HorizontalAlignment = HorizontalAlignment.Left;
         magnifier.VerticalAlignment = VerticalAlignment.Center;
         magnifier.Margin = new Thickness(12, 0, 0, 0);
@@ -210,7 +210,7 @@ public sealed partial class AppSchedulesPage : UserControl
     }
 
     // The watcher's policy, only while the service answers.
-    private PolicyDocument Policy() => Inputs().Reach == ProtectReach.Answered ? _watcher.Policy : null;
+    private PolicyDocument Policy() => Inputs().Reach == ProtectReach.Ready ? _watcher.Policy : null;
 
     // Asks the service for today's use of every scheduled app and time-limited site, then redraws with it.
     private async Task RefreshUsageAsync()
@@ -220,7 +220,7 @@ public sealed partial class AppSchedulesPage : UserControl
         // null when the service isn't answering.
         var doc = Policy();
         var ids = doc is null ? null : doc.Apps.Select(r => r.BundleID).Concat(doc.Sites
-            .Where(s => s.Kind == RuleKind.Time).SelectMany(s => ScheduleDraft.SiteUsageIds(s.Host)))
+            .Where(s => s.Kind == RuleKind.BlockedAt).SelectMany(s => ScheduleDraft.SiteUsageIds(s.Host)))
             .Distinct(StringComparer.OrdinalIgnoreCase).Take(300).ToList();
         IReadOnlyDictionary<string, double> usage = null;
         // The demo usage is checked before the service is asked.
@@ -263,13 +263,17 @@ public sealed partial class AppSchedulesPage : UserControl
     private PickableApp App(string id) => _apps?.FirstOrDefault(a => string.Equals(a.Id, id, StringComparison.OrdinalIgnoreCase));
     private string NameOf(string id) => App(id)?.Name ?? SleepWords.FallbackName(id);
 
+    /// <summary>What the page is drawn from: the watcher's status and policy, the plan and the clock now.</summary>
+    ProtectInputs Inputs() => new(_watcher.Status, _watcher.Asked, AppInfo.Installed, _watcher.Policy,
+        _account.Warrior, OnGuardMemory.Reached() is not null, DateTimeOffset.Now);
+
     private void Draw()
     {
         // One read of the inputs and the clock; the signature below skips the redraw when nothing changed.
         var inputs = Inputs();
         // The clock is read once, so the lock check, callout and minute all agree.
         var now = DateTimeOffset.Now;
-        var doc = inputs.Reach == ProtectReach.Answered ? inputs.Policy : null;
+        var doc = inputs.Reach == ProtectReach.Ready ? inputs.Policy : null;
         var warrior = _account.Warrior;
         var typed = _search.Text.Trim();
         // Minute of the day, for example 14:35 gives 875. Being in the signature, it lets the
@@ -291,14 +295,14 @@ public sealed partial class AppSchedulesPage : UserControl
                 page.ScheduleCount >= 2)
             : null;
         _notice.Children.Clear();
-        if (inputs.Reach == ProtectReach.NotAnswering) _notice.Children.Add(SleepKit.Callout(
-            new Core.SleepMode.SleepCallout($"{ProtectWords.NotAnsweringTitle}. {ProtectWords.NotAnsweringLine}", CalloutHue.Warning, SleepGlyph.CantInspect)));
+        if (inputs.Reach == ProtectReach.Unreachable) _notice.Children.Add(SleepKit.Callout(
+            new Core.SleepMode.SleepCallout($"{ProtectWords.NotAnsweringTitle}. {ProtectWords.NotAnsweringLine}", CalloutHue.Sun, SleepGlyph.Alert)));
         else if (inputs.Reach == ProtectReach.CantRead)
-            _notice.Children.Add(SleepKit.Callout(new Core.SleepMode.SleepCallout(ProtectWords.CantReadLine, CalloutHue.Bad, SleepGlyph.CantInspect)));
+            _notice.Children.Add(SleepKit.Callout(new Core.SleepMode.SleepCallout(ProtectWords.CantReadLine, CalloutHue.Coral, SleepGlyph.Alert)));
         // The doc! is sound because locked is false whenever doc is null. The lock note shows only
         // when there is something scheduled to hold.
         if (locked && doc!.ScheduleCount > 0) _notice.Children.Add(SleepKit.Callout(
-            new Core.SleepMode.SleepCallout(ScheduleWords.LockCallout, CalloutHue.Info, SleepGlyph.Moon)));
+            new Core.SleepMode.SleepCallout(ScheduleWords.LockCallout, CalloutHue.Brand, SleepGlyph.Clock)));
         if (callout is not null) _notice.Children.Add(SleepKit.Callout(callout));
         _notice.Visibility = _notice.Children.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
 
@@ -307,7 +311,7 @@ public sealed partial class AppSchedulesPage : UserControl
         // Answered; other reach values leave it empty under their callout.
         if (doc is null || _apps is null)
         {
-            if (inputs.Reach <= ProtectReach.Answered) _body.Children.Add(Placeholders());
+            if (inputs.Reach <= ProtectReach.Ready) _body.Children.Add(Placeholders());
             return;
         }
         // An empty search matches everything; otherwise the match is a culture-aware substring
@@ -326,7 +330,7 @@ public sealed partial class AppSchedulesPage : UserControl
             : ScheduleWords.NothingScheduledMatches(typed), "SXBody", "SXText2Brush"));
         else cardsBox.Children.Add(ScheduleKit.CardGrid(cards));
         // Shown whenever any website has a time limit.
-        if (doc.Sites.Any(s => s.Kind == RuleKind.Time)) cardsBox.Children.Add(Protect.PowerPage.Footnote(BrowsingWords.BudgetNote, "\uE946"));
+        if (doc.Sites.Any(s => s.Kind == RuleKind.BlockedAt)) cardsBox.Children.Add(Protect.PowerPage.Footnote(BrowsingWords.BudgetNote, "\uE946"));
         _body.Children.Add(cardsBox);
 
         // Apps already scheduled, by id ignoring case, are left out of the tile list.
@@ -335,13 +339,13 @@ public sealed partial class AppSchedulesPage : UserControl
         // When a new schedule would need Warrior, tiles that would hit the offer get a crown.
         // NeverRested apps are not crowned, and neither is the website tile for a site already
         // scheduled, matching what Open and AddSite do.
-        var crowned = WarriorCaps.RefusalFor(WarriorCaps.ListKind.Schedule, doc.ScheduleCount, warrior) == WarriorCaps.Refusal.NeedsWarrior;
+        var crowned = WarriorCaps.RefusalFor(WarriorCaps.ListKind.Schedules, doc.ScheduleCount, warrior) == WarriorCaps.Refusal.NeedsWarrior;
         var els = new StackPanel { Spacing = 12 };
         els.Children.Add(SleepKit.SectionLabel(ScheduleWords.EverythingElse(everythingElse.Count)));
         var site = ScheduleDraft.TypedSite(typed);
         // The hint shows only after the website tile was clicked while the typed text isn't a
         // website.
-        if (_askedForSite && site is null) els.Children.Add(SleepKit.Callout(new Core.SleepMode.SleepCallout(ScheduleWords.TypeAWebsite, CalloutHue.Info, SleepGlyph.QuestionFolder)));
+        if (_askedForSite && site is null) els.Children.Add(SleepKit.Callout(new Core.SleepMode.SleepCallout(ScheduleWords.TypeAWebsite, CalloutHue.Brand, SleepGlyph.Alert)));
         // The website tile first, then every app without a schedule.
         FrameworkElement add = SleepKit.AddIcon();
         if (crowned && (site is null || ScheduleDraft.ExistingSite(doc, site) is null)) add = ScheduleKit.Crowned(add);
@@ -380,7 +384,7 @@ public sealed partial class AppSchedulesPage : UserControl
         // An app missing from this PC gets a letter icon and a Missing day bar with zero use and
         // no rests; clicking it still opens its sheet.
         if (app is null) return ScheduleKit.Card(name, ScheduleWords.Line(rule), SleepKit.LetterIcon(name, 56),
-            ScheduleWords.NotOnThisPc, true, true, ScheduleKit.DayBar(ScheduleCard.BarKind.Missing, 0, Array.Empty<DayPiece>(), null, 10), ScheduleWords.HoldsAgain, "", () => Open(rule.BundleID));
+            ScheduleWords.NotOnThisPc, true, true, ScheduleKit.DayBar(ScheduleCard.BarKind.Unknown, 0, Array.Empty<DayPiece>(), null, 10), ScheduleWords.HoldsAgain, "", () => Open(rule.BundleID));
         var card = ScheduleCard.Of(rule, UsedSeconds(rule.BundleID), minute, app.NeverRested);
         return ScheduleKit.Card(name, card.Line, SleepKit.AppIcon(rule.BundleID, name, 56), card.RestingNow ? ScheduleWords.Resting : null,
             false, card.RestingNow, ScheduleKit.DayBar(card.Bar, card.Used, card.Rests, card.NowMinute, 10), card.FootLeading, card.FootTrailing, () => Open(rule.BundleID));
@@ -417,7 +421,7 @@ public sealed partial class AppSchedulesPage : UserControl
         var rule = ScheduleDraft.Existing(doc, id);
         // Only a new schedule is capped; an existing one always opens. A NeverRested app in the
         // list skips the offer, but an id not in the list always gets it.
-        if (rule is null && WarriorCaps.RefusalFor(WarriorCaps.ListKind.Schedule, doc.ScheduleCount, _account.Warrior) == WarriorCaps.Refusal.NeedsWarrior)
+        if (rule is null && WarriorCaps.RefusalFor(WarriorCaps.ListKind.Schedules, doc.ScheduleCount, _account.Warrior) == WarriorCaps.Refusal.NeedsWarrior)
         {
             var pick = App(id);
             if (pick is null || !pick.NeverRested)
@@ -451,7 +455,7 @@ public sealed partial class AppSchedulesPage : UserControl
         var host = SiteRule.HostOf(typed) ?? typed.Trim().ToLowerInvariant();
         _askedForSite = false;
         var existing = ScheduleDraft.ExistingSite(doc, host);
-        if (existing is null && WarriorCaps.RefusalFor(WarriorCaps.ListKind.Schedule, doc.ScheduleCount, _account.Warrior) == WarriorCaps.Refusal.NeedsWarrior)
+        if (existing is null && WarriorCaps.RefusalFor(WarriorCaps.ListKind.Schedules, doc.ScheduleCount, _account.Warrior) == WarriorCaps.Refusal.NeedsWarrior)
         {
             Show(SleepSheet.WarriorOffer(() => { CloseOver(); PlansDoor.Open("apps"); }, CloseOver,
                 ScheduleWords.OfferTitle, ScheduleWords.OfferLine));
@@ -463,7 +467,7 @@ public sealed partial class AppSchedulesPage : UserControl
         var draft = ScheduleDraft.ForSite(host, existing, limits);
         var others = doc.Apps.Select(r => (r, NameOf(r.BundleID)))
             .Concat(doc.Sites.Where(r => r.Host != draft.AppId).Select(r => (ScheduleDraft.AsRule(r), r.Host)))
-            .Where(p => limits || p.Item1.Kind != RuleKind.Time)
+            .Where(p => limits || p.Item1.Kind != RuleKind.BlockedAt)
             .OrderBy(p => p.Item2, StringComparer.CurrentCultureIgnoreCase).ToList();
         _sheet = new ScheduleSheet(draft.AppId, draft, existing is null ? null : ScheduleDraft.AsRule(existing), others,
             _watcher, _account.Warrior, UsedSeconds("site:" + draft.AppId), _usage is not null && limits, Propose, AskRemove, CloseOver, _openSites);

@@ -83,7 +83,7 @@ internal static class ScheduleKit
             if (width <= 0) return;
             switch (kind)
             {
-                case ScheduleCard.BarKind.Day:
+                case ScheduleCard.BarKind.Rests:
                     // Each rest becomes a left-aligned border offset by its start. For example, at
                     // width 720 a rest from minute 1320 lasting 120 minutes sits at 660 and is 60
                     // wide. The two-pixel floor keeps a very short rest visible.
@@ -108,7 +108,7 @@ internal static class ScheduleKit
                             Background = SleepKit.B("SXTextBrush"),
                         });
                     break;
-                case ScheduleCard.BarKind.Quota:
+                case ScheduleCard.BarKind.Used:
                     // With nothing used, only the track shows. No stub is drawn for zero or a
                     // negative share.
                     if (used <= 0) return;

@@ -184,7 +184,7 @@ sealed class ScheduleSheet : Grid
         // Focus starts inside the card, not behind the scrim.
         Loaded += (_, _) =>
         {
-            (FocusManager.FindFirstFocusableElement(card) as Control)?.Focus(FocusState.Programmatic);
+            (Microsoft.UI.Xaml.Input.FocusManager.FindFirstFocusableElement(card) as Control)?.Focus(FocusState.Programmatic);
         };
         // The first draw happens before Loaded, so the body and footer exist when focus is placed.
         Draw();
@@ -257,8 +257,8 @@ sealed class ScheduleSheet : Grid
 
         // Only a new schedule can run into the warrior limit.
         var atWarrior = _existing is null && policy is not null &&
-            WarriorCaps.RefusalFor(WarriorCaps.ListKind.Hub, policy.ScheduleCount, _warrior)
-                == WarriorCaps.Refusal.WarriorLimit;
+            WarriorCaps.RefusalFor(WarriorCaps.ListKind.Schedules, policy.ScheduleCount, _warrior)
+                == WarriorCaps.Refusal.Full;
 
         // A site already on the block list gets no schedule here.
         var missing = _draft.IsSite && policy is not null &&
@@ -277,7 +277,7 @@ sealed class ScheduleSheet : Grid
             note.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
             note.Children.Add(SleepKit.Callout(new(
                 ScheduleWords.OnYourList(_name),
-                CalloutHue.Plain, SleepGlyph.Shield)));
+                CalloutHue.Brand, SleepGlyph.Lock)));
             if (_openSites is not null)
             {
                 // Closes the sheet before opening the sites page.
@@ -310,7 +310,7 @@ sealed class ScheduleSheet : Grid
             copy.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
             copy.Children.Add(SleepKit.Callout(new(
                 ScheduleWords.Copied(copied.Source),
-                CalloutHue.Plain, SleepGlyph.Check)));
+                CalloutHue.Brand, SleepGlyph.Check)));
             undo.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(undo, 1);
             copy.Children.Add(undo);
@@ -320,18 +320,18 @@ sealed class ScheduleSheet : Grid
         // Picking a kind only changes the draft. The redraw swaps in that kind's editor below.
         _body.Children.Add(ScheduleKit.ChoiceCards(
             ScheduleWords.HowBlocked(_name), _draft.Kind,
-            added: !_draft.NeverRested,
-            choose: kind => { _draft.Kind = kind; Draw(); },
-            show: _draft.Kinds));
+            enabled: !_draft.NeverRested,
+            pick: kind => { _draft.Kind = kind; Draw(); },
+            kinds: _draft.Kinds));
 
         // A site whose limit cannot be counted yet says so rather than
         // pretending the limit blocks.
         if (_draft.IsSite && !_draft.SiteLimits &&
-            _existing?.Kind == RuleKind.TimeLimited)
+            _existing?.Kind == RuleKind.Limit)
         {
             _body.Children.Add(SleepKit.Callout(new(
                 BrowsingWords.NotConnectedYet,
-                CalloutHue.Warm, SleepGlyph.Warning)));
+                CalloutHue.Sun, SleepGlyph.Alert)));
         }
 
         // NeverRested replaces the kind editor with a note. It also hides the copy menu and the
@@ -339,14 +339,14 @@ sealed class ScheduleSheet : Grid
         if (_draft.NeverRested)
         {
             _body.Children.Add(SleepKit.Callout(new(ScheduleWords.NeverRestedNote,
-                CalloutHue.Plain, SleepGlyph.Shield)));
+                CalloutHue.Brand, SleepGlyph.Lock)));
         }
         else switch (_draft.Kind)
         {
-            case RuleKind.AlwaysBlocked:
+            case RuleKind.Always:
                 _body.Children.Add(AlwaysPart());
                 break;
-            case RuleKind.TimeLimited:
+            case RuleKind.Limit:
                 _body.Children.Add(LimitPart());
                 break;
             // Every kind other than always-blocked and time-limited uses the hours editor.
@@ -359,33 +359,33 @@ sealed class ScheduleSheet : Grid
         // Only three problems get a callout here, but any problem at all keeps Save disabled
         // through the Count check below.
         var problems = _draft.Problems;
-        if (problems.Contains(ScheduleRules.Problem.NoLimit))
+        if (problems.Contains(ScheduleRules.Problem.LimitOutOfRange))
         {
             _body.Children.Add(SleepKit.Callout(new(ScheduleWords.PickFive,
-                CalloutHue.Warn, SleepGlyph.Warning)));
+                CalloutHue.Sun, SleepGlyph.Alert)));
         }
-        if (problems.Contains(ScheduleRules.Problem.NoTimes))
+        if (problems.Contains(ScheduleRules.Problem.NoWindows))
         {
             _body.Children.Add(SleepKit.Callout(new(ScheduleWords.AddTimeFirst,
-                CalloutHue.Warn, SleepGlyph.Warning)));
+                CalloutHue.Sun, SleepGlyph.Alert)));
         }
-        if (problems.Contains(ScheduleRules.Problem.AllDay))
+        if (problems.Contains(ScheduleRules.Problem.SameAsAlways))
         {
             _body.Children.Add(SleepKit.Callout(new(ScheduleWords.WholeDay,
-                CalloutHue.Warm, SleepGlyph.Warning)));
+                CalloutHue.Sun, SleepGlyph.Alert)));
         }
         // Open all day is checked apart from Problems and also blocks saving.
         if (_draft.OpensAllDay)
         {
             _body.Children.Add(SleepKit.Callout(new(
                 ScheduleWords.OpenAllDay(_name),
-                CalloutHue.Warm, SleepGlyph.Warning)));
+                CalloutHue.Sun, SleepGlyph.Alert)));
         }
         if (atWarrior)
         {
             _body.Children.Add(SleepKit.Callout(new(
                 _draft.IsSite ? ScheduleWords.SiteFull : ScheduleWords.WarriorFull,
-                CalloutHue.Warm, SleepGlyph.Warning)));
+                CalloutHue.Sun, SleepGlyph.Alert)));
         }
         if (locked && !_draft.NeverRested)
         {
@@ -407,7 +407,7 @@ sealed class ScheduleSheet : Grid
 
         // A Scheduled verdict means saving starts a waiting period; the footer relabels Save to
         // match.
-        if (verdict.Kind == SaveVerdictKind.Scheduled)
+        if (verdict.Kind == SaveVerdictKind.Waits)
         {
             _body.Children.Add(Note(ScheduleWords.SavingWaits, "\uE916",
                 "SXSunInkBrush"));
@@ -415,7 +415,7 @@ sealed class ScheduleSheet : Grid
 
         // The answer to the last save attempt stays where it happened, never
         // on a dialog.
-        if (verdict.Kind == SaveVerdictKind.Refused && verdict.Until is { } refused)
+        if (verdict.Kind == SaveVerdictKind.Held && verdict.Until is { } refused)
         {
             _body.Children.Add(SleepKit.Callout(SleepWords.Outcome(
                 new SleepOutcome.Refused(refused), now)!));
@@ -432,8 +432,8 @@ sealed class ScheduleSheet : Grid
         var canSave = !_busy && policy is not null &&
             !_draft.NeverRested && problems.Count == 0 &&
             !_draft.OpensAllDay && !atWarrior && !missing &&
-            verdict.Kind is SaveVerdictKind.Allowed or SaveVerdictKind.Scheduled;
-        DrawFoot(policy, now, canSave, verdict.Kind == SaveVerdictKind.Scheduled);
+            verdict.Kind is SaveVerdictKind.SavesNow or SaveVerdictKind.Waits;
+        DrawFoot(policy, now, canSave, verdict.Kind == SaveVerdictKind.Waits);
         // Layout is updated first so the rebuilt content's extent exists before the old offset is
         // restored without animation.
         _scroll.UpdateLayout();
@@ -483,7 +483,7 @@ sealed class ScheduleSheet : Grid
         // and the kind is time-limited.
         var under = !_draft.IsSite
             ? ScheduleWords.HeadLine(_existing)
-            : _draft.SiteLimits && _draft.Kind == RuleKind.TimeLimited
+            : _draft.SiteLimits && _draft.Kind == RuleKind.Limit
                 ? BrowsingWords.SiteHeadCounted
                 : ScheduleWords.SiteHead;
         words.Children.Add(Shell.Kit.Text(under, "SXCaption", "SXText2Brush"));
@@ -618,12 +618,12 @@ sealed class ScheduleSheet : Grid
 
             // Warns only when the limit is already used up and saving would change something. An
             // existing time limit with the same minutes gets no warning.
-            if (left <= 0 && (_existing?.Kind != RuleKind.TimeLimited ||
+            if (left <= 0 && (_existing?.Kind != RuleKind.Limit ||
                 _existing?.LimitMinutes != _draft.LimitMinutes))
             {
                 panel.Children.Add(SleepKit.Callout(new(
                     ScheduleWords.BlockedOnSave(used, _name),
-                    CalloutHue.Warm, SleepGlyph.Clock)));
+                    CalloutHue.Sun, SleepGlyph.Clock)));
             }
         }
         else
@@ -666,7 +666,7 @@ sealed class ScheduleSheet : Grid
     FrameworkElement TimesPart(int now)
     {
         // SpecificTimes windows are blocked hours; for the other kind, the windows are open hours.
-        var blocks = _draft.Kind == RuleKind.SpecificTimes;
+        var blocks = _draft.Kind == RuleKind.BlockedAt;
         var windows = _draft.Windows;
         // The union keeps overlapping windows from being counted twice. For example, 9:00 to 12:00
         // and 11:00 to 13:00 give 240 minutes.
@@ -711,7 +711,7 @@ sealed class ScheduleSheet : Grid
             // Overlapping returns zero-based indexes. Adding one matches the numbers drawn on the
             // rows.
             panel.Children.Add(SleepKit.Callout(new(ScheduleWords.Overlap(overlap.Item1 + 1, overlap.Item2 + 1),
-                CalloutHue.Plain, SleepGlyph.Warning)));
+                CalloutHue.Brand, SleepGlyph.Alert)));
         }
         if (windows.Count > 0)
         {
@@ -887,9 +887,9 @@ sealed class ScheduleSheet : Grid
             // Allowed or Scheduled, and the confirmation is told whether removal would wait.
             var removal = SaveVerdict.Of(Field, policy, Removed(policy), now);
             var remove = SleepKit.Danger(ScheduleWords.RemoveSchedule,
-                () => _askRemove(_name, removal.Kind == SaveVerdictKind.Scheduled, RemoveAsync));
-            remove.IsEnabled = !_busy && removal.Kind is SaveVerdictKind.Allowed
-                or SaveVerdictKind.Scheduled;
+                () => _askRemove(_name, removal.Kind == SaveVerdictKind.Waits, RemoveAsync));
+            remove.IsEnabled = !_busy && removal.Kind is SaveVerdictKind.SavesNow
+                or SaveVerdictKind.Waits;
             _foot.Children.Add(remove);
         }
 

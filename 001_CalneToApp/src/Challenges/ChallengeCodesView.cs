@@ -3,6 +3,7 @@
  */
 namespace CalneTo.App.Challenges;
 
+/// <summary>How many characters the code views draw: one box or keycap each.</summary>
 internal static class ChallengeCodesView
 {
 	public const int Length = 6;

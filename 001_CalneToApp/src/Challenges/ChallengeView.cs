@@ -358,7 +358,7 @@ internal sealed class ChallengeView : UserControl
                 stats.Children.Add(ChallengesKit.BigStat(ChallengeFormat.Number(people),
                     // "So far", not "here now": people, not people online.
                     m.Stage is Stage.Upcoming ? Lang.T("in so far") : Lang.T("in it"),
-                    faces: m.Challenge.FaceList.Count > 0 ? ChallengesKit.Faces(m.Challenge.FaceList) : null));
+                    lead: m.Challenge.FaceList.Count > 0 ? ChallengesKit.Faces(m.Challenge.FaceList) : null));
         }
         grid.Children.Add(stats);
 
@@ -469,7 +469,7 @@ internal sealed class ChallengeView : UserControl
         // A missing StreakDay is treated as day 0 when the Ember stage is chosen, and Ember is
         // shown asleep only when the viewer's Ember is off.
         return new RibbonView(mine,
-            m.You is PageYou.Off ? EmberMood.Sleeping : EmberMood.Understanding,
+            m.You is PageYou.Off ? EmberMood.Sleepy : EmberMood.Caring,
             EmberStages.ForDay(m.StreakDay ?? 0),
             title);
     }
@@ -638,14 +638,14 @@ internal sealed class ChallengeView : UserControl
     (string Title, string Tint) StatusOf(Member member, ChallengePageModel m, bool finished)
     {
         // Standing reads "Held every day" only on the final ranking. Every status other than
-        // Standing and Stopped falls through to the new seed wording.
+        // Standing and Quiet falls through to the new seed wording.
         switch (member.Status)
         {
             case MemberStatus.Standing:
                 return finished
                     ? (Lang.T("Held every day"), "SXLeafInkBrush")
                     : (Lang.T("Standing"), "SXLeafInkBrush");
-            case MemberStatus.Stopped:
+            case MemberStatus.Quiet:
                 return (Lang.T("Quiet"), "SXText3Brush");
             default:
                 // When this is the viewer's own row, the seed day is read from
@@ -717,7 +717,7 @@ internal sealed class ChallengeView : UserControl
             var (title, tint) = StatusOf(member, m, finished);
             // The top flag is false only for the first row of the band.
             band.Children.Add(ChallengesKit.PersonRow(member.Rank, member, title, tint,
-                ChallengeFormat.RunLength(member.Best, member.BestHours), top: i > 0));
+                ChallengeFormat.RunLength(member.Best, member.BestHours), divider: i > 0));
         }
         // The band scrolls once it grows past the height cap, so a long field never stretches the
         // card.
@@ -741,7 +741,7 @@ internal sealed class ChallengeView : UserControl
                             0, true, false, null, null, m.BestHours);
             var (title, tint) = StatusOf(me, m, finished);
             var row = ChallengesKit.PersonRow(ownRank, me, title, tint,
-                ChallengeFormat.RunLength(me.Best, me.BestHours), top: false);
+                ChallengeFormat.RunLength(me.Best, me.BestHours), divider: false);
             // The gap sets the pinned row apart from the scrolling list above it.
             row.Margin = new(0, 10, 0, 0);
             card.Children.Add(row);
@@ -897,7 +897,7 @@ internal sealed class ChallengeView : UserControl
         panel.Children.Add(close);
         // Done and the sheet's own dismissal both close the sheet through the same door.
         _doors.Show(new CalneTo.App.Journey.JourneySheet(panel, _doors.Close, 480,
-            background: ChallengesKit.B("SXSurfaceBrush"), title: Lang.T("How it works")));
+            background: ChallengesKit.B("SXSurfaceBrush"), name: Lang.T("How it works")));
     }
 
     void AskLeave(ChallengePageModel m)
@@ -925,6 +925,6 @@ internal sealed class ChallengeView : UserControl
         row.Children.Add(ShopKit.Sx(Lang.T("Stay in"), ShopKit.Look.Primary, _doors.Close, true, true, null, false));
         panel.Children.Add(row);
         _doors.Show(new CalneTo.App.Journey.JourneySheet(panel, _doors.Close, 520,
-            background: ChallengesKit.B("SXSurfaceBrush"), title: Lang.T("Leave challenge")));
+            background: ChallengesKit.B("SXSurfaceBrush"), name: Lang.T("Leave challenge")));
     }
 }

@@ -58,7 +58,7 @@ internal static class ChallengesKit
 	private static Brush Dyn(uint light, uint dark, double darkAlpha = 1) => Theme.Current != ElementTheme.Dark ? Fixed(light) : Fixed(dark, darkAlpha);
 
 	/// <summary>Nunito: anything that is words to a person.</summary>
-	public static TextBlock Words(string text, double size, Windows.UI.Text.FontWeight weight, string brush, bool wrap = false) => Kit.Nunito(text, size, weight, brush, wrap);
+	public static TextBlock Words(string text, double size, Windows.UI.Text.FontWeight weight, string brush = "SXTextBrush", bool wrap = false) => Kit.Nunito(text, size, weight, brush, wrap);
 
 	/// <summary>
 	/// The standard card: surface fill, a 1px soft outline and rounded corners (20 unless given);
@@ -158,15 +158,15 @@ internal static class ChallengesKit
 	}
 
 	/// <summary>A row's leading mark: the challenge's tile, a crown for a placing, or a glyph tile.</summary>
-	public static FrameworkElement Lead(RowLead lead, double size)
+	public static FrameworkElement Lead(RowLead lead, double size = 30)
 	{
-		// Tile and Placed each return a complete element here; every other kind falls through to
+		// Challenge and Longest each return a complete element here; every other kind falls through to
 		// the glyph tile below.
 		switch (lead.Kind)
 		{
-			case LeadKind.Tile:
+			case LeadKind.Challenge:
 				return Tile(lead.Official, lead.Hue, size);
-			case LeadKind.Placed:
+			case LeadKind.Longest:
 				return new Border
 				{
 					Width = size,
@@ -176,20 +176,20 @@ internal static class ChallengesKit
 					Child = Learn.LearnKit.Crown(size * 0.52, B("SXSunInkBrush")),
 				};
 		}
-		// Star and Plus map to their own glyph and tint pair, and any kind not listed gets the sky
+		// Results and Create map to their own glyph and tint pair, and any kind not listed gets the sky
 		// pair.
 		var (glyph, tint, ink) = lead.Kind switch
 		{
-			LeadKind.Star => (StarGlyph, "SXSunTintBrush", "SXSunInkBrush"),
-			LeadKind.Placed => ("\uE9F9", "SXLeafTintBrush", "SXLeafInkBrush"),
-			LeadKind.Plus => (AddGlyph, "SXBrandTintBrush", "SXBrandInkBrush"),
+			LeadKind.Results => (StarGlyph, "SXSunTintBrush", "SXSunInkBrush"),
+			LeadKind.Longest => ("\uE9F9", "SXLeafTintBrush", "SXLeafInkBrush"),
+			LeadKind.Create => (AddGlyph, "SXBrandTintBrush", "SXBrandInkBrush"),
 			_ => ("\uE8D7", "SXSkyTintBrush", "SXSkyInkBrush"),
 		};
 		return GlyphTile(glyph, tint, ink, size);
 	}
 
 	/// <summary>A rounded tile of tint with the ink's glyph on it.</summary>
-	public static Border GlyphTile(string glyph, string tint, string ink, double size) => new()
+	public static Border GlyphTile(string glyph, string tint, string ink, double size = 32) => new()
 	{
 		Width = size,
 		Height = size,
@@ -204,7 +204,7 @@ internal static class ChallengesKit
 
 	/// <summary>A tappable row: lead, name over its subtitle, a trailing mark, announced as one
 	/// phrase.</summary>
-	public static FrameworkElement ListRow(string title, string line, FrameworkElement lead, FrameworkElement trail, Action action, bool lit = false)
+	public static FrameworkElement ListRow(string title, string line, FrameworkElement lead, FrameworkElement trail = null, Action action = null, bool lit = false)
 	{
 		// Three columns: the lead and trail size to their content, and the texts take whatever
 		// width is left. MinHeight keeps rows without a subtitle as tall as those with one.
@@ -410,7 +410,7 @@ internal static class ChallengesKit
 	/// because name is trimmed and id's length is read. An anonymous face, or a name made only of
 	/// whitespace, gets a plain sunk circle with no initials and no photo.
 	/// </summary>
-	public static FrameworkElement PersonFace(Face face, string name, string id, double size)
+	public static FrameworkElement PersonFace(Face face, string name, string id, double size = 40)
 	{
 		var root = new Grid { Width = size, Height = size };
 		AutomationProperties.SetAccessibilityView(root, AccessibilityView.Raw);
@@ -455,7 +455,7 @@ internal static class ChallengesKit
 
 	/// <summary>A small overlapped strip of the first few faces, each ringed in the surface color, with
 	/// the ember where there is no photo.</summary>
-	public static FrameworkElement Faces(IReadOnlyList<Face> faces, double size, int limit)
+	public static FrameworkElement Faces(IReadOnlyList<Face> faces, double size = 26, int limit = 4)
 	{
 		// The negative spacing overlaps each badge by 27% of its size; at 24px that is -6.48. The
 		// surface-colored 2px ring keeps the overlapped edges apart.
@@ -597,7 +597,7 @@ internal static class ChallengesKit
 
 	/// <summary>A quiet round icon button. A name states which it is, because a glyph alone says nothing.
 	/// Brand-ringed on point.</summary>
-	public static Button QuietIcon(string glyph, string name, Action action)
+	public static Button QuietIcon(string glyph, string name, Action action = null)
 	{
 		// A fixed 36px circle whose soft outline turns brand-colored while the pointer is over it.
 		var face = new Border
@@ -681,7 +681,7 @@ internal static class ChallengesKit
 		// the spacing inside the card.
 		var stack = new StackPanel { Spacing = 10, HorizontalAlignment = HorizontalAlignment.Center, Padding = new Thickness(24, 40, 24, 40) };
 		// A sleepy, awkward ember gives the error panel its face.
-		var ember = new EmberView(110, EmberMood.Awkward, EmberStage.Sleepy, EmberPose.Stand, EmberWear.None) { HorizontalAlignment = HorizontalAlignment.Center };
+		var ember = new EmberView(110, EmberMood.Oops, EmberStage.Spark, EmberPose.Idle, EmberWear.None) { HorizontalAlignment = HorizontalAlignment.Center };
 		stack.Children.Add(ember);
 		var head = Kit.Fredoka(title, 24, "SXTextBrush");
 		head.HorizontalAlignment = HorizontalAlignment.Center;

@@ -97,7 +97,7 @@ internal sealed class ChallengesPlace : UserControl
     /// <summary>
     /// Keeps each toast timer referenced until it ticks and removes itself.
     /// </summary>
-    private readonly List<DispatcherQueueTimer> _timers = new();
+    private readonly List<Microsoft.UI.Dispatching.DispatcherQueueTimer> _timers = new();
 
     public ChallengesPlace(ChallengesStore store, TopStreaksStore board, Func<ChallengeStreaks> streaks,
         Func<bool> member, Func<int?> yourDays, Action signIn, Action turnOn)
@@ -239,15 +239,15 @@ internal sealed class ChallengesPlace : UserControl
         var key = own ? "own:" + id : id;
         if (_views.TryGetValue(key, out var shown)) { shown.Draw(); return shown; }
         var doors = new ChallengeDoors(_member, _signIn, _turnOn,
-            show: Show, close: Close, toast: Toast,
-            home: () =>
+            Show: Show, Close: Close, Toast: Toast,
+            Left: () =>
             {
                 if (own) { Back(); return; }
                 _chosen = false;
                 _pick = null;
                 Draw();
             },
-            open: target =>
+            Open: target =>
             {
                 if (own) Push(RowTarget.Show(target));
                 else Pick(target);
@@ -359,7 +359,7 @@ internal sealed class ChallengesPlace : UserControl
             Button? card = null;
             card = StripCard(Lang.T("Results"), ChallengeFormat.Challenges(strip.Results),
                 strip.Past.Any(r => r.Challenge == shown), listed,
-                ChallengesKit.Lead(new RowLead(LeadKind.Trophy, false, 0), 30),
+                ChallengesKit.Lead(new RowLead(LeadKind.Results, false, 0), 30),
                 () =>
                 {
                     if (listed)
@@ -451,7 +451,7 @@ internal sealed class ChallengesPlace : UserControl
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         // A missing streak day is treated as day 0 when choosing the ember stage.
-        row.Children.Add(new EmberView(76, EmberMood.Happy, EmberStages.ForDay(streakDay ?? 0), EmberPose.Front));
+        row.Children.Add(new EmberView(76, EmberMood.Happy, EmberStages.ForDay(streakDay ?? 0), EmberPose.Idle));
         var words = new StackPanel { Spacing = 4, VerticalAlignment = VerticalAlignment.Center };
         words.Children.Add(Kit.Fredoka(ChallengesBoard.Over(ChallengeFormat.Name(r.Challenge, _zone)), 26, "SXTextBrush"));
         var line = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
@@ -476,7 +476,7 @@ internal sealed class ChallengesPlace : UserControl
     private FrameworkElement FirstTime(ChallengesModel model)
     {
         var panel = new StackPanel { Spacing = 12, Padding = new Thickness(32, 28, 32, 28) };
-        var ember = new EmberView(120, EmberMood.Calm, EmberStage.Spark, EmberPose.Front, EmberWear.None);
+        var ember = new EmberView(120, EmberMood.Calm, EmberStage.Spark, EmberPose.Idle, EmberWear.None);
         ember.HorizontalAlignment = HorizontalAlignment.Center;
         panel.Children.Add(ember);
         var title = Kit.Fredoka(Lang.T("Better together"), 30, "SXTextBrush");
@@ -490,7 +490,7 @@ internal sealed class ChallengesPlace : UserControl
         body.HorizontalAlignment = HorizontalAlignment.Center;
         panel.Children.Add(body);
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 6, 0, 0) };
-        actions.Children.Add(ShopKit.Sx(Lang.T("Create a challenge"), ShopKit.Look.Primary, OpenCreate, icon: "\uE710"));
+        actions.Children.Add(ShopKit.Sx(Lang.T("Create a challenge"), ShopKit.Look.Primary, OpenCreate, glyph: "\uE710"));
         actions.Children.Add(ShopKit.Sx(Lang.T("Join with a code"), ShopKit.Look.Secondary, OpenJoin));
         panel.Children.Add(actions);
         // Challenges already on the board are listed below the two ways of starting one.
@@ -506,7 +506,7 @@ internal sealed class ChallengesPlace : UserControl
                 var phase = r.Joinable is { } jid && _store.Joins.TryGetValue(jid, out var jp) ? jp : JoinPhase.Idle;
                 // Rows that cannot be joined show a chevron instead of a join key.
                 FrameworkElement door = r.Joinable is not { } id ? ChallengesKit.Chevron() : ChallengesKit.JoinKey(Lang.T("Join"), phase,
-                    () => Gate(() => _store.JoinAsync(id)), quiet: true);
+                    () => Gate(() => _store.JoinAsync(id)), small: true);
                 // A failed join replaces the row's second line with a retry message.
                 list.Children.Add(ChallengesKit.ListRow(r.Title, phase == JoinPhase.Failed ? Lang.T("That didn’t go through. Try again.") : r.Sub, ChallengesKit.Lead(r.Lead), door,
                     () => Open(r.Target)));
@@ -550,7 +550,7 @@ internal sealed class ChallengesPlace : UserControl
         // zero.
         var filters = new List<(ResultsFilter Filter, string Label)> { (ResultsFilter.All, Lang.T("All")) };
         if (model.Held > 0) filters.Add((ResultsFilter.Held, Lang.T("Held every day")));
-        if (model.Made > 0) filters.Add((ResultsFilter.MadeByYou, Lang.T("Made by you")));
+        if (model.Made > 0) filters.Add((ResultsFilter.Made, Lang.T("Made by you")));
         // For example, if `_results` is Held but `model.Held` is 0, only All is listed, so All is
         // used for this draw.
         var current = filters.Any(f => f.Filter == _results) ? _results : ResultsFilter.All;

@@ -194,7 +194,7 @@ internal sealed class CreateChallengeSheet
         // Cancel closes the sheet, but only while no create request is in flight.
         _cancel = new SheetKey(Lang.T("Cancel"), SheetKey.Look.Quiet, Cancel);
         _createKey = new SheetKey(Lang.T("Create challenge"), SheetKey.Look.Primary,
-            Create, busyLabel: Lang.T("Creating the challenge"));
+            Create, busyNote: Lang.T("Creating the challenge"));
         _foot = SheetPieces.FootLine();
 
         // Built once and kept, so coming back from a picker page shows the same controls with
@@ -221,8 +221,8 @@ internal sealed class CreateChallengeSheet
 
     // -------------------------------------------------------------------------- the form
 
-    private CreateFacts Facts => new(_now, OnDevice: false,
-        Days: ChallengePageLogic.CurrentDays(_streaks().Spans, _now, _zone));
+    private CreateFacts Facts => new(_now, PublicAllowed: false,
+        Clean: ChallengePageLogic.CurrentDays(_streaks().Spans, _now, _zone));
 
     /// <summary>
     /// Also rebuilt on every read, so the pickers' Paint functions always see the form as it stands
@@ -353,8 +353,8 @@ internal sealed class CreateChallengeSheet
         // Both back and the primary action route through Cancel and Create, so each respects the
         // busy guard. Focus starts in the name box.
         View.Page(Lang.T("New challenge"), _formBody,
-            back: Cancel, primary: () => { Create(); return true; },
-            trailing: new[] { _cancel, _createKey },
+            onClose: Cancel, onPrimary: () => { Create(); return true; },
+            keys: new[] { _cancel, _createKey },
             initialFocus: _name);
         // Repaints straight away, because Edit may have changed the form while a picker page was
         // showing.
@@ -592,7 +592,7 @@ internal sealed class CreateChallengeSheet
         var done = new SheetKey(Lang.T("Done"), SheetKey.Look.Primary, ShowForm);
         // Done, back and the primary action all return to the form, which repaints from the edited
         // state.
-        View.Page(Lang.T("When is Day 1?"), stack, back: ShowForm, () => { ShowForm(); return true; }, trailing: new[] { done });
+        View.Page(Lang.T("When is Day 1?"), stack, onClose: ShowForm, () => { ShowForm(); return true; }, keys: new[] { done });
     }
 
     private void ShowWho()
@@ -648,7 +648,7 @@ internal sealed class CreateChallengeSheet
         Paint();
         var done = new SheetKey(Lang.T("Done"), SheetKey.Look.Primary, ShowForm);
         // Focus starts on the fewer-people stepper, so the keys can change the cap at once.
-        View.Page(Lang.T("Who can join"), stack, back: ShowForm, () => { ShowForm(); return true; }, trailing: new[] { done }, initialFocus: fewer);
+        View.Page(Lang.T("Who can join"), stack, onClose: ShowForm, () => { ShowForm(); return true; }, keys: new[] { done }, initialFocus: fewer);
     }
 
     /// <summary>
@@ -724,6 +724,6 @@ internal sealed class CreateChallengeSheet
 
         // No title on this page. Back and close both shut the sheet, the primary action opens the
         // challenge, and focus starts on the Go key.
-        View.Page(null, stack, back: _close, primary: () => { _open(made.Id); return true; }, close: _close, initialFocus: go);
+        View.Page(null, stack, onClose: _close, onPrimary: () => { _open(made.Id); return true; }, close: _close, initialFocus: go);
     }
 }

@@ -22,7 +22,6 @@ using CalneTo.App.Shell;
 using CalneTo.App.Shop;
 using CalneTo.Core.Challenges;
 using CalneTo.Core.Languages;
-using CalneTo.Core.State;
 using Windows.UI;
 using static CalneTo.Core.Challenges.ChallengeFormat;
 
@@ -238,7 +237,7 @@ namespace CalneTo.App.Challenges
             // fewer than 6 characters. For example, "K7Q" gives 3. A full code or an unfocused
             // field gives null, so no box is highlighted.
             int? focused = _model.State is JoinCodeState.Typing && _field.FocusState != FocusState.Unfocused &&
-                           _model.Code.Length < 6 ? _model.Code.Length : null;
+                           _model.Code.Length < ChallengeCodesView.Length ? _model.Code.Length : null;
             _boxesHost.Child = SheetPieces.CodeBoxes(_model.Code, IsProblem, focused, 44);
         }
 
@@ -266,7 +265,7 @@ namespace CalneTo.App.Challenges
                             // Focus returns to the field after pasting, so typing can go on from
                             // the keyboard.
                             _field.Focus(FocusState.Programmatic);
-                        }, icon: "\uE77F") { HorizontalAlignment = HorizontalAlignment.Center });
+                        }, glyph: "\uE77F") { HorizontalAlignment = HorizontalAlignment.Center });
 
                     // Points people with a share link or an old long ID at the
                     // same field.
@@ -473,7 +472,7 @@ namespace CalneTo.App.Challenges
         /// A found challenge gets the join key, which shows the join phase. Every other state gets
         /// a primary key whose label follows the lookup.
         /// </summary>
-        private Button MainKey()
+        private FrameworkElement MainKey()
         {
             if (_model.State is JoinCodeState.Result { Lookup: Lookup.Found found })
                 return ChallengesKit.JoinKey(

@@ -54,7 +54,7 @@ internal static class LongestPodium
             {
                 // The crown only appears over a real first-place row, never over an empty centre
                 // slot.
-                var crown = Learn.LearnKit.Crown(24, ChallengesKit.B("SXSunBrush"), strong: true);
+                var crown = Learn.LearnKit.Crown(24, ChallengesKit.B("SXSunBrush"), filled: true);
                 crown.HorizontalAlignment = HorizontalAlignment.Center;
                 head.Children.Add(crown);
             }

@@ -85,13 +85,13 @@ internal sealed class ManageChallengeSheet
                 ? CoreLang.F("Code {0} · copy the invite", ChallengeFormat.Pretty(code))
                 : CoreLang.T("Copy the invite"),
             ChallengesKit.GlyphTile("\uE72D", "SXBrandTintBrush", "SXBrandInkBrush"),
-            onTap: () => _toast(SheetPieces.Copy(invite) ? CoreLang.T("Invite copied") : Failed)));
+            action: () => _toast(SheetPieces.Copy(invite) ? CoreLang.T("Invite copied") : Failed)));
         stack.Children.Add(ChallengesKit.ListRow(
             CoreLang.T("Rename"), CoreLang.T("Everyone in it sees the new name"),
-            ChallengesKit.GlyphTile("\uE70F", "SXSunkBrush", "SXText2Brush"), onTap: Rename));
+            ChallengesKit.GlyphTile("\uE70F", "SXSunkBrush", "SXText2Brush"), action: Rename));
         stack.Children.Add(ChallengesKit.ListRow(
             CoreLang.T("Change the end"), CoreLang.T("The end, any time"),
-            ChallengesKit.GlyphTile("\uE787", "SXSunkBrush", "SXText2Brush"), onTap: ChangeEnd));
+            ChallengesKit.GlyphTile("\uE787", "SXSunkBrush", "SXText2Brush"), action: ChangeEnd));
 
         // A button is opinionated about its own text colour, so ours is made
         // out of a row's parts instead. The danger is the row's, not restyling
@@ -99,7 +99,7 @@ internal sealed class ManageChallengeSheet
         FrameworkElement end = ChallengesKit.ListRow(
             CoreLang.T("End the challenge"), CoreLang.T("For everyone. Runs so far still count."),
             ChallengesKit.GlyphTile("\uE7C1", "SXCoralTintBrush", "SXCoralInkBrush"),
-            onTap: EndIt);
+            action: EndIt);
         // This match reaches into the row's layout: a Button holding a Grid whose first StackPanel
         // starts with the title TextBlock. If the row is built any other way, the match fails
         // quietly and the title keeps its usual colour.

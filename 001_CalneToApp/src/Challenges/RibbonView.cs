@@ -111,16 +111,16 @@ internal sealed class RibbonView : Grid
         }
 
         // 3. The path between the days. The passed stretches are a
-        //    continuous thick leaf line; a partner day reads as
+        //    continuous thick leaf line; a missed day reads as
         //    catch-up (dashed), not as failure.
         for (int d = 1; d < n; d++)
         {
             // Segment d joins day d to day d + 1. It counts as passed only if one run covers both
             // days, so a run from 3 to 5 thickens segments 3 and 4.
             bool passed = _ribbon.Runs.Any(r => d >= r.From && d + 1 <= r.To);
-            // Marks is zero-based, so Marks[d] is day d + 1: the segment leading into a partner
+            // Marks is zero-based, so Marks[d] is day d + 1: the segment leading into a missed
             // day is the one dashed.
-            bool partner = _ribbon.Marks[d] == RibbonMark.Partner;
+            bool partner = _ribbon.Marks[d] == RibbonMark.Missed;
             var seg = new Line
             {
                 X1 = X(d), Y1 = Line, X2 = X(d + 1), Y2 = Line,
@@ -137,11 +137,11 @@ internal sealed class RibbonView : Grid
             var mark = _ribbon.Marks[day - 1];
             FrameworkElement el = mark switch
             {
-                RibbonMark.Passed => Dot(14 * s, B("SXLeafBrush"), null),
-                RibbonMark.Broke => Seed(22 * s),
+                RibbonMark.Kept => Dot(14 * s, B("SXLeafBrush"), null),
+                RibbonMark.Seed => Seed(22 * s),
                 RibbonMark.Today => Today(24),
-                RibbonMark.Partner => Dot(11 * s, B("SXSurfaceBrush"), B("SXDisabledBrush")),
-                RibbonMark.Grace => Dot(8 * s, B("SXDisabledBrush"), null),
+                RibbonMark.Missed => Dot(11 * s, B("SXSurfaceBrush"), B("SXDisabledBrush")),
+                RibbonMark.Off => Dot(8 * s, B("SXDisabledBrush"), null),
                 _ => Dot(8 * s, B("SXLineBrush"), null)
             };
             // Every builder sets Width and Height explicitly, which lets each mark be centred on
@@ -163,8 +163,8 @@ internal sealed class RibbonView : Grid
         double reach = double.NegativeInfinity;
         foreach (var label in _ribbon.Labels)
         {
-            string ink = label.Tone == RibbonTone.Brand ? "SXBrandInkBrush" :
-                label.Tone == RibbonTone.Reward ? "SXLeafInkBrush" : "SXText2Brush";
+            string ink = label.Tone == RibbonTone.Today ? "SXBrandInkBrush" :
+                label.Tone == RibbonTone.Done ? "SXLeafInkBrush" : "SXText2Brush";
             var el = Kit.Nunito(label.Text, 13, FontWeights.Black, ink);
             el.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
             double w = el.DesiredSize.Width, x = X(label.Day);

@@ -43,7 +43,7 @@ internal static class SheetPieces
     public static FrameworkElement CodeBoxes(string code, bool problem = false, int? caret = null, double box = 44)
     {
         StackPanel row = new() { Orientation = Orientation.Horizontal, Spacing = 6, HorizontalAlignment = HorizontalAlignment.Center };
-        for (int i = 0; i < 6; i++)
+        for (int i = 0; i < ChallengeCodesView.Length; i++)
         {
             // The short dash goes in before the fourth box, so the row reads as three boxes, a
             // dash, then three boxes.
@@ -140,7 +140,7 @@ internal static class SheetPieces
         // A single brush key colours both the icon and the words, coral ink for warnings and ink 3
         // otherwise.
         string brush = warning ? "SXCoralInkBrush" : "SXText3Brush";
-        FontIcon i = ShopKit.Glyph(glyph, 14, ChallengesKit.B(brush), fill: true); i.VerticalAlignment = VerticalAlignment.Center; row.Children.Add(i);
+        FontIcon i = ShopKit.Glyph(glyph, 14, ChallengesKit.B(brush), bold: true); i.VerticalAlignment = VerticalAlignment.Center; row.Children.Add(i);
         TextBlock t = ChallengesKit.Words(text, 14, FontWeights.ExtraBold, brush);
         t.VerticalAlignment = VerticalAlignment.Center; row.Children.Add(t);
         // Setting the row's name to the text makes the live region announce the words rather than
@@ -158,7 +158,7 @@ internal static class SheetPieces
         g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         // The ember is fixed at size 48 in a worried, standing pose and is pinned to the top so it
         // sits beside the title.
-        EmberView e = new(48, Core.Journey.EmberMood.Worried, Core.Journey.EmberStage.Kele, Core.Journey.EmberPose.Stand, Core.Journey.EmberWear.None) { VerticalAlignment = VerticalAlignment.Top };
+        EmberView e = new(48, Core.Journey.EmberMood.Worried, Core.Journey.EmberStage.Flicker, Core.Journey.EmberPose.Idle, Core.Journey.EmberWear.None) { VerticalAlignment = VerticalAlignment.Top };
         g.Children.Add(e);
         StackPanel words = new() { Spacing = 4 };
         words.Children.Add(ChallengesKit.Words(title, 16, FontWeights.Black, "SXTextBrush"));
@@ -171,10 +171,11 @@ internal static class SheetPieces
         return card;
     }
 
-    /// <summary>The quiet supporting line under a title — 15 ExtraBold, ink 2 or ink 3.</summary>
-    public static TextBlock Text(string text, bool quiet = false, bool centred = false)
+    /// <summary>The quiet supporting line under a title — 15 ExtraBold, ink 2 or ink 3, selectable when asked.</summary>
+    public static TextBlock Text(string text, bool quiet = false, bool centred = false, bool selectable = false)
     {
         TextBlock t = ChallengesKit.Words(text, 15, FontWeights.ExtraBold, quiet ? "SXText3Brush" : "SXText2Brush");
+        t.IsTextSelectionEnabled = selectable;
         if (centred) { t.TextAlignment = TextAlignment.Center; t.HorizontalAlignment = HorizontalAlignment.Center; }
         return t;
     }

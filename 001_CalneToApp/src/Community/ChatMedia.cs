@@ -62,7 +62,7 @@ namespace CalneTo.App.Community
             var stack = new StackPanel { Spacing = 6, Margin = new Thickness(-8, -4, -8, 6) };
             // Keeps each item's index in the full media list, voice notes included, because the
             // host and viewer use that raw index.
-            var items = line.Media.Select((m, i) => (m, i)).Where(x => x.m.Kind != CommunityMediaKind.Voice).ToList();
+            var items = line.Media.Select((m, i) => (m, i)).Where(x => x.m.Kind != CommunityMediaKind.Audio).ToList();
             if (items.Count == 1)
             {
                 var (m, i) = items[0];
@@ -105,7 +105,7 @@ namespace CalneTo.App.Community
             }
             // Voice notes always go below the pictures, in their original order, whether or not
             // any visual items exist.
-            foreach (var v in line.Media.Where(m => m.Kind == CommunityMediaKind.Voice))
+            foreach (var v in line.Media.Where(m => m.Kind == CommunityMediaKind.Audio))
                 stack.Children.Add(Voice(v, line.Outgoing));
             return stack;
         }
@@ -289,11 +289,11 @@ namespace CalneTo.App.Community
 
         public ChatMediaViewer(ChatLine line, int start, Action close)
         {
-            _items = [.. line.Media.Where(m => m.Kind != CommunityMediaKind.Voice)];
+            _items = [.. line.Media.Where(m => m.Kind != CommunityMediaKind.Audio)];
             // The clicked index is the raw media index (voice notes included when the
             // message is mixed), so translate through the visible list.
             var visible = line.Media.Select((m, i) => (m, i))
-                .Where(x => x.m.Kind != CommunityMediaKind.Voice).Select(x => x.i).ToList();
+                .Where(x => x.m.Kind != CommunityMediaKind.Audio).Select(x => x.i).ToList();
             // If start is a voice index or out of range, IndexOf returns -1 and the viewer opens
             // on the first item.
             _at = Math.Max(0, visible.IndexOf(start));

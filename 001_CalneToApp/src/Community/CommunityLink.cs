@@ -69,6 +69,9 @@ public sealed class CommunityLink
     /// A link over a given store that opens no socket.
     public static CommunityLink Pretend(CommunityStore store, Account account, DispatcherQueue ui) => new(store, account, ui);
 
+    /// One of the room page's own requests (post, edit, delete, react, report) over KIP's wire.
+    public Task<KipAnswer?> AskAsync(KipRequest request) => SendAsync(_account, request);
+
     /// KIP's wire. A held write does not go out; GETs still pass. Signed in, the request goes through
     /// the account's call; otherwise only a GET goes out, as a raw read.
     private static async Task<KipAnswer?> SendAsync(Account account, KipRequest request)
@@ -273,7 +276,7 @@ public sealed class CommunityLink
             socket.Options.SetRequestHeader("User-Agent", "CalneTo-Windows/" + AppInfo.Version);
             socket.Options.KeepAliveInterval = TimeSpan.FromSeconds(20);
             socket.Options.KeepAliveTimeout = TimeSpan.FromSeconds(10);
-            var close = CommunityClose.Abnormal;
+            var close = CommunityClose.Dropped;
             try
             {
                 await socket.ConnectAsync(CommunityApi.SocketUrl, stop);
@@ -325,14 +328,14 @@ public sealed class CommunityLink
                         OnUi(() => Store.Receive(decoded));
                     }
                 }
-                close = socket.CloseStatus is { } code ? CommunityCloses.Of((int)code) : CommunityClose.Abnormal;
+                close = socket.CloseStatus is { } code ? CommunityCloses.Of((int)code) : CommunityClose.Dropped;
             }
             catch (WebSocketException e) when (e.Message.Contains("401") || e.Message.Contains("403"))
             {
-                close = CommunityClose.Credentials;
+                close = CommunityClose.TokenExpired;
             }
             catch (OperationCanceledException) { break; }
-            catch (Exception) { close = CommunityClose.Abnormal; }
+            catch (Exception) { close = CommunityClose.Dropped; }
             finally
             {
                 // Clears the shared field only if it still points to this socket, since Stop may
@@ -350,9 +353,9 @@ public sealed class CommunityLink
                 break;
             }
             OnUi(Store.SocketClosed);
-            // A descend or credentials close asks the account for the community restriction once and
+            // A credentials close asks the account for the community restriction once and
             // reconnects at once; a second one in a row ends the loop. Other closes follow Core's plan.
-            if (close is CommunityClose.Descend or CommunityClose.Credentials)
+            if (close is CommunityClose.TokenExpired)
             {
                 if (refreshed)
                 {

@@ -251,15 +251,10 @@ internal sealed class CommunityMenuLayer : Grid
     {
         CommunityAction.Reply => "\uE97A",
         CommunityAction.React => "\uE76E",
-        CommunityAction.Copy or CommunityAction.ColorText => "\uE8C8",
-        CommunityAction.Forward => "\uE72D",
+        CommunityAction.Copy or CommunityAction.CopyText => "\uE8C8",
+        CommunityAction.Share => "\uE72D",
         CommunityAction.Edit => "\uE70F",
         CommunityAction.Delete => "\uE74D",
-        CommunityAction.Pin => "\uE7C1",
-        CommunityAction.Translate => "\uE716",
-        CommunityAction.OpenLink => "\uE77B",
-        CommunityAction.Select => "\uE8F8",
-        CommunityAction.Info => "\uE740",
         _ => "\uE74E",
     };
 

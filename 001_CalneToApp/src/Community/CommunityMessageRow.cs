@@ -363,7 +363,7 @@ sealed class CommunityMessageRow : Grid
         // A normal message with any non-image media gets a right-aligned standalone time when it
         // has no text or its text is marked fallback. Every other case, deleted and hidden content
         // included, gets the text block with the time inline.
-        if (line.Content == ChatContent.Normal && line.Media.Any(m => m.Kind != CommunityMediaKind.Image)
+        if (line.Content == ChatContent.Text && line.Media.Any(m => m.Kind != CommunityMediaKind.Image)
             && (line.TextFallback || line.Text.Length == 0))
         {
             panel.Children.Add(Time(line, own, alone: true));
@@ -449,7 +449,7 @@ sealed class CommunityMessageRow : Grid
             Foreground     = own ? ChatColor.OnOwn : Theme.Get("SXTextBrush"),
         };
 
-        if (line.Content == ChatContent.Normal)
+        if (line.Content == ChatContent.Text)
         {
             text.Inlines.Add(new Run { Text = line.Text });
         }
@@ -489,7 +489,7 @@ sealed class CommunityMessageRow : Grid
                                    Margin = new Thickness(0, 4, 0, 0) };
 
         // A chip can only change a sent message that is still showing.
-        var mutable = !line.Pending && line.Content == ChatContent.Normal;
+        var mutable = !line.Pending && line.Content == ChatContent.Text;
 
         // One button per reaction; when mutable is false the chips still show their counts but
         // cannot be clicked.
@@ -629,7 +629,7 @@ sealed class CommunityMessageRow : Grid
         // Content values other than these three add nothing to the speech.
         switch (line.Content)
         {
-            case ChatContent.Normal:
+            case ChatContent.Text:
                 if (line.HasReply)
                     parts.Add(Lang.F("Replying to {0}", line.ReplyName));
                 if (line.Media.Count > 0)
@@ -641,7 +641,7 @@ sealed class CommunityMessageRow : Grid
             case ChatContent.Deleted:
                 parts.Add(CommunityWords.Deleted);
                 break;
-            case ChatContent.Muted:
+            case ChatContent.Hidden:
                 parts.Add(CommunityWords.Hidden);
                 break;
         }

@@ -9,8 +9,6 @@ using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using CalneTo.App.Community.Threads;
-using CalneTo.App.Cosmetics;
-using CalneTo.App.Groups;
 using CalneTo.App.Services;
 using CalneTo.App.Shell;
 

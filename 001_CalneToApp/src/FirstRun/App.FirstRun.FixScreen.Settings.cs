@@ -37,6 +37,8 @@ public sealed class FixScreen : Grid, IFirstRunScreen
 {
     private readonly ProtectionWatcher _watcher;
     private readonly Action _close;
+    /// <summary>Called once every power is on, when this page is the first run's switch-on step; null as the fix.</summary>
+    private Action? _on;
     /// <summary>
     /// The layer the user last clicked. Read passes it to FixWords.Open together with the states,
     /// and that call decides which row actually opens, so this is a choice and not a guarantee.
@@ -55,10 +57,11 @@ public sealed class FixScreen : Grid, IFirstRunScreen
     /// </summary>
     private string _key = "";
 
-    public FixScreen(ProtectionWatcher watcher, Action close)
+    public FixScreen(ProtectionWatcher watcher, Action close, Action? on = null)
     {
         _watcher = watcher;
         _close = close;
+        _on = on;
         Background = Theme.Get("SXPageBrush");
 
         Grid layout = new()
@@ -142,6 +145,8 @@ public sealed class FixScreen : Grid, IFirstRunScreen
         IReadOnlyList<StepItem> rows = FixWords.Rows(states);
         SetupLayer? open = FixWords.Open(states, _opened);
         FixHeading heading = FixWords.Heading(states);
+        // Every power on ends the switch-on step, once.
+        if (heading.Cheering && _watcher.Asked && _on is { } on) { _on = null; on(); return; }
 
         // The key holds everything that is drawn, so an unchanged
         // reading draws nothing.
@@ -282,7 +287,7 @@ public sealed class FixScreen : Grid, IFirstRunScreen
         {
             Child = inner,
             Padding = new Thickness(20, open ? 16 : 14, 20, open ? 16 : 14),
-            Background = open ? Theme.Get(row.Mark == StepMark.Blocked ? "SXCoralTintBrush" : "SXBrandWashBrush") : null,
+            Background = open ? Theme.Get(row.Mark == StepMark.Denied ? "SXCoralTintBrush" : "SXBrandWashBrush") : null,
         };
     }
 
@@ -292,7 +297,7 @@ public sealed class FixScreen : Grid, IFirstRunScreen
         StepPage page = SetupWords.Page(layer, status, false);
         // An untried layer shows FixWords.OnLine in place of the page body, and Checking then
         // overrides both.
-        string line = status == SetupStatus.Untried ? FixWords.OnLine(layer) : page.Body;
+        string line = status == SetupStatus.On ? FixWords.OnLine(layer) : page.Body;
         if (status == SetupStatus.Checking)
         {
             line = SetupWords.Checking.Body;
@@ -301,15 +306,15 @@ public sealed class FixScreen : Grid, IFirstRunScreen
         body.TextWrapping = TextWrapping.Wrap;
         inner.Children.Add(body);
         // Untried rows get no check button and no status note.
-        if (status == SetupStatus.Untried)
+        if (status == SetupStatus.On)
         {
             return inner;
         }
         StackPanel actions = new() { Orientation = Orientation.Horizontal, Spacing = 14 };
         // A check button appears when the page's main action is Check, or when the status is Off
         // or Pending. The button and Enter both start an unawaited refresh.
-        if ((page.Primary is not null && page.Primary.Press == StepPress.Check)
-            || status is SetupStatus.Off or SetupStatus.Pending)
+        if ((page.Primary is not null && page.Primary.Press == StepPress.CheckAgain)
+            || status is SetupStatus.Off or SetupStatus.Starting)
         {
             // Enter checks again too.
             Button check = Kit.Primary(SetupWords.CheckAgain, (_, _) => _watcher.RefreshAsync());

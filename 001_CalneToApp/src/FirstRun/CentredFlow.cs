@@ -4,6 +4,10 @@
  * rebuild the rows through Rows against their own width, so every child is measured again on each
  * pass.
  */
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Windows.Foundation;
+
 namespace CalneTo.App.FirstRun;
 
 /// <summary>

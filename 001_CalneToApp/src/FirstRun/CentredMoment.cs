@@ -5,6 +5,9 @@
  * height to the viewport so that margin has room to act. Once the column outgrows the viewport,
  * the grid grows with it and the vertical scroll bar appears.
  */
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+
 namespace CalneTo.App.FirstRun;
 
 /// <summary>

@@ -23,7 +23,7 @@ public sealed class EverywhereScreen : UserControl, IFirstRunScreen
     public EverywhereScreen(Action carryOn)
     {
         _carryOn = carryOn;
-        var ember = new EmberView(150, pose: EmberPose.Excited)
+        var ember = new EmberView(150, pose: EmberPose.Cheer)
         {
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0, 0, 20, 0)

@@ -85,9 +85,9 @@ public static class SignInWords
     /// </summary>
     public static byte[] BrowserPage(GoogleDesktop.Outcome outcome) => outcome switch
     {
-        GoogleDesktop.Outcome.Success => GoogleDesktop.AnswerPage(BackToCalneTo, Finishing),
+        GoogleDesktop.Outcome.Code => GoogleDesktop.AnswerPage(BackToCalneTo, Finishing),
         GoogleDesktop.Outcome.Cancelled => GoogleDesktop.AnswerPage(Cancelled, CloseTab),
-        GoogleDesktop.Outcome.Expired => GoogleDesktop.AnswerPage(Ended, StartAgain),
+        GoogleDesktop.Outcome.Mismatch => GoogleDesktop.AnswerPage(Ended, StartAgain),
         _ => GoogleDesktop.AnswerPage(NotSignedIn, CloseTab)
     };
 
@@ -96,18 +96,18 @@ public static class SignInWords
     public static string Say(SignInProblem problem) => problem switch
     {
         SignInProblem.Cancelled => null,
-        SignInProblem.Unknown => null,
+        SignInProblem.None => null,
         SignInProblem.Offline => Lang.T("You’re offline. Connect and try again."),
-        SignInProblem.Denied => Lang.T("We couldn’t confirm that sign-in. Please try again."),
-        SignInProblem.ProviderDisabled => Lang.T("This way to sign in isn’t switched on yet. Try another, or continue as a guest."),
-        SignInProblem.AppleLinked => Lang.T("This email already belongs to an account with a different Apple ID. Sign in the way you did before."),
-        SignInProblem.Invalid => Lang.T("That doesn’t look like an email address."),
+        SignInProblem.NotConfirmed => Lang.T("We couldn’t confirm that sign-in. Please try again."),
+        SignInProblem.NotReady => Lang.T("This way to sign in isn’t switched on yet. Try another, or continue as a guest."),
+        SignInProblem.AccountConflict => Lang.T("This email already belongs to an account with a different Apple ID. Sign in the way you did before."),
+        SignInProblem.InvalidEmail => Lang.T("That doesn’t look like an email address."),
         SignInProblem.RateLimited => Lang.T("Too many codes asked for. Try again in a while."),
-        SignInProblem.Rejected => Lang.T("Couldn’t send it. Try again."),
+        SignInProblem.SendFailed => Lang.T("Couldn’t send it. Try again."),
         SignInProblem.WrongCode => Lang.T("That code isn’t right. Check it and try again."),
         SignInProblem.CodeExpired => Lang.T("That code has expired. Send a new code."),
-        SignInProblem.Spent => Lang.T("Too many tries. Send a new code."),
-        SignInProblem.Slow => Lang.T("That took too long. Try again."),
+        SignInProblem.TooManyTries => Lang.T("Too many tries. Send a new code."),
+        SignInProblem.TimedOut => Lang.T("That took too long. Try again."),
         _ => Lang.T("Couldn’t sign you in. Please try again.")
     };
 }
@@ -354,8 +354,8 @@ public sealed class TestItScreen : UserControl, IFirstRunScreen
     // The check's under way: the button can't be pressed and the line says so.
     private bool _checking;
 
-    private readonly EmberView _ember = new(196, EmberMood.Idle, EmberStage.Hatchling,
-        EmberPose.Smiling);
+    private readonly EmberView _ember = new(196, EmberMood.Neutral, EmberStage.Spark,
+        EmberPose.Idle);
 
     private readonly Grid _face = new();
 
@@ -376,8 +376,8 @@ public sealed class TestItScreen : UserControl, IFirstRunScreen
         StackPanel footer = new() { Spacing = 12d, HorizontalAlignment = HorizontalAlignment.Center };
         footer.Children.Add(_button);
         footer.Children.Add(Pieces.Link(FirstRunWords.SkipTest, skip));
-        Content = new CentredMoment(_ember, column, footer, FootMargin: 22,
-            TopMargin: 28, Talks: false);
+        Content = new CentredMoment(_ember, column, footer, actionsGap: 22,
+            wordsGap: 28, twinkles: false);
 
         KeyboardAccelerator escape = new() { Key = Windows.System.VirtualKey.Escape };
         // Marked handled so the key goes no further, then skip runs.
@@ -393,8 +393,8 @@ public sealed class TestItScreen : UserControl, IFirstRunScreen
     public void SetChecking(bool checking)
     {
         _checking = checking;
-        _ember.Mood = checking ? EmberMood.Working : EmberMood.Idle;
-        _ember.Pose = checking ? EmberPose.Arms : EmberPose.Smiling;
+        _ember.Mood = checking ? EmberMood.Thinking : EmberMood.Neutral;
+        _ember.Pose = checking ? EmberPose.Hug : EmberPose.Idle;
         _line.Text = checking ? FirstRunWords.Opening : FirstRunWords.TestLine;
         _button.IsHitTestVisible = !checking;
         _button.Opacity = checking ? 0.8 : 1;

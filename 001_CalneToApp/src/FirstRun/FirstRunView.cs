@@ -204,7 +204,7 @@ public sealed class FirstRunView : Grid
     private void Draw(bool push = true)
     {
         // Leaving the test step cancels a check still running.
-        if (_progress.Step != FirstRunStep.TestIt) StopTest();
+        if (_progress.Step != FirstRunStep.Test) StopTest();
         // Steps past the built range leave the setup. The back button is withdrawn from the host
         // and the tracker is handed to _finished.
         if (!Built(_progress.Step)) { _passthrough(null); _finished(_progress); return; }
@@ -213,7 +213,7 @@ public sealed class FirstRunView : Grid
 
         // The story and the help keep one screen through all their beats;
         // every other step gets a new screen for each beat.
-        string key = _progress.Step is FirstRunStep.TheGuide or FirstRunStep.TheAngle
+        string key = _progress.Step is FirstRunStep.Story or FirstRunStep.Help
             ? FirstRunSteps.Key(_progress.Step) : $"{FirstRunSteps.Key(_progress.Step)}.{_progress.Beat}";
         if (key == _screenKey)
         {
@@ -232,18 +232,18 @@ public sealed class FirstRunView : Grid
                             _screens.ActualHeight > 0 ? _screens.ActualHeight : ActualHeight - 48);
         var next = _progress.Step switch
         {
-            FirstRunStep.Begin => (FrameworkElement)new WelcomeScreen(_progress.Backward,
+            FirstRunStep.Welcome => (FrameworkElement)new WelcomeScreen(_progress.Backward,
                 () => Move(p => p.Start()), () => Move(p => p.HaveAccount())),
-            FirstRunStep.WelcomeBack => new WelcomeBackScreen(
+            FirstRunStep.Returning => new WelcomeBackScreen(
                 _account, _progress.Backward,
                 () => Move(p => p.Start()), () => Move(p => p.WelcomedBack())),
-            FirstRunStep.TheGuide => new StoryScreen(_progress, _reading, size,
+            FirstRunStep.Story => new StoryScreen(_progress, _reading, size,
                 () => Move(p => p.NextBeat())),
-            FirstRunStep.TheAngle => new HelpScreen(_progress, _reading, size,
+            FirstRunStep.Help => new HelpScreen(_progress, _reading, size,
                 () => Move(p => p.NextBeat())),
-            FirstRunStep.SwitchOn => new SwitchOnScreen(_watcher,
-                () => Move(p => p.SwitchedOn()), () => Move(p => p.SkipSwitchOn())),
-            FirstRunStep.Applied => new ReadyScreen(_watcher,
+            FirstRunStep.SwitchOn => new FixScreen(_watcher,
+                () => Move(p => p.SkipSwitchOn()), () => Move(p => p.SwitchedOn())),
+            FirstRunStep.Ready => new ReadyScreen(_watcher,
                 () =>
                 {
                     // Saving on records the moment protection was applied. StreakStart later reads
@@ -252,7 +252,7 @@ public sealed class FirstRunView : Grid
                     Move(p => p.Ready());
                 }, ShowFix),
             FirstRunStep.OnGuard => OnGuard(),
-            FirstRunStep.TestIt => new TestItScreen(_checking, OpenTest, SkipTest),
+            FirstRunStep.Test => new TestItScreen(_checking, OpenTest, SkipTest),
             FirstRunStep.Everywhere => new EverywhereScreen(
                 () => Move(p => p.CarryOn(Member, NotificationsAsked))),
             FirstRunStep.Reminders => RemindersStep(),
@@ -272,7 +272,7 @@ public sealed class FirstRunView : Grid
     private void OpenTest()
     {
         // Only on the test step, and never twice at once.
-        if (_progress.Step != FirstRunStep.TestIt || _checking) return;
+        if (_progress.Step != FirstRunStep.Test || _checking) return;
         _checking = true;
         (_screen as TestItScreen)?.SetChecking(true);
         Announce.Polite(this, FirstRunWords.Opening);
@@ -304,7 +304,7 @@ public sealed class FirstRunView : Grid
         catch (OperationCanceledException) { return; }
         // Back or Skip while checking leaves the step; the answer no longer
         // has anywhere to stand.
-        if (cancel.IsCancellationRequested || _progress.Step != FirstRunStep.TestIt) return;
+        if (cancel.IsCancellationRequested || _progress.Step != FirstRunStep.Test) return;
 
         _checking = false;
         // Set before Move so the redraw it triggers can find the answer.
@@ -388,7 +388,7 @@ public sealed class FirstRunView : Grid
             // least one has passed, and otherwise a clock from its start.
             if (StreakSync is { } sync)
             {
-                switch (await StreakBackAsk.AskAsync(sync))
+                switch (await StreakBackAsk.AskAsync(sync, OnGuardMemory.Reached()))
                 {
                     case StreakBack.Resumed resumed:
                         var days = new Streak(resumed.Start).Days(DateTimeOffset.Now);
@@ -525,7 +525,7 @@ public sealed class FirstRunView : Grid
     private void DrawTop()
     {
         _top.Children.Clear();
-        if (_progress.Step != FirstRunStep.Begin) return;
+        if (_progress.Step != FirstRunStep.Welcome) return;
         var wordmark = Pieces.Wordmark();
         wordmark.Margin = new Thickness(32, 24, 32, 8);
         _top.Children.Add(wordmark);

@@ -59,7 +59,7 @@ public sealed class OnGuardScreen : UserControl, IFirstRunScreen
         // the first frame rather than starting at zero.
         _born = _celebrate ? Frames.Now : Frames.Now - 100000;
 
-        _title = Pieces.Words(OnGuardWords.OnGuard);
+        _title = Pieces.Words(OnGuardWords.OnGuard, null);
         var content = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center };
         content.Children.Add(_title);
         _streak.Margin = new Thickness(0, 10, 0, 0);
@@ -70,7 +70,7 @@ public sealed class OnGuardScreen : UserControl, IFirstRunScreen
             _tomorrow.Margin = new Thickness(0, 14, 0, 0);
             content.Children.Add(_tomorrow);
         }
-        _button = Pieces.MomentButton(FirstRunWords.Continue, carryOn, primary: true);
+        _button = Pieces.MomentButton(FirstRunWords.Continue, carryOn, returnKey: true);
         Content = new CentredMoment(_hero, content, _button);
 
         ShowStreak(streak);

@@ -227,7 +227,7 @@ public sealed class ReadyScreen : UserControl, IFirstRunScreen
         if (failed)
         {
             pose.Face = EmberMood.Worried;
-            pose.Gesture = EmberPose.Crossed;
+            pose.Gesture = EmberPose.Stop;
             // No shake under reduced motion or without a failure start time.
             pose.Shake = _failedAt is { } f && !step ? SetupMotion.FailShiver(now - f) : 0;
         }
@@ -283,7 +283,7 @@ public sealed class ReadyRowView : Grid
         Children.Add(_label);
         SetColumn(_mark, 2);
         Children.Add(_mark);
-        Show(ReadyRow.Pending);
+        Show(ReadyRow.Waiting);
     }
 
     public void Show(ReadyRow row)
@@ -303,13 +303,13 @@ public sealed class ReadyRowView : Grid
         _tile.Background = Theme.Get(tint);
         // The shield item gets its own glyph and every other item shares one; the glyph is
         // recreated on each state change to take the new ink.
-        var glyph = Pieces.Glyph(_item == ReadyItem.Shield ? "\uEA18" : "\uED1A", 15, Theme.Get(ink));
+        var glyph = Pieces.Glyph(_item == ReadyItem.AdultSites ? "\uEA18" : "\uED1A", 15, Theme.Get(ink));
         glyph.HorizontalAlignment = HorizontalAlignment.Center;
         glyph.VerticalAlignment = VerticalAlignment.Center;
         _tile.Child = glyph;
         _label.Text = SetupWords.ReadyLabel(_item, row == ReadyRow.Failed);
         _label.Foreground = Theme.Get(row == ReadyRow.Failed ? "SXCoralInkBrush" :
-            row == ReadyRow.Pending ? "SXText3Brush" : "SXTextBrush");
+            row == ReadyRow.Waiting ? "SXText3Brush" : "SXTextBrush");
 
         // The state mark is rebuilt from scratch for each new state.
         _mark.Children.Clear();

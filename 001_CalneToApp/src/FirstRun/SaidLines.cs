@@ -28,7 +28,7 @@ public sealed class SaidLine : Grid
     private readonly TranslateTransform _exit = new();
     private readonly SaidPace _pace;
 
-    public SaidLine(string text, double size, SaidPace pace = SaidPace.Fast)
+    public SaidLine(string text, double size, SaidPace pace = SaidPace.Brisk)
     {
         _pace = pace;
         var flow = new CentredFlow { Spacing = size * .26 };
@@ -57,6 +57,26 @@ public sealed class SaidLine : Grid
         Children.Add(flow);
         RenderTransform = _exit;
         AutomationProperties.SetName(this, text);   // one named element, not the chunks
+    }
+
+    /// <summary>
+    /// Draws the line at a time from its start: each chunk, one stagger after the one before,
+    /// rises out of its mask and fades in; null shows it whole, a time before 0 hides it. The
+    /// exit share (0..1) lifts the whole line away and fades it out.
+    /// </summary>
+    public void Show(double? since, double exit)
+    {
+        for (int i = 0; i < _chunks.Length; i++)
+        {
+            var (mask, words, slide) = _chunks[i];
+            // The share of this chunk's own rise that has passed.
+            double p = since is not { } t ? 1 : System.Math.Clamp((t - i * _pace.StaggerMs()) / _pace.WordMs(), 0, 1);
+            slide.Y = (1 - Reveal.At(System.Math.Min(p / RiseShare, 1))) * mask.ActualHeight;
+            words.Opacity = System.Math.Min(p / FadeShare, 1);
+        }
+        double gone = Leave.At(exit);
+        _exit.Y = -ExitRise * gone;
+        Opacity = 1 - gone;
     }
 }
 

@@ -53,7 +53,7 @@ public sealed class SaveStreakScreen : UserControl, IFirstRunScreen
     private readonly Action _carryOn;
     private readonly DateTimeOffset _start;
 
-    private readonly EmberView _ember = new(ClockLayoutSize, EmberMood.Idle, s: 1);
+    private readonly EmberView _ember = new(ClockLayoutSize, EmberMood.Neutral, scale: 1);
     private readonly Grid _emberBox = new() { HorizontalAlignment = HorizontalAlignment.Center };
     /// <summary>
     /// _squash and _shift are combined into the ember's render transform, and Tick overwrites both
@@ -106,7 +106,7 @@ public sealed class SaveStreakScreen : UserControl, IFirstRunScreen
         options.Busy += busy =>
         {
             if (busy) { Set(SignInPhase.Busy); return; }
-            if (_phase == SignInPhase.Busy) Set(SignInPhase.Ready);
+            if (_phase == SignInPhase.Busy) Set(SignInPhase.Idle);
         };
         options.Failed += () => Set(SignInPhase.Failed);
         options.Succeeded += SignedIn;
@@ -143,7 +143,7 @@ public sealed class SaveStreakScreen : UserControl, IFirstRunScreen
         _since = Frames.Now;
         // The burst is drawn into the effects canvas, which sits behind the ember, and only when
         // motion is allowed.
-        if (phase == SignInPhase.Done && !Frames.ReduceMotion) WelcomeBackScreen.Burst(_effects, ClockSize);
+        if (phase == SignInPhase.Saved && !Frames.ReduceMotion) WelcomeBackScreen.Burst(_effects, ClockSize);
     }
 
     private void SignedIn()
@@ -151,7 +151,7 @@ public sealed class SaveStreakScreen : UserControl, IFirstRunScreen
         // Succeeded can fire again, but only the first call does anything.
         if (_signedIn) return;
         _signedIn = true;
-        Set(SignInPhase.Done);
+        Set(SignInPhase.Saved);
         // Takes the first space-separated word of the user's name, so " Alex Doe " gives "Alex";
         // the result is null when there is no user, no name, or only spaces.
         var first = _account.User?.Name?.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
@@ -171,7 +171,7 @@ public sealed class SaveStreakScreen : UserControl, IFirstRunScreen
     {
         // Guest use is ignored once the user has signed in or while sign-in is in progress.
         if (_signedIn || _phase == SignInPhase.Busy) return;
-        Set(SignInPhase.Skip);
+        Set(SignInPhase.Guest);
         Leave(800);
     }
 
@@ -190,7 +190,7 @@ public sealed class SaveStreakScreen : UserControl, IFirstRunScreen
         // Reduced motion uses a very large elapsed time, so every phase reads as long settled.
         var t = Frames.ReduceMotion ? 1e6 : now - _since;
         // Ready always shows the idle face, whatever the elapsed time.
-        _ember.Mood = _phase == SignInPhase.Ready ? EmberMood.Idle : SignInMotion.Face(_phase, t);
+        _ember.Mood = _phase == SignInPhase.Idle ? EmberMood.Neutral : SignInMotion.Face(_phase, t);
         // Body returns x and y shift, then x and y scale; reduced motion holds the identity pose.
         var body = Frames.ReduceMotion ? (0.0, 0.0, 1.0, 1.0) : SignInMotion.Body(_phase, t, _wasBusy);
         _shift.X = body.Item1;

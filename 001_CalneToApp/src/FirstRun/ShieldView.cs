@@ -11,6 +11,12 @@ namespace CalneTo.App.FirstRun;
 using CalneTo.App.Shell;
 using CalneTo.Core.FirstRun;
 using CalneTo.Core.Journey;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Automation;
+using Microsoft.UI.Xaml.Automation.Peers;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
+using Microsoft.UI.Xaml.Shapes;
 
 /// <summary>
 /// The pause shield: the shield body with its top-to-bottom wash, the Ember inside it, the dashed
@@ -150,6 +156,6 @@ public sealed class ShieldView : Canvas
         _badgeScale.ScaleX = _badgeScale.ScaleY = f.Badge;
         _badge.Opacity = f.Badge > 0 ? 1 : 0;
         // The ember always draws its grown stage here; only face and gesture come from the frame.
-        _ember.Show(new EmberLook(f.Face, f.Gesture, EmberStage.Grown, 0));
+        _ember.Show(new EmberLook(f.Face, f.Gesture, EmberStage.Bonfire, 0));
     }
 }

@@ -14,6 +14,7 @@ using CalneTo.App.Shell;
 using CalneTo.Core.FirstRun;
 using CalneTo.Core.Journey;
 using Windows.UI;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace CalneTo.App.FirstRun;
 
@@ -62,7 +63,7 @@ public sealed class SparkLanding : Grid
         _art.Children.Add(_ripple);
 
         // The ember stands over the landing point.
-        _ember = new EmberView(LandX, EmberMood.Content, EmberStage.TinyFlame, EmberPose.Standing, EmberWear.None, true, scale, false);
+        _ember = new EmberView(LandX, EmberMood.Pleased, EmberStage.Spark, EmberPose.Idle, EmberWear.None, true, scale, false);
         Place(_ember, 80, 56);
         _art.Children.Add(_ember);
 
@@ -110,7 +111,7 @@ public sealed class SparkLanding : Grid
 
         Place(_ember, 80, 56 + f.KipY);
         _ember.Opacity = f.KipAlpha;
-        _ember.Show(new EmberLook(f.Face, EmberPose.Standing, EmberStage.TinyFlame, 0));
+        _ember.Show(new EmberLook(f.Face, EmberPose.Idle, EmberStage.Spark, 0));
 
         // The star and its trail rise off the landing point.
         double top = LandY + f.SparkDy - 8;

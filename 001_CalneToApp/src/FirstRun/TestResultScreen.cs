@@ -51,7 +51,7 @@ public sealed class TestResultScreen : UserControl, IFirstRunScreen
     /// Passed gives carry-on. Blocked gives fix, since _fix is set only then. Offline finds _fix
     /// null and falls back to retry.
     /// </summary>
-    public System.Action Default => _outcome == ProtectionTestOutcome.Passed
+    public System.Action Default => _outcome == ProtectionTestOutcome.Blocked
         ? _continue : (_fix ?? _retry);
     readonly System.Action _continue, _retry;
     readonly System.Action? _fix;
@@ -62,16 +62,16 @@ public sealed class TestResultScreen : UserControl, IFirstRunScreen
         _outcome = outcome;
         _continue = carryOn;
         _retry = retry;
-        if (outcome == ProtectionTestOutcome.Blocked) _fix = fix;
+        if (outcome == ProtectionTestOutcome.NotBlocked) _fix = fix;
 
         var buttons = new StackPanel { Spacing = 12,
             HorizontalAlignment = HorizontalAlignment.Center };
 
         switch (outcome)
         {
-            case ProtectionTestOutcome.Passed:
+            case ProtectionTestOutcome.Blocked:
                 _passed = new(scale: 1.5);
-                var speech = Pieces.Words(FirstRunWords.SteppedIn);
+                var speech = Pieces.Words(FirstRunWords.SteppedIn, null);
                 var beat = Pieces.Line(FirstRunWords.BlockedLine, 17);
                 var panel = new StackPanel { Spacing = 6, HorizontalAlignment = HorizontalAlignment.Center };
                 panel.Children.Add(speech); panel.Children.Add(beat);
@@ -83,10 +83,10 @@ public sealed class TestResultScreen : UserControl, IFirstRunScreen
                 _rises.Add((beat, t => SetupMotion.PassedItem(1, t)));
                 _rises.Add((goAhead, t => SetupMotion.PassedItem(3, t)));
                 Content = new CentredMoment(_passed, panel, buttons,
-                    gap: 18, headToMiddle: 32, sceneStaysPut: true);
+                    wordsGap: 18, actionsGap: 32, twinkles: true);
                 break;
 
-            case ProtectionTestOutcome.Blocked:
+            case ProtectionTestOutcome.NotBlocked:
                 _shield = new();
                 var title = Pieces.Words(FirstRunWords.NotBlockedTitle, FirstRunWords.CheckPowers);
                 buttons.Children.Add(Pieces.MomentButton(FirstRunWords.FixIt, fix));
@@ -97,18 +97,18 @@ public sealed class TestResultScreen : UserControl, IFirstRunScreen
                 _rises.Add((title, t => Curve.Emph[Time.Span(t, 100, 400)]));
                 _rises.Add((buttons, t => SetupMotion.CheckItem(1, t)));
                 Content = new CentredMoment(_shield, title, buttons,
-                    gap: 16, headToMiddle: 28, sceneStaysPut: false);
+                    wordsGap: 16, actionsGap: 28, twinkles: false);
                 break;
 
             // In the offline case nothing is added to _rises and no hero is kept, so its elements
             // show at full opacity from the start and Tick changes nothing.
             default:
-                var asleep = new EmberView(height: 196, EmberMood.Asleep);
+                var asleep = new EmberView(height: 196, EmberMood.Sleepy);
                 var afk = Pieces.Words(FirstRunWords.TestTitle, FirstRunWords.Offline);
                 buttons.Children.Add(Pieces.MomentButton(FirstRunWords.TryAgain, retry));
                 buttons.Children.Add(Pieces.Link(FirstRunWords.SkipTest, carryOn));
                 Content = new CentredMoment(asleep, afk, buttons,
-                    gap: 22, headToMiddle: 28, sceneStaysPut: false);
+                    wordsGap: 22, actionsGap: 28, twinkles: false);
                 break;
         }
 
@@ -118,7 +118,7 @@ public sealed class TestResultScreen : UserControl, IFirstRunScreen
         {
             // When the test passed, the key is left unhandled and carry-on is not called, so
             // Escape does nothing on this page.
-            if (_outcome == ProtectionTestOutcome.Passed) return;
+            if (_outcome == ProtectionTestOutcome.Blocked) return;
             e.Handled = true;
             carryOn();
         };
@@ -128,8 +128,8 @@ public sealed class TestResultScreen : UserControl, IFirstRunScreen
 
         // Passed reads two phrases joined by a period; the other outcomes read one line each.
         Loaded += (_, _) => Announce.Polite(this, outcome switch {
-            ProtectionTestOutcome.Passed => FirstRunWords.TestPassed + ". " + FirstRunWords.SteppedIn,
-            ProtectionTestOutcome.Blocked => FirstRunWords.NotBlockedTitle,
+            ProtectionTestOutcome.Blocked => FirstRunWords.TestPassed + ". " + FirstRunWords.SteppedIn,
+            ProtectionTestOutcome.NotBlocked => FirstRunWords.NotBlockedTitle,
             _ => FirstRunWords.Offline });
         Frames.Follow(this, Tick);
     }
@@ -206,7 +206,7 @@ public sealed class PassedHero : StackPanel
         _ring1.Stroke = tone; _ring2.Stroke = tone;
         _art.Children.Add(_ring1); _art.Children.Add(_ring2);
         _ember = new EmberView(160,
-            EmberMood.Happy, EmberStage.Egg, EmberPose.Kip, EmberWear.None, true, scale);
+            EmberMood.Happy, EmberStage.Spark, EmberPose.Idle, EmberWear.None, true, scale);
         _art.Children.Add(_ember);
         _art.RenderTransform = new ScaleTransform { ScaleX = scale, ScaleY = scale };
         // A render transform does not change layout size, so this grid reserves the scaled
@@ -234,7 +234,7 @@ public sealed class PassedHero : StackPanel
         Canvas.SetLeft(_ember, 20 + push);
         Canvas.SetTop(_ember, 14 + f.KipY);
         _ember.Opacity = f.KipAlpha;
-        _ember.Show(new EmberLook(f.Face, f.Gesture, EmberStage.Egg, 0));
+        _ember.Show(new EmberLook(f.Face, f.Gesture, EmberStage.Spark, 0));
     }
 
     static void Ring(Ellipse e, double r, double x, double y)

@@ -68,7 +68,7 @@ public sealed class WelcomeBackScreen : UserControl, IFirstRunScreen
         // or a null user still gets SignIn.
         _state = account.SignedIn && account.User is { IsGuest: false } ? State.AlreadyIn : State.SignIn;
 
-        _ember = new EmberView(EmberWidth, EmberMood.Idle, EmberStage.Apprentice, EmberPose.Standing,
+        _ember = new EmberView(EmberWidth, EmberMood.Neutral, EmberStage.Flicker, EmberPose.Idle,
             EmberWear.None, true, 1, false)
         { RenderTransformOrigin = new Windows.Foundation.Point(0.5, 1) };
         // The squash comes before the shift in the group, so the shift offsets are applied after
@@ -189,10 +189,10 @@ public sealed class WelcomeBackScreen : UserControl, IFirstRunScreen
         {
             // When busy ends, the phase only returns to Idle if it is still Searching, so an
             // Offline or Signed phase set in the meantime is kept.
-            if (busy) Set(SignInPhase.Searching);
-            else if (_phase == SignInPhase.Searching) Set(SignInPhase.Idle);
+            if (busy) Set(SignInPhase.Busy);
+            else if (_phase == SignInPhase.Busy) Set(SignInPhase.Idle);
         };
-        options.Failed += () => Set(SignInPhase.Offline);
+        options.Failed += () => Set(SignInPhase.Failed);
         options.Succeeded += SignedIn;
         return options;
     }
@@ -204,7 +204,7 @@ public sealed class WelcomeBackScreen : UserControl, IFirstRunScreen
         if (_state != State.SignIn) return;
         // The phase is set to Signed before the state changes, so the burst starts and the face
         // and body motion restart from this moment.
-        Set(SignInPhase.Signed);
+        Set(SignInPhase.Saved);
         _state = State.SignedIn;
         const double from = 188;
         Draw();
@@ -223,11 +223,11 @@ public sealed class WelcomeBackScreen : UserControl, IFirstRunScreen
     {
         // Records whether the phase being left was Searching, so the body motion can react to busy
         // ending.
-        _wasBusy = _phase == SignInPhase.Searching;
+        _wasBusy = _phase == SignInPhase.Busy;
         _phase = phase;
         // Motion for the new phase is timed from this moment.
         _since = Frames.Now;
-        if (phase == SignInPhase.Signed && !Frames.ReduceMotion) Burst(_effects, 226);
+        if (phase == SignInPhase.Saved && !Frames.ReduceMotion) Burst(_effects, 226);
     }
 
     private void Move(double now)
@@ -250,7 +250,7 @@ public sealed class WelcomeBackScreen : UserControl, IFirstRunScreen
         // of stacking on them.
         effects.Children.Clear();
         double h = w * EmberBoxAspect;
-        var rings = SignInMotion.Rings(SignInPhase.Signed)
+        var rings = SignInMotion.Rings(SignInPhase.Saved)
             .Select(r =>
             {
                 // Each ring is inset 30 on every side of the box and scales about its own centre.

@@ -19,13 +19,13 @@ public sealed class WelcomeScreen : UserControl, IFirstRunScreen
 {
     public WelcomeScreen(bool backward, Action start, Action haveAccount)
     {
-        var ember = new EmberView(height: 268, EmberMood.Idle, EmberStage.Baby);
+        var ember = new EmberView(height: 268, EmberMood.Neutral, EmberStage.Spark);
         var art = Pieces.Bobbing(ember);
-        var speech = Pieces.Words(FirstRunWords.Hi, FirstRunWords.Promise, centred: true);
+        var speech = Pieces.Words(FirstRunWords.Hi, FirstRunWords.Promise, hero: true);
         var buttons = new StackPanel { Spacing = 14 };
         buttons.Children.Add(Pieces.MomentButton(FirstRunWords.GetStarted, start));
         buttons.Children.Add(Pieces.Link(FirstRunWords.HaveAccount, haveAccount));
-        Content = new CentredMoment(art, speech, buttons, gap: 18, headToMiddle: 36, sceneStaysPut: true);
+        Content = new CentredMoment(art, speech, buttons, wordsGap: 18, actionsGap: 36, twinkles: true);
         Default = start;
         // Going backward or having reduce motion on skips the greeting; otherwise Hello runs 300
         // ms after load, and only if the control is still loaded.

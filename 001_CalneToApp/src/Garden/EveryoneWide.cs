@@ -209,7 +209,7 @@ internal sealed class EveryoneWide : Grid
                 },
             };
             mark.Children.Add(hollow);
-            FrameworkElement plant = PlantArt.Framed(here.Stage, 80, decorated: true);
+            FrameworkElement plant = PlantArt.Framed(here.Stage, 80, pot: true);
             plant.HorizontalAlignment = HorizontalAlignment.Center;
             plant.VerticalAlignment = VerticalAlignment.Bottom;
             mark.Children.Add(plant);
@@ -300,7 +300,7 @@ internal sealed class EveryoneWide : Grid
         Grid seeds = new() { ColumnSpacing = 10 };
         seeds.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         seeds.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        FrameworkElement seedling = PlantArt.Framed(PlantStage.Planted, 44, decorated: true);
+        FrameworkElement seedling = PlantArt.Framed(PlantStage.Seed, 44, pot: true);
         seedling.VerticalAlignment = VerticalAlignment.Center;
         seeds.Children.Add(seedling);
         // Seeds receives both the raw count, which presumably picks the wording, and the formatted

@@ -501,9 +501,9 @@ internal sealed partial class FieldCard : Grid
         var top = _field.Y - 4;
         var bottom = _field.Y + _field.Height + 6;
         // Invariant formatting keeps a decimal point in the path data whatever the culture.
-        return Pieces.Geometry(FormattableString.Invariant(
-            $"M0,{top + 16} C{w * 0.18},{top - 14} {w * 0.42},{top - 2} {w * 0.6},{top - 6} " +
-            $"C{w * 0.78},{top - 10} {w * 0.9},{top - 6} {w},{top - 2} L{w},{bottom} L0,{bottom} Z"));
+        return Pieces.Geometry(
+            FormattableString.Invariant($"M0,{top + 16} C{w * 0.18},{top - 14} {w * 0.42},{top - 2} {w * 0.6},{top - 6} ") +
+            FormattableString.Invariant($"C{w * 0.78},{top - 10} {w * 0.9},{top - 6} {w},{top - 2} L{w},{bottom} L0,{bottom} Z"));
     }
 
     /// <summary>
@@ -654,6 +654,21 @@ internal sealed partial class FieldCard : Grid
 
     // The lines between beds, the cover over every bed but the lit one, and
     // the "you" tag stand above the plants, in the field's own coordinates.
+    /// <summary>
+    /// Lights one bed while its label is hovered or focused: its label's back takes the brand
+    /// wash and every other bed is covered. Turning it off clears both, unless another bed has
+    /// been lit since.
+    /// </summary>
+    private void Light(int at, bool on)
+    {
+        int? lit = on ? at : _lit == at ? null : _lit;
+        if (lit == _lit) return;
+        _lit = lit;
+        for (var i = 0; i < _labelBacks.Count; i++)
+            _labelBacks[i].Background = i == lit ? GardenKit.B("SXBrandWashBrush") : null;
+        DrawOverlay();
+    }
+
     private void DrawOverlay()
     {
         // All three canvases are emptied and rebuilt from scratch on each call.

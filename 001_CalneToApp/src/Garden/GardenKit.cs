@@ -19,6 +19,7 @@ using CalneTo.App.Shell;
 using CalneTo.Core.Garden;
 using CalneTo.Core.Languages;
 using Windows.UI.Text;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace CalneTo.App.Garden;
 

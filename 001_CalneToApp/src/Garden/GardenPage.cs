@@ -9,7 +9,6 @@
  */
 using System.Globalization;
 using Windows.Foundation;
-using CalneTo.App.Bus;
 using CalneTo.App.Services;
 using CalneTo.App.Shell;
 using CalneTo.Core.Garden;
@@ -263,7 +262,7 @@ public sealed class GardenPage : UserControl
         if (kept is not null)
         {
             _facts = kept;
-            _state = GardenState.Refreshing;
+            _state = GardenState.Checking;
         }
     }
 
@@ -272,13 +271,13 @@ public sealed class GardenPage : UserControl
     {
         // An automatic call after a garden is shown does nothing; only refresh, sent by the retry
         // button, forces another read.
-        if (_state == GardenState.Shown && !refresh)
+        if (_state == GardenState.Fresh && !refresh)
         {
             return;
         }
         // Refreshing keeps the copy already held on screen; Loading means there is nothing to show
         // yet.
-        _state = _facts is null ? GardenState.Loading : GardenState.Refreshing;
+        _state = _facts is null ? GardenState.Loading : GardenState.Checking;
         // Only the retry path redraws before the read, so the unavailable message gives way to the
         // waiting state at once.
         if (refresh)
@@ -301,12 +300,12 @@ public sealed class GardenPage : UserControl
                 _totalBefore = before == GardenLogic.Garden(fresh).Total ? null : before;
             }
             _facts = fresh;
-            _state = GardenState.Shown;
+            _state = GardenState.Fresh;
         }
         else
         {
             // An unavailable garden keeps the copy already on screen instead of replacing it with nothing.
-            _state = read.Offline ? GardenState.Offline : GardenState.Error;
+            _state = read.Offline ? GardenState.Offline : GardenState.ServerError;
         }
         DrawYours();
     }
@@ -324,11 +323,11 @@ public sealed class GardenPage : UserControl
             }
             // Facts with no pots show the empty message, with Ember drawn at the stage for the
             // facts' day.
-            _yours.Content = GardenKit.Message(GardenWords.EmptyTitle, GardenWords.EmptyLine, 26, 14, [new EmberView(150, EmberMood.Happy, EmberStages.ForDay(facts.EmberDay))], retry: null, onRetry: null, raised: false);
+            _yours.Content = GardenKit.Message(GardenWords.EmptyTitle, GardenWords.EmptyLine, 26, 14, [new EmberView(150, EmberMood.Happy, EmberStages.ForDay(facts.EmberDay))], button: null, action: null, retryGlyph: false);
             return;
         }
 
-        if (_state is GardenState.Loading or GardenState.Refreshing)
+        if (_state is GardenState.Loading or GardenState.Checking)
         {
             // Before the 150 ms wait ends this is null, so a quick answer replaces an empty scene
             // rather than a flash of the loading view.
@@ -338,8 +337,8 @@ public sealed class GardenPage : UserControl
 
         // Error picks the server line and Offline the other one; both offer a retry that calls
         // LoadAsync with refresh set.
-        var server = _state == GardenState.Error;
-        _yours.Content = GardenKit.Message(GardenWords.UnavailableTitle, server ? GardenWords.UnavailableServerLine : GardenWords.UnavailableLine, 24, 12, [GardenKit.Cloud(), new EmberView(132, EmberMood.Worried)], retry: GardenWords.Retry, onRetry: () => LoadAsync(refresh: true), raised: true);
+        var server = _state == GardenState.ServerError;
+        _yours.Content = GardenKit.Message(GardenWords.UnavailableTitle, server ? GardenWords.UnavailableServerLine : GardenWords.UnavailableLine, 24, 12, [GardenKit.Cloud(), new EmberView(132, EmberMood.Worried)], button: GardenWords.Retry, action: () => LoadAsync(refresh: true), retryGlyph: true);
     }
 
     /// <summary>The stand-in drawn while the garden is read for the first time: a hero card and two rows of unfilled pots.</summary>
@@ -527,7 +526,7 @@ public sealed class GardenPage : UserControl
     {
         var title = server ? GardenWords.ServerTitle : offline ? GardenWords.OfflineTitle : GardenWords.OffTitle;
         var line = server ? GardenWords.ServerLine : offline ? GardenWords.OfflineLine : GardenWords.OffLine;
-        return GardenKit.Message(title, line, 22, 12, [new EmberView(120, EmberMood.Sleepy)], retry: offline || server ? GardenWords.Retry : null, onRetry: offline || server ? () => LoadEveryoneAsync(refresh: true) : null, raised: false);
+        return GardenKit.Message(title, line, 22, 12, [new EmberView(120, EmberMood.Sleepy)], button: offline || server ? GardenWords.Retry : null, action: offline || server ? () => LoadEveryoneAsync(refresh: true) : null, retryGlyph: false);
     }
 
     /// <summary>Opens one bed's sheet: the plant itself, how many are growing it, and the odds of moving on.</summary>

@@ -81,9 +81,9 @@ internal sealed class PotSheet : StackPanel
         // The default arm covers a null Mark as well as any mark not listed.
         _hue = detail.Mark switch
         {
-            PotMark.Personal => (0xF3F0FFu, 0x202023u, 0xE7E1FDu, 0x37363Cu, 0xC8BBFFu, 0xA08CF3u, 0xB3A1FFu,
+            PotMark.Now => (0xF3F0FFu, 0x202023u, 0xE7E1FDu, 0x37363Cu, 0xC8BBFFu, 0xA08CF3u, 0xB3A1FFu,
                 (new uint[] { 0x7DB82Fu, 0xB3A1FFu, 0xC4F28Cu }, false)),
-            PotMark.World => (0xFFF9E6u, 0x202023u, 0xFFF0C2u, 0x37363Cu, 0xFFDC7Au, 0xE0A21Au, 0xFFC53Du,
+            PotMark.Best => (0xFFF9E6u, 0x202023u, 0xFFF0C2u, 0x37363Cu, 0xFFDC7Au, 0xE0A21Au, 0xFFC53Du,
                 (new uint[] { 0xFFC53Du, 0x7DB82Fu, 0xFFDC7Au }, true)),
             _ => (0xF3FAE6u, 0x202023u, 0xE4F4C8u, 0x37363Cu, 0xC4F28Cu, 0x6A9E25u, 0x7DB82Fu,
                 (new uint[] { 0x7DB82Fu, 0xC4F28Cu, 0x6A9E25u }, false)),
@@ -117,7 +117,7 @@ internal sealed class PotSheet : StackPanel
         _plant = PlantArt.Plant(detail.Stage);
         _plant.RenderTransform = _plantMove;
         art.Children.Add(_plant);
-        _pot = PlantArt.Pot(detail.Mark == PotMark.World,
+        _pot = PlantArt.Pot(detail.Mark == PotMark.Best,
             detail.Days.ToString(CultureInfo.InvariantCulture));
         _pot.RenderTransform = _potPlace;
         art.Children.Add(_pot);
@@ -156,7 +156,7 @@ internal sealed class PotSheet : StackPanel
         under.TextAlignment = TextAlignment.Center;
         under.HorizontalAlignment = HorizontalAlignment.Center;
         heading.Children.Add(under);
-        TextBlock kind = GardenKit.Lead(GardenWords.KindLine(detail), wrap: true);
+        TextBlock kind = GardenKit.Lead(GardenWords.KindLine(detail));
         kind.Margin = new(8, 6, 8, 0);
         heading.Children.Add(kind);
         Children.Add(heading);

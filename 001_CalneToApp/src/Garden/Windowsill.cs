@@ -224,7 +224,7 @@ sealed class Windowsill: Grid
         number.Children.Add(fruitText);
         copy.Children.Add(number);
 
-        var plants = GardenKit.Nunito(measure, 15, FontWeights.ExtraBold, GardenKit.B("SXText3Brush"), truncate: true);
+        var plants = GardenKit.Nunito(measure, 15, FontWeights.ExtraBold, GardenKit.B("SXText3Brush"));
         copy.Children.Add(plants);
         // Screen readers get one name for the block, built from the count, the unit and the
         // measure, and the block is exposed as a level-2 heading.
@@ -255,11 +255,10 @@ sealed class Windowsill: Grid
         // Ember at rest, at her current stage and wear.
         alcove.Children.Add(new EmberView(
             _compact ? 100 : 130,
-            EmberMood.Content,
+            EmberMood.Pleased,
             EmberStages.ForDay(_facts.EmberDay),
-            EmberPose.Rest,
-            (EmberWear)_facts.EmberWear,
-            born: true, rubRate: 1)
+            EmberPose.Idle,
+            (EmberWear)_facts.EmberWear)
         { VerticalAlignment = VerticalAlignment.Bottom });
 
         // The growing plant, beside her.
@@ -355,17 +354,17 @@ sealed class Windowsill: Grid
     {
         // Both stale states show how old the figures are. The time comes from SavedAt, or from Now
         // when nothing was saved.
-        if (_state is GardenState.Unverifiable or GardenState.Offline)
+        if (_state is GardenState.ServerError or GardenState.Offline)
         {
             var back = _facts.SavedAt ?? _facts.Now;
             string when = GardenWords.AsOf(back, DateTimeOffset.Now, _culture);
-            return GardenKit.Note(_state == GardenState.Offline ? GardenWords.OfflineAsOf(when) : GardenWords.ServerAsOf(when));
+            return GardenKit.Note(_state == GardenState.Offline ? GardenWords.OfflineAsOf(when) : GardenWords.ServerAsOf(when), leaf: false);
         }
         // The growth note appears only when the total rose. For example, a previous total of 12
         // and a current total of 15 gives Since(3).
         if (_totalBefore is { } before && _model.Total > before)
         {
-            return GardenKit.Note(GardenWords.Since(_model.Total - before), fresh: true);
+            return GardenKit.Note(GardenWords.Since(_model.Total - before), leaf: true);
         }
         return null;
     }
@@ -438,7 +437,7 @@ sealed class Windowsill: Grid
             p.Best,
             title,
             back,
-            mark is PotMark.Sealed or PotMark.Halted ? mark : null,
+            mark is PotMark.Best or PotMark.New ? mark : null,
             room,
             GardenWords.PotDescription(GardenWords.Plant(p.Stage), title, back),
             () => Pick(key));
@@ -468,7 +467,7 @@ sealed class Windowsill: Grid
         var title = GardenKit.Fredoka(GardenWords.EmptyTitle, 22, GardenKit.B("SXTextBrush"));
         title.Margin = new(0, Radius, 0, 0);
         copy.Children.Add(title);
-        var line = GardenKit.Nunito(GardenWords.EmptyLine, 14, FontWeights.ExtraBold, GardenKit.B("SXText3Brush"), truncate: true);
+        var line = GardenKit.Nunito(GardenWords.EmptyLine, 14, FontWeights.ExtraBold, GardenKit.B("SXText3Brush"));
         line.MaxWidth = 460;
         line.HorizontalAlignment = HorizontalAlignment.Left;
         line.Margin = new(0, 4, 0, 0);

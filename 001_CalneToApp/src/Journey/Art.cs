@@ -19,6 +19,7 @@ using CalneTo.App.FirstRun;
 using CalneTo.Core.Journey;
 using Grid = Microsoft.UI.Xaml.Controls.Grid;
 using Windows.Foundation;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace CalneTo.App.Journey;
 
@@ -79,31 +80,31 @@ internal static class Art
 
     private static string[] Paths(TrailIcon icon) => icon switch
     {
-        TrailIcon.Pickaxe => new[]
+        TrailIcon.Pledge => new[]
         {
             "M7 11V5.5a1.5 1.5 0 0 1 3 0V10",
             "M10 9.5V4a1.5 1.5 0 0 1 3 0v6",
             "M13 10V5.5a1.5 1.5 0 0 1 3 0V12",
             "M16 9a1.5 1.5 0 0 1 3 0v4.5c0 4-2.7 7-7 7-3 0-4.6-1.5-6-3.6L4 14a1.5 1.5 0 0 1 2.4-1.8L8 14"
         },
-        TrailIcon.Boot => new[] { "M4.4 5.4c2.8-1.2 5.4-1 7.6.8v13.4c-2.2-1.8-4.8-2-7.6-.8zM19.6 5.4c-2.8-1.2-5.4-1-7.6.8v13.4c2.2-1.8 4.8-2 7.6-.8z" },
+        TrailIcon.Book => new[] { "M4.4 5.4c2.8-1.2 5.4-1 7.6.8v13.4c-2.2-1.8-4.8-2-7.6-.8zM19.6 5.4c-2.8-1.2-5.4-1-7.6.8v13.4c2.2-1.8 4.8-2 7.6-.8z" },
         TrailIcon.Moon => new[] { "M19.8 14.6A8.3 8.3 0 1 1 9.4 4.2a6.6 6.6 0 0 0 10.4 10.4z" },
         TrailIcon.Star => new[] { "M 12.00 3.60 L 14.54 9.11 L 20.56 9.82 L 16.11 13.93 L 17.29 19.88 L 12.00 16.92 L 6.71 19.88 L 7.89 13.93 L 3.44 9.82 L 9.46 9.11 Z" },
         TrailIcon.Check => new[] { "M5 12.8l4.4 4.4L19 7.6" },
-        TrailIcon.Firework => new[]
+        TrailIcon.Medal => new[]
         {
             "M6.5 15a5.5 5.5 0 1 0 11 0a5.5 5.5 0 1 0 -11 0Z",
             "M8.5 10.5L6 3h4l2 5 2-5h4l-2.5 7.5",
             "M12 12.5l.9 1.8 2 .3-1.4 1.4.3 2-1.8-1-1.8 1 .3-2-1.4-1.4 2-.3z"
         },
-        TrailIcon.Alarm => new[]
+        TrailIcon.Lock => new[]
         {
             "M7.8 10.5H16.2A2.8 2.8 0 0 1 19 13.3V17.7A2.8 2.8 0 0 1 16.2 20.5H7.8A2.8 2.8 0 0 1 5 17.7V13.3A2.8 2.8 0 0 1 7.8 10.5Z",
             "M8 10.5V8a4 4 0 0 1 8 0v2.5M12 14.3v2.6"
         },
-        TrailIcon.Play => new[] { "M12 19.2V4.8M6 10.8l6-6 6 6" },
-        TrailIcon.Pause => new[] { "M12 4.8v14.4M6 13.2l6 6 6-6" },
-        TrailIcon.Sparkles => new[]
+        TrailIcon.ArrowUp => new[] { "M12 19.2V4.8M6 10.8l6-6 6 6" },
+        TrailIcon.ArrowDown => new[] { "M12 4.8v14.4M6 13.2l6 6 6-6" },
+        TrailIcon.Sparkle => new[]
         {
             "M12 3.4c.7 4.6 1.5 5.4 6.1 6.1-4.6.7-5.4 1.5-6.1 6.1-.7-4.6-1.5-5.4-6.1-6.1 4.6-.7 5.4-1.5 6.1-6.1zM18.5 15.5c.3 1.9.7 2.3 2.5 2.5-1.8.3-2.2.7-2.5 2.5-.3-1.8-.7-2.2-2.5-2.5 1.8-.2 2.2-.6 2.5-2.5z"
         },
@@ -423,7 +424,7 @@ internal static class Art
         uint[] sets = earned
             ? (rarity switch
             {
-                BadgeRarity.Common => (uint[])[0xFFE6C9, 0xF0AE74, 0xC97B3D, 0x85461A, 0xF6B77C, 0xDB8746, 0xA9581E, 0x7A3F14],
+                BadgeRarity.Standard => (uint[])[0xFFE6C9, 0xF0AE74, 0xC97B3D, 0x85461A, 0xF6B77C, 0xDB8746, 0xA9581E, 0x7A3F14],
                 BadgeRarity.Rare => [0xE8F7FF, 0x8FD3FF, 0x3FA4E6, 0x0C5590, 0x6CCBFF, 0x2CA6F4, 0x1272BA, 0x0B6AA8],
                 BadgeRarity.Epic => [0xF1EAFF, 0xBBA2FA, 0x8D63EA, 0x3E1F85, 0xA884FA, 0x8250E6, 0x5429AE, 0x3E1F85],
                 _ => [0xFFF8DC, 0xFFD866, 0xE6A41A, 0x8F5A00, 0xFFD75E, 0xFFB82E, 0xDB8A00, 0x7A5000]

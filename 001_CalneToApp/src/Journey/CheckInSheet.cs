@@ -37,7 +37,7 @@ internal sealed class CheckInSheet
     private readonly int? _day;
     /// <summary>
     /// Stage for the encouraging ember in the slip notice; the mood faces always use
-    /// EmberStage.Tree.
+    /// EmberStage.Bonfire.
     /// </summary>
     private readonly EmberStage _stage;
     private readonly Func<CheckInAnswer, bool> _isNewSlip; // host's truth, consulted again at save
@@ -81,8 +81,8 @@ internal sealed class CheckInSheet
         _draft = new CheckInDraft(initial, pick); // the sheet edits a copy
         // Build runs after _draft is set and before Refresh below, which relies on every field
         // Build assigns.
-        Sheet = new JourneySheet(Build(), close, width: 600, maxHeight: 660, footer: Jc.B("SXSurfaceBrush"),
-            eyebrow: CheckInWords.Eyebrow(day));
+        Sheet = new JourneySheet(Build(), close, width: 600, maxHeight: 660, background: Jc.B("SXSurfaceBrush"),
+            name: CheckInWords.Eyebrow(day));
         // PreviewKeyDown tunnels down from the sheet, so Enter is seen here before a focused text
         // box or button handles it.
         Sheet.PreviewKeyDown += OnKey;
@@ -303,7 +303,7 @@ internal sealed class CheckInSheet
     private (Button Button, Border Face, TextBlock Name) MoodTile(int i)
     {
         StackPanel art = new() { Spacing = 4, Padding = new Thickness(0, 10, 0, 9) };
-        EmberView face = new(32.74074074074074, CheckInWords.MoodFaces[i], EmberStage.Tree, EmberPose.Still, EmberWear.None, false, 1, true) { HorizontalAlignment = HorizontalAlignment.Center, IsHitTestVisible = false };
+        EmberView face = new(32.74074074074074, CheckInWords.MoodFaces[i], EmberStage.Bonfire, EmberPose.Idle, EmberWear.None, false, 1, true) { HorizontalAlignment = HorizontalAlignment.Center, IsHitTestVisible = false };
         Grid emberSpot = new() { Height = 34 };
         emberSpot.Children.Add(face);
         art.Children.Add(emberSpot);
@@ -459,7 +459,7 @@ internal sealed class CheckInSheet
             notice.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             notice.ColumnDefinitions.Add(new ColumnDefinition());
             Grid emberFrame = new() { Width = 52, Height = 52, CornerRadius = new CornerRadius(16), Background = Jc.B("SXBrandTintBrush"), VerticalAlignment = VerticalAlignment.Center };
-            EmberView emberCheer = new(46, EmberMood.Encouraging, _stage, EmberPose.Still, EmberWear.None, false, 1, false) { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, IsHitTestVisible = false };
+            EmberView emberCheer = new(46, EmberMood.Hopeful, _stage, EmberPose.Idle, EmberWear.None, false, 1, false) { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, IsHitTestVisible = false };
             emberFrame.Children.Add(emberCheer);
             // The clip keeps the 46-unit ember inside the 52 by 52 frame.
             emberFrame.Clip = new Microsoft.UI.Xaml.Media.RectangleGeometry { Rect = new Rect(0, 0, 52, 52) };
@@ -497,7 +497,7 @@ internal sealed class CheckInSheet
             _noteBox.TextChanged += (_, _) => { if (_noteBox != null) _draft.SetNote(_noteBox.Text); }; // remembered for redraws
             note.Children.Add(_noteBox);
             StackPanel private_ = new() { Orientation = Orientation.Horizontal, Spacing = 6 };
-            FrameworkElement lock_ = Art.Glyph(TrailIcon.Shield, 13, 2.2, Jc.B("SXText3Brush"));
+            FrameworkElement lock_ = Art.Glyph(TrailIcon.Lock, 13, 2.2, Jc.B("SXText3Brush"));
             lock_.VerticalAlignment = VerticalAlignment.Center;
             private_.Children.Add(lock_);
             TextBlock lockText = SheetKit.Words(CheckInWords.OnlyYou, 12.5, FontWeights.Bold, "SXText3Brush", false);

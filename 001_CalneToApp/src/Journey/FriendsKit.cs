@@ -17,7 +17,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
 using CalneTo.App.Journey;
-using CalneTo.App.Rail;
 using CalneTo.App.Shell;
 using CalneTo.Core.Journey;
 using CalneTo.Core.Journey.Friends;
@@ -75,7 +74,7 @@ internal static class FriendsKit
 
     /// <summary>The colour a person's ring wears: the colour of the chapter of the day they are on. A friend with
     /// no day on them counts as day 0.</summary>
-    public static Hue Ring(TrailFriend f) => Hue.Of(Chapters.Number(Chapters.Of(f.Day ?? 0)));
+    public static Jc.Hue Ring(TrailFriend f) => Jc.Hue.Of(Chapters.Number(Chapters.Of(f.Day ?? 0)));
 
     /// <summary>The face under any glyph: their ring, in their hue, with a hole disc in what is behind them.
     /// Their picture when the card has one; the hue is what paints where no picture is given, or while one
@@ -171,10 +170,10 @@ internal static class FriendsKit
         // The width is at least the group's own width, widened to Room minus 10, capped at 100.
         // For example, a width of 44 with Room 80 gives Max(44, Min(70, 100)) = 70.
         var at = spot.Group(n);
-        var width = System.Math.Max(at.Width, System.Math.Min(spot.Room - 10, 100));
+        var width = System.Math.Max(at.W, System.Math.Min(spot.Room - 10, 100));
         // When Out is positive the left edge stays at at.X. Otherwise the right edge stays fixed
         // and the box grows leftward: with at.X 200, at.Width 44 and width 70, X becomes 174.
-        return (spot.Out > 0 ? at.X : at.X + at.Width - width, at.Y, width);
+        return (spot.Out > 0 ? at.X : at.X + at.W - width, at.Y, width);
     }
 
     /// <summary>One stone's faces and their tag, in one box: the whole group pulled back on screen on the edge
@@ -285,7 +284,7 @@ internal static class FriendsKit
             if (count is { }) girdle.Children.Add(Words(count));
         }
         var lip = new Art.Lip(double.NaN, 36, 18, Theme.B("SXSurfaceBrush"), Theme.B("SXLineBrush"), 3,
-            outer: new Border { Padding = new Thickness(4, 0, 10, 0), Child = girdle });
+            content: new Border { Padding = new Thickness(4, 0, 10, 0), Child = girdle });
         var plate = Art.Pressable(lip, action, description, p => lip.Press(p));
         plate.VerticalAlignment = VerticalAlignment.Center;
         // The tooltip repeats the description that Pressable is given.
@@ -301,10 +300,10 @@ internal static class FriendsKit
         girdle.Children.Add(Face(f, 26));
         // The MaxWidth of 220 keeps long wording from stretching the pill.
         girdle.Children.Add(Kit.Nunito(text, 12, FontWeights.Black, "SXText2Brush").Tap(w => { w.VerticalAlignment = VerticalAlignment.Center; w.MaxWidth = 220; }));
-        girdle.Children.Add(Art.Glyph(up ? TrailIcon.Up : TrailIcon.Down, 12, 3, Theme.B("SXText3Brush"))
+        girdle.Children.Add(Art.Glyph(up ? TrailIcon.ArrowUp : TrailIcon.ArrowDown, 12, 3, Theme.B("SXText3Brush"))
             .Tap(g => g.VerticalAlignment = VerticalAlignment.Center));
         var pill = new Art.Lip(double.NaN, 34, 17, Theme.B("SXSurfaceBrush"), Theme.B("SXLineBrush"), 3,
-            outer: new Border { Padding = new Thickness(4, 0, 10, 0), Child = girdle });
+            content: new Border { Padding = new Thickness(4, 0, 10, 0), Child = girdle });
         // The press callback forwards to the lip so it can draw its pressed state.
         return Art.Pressable(pill, action, description, p => pill.Press(p));
     }
@@ -356,7 +355,7 @@ internal static class FriendsKit
         girdle.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         girdle.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         // The star uses the same gold as SparkMark, so the banner matches the new-share sign.
-        var star = Art.Glyph(TrailIcon.Where, 18, 2.4, 0xFFC53DU.P());
+        var star = Art.Glyph(TrailIcon.Star, 18, 2.4, 0xFFC53DU.P());
         star.VerticalAlignment = VerticalAlignment.Center;
         girdle.Children.Add(star);
         var label = Kit.Nunito(text, 15, FontWeights.Black, "SXTextBrush", true);

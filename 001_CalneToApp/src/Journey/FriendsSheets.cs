@@ -89,6 +89,86 @@ internal static partial class FriendsSheets
         return stack;
     }
 
+    /// <summary>
+    /// One friend on the crew: their face and name, their day and stage (or that they are hidden),
+    /// and buttons to send a spark and to hide or show them; the face and name open their card.
+    /// A spark can go once a day while today's sparks last and none is on its way.
+    /// </summary>
+    private static UIElement Row(TrailFriend f, int sparksLeft, JourneyFriends friends, Doors doors)
+    {
+        var row = new Grid { ColumnSpacing = 10, Padding = new Thickness(0, 6, 0, 6) };
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+
+        var day = f.Day ?? 0;
+        var line = FriendsWords.DayStage(day, EmberStages.Title(EmberStages.ForDay(day)));
+        if (f.Hidden) line = FriendsWords.RowHidden(line);
+        var who = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
+        who.Children.Add(FriendsKit.Face(f, 40));
+        var words = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+        words.Children.Add(Line(f.Name, 15, "SXTextBrush", center: false));
+        words.Children.Add(Line(line, 12, "SXText3Brush", center: false, bold: true));
+        who.Children.Add(words);
+        var card = new Button
+        {
+            Style = (Style)Application.Current.Resources["SXPlainButton"],
+            Content = who,
+            HorizontalAlignment = HorizontalAlignment.Left,
+        };
+        card.Click += (_, _) => doors.Card(f);
+        AutomationProperties.SetName(card, f.Name + ", " + line);
+        row.Children.Add(card);
+
+        var sentToday = f.SparkSentAt is { } sent && sent.ToLocalTime().Date == DateTimeOffset.Now.Date;
+        var spark = Ghost(sentToday ? FriendsWords.SparkSent : FriendsWords.SendSpark, "\uE945", () => doors.Spark(f.Id));
+        spark.IsEnabled = !sentToday && sparksLeft > 0 && !friends.Sending.Contains(f.Id);
+        AutomationProperties.SetName(spark, sentToday ? FriendsWords.SparkSentTo(f.Name) : FriendsWords.SparkTo(f.Name));
+        Grid.SetColumn(spark, 1);
+        row.Children.Add(spark);
+
+        var hide = Ghost(f.Hidden ? FriendsWords.Show : FriendsWords.Hide, f.Hidden ? "\uE7B3" : "\uED1A", () => doors.Hide(f.Id, !f.Hidden));
+        Grid.SetColumn(hide, 2);
+        row.Children.Add(hide);
+        return row;
+    }
+
+    // ── One friend's card ────────────────────────────────────────────────────────────────────────────────────
+
+    /// <summary>
+    /// A friend's card: their face and name, their day and stage (or away, or hidden), a spark
+    /// with the line that says what it does or why none can go, their profile, and hide or show.
+    /// </summary>
+    public static UIElement Card(TrailFriend f, JourneyFriends friends, Doors doors)
+    {
+        var read = friends.Read;
+        var stack = new StackPanel { Spacing = 8, Padding = new Thickness(20, 24, 20, 20) };
+        var face = FriendsKit.Face(f, 72);
+        face.HorizontalAlignment = HorizontalAlignment.Center;
+        stack.Children.Add(face);
+        stack.Children.Add(Title(f.Name, true));
+        var line = f.Day is { } day ? FriendsWords.DayStage(day, EmberStages.Title(EmberStages.ForDay(day))) : FriendsWords.Away;
+        stack.Children.Add(Line(f.Hidden ? FriendsWords.RowHidden(line) : line, 15, "SXText2Brush", true, true));
+        if (f.Away) stack.Children.Add(Line(FriendsWords.AwayLine(f.Name), 13, "SXText3Brush", true, true));
+        stack.Children.Add(new Border { Height = 6 });
+
+        var sentToday = f.SparkSentAt is { } sent && sent.ToLocalTime().Date == DateTimeOffset.Now.Date;
+        var left = read?.SparksLeft ?? 0;
+        var spark = Kit.Primary(sentToday ? FriendsWords.SparkSent : FriendsWords.SendSpark, (_, _) => doors.Spark(f.Id));
+        ((ContentControl)spark).Content = Labelled(sentToday ? FriendsWords.SparkSent : FriendsWords.SendSpark, "\uE945");
+        AutomationProperties.SetName(spark, sentToday ? FriendsWords.SparkSentTo(f.Name) : FriendsWords.SparkTo(f.Name));
+        spark.IsEnabled = !sentToday && !f.Away && left > 0 && !friends.Sending.Contains(f.Id);
+        spark.HorizontalAlignment = HorizontalAlignment.Stretch;
+        stack.Children.Add(spark);
+        if (!sentToday) stack.Children.Add(Line(left > 0 ? FriendsWords.SparkLine : FriendsWords.SparkNoneLeftLine, 12, "SXText3Brush", true, true));
+
+        var more = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center };
+        more.Children.Add(Ghost(FriendsWords.ViewProfile, "\uE77B", () => doors.Profile(f)));
+        more.Children.Add(Ghost(f.Hidden ? FriendsWords.Show : FriendsWords.Hide, f.Hidden ? "\uE7B3" : "\uED1A", () => doors.Hide(f.Id, !f.Hidden)));
+        stack.Children.Add(more);
+        return stack;
+    }
+
     private static UIElement Foot(bool walking, Doors doors)
     {
         var foot = new Grid
@@ -208,7 +288,7 @@ internal static partial class FriendsSheets
         }
 
         // You, who walk this line too.
-        var me = new EmberView(28, EmberMood.Calm, myStage, EmberPose.Stand, EmberWear.None, true, 1.0);
+        var me = new EmberView(28, EmberMood.Calm, myStage, EmberPose.Idle, EmberWear.None, true, 1.0);
         Canvas.SetLeft(me, Px(myDay) - 14);
         Canvas.SetTop(me, base_);
         canvas.Children.Add(me);
@@ -280,9 +360,9 @@ internal static partial class FriendsSheets
         // Negative spacing overlaps the three embers, and the taller middle one stands
         // bottom-aligned between the other two.
         var crew = new StackPanel { Orientation = Orientation.Horizontal, Spacing = -14, HorizontalAlignment = HorizontalAlignment.Center };
-        crew.Children.Add(new EmberView(64, EmberMood.Calm, EmberStage.Peak, EmberPose.Wave, EmberWear.None, true, 1.0) { VerticalAlignment = VerticalAlignment.Bottom });
-        crew.Children.Add(new EmberView(84, EmberMood.Calm, EmberStage.Summit, EmberPose.Point, EmberWear.None, true, 1.0) { VerticalAlignment = VerticalAlignment.Bottom });
-        crew.Children.Add(new EmberView(64, EmberMood.Calm, EmberStage.Returned, EmberPose.Wave, EmberWear.None, true, 1.0) { VerticalAlignment = VerticalAlignment.Bottom });
+        crew.Children.Add(new EmberView(64, EmberMood.Calm, EmberStage.Beacon, EmberPose.Wave, EmberWear.None, true, 1.0) { VerticalAlignment = VerticalAlignment.Bottom });
+        crew.Children.Add(new EmberView(84, EmberMood.Calm, EmberStage.Starfire, EmberPose.Point, EmberWear.None, true, 1.0) { VerticalAlignment = VerticalAlignment.Bottom });
+        crew.Children.Add(new EmberView(64, EmberMood.Calm, EmberStage.Bonfire, EmberPose.Wave, EmberWear.None, true, 1.0) { VerticalAlignment = VerticalAlignment.Bottom });
         stack.Children.Add(crew);
         stack.Children.Add(Title(FriendsWords.InviteTitle, true));
         stack.Children.Add(Line(guest ? FriendsWords.InviteLineGuest : FriendsWords.InviteLine, 15, "SXText2Brush", true, true));

@@ -122,7 +122,7 @@ internal sealed class FriendsShow
                     // The endpoints are lambdas, so points are looked up while the 560 ms walk
                     // plays. Land waits until the flight is done.
                     await Stage.Fly(new FriendsStage.Flight(
-                        FriendsStage.FlightKind.Walk, Stage.Now, 560,
+                        FriendsStage.FlightKind.Hop, Stage.Now, 560,
                         () => trail.FriendPoint(hop.From, hop.Id),
                         () => trail.FriendPoint(hop.To, hop.Id),
                         friend), hop.Id, cancel);
@@ -186,7 +186,7 @@ internal sealed class FriendsShow
 
                 var day = friends.TryGetValue(s.FromId, out var friend) ? friend.Day : null;
                 await Stage.Fly(new FriendsStage.Flight(
-                    FriendsStage.FlightKind.Spark, Stage.Now, 760,
+                    FriendsStage.FlightKind.SparkIn, Stage.Now, 760,
                     () => day is int d ? trail.FriendPoint(d, s.FromId)
                         ?? trail.TopMiddle() : trail.TopMiddle(),
                     () => trail.EmberMiddle(myDay),

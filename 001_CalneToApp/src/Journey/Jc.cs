@@ -43,7 +43,7 @@ internal static class Jc
     public static bool Dark => Theme.Current == ElementTheme.Dark;
 
     /// Color from a 0xRRGGBB hex value, via Pieces.Hex.
-    public static Windows.UI.Color C(uint rgb, double alpha = 1) => Pieces.Hex(rgb, alpha);
+    public static Windows.UI.Color C(this uint rgb, double alpha = 1) => Pieces.Hex(rgb, alpha);
 
     /// The light/dark pair, by the active theme.
     public static Windows.UI.Color Pick(uint light, uint dark)
@@ -53,7 +53,7 @@ internal static class Jc
     /// Only this overload applies alpha, and every call allocates a new brush, so callers holding
     /// an old brush will not see a later theme change.
     /// </summary>
-    public static SolidColorBrush P(uint rgb, double alpha = 1)
+    public static SolidColorBrush P(this uint rgb, double alpha = 1)
         => new(C(rgb, alpha));
 
     /// <summary>

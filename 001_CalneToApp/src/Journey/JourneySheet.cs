@@ -28,6 +28,7 @@ using CalneTo.Core.FirstRun;
 using CalneTo.Core.Journey;
 using CalneTo.Core.Languages;
 using Windows.UI;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace CalneTo.App.Journey;
 
@@ -210,7 +211,7 @@ internal sealed class JourneySheet : Grid
         // Ahead is true for an upcoming chapter and also whenever the current day is before the
         // chapter's first day. It goes to ChapterGrowth.Of with the model's starting stage and day
         // and the chapter's own stage.
-        bool ahead = sheet.State == ChapterState.Upcoming || sheet.Day < Chapters.First(chapter);
+        bool ahead = sheet.State == ChapterState.Locked || sheet.Day < Chapters.First(chapter);
         ChapterGrowth growth = ChapterGrowth.Of(sheet.From, sheet.FromDay, Chapters.Stage(chapter), ahead);
 
         StackPanel panel = new() { Spacing = 16 };
@@ -219,7 +220,7 @@ internal sealed class JourneySheet : Grid
         StackPanel header = new() { Spacing = 4 };
         // Chapter Eight has no last day here, so it reads "Day N on". Every other chapter shows
         // its first–last day range, and the walked chip below follows the same split.
-        TextBlock days = Kit.Overline(chapter == Chapter.Eight
+        TextBlock days = Kit.Overline(chapter == Chapter.Starfire
             ? Lang.F("Chapter {0} · Day {1} on", Chapters.Number(chapter), Chapters.First(chapter))
             : Lang.F("Chapter {0} · Days {1}–{2}",
                 Chapters.Number(chapter), Chapters.First(chapter), Chapters.Last(chapter)));
@@ -231,7 +232,7 @@ internal sealed class JourneySheet : Grid
         // On day 0 in chapter one the stage line uses the Ember stage rather than the chapter's
         // stage.
         TextBlock line = Kit.Text(
-            JourneyWords.StageLine(sheet.Day == 0 && chapter == Chapter.One ? EmberStage.Ember : Chapters.Stage(chapter)),
+            JourneyWords.StageLine(sheet.Day == 0 && chapter == Chapter.Flicker ? EmberStage.Glow : Chapters.Stage(chapter)),
             "SXBody", "SXText2Brush");
         line.TextWrapping = TextWrapping.Wrap;
         header.Children.Add(line);
@@ -241,7 +242,7 @@ internal sealed class JourneySheet : Grid
         // state falls to default and shows a check chip in the chapter's hue.
         switch (sheet.State)
         {
-            case ChapterState.Current:
+            case ChapterState.Now:
                 Grid bar = new() { ColumnSpacing = 10 };
                 bar.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 bar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -257,7 +258,7 @@ internal sealed class JourneySheet : Grid
                 bar.Children.Add(next);
                 status = bar;
                 break;
-            case ChapterState.Upcoming:
+            case ChapterState.Locked:
                 // OpensIn of exactly 1 reads "tomorrow". Any other value, 0 included, uses the "in
                 // N days" form.
                 status = Chip(sheet.OpensIn == 1
@@ -266,7 +267,7 @@ internal sealed class JourneySheet : Grid
                     TrailIcon.Lock, null);
                 break;
             default:
-                status = Chip(chapter == Chapter.Eight
+                status = Chip(chapter == Chapter.Starfire
                     ? Lang.F("Walked · Day {0} on", Chapters.First(chapter))
                     : Lang.F("Walked · Days {0}–{1}", Chapters.First(chapter), Chapters.Last(chapter)),
                     TrailIcon.Check, hue);
@@ -278,7 +279,7 @@ internal sealed class JourneySheet : Grid
         if (sheet.Best is int reach)
         {
             StackPanel farthest = new() { Orientation = Orientation.Horizontal, Spacing = 6, Margin = new Thickness(0, 4, 0, 0) };
-            FrameworkElement mark = Art.Glyph(TrailIcon.Trophy, 16, 2.2, Jc.B("SXSunInkBrush"));
+            FrameworkElement mark = Art.Glyph(TrailIcon.Medal, 16, 2.2, Jc.B("SXSunInkBrush"));
             mark.VerticalAlignment = VerticalAlignment.Center;
             farthest.Children.Add(mark);
             farthest.Children.Add(Kit.Text(Lang.F("You’ve walked to Day {0} before", reach), "SXLabel", "SXSunInkBrush"));
@@ -314,7 +315,7 @@ internal sealed class JourneySheet : Grid
         Jc.Hue hue = Jc.Hue.Of(Chapters.Number(row.Chapter));
         // Walked and Current chapters count as owed and get a full-opacity flame on their hue's
         // tint. Upcoming ones are dimmed to 0.45 on the sunk brush.
-        bool owed = row.State is ChapterState.Walked or ChapterState.Current;
+        bool owed = row.State is ChapterState.Done or ChapterState.Now;
         FrameworkElement flame = TodayKit.Flame(Chapters.Stage(row.Chapter), 26);
         flame.Opacity = owed ? 1 : 0.45;
         flame.HorizontalAlignment = HorizontalAlignment.Center;
@@ -335,7 +336,7 @@ internal sealed class JourneySheet : Grid
             {
                 tile,
                 // A dot under the current chapter.
-                new Ellipse { Width = 6, Height = 6, Fill = row.State == ChapterState.Current
+                new Ellipse { Width = 6, Height = 6, Fill = row.State == ChapterState.Now
                     ? Jc.P(0xA08CF3, 1) : null },
             },
         };
@@ -452,7 +453,7 @@ internal sealed class JourneySheet : Grid
 
             ember.Stage = growth.StageAt(t);
             ember.Mood = chewing ? EmberMood.Happy : EmberMood.Neutral;
-            ember.Pose = chewing ? EmberPose.Wave : EmberPose.Stand;
+            ember.Pose = chewing ? EmberPose.Wave : EmberPose.Idle;
             // The hop, pop and tremble scales multiply and their rotations add, so all three
             // effects combine on the one transform.
             move.ScaleX = scaleX * popScale * shakeScale;
@@ -475,7 +476,7 @@ internal sealed class JourneySheet : Grid
         StackPanel head = new() { Spacing = 6, HorizontalAlignment = HorizontalAlignment.Stretch };
         // A Milestone gets a numbered badge sized 76 that reflects EverReached. Every other kind
         // gets a chest.
-        FrameworkElement mark = m.Kind == StopKind.Milestone
+        FrameworkElement mark = m.Kind == StopKind.Badge
             ? Art.Badge(m.Day, StopWords.Rarity(m.Day), 76, m.EverReached)
             : Art.Chest(64);
         mark.HorizontalAlignment = HorizontalAlignment.Center;
@@ -699,14 +700,14 @@ internal sealed class JourneySheet : Grid
 
             emberView.Mood = beat.Look switch
             {
-                StageUpBeat.Face.Neutral => EmberMood.Neutral,
+                StageUpBeat.Face.Determined => EmberMood.Neutral,
                 StageUpBeat.Face.Surprised => EmberMood.Surprised,
-                StageUpBeat.Face.Tongue => EmberMood.Tongue,
-                StageUpBeat.Face.Beaming => EmberMood.Beaming,
+                StageUpBeat.Face.Excited => EmberMood.Wink,
+                StageUpBeat.Face.Joy => EmberMood.Joy,
                 _ => EmberMood.Happy,
             };
             emberView.Stage = beat.Grown ? show.Stage : show.From;
-            emberView.Pose = beat.Cheering ? EmberPose.Wave : EmberPose.Stand;
+            emberView.Pose = beat.Cheering ? EmberPose.Wave : EmberPose.Idle;
 
             // The arrival motion moves, scales, rotates and fades the body wrapper, independently
             // of the burst on the ember view.

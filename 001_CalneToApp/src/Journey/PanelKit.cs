@@ -238,22 +238,22 @@ internal static class PanelKit
         // other states draw the icon passed in.
         switch (state)
         {
-            case DayNodeState.Read:
+            case DayNodeState.Done:
                 node.Children.Add(BadgeSurface(Jc.B("SXLeafTintBrush"), Jc.P(0x7DB82F)));
                 art = Art.Glyph(TrailIcon.Check, 16, 3, Jc.B("SXLeafInkBrush"));
                 break;
-            case DayNodeState.Walked:
+            case DayNodeState.Next:
                 // Inset 5 makes a 42 px wash that overhangs the rail by 5 px on each side through
                 // a negative margin; the 32 px tinted badge sits on top of it.
                 node.Children.Add(BadgeSurface(Jc.B("SXBrandWashBrush"), null, 5));
                 node.Children.Add(BadgeSurface(Jc.B("SXBrandTintBrush"), Jc.P(0xA08CF3)));
                 art = Art.Glyph(icon, 16, 2.4, Jc.B("SXBrandInkBrush"));
                 break;
-            case DayNodeState.Missed:
+            case DayNodeState.Open:
                 node.Children.Add(BadgeSurface(Jc.B("SXSurfaceBrush"), Jc.B("SXLineBrush")));
                 art = Art.Glyph(icon, 16, 2.4, Jc.B("SXText2Brush"));
                 break;
-            case DayNodeState.Upcoming:
+            case DayNodeState.Later:
                 // Dashed outline: the far days read as a path, not as homework.
                 var dashed = BadgeSurface(null, Jc.B("SXLineBrush"));
                 dashed.Width = dashed.Height = KeyHeight; // 30, inside the 32 rail
@@ -263,9 +263,9 @@ internal static class PanelKit
                 node.Children.Add(dashed);
                 art = Art.Glyph(icon, 16, 2.4, Jc.B("SXDisabledBrush"));
                 break;
-            case DayNodeState.Today:
+            case DayNodeState.Gold:
                 node.Children.Add(BadgeSurface(Jc.B("SXSunTintBrush"), Jc.SunEdge));
-                art = Art.Glyph(TrailIcon.Sun, 15, 2.4, Jc.P(0xFFC53D));
+                art = Art.Glyph(TrailIcon.Star, 15, 2.4, Jc.P(0xFFC53D));
                 break;
             // Catches Now and any other value not listed above.
             default: // DayNodeState.Now
@@ -273,7 +273,7 @@ internal static class PanelKit
                 // px filled badge.
                 node.Children.Add(BadgeSurface(Jc.P(0xFFC53D, 0.14), null, 6));
                 node.Children.Add(BadgeSurface(Jc.P(0xFFC53D), null));
-                art = Art.Glyph(TrailIcon.Sun, 17, 2.6, Jc.P(0x19171F));
+                art = Art.Glyph(TrailIcon.Star, 17, 2.6, Jc.P(0x19171F));
                 break;
         }
 
@@ -376,7 +376,7 @@ internal static class PanelKit
                 X1 = NodeSize / 2,
                 X2 = NodeSize / 2,
                 Y1 = 46,
-                Stroke = link == DayLink.Walked ? Jc.P(0x7DB82F) : (Brush)Jc.PathAhead,
+                Stroke = link == DayLink.Passed ? Jc.P(0x7DB82F) : (Brush)Jc.PathAhead,
                 StrokeThickness = 3.8,
                 StrokeDashArray = [0, 40 / 19.0],
                 StrokeDashCap = PenLineCap.Round,
@@ -543,7 +543,7 @@ internal static class PanelKit
         // The resulting words supply the icon, the shown Title and Line, and a Plain form used
         // only in the spoken label.
         var words = JourneyWords.Strip(s, coins);
-        var nudge = s.Next == Next.Place; // the one moment the strip holds colour: the place asking to be set
+        var nudge = s.Next == Next.Golden; // the one moment the strip holds colour: the place asking to be set
         // The same edge brush is passed to both of the card's edge arguments below.
         var edge = nudge ? Jc.SunEdge : Jc.B("SXLineBrush");
 
@@ -559,7 +559,7 @@ internal static class PanelKit
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
         // In the nudge state, the Sun glyph with a 2.6 stroke replaces the step's own icon.
-        var icon = Art.Glyph(nudge ? TrailIcon.Sun : words.Icon, 24, nudge ? 2.6 : 2.5,
+        var icon = Art.Glyph(nudge ? TrailIcon.Star : words.Icon, 24, nudge ? 2.6 : 2.5,
             Jc.P(nudge ? 0x19171Fu : 0x1B1433u));
         icon.HorizontalAlignment = HorizontalAlignment.Center;
         icon.VerticalAlignment = VerticalAlignment.Center;
@@ -587,8 +587,8 @@ internal static class PanelKit
         // Three marks, one per step.
         var slots = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5, VerticalAlignment = VerticalAlignment.Center };
         // The mark order is fixed as pledge, check-in, read, the same order the spoken label uses.
-        slots.Children.Add(SlotMark(TrailIcon.Logo, s.Pledge, coins));
-        slots.Children.Add(SlotMark(TrailIcon.Hands, s.CheckIn, coins));
+        slots.Children.Add(SlotMark(TrailIcon.Pledge, s.Pledge, coins));
+        slots.Children.Add(SlotMark(TrailIcon.Moon, s.CheckIn, coins));
         slots.Children.Add(SlotMark(TrailIcon.Book, s.Read, coins));
         Grid.SetColumn(slots, 2);
         grid.Children.Add(slots);
@@ -604,7 +604,7 @@ internal static class PanelKit
 
         // Once tonight's check-in is done, an invisible key over the strip's
         // right side opens it again for editing.
-        if (editCheckIn is not null && s.CheckIn == Slot.Leaf)
+        if (editCheckIn is not null && s.CheckIn == Slot.Done)
         {
             // Arithmetic, before any edge the card adds: with 14 px padding, the three 30 px marks
             // spaced 5 apart take up 14–114 px from the right, the check-in mark 49–79. This 44 px
@@ -635,7 +635,7 @@ internal static class PanelKit
         var mark = new Grid { Width = KeyHeight, Height = KeyHeight };
 
         // A landed step in coin mode shows the coin instead of the badge.
-        if (state == Slot.Leaf && coin)
+        if (state == Slot.Done && coin)
         {
             // The coin fills the whole 30 px mark in place of the badge and glyph.
             mark.Children.Add(Art.Coin(KeyHeight));
@@ -644,16 +644,16 @@ internal static class PanelKit
         {
             // Anything other than Leaf, Sun or Brand, Skipped included, gets no fill, the disabled
             // ink and the line-coloured edge.
-            var (fill, ink, edge) = state switch
+            (Brush? fill, Brush ink, Brush edge) = state switch
             {
-                Slot.Leaf => (Jc.B("SXLeafTintBrush"), Jc.B("SXLeafInkBrush"), Jc.P(0x7DB82F)),
-                Slot.Sun => (Jc.B("SXSunTintBrush"), Jc.B("SXSunInkBrush"), Jc.P(0xFFC53D)),
-                Slot.Brand => (Jc.B("SXSurfaceBrush"), Jc.B("SXSunInkBrush"), Jc.SunEdge),
-                _ => (null, Jc.B("SXDisabledBrush"), Jc.B("SXLineBrush")),
+                Slot.Done => (Jc.B("SXLeafTintBrush"), Jc.B("SXLeafInkBrush"), Jc.P(0x7DB82F)),
+                Slot.Next => (Jc.B("SXSunTintBrush"), Jc.B("SXSunInkBrush"), Jc.P(0xFFC53D)),
+                Slot.Open => (Jc.B("SXSurfaceBrush"), Jc.B("SXSunInkBrush"), Jc.SunEdge),
+                _ => ((Brush?)null, Jc.B("SXDisabledBrush"), Jc.B("SXLineBrush")),
             };
             var badge = new Ellipse { Fill = fill, Stroke = edge, StrokeThickness = 2 };
             // Dash values are in stroke units: 4 px dashes and gaps on the 2 px edge.
-            if (state == Slot.Skipped)
+            if (state == Slot.Later)
                 badge.StrokeDashArray = [2, 2];
             mark.Children.Add(badge);
 
@@ -664,7 +664,7 @@ internal static class PanelKit
         }
 
         // A small check on a landed step.
-        if (state == Slot.Leaf)
+        if (state == Slot.Done)
         {
             // Drawn for every landed step, in coin mode too, so the check sits over the coin as
             // well as over the badge.

@@ -22,6 +22,7 @@ using Microsoft.UI.Xaml.Shapes;
 using CalneTo.App.Shell;
 using CalneTo.Core.Journey;
 using Windows.System;
+using DispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue;
 
 namespace CalneTo.App.Journey;
 
@@ -103,7 +104,7 @@ internal static class PledgeSheet
         root.Children.Add(head);
 
         // The ember, in the stage it's actually in.
-        var ember = new EmberView(128, EmberMood.Neutral, stage, EmberPose.Standing) { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom };
+        var ember = new EmberView(128, EmberMood.Neutral, stage, EmberPose.Idle) { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom };
         var glow = SheetKit.EmberGlow(160, ember);
         glow.Margin = new Thickness(0, 4, 0, 0);
         Grid.SetRow(glow, 1);
@@ -128,7 +129,7 @@ internal static class PledgeSheet
         var disc = new Ellipse { Width = Disc, Height = Disc, IsHitTestVisible = false };
         face.Children.Add(disc);
         var label = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, IsHitTestVisible = false };
-        var flame = Art.Glyph(TrailIcon.Flame, 34, 2.25, Jc.B("SXOnBrandBrush"));
+        var flame = Art.Glyph(TrailIcon.Pledge, 34, 2.25, Jc.B("SXOnBrandBrush"));
         flame.HorizontalAlignment = HorizontalAlignment.Center;
         label.Children.Add(flame);
         label.Children.Add(SheetKit.Centered(SheetKit.Words(PledgeWords.Hold, 16, FontWeights.Black, "SXOnBrandBrush")));
@@ -294,8 +295,8 @@ internal static class PledgeSheet
             {
                 coinWords.Text = sealed_ ? PledgeWords.CoinsDone(c) : PledgeWords.Coins(c);
             }
-            ember.Mood = sealed_ ? EmberMood.Success : EmberMood.Neutral;
-            ember.Pose = sealed_ ? EmberPose.Cheer : EmberPose.Standing;
+            ember.Mood = sealed_ ? EmberMood.Triumphant : EmberMood.Neutral;
+            ember.Pose = sealed_ ? EmberPose.Cheer : EmberPose.Idle;
             // The control's name carries the same truth as the status line.
             AutomationProperties.SetName(ring, sealed_ ? PledgeWords.Made : PledgeWords.HoldName);
         }

@@ -250,7 +250,7 @@ internal sealed class TrailView : Grid
         _box.Children.Add(_flights); _box.Children.Add(_hits);
         stack.Children.Add(_box);
         // The closing line under the trail is shown for every chapter except the finale.
-        if (model.Chapter != Chapter.Finale)
+        if (model.Chapter != Chapter.Starfire)
         {
             var after = Kit.Nunito(JourneyWords.AfterYear, 14, FontWeights.Bold, "SXText3Brush", true);
             after.TextAlignment = TextAlignment.Center;
@@ -270,7 +270,7 @@ internal sealed class TrailView : Grid
         Children.Add(_edges);
         Children.Add(_lineHost);
 
-        var lip = new Art.Lip(52, 48, 24, FrozenBrush.P(0xA08CF3), FrozenBrush.P(0x5640C2), 4,
+        var lip = new Art.Lip(52, 48, 24, Jc.P(0xA08CF3), Jc.P(0x5640C2), 4,
             null, 2, null);
         _back = Art.Pressable(lip, () => GoToToday(), JourneyWords.BackToToday, lip.Press);
         _back.HorizontalAlignment = HorizontalAlignment.Right;
@@ -431,7 +431,7 @@ internal sealed class TrailView : Grid
         {
             _pinnedSection = visible;
             _pinned.Children.Clear();
-            var band = new Grid { Height = 68, Background = FrozenBrush.B("SXPageBrush"), VerticalAlignment = VerticalAlignment.Top };
+            var band = new Grid { Height = 68, Background = Jc.B("SXPageBrush"), VerticalAlignment = VerticalAlignment.Top };
             var section = _slots[visible].Section;
             var (lip, label) = BandLip(section, w);
             // The pinned band itself is not hit-testable, so the press lives on a
@@ -453,7 +453,7 @@ internal sealed class TrailView : Grid
             var fade = new LinearGradientBrush { StartPoint = new(0.5, 0), EndPoint = new(0.5, 1) };
             // The cast requires the page brush to be a SolidColorBrush; its colour is reused at
             // zero alpha so the fade ends fully transparent.
-            var cream = ((SolidColorBrush)FrozenBrush.B("SXPageBrush")).Color;
+            var cream = ((SolidColorBrush)Jc.B("SXPageBrush")).Color;
             fade.GradientStops.Add(new() { Color = cream, Offset = 0 });
             fade.GradientStops.Add(new() { Color = Color.FromArgb(0x00, cream.R, cream.G, cream.B), Offset = 1 });
             var column = new StackPanel { Width = w, HorizontalAlignment = HorizontalAlignment.Center };
@@ -491,7 +491,7 @@ internal sealed class TrailView : Grid
             _place = place;
             PlaceChanged?.Invoke(place);
             _back.Visibility = place == 0 ? Visibility.Collapsed : Visibility.Visible;
-            var mark = Art.Glyph(place < 0 ? TrailIcon.ChevronDown : TrailIcon.ChevronUp, 24, 2.8, FrozenBrush.P(0x1B1433));
+            var mark = Art.Glyph(place < 0 ? TrailIcon.ArrowDown : TrailIcon.ArrowUp, 24, 2.8, Jc.P(0x1B1433));
             mark.HorizontalAlignment = HorizontalAlignment.Center; mark.VerticalAlignment = VerticalAlignment.Center;
             // The chevron is swapped into the button's lip face only when the place changes.
             if (_back.Content is Art.Lip lipInside) lipInside.Face.Child = mark;
@@ -502,7 +502,7 @@ internal sealed class TrailView : Grid
         // scrolls.
         _overlay.Children.Clear();
         if (_bubble is null) return;
-        var (sx, sy) = TrailLayout.EmberAt(t.Geo, w, TrailKind.EmberNow);
+        var (sx, sy) = TrailLayout.EmberAt(t.Geo, w, TrailKind.Today);
         // Keeps the 176 px bubble at least 10 px from both sides: with w 600 and an ember left of
         // 200 it sits at 125.
         double bx = Math.Min(Math.Max(sx + 51 + 50 - 176, 10), w - 176 - 10);
@@ -545,7 +545,7 @@ internal sealed class TrailView : Grid
     {
         var label = Kit.Text(text, "SXCaption", "SXTextBrush");
         label.TextWrapping = TextWrapping.Wrap;
-        var bubble = new Border { Background = FrozenBrush.B("SXSurfaceBrush"), BorderBrush = FrozenBrush.B("SXLineBrush"), BorderThickness = new(2),
+        var bubble = new Border { Background = Jc.B("SXSurfaceBrush"), BorderBrush = Jc.B("SXLineBrush"), BorderThickness = new(2),
             CornerRadius = new(16), Padding = new(12, 10, 12, 10), Child = label };
         var tail = new Canvas { Height = 12, Width = 176 };
         var fill = new Polygon();
@@ -555,12 +555,12 @@ internal sealed class TrailView : Grid
         fill.Points.Add(new(117, -2));
         fill.Points.Add(new(126, 10));
         fill.Points.Add(new(135, -2));
-        fill.Fill = FrozenBrush.B("SXSurfaceBrush");
+        fill.Fill = Jc.B("SXSurfaceBrush");
         var edge = new Polyline();
         edge.Points.Add(new(117, 0));
         edge.Points.Add(new(126, 10));
         edge.Points.Add(new(135, 0));
-        edge.Stroke = FrozenBrush.B("SXLineBrush"); edge.StrokeThickness = 2; edge.StrokeLineJoin = PenLineJoin.Round;
+        edge.Stroke = Jc.B("SXLineBrush"); edge.StrokeThickness = 2; edge.StrokeLineJoin = PenLineJoin.Round;
         tail.Children.Add(edge); tail.Children.Add(fill);
         var column = new StackPanel { Width = 176, IsHitTestVisible = false,
             Children = { bubble, tail } };
@@ -615,10 +615,10 @@ internal sealed class TrailView : Grid
             geometry.Figures.Add(figure);
             var path = new Path { Data = geometry, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round };
             // Walked segments are solid and 10 thick; the rest are 7 thick and dashed.
-            if (segment.Passed) { path.Stroke = FrozenBrush.PathPassed; path.StrokeThickness = 10; }
+            if (segment.Passed) { path.Stroke = Jc.PathPassed; path.StrokeThickness = 10; }
             else
             {
-                path.Stroke = FrozenBrush.PathAhead; path.StrokeThickness = 7; path.StrokeDashCap = PenLineCap.Round;
+                path.Stroke = Jc.PathAhead; path.StrokeThickness = 7; path.StrokeDashCap = PenLineCap.Round;
                 // Dash lengths are in multiples of the stroke thickness, so this is a 2 px dash
                 // and a 14 px gap; round caps grow each dash into a dot.
                 path.StrokeDashArray = new() { 2.0 / 7.0, 2.0 };
@@ -648,13 +648,13 @@ internal sealed class TrailView : Grid
         var row = section.Row;
         // Goal text and progress come from JourneyWords, the colour from the chapter's number.
         var (goal, progress) = JourneyWords.Band(row, _model);
-        var hue = FrozenBrush.Hue.Of(Chapters.Number(row.Chapter));
+        var hue = Jc.Hue.Of(Chapters.Number(row.Chapter));
         bool locked = row.State == ChapterState.Locked;
         var content = BandFace(hue, Chapters.Stage(row.Chapter),
             JourneyWords.ChapterName(Chapters.Number(row.Chapter)),
             EmberStages.Title(Chapters.Stage(row.Chapter)), progress, goal, locked, chevron: true);
         // The lip is w minus 32 wide, which the pinned hit target mirrors.
-        var lip = new Art.Lip(w - 32, 56, 18, FrozenBrush.P(hue.Face), FrozenBrush.P(hue.Lip), 4,
+        var lip = new Art.Lip(w - 32, 56, 18, Jc.P(hue.Face), Jc.P(hue.Lip), 4,
             null, 2, content);
         // The accessible label joins chapter name, stage title and goal.
         var label = $"{JourneyWords.ChapterName(Chapters.Number(row.Chapter))}, {EmberStages.Title(Chapters.Stage(row.Chapter))}, {goal}";
@@ -663,7 +663,7 @@ internal sealed class TrailView : Grid
 
     /// <summary>The chapter card's face: the stage's flame, the chapter name and
     /// title, a progress bar (or a lock) with the goal, and an optional chevron.</summary>
-    public static FrameworkElement BandFace(FrozenBrush.Hue hue, EmberStage stage,
+    public static FrameworkElement BandFace(Jc.Hue hue, EmberStage stage,
         string chapter, string title, double progress, string goal, bool locked, bool chevron)
     {
         var ink = hue.Ink;
@@ -706,7 +706,7 @@ internal sealed class TrailView : Grid
         else
         {
             var ruler = new Grid { Height = 6, VerticalAlignment = VerticalAlignment.Center };
-            ruler.Children.Add(new Border { CornerRadius = new(3), Background = hue.DarkInk ? FrozenBrush.DarkTrack : new SolidColorBrush(Color.FromArgb(0x52, 0xFF, 0xFF, 0xFF)) });
+            ruler.Children.Add(new Border { CornerRadius = new(3), Background = hue.DarkInk ? Jc.DarkTrack : new SolidColorBrush(Color.FromArgb(0x52, 0xFF, 0xFF, 0xFF)) });
             var fill = new Border { CornerRadius = new(3), Background = ink, HorizontalAlignment = HorizontalAlignment.Left };
             // The fill width follows the bar's width times progress clamped to 0..1; a 200 px bar
             // at 0.35 fills 70 px, and a progress of 1.4 fills it all.
@@ -723,7 +723,7 @@ internal sealed class TrailView : Grid
 
         if (chevron)
         {
-            var chev = Art.GlyphOf(new("M9.5 5.5 16 12l-6.5 6.5"), 20, 3, ink);
+            var chev = Art.GlyphOf(new[] { "M9.5 5.5 16 12l-6.5 6.5" }, 20, 3, ink);
             chev.Opacity = 0.9; chev.VerticalAlignment = VerticalAlignment.Center; Grid.SetColumn(chev, 2);
             grid.Children.Add(chev);
         }
@@ -744,20 +744,20 @@ internal sealed class TrailView : Grid
         // Only kinds TrailKinds counts as behind get tufts.
         if (TrailKinds.IsBehind(node.Kind)) Tufts(row, node.Day, x, sd, y, w);
 
-        if (node.Kind == TrailKind.EmberNow)
+        if (node.Kind == TrailKind.Today)
         {
             // The halo is 14 px larger than the stone each way and shifted 7 px so it stays
             // centred.
             var halo = new Border { Width = size + 14, Height = height + 14, CornerRadius = new(26),
-                BorderBrush = FrozenBrush.P(0xC8BBFF), BorderThickness = new(3), IsHitTestVisible = false };
+                BorderBrush = Jc.P(0xC8BBFF), BorderThickness = new(3), IsHitTestVisible = false };
             Canvas.SetLeft(halo, x - size / 2 - 7); Canvas.SetTop(halo, y - height / 2 - 7);
             row.Children.Add(halo);
         }
 
         // Medal and chest stones open their stop by day; locked and start-here stones open the
         // chapter containing that day; other kinds get no action.
-        Action? open = node.Kind is TrailKind.Medal or TrailKind.Chest ? () => _openStop(node.Day)
-            : node.Kind is TrailKind.Locked or TrailKind.StartHere ? () => _openChapter(Chapters.Of(node.Day)) : null;
+        Action? open = node.Kind is TrailKind.Badge or TrailKind.Chest ? () => _openStop(node.Day)
+            : node.Kind is TrailKind.Gate or TrailKind.GateDone ? () => _openChapter(Chapters.Of(node.Day)) : null;
 
         var stone = Stone(node, open);
         Canvas.SetLeft(stone, x - size / 2); Canvas.SetTop(stone, y - height / 2);
@@ -802,12 +802,12 @@ internal sealed class TrailView : Grid
             row.Children.Add(flag);
         }
 
-        if (node.Kind == TrailKind.EmberNow)
+        if (node.Kind == TrailKind.Today)
         {
             var (sx, sy) = TrailLayout.EmberAt(geo, w, node.Kind);
             // A new ember is made each time the Today row is realized, replacing the previous
             // references.
-            _ember = new EmberView(96, EmberMood.Neutral, _model.Stage, EmberPose.Sitting, EmberWear.None, false,
+            _ember = new EmberView(96, EmberMood.Neutral, _model.Stage, EmberPose.Idle, EmberWear.None, false,
                 1, false);
             AutomationProperties.SetName(_ember, "Ember");
             _emberHolder = new() { Width = 96, Height = 100, Background = Theme.Clear, Child = _ember };
@@ -831,11 +831,11 @@ internal sealed class TrailView : Grid
         double tx = x + sd * 58, ty = cy + 14;
         // Tufts too close to either column edge are skipped altogether.
         if (tx <= 22 || tx >= w - 22) return;
-        Dot(FrozenBrush.TuftA, 9, tx - 7, ty);
-        Dot(FrozenBrush.TuftB, 11, tx + 5, ty - 3);
-        Dot(FrozenBrush.TuftA, 5, tx + 1, ty - 7);
+        Dot(Jc.TuftA, 9, tx - 7, ty);
+        Dot(Jc.TuftB, 11, tx + 5, ty - 3);
+        Dot(Jc.TuftA, 5, tx + 1, ty - 7);
         // Odd days get a fourth dot, coloured by whether the day leaves 1 or 3 when divided by 4.
-        if (day % 2 == 1) Dot(FrozenBrush.P(day % 4 == 1 ? 0xFFC53D : 0xFFA3A6), 4, tx + 8, ty - 12);
+        if (day % 2 == 1) Dot(Jc.P(day % 4 == 1 ? 0xFFC53Du : 0xFFA3A6u), 4, tx + 8, ty - 12);
     }
 
     /// <summary>A stone: a lipped face in its kind's colours with its label. A stone
@@ -844,28 +844,28 @@ internal sealed class TrailView : Grid
     {
         var (size, height) = TrailKinds.Face(node.Kind);
         // Round stones and the ember stone sit slightly higher than the rest.
-        double lift = TrailKinds.IsRound(node.Kind) || node.Kind == TrailKind.EmberNow ? 5 : 4;
+        double lift = TrailKinds.IsRound(node.Kind) || node.Kind == TrailKind.Today ? 5 : 4;
         // The ember stone has a 20 px corner, round kinds a full circle, others 16 px.
-        double radius = node.Kind == TrailKind.EmberNow ? 20 : TrailKinds.IsRound(node.Kind) ? size / 2 : 16;
+        double radius = node.Kind == TrailKind.Today ? 20 : TrailKinds.IsRound(node.Kind) ? size / 2 : 16;
         Brush face, lip;
         Brush? line = null;
         double stroke = 2;
         switch (node.Kind)
         {
-            case TrailKind.Done: face = FrozenBrush.P(0x7DB82F); lip = FrozenBrush.P(0x3F6B0E); break;
-            case TrailKind.Reaching: face = FrozenBrush.P(0xFFC53D); lip = FrozenBrush.P(0xE0A21A); break;
-            case TrailKind.Future: face = FrozenBrush.FutureFace; lip = FrozenBrush.FutureLip;
-                line = FrozenBrush.B("SXLineBrush"); break;
-            case TrailKind.EmberNow: face = FrozenBrush.P(0xA08CF3); lip = FrozenBrush.P(0x5640C2); break;
-            case TrailKind.Medal: case TrailKind.Chest:
-                face = FrozenBrush.B("SXSunTintBrush");
-                lip = FrozenBrush.SunEdge; line = FrozenBrush.P(0xFFDC7A); stroke = 3; break;
+            case TrailKind.Past: face = Jc.P(0x7DB82F); lip = Jc.P(0x3F6B0E); break;
+            case TrailKind.Golden: face = Jc.P(0xFFC53D); lip = Jc.P(0xE0A21A); break;
+            case TrailKind.Future: face = Jc.FutureFace; lip = Jc.FutureLip;
+                line = Jc.B("SXLineBrush"); break;
+            case TrailKind.Today: face = Jc.P(0xA08CF3); lip = Jc.P(0x5640C2); break;
+            case TrailKind.Badge: case TrailKind.Chest:
+                face = Jc.B("SXSunTintBrush");
+                lip = Jc.SunEdge; line = Jc.P(0xFFDC7A); stroke = 3; break;
             default:     // Locked / StartHere
                 // A node with no hue falls back to hue 1.
-                var hue = FrozenBrush.Hue.Of(node.Hue ?? 1);
-                face = FrozenBrush.B("SXSurfaceBrush");
-                lip = FrozenBrush.FutureLip;
-                line = node.Kind == TrailKind.StartHere ? FrozenBrush.P(0x7DB82F) : FrozenBrush.P(hue.Face);
+                var hue = Jc.Hue.Of(node.Hue ?? 1);
+                face = Jc.B("SXSurfaceBrush");
+                lip = Jc.FutureLip;
+                line = node.Kind == TrailKind.GateDone ? Jc.P(0x7DB82F) : Jc.P(hue.Face);
                 stroke = 3; break;
         }
 
@@ -890,31 +890,31 @@ internal sealed class TrailView : Grid
         FrameworkElement content;
         switch (node.Kind)
         {
-            case TrailKind.Done:
-            case TrailKind.Reaching:
+            case TrailKind.Past:
+            case TrailKind.Golden:
             case TrailKind.Future:
                 // Done, reaching and future stones require a number; the colour depends on the
                 // kind.
                 var numeral = Kit.Fredoka(node.Number!, 18, "SXTextBrush");
-                numeral.Foreground = node.Kind == TrailKind.Done ? new SolidColorBrush(Colors.White)
-                    : node.Kind == TrailKind.Reaching ? FrozenBrush.P(0x19171F) : FrozenBrush.B("SXText3Brush");
+                numeral.Foreground = node.Kind == TrailKind.Past ? new SolidColorBrush(Colors.White)
+                    : node.Kind == TrailKind.Golden ? Jc.P(0x19171F) : Jc.B("SXText3Brush");
                 content = numeral; break;
-            case TrailKind.EmberNow:
+            case TrailKind.Today:
                 var stack = new StackPanel();
                 var pos = Kit.Fredoka(node.Number!, 22, "SXTextBrush");
-                pos.Foreground = FrozenBrush.P(0x1B1433); pos.HorizontalAlignment = HorizontalAlignment.Center;
+                pos.Foreground = Jc.P(0x1B1433); pos.HorizontalAlignment = HorizontalAlignment.Center;
                 stack.Children.Add(pos);
                 // The today label is optional and shown uppercase under the number.
                 if (node.TodayLabel is { } tl)
                 {
                     var t = Kit.Nunito(tl.ToUpper(CultureInfo.CurrentCulture), 10, FontWeights.Black, "SXTextBrush", false);
-                    t.Foreground = FrozenBrush.P(0x1B1433); t.CharacterSpacing = 60;
+                    t.Foreground = Jc.P(0x1B1433); t.CharacterSpacing = 60;
                     t.HorizontalAlignment = HorizontalAlignment.Center; t.Margin = new(0, -3, 0, 0);
                     stack.Children.Add(t);
                 }
                 content = stack; break;
-            case TrailKind.Medal:
-                content = Art.Glyph(TrailIcon.Star, 27, 2.3, FrozenBrush.MedalInk); break;
+            case TrailKind.Badge:
+                content = Art.Glyph(TrailIcon.Star, 27, 2.3, Jc.MedalInk); break;
             case TrailKind.Chest:
                 content = Art.Chest(38); break;
             default:
@@ -935,24 +935,24 @@ internal sealed class TrailView : Grid
         { e.IsHitTestVisible = false; Canvas.SetLeft(e, left + size - width + dx); Canvas.SetTop(e, top + dy); row.Children.Add(e); }
 
         // The reaching stone wears a sparkle chip on its upper shoulder.
-        if (node.Kind == TrailKind.Reaching)
+        if (node.Kind == TrailKind.Golden)
         {
-            var spark = Art.Glyph(TrailIcon.Sparkles, 13, 2.6, FrozenBrush.P(0xE0A21A));
+            var spark = Art.Glyph(TrailIcon.Sparkle, 13, 2.6, Jc.P(0xE0A21A));
             spark.HorizontalAlignment = HorizontalAlignment.Center; spark.VerticalAlignment = VerticalAlignment.Center;
-            Put(new Art.Lip(22, 20, 11, new SolidColorBrush(Colors.White), FrozenBrush.P(0xE0A21A), 2,
+            Put(new Art.Lip(22, 20, 11, new SolidColorBrush(Colors.White), Jc.P(0xE0A21A), 2,
                 null, 2, spark),
                 22, 7, -7);
         }
-        if (node.Kind == TrailKind.Locked)
+        if (node.Kind == TrailKind.Gate)
         {
-            var padlock = Art.Glyph(TrailIcon.Lock, 13, 2.6, FrozenBrush.P(0x1B1433));
+            var padlock = Art.Glyph(TrailIcon.Lock, 13, 2.6, Jc.P(0x1B1433));
             padlock.HorizontalAlignment = HorizontalAlignment.Center; padlock.VerticalAlignment = VerticalAlignment.Center;
-            Put(new Art.Lip(24, 22, 11, FrozenBrush.P(0xA08CF3), FrozenBrush.P(0x5640C2), 2,
+            Put(new Art.Lip(24, 22, 11, Jc.P(0xA08CF3), Jc.P(0x5640C2), 2,
                 null, 2, padlock),
                 24,  4, 40);
         }
         // Coins are only drawn on medal, chest and locked stones.
-        if (node.Coins is { } coins && node.Kind is TrailKind.Medal or TrailKind.Chest or TrailKind.Locked)
+        if (node.Coins is { } coins && node.Kind is TrailKind.Badge or TrailKind.Chest or TrailKind.Gate)
         {
             var tag = CoinTag(coins);
             // The tag is measured first so its desired width is known for right-alignment.
@@ -970,7 +970,7 @@ internal sealed class TrailView : Grid
         pill.Children.Add(apple);
         var label = Kit.Fredoka(text, 13, "SXSunInkBrush"); label.VerticalAlignment = VerticalAlignment.Center;
         pill.Children.Add(label);
-        return new Art.Lip(double.NaN, 22, 11, FrozenBrush.B("SXSurfaceBrush"), FrozenBrush.SunEdge, 2,
+        return new Art.Lip(double.NaN, 22, 11, Jc.B("SXSurfaceBrush"), Jc.SunEdge, 2,
             null, 2, pill);
     }
 
@@ -1002,7 +1002,7 @@ internal sealed class TrailView : Grid
     {
         _friends = friends; _friendDoors = doors;
         // An absent friends set clears the stage's waiting list.
-        Stage.Waiting = friends?.Waiting ?? [];
+        Stage.Waiting = friends?.Waiting ?? new HashSet<string>();
         // Existing friends rows are dropped so they rebuild from the new data.
         ClearFriends();
         // Before the first width is known there is nothing to paint; the first real pass picks the
@@ -1150,7 +1150,7 @@ internal sealed class TrailView : Grid
         if (_ember is not { } ember) return;
         ember.Pose = EmberPose.Wave;
         await Task.Delay(ms);
-        ember.Pose = EmberPose.Sitting;
+        ember.Pose = EmberPose.Idle;
     }
 
     /// <summary>Scrolls the day's stone to the middle of the view.</summary>
@@ -1318,7 +1318,7 @@ internal sealed class TrailView : Grid
             // My own step always arcs 46 px; arrivals and departures rise 40 plus 0.35 of the
             // distance, so a 200 px flight peaks at 110; other kinds rise 30 plus 0.2 of it.
             double lift = f.Kind == FriendsStage.FlightKind.MyStep ? 46
-                        : f.Kind is FriendsStage.FlightKind.Arrive or FriendsStage.FlightKind.Gone ? 40 + dist * 0.35
+                        : f.Kind is FriendsStage.FlightKind.SparkIn or FriendsStage.FlightKind.SparkOut ? 40 + dist * 0.35
                         : 30 + dist * 0.2;
             double sin = Math.Sin(Math.PI * e);
 
@@ -1341,7 +1341,7 @@ internal sealed class TrailView : Grid
                     Canvas.SetTop(f.Art, fy + (ty - fy) * e - lift * sin - 22);
                     live.Add(f.Art);
                     break;
-                case FriendsStage.FlightKind.Arrive or FriendsStage.FlightKind.Gone:
+                case FriendsStage.FlightKind.SparkIn or FriendsStage.FlightKind.SparkOut:
                     // Three sparks, each a little behind and smaller than the last.
                     if (f.Art is null)
                     {

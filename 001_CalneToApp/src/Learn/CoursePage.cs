@@ -103,7 +103,7 @@ internal sealed class CoursePage : LearnPage
 			stack.Children.Add(go);
 		}
 		if (LearnShelf.CourseWarriorOffer(facts) is var offer and > 0) stack.Children.Add(LearnKit.QuietOffer(LearnWords.CourseOfferTitle(offer)));
-		return LearnKit.Card(stack);
+		return LearnKit.Card(stack, LearnKit.M);
 	}
 
 	// Taşların merkezlerini ölçüp yolu aralarına çekeriz.
@@ -118,7 +118,7 @@ internal sealed class CoursePage : LearnPage
 		for (var i = 0; i < items.Count; i++)
 		{
 			var item = items[i];
-			bool active = item.Stone == LessonStone.Active;
+			bool active = item.Stone == LessonStone.Next;
 			double size = active ? 70 : 60;
 			var slug = item.Lesson.Slug;
 			var stone = LearnKit.Stone(item.Stone, item.Number, size);
@@ -151,7 +151,7 @@ internal sealed class CoursePage : LearnPage
 			stone.VerticalAlignment = VerticalAlignment.Center;
 			row.Children.Add(stone);
 			var words = new StackPanel { Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
-			words.Children.Add(LearnKit.Styled(item.Lesson.Title, "SXSubtitle", item.Stone == LessonStone.Done ? "SXTextBrush" : "SXText2Brush"));
+			words.Children.Add(LearnKit.Styled(item.Lesson.Title, "SXSubtitle", item.Stone == LessonStone.Read ? "SXTextBrush" : "SXText2Brush"));
 			words.Children.Add(LearnKit.Styled(item.Meta, "SXCaption", "SXText3Brush"));
 			Grid.SetColumn(words, 1);
 			row.Children.Add(words);
@@ -181,7 +181,7 @@ internal sealed class CoursePage : LearnPage
 			if (key == drawn) return;
 			drawn = key;
 			road.Children.Clear();
-			for (var i = 0; i + 1 < points.Count; i++) road.Children.Add(LearnKit.Road(points[i], points[i + 1], walked[i]));
+			for (var i = 0; i + 1 < points.Count; i++) road.Children.Add(LearnKit.Road(points[i], points[i + 1], walked[i], 4));
 		};
 		return holder;
 	}

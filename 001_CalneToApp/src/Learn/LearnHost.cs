@@ -65,7 +65,7 @@ internal sealed class LearnHost : UserControl
         // Only this first page of a unit receives the held page. A unit opened later through
         // PageFor passes null and starts fresh.
         var shown = _stack.Count > 0 ? _stack[^1] : (LearnRoute?)null;
-        Show(shown is { Kind: LearnRoute.Kinds.Unit } unit
+        Show(shown is { Kind: LearnRoute.Kinds.Lesson } unit
             ? new LessonView(unit.Key, model, doors, Back, page, null, null)
             : PageFor(shown));
     }
@@ -116,7 +116,7 @@ internal sealed class LearnHost : UserControl
         { Kind: LearnRoute.Kinds.Course } c =>
             new CoursePage(c.Key, _model, _doors, Open, Back),
 
-        { Kind: LearnRoute.Kinds.Unit, Key: var key } =>
+        { Kind: LearnRoute.Kinds.Lesson, Key: var key } =>
             new LessonView(key, _model, _doors, Back, null, null, null),
 
         _ => new LibraryPage(_model, _doors, Open, Back),

@@ -448,7 +448,7 @@ internal static class LearnKit
         // pair.
         var (face, lower) = state switch
         {
-            LessonStone.Done => (B("SXBrandBrush"), B("SXBrandLipBrush")),
+            LessonStone.Read => (B("SXBrandBrush"), B("SXBrandLipBrush")),
             LessonStone.Next => (B("SXBrandTintBrush"), NextLip),
             _ => (B("SXLineSoftBrush"), StoneLip),
         };
@@ -462,9 +462,9 @@ internal static class LearnKit
         // shows an outlined crown.
         FrameworkElement mark = state switch
         {
-            LessonStone.Done => Tick(side * 0.56, B("SXOnBrandBrush")),
+            LessonStone.Read => Tick(side * 0.56, B("SXOnBrandBrush")),
             LessonStone.Next => Play(side * 0.25, B("SXBrandInkBrush"), side * 0.03),
-            LessonStone.Locked => Number(number, side * 0.36, "SXText3Brush"),
+            LessonStone.Upcoming => Number(number, side * 0.36, "SXText3Brush"),
             _ => Crown(side * 0.36, B("SXText3Brush")),
         };
         mark.HorizontalAlignment = HorizontalAlignment.Center;
@@ -512,14 +512,14 @@ internal static class LearnKit
         {
             // Current is a filled brand disc; Ahead and Unseen are rings in the brand and disabled
             // brushes.
-            case LessonBead.Current:
+            case LessonBead.Read:
                 bead.Fill = B("SXBrandBrush");
                 break;
-            case LessonBead.Ahead:
+            case LessonBead.Started:
                 bead.Stroke = B("SXBrandBrush");
                 bead.StrokeThickness = width;
                 break;
-            case LessonBead.Unseen:
+            case LessonBead.NotYet:
                 bead.Stroke = B("SXDisabledBrush");
                 bead.StrokeThickness = width;
                 break;
@@ -736,8 +736,8 @@ internal static class LearnKit
 
     // A thread is walked when it leaves a done stone toward a done or next one.
     public static bool[] Walked(System.Collections.Generic.IReadOnlyList<LessonStone> states) =>
-        states.Select((s, i) => i + 1 < states.Count && s == LessonStone.Done &&
-            states[i + 1] is LessonStone.Done or LessonStone.Next).ToArray();
+        states.Select((s, i) => i + 1 < states.Count && s == LessonStone.Read &&
+            states[i + 1] is LessonStone.Read or LessonStone.Next).ToArray();
 
     /// <summary>
     /// Cycles every four indexes: 0 gives 0.5, 1 gives 1, 2 gives 0.5, 3 gives 0, then it repeats,
@@ -1417,7 +1417,7 @@ internal static class LearnKit
         var (stampFace, inkFace) = lesson.State switch
         {
             CalneTo.Core.Learn.OutlineLesson.States.Done => ("SXLeafBrush", ""),
-            CalneTo.Core.Learn.OutlineLesson.States.Current => ("SXBrandBrush", "SXOnBrandBrush"),
+            CalneTo.Core.Learn.OutlineLesson.States.Open => ("SXBrandBrush", "SXOnBrandBrush"),
             _ => ("SXSunkBrush", "SXText2Brush"),
         };
         var stamp = new Border
@@ -1434,7 +1434,7 @@ internal static class LearnKit
         row.Children.Add(stamp);
         // The current lesson is set apart with a black-weight title and a brand tint face. It gets
         // no hover wash, so its tint stays put.
-        var separate = lesson.State == CalneTo.Core.Learn.OutlineLesson.States.Current;
+        var separate = lesson.State == CalneTo.Core.Learn.OutlineLesson.States.Open;
         var title = Nunito(lesson.Title, 14, separate ? FontWeights.Black : FontWeights.Bold, "SXTextBrush", line: 18);
         title.VerticalAlignment = VerticalAlignment.Center;
         Grid.SetColumn(title, 1);

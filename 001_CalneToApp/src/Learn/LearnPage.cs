@@ -14,6 +14,7 @@ using Microsoft.UI;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Windows.System;
+using DispatcherQueuePriority = Microsoft.UI.Dispatching.DispatcherQueuePriority;
 
 namespace CalneTo.App.Learn;
 
@@ -100,7 +101,7 @@ internal abstract class LearnPage : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center, MaxWidth = 720,
         };
-        stack.Children.Add(new EmberView(140, EmberMood.Hint, ember: Stage)
+        stack.Children.Add(new EmberView(140, EmberMood.Explain, ember: Stage)
         { HorizontalAlignment = HorizontalAlignment.Center });
         stack.Children.Add(LearnKit.Heading(title, "SXTitle").Also(t =>
         { t.TextAlignment = TextAlignment.Center; t.Margin = new(0, 18, 0, 0); }));

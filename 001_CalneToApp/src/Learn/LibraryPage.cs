@@ -60,7 +60,7 @@ internal sealed class LibraryPage : LearnPage
         {
             Library(body, shelf);
         }
-        else if (Model.Phase == LearnModel.Phases.Idle || shelf is { IsEmpty: true })
+        else if (Model.Phase == LearnModel.Phases.Empty || shelf is { IsEmpty: true })
         {
             // The empty state replaces the whole body and is passed as the fill, so it is laid out
             // below the header in the remaining height instead of inside the scroll wrapper.
@@ -171,7 +171,7 @@ internal sealed class LibraryPage : LearnPage
             VerticalAlignment = VerticalAlignment.Center,
             Padding = new Thickness(32, 0, 32, 0),
         };
-        var ember = new EmberView(140, EmberMood.Steady, Stage, EmberPose.Stand, EmberWear.None, active: false) { HorizontalAlignment = HorizontalAlignment.Center };
+        var ember = new EmberView(140, EmberMood.Calm, Stage, EmberPose.Idle, EmberWear.None, active: false) { HorizontalAlignment = HorizontalAlignment.Center };
         column.Children.Add(ember);
         // While refreshing, the title switches to the fetching text, and the explanation line and
         // retry button are left out, so no second retry can start from here during a refresh.
@@ -233,18 +233,18 @@ internal sealed class LibraryPage : LearnPage
                 Height = 40,
                 CornerRadius = new CornerRadius(12),
                 Background = LearnKit.B("SXCoralTintBrush"),
-                Child = LearnKit.Glyph("\uF5B0", 16, LearnKit.B("SXCoralInkBrush"), filled: true),
+                Child = LearnKit.Glyph("\uF5B0", 16, LearnKit.B("SXCoralInkBrush"), bold: true),
             });
             var words2 = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             words2.Children.Add(LearnKit.Styled(LearnWords.OpenPlaylist, "SXSubtitle", "SXTextBrush"));
             words2.Children.Add(LearnKit.Styled(LearnWords.OpensYouTube, "SXCaption", "SXText3Brush"));
             Grid.SetColumn(words2, 1);
             open.Children.Add(words2);
-            var chevron = LearnKit.Glyph("\uE8A7", 16, LearnKit.B("SXText3Brush"), filled: true);
+            var chevron = LearnKit.Glyph("\uE8A7", 16, LearnKit.B("SXText3Brush"), bold: true);
             chevron.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(chevron, 2);
             open.Children.Add(chevron);
-            column.Children.Add(LearnKit.Plain(LearnKit.Card(open, 0), () => Browse(playlist.PlaylistUrl), accessible: LearnWords.OpenPlaylist));
+            column.Children.Add(LearnKit.Plain(LearnKit.Card(open, 0), () => Browse(playlist.PlaylistUrl), name: LearnWords.OpenPlaylist));
             return column;
         }
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12, Padding = new Thickness(0, 0, 0, 4) };
@@ -277,7 +277,7 @@ internal sealed class LibraryPage : LearnPage
             Background = LearnKit.Fixed(0, 0.55),
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
-            Child = LearnKit.Glyph("\uF5B0", 16, LearnKit.Fixed(0xFFFFFF, 1), filled: true),
+            Child = LearnKit.Glyph("\uF5B0", 16, LearnKit.Fixed(0xFFFFFF, 1), bold: true),
         });
         // The duration badge is added at the bottom-right only when DurationLabel is not null.
         if (video.DurationLabel is { } duration)
@@ -310,7 +310,7 @@ internal sealed class LibraryPage : LearnPage
         var title = LearnKit.Nunito(string.IsNullOrWhiteSpace(video.Title) ? LearnWords.Untitled : video.Title, 14, Microsoft.UI.Text.FontWeights.Black, "SXTextBrush", true, null);
         title.MaxLines = 2;
         line.Children.Add(title);
-        var chevron = LearnKit.Glyph("\uE8A7", 14, LearnKit.B("SXText3Brush"), filled: true);
+        var chevron = LearnKit.Glyph("\uE8A7", 14, LearnKit.B("SXText3Brush"), bold: true);
         Grid.SetColumn(chevron, 1);
         line.Children.Add(chevron);
         words.Children.Add(line);
@@ -319,7 +319,7 @@ internal sealed class LibraryPage : LearnPage
         // Every tile is a fixed 220 wide, so the strip keeps an even rhythm whatever the title
         // lengths.
         frame.Width = 220;
-        return LearnKit.Plain(frame, () => Browse(video.WatchUrl), accessible: video.Title);
+        return LearnKit.Plain(frame, () => Browse(video.WatchUrl), name: video.Title);
     }
 
     private static void Browse(string url)

@@ -16,7 +16,6 @@ using Microsoft.UI.Xaml.Documents;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
-using CalneTo.Api;
 using CalneTo.App.Journey;
 using CalneTo.App.Services;
 using CalneTo.App.Shell;
@@ -237,7 +236,7 @@ public sealed partial class JourneyPage : UserControl
             left.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
             left.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             left.Children.Add(_trail);
-            var strip = Strip(model);
+            var strip = PanelKit.Strip(model.Strip, model.Coins is not null, OpenNext, OpenCheckIn);
             Grid.SetRow(strip, 1);
             left.Children.Add(strip);
             body.Children.Add(left);
@@ -280,7 +279,7 @@ public sealed partial class JourneyPage : UserControl
             var card = new Grid { ColumnSpacing = 14 };
             card.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             card.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            card.Children.Add(PanelKit.Node(DayNodeState.Current, TrailIcon.Door));
+            card.Children.Add(PanelKit.Node(DayNodeState.Next, TrailIcon.Flag));
             var line = KK.Text(JourneyPanel.Copy.NoStreak, "SXBody", "SXText2Brush");
             line.TextWrapping = TextWrapping.Wrap;
             line.VerticalAlignment = VerticalAlignment.Center;
@@ -309,7 +308,7 @@ public sealed partial class JourneyPage : UserControl
         var rows = JourneyPanel.Rows(s, pays);
         var di = JourneyPanel.GoldenStepOf(s, pays);
         var glyphs = rows.Select(r => JourneyPanel.Node(r.Slot)).ToList();
-        if (di != null) glyphs.Add(di.Earned ? DayNodeState.ChapterDone : DayNodeState.ChapterParked);
+        if (di != null) glyphs.Add(di.Earned ? DayNodeState.Golden : DayNodeState.Gold);
 
         var list = new StackPanel { Spacing = 14 };
         for (var i = 0; i < rows.Count; i++) {
@@ -320,18 +319,18 @@ public sealed partial class JourneyPage : UserControl
             // CheckInSheetBuilt.
             if (row.Key is { } key && (row.Kind switch {
                 JourneyPanel.Kind.Pledge => true,
-                JourneyPanel.Kind.Learn => LearnBuilt,
+                JourneyPanel.Kind.Read => LearnBuilt,
                 _ => CheckInSheetBuilt
             })) {
                 var kind = row.Kind;
-                act = PanelKit.Key(key, row.Slot is Core.Journey.Slot.Evening, () => Act(kind), row.Help);
+                act = PanelKit.Key(key, row.Slot is Core.Journey.Slot.Next, () => Act(kind), row.Help);
             }
             var state = glyphs[i];
             // Each step links to the next glyph. With three rows and a golden step the third row
             // still gets a link; the final glyph gets none.
             DayLink? link = i + 1 < glyphs.Count ? JourneyPanel.Link(state, glyphs[i + 1]) : null;
             var step = PanelKit.Step(state, row.Icon, row.Title, row.Line,
-                Theme.Get(row.Slot is Core.Journey.Slot.Morning ? "SXLeafInkBrush" : "SXText3Brush"),
+                Theme.Get(row.Slot is Core.Journey.Slot.Done ? "SXLeafInkBrush" : "SXText3Brush"),
                 Theme.Get("SXTextBrush"), link, act);
             // Every kind other than pledge and check-in lands in slot 2, so if two such rows
             // appear, the later one wins.
@@ -340,9 +339,9 @@ public sealed partial class JourneyPage : UserControl
             list.Children.Add(step);
         }
         if (di != null)
-            list.Children.Add(PanelKit.Step(di.Earned ? DayNodeState.ChapterDone : DayNodeState.ChapterParked,
+            list.Children.Add(PanelKit.Step(di.Earned ? DayNodeState.Golden : DayNodeState.Gold,
                 TrailIcon.Star, di.Title, di.Line,
-                Theme.Get(di.Earned ? "SXSunInkBrush" : "SXText2Brush"), Theme.Get("SXSunInkBrush")));
+                Theme.Get(di.Earned ? "SXSunInkBrush" : "SXText2Brush"), Theme.Get("SXSunInkBrush"), null, null));
         return PanelKit.Surface(list, new Thickness(18, 14, 18, 14));
     }
 
@@ -353,7 +352,7 @@ public sealed partial class JourneyPage : UserControl
         switch (kind) {
             case JourneyPanel.Kind.Pledge: OpenPledge(); break;
             case JourneyPanel.Kind.CheckIn: OpenCheckIn(); break;
-            case JourneyPanel.Kind.Learn: _openLearn(); break;
+            case JourneyPanel.Kind.Read: _openLearn(); break;
         }
     }
 
@@ -370,20 +369,20 @@ public sealed partial class JourneyPage : UserControl
         if (next == null) return PanelKit.CellPair(yard, null);
         var mark = next.Kind switch {
             Stop.Chest => Art.Chest(30),
-            Stop.Reward => Art.Glyph(TrailIcon.Chest, 26, 2.3, Theme.Get("SXSunInkBrush")),
-            _ => TodayKit.Flame(next.Stage ?? EmberStage.Ember, 28)
+            Stop.Badge => Art.Glyph(TrailIcon.Medal, 26, 2.3, Theme.Get("SXSunInkBrush")),
+            _ => TodayKit.Flame(next.Stage ?? EmberStage.Glow, 28)
         };
         return PanelKit.CellPair(PanelKit.Cell(next.Title, next.Line, mark, null), yard);
     }
 
     /// <summary>
-    /// Fixing today reuses the check-in sheet; other values do nothing.
+    /// A late check-in reuses the check-in sheet too; other values do nothing.
     /// </summary>
     private void OpenNext(Core.Journey.Next next) {
         switch (next) {
             case Core.Journey.Next.Pledge: OpenPledge(); break;
-            case Core.Journey.Next.CheckIn: case Core.Journey.Next.FixToday: OpenCheckIn(); break;
-            case Core.Journey.Next.Learn: _openLearn(); break;
+            case Core.Journey.Next.CheckIn: case Core.Journey.Next.CheckInLate: case Core.Journey.Next.CheckInLater: OpenCheckIn(); break;
+            case Core.Journey.Next.Read: _openLearn(); break;
         }
     }
 
@@ -429,12 +428,12 @@ public sealed partial class JourneyPage : UserControl
 
     /// <summary>
     /// step lets the flow start past its first screen. Each extra step calls Next, and the step
-    /// from 2 toggles the level-up trigger first. For example, step 3 runs Next at i=1, then the
+    /// from 2 toggles the late-night trigger first. For example, step 3 runs Next at i=1, then the
     /// toggle and Next at i=2.
     /// </summary>
     private void OpenSlip(int step = 1) {
         var flow = new SlipFlow(_store.SlipFacts(), new SlipFlow.Doors(_store.Slipped, _store.TurnOnAsync, _store.IsOn));
-        for (var i = 1; i < step; i++) { if (i == 2) flow.Toggle(SlipTrigger.LevelUp); flow.Next(); }
+        for (var i = 1; i < step; i++) { if (i == 2) flow.Toggle(SlipTrigger.LateNight); flow.Next(); }
         var slip = new SlipSheet(flow, CloseSheet);
         ShowSheet(slip.Sheet);
     }
@@ -642,7 +641,7 @@ public sealed partial class JourneyPage : UserControl
     private void OpenFriendsSheet(Func<UIElement> body, string name) {
         if (_sheet != null && _friendsBody == null) return;     // another sheet got there first
         EndShow();                                               // taps beat the landing reveal
-        ShowSheet(new JourneySheet(body(), CloseSheet, w: 460, name: name, dark: true));
+        ShowSheet(new JourneySheet(body(), CloseSheet, width: 460, background: Jc.P(0x19171Fu), name: name));
         // Set after ShowSheet, so a friends sheet that replaces another friends sheet keeps its
         // rebuild on landings.
         _friendsBody = body;
@@ -672,7 +671,7 @@ public sealed partial class JourneyPage : UserControl
     }
 
     private void OpenInvite() => OpenFriendsSheet(
-        () => FriendsSheets.Invite(_friends.State.Kind == FriendsKind.Ready, SheetDoors(false)),
+        () => FriendsSheets.Invite(_friends.State.Kind == FriendsKind.Guest, SheetDoors(false)),
         FriendsWords.InviteTitle);
 
     /// <summary>Whoever joined with this promotion walks up with it — `null` while loading.</summary>
@@ -739,7 +738,7 @@ public sealed partial class JourneyPage : UserControl
         await Task.Delay(420);
         if (_trail is not { Ready: true } trail || _model is not { } model || !IsLoaded) return;
         switch (r.Sent) {
-            case SparkSent.Sent or SparkSent.AlreadyLeft:
+            case SparkSent.Sent or SparkSent.Already:
                 trail.Stage.Say(FriendsWords.SparkSentToast(covered.First));
                 if (r.Sent == SparkSent.Sent && FriendsNow(model) is { } tf && _show == null && _sheet == null) {
                     // The reveal belongs to the UI, never the link.

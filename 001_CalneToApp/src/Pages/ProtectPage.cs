@@ -136,6 +136,11 @@ public sealed partial class ProtectPage : UserControl
         };
     }
 
+    /// <summary>What the rows and the top card read: the watcher's status and policy, this
+    /// install, the account's plan and whether on-guard was ever reached.</summary>
+    ProtectInputs Inputs() => new(_watcher.Status, _watcher.Asked, AppInfo.Installed, _watcher.Policy,
+        _account.Warrior, OnGuardMemory.Reached() is not null, DateTimeOffset.Now);
+
     private void Draw()
     {
         // Inputs, sections and the top summary are recomputed on every call; only the controls are
@@ -191,17 +196,17 @@ public sealed partial class ProtectPage : UserControl
         // neutral line-and-text look.
         var (tint, ink, glyph) = top.Tone switch
         {
-            TopTone.Ready => ("SXLeafTintBrush", "SXLeafInkBrush", "\uEA18"),
+            TopTone.Good => ("SXLeafTintBrush", "SXLeafInkBrush", "\uEA18"),
             TopTone.Attention => ("SXSunTintBrush", "SXSunInkBrush", "\uE7BA"),
             TopTone.Off => ("SXCoralTintBrush", "SXCoralInkBrush", "\uE711"),
-            TopTone.Expired => ("SXCoralTintBrush", "SXCoralInkBrush", "\uE7BA"),
-            TopTone.Passcode => ("SXSunkBrush", "SXText3Brush", "\uE946"),
+            TopTone.NotAnswering => ("SXCoralTintBrush", "SXCoralInkBrush", "\uE7BA"),
+            TopTone.CantRead => ("SXSunkBrush", "SXText3Brush", "\uE946"),
             _ => ("SXLineSoftBrush", "SXText3Brush", "\uEA18"),
         };
-        // Expired and Passcode titles use the smaller subtitle style; every other tone uses the
+        // NotAnswering and CantRead titles use the smaller subtitle style; every other tone uses the
         // full title style.
         var title = Kit.Text(top.Title,
-            top.Tone is TopTone.Expired or TopTone.Passcode
+            top.Tone is TopTone.NotAnswering or TopTone.CantRead
                 ? "SXSubtitle" : "SXTitle", "SXTextBrush");
         title.TextWrapping = TextWrapping.Wrap;
         AutomationProperties.SetHeadingLevel(title, AutomationHeadingLevel.Level2);
@@ -260,12 +265,12 @@ public sealed partial class ProtectPage : UserControl
     // that opens the layer's page.
     private Button ChipView(LayerChip chip)
     {
-        // On gives a filled leaf dot and Off a filled sun dot. Every other tone gives a hollow
+        // Good gives a filled leaf dot and Attention a filled sun dot. Every other tone gives a hollow
         // ring in the disabled brush.
         var (dotBrush, dotOff) = chip.Tone switch
         {
-            ChipTone.On => (Theme.Get("SXLeafBrush"), false),
-            ChipTone.Off => (Theme.Get("SXSunBrush"), false),
+            ChipTone.Good => (Theme.Get("SXLeafBrush"), false),
+            ChipTone.Attention => (Theme.Get("SXSunBrush"), false),
             _ => (Theme.Get("SXDisabledBrush"), true),
         };
         var dot = dotOff
@@ -434,7 +439,7 @@ public sealed partial class ProtectPage : UserControl
         };
         AutomationProperties.SetName(button, name);
         // Urge SOS gets its own help text; every other opening row says it opens its page.
-        AutomationProperties.SetHelpText(button, row.Id == ProtectRowId.UrgeSos ? Lang.T("Opens Urge SOS") : Lang.T("Opens its page"));
+        AutomationProperties.SetHelpText(button, row.Id == ProtectRowId.PanicMode ? Lang.T("Opens Urge SOS") : Lang.T("Opens its page"));
         // Hover paints a wash on the row grid itself, and leaving resets it to Theme.Clear.
         button.PointerEntered += (_, _) => grid.Background = Theme.Wash(grid, "SXSunkBrush", 0.7);
         button.PointerExited += (_, _) => grid.Background = Theme.Clear;
@@ -445,20 +450,20 @@ public sealed partial class ProtectPage : UserControl
     // Each row's Segoe Fluent Icons glyph.
     private static string Glyph(ProtectRowId id) => id switch
     {
-        ProtectRowId.AdultBlocking => "\uEA18",
-        ProtectRowId.Pause => "\uE721",
-        ProtectRowId.RespectSchedule => "\uE774",
-        ProtectRowId.DisplayLock => "\uE72E",
-        ProtectRowId.BedtimeCheckin => "\uE708",
-        ProtectRowId.Guard => "\uE8D2",
-        ProtectRowId.Tamper => "\uECAA",
-        ProtectRowId.Reports => "\uE714",
-        ProtectRowId.UrgeSos => "\uEB51",
-        ProtectRowId.Legislator => "\uE839",
-        ProtectRowId.CapViewer => "\uE83D",
-        ProtectRowId.Timers => "\uE916",
-        ProtectRowId.UnlockRequest => "\uE733",
-        ProtectRowId.PerformanceSkill => "\uE705",
+        ProtectRowId.AdultBlocker => "\uEA18",
+        ProtectRowId.SafeSearch => "\uE721",
+        ProtectRowId.EveryBrowser => "\uE774",
+        ProtectRowId.UninstallLock => "\uE72E",
+        ProtectRowId.SleepMode => "\uE708",
+        ProtectRowId.Sites => "\uE8D2",
+        ProtectRowId.BlockNewApps => "\uECAA",
+        ProtectRowId.Reels => "\uE714",
+        ProtectRowId.PanicMode => "\uEB51",
+        ProtectRowId.NetworkLock => "\uE839",
+        ProtectRowId.BackupGuard => "\uE83D",
+        ProtectRowId.AppSchedules => "\uE916",
+        ProtectRowId.OtherBrowsers => "\uE733",
+        ProtectRowId.VpnApps => "\uE705",
         _ => "\uEA18",
     };
 
@@ -466,13 +471,13 @@ public sealed partial class ProtectPage : UserControl
     /// a plain status word.</summary>
     private static FrameworkElement? Mark(RowMark mark) => mark.Kind switch
     {
-        MarkKind.DotOff => Dotted(mark.Words, "SXText3Brush", new Ellipse { Width = 8, Height = 8, Stroke = Theme.Get("SXDisabledBrush"), StrokeThickness = 1.5 }),
-        MarkKind.DotOn => Dotted(mark.Words, "SXLeafInkBrush", new Ellipse { Width = 8, Height = 8, Fill = Theme.Get("SXLeafBrush") }),
-        MarkKind.Setup => Pill(mark.Words, "SXBrandTintBrush", "SXBrandInkBrush"),
-        MarkKind.BadSetup => Pill(mark.Words, "SXCoralTintBrush", "SXCoralInkBrush", "\uE7BA"),
-        MarkKind.Dropdown => Pill(mark.Words, "SXBrandTintBrush", "SXBrandInkBrush", "\uE72E"),
-        MarkKind.Crown => Crown(15, "SXSunBrush"),
-        MarkKind.StatusWord => string.IsNullOrEmpty(mark.Words) ? null : Kit.Nunito(mark.Words, RowGap, FontWeights.Black, "SXText3Brush"),
+        MarkKind.Off => Dotted(mark.Words, "SXText3Brush", new Ellipse { Width = 8, Height = 8, Stroke = Theme.Get("SXDisabledBrush"), StrokeThickness = 1.5 }),
+        MarkKind.On => Dotted(mark.Words, "SXLeafInkBrush", new Ellipse { Width = 8, Height = 8, Fill = Theme.Get("SXLeafBrush") }),
+        MarkKind.SetUp => Pill(mark.Words, "SXBrandTintBrush", "SXBrandInkBrush"),
+        MarkKind.Broken => Pill(mark.Words, "SXCoralTintBrush", "SXCoralInkBrush", "\uE7BA"),
+        MarkKind.Locked => Pill(mark.Words, "SXBrandTintBrush", "SXBrandInkBrush", "\uE72E"),
+        MarkKind.Warrior => Crown(15, "SXSunBrush"),
+        MarkKind.Value => string.IsNullOrEmpty(mark.Words) ? null : Kit.Nunito(mark.Words, RowGap, FontWeights.Black, "SXText3Brush"),
         _ => Kit.Nunito(mark.Words, 13, FontWeights.ExtraBold, "SXText3Brush"),
     };
 
@@ -493,7 +498,7 @@ public sealed partial class ProtectPage : UserControl
     private static FrameworkElement Pill(string word, string fill, string ink, string? glyph = null)
     {
         var host = new StackPanel { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 4, VerticalAlignment = VerticalAlignment.Center };
-        // Only BadSetup and Dropdown pass a glyph; Setup pills carry text alone.
+        // Only Broken and Locked pass a glyph; SetUp pills carry text alone.
         if (glyph is not null)
             host.Children.Add(new FontIcon { Glyph = glyph, FontSize = 11, FontWeight = FontWeights.Bold, FontFamily = new global::Microsoft.UI.Xaml.Media.FontFamily(Icons), Foreground = Theme.Get(ink) });
         host.Children.Add(Kit.Nunito(word, 13, FontWeights.Black, ink));
@@ -512,7 +517,7 @@ public sealed partial class ProtectPage : UserControl
     {
         // Any action other than set-up goes straight to the fix screen, even while a proposal is
         // pending.
-        if (action != SummaryAction.SetUpProtection) { ShowFix(); return; }
+        if (action != SummaryAction.TurnOn) { ShowFix(); return; }
         // Guards against a second click landing before the redraw has disabled the button.
         if (_busy) return;
         var working = _watcher.Policy?.Copy();

@@ -100,7 +100,7 @@ public sealed partial class TodayPage : UserControl
         HorizontalContentAlignment = HorizontalAlignment.Stretch,
         VerticalContentAlignment = VerticalAlignment.Stretch
     };
-    private readonly EmberView _ember = new(190, EmberMood.Calm, EmberStage.Small, EmberPose.Idle, EmberWear.None);
+    private readonly EmberView _ember = new(190, EmberMood.Calm, EmberStage.Spark, EmberPose.Idle, EmberWear.None);
 
     /// <summary>
     /// The shrink and fade of a reset moment. _dimTo is the last target set, so redraws with the
@@ -458,7 +458,7 @@ public sealed partial class TodayPage : UserControl
     {
         var phase = Ceremony;
         var moment = _reset.Moment;
-        _ember.Stage = moment is not null && (phase is CeremonyPhase.Before or CeremonyPhase.Saved)
+        _ember.Stage = moment is not null && (phase is CeremonyPhase.Nod or CeremonyPhase.Dimming)
             ? EmberStages.ForDay(moment.EndedDays)
             : EmberStages.ForDay(days);
 
@@ -468,15 +468,15 @@ public sealed partial class TodayPage : UserControl
         // On while asleep is sleepy.
         _ember.Mood = phase switch
         {
-            CeremonyPhase.Before => EmberMood.Sad,
-            CeremonyPhase.Saved => EmberMood.Sleepy,
-            CeremonyPhase.Gone => EmberMood.Worried,
-            CeremonyPhase.Fresh => EmberMood.Happy,
+            CeremonyPhase.Nod => EmberMood.Sad,
+            CeremonyPhase.Dimming => EmberMood.Sleepy,
+            CeremonyPhase.Ember => EmberMood.Worried,
+            CeremonyPhase.Rekindled => EmberMood.Happy,
             _ when flash is { } f => f.Mood,
             _ => reading.Status switch
             {
-                TodayStatus.Off => EmberMood.Wobbly,
-                TodayStatus.On when sleeping => EmberMood.Sleepy,
+                TodayStatus.Off => EmberMood.Worried,
+                TodayStatus.OnGuard when sleeping => EmberMood.Sleepy,
                 _ => EmberMood.Calm,
             }
         };
@@ -484,10 +484,10 @@ public sealed partial class TodayPage : UserControl
         // flash pose is set.
         _ember.Pose = phase switch
         {
-            CeremonyPhase.Before => EmberPose.Lower,
-            CeremonyPhase.Fresh => EmberPose.Flex,
+            CeremonyPhase.Nod => EmberPose.Idle,
+            CeremonyPhase.Rekindled => EmberPose.Cheer,
             _ when flash is { Pose: not null } p => p.Pose.Value,
-            _ when phase == CeremonyPhase.Done && reading.Status == TodayStatus.Strict => EmberPose.Hide,
+            _ when phase == CeremonyPhase.Done && reading.Status == TodayStatus.Strict => EmberPose.Shrug,
             _ => EmberPose.Idle,
         };
 
@@ -588,16 +588,16 @@ public sealed partial class TodayPage : UserControl
         Touched();
         var reading = Read();
         // While asleep he only yawns and says he was woken; there is no jump and no facts.
-        if (reading.Banner?.Kind == TodayBannerKind.Sleep)
+        if (reading.Banner?.Kind == TodayBannerKind.Sleeping)
         {
-            Flash(EmberMood.Yawning, null, 1.3);
+            Flash(EmberMood.Sleepy, null, 1.3);
             Say(CompanionWords.Woken);
             return;
         }
 
         Hush();
         _ember.Jump();
-        Flash(EmberMood.Happy, EmberPose.Lower, 1.6);
+        Flash(EmberMood.Happy, EmberPose.Idle, 1.6);
         var rows = Facts(reading);
         // With no facts the bubble shows the default line instead.
         if (rows.Count == 0) { Say(null); return; }
@@ -620,17 +620,26 @@ public sealed partial class TodayPage : UserControl
         // A best of 0 is passed as null, and the guard level is passed as 0 unless the reading
         // allows switching.
         return TodayFacts.Of(
-            reading.Status is TodayStatus.Switching or TodayStatus.Starting,
+            reading.Status is TodayStatus.Unreachable or TodayStatus.NotSetUp,
             days,
             best > 0 ? best : null,
             reading.CanSwitch ? reading.GuardOn : 0,
             closet.Goal);
     }
 
+    /// <summary>Today's whole reading, from the watcher's latest answer and policy, this
+    /// install, the streak and the account, as they stand now.</summary>
+    private TodayReading Read() => TodayReading.Read(new TodayInputs(_watcher.Status, _watcher.Asked,
+        _watcher.AnsweredBefore, AppInfo.Installed, _watcher.Policy, KeepSafe(), _account.Warrior,
+        OnGuardMemory.Reached() is not null, DateTimeOffset.Now, TimeZoneInfo.Local));
+
+    /// <summary>Whether a streak runs now, so a reset has one to end.</summary>
+    private bool KeepSafe() => _streak.Start is not null;
+
     private void Dressed()
     {
         _ember.Jump();
-        Flash(EmberMood.Curious, null, 1.4);
+        Flash(EmberMood.Wonder, null, 1.4);
     }
 
     private void Dress()
@@ -694,7 +703,7 @@ public sealed partial class TodayPage : UserControl
         var days = _streak.Start is { } started && reading.ShowsStreak
             ? StreakMath.Days((long)Math.Max((now - started).TotalMilliseconds, 0))
             : 0;
-        DressEmber(reading, days, reading.Banner?.Kind == TodayBannerKind.Sleep);
+        DressEmber(reading, days, reading.Banner?.Kind == TodayBannerKind.Sleeping);
         // The dim only runs once the ember is in a live tree.
         if (_ember.XamlRoot is not null) ScaleEmber(Ceremony);
         // The new pill takes the old one's index and grid column in the same panel, so the header
@@ -788,9 +797,9 @@ public sealed partial class TodayPage : UserControl
     private CeremonyPhase Ceremony =>
         _reset.Moment is not { } moment
             ? CeremonyPhase.Done
-            : _reset.Playing && _playedId == moment.Id ? _phase : CeremonyPhase.Before;
+            : _reset.Playing && _playedId == moment.Id ? _phase : CeremonyPhase.Nod;
 
-    private bool ShowsBefore => Ceremony is CeremonyPhase.Before or CeremonyPhase.Saved or CeremonyPhase.Gone;
+    private bool ShowsBefore => Ceremony is CeremonyPhase.Nod or CeremonyPhase.Dimming or CeremonyPhase.Ember;
 
     // Asks before the run is reset.
     private void AskReset()
@@ -872,7 +881,7 @@ public sealed partial class TodayPage : UserControl
             if (_reset.Moment is not { } moment || !_reset.Playing) return;
             var id = moment.Id;
 
-            _phase = CeremonyPhase.Before;
+            _phase = CeremonyPhase.Nod;
             _playedId = id;
             UpdateCeremony();
 
@@ -893,7 +902,7 @@ public sealed partial class TodayPage : UserControl
                 {
                     _phase = phase;
                     UpdateCeremony();
-                    if (phase == CeremonyPhase.Fresh) Spark();
+                    if (phase == CeremonyPhase.Rekindled) Spark();
                 }
                 else
                 {
@@ -951,7 +960,7 @@ public sealed partial class TodayPage : UserControl
         // times the frame's height-to-width factor down.
         _dim.CenterX = _ember.FrameWidth / 2;
         _dim.CenterY = _ember.FrameWidth * 1.0384615384615385;
-        Tween.Run(to.Seconds * 1000, phase == CeremonyPhase.Saved ? Curve.InOut : Curve.Out, p =>
+        Tween.Run(to.Seconds * 1000, phase == CeremonyPhase.Dimming ? Curve.InOut : Curve.Out, p =>
         {
             // A newer dim or ResetWentWrong has raised _dimRun, so this tween stops changing the
             // ember.
@@ -1060,7 +1069,7 @@ public sealed partial class TodayPage : UserControl
         var wash = reading.Status switch
         {
             TodayStatus.Off => StageWash.Off,
-            TodayStatus.On => StageWash.On,
+            TodayStatus.OnGuard => StageWash.On,
             TodayStatus.Strict => StageWash.Strict,
             TodayStatus.Paused => StageWash.Paused,
             _ => StageWash.Off
@@ -1071,7 +1080,7 @@ public sealed partial class TodayPage : UserControl
             ? StreakMath.Days((long)Math.Max((now - started).TotalMilliseconds, 0))
             : 0;
 
-        var sleeping = reading.Banner?.Kind == TodayBannerKind.Sleep;
+        var sleeping = reading.Banner?.Kind == TodayBannerKind.Sleeping;
         DressEmber(reading, days, sleeping);
         ScaleEmber(Ceremony);
 
@@ -1136,9 +1145,9 @@ public sealed partial class TodayPage : UserControl
         }
 
         var title = TodayWords.StatusTitle(reading.Status);
-        // Paused and Switching show their title in the coral ink.
+        // Paused and Unreachable show their title in the coral ink.
         var statusTitle = Kit.Fredoka(title, 32,
-            reading.Status is TodayStatus.Paused or TodayStatus.Switching ? "SXCoralInkBrush" : "SXTextBrush");
+            reading.Status is TodayStatus.Paused or TodayStatus.Unreachable ? "SXCoralInkBrush" : "SXTextBrush");
         statusTitle.HorizontalAlignment = HorizontalAlignment.Center;
         var sub = Kit.Nunito(TodayWords.StatusLine(reading.Status), 14, FontWeights.ExtraBold,
             "SXText2Brush", true);
@@ -1183,7 +1192,7 @@ public sealed partial class TodayPage : UserControl
         overline.VerticalAlignment = VerticalAlignment.Center;
         header.Children.Add(overline);
         // The guard meter chip is left out while protection is off or changing state.
-        if (reading.Status is not (TodayStatus.Off or TodayStatus.Switching or TodayStatus.Restarting or TodayStatus.Starting))
+        if (reading.Status is not (TodayStatus.Off or TodayStatus.Unreachable or TodayStatus.Checking or TodayStatus.NotSetUp))
         {
             var chip = TodayCompanionKit.MeterButton(
                 TodayKit.GuardMeter(reading.GuardOn, reading.WarriorLocked, TodayWords.GuardLabel(reading.GuardOn)),
@@ -1204,26 +1213,26 @@ public sealed partial class TodayPage : UserControl
                 PowerBadge.On => (TodayWords.On, true, TodayKit.PowerMarkStyle.Plain),
                 PowerBadge.Warrior => (TodayWords.Warrior, false, TodayKit.PowerMarkStyle.Plain),
                 PowerBadge.Note => (words.BadgeText!, false, TodayKit.PowerMarkStyle.Note),
-                PowerBadge.Action => (words.BadgeText!, false, TodayKit.PowerMarkStyle.Act),
+                PowerBadge.Act => (words.BadgeText!, false, TodayKit.PowerMarkStyle.Act),
                 PowerBadge.Fix => (words.BadgeText!, false, TodayKit.PowerMarkStyle.Fix),
                 _ => (null as string, false, TodayKit.PowerMarkStyle.Plain),
             };
             var icon = row.Id switch
             {
-                TodayRowId.Lock => "\uE72E",     // Lock
-                TodayRowId.Monitor => "\uE8D2",
+                TodayRowId.UninstallLock => "\uE72E",     // Lock
+                TodayRowId.Sites => "\uE8D2",
                 TodayRowId.Sleep => "\uE708",
                 _ => "\uE7BE"
             };
-            if (row.Id == TodayRowId.Wardrobe) icon = "\uF0E2";
+            if (row.Id == TodayRowId.BlockApps) icon = "\uF0E2";
             else if (row.Id == TodayRowId.Browsers) icon = "\uE774"; // Globe
             // Rows whose door is missing, or that have no door, become plain tiles that cannot be
             // clicked.
             var open = row.Id switch
             {
-                TodayRowId.Lock => _doors.OpenLock,
-                TodayRowId.Wardrobe => _doors.OpenApps,
-                TodayRowId.Monitor => _doors.OpenSites,
+                TodayRowId.UninstallLock => _doors.OpenLock,
+                TodayRowId.BlockApps => _doors.OpenApps,
+                TodayRowId.Sites => _doors.OpenSites,
                 TodayRowId.Sleep => _doors.OpenSleep,
                 TodayRowId.Browsers => _doors.OpenBrowsers,
                 TodayRowId.Learn => _doors.OpenLearn,
@@ -1382,7 +1391,7 @@ public sealed partial class TodayPage : UserControl
     {
         switch (id)
         {
-            case LevelId.Switch:
+            case LevelId.Adult:
                 // A paused switch opens the fix screen; otherwise the adult page, or else a direct
                 // turn-on.
                 if (Read().Status == TodayStatus.Paused) ShowFix();
@@ -1393,7 +1402,7 @@ public sealed partial class TodayPage : UserControl
                 if (_doors.OpenSafeSearch is { } safe) safe();
                 else _go(Place.Protect);
                 break;
-            case LevelId.Browsers:
+            case LevelId.EveryBrowser:
                 if (_doors.OpenBrowsers is { } browsers) browsers();
                 else ShowFix();
                 break;
@@ -1564,7 +1573,7 @@ public sealed partial class TodayPage : UserControl
         PlanPsst(fire: false);
     }
 
-    private bool Sleeping(TodayReading reading) => reading.Banner?.Kind == TodayBannerKind.Sleep;
+    private bool Sleeping(TodayReading reading) => reading.Banner?.Kind == TodayBannerKind.Sleeping;
 
     // What every small moment turns on, once Today is on screen.
     private void Moments(TodayReading reading)
@@ -1633,7 +1642,7 @@ public sealed partial class TodayPage : UserControl
             // again later.
             NoteMorning(TodayMoments.DayKey(DateTimeOffset.Now));
             Touched();
-            Flash(EmberMood.Calm, EmberPose.Flex, TodayMoments.MorningHold.TotalSeconds);
+            Flash(EmberMood.Calm, EmberPose.Cheer, TodayMoments.MorningHold.TotalSeconds);
             Say(TodayMoments.Morning(StreakDays(current) ?? 0));
             Stretch();
         });
@@ -1645,13 +1654,13 @@ public sealed partial class TodayPage : UserControl
         if (Frames.ReduceMotion) return;
         // Scales about the bottom of the ember frame, so he stretches upward.
         _motion.CenterY = 197.30769230769232;
-        var up = TodayMoments.StretchScale - 1;
+        var up = TodayMoments.StretchTo - 1;
         Tween.Run(TodayMoments.StretchUp.TotalMilliseconds, Curve.InOut,
             p => _motion.ScaleY = 1 + up * p);
         var visit = _visit;
         // The way back starts at StretchBackAt on the same visit and always ends at exactly 1.
         Tween.After(TodayMoments.StretchBackAt.TotalMilliseconds, () => _visit == visit, () =>
-            Tween.Run(400, Curve.Pop, p => _motion.ScaleY = TodayMoments.StretchScale - up * p,
+            Tween.Run(400, Curve.Pop, p => _motion.ScaleY = TodayMoments.StretchTo - up * p,
                 () => _motion.ScaleY = 1));
     }
 

@@ -17,7 +17,6 @@ using CalneTo.App.Learn;
 using CalneTo.App.Shell;
 using CalneTo.Core.Billing;
 using CalneTo.Core.Languages;
-using CalneTo.Core.Recognition;
 
 namespace CalneTo.App.Plans;
 
@@ -37,7 +36,7 @@ internal sealed class SidebarOffer : Button
         var grid = new Grid { ColumnSpacing = 10 };
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(20) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        grid.Children.Add(LearnKit.Crown(15, Theme.Get("SXSunBrush"), crowned: true));
+        grid.Children.Add(LearnKit.Crown(15, Theme.Get("SXSunBrush"), filled: true));
         var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
         text.Children.Add(Kit.Nunito(PlansWords.Warrior, 15, FontWeights.Black, "SXSunInkBrush"));
         text.Children.Add(Kit.Nunito(PlansWords.SidebarLine, 12, FontWeights.ExtraBold, "SXText2Brush"));
@@ -84,7 +83,7 @@ internal sealed class WarriorCard : Button
         {
             Width = 44, Height = 44, CornerRadius = new CornerRadius(12), Background = Pieces.Paint(Pieces.Sun500),
             VerticalAlignment = VerticalAlignment.Top,
-            Child = LearnKit.Crown(19, Pieces.Paint(Pieces.Hex(0x19171F, 1d)), crowned: true),
+            Child = LearnKit.Crown(19, Pieces.Paint(Pieces.Hex(0x19171F, 1d)), filled: true),
         });
         var text = new StackPanel { Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
         text.Children.Add(Kit.Nunito(headline, 16, FontWeights.Black, "SXSunInkBrush", wrap: true));

@@ -77,7 +77,7 @@ internal sealed class PlansLink : IBillingClient, IWarriorAccount
     {
         try
         {
-            var answer = await _account.CallAsync((api, access) => api.PostAsync("billing/portal", new(), access));
+            var answer = await _account.CallAsync((api, access) => api.PostAsync("billing/portal", new System.Text.Json.Nodes.JsonObject(), access));
             if (answer == null) return (null, _account.SignedIn ? PortalRefusal.Unavailable : PortalRefusal.SignIn);
             // Unlike checkout, only the status code picks the refusal here.
             if (!answer.Ok) return (null, WebBilling.PortalRefused((int)answer.Status));

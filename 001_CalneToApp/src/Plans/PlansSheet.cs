@@ -132,7 +132,7 @@ internal sealed class PlansSheet : Grid
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
         };
         // The character at the card's top; ShowEmber resizes it or hides it on every face change.
-        _ember = new RigView(new RigView.Spec(EmberStage.Proud, "happy",
+        _ember = new RigView(new RigView.Spec(EmberStage.Beacon, "happy",
             new RigLook().With("back", "cape"), (-12, -8, 284, 284), false, true))
         { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         _emberSlot = new Border { HorizontalAlignment = HorizontalAlignment.Center, Child = _ember };
@@ -232,7 +232,7 @@ internal sealed class PlansSheet : Grid
         if (_signingIn && Member) _signingIn = false;           // a member has no sign-in page
         // Only the NoMember notice depends on the standing; it is dropped here, so a gift buyer
         // who has just become a Warrior no longer sees it.
-        if (_account.Standing.IsWarrior && _note == PlansNote.NoMember) _note = PlansNote.NoNote;  // the standing arrived, so the notice goes
+        if (_account.Standing.IsWarrior && _note == PlansNote.Offline) _note = PlansNote.None;  // the standing arrived, so the notice goes
         var page = Page;
 
         // Example: clicking a card changes _chosen but leaves the kind at Plans, so redraw is
@@ -251,7 +251,7 @@ internal sealed class PlansSheet : Grid
         {
             PlansPageKind.Checking or PlansPageKind.CheckFailed or PlansPageKind.Plans => (66.0, false),
             PlansPageKind.Thanks => (130.0, true),
-            PlansPageKind.Member => (96.0, false),
+            PlansPageKind.Status => (96.0, false),
             PlansPageKind.SignIn => (84.0, false),
             _ => (0.0, false),
         };
@@ -279,7 +279,7 @@ internal sealed class PlansSheet : Grid
             // buttons.
             case PlansPageKind.Paused: body = Paused(page.Stores ?? Array.Empty<StoreLink>()); break;
             case PlansPageKind.Thanks: body = Thanks(); break;
-            case PlansPageKind.Member: body = Status(page.Held!); break;
+            case PlansPageKind.Status: body = Status(page.Held!); break;
             case PlansPageKind.SignIn: body = SignIn(); break;
             default: body = Plans(); break;
         }
@@ -330,10 +330,10 @@ internal sealed class PlansSheet : Grid
         var needs = new StackPanel { Spacing = S };
         // An explicit note outranks the timer. Example: after a failed buy with an overdue wait,
         // the Failed notice shows and the write-to-us button does not.
-        var note = _note != PlansNote.NoNote ? _note
+        var note = _note != PlansNote.None ? _note
             : _seller.Waiting is { Overdue: true } ? PlansNote.Overdue   // the timer's verdict
-            : PlansNote.NoNote;
-        if (note != PlansNote.NoNote) needs.Children.Add(NoteLine(note));
+            : PlansNote.None;
+        if (note != PlansNote.None) needs.Children.Add(NoteLine(note));
         // Only the overdue notice comes with a way to reach a person.
         if (note == PlansNote.Overdue)
         {
@@ -632,7 +632,7 @@ internal sealed class PlansSheet : Grid
         host.PointerExited += (_, _) => { if (!picked) face.BorderBrush = Theme.Get("SXLineBrush"); };
         // Clears any notice, since it belonged to the earlier choice, and sets _focusChosen so
         // Draw gives the focus back to this period's new button.
-        host.Click += (_, _) => { _chosen = offer.Period; _note = PlansNote.NoNote; _focusChosen = true; Draw(); };
+        host.Click += (_, _) => { _chosen = offer.Period; _note = PlansNote.None; _focusChosen = true; Draw(); };
         // Keyed by period; a later offer with the same period would replace the earlier one in the
         // map.
         _cards[offer.Period] = host;
@@ -756,10 +756,10 @@ internal sealed class PlansSheet : Grid
         var words = PlansWords.Note(note);
         // Failed is Cool and NoMember is Alert; every other note, AlreadySubscribed and Overdue
         // among them, is Quiet.
-        var hue = note == PlansNote.Failed ? CalloutHue.Cool : note == PlansNote.NoMember ? CalloutHue.Alert : CalloutHue.Quiet;
+        var hue = note == PlansNote.Failed ? CalloutHue.Brand : note == PlansNote.Offline ? CalloutHue.Coral : CalloutHue.Sun;
         // Failed and AlreadySubscribed share the stop glyph, Overdue gets refresh, and the rest,
         // NoMember among them, get the clock.
-        var glyph = note is PlansNote.Failed or PlansNote.AlreadySubscribed ? SleepGlyph.Estop : note == PlansNote.Overdue ? SleepGlyph.Refresh : SleepGlyph.Time;
+        var glyph = note is PlansNote.Failed or PlansNote.Already ? SleepGlyph.Alert : note == PlansNote.Overdue ? SleepGlyph.Hourglass : SleepGlyph.Clock;
         return SleepKit.Callout(new SleepCallout(words, hue, glyph));
     }
 
@@ -768,23 +768,23 @@ internal sealed class PlansSheet : Grid
     private async Task BuyAsync()
     {
         // Cleared first, so a notice from the last try never lingers beside the new outcome.
-        _note = PlansNote.NoNote;
+        _note = PlansNote.None;
         BuyOutcome outcome;
         try { outcome = await _seller.BuyAsync(Current.Period); }
         catch (Exception e) { AppErrors.Note(e); outcome = BuyOutcome.Failed; }
         switch (outcome.Kind)
         {
             // A buyer without an account signs in first, in the sheet.
-            case BuyKind.Personal: StartSignIn(); return;
-            case BuyKind.Gift:
+            case BuyKind.SignInFirst: StartSignIn(); return;
+            case BuyKind.Offline:
                 // A gift bought by someone who is not yet a Warrior is flagged with NoMember; Draw
                 // drops it once the standing arrives.
-                if (!_account.Standing.IsWarrior) _note = PlansNote.NoMember;
+                if (!_account.Standing.IsWarrior) _note = PlansNote.Offline;
                 break;
             // Non-null store lists go to PlansPage.Of, which then shows the paused face; a null
             // list becomes an empty one, so the face still shows.
             case BuyKind.Paused: _pausedShown = outcome.Stores ?? Array.Empty<StoreLink>(); break;
-            case BuyKind.SubscriptionExists: _note = PlansNote.AlreadySubscribed; break;
+            case BuyKind.AlreadyWarrior: _note = PlansNote.Already; break;
             case BuyKind.Failed: _note = PlansNote.Failed; break;
         }
         // Outcomes not listed here leave the notice clear, and the face is picked again from the
@@ -797,16 +797,16 @@ internal sealed class PlansSheet : Grid
     {
         // Same reset as BuyAsync; the waiting face shows only Failed or AlreadySubscribed from
         // here.
-        _note = PlansNote.NoNote;
+        _note = PlansNote.None;
         BuyOutcome outcome;
         try { outcome = await _seller.ReopenAsync(); }
         catch (Exception e) { AppErrors.Note(e); outcome = BuyOutcome.Failed; }
         // Mirrors BuyAsync's mapping except for Gift, which this path does not handle.
         switch (outcome.Kind)
         {
-            case BuyKind.SubscriptionExists: _note = PlansNote.AlreadySubscribed; break;
+            case BuyKind.AlreadyWarrior: _note = PlansNote.Already; break;
             case BuyKind.Failed: _note = PlansNote.Failed; break;
-            case BuyKind.Personal: StartSignIn(); return;
+            case BuyKind.SignInFirst: StartSignIn(); return;
             case BuyKind.Paused: _pausedShown = outcome.Stores ?? Array.Empty<StoreLink>(); break;
         }
         Draw();
@@ -822,7 +822,7 @@ internal sealed class PlansSheet : Grid
         try { kind = await _seller.ManageAsync(place); }
         catch (Exception e) { AppErrors.Note(e); kind = ManageKind.Failed; }
         // AskHuman opens the contact door and still goes on to re-read the standing below.
-        if (kind == ManageKind.AskHuman) _doors.Contact();
+        if (kind == ManageKind.Support) _doors.Contact();
         _manageFailed = kind == ManageKind.Failed;
         // The standing is read again whatever the manage result, so the status face reflects any
         // change made there.
@@ -960,14 +960,14 @@ internal sealed class PlansSheet : Grid
         var note = _note;
         // Only the outcomes Open again can cause are shown here; Overdue and NoMember belong to
         // the tiers face.
-        if (note == PlansNote.Failed || note == PlansNote.AlreadySubscribed)
+        if (note == PlansNote.Failed || note == PlansNote.Already)
             stack.Children.Add(NoteLine(note));
         // Disabled with the one-moment words while the seller is busy, as on the Buy button.
         var reopen = ShopKit.Sx(_seller.Busy ? FirstRun.SignInWords.OneMoment : PlansWords.OpenAgain, ShopKit.Look.Primary, () => ReopenAsync(), false, !_seller.Busy);
         stack.Children.Add(Wide(reopen));
         // Stops the seller waiting and redraws, so the face is chosen again from the seller's
         // state rather than forced back here.
-        stack.Children.Add(Wide(ShopKit.Sx(PlansWords.PickAnother, ShopKit.Look.Secondary, () => { _note = PlansNote.NoNote; _seller.StopWaiting(); Draw(); })));
+        stack.Children.Add(Wide(ShopKit.Sx(PlansWords.PickAnother, ShopKit.Look.Secondary, () => { _note = PlansNote.None; _seller.StopWaiting(); Draw(); })));
 
         // Below a hairline: checking again, writing to us, and the receipt line.
         stack.Children.Add(LearnKit.Hairline("SXLineSoftBrush"));
@@ -1056,7 +1056,7 @@ internal sealed class PlansSheet : Grid
             stack.Children.Add(row);
         }
 
-        stack.Children.Add(SleepKit.Callout(new SleepCallout(PlansWords.PausedWaits, CalloutHue.Quiet, SleepGlyph.Time)));
+        stack.Children.Add(SleepKit.Callout(new SleepCallout(PlansWords.PausedWaits, CalloutHue.Sun, SleepGlyph.Clock)));
         // Forgets the stores both here and in the seller before closing, so the paused face does
         // not come back on the next opening.
         var close = ShopKit.Sx(PlansWords.NotNow, ShopKit.Look.Ghost, () => { _pausedShown = null; _seller.ForgetPaused(); _doors.Close(); });
@@ -1121,7 +1121,7 @@ internal sealed class PlansSheet : Grid
         }
         // A payment problem is said with an Alert mark; otherwise the manage note.
         if (held.PaymentProblem)
-            words.Children.Add(SleepKit.Callout(new SleepCallout(PlansWords.PaymentProblem, CalloutHue.Alert, SleepGlyph.Estop)));
+            words.Children.Add(SleepKit.Callout(new SleepCallout(PlansWords.PaymentProblem, CalloutHue.Coral, SleepGlyph.Alert)));
         else if (PlansWords.ManageNote(held.Managed) is { } manageNote)
             words.Children.Add(Centered(Kit.Text(manageNote, "SXCaption", "SXText3Brush")));
         // Set by the last manage attempt and cleared at the start of the next one.

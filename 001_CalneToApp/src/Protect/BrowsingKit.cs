@@ -150,8 +150,8 @@ internal static class BrowsingKit
             // caption, just like any other state that is not Ready.
             FrameworkElement status = row.State switch
             {
-                BrowserLinkState.Ready => SleepKit.Glyph("\uE73E", 14, SleepKit.B("SXLeafInkBrush")),
-                BrowserLinkState.Enable when openBrowsers != null => Link(row.Words, openBrowsers),
+                BrowserLinkState.Connected => SleepKit.Glyph("\uE73E", 14, SleepKit.B("SXLeafInkBrush")),
+                BrowserLinkState.NeedsCalneTo when openBrowsers != null => Link(row.Words, openBrowsers),
                 _ => Kit.Text(row.Words, "SXCaption", "SXText3Brush"),
             };
             status.VerticalAlignment = VerticalAlignment.Center;

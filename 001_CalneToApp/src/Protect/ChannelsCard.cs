@@ -147,7 +147,7 @@ public sealed class ChannelsCard : UserControl
   /// card as unmanaged and does nothing.
   /// </summary>
   private PolicyDocument? Policy() =>
-    new ProtectInputs(_watcher.Status, _watcher.Asked, AppInfo.Installed, _watcher.Policy, _account.Warrior, false, DateTimeOffset.Now).Reach == ProtectReach.Managed
+    new ProtectInputs(_watcher.Status, _watcher.Asked, AppInfo.Installed, _watcher.Policy, _account.Warrior, false, DateTimeOffset.Now).Reach == ProtectReach.Ready
       ? _watcher.Policy
       : null;
 
@@ -208,8 +208,8 @@ public sealed class ChannelsCard : UserControl
     _top.Children.Add(BrowsingKit.ListRow(
       BrowsingKit.GlyphTile(mode switch
       {
-        ChannelMode.HideTheseChannels => "\uE73E",
-        ChannelMode.BlockEverythingElse => "\uE711",
+        ChannelMode.Block => "\uE73E",
+        ChannelMode.Allow => "\uE711",
         _ => "\uE768",
       }),
       BrowsingWords.ModeTitle(mode),
@@ -217,7 +217,7 @@ public sealed class ChannelsCard : UserControl
 
     // Warns when ChannelList.AllowEmpty judges the current allow setup to be empty.
     if (youtube is not null && ChannelList.AllowEmpty(youtube))
-      _top.Children.Add(SleepKit.Callout(new(BrowsingWords.AllowEmpty, CalloutHue.Sun, SleepGlyph.Mood)));
+      _top.Children.Add(SleepKit.Callout(new(BrowsingWords.AllowEmpty, CalloutHue.Sun, SleepGlyph.Check)));
   }
 
   private void DrawList(YouTube? youtube, bool canChange)
@@ -231,7 +231,7 @@ public sealed class ChannelsCard : UserControl
     _add.IsEnabled = canChange && _field.Text.Trim().Length > 0;
 
     _listRest.Children.Clear();
-    if (_problem is { } problem) _listRest.Children.Add(SleepKit.Callout(new(problem, CalloutHue.Coral, SleepGlyph.Mood)));
+    if (_problem is { } problem) _listRest.Children.Add(SleepKit.Callout(new(problem, CalloutHue.Coral, SleepGlyph.Check)));
     var count = SleepKit.SectionLabel(BrowsingWords.Count(channels.Count));
     count.Margin = new(0, 8, 0, 0);
     _listRest.Children.Add(count);
@@ -292,8 +292,8 @@ public sealed class ChannelsCard : UserControl
     {
       Background = SleepKit.B(mode switch
       {
-        ChannelMode.HideTheseChannels => "SXLeafTintBrush",
-        ChannelMode.BlockEverythingElse => "SXCoralTintBrush",
+        ChannelMode.Block => "SXLeafTintBrush",
+        ChannelMode.Allow => "SXCoralTintBrush",
         _ => "SXLineSoftBrush",
       }),
       CornerRadius = new(10),
@@ -304,8 +304,8 @@ public sealed class ChannelsCard : UserControl
         FontWeights.Black,
         mode switch
         {
-          ChannelMode.HideTheseChannels => "SXLeafInkBrush",
-          ChannelMode.BlockEverythingElse => "SXCoralInkBrush",
+          ChannelMode.Block => "SXLeafInkBrush",
+          ChannelMode.Allow => "SXCoralInkBrush",
           _ => "SXText2Brush",
         }),
     };

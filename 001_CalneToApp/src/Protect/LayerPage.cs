@@ -142,7 +142,7 @@ public sealed partial class LayerPage : UserControl
                 Draw();
             };
         // Rows keep their buttons beside them only above the compact width.
-        if (id == LayerPageId.Browsers)
+        if (id == LayerPageId.EveryBrowser)
             _content.SizeChanged += (_, e) =>
             {
                 // Compact below 600: at 590 the rows stack their buttons, and at exactly 600 they
@@ -198,7 +198,7 @@ public sealed partial class LayerPage : UserControl
 
     Grid Header()
     {
-        var header = Shell.Kit.Header(LayerPages.Title(_id), subtitle: null);
+        var header = Shell.Kit.Header(LayerPages.Title(_id), line: null);
         var grid = Shell.Kit.PushedHeader(header, _back);
         return grid;
     }
@@ -208,7 +208,7 @@ public sealed partial class LayerPage : UserControl
     /// end and starts a fresh registry read unless one is still running, so the browser list
     /// follows each status change.
     /// </summary>
-    void Changed() { Draw(); if (_id != LayerPageId.Browsers) return; SlowDown(leaving: false); if (!_reading) _ = ReadBrowsersAsync(); }
+    void Changed() { Draw(); if (_id != LayerPageId.EveryBrowser) return; SlowDown(leaving: false); if (!_reading) _ = ReadBrowsersAsync(); }
 
     /// <summary>
     /// Reads the installed browsers and redraws with them. The finally clears _reading even if the
@@ -225,12 +225,16 @@ public sealed partial class LayerPage : UserControl
 
     // --- drawing, straight off the shared model --------------------------------
 
+    /// <summary>What the page is drawn from: the watcher's status and policy, the plan and the clock now.</summary>
+    ProtectInputs Inputs() => new(_watcher.Status, _watcher.Asked, AppInfo.Installed, _watcher.Policy,
+        _account.Warrior, OnGuardMemory.Reached() is not null, DateTimeOffset.Now);
+
     void Draw()
     {
         // Inputs() gathers the model state once, so a single draw works from one consistent
         // snapshot.
         var inputs = Inputs();
-        if (_id == LayerPageId.Browsers) { DrawBrowsers(inputs); return; }
+        if (_id == LayerPageId.EveryBrowser) { DrawBrowsers(inputs); return; }
         DrawStaysOn(inputs);
     }
 
@@ -295,11 +299,11 @@ public sealed partial class LayerPage : UserControl
         var read = BrowsersRead();
         // Policy is trusted only when the engine itself answered; otherwise it is null, which
         // turns both switches off and disables them and drops their lock and wait lines.
-        var accepted = i.Reach == ProtectReach.Engine ? i.Policy : null;
+        var accepted = i.Reach == ProtectReach.Ready ? i.Policy : null;
         var now = i.Now;
         var rows = ListRows();
-        var fix = LayerPages.Fix(LayerPageId.Browsers, i);
-        var waiting = LayerPages.Waiting(LayerPageId.Browsers, i);
+        var fix = LayerPages.Fix(LayerPageId.EveryBrowser, i);
+        var waiting = LayerPages.Waiting(LayerPageId.EveryBrowser, i);
         // heldFor is the text for the last proposal outcome at this moment, or null when there is
         // nothing to say.
         var heldFor = SleepWords.Outcome(_outcome, now);
@@ -325,14 +329,14 @@ public sealed partial class LayerPage : UserControl
         _content.Children.Add(intro);
         // Stopped means the engine is not answering; Stranger means its status cannot be read.
         // Each gets its own callout, of different severity.
-        if (i.Reach == ProtectReach.Stopped)
+        if (i.Reach == ProtectReach.Unreachable)
             _content.Children.Add(SleepKit.Callout(
                 new SleepCallout(ProtectWords.NotAnsweringTitle + ". " + ProtectWords.NotAnsweringLine,
-                    CalloutHue.Danger, SleepGlyph.Advisory)));
-        else if (i.Reach == ProtectReach.Stranger)
+                    CalloutHue.Coral, SleepGlyph.Alert)));
+        else if (i.Reach == ProtectReach.CantRead)
             _content.Children.Add(SleepKit.Callout(
                 new SleepCallout(ProtectWords.CantReadTitle + ". " + ProtectWords.CantReadLine,
-                    CalloutHue.Warn, SleepGlyph.Advisory)));
+                    CalloutHue.Sun, SleepGlyph.Alert)));
         if (waiting is not null)
             _content.Children.Add(SleepKit.Callout(waiting));
         if (fix is not null)
@@ -373,7 +377,7 @@ public sealed partial class LayerPage : UserControl
             if (PowerPages.WaitLine(spec, policy, now) is { } wait_) words.Children.Add(CardNote(wait_));
         if (links is not null && links.DoorsGuard && links.RequireCalneTo)
             words.Children.Add(CardNote(new SleepCallout(ExtensionPowers.GuardLine,
-                CalloutHue.Warn, SleepGlyph.Advisory)));
+                CalloutHue.Sun, SleepGlyph.Alert)));
         // The switch proposes a change rather than applying one; see Switch and Request.
         return Card(CardTile("\uEA86", false), words, Switch(spec, policy, on => Request(spec, on)));
     }
@@ -390,7 +394,7 @@ public sealed partial class LayerPage : UserControl
         var words = CardWords(ExtensionPowers.ProtectionTitle, mark, ExtensionPowers.ProtectionLine);
         if (ExtensionBoard.ProtectionLost(links))
             words.Children.Add(CardNote(new SleepCallout(ExtensionPowers.ProtectionRemoved,
-                CalloutHue.Danger, SleepGlyph.Advisory)));
+                CalloutHue.Coral, SleepGlyph.Alert)));
         if (policy is not null)
             if (PowerPages.LockLine(spec, policy, now) is { } lock_) words.Children.Add(CardNote(lock_));
         if (policy is not null)
@@ -398,7 +402,7 @@ public sealed partial class LayerPage : UserControl
         var base_ = Shell.Kit.Text(BrowsersPage.BaseLine(read), "SXCaption", "SXText3Brush");
         base_.Margin = new Thickness(0, 4, 0, 0);
         words.Children.Add(base_);
-        return Card(CardTile("\uEA18", mark.Kind == MarkKind.Gone), words,
+        return Card(CardTile("\uEA18", mark.Kind == MarkKind.NotConnected), words,
             Switch(spec, policy, on => Request(spec, on)));
     }
 
@@ -422,7 +426,7 @@ public sealed partial class LayerPage : UserControl
     {
         var name = Shell.Kit.Text(title, "SXSubtitle", "SXTextBrush");
         AutomationProperties.SetHeadingLevel(name, AutomationHeadingLevel.Level2);
-        var pill = mark.Kind == MarkKind.FoundTrouble ? PowerPage.MarkPill(mark) : RowPill(mark);
+        var pill = mark.Kind == MarkKind.Broken ? PowerPage.MarkPill(mark) : RowPill(mark);
         pill.VerticalAlignment = VerticalAlignment.Center;
         name.VerticalAlignment = VerticalAlignment.Center;
         // The mark sits beside the title, and the sentence runs underneath.
@@ -446,8 +450,8 @@ public sealed partial class LayerPage : UserControl
     {
         var (glyph, inkName) = note.Hue switch
         {
-            CalloutHue.Warn => ("\uE783", "SXSunInkBrush"),
-            CalloutHue.Danger => ("\uE783", "SXCoralInkBrush"),
+            CalloutHue.Sun => ("\uE783", "SXSunInkBrush"),
+            CalloutHue.Coral => ("\uE783", "SXCoralInkBrush"),
             _ => (note.Glyph == SleepGlyph.Clock ? "\uE916" : "\uE72E", "SXBrandInkBrush")
         };
         var row = new Grid { ColumnSpacing = 6, Margin = new Thickness(0, 2, 0, 0) };
@@ -522,7 +526,7 @@ public sealed partial class LayerPage : UserControl
         icon.Margin = new Thickness(0, _compact ? 12 : 0, 0, 0);
         grid.Children.Add(icon);
         var words = Shell.Kit.Stack(2,
-            Shell.Kit.Nunito(name, 16, Microsoft.UI.Text.FontWeights.Black, "SXTextBrush", mark: false),
+            Shell.Kit.Nunito(name, 16, Microsoft.UI.Text.FontWeights.Black, "SXTextBrush", wrap: false),
             Shell.Kit.Text(note, "SXCaption", "SXText2Brush"));
         words.VerticalAlignment = VerticalAlignment.Center;
         words.Margin = new Thickness(0, 10, 0, 10);
@@ -593,14 +597,14 @@ public sealed partial class LayerPage : UserControl
     /// </summary>
     static FrameworkElement RowPill(RowMark mark) => mark.Kind switch
     {
-        MarkKind.Connected => SleepKit.Pill(mark.Words, SleepKit.Hue.Leaf),
-        MarkKind.Waits => SleepKit.Pill(mark.Words, SleepKit.Hue.Brand),
-        MarkKind.Ready => SleepKit.Pill(mark.Words, SleepKit.Hue.Sun),
-        MarkKind.Gone or MarkKind.FoundTrouble => new Border
+        MarkKind.On => SleepKit.Pill(mark.Words, SleepKit.Hue.Leaf),
+        MarkKind.Locked => SleepKit.Pill(mark.Words, SleepKit.Hue.Brand),
+        MarkKind.SetUp => SleepKit.Pill(mark.Words, SleepKit.Hue.Sun),
+        MarkKind.NotConnected or MarkKind.Broken => new Border
         {
             Background = SleepKit.B("SXCoralTintBrush"), CornerRadius = new CornerRadius(10),
             Padding = new Thickness(9, 3, 9, 4),
-            Child = Shell.Kit.Nunito(mark.Words, 13, Microsoft.UI.Text.FontWeights.Black, "SXCoralInkBrush", mark: false)
+            Child = Shell.Kit.Nunito(mark.Words, 13, Microsoft.UI.Text.FontWeights.Black, "SXCoralInkBrush", wrap: false)
         },
         _ => PowerPage.MarkPill(mark)
     };
@@ -706,7 +710,7 @@ public sealed partial class LayerPage : UserControl
         bool network = spec.Field == ExtensionPowers.ProtectionSpec.Field;
         switch (PowerPages.Ask(spec, current, on, now))
         {
-            case SwitchAsk.Ask:
+            case SwitchAsk.TurnOn:
                 {
                     string title = network ? ExtensionPowers.ProtectionAskTitle : ExtensionPowers.DoorAskTitle;
                     string line = network ? ExtensionPowers.ProtectionAskLine : ExtensionPowers.DoorAskLine;
@@ -716,7 +720,7 @@ public sealed partial class LayerPage : UserControl
                         () => { CloseSheet(); Change(spec.On, spec.Field.Key + "-on"); }, CloseSheet));
                     break;
                 }
-            case SwitchAsk.QuietOff:
+            case SwitchAsk.TurnOff:
                 Change(spec.Off, spec.Field.Key + "-off");
                 break;
             // When the spec has no confirm texts, this guard fails and a Confirm answer falls
@@ -730,7 +734,7 @@ public sealed partial class LayerPage : UserControl
                     // When TurnOff gives no end time, the held sheet uses the current time as its
                     // end.
                     var until = TurnOff.Of(spec.Field, current, now).Until ?? now;
-                    Show(SleepSheet.Held(SleepHeldBy.OwnerAccount, until, now, CloseSheet, Name: spec.Name));
+                    Show(SleepSheet.Held(SleepHeldBy.UninstallLock, until, now, CloseSheet, name: spec.Name));
                     break;
                 }
             default:
@@ -745,7 +749,7 @@ public sealed partial class LayerPage : UserControl
                         Redraw();
                         return _outcome is SleepOutcome.Accepted;
                     },
-                    CloseSheet, Name: spec.Name, HeldField: spec.Field, Wanted: spec.Off));
+                    CloseSheet, name: spec.Name, field: spec.Field, offEdit: spec.Off));
                 break;
         }
     }
@@ -825,7 +829,7 @@ public sealed partial class LayerPage : UserControl
     {
         // Only the Browsers page shows these notes; Take hands over the pending note, or null when
         // there is none.
-        if (_id != LayerPageId.Browsers || AdoptedNotes.Take() is not { } note) { return; }
+        if (_id != LayerPageId.EveryBrowser || AdoptedNotes.Take() is not { } note) { return; }
         var words = ExtensionBoard.Adopted(note.Browser, note.Sites, note.Words);
         // When Adopted gives no words, no toast is shown.
         if (words is null) { return; }
@@ -835,7 +839,7 @@ public sealed partial class LayerPage : UserControl
         {
             HideToast();
             _openSites?.Invoke();
-        }, ShowAction: ExtensionBoard.AdoptedShow);
+        }, key: ExtensionBoard.AdoptedShow);
         _toast = toast;
         _root.Children.Add(toast);
         var timer = DispatcherQueue.CreateTimer();
@@ -857,13 +861,13 @@ public sealed partial class LayerPage : UserControl
 
     void DrawStaysOn(ProtectInputs i)
     {
-        var lock_ = LayerPages.Mark(LayerPageId.LockUsage, i);
-        var guard = LayerPages.Mark(LayerPageId.BackupGuardUsage, i);
-        var fix1 = LayerPages.Fix(LayerPageId.LockUsage, i);
-        var fix2 = LayerPages.Fix(LayerPageId.BackupGuardUsage, i);
-        var waiting = LayerPages.Waiting(LayerPageId.LockUsage, i);
-        var covers1 = LayerPages.Covers(LayerPageId.LockUsage, i);
-        var covers2 = LayerPages.Covers(LayerPageId.BackupGuardUsage, i);
+        var lock_ = LayerPages.Mark(LayerPageId.NetworkLock, i);
+        var guard = LayerPages.Mark(LayerPageId.BackupGuard, i);
+        var fix1 = LayerPages.Fix(LayerPageId.NetworkLock, i);
+        var fix2 = LayerPages.Fix(LayerPageId.BackupGuard, i);
+        var waiting = LayerPages.Waiting(LayerPageId.NetworkLock, i);
+        var covers1 = LayerPages.Covers(LayerPageId.NetworkLock, i);
+        var covers2 = LayerPages.Covers(LayerPageId.BackupGuard, i);
         var checked_ = StaysOn.CheckedLine(i);
         // The signature includes the layout flag and each cover row's Covered value, so a change
         // to either one rebuilds the page.
@@ -873,14 +877,14 @@ public sealed partial class LayerPage : UserControl
         _drawn = drawn;
 
         _content.Children.Clear();
-        if (i.Reach == ProtectReach.Stopped)
+        if (i.Reach == ProtectReach.Unreachable)
             _content.Children.Add(SleepKit.Callout(
                 new SleepCallout(ProtectWords.NotAnsweringTitle + ". " + ProtectWords.NotAnsweringLine,
-                    CalloutHue.Danger, SleepGlyph.Advisory)));
-        else if (i.Reach == ProtectReach.Stranger)
+                    CalloutHue.Coral, SleepGlyph.Alert)));
+        else if (i.Reach == ProtectReach.CantRead)
             _content.Children.Add(SleepKit.Callout(
                 new SleepCallout(ProtectWords.CantReadTitle + ". " + ProtectWords.CantReadLine,
-                    CalloutHue.Warn, SleepGlyph.Advisory)));
+                    CalloutHue.Sun, SleepGlyph.Alert)));
         // A lock Fix card takes the place of the lock's wait callout; the two are never shown
         // together.
         if (fix1 is not null) _content.Children.Add(FixCard(fix1));

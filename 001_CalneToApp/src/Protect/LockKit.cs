@@ -48,8 +48,8 @@ internal static class LockKit
         CalendarView calendar = new()
         {
             SelectionMode = CalendarViewSelectionMode.Single,
-            MinDate = reach.Earliest,
-            MaxDate = reach.Latest,
+            MinDate = reach.From,
+            MaxDate = reach.To,
             HorizontalAlignment = HorizontalAlignment.Stretch,
             CornerRadius = new CornerRadius(12),
             BorderThickness = new Thickness(0),
@@ -77,7 +77,7 @@ internal static class LockKit
             // calendar never clears the lock.
             if (e.AddedDates.Count == 0) return;
             // Keep the hour the lock already has; only the day changes.
-            TimeSpan hour = (picked ?? plan.End(LockChoice.Of(LockLength.Clear))).ToLocalTime().TimeOfDay;
+            TimeSpan hour = (picked ?? plan.End(LockChoice.Of(LockLength.Month))).ToLocalTime().TimeOfDay;
             DateTime local = e.AddedDates[0].ToLocalTime().Date + hour;
             DateTimeOffset at = LockModel.Clamp(plan,
                 new DateTimeOffset(local, TimeZoneInfo.Local.GetUtcOffset(local)));

@@ -170,7 +170,7 @@ internal static class OtherBrowsersScan
         // Only the first 300 paths are sent; any beyond that keep a null id
         var chunk = paths.Take(300).ToList();
         var body = System.Text.Json.JsonSerializer.Serialize(new IdentifyAsk(chunk), AgentJson.Default.IdentifyAsk);
-        var (answer, _) = await ServiceClient.AskAsync("identify", body, TimeSpan.FromSeconds(10));
+        var (answer, _, _) = await ServiceClient.AskAsync("identify", body, TimeSpan.FromSeconds(10));
         // No answer, a refusal or an empty body returns all nulls
         if (answer is not { Ok: true, Body: { } text }) return ids;
 

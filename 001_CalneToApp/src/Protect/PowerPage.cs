@@ -199,9 +199,9 @@ public sealed partial class PowerPage : UserControl
         Content = _root;
         // Alt+Left calls the same back action as the header. Marking it handled stops the key from
         // going on to other handlers.
-        var back = new KeyboardAccelerator { Key = VirtualKey.Left, Modifiers = VirtualKeyModifiers.Menu };
-        back.Invoked += (_, e) => { e.Handled = true; _back(); };
-        KeyboardAccelerators.Add(back);
+        var altLeft = new KeyboardAccelerator { Key = VirtualKey.Left, Modifiers = VirtualKeyModifiers.Menu };
+        altLeft.Invoked += (_, e) => { e.Handled = true; _back(); };
+        KeyboardAccelerators.Add(altLeft);
         // Subscribing here rather than in the constructor pairs with Unloaded. A page taken off
         // screen stops redrawing, and one shown again subscribes, redraws from scratch and starts
         // its scans again.
@@ -238,6 +238,10 @@ public sealed partial class PowerPage : UserControl
     private Grid Header() =>
         Kit.PushedHeader(Kit.Header(_kind == Kind.Reels ? Reels.Title : _spec.Name), _back);
 
+    /// <summary>What the page is drawn from: the watcher's status and policy, the plan and the clock now.</summary>
+    ProtectInputs Inputs() => new(_watcher.Status, _watcher.Asked, AppInfo.Installed, _watcher.Policy,
+        _account.Warrior, OnGuardMemory.Reached() is not null, DateTimeOffset.Now);
+
     /// <summary>Draws the page for the current policy. Called on first paint, on
     /// a policy change, and on any state the page shows.</summary>
     private void Draw()
@@ -248,13 +252,13 @@ public sealed partial class PowerPage : UserControl
         var now = inputs.Now;
         // The policy counts only while the reach is Reading. In any other reach it is treated as
         // unknown, so `isOn` is null and the switches built below are disabled.
-        var policy = inputs.Reach == ProtectReach.Reading ? inputs.Policy : null;
+        var policy = inputs.Reach == ProtectReach.Ready ? inputs.Policy : null;
         bool? isOn = policy == null ? null : _spec.IsOn(policy);
         // The scan-based and extension kinds pass no setup layer to ProtectRows.Switch;
         // AdultBlocker and SafeSearch pass SetupLayer.Dns.
         var mark = _kind is Kind.NewApps or Kind.OtherBrowsers or Kind.VpnApps or Kind.BrowserProtection or Kind.RequireCalneTo
             ? ProtectRows.Switch(inputs, isOn, null)
-            : ProtectRows.Switch(inputs, isOn, SetupLayer.Dns);
+            : ProtectRows.Switch(inputs, isOn, SetupLayer.Routing);
         var lockLine = policy == null ? null : PowerPages.LockLine(_spec, policy, now);
         var waitLine = policy == null ? null : PowerPages.WaitLine(_spec, policy, now);
         var outcome = SleepWords.Outcome(_outcome, now);
@@ -391,7 +395,7 @@ public sealed partial class PowerPage : UserControl
         var body = new StackPanel();
         if (title.Length > 0)
         {
-            var heading = Kit.Fredoka(title, 20);
+            var heading = Kit.Fredoka(title, 20, "SXTextBrush");
             AutomationProperties.SetHeadingLevel(heading, AutomationHeadingLevel.Level2);
             heading.Margin = new Thickness(0, 0, 0, 8);
             body.Children.Add(heading);
@@ -456,8 +460,8 @@ public sealed partial class PowerPage : UserControl
     internal static FrameworkElement MarkPill(RowMark mark) => mark.Kind switch
     {
         MarkKind.On => SleepKit.Pill(mark.Words, SleepKit.Hue.Leaf),
-        MarkKind.Waiting => SleepKit.Pill(mark.Words, SleepKit.Hue.Brand),
-        MarkKind.Refused => CoralPill(mark.Words),
+        MarkKind.Checking => SleepKit.Pill(mark.Words, SleepKit.Hue.Brand),
+        MarkKind.Broken => CoralPill(mark.Words),
         _ => NeutralPill(mark.Words)
     };
 
@@ -593,7 +597,7 @@ public sealed partial class PowerPage : UserControl
     private FrameworkElement WaitingCard(PolicyDocument policy, IReadOnlyList<PickableApp> waiting, DateTimeOffset now)
     {
         var body = new StackPanel { Spacing = 12 };
-        var heading = Kit.Fredoka(NewApps.WaitingTitle, 20);
+        var heading = Kit.Fredoka(NewApps.WaitingTitle, 20, "SXTextBrush");
         AutomationProperties.SetHeadingLevel(heading, AutomationHeadingLevel.Level2);
 
         // The heading, and under it the apps that keep working without a wait.
@@ -642,7 +646,7 @@ public sealed partial class PowerPage : UserControl
         string said = app.Name;
         // While the wait runs the tile says how long is left and offers no
         // allow button; once it has run out it says the app is ready.
-        if (phase.Kind == WaitPhaseKind.Counting && phase.EndsAt is { } ends)
+        if (phase.Kind == WaitPhaseKind.Running && phase.EndsAt is { } ends)
         {
             // For example, `ends` at 10:30 and `now` at 10:25 pass five minutes to
             // SleepWords.Left. The text changes only when something in the key changes, since the
@@ -659,7 +663,7 @@ public sealed partial class PowerPage : UserControl
         {
             // Every phase other than a counting one with an end time gets an Allow button. An
             // elapsed phase also gets the ready line above it.
-            if (phase.Kind == WaitPhaseKind.Elapsed)
+            if (phase.Kind == WaitPhaseKind.Ready)
             {
                 var ready = Kit.Text(NewApps.ReadyToAllow, "SXCaption", "SXLeafInkBrush");
                 ready.HorizontalAlignment = HorizontalAlignment.Center;
@@ -694,7 +698,7 @@ public sealed partial class PowerPage : UserControl
     private FrameworkElement RecentCard(IReadOnlyList<AllowedApp> recent, DateTimeOffset now)
     {
         var body = new StackPanel { Spacing = 8 };
-        var heading = Kit.Fredoka(NewApps.RecentTitle, 20);
+        var heading = Kit.Fredoka(NewApps.RecentTitle, 20, "SXTextBrush");
         AutomationProperties.SetHeadingLevel(heading, AutomationHeadingLevel.Level2);
         body.Children.Add(heading);
         // The empty line and the loop cannot both add rows: with no recent apps the loop adds
@@ -729,7 +733,7 @@ public sealed partial class PowerPage : UserControl
     private static FrameworkElement HowCard()
     {
         var body = new StackPanel { Spacing = 12 };
-        var heading = Kit.Fredoka(NewApps.HowTitle, 20);
+        var heading = Kit.Fredoka(NewApps.HowTitle, 20, "SXTextBrush");
         AutomationProperties.SetHeadingLevel(heading, AutomationHeadingLevel.Level2);
         body.Children.Add(heading);
         // Steps are numbered from 1 in the badge and in the spoken name, for example "Step 1. …".
@@ -790,10 +794,10 @@ public sealed partial class PowerPage : UserControl
                 Show(SleepSheet.ConfirmOff(confirm.Title, confirm.Line, confirm.TurnOff, confirm.Keep,
                     () => { CloseSheet(); _ = Change(spec.Off, spec.Field.Key + "-off"); }, CloseSheet));
                 break;
-            case SwitchAsk.HeldBack:
+            case SwitchAsk.Held:
                 // When TurnOff.Of gives no end time, the held sheet is told the hold ends now.
                 var until = TurnOff.Of(spec.Field, policy, now).Until ?? now;
-                Show(SleepSheet.Held(SleepHeldBy.OwnLock, until, now, CloseSheet, spec.Name));
+                Show(SleepSheet.Held(SleepHeldBy.UninstallLock, until, now, CloseSheet, spec.Name));
                 break;
             default:
                 // The off-wait sheet proposes on its own through Propose rather than Change, so
@@ -899,7 +903,7 @@ public sealed partial class PowerPage : UserControl
             // Status may be null; ExtensionBoard.ProtectionLost gets whatever is there.
             var status = _watcher.Status?.Browsers;
             if (ExtensionBoard.ProtectionLost(status))
-                _content.Children.Add(SleepKit.Callout(new SleepCallout(ExtensionPowers.ProtectionRemoved, CalloutHue.Caution, SleepGlyph.Shield)));
+                _content.Children.Add(SleepKit.Callout(new SleepCallout(ExtensionPowers.ProtectionRemoved, CalloutHue.Sun, SleepGlyph.Lock)));
             _content.Children.Add(Footnote(ExtensionPowers.ProtectionFootnote, "\uE946"));
             return;
         }
@@ -907,7 +911,7 @@ public sealed partial class PowerPage : UserControl
         // The guard note shows only when the status reports `DoorsGuard` and the policy has
         // RequireCalneTo on. It is leaf-coloured because it confirms the guard holds.
         if (door is { DoorsGuard: true } && policy?.Browsers.RequireCalneTo == true)
-            _content.Children.Add(SleepKit.Callout(new SleepCallout(ExtensionPowers.GuardLine, CalloutHue.Leaf, SleepGlyph.Shield)));
+            _content.Children.Add(SleepKit.Callout(new SleepCallout(ExtensionPowers.GuardLine, CalloutHue.Leaf, SleepGlyph.Lock)));
         _content.Children.Add(Footnote(ExtensionPowers.DoorFootnote, "\uE946"));
     }
 
@@ -982,7 +986,7 @@ public sealed partial class PowerPage : UserControl
         {
             // Caution hue while the switch is on, leaf while it is off.
             _content.Children.Add(SleepKit.Callout(new SleepCallout(warning,
-                on ? CalloutHue.Caution : CalloutHue.Leaf, SleepGlyph.Shield)));
+                on ? CalloutHue.Sun : CalloutHue.Leaf, SleepGlyph.Lock)));
             // Opens the system default-apps settings; the launch task is discarded.
             var open = SleepKit.Secondary(OtherBrowsers.ChooseDefault,
                 () => _ = Launcher.LaunchUriAsync(new UriLink(@"ms-settings:defaultapps")));
@@ -1021,8 +1025,8 @@ public sealed partial class PowerPage : UserControl
             // passed in; otherwise, and for every other state, the row's words show as plain text.
             FrameworkElement lead = row.State switch
             {
-                BrowserLinkState.Linked => SleepKit.Glyph("\uE73E", 14, SleepKit.B("SXLeafInkBrush")),
-                BrowserLinkState.Reachable when _openBrowsers != null
+                BrowserLinkState.Connected => SleepKit.Glyph("\uE73E", 14, SleepKit.B("SXLeafInkBrush")),
+                BrowserLinkState.NeedsCalneTo when _openBrowsers != null
                     => BrowsingKit.Link(row.Words, _openBrowsers),
                 _ => Kit.Text(row.Words, "SXCaption", "SXText3Brush")
             };
@@ -1142,7 +1146,7 @@ public sealed partial class PowerPage : UserControl
         var inputs = Inputs();
         var now = inputs.Now;
         // As in Draw, the policy counts only while the reach is Reading.
-        var policy = inputs.Reach == ProtectReach.Reading ? inputs.Policy : null;
+        var policy = inputs.Reach == ProtectReach.Ready ? inputs.Policy : null;
         var reach = BrowsingLink.Read(_watcher);
         var waits = policy == null ? Array.Empty<SleepCallout>()
             : Reels.Waits(policy, now);
@@ -1175,14 +1179,14 @@ public sealed partial class PowerPage : UserControl
         _content.Children.Add(intro);
         // An unverified reach gets a caution note and an undecidable one a leaf note. The Reading
         // reach adds nothing here.
-        if (inputs.Reach == ProtectReach.Unverified) _content.Children.Add(SleepKit.Callout(
-            new SleepCallout(ProtectWords.NotAnsweringTitle + ". " + ProtectWords.NotAnsweringLine, CalloutHue.Caution, SleepGlyph.Shield)));
-        else if (inputs.Reach == ProtectReach.Undecidable) _content.Children.Add(SleepKit.Callout(
-            new SleepCallout(ProtectWords.CantReadTitle + ". " + ProtectWords.CantReadLine, CalloutHue.Leaf, SleepGlyph.Shield)));
+        if (inputs.Reach == ProtectReach.CantRead) _content.Children.Add(SleepKit.Callout(
+            new SleepCallout(ProtectWords.NotAnsweringTitle + ". " + ProtectWords.NotAnsweringLine, CalloutHue.Sun, SleepGlyph.Lock)));
+        else if (inputs.Reach == ProtectReach.Unreachable) _content.Children.Add(SleepKit.Callout(
+            new SleepCallout(ProtectWords.CantReadTitle + ". " + ProtectWords.CantReadLine, CalloutHue.Leaf, SleepGlyph.Lock)));
         // Reels.SaysNotCarried decides from the reach and the policy whether the not-connected
         // note shows.
         if (Reels.SaysNotCarried(reach, policy)) _content.Children.Add(SleepKit.Callout(
-            new SleepCallout(BrowsingWords.NotConnectedYet, CalloutHue.Leaf, SleepGlyph.Shield)));
+            new SleepCallout(BrowsingWords.NotConnectedYet, CalloutHue.Leaf, SleepGlyph.Lock)));
 
         var app = new StackPanel { Spacing = 12 };
         app.Children.Add(SleepKit.SectionLabel(Reels.BlockReelsMore));
@@ -1291,7 +1295,7 @@ public sealed partial class PowerPage : UserControl
         // Whether the switch is on decides what every listed app's line says.
         bool on = policy?.Workarounds.VpnApps == true;
         var list = new StackPanel();
-        var heading = Kit.Fredoka(VpnApps.OnThisPc, 20);
+        var heading = Kit.Fredoka(VpnApps.OnThisPc, 20, "SXTextBrush");
         AutomationProperties.SetHeadingLevel(heading, AutomationHeadingLevel.Level2);
         heading.Margin = new Thickness(0, 0, 0, 8);
         list.Children.Add(heading);

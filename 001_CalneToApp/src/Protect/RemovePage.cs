@@ -58,7 +58,7 @@ public sealed class RemovePage : UserControl
     /// Starts in Loading, so the first Draw, which runs before LoadAsync finishes, shows the
     /// checking state.
     /// </summary>
-    private RemovalView _view = new(RemovalStage.Loading);
+    private RemovalView _view = new(RemovalStage.Checking);
     /// <summary>
     /// Keeps its default until LoadAsync reads it; a route of None blocks pressing and is passed to
     /// RemovalModel as "no route".
@@ -75,7 +75,7 @@ public sealed class RemovePage : UserControl
     /// _look is created on the first call to Look and then reused; _looking keeps Sight reads from
     /// overlapping when a tick fires before the previous read returned.
     /// </summary>
-    private DispatcherQueueTimer? _look;
+    private Microsoft.UI.Dispatching.DispatcherQueueTimer? _look;
     private bool _looking;
     private Button? _backButton;
     /// <summary>
@@ -112,7 +112,7 @@ public sealed class RemovePage : UserControl
         back2.Invoked += (_, e) =>
         {
             e.Handled = true;
-            if (_view.Stage != RemovalStage.Removing && _view.Stage != RemovalStage.Removed) _back();
+            if (_view.Stage != RemovalStage.HandingOver && _view.Stage != RemovalStage.Removed) _back();
         };
         KeyboardAccelerators.Add(back2);
 
@@ -161,14 +161,14 @@ public sealed class RemovePage : UserControl
         // The stage is checked before the awaits and again after them, because a press can move
         // the page to Removing in the meantime; without the second check a late load would
         // overwrite the progress view.
-        if (_view.Stage is RemovalStage.Removing or RemovalStage.Removed) return;
+        if (_view.Stage is RemovalStage.HandingOver or RemovalStage.Removed) return;
         // The product is read on the thread pool, and the route is then derived from it
         // synchronously.
         _product = await Task.Run(RemovalLink.Product);
         _route = RemovalLink.Route(_product);
 
         var gate = await RemovalLink.ReadGateAsync();
-        if (_view.Stage is RemovalStage.Removing or RemovalStage.Removed) return;
+        if (_view.Stage is RemovalStage.HandingOver or RemovalStage.Removed) return;
         // RemovalModel.Read turns the gate, whether any route exists and the note into the view
         // that Draw shows.
         _view = RemovalModel.Read(gate, _route != RemovalRoute.None, note);
@@ -197,7 +197,7 @@ public sealed class RemovePage : UserControl
         // _started is reset so the marks begin unstarted; the callback given to HandOverAsync sets
         // it on the UI thread and starts the polling timer through Look.
         _started = false;
-        _view = new RemovalView(RemovalStage.Removing);
+        _view = new RemovalView(RemovalStage.HandingOver);
         Draw();
         var (remaining, exit) = await RemovalLink.HandOverAsync(_route, _product,
             () => DispatcherQueue.TryEnqueue(() => { _started = true; Look(); }));
@@ -208,7 +208,7 @@ public sealed class RemovePage : UserControl
 
         // On a finished removal the view becomes Removed, _gone is told, and only then is the page
         // redrawn.
-        if (end == HandOverEnd.Finished)
+        if (end == HandOverEnd.Removed)
         {
             _view = RemovalModel.Finished(remaining);
             _gone?.Invoke();
@@ -222,7 +222,7 @@ public sealed class RemovePage : UserControl
         if (remaining == 4) { _product = await Task.Run(RemovalLink.Product); _route = RemovalLink.Route(_product); }
         // Only a NotRemoved end reads the gate again; the other ends pass an open gate to
         // RemovalModel.After.
-        var again = end == HandOverEnd.NotRemoved ? await RemovalLink.ReadGateAsync() : RemovalGate.Open;
+        var again = end == HandOverEnd.ReadAgain ? await RemovalLink.ReadGateAsync() : RemovalGate.Open;
         _view = RemovalModel.After(end, again, _route != RemovalRoute.None);
         Draw();
     }
@@ -240,7 +240,7 @@ public sealed class RemovePage : UserControl
             _look.Tick += (_, _) => Look();
         }
 
-        if (_view.Stage != RemovalStage.Removing)
+        if (_view.Stage != RemovalStage.HandingOver)
         {
             _look.Stop();
             return;
@@ -259,8 +259,8 @@ public sealed class RemovePage : UserControl
         {
             var sight = await Task.Run(RemovalLink.Sight);
             // Throws away a Sight result that arrives after the stage has left Removing.
-            if (_view.Stage != RemovalStage.Removing) return;
-            _partsHost.Child = Parts(RemovalParts.Marks(sight, _started));
+            if (_view.Stage != RemovalStage.HandingOver) return;
+            _partsHost.Child = Parts(RemovalParts.Marks(sight, _started, false));
         }
         finally { _looking = false; }
     }
@@ -282,15 +282,15 @@ public sealed class RemovePage : UserControl
         // button agree.
         var now = DateTimeOffset.Now;
         if (_backButton is not null)
-            _backButton.Visibility = _view.Stage is RemovalStage.Removing or RemovalStage.Removed ? Visibility.Collapsed : Visibility.Visible;
+            _backButton.Visibility = _view.Stage is RemovalStage.HandingOver or RemovalStage.Removed ? Visibility.Collapsed : Visibility.Visible;
         _content.Children.Clear();
 
         var panel = new StackPanel { Spacing = 14 };
         FrameworkElement stage;
         switch (_view.Stage)
         {
-            case RemovalStage.Loading:
-                stage = Stage(EmberMood.Curious, null, ProtectWords.Checking, quiet: true);
+            case RemovalStage.Checking:
+                stage = Stage(EmberMood.Wonder, null, ProtectWords.Checking, quiet: true);
                 panel.Children.Add(Parts(null));
                 break;
 
@@ -301,19 +301,19 @@ public sealed class RemovePage : UserControl
                     var (title, line, offerWait) = RemovalWords.Held(gate, now);
                     var extras = new List<FrameworkElement>();
                     if (offerWait)
-                        extras.Add(Narrow(SleepKit.Callout(new SleepCallout(SleepWords.OpensOnceTimeChecked, CalloutHue.Amber, SleepGlyph.Time))));
+                        extras.Add(Narrow(SleepKit.Callout(new SleepCallout(SleepWords.OpensOnceTimeChecked, CalloutHue.Sun, SleepGlyph.Clock))));
                     // Only a doubted clock gets the fix button, which opens the FixScreen sheet.
-                    if (gate.Kind == RemovalGateKind.ClockDoubted)
+                    if (gate.Kind == RemovalGateKind.CheckingTime)
                     {
                         var fix = SleepKit.Secondary(RemovalWords.FixIt, ShowFix);
                         fix.HorizontalAlignment = HorizontalAlignment.Center;
                         extras.Add(fix);
                     }
 
-                    stage = Stage(gate.Kind == RemovalGateKind.ClockDoubted ? EmberMood.Thinking : EmberMood.Curious, title, line, extras: [.. extras]);
+                    stage = Stage(gate.Kind == RemovalGateKind.CheckingTime ? EmberMood.Thinking : EmberMood.Wonder, title, line, extras: [.. extras]);
                     panel.Children.Add(Parts(null));
                     // The emergency card appears only while the gate's kind is AdultWaiting.
-                    if (gate.Kind == RemovalGateKind.AdultWaiting) panel.Children.Add(EmergencyCard());
+                    if (gate.Kind == RemovalGateKind.WaitsUntil) panel.Children.Add(EmergencyCard());
 
                     // The held button is disabled and has no action; its text from HeldButton is
                     // all it offers.
@@ -321,14 +321,14 @@ public sealed class RemovePage : UserControl
                     break;
                 }
 
-            case RemovalStage.Asleep:
+            case RemovalStage.Held:
                 stage = Stage(EmberMood.Thinking, RemovalWords.NotInstalledTitle, RemovalWords.NotInstalledBody);
                 panel.Children.Add(Parts(null));
                 // The Asleep stage shows Remove disabled.
                 panel.Children.Add(PageButton(RemovalWords.Remove, false));
                 break;
 
-            case RemovalStage.Removing:
+            case RemovalStage.HandingOver:
                 stage = Stage(EmberMood.Thinking, RemovalWords.RemovingTitle,
                     _route == RemovalRoute.Own ? RemovalWords.OwnBody : RemovalWords.HandingBody);
                 // _partsHost is detached from the previous draw's panel before it is added here,
@@ -336,7 +336,7 @@ public sealed class RemovePage : UserControl
                 if (_partsHost.Parent is Panel host) host.Children.Remove(_partsHost);
                 // Starts with all four sight flags true until the first Sight read replaces the
                 // marks.
-                _partsHost.Child = Parts(RemovalParts.Marks(new RemovalSight(true, true, true, true), _started));
+                _partsHost.Child = Parts(RemovalParts.Marks(new RemovalSight(true, true, true, true), _started, false));
                 panel.Children.Add(_partsHost);
                 break;
 
@@ -344,9 +344,9 @@ public sealed class RemovePage : UserControl
                 stage = Stage(EmberMood.Proud, RemovalWords.RemovedTitle, RemovalWords.RemovedBody);
                 panel.Children.Add(Parts(RemovalParts.Marks(new RemovalSight(), true, true)));
                 // The restart callout is added only when the note is WindowsDidNot.
-                if (_view.Note == RemovalNote.WindowsDidNot)
+                if (_view.Note == RemovalNote.Failed)
                     panel.Children.Add(SleepKit.Callout(new SleepCallout(RemovalWords.RestartNote,
-                        CalloutHue.Amber, SleepGlyph.Time)));
+                        CalloutHue.Sun, SleepGlyph.Clock)));
                 panel.Children.Add(PageButton(RemovalWords.Close, true, Exit));
                 break;
 
@@ -355,15 +355,15 @@ public sealed class RemovePage : UserControl
             // again. A NotRemoved note gets an amber warning callout, and any other note gets a
             // neutral one.
             default:
-                stage = Stage(EmberMood.Read, RemovalWords.ReadyTitle, RemovalWords.ReadyBody);
+                stage = Stage(EmberMood.Thinking, RemovalWords.ReadyTitle, RemovalWords.ReadyBody);
                 panel.Children.Add(Parts(null));
                 if (RemovalWords.Note(_view.Note) is { } why)
                     panel.Children.Add(SleepKit.Callout(new SleepCallout(why,
-                        _view.Note == RemovalNote.NotRemoved ? CalloutHue.Amber : CalloutHue.Neutral,
-                        _view.Note == RemovalNote.NotRemoved ? SleepGlyph.Warning : SleepGlyph.Info)));
+                        _view.Note == RemovalNote.Failed ? CalloutHue.Sun : CalloutHue.Brand,
+                        _view.Note == RemovalNote.Failed ? SleepGlyph.Alert : SleepGlyph.Alert)));
                 if (Refusal() is { } refusal)
-                    panel.Children.Add(SleepKit.Callout(new SleepCallout(refusal, CalloutHue.Neutral, SleepGlyph.Info)));
-                panel.Children.Add(PageButton(_view.Note == RemovalNote.RefusedToStart ? RemovalWords.TryAgain : RemovalWords.Remove,
+                    panel.Children.Add(SleepKit.Callout(new SleepCallout(refusal, CalloutHue.Brand, SleepGlyph.Alert)));
+                panel.Children.Add(PageButton(_view.Note == RemovalNote.Failed ? RemovalWords.TryAgain : RemovalWords.Remove,
                     !_pressing && Refusal() is null, () => _ = PressAsync()));
                 break;
         }
@@ -463,7 +463,7 @@ public sealed class RemovePage : UserControl
             // no mark shows an outlined circle.
             FrameworkElement lead = mark switch
             {
-                PartMark.Checking or PartMark.Working => new ProgressRing { IsActive = true, Width = 18, Height = 18 },
+                PartMark.WaitingForOk or PartMark.Working => new ProgressRing { IsActive = true, Width = 18, Height = 18 },
                 PartMark.Done => new Border
                 {
                     Width = 20,
@@ -480,7 +480,7 @@ public sealed class RemovePage : UserControl
 
             // Only Pending dims the part name; a row with no mark keeps the normal text brush.
             var names = Kit.Text(RemovalWords.Parts[i], "SXSubtitle",
-                mark == PartMark.Pending ? "SXText3Brush" : "SXTextBrush");
+                mark == PartMark.Waiting ? "SXText3Brush" : "SXTextBrush");
             names.VerticalAlignment = VerticalAlignment.Center;
             names.TextWrapping = TextWrapping.Wrap;
             Grid.SetColumn(names, 1);
@@ -489,7 +489,7 @@ public sealed class RemovePage : UserControl
             var said = mark switch
             {
                 PartMark.Working => RemovalWords.Working,
-                PartMark.Checking => RemovalWords.WaitingForOk,
+                PartMark.WaitingForOk => RemovalWords.WaitingForOk,
                 PartMark.Done => RemovalWords.PartRemoved,
                 _ => null,
             };

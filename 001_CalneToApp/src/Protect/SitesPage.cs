@@ -290,7 +290,11 @@ public sealed partial class SitesPage : UserControl
     /// Same rule Draw uses: the policy counts only while the protection is answering. Otherwise the
     /// actions here treat it as absent.
     /// </summary>
-    private Core.Policy.PolicyDocument? Policy() => Inputs().Reach == ProtectReach.Answering ? _watcher.Policy : null;
+    private Core.Policy.PolicyDocument? Policy() => Inputs().Reach == ProtectReach.Ready ? _watcher.Policy : null;
+
+    /// <summary>What the page is drawn from: the watcher's status and policy, the plan and the clock now.</summary>
+    ProtectInputs Inputs() => new(_watcher.Status, _watcher.Asked, AppInfo.Installed, _watcher.Policy,
+        _account.Warrior, OnGuardMemory.Reached() is not null, DateTimeOffset.Now);
 
     /// <summary>
     /// Central redraw. It computes every input first, then rebuilds only if the fingerprint of
@@ -301,7 +305,7 @@ public sealed partial class SitesPage : UserControl
         var inputs = Inputs();
         var now = inputs.Now;
         // One read of the loading state decides the whole screen.
-        var policy = inputs.Reach == ProtectReach.Answering ? inputs.Policy : null;
+        var policy = inputs.Reach == ProtectReach.Ready ? inputs.Policy : null;
         var warrior = Warrior();
         var text = _field.Text;
         // Whether browsing is connected. This gates the words list: with it off, the field is
@@ -357,14 +361,14 @@ public sealed partial class SitesPage : UserControl
         _notice.Children.Clear();
         // Shown whenever the protection stops answering, so the person reaching for these lists
         // knows why they are not working.
-        if (inputs.Reach == ProtectReach.External)
-            _notice.Children.Add(SleepKit.Callout(new SleepCallout($"{ProtectWords.NotAnsweringTitle}. {ProtectWords.NotAnsweringLine}", Core.SleepMode.CalloutHue.Ochre, SleepGlyph.Warning)));
-        else if (inputs.Reach == ProtectReach.Unreadable)
-            _notice.Children.Add(SleepKit.Callout(new SleepCallout(ProtectWords.CantReadLine, Core.SleepMode.CalloutHue.Sun, SleepGlyph.Warning)));
+        if (inputs.Reach == ProtectReach.CantRead)
+            _notice.Children.Add(SleepKit.Callout(new SleepCallout($"{ProtectWords.NotAnsweringTitle}. {ProtectWords.NotAnsweringLine}", Core.SleepMode.CalloutHue.Sun, SleepGlyph.Alert)));
+        else if (inputs.Reach == ProtectReach.Unreachable)
+            _notice.Children.Add(SleepKit.Callout(new SleepCallout(ProtectWords.CantReadLine, Core.SleepMode.CalloutHue.Sun, SleepGlyph.Alert)));
         // Words are refused without a browsing connection, so the reason is shown above the field,
         // which is disabled in that case.
         if (policy is not null && _tab == BlockList.Words && !browsingConnected)
-            _notice.Children.Add(SleepKit.Callout(new SleepCallout(BrowsingWords.NotConnectedYet, Core.SleepMode.CalloutHue.Sun, SleepGlyph.Warning)));
+            _notice.Children.Add(SleepKit.Callout(new SleepCallout(BrowsingWords.NotConnectedYet, Core.SleepMode.CalloutHue.Sun, SleepGlyph.Alert)));
         if (callout is not null) _notice.Children.Add(SleepKit.Callout(callout));
         // Collapsed when empty so the panel's spacing leaves no gap above the field.
         _notice.Visibility = _notice.Children.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -394,7 +398,7 @@ public sealed partial class SitesPage : UserControl
     private FrameworkElement Tabs(CalneTo.Core.Policy.PolicyDocument? policy)
     {
         string Name(BlockList kind, string name) => policy is null ? name : $"{name} · {SiteList.Items(kind, policy).Count}";
-        return ChallengesKit.Segmented(
+        return CS.Segmented(
             [Name(BlockList.Sites, SitesWords.SitesTab), Name(BlockList.Words, SitesWords.WordsTab)],
             _tab == BlockList.Sites ? 0 : 1,
             n => Switch(n == 0 ? BlockList.Sites : BlockList.Words),
@@ -440,7 +444,7 @@ public sealed partial class SitesPage : UserControl
             IsTextPredictionEnabled = false,
             IsEnabled = false     // switched on with the lists, because adding needs there to be a list
         });
-        State(field, "TextControlBorderBrushFocused", B("SXBrandBrush"));
+        State(field, "TextControlBorderBrushFocused", SleepKit.B("SXBrandBrush"));
         AutomationProperties.SetName(field, SitesWords.Field);
         // Every keystroke redraws; the state string keeps that cheap when nothing visible changes.
         AutomationProperties.SetHelpText(field, L.T("Enter adds it. Paste a list with commas between them to add many."));
@@ -477,7 +481,7 @@ public sealed partial class SitesPage : UserControl
             field.SelectionStart = at + pasted.Length;
         };
 
-        var glyph = SleepKit.Glyph(Search, 15, SleepKit.B("SXText2Brush"), positioned: true);
+        var glyph = SleepKit.Glyph(Search, 15, SleepKit.B("SXText2Brush"), bold: true);
         glyph.HorizontalAlignment = HorizontalAlignment.Left;
         glyph.VerticalAlignment = VerticalAlignment.Center;
         glyph.Margin = new Thickness(15, 0, 0, 0);
@@ -544,7 +548,7 @@ public sealed partial class SitesPage : UserControl
         {
             // A "no match" line says the same thing as the rows below, so it is only said when
             // there are no rows to say it.
-            if (why is not (SiteRefusal.Empty or SiteRefusal.NoMatch) || rows.Count == 0)
+            if (why is not (SiteRefusal.NotASite or SiteRefusal.NotASite) || rows.Count == 0)
                 _below.Children.Add(Hint(SitesWords.Refusal(why, _tab), why));
         }
 
@@ -575,7 +579,7 @@ public sealed partial class SitesPage : UserControl
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-        var plus = SleepKit.Glyph("\uE710", 16, SleepKit.B("SXBrandInkBrush"), positioned: true);
+        var plus = SleepKit.Glyph("\uE710", 16, SleepKit.B("SXBrandInkBrush"), bold: true);
         plus.Width = 32;
         plus.VerticalAlignment = VerticalAlignment.Center;
         grid.Children.Add(plus);
@@ -596,7 +600,7 @@ public sealed partial class SitesPage : UserControl
             CornerRadius = new CornerRadius(6),
             Padding = new Thickness(5, 2, 5, 2),
             VerticalAlignment = VerticalAlignment.Center,
-            Child = SleepKit.Glyph(Enter, 11, SleepKit.B("SXTextBrush"), positioned: true)
+            Child = SleepKit.Glyph(Enter, 11, SleepKit.B("SXTextBrush"), bold: true)
         };
         Grid.SetColumn(enter, 2);
         if (lit) grid.Children.Add(enter);
@@ -627,14 +631,14 @@ public sealed partial class SitesPage : UserControl
         // grey.
         var (glyph, ink) = refusal switch
         {
-            SiteRefusal.BrowserSet => ("\uEC61", "SXLeafInkBrush"),
-            SiteRefusal.WrongKind or SiteRefusal.NeedsWarrior => ("", "SXSunInkBrush"),
+            SiteRefusal.NotCarried => ("\uEC61", "SXLeafInkBrush"),
+            SiteRefusal.WordLength or SiteRefusal.NeedsWarrior => ("", "SXSunInkBrush"),
             _ => (Info, "SXText3Brush")
         };
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, MinHeight = 28, Padding = new Thickness(8, 0, 8, 0) };
         if (glyph.Length > 0)
         {
-            var icon = SleepKit.Glyph(glyph, 13, SleepKit.B(ink), positioned: true);
+            var icon = SleepKit.Glyph(glyph, 13, SleepKit.B(ink), bold: true);
             icon.VerticalAlignment = VerticalAlignment.Center;
             row.Children.Add(icon);
         }
@@ -660,7 +664,7 @@ public sealed partial class SitesPage : UserControl
     /// </summary>
     private static FrameworkElement Crown(Brush ink)
     {
-        var crown = new Path
+        var crown = new Microsoft.UI.Xaml.Shapes.Path
         {
             Data = CS1.Geometry("M1.5,4.5 L5,8 L8,2.5 L11,8 L14.5,4.5 L13.3,12 L2.7,12 Z M2.7,13 L13.3,13 L13.3,14.8 L2.7,14.8 Z"),
             Fill = ink,
@@ -803,7 +807,7 @@ public sealed partial class SitesPage : UserControl
         foreach (var site in suggestions)
         {
             var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
-            var plus = SleepKit.Glyph("\uE710", 11, SleepKit.B("SXBrandInkBrush"), positioned: true);
+            var plus = SleepKit.Glyph("\uE710", 11, SleepKit.B("SXBrandInkBrush"), bold: true);
             plus.VerticalAlignment = VerticalAlignment.Center;
             content.Children.Add(plus);
             content.Children.Add(Kit.Nunito(site, 13, FontWeights.Bold, "SXTextBrush"));
@@ -886,7 +890,7 @@ public sealed partial class SitesPage : UserControl
                 BorderBrush = SleepKit.B("SXText3Brush"),
                 Background = selected ? SleepKit.B("SXBrandBrush") : Theme.Clear,
                 VerticalAlignment = VerticalAlignment.Center,
-                Child = selected ? SleepKit.Glyph("\uE73E", 11, SleepKit.B("SXOnBrandBrush"), positioned: true) : null
+                Child = selected ? SleepKit.Glyph("\uE73E", 11, SleepKit.B("SXOnBrandBrush"), bold: true) : null
             };
             grid.Children.Add(tick);
         }
@@ -952,7 +956,7 @@ public sealed partial class SitesPage : UserControl
         // and shows only its pill.
         switch (row.Removal.Kind)
         {
-            case TurnOffKind.Kept:
+            case TurnOffKind.Waiting:
             {
                 var keep = Link(SitesWords.Keep, () => _ = KeepAsync(row.Item));
                 keep.IsEnabled = !_busy;
@@ -962,7 +966,7 @@ public sealed partial class SitesPage : UserControl
                 actions.Children.Add(keep);
                 break;
             }
-            case TurnOffKind.SafeToRemove:
+            case TurnOffKind.AtOnce:
             {
                 var remove = SleepKit.Danger(SitesWords.Remove, () => _ = RemoveAsync([row.Item]));
                 remove.IsEnabled = !_busy;
@@ -970,8 +974,7 @@ public sealed partial class SitesPage : UserControl
                 actions.Children.Add(remove);
                 break;
             }
-            case TurnOffKind.Delayed:
-            case TurnOffKind.WordWait:
+            case TurnOffKind.StartsWait:
             {
                 Button remove = new()
                 {
@@ -980,11 +983,11 @@ public sealed partial class SitesPage : UserControl
                     Height = 28,
                     CornerRadius = new CornerRadius(14),
                     IsEnabled = !_busy,
-                    Content = SleepKit.Glyph("\uE894", 11, SleepKit.B("SXText2Brush"), positioned: true)
+                    Content = SleepKit.Glyph("\uE894", 11, SleepKit.B("SXText2Brush"), bold: true)
                 };
                 AutomationProperties.SetName(remove, SitesWords.RemoveLabel(row.Kind, row.Item));
                 // The word-wait tooltip names the 72-hour wait before removal.
-                ToolTipService.SetToolTip(remove, row.Removal.Kind == TurnOffKind.WordWait
+                ToolTipService.SetToolTip(remove, row.Removal.Kind == TurnOffKind.StartsWait
                     ? L.F("{0} (a 72-hour wait first)", SitesWords.Remove)
                     : SitesWords.Remove);
                 remove.Click += (_, _) => _ = RemoveAsync([row.Item]);
@@ -1034,7 +1037,7 @@ public sealed partial class SitesPage : UserControl
     {
         string tint, ink;
         if (row.Fresh) { tint = "SXLeafTintBrush"; ink = "SXLeafInkBrush"; }
-        else if (row.Removal.Kind is TurnOffKind.Locked or TurnOffKind.Kept or TurnOffKind.SafeToRemove) { tint = "SXSunTintBrush"; ink = "SXSunInkBrush"; }
+        else if (row.Removal.Kind is TurnOffKind.Held or TurnOffKind.Waiting or TurnOffKind.AtOnce) { tint = "SXSunTintBrush"; ink = "SXSunInkBrush"; }
         else { tint = "SXLineSoftBrush"; ink = "SXText2Brush"; }
         return new Border
         {
@@ -1151,7 +1154,7 @@ public sealed partial class SitesPage : UserControl
     private Button EmberCard()
     {
         var heading = new Grid();
-        heading.Children.Add(new EmberView(60, Core.Journey.EmberMood.Calm, Core.Journey.EmberStage.Warrior, Core.Journey.EmberPose.Sit)
+        heading.Children.Add(new EmberView(60, Core.Journey.EmberMood.Calm, Core.Journey.EmberStage.Sun, Core.Journey.EmberPose.Idle)
         {
             HorizontalAlignment = HorizontalAlignment.Left,
             Width = 60,
@@ -1205,7 +1208,7 @@ public sealed partial class SitesPage : UserControl
             CornerRadius = new CornerRadius(9),
             Background = SleepKit.B("SXSunkBrush"),
             VerticalAlignment = VerticalAlignment.Top,
-            Child = SleepKit.Glyph(glyph, 14, SleepKit.B("SXText2Brush"), positioned: true)
+            Child = SleepKit.Glyph(glyph, 14, SleepKit.B("SXText2Brush"), bold: true)
         });
         var stack = Kit.Stack(1, [Kit.Text(title, "SXLabel", "SXTextBrush"), Kit.Text(line, "SXCaption", "SXText2Brush")]);
         Grid.SetColumn(stack, 1);
@@ -1381,7 +1384,7 @@ public sealed partial class SitesPage : UserControl
         // honest one to tell the person, and after it there are fewer of them.
         var kind = _tab;
         var now = DateTimeOffset.Now;
-        var waits = items.Where(i => SiteList.Removal(kind, i, policy, now).Kind == TurnOffKind.WordWait).ToList();
+        var waits = items.Where(i => SiteList.Removal(kind, i, policy, now).Kind == TurnOffKind.StartsWait).ToList();
         switch (await Run(SiteList.Removing(items, kind)))
         {
             case SleepOutcome.Accepted:

@@ -189,7 +189,11 @@ public sealed partial class UninstallLockPage : UserControl
     }
 
     /// <summary>Why a lock cannot be changed from here, for the Lock button and anything typed into it.</summary>
-    static string? Refusal() => LockModel.DebugRefusal(false);
+    static string? Refusal() => LockModel.DebugRefusal(false, Environment.GetEnvironmentVariable("CALNETO_SETUP_DEMO"));
+
+    /// <summary>What the page is drawn from: the watcher's status and policy, the plan and the clock now.</summary>
+    ProtectInputs Inputs() => new(_watcher.Status, _watcher.Asked, AppInfo.Installed, _watcher.Policy,
+        _account.Warrior, OnGuardMemory.Reached() is not null, DateTimeOffset.Now);
 
     /// <summary>Lays out the whole page, only when something it shows has changed.</summary>
     void Draw()
@@ -198,7 +202,7 @@ public sealed partial class UninstallLockPage : UserControl
         var now       = inputs.Now;
         // The policy is used only when the watcher is connected. Otherwise it is treated as
         // absent, so the phase and the waits never come from a policy that could not be reached.
-        var policy    = inputs.Reach == ProtectReach.Connected ? inputs.Policy : null;
+        var policy    = inputs.Reach == ProtectReach.Ready ? inputs.Policy : null;
         var plan      = Plan();
         var time      = Time();
         var phase     = LockModel.Phase(inputs.Reach, policy, plan, _account.SignedIn, time.Item1, now);
@@ -206,7 +210,7 @@ public sealed partial class UninstallLockPage : UserControl
         // The countdown text is part of the key only for a lock that ends on a fixed day. Each
         // watcher change that moves the countdown then rebuilds the view, and other phases ignore
         // the clock.
-        var countdown = phase.Until is { } countdownEnds && phase.Kind == LockPhaseKind.UntilFixed
+        var countdown = phase.Until is { } countdownEnds && phase.Kind == LockPhaseKind.Locked
             ? LockModel.Countdown(countdownEnds, now).ToString()
             : "";
         // Every value the views read goes into this key. Any new state that changes what is drawn
@@ -220,29 +224,29 @@ public sealed partial class UninstallLockPage : UserControl
         _content.Children.Clear();
         switch (phase.Kind)
         {
-            case LockPhaseKind.Reading:
+            case LockPhaseKind.Loading:
                 _content.Children.Add(SleepKit.Section(Kit.Text(ProtectWords.Checking, "SXBody", "SXText3Brush"), new(20, 18, 20, 18)));
                 break;
             case LockPhaseKind.NotConnected:
                 _content.Children.Add(NotConnected(LockWords.NotConnectedTitle, LockWords.NotConnectedLine));
                 break;
-            case LockPhaseKind.Unreadable:
+            case LockPhaseKind.CantRead:
                 _content.Children.Add(NotConnected(ProtectWords.CantReadTitle, ProtectWords.CantReadLine));
                 break;
-            case LockPhaseKind.Free:
+            case LockPhaseKind.Offer:
                 Free(now);
                 break;
-            case LockPhaseKind.UntilFixed:
-            case LockPhaseKind.Sealed:
+            case LockPhaseKind.Locked:
+            case LockPhaseKind.LockedBy:
                 // Only a connected policy can put the phase in a locked state, which is why the
                 // non-null assertion on the policy holds here.
                 LockedView(phase, policy!, waits, now);
                 break;
-            case LockPhaseKind.Passed:
+            case LockPhaseKind.Ended:
                 // A passed lock always has the day it ended, so Until is read without a check.
                 Ended(phase.Until!.Value, waits, time.Item1, now);
                 break;
-            case LockPhaseKind.Pick:
+            case LockPhaseKind.Picking:
             // Pick is also used for any phase kind not listed above.
             default:
                 Pick(phase, plan, time.Item2, now);
@@ -378,6 +382,37 @@ public sealed partial class UninstallLockPage : UserControl
         _content.Children.Add(OfferBar());
     }
 
+    /// <summary>
+    /// Picking a lock: the title and line, the way switch when a key or card is offered too, then
+    /// for a day lock the day picker (and the time row once a day is picked) under step heads, and
+    /// Foot's button and caption, over a new lock's plan; the hold strip ends the view.
+    /// </summary>
+    void Pick(LockPhase phase, WarriorPlan? warrior, LockTime check, DateTimeOffset now)
+    {
+        var plan = LockModel.NewPlan(warrior, now);
+        var head = new StackPanel { Spacing = 8, Margin = new(0, 16, 0, 0) };
+        var title = Centered(LockWords.Title, "SXDisplay", "SXTextBrush");
+        AutomationProperties.SetHeadingLevel(title, AutomationHeadingLevel.Level2);
+        head.Children.Add(title);
+        head.Children.Add(Centered(LockWords.Line, "SXBody", "SXText2Brush"));
+        _content.Children.Add(head);
+        var ways = new List<LockWay> { LockWay.Date };
+        if (KeyOffered) ways.Add(LockWay.Key);
+        if (CardOffered) ways.Add(LockWay.Card);
+        if (ways.Count > 1) _content.Children.Add(LockKit.WaySwitch(ways, _way, SetWay));
+        var steps = new StackPanel { Spacing = 12 };
+        if (_way == LockWay.Date)
+        {
+            steps.Children.Add(LockKit.StepHead(1, LockWords.PickTheDay, _picked is null));
+            steps.Children.Add(LockKit.DayPicker(plan, _picked, PickDay));
+            if (_picked is { } day) steps.Children.Add(LockKit.TimeRow(plan, day, now, ChooseDay));
+            steps.Children.Add(LockKit.StepHead(2, LockWords.LockItHead, _picked is not null));
+        }
+        steps.Children.Add(Foot(phase, plan, check, now));
+        _content.Children.Add(SleepKit.Section(steps, new(20, 18, 20, 18)));
+        _content.Children.Add(LockKit.HoldStrip(_wide));
+    }
+
     static TextBlock OfferTitle(string text)
     {
         var title = Kit.Fredoka(text, 24, "SXTextBrush");
@@ -426,7 +461,7 @@ public sealed partial class UninstallLockPage : UserControl
 
         // While the plan is being checked, the button is shown disabled with an action that does
         // nothing. The layout then stays the same once the real button appears.
-        if (phase.Kind == LockPhaseKind.Checking)
+        if (phase.Kind == LockPhaseKind.CheckingPlan)
         {
             foot.Children.Add(Wide(LockWords.CheckingPlan, false, () => { }));
             foot.Children.Add(Caption(LockWords.CheckingPlanLine));
@@ -434,7 +469,7 @@ public sealed partial class UninstallLockPage : UserControl
         }
         if (phase.Kind == LockPhaseKind.PaymentProblem)
         {
-            foot.Children.Add(SleepKit.Callout(new(LockWords.PaymentProblem, CalloutHue.Brand, SleepGlyph.Warning)));
+            foot.Children.Add(SleepKit.Callout(new(LockWords.PaymentProblem, CalloutHue.Brand, SleepGlyph.Alert)));
             foot.Children.Add(Caption(LockWords.PaymentProblemLine));
             foot.Children.Add(Wide(PlansWords.Manage, true, PlansDoor.Manage));
             return foot;
@@ -443,18 +478,18 @@ public sealed partial class UninstallLockPage : UserControl
         // A chosen key or card replaces the day button, both when picking and when the choice is
         // TooBig. The button needs the way to be offered, KeyLockModel.CanMake on the current
         // plan, no refusal and nothing in flight.
-        if (phase.Kind is LockPhaseKind.TooBig or LockPhaseKind.Pick)
+        if (phase.Kind is LockPhaseKind.TooSoon or LockPhaseKind.Picking)
         {
             if (_way == LockWay.Key)
             {
-                if (Refusal() is { } refusalKey) foot.Children.Add(SleepKit.Callout(new(refusalKey, CalloutHue.Coral, SleepGlyph.Warning)));
+                if (Refusal() is { } refusalKey) foot.Children.Add(SleepKit.Callout(new(refusalKey, CalloutHue.Coral, SleepGlyph.Alert)));
                 foot.Children.Add(Wide(KeyLockWords.MakeKey, KeyOffered && KeyLockModel.CanMake(Plan(), now) && Refusal() is null && !_busy, ShowMakeKey));
                 foot.Children.Add(Caption(KeyLockWords.PlanEnds));
                 return foot;
             }
             if (_way == LockWay.Card)
             {
-                if (Refusal() is { } refusalCard) foot.Children.Add(SleepKit.Callout(new(refusalCard, CalloutHue.Coral, SleepGlyph.Warning)));
+                if (Refusal() is { } refusalCard) foot.Children.Add(SleepKit.Callout(new(refusalCard, CalloutHue.Coral, SleepGlyph.Alert)));
                 // The card path also uses KeyLockModel.CanMake for its plan check.
                 foot.Children.Add(Wide(CardWords.MakeCard, CardOffered && KeyLockModel.CanMake(Plan(), now) && Refusal() is null && !_busy, ShowMakeCard));
                 foot.Children.Add(Caption(KeyLockWords.PlanEnds));
@@ -465,10 +500,10 @@ public sealed partial class UninstallLockPage : UserControl
         var refusal = Refusal();
         // The clock warning appears only in the Pick phase when locking is not allowed. The
         // LockTime passed in chooses the wording.
-        if (!phase.CanLock && phase.Kind == LockPhaseKind.Pick)
-            foot.Children.Add(SleepKit.Callout(new(LockWords.NeedsTime(check), CalloutHue.Brand, SleepGlyph.NoChange)));
+        if (!phase.CanLock && phase.Kind == LockPhaseKind.Picking)
+            foot.Children.Add(SleepKit.Callout(new(LockWords.NeedsTime(check), CalloutHue.Brand, SleepGlyph.Check)));
 
-        if (refusal is not null) foot.Children.Add(SleepKit.Callout(new(refusal, CalloutHue.Coral, SleepGlyph.Warning)));
+        if (refusal is not null) foot.Children.Add(SleepKit.Callout(new(refusal, CalloutHue.Coral, SleepGlyph.Alert)));
         // Enabling requires a picked day that the plan fits, a phase that allows locking, no
         // refusal and nothing in flight. The click checks Fits again against the day picked at
         // that moment.
@@ -510,10 +545,10 @@ public sealed partial class UninstallLockPage : UserControl
         head.Children.Add(heading);
         // A fixed lock says when it opens by itself. A sealed lock says that only the card, named
         // by its tag, or the key opens it.
-        head.Children.Add(Centered(phase.Kind == LockPhaseKind.UntilFixed && phase.Until is { } fixedEnd
+        head.Children.Add(Centered(phase.Kind == LockPhaseKind.Locked && phase.Until is { } fixedEnd
             ? LockWords.OpensByItself(LockKit.Full(fixedEnd))
             : phase.Form == OpenerForm.Card ? LockWords.OnlyCardOpens(phase.Tag) : LockWords.OnlyKeyOpens, "SXBody", "SXText2Brush", 560));
-        if (phase.Kind == LockPhaseKind.UntilFixed && phase.Until is { } ends)
+        if (phase.Kind == LockPhaseKind.Locked && phase.Until is { } ends)
         {
             // The countdown gives units and amount, which are shown in that order inside the pill.
             var (units, amount) = LockModel.Countdown(ends, now);
@@ -529,7 +564,7 @@ public sealed partial class UninstallLockPage : UserControl
             extend.IsEnabled = !_busy;
             head.Children.Add(extend);
         }
-        else if (phase.Kind == LockPhaseKind.Sealed && phase.Form == OpenerForm.Key)
+        else if (phase.Kind == LockPhaseKind.LockedBy && phase.Form == OpenerForm.Key)
         {
             var manual = SleepKit.Primary(KeyLockWords.EnterKey, () => ShowOpenKey());
             manual.HorizontalAlignment = HorizontalAlignment.Center;
@@ -537,7 +572,7 @@ public sealed partial class UninstallLockPage : UserControl
             manual.IsEnabled = !_busy;
             head.Children.Add(manual);
         }
-        else if (phase.Kind == LockPhaseKind.Sealed && phase.Form == OpenerForm.Card)
+        else if (phase.Kind == LockPhaseKind.LockedBy && phase.Form == OpenerForm.Card)
         {
             var scan = SleepKit.Primary(CardWords.ShowCard, () => ShowOpenCard());
             scan.HorizontalAlignment = HorizontalAlignment.Center;
@@ -555,9 +590,9 @@ public sealed partial class UninstallLockPage : UserControl
         // With signed codes the lines point to entering a code. Without them they point to writing
         // to support. The line also differs for a fixed lock, a lost card and a lost key.
         var lostLine = Kit.Text(Codes
-            ? phase.Kind == LockPhaseKind.UntilFixed ? EmergencyWords.EmergencyLine
+            ? phase.Kind == LockPhaseKind.Locked ? EmergencyWords.EmergencyLine
               : phase.Form == OpenerForm.Card ? EmergencyWords.LostCardLine : EmergencyWords.LostKeyLine
-            : phase.Kind == LockPhaseKind.UntilFixed ? LockWords.EmergencyLine
+            : phase.Kind == LockPhaseKind.Locked ? LockWords.EmergencyLine
               : phase.Form == OpenerForm.Card ? LockWords.LostCardLine : LockWords.LostKeyLine, "SXCaption", "SXText3Brush");
         lostLine.VerticalAlignment = VerticalAlignment.Center;
         emergency.Children.Add(lostLine);
@@ -606,7 +641,7 @@ public sealed partial class UninstallLockPage : UserControl
     void Ended(DateTimeOffset at, IReadOnlyList<LockWait> waits, bool trusted, DateTimeOffset now)
     {
         var head = new StackPanel { Spacing = 8, Margin = new(0, 16, 0, 0) };
-        head.Children.Add(new EmberView(150, EmberMood.Learning, EmberStage.Adult, EmberPose.Center, EmberWear.None) { HorizontalAlignment = HorizontalAlignment.Center });
+        head.Children.Add(new EmberView(150, EmberMood.Thinking, EmberStage.Bonfire, EmberPose.Idle, EmberWear.None) { HorizontalAlignment = HorizontalAlignment.Center });
         var heading = Centered(LockWords.EndedTitle, "SXHeadline", "SXTextBrush");
         AutomationProperties.SetHeadingLevel(heading, AutomationHeadingLevel.Level2);
         head.Children.Add(heading);
@@ -632,7 +667,7 @@ public sealed partial class UninstallLockPage : UserControl
         }
         else
         {
-            var note = SleepKit.Callout(new(SleepWords.OpensOnceTimeChecked, CalloutHue.Brand, SleepGlyph.NoChange));
+            var note = SleepKit.Callout(new(SleepWords.OpensOnceTimeChecked, CalloutHue.Brand, SleepGlyph.Check));
             note.MaxWidth = 420;
             note.HorizontalAlignment = HorizontalAlignment.Center;
             head.Children.Add(note);
@@ -641,7 +676,7 @@ public sealed partial class UninstallLockPage : UserControl
         // stops being trusted.
         if (_problem is { } reason)
         {
-            var note = SleepKit.Callout(new(reason, CalloutHue.Coral, SleepGlyph.Warning));
+            var note = SleepKit.Callout(new(reason, CalloutHue.Coral, SleepGlyph.Alert));
             note.MaxWidth = 420;
             note.HorizontalAlignment = HorizontalAlignment.Center;
             head.Children.Add(note);
@@ -786,7 +821,7 @@ public sealed partial class UninstallLockPage : UserControl
     async Task<ProofAnswer> OpenWithKeyAsync(string proof)
     {
         // A refusal is answered as MustUpdate without sending the proof.
-        if (Refusal() is not null) return ProofAnswer.MustUpdate;
+        if (Refusal() is not null) return ProofAnswer.NotOpened;
         _busy = true;
         // Sends the proof with the opening edit under the "key-open" tag. The card sheet uses this
         // same method.

@@ -20,11 +20,11 @@ public static class AppearanceStore
         get
         {
             // Once the look is cached, reads never touch the disk again. A failed read caches
-            // Appearance.System, so the read is not retried.
+            // Appearance.Auto, so the read is not retried.
             if (_current is { } mode) return mode;
             try { _current = Appearances.Parse(System.IO.File.Exists(File) ? System.IO.File.ReadAllText(File) : null); }
-            catch (IOException) { _current = Appearance.System; }
-            catch (UnauthorizedAccessException) { _current = Appearance.System; }
+            catch (IOException) { _current = Appearance.Auto; }
+            catch (UnauthorizedAccessException) { _current = Appearance.Auto; }
             return _current.Value;
         }
     }
@@ -46,8 +46,8 @@ public static class AppearanceStore
     /// <summary>The element theme a look asks for; any other look follows Windows.</summary>
     public static ElementTheme Theme(this Appearance mode) => mode switch
     {
-        Appearance.LightInDarkMode => ElementTheme.Light,
-        Appearance.DarkInLightMode => ElementTheme.Dark,
+        Appearance.Light => ElementTheme.Light,
+        Appearance.Dark => ElementTheme.Dark,
         _ => ElementTheme.Default,
     };
 }

@@ -121,7 +121,7 @@ internal sealed class InstallCountReporter
             {
                 var report = new InstallCountReport(kind, version, os);
                 var answer = await PlainApi.PostAsync("distribution/installs", report.Body());
-                var outcome = answer == null ? InstallCountAnswer.Invalid : InstallCountAnswers.Of((int)answer.Status);
+                var outcome = answer == null ? InstallCountAnswer.Offline : InstallCountAnswers.Of((int)answer.Status);
                 // Saved only when the plan reports a change, so every recorded answer survives a
                 // restart.
                 if (_plan.Answered(kind, outcome, DateTimeOffset.UtcNow))

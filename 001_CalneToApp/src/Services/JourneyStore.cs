@@ -208,11 +208,11 @@ public sealed class JourneyStore
         return new SlipFacts(
             day,
             Best: System.Math.Max(_account.BestDays, day ?? 0),
-            PastDays: past?.Where(d => d >= 1).ToArray(),
-            UrgesBeaten: _today.UrgesBeaten,
+            Kept: past?.Where(d => d >= 1).ToArray() ?? [],
+            Urges: _today.UrgesBeaten,
             Fixes: fixes,
-            SleepStartMinute: sleepStart,
-            SleepEndMinute: sleepEnd);
+            SleepStart: sleepStart,
+            SleepEnd: sleepEnd);
     }
 
     /// <summary>Record a slip; when asked, reset the streak through the host, and from then on count from now.</summary>

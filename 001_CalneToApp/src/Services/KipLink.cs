@@ -19,7 +19,7 @@ public static class KipLink
             // body are passed through.
             return answer is null ? null : new KipAnswer((int)answer.Status, answer.Json);
         }),
-        user: () => account.SignedIn ? account.User?.Id is { Length: > 0 } id ? id : null : null,
+        account: () => account.SignedIn ? account.User?.Id is { Length: > 0 } id ? id : null : null,
         outbox: Outbox());
 
     private static KipOutbox Outbox()

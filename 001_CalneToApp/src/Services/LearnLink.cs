@@ -15,7 +15,7 @@ public static class LearnLink
         var store = new LearnStore(new LiveLearnRemote(account), new LearnV2Files(new LearnFolderDisk(System.IO.Path.Combine(Folder, "learn", "v2"))), LearnProgressStore.AtFile(System.IO.Path.Combine(Folder, "learn-progress.json")),
             null,
             () => LearnLanguage.From(CultureInfo.CurrentUICulture.Name), null, null);
-        return new LearnModel(store, () => account.Warrior, updateBooks: null, limit: null, shortPauses: null, minted: null);
+        return new LearnModel(store, () => account.Warrior);
     }
 
     public static string Folder => AppInfo.DataFolder;

@@ -42,9 +42,9 @@ public sealed class LiveLearnRemote : ILearnRemote {
             // A null raw answer gives Failed with network false, while a thrown transport error
             // gives network true, so callers can tell the two apart. The ETag and the caller's
             // ifNoneMatch pass straight through.
-            return answer is null ? LearnFetched.Failed(network: false) : LearnAnswers.Fetched((int)answer.Status, answer.Body, answer.ETag);
+            return answer is null ? LearnFetched.Failed(offline: false) : LearnAnswers.Fetched((int)answer.Status, answer.Body, answer.ETag);
         } catch (Exception caught) when (caught is HttpRequestException or TaskCanceledException) {
-            return LearnFetched.Failed(network: true);
+            return LearnFetched.Failed(offline: true);
         }
     });
 

@@ -93,7 +93,7 @@ public sealed class PcStreak : IStreakHost {
         if (!AppInfo.Installed || OnGuardMemory.Reached() is null) return;
         // Not answering, or no policy, is reported as Unknown with no version.
         if (!answering || policy is null) _keeper.Protection(ProtectionReading.Unknown);
-        else _keeper.Protection(policy.Blocker.Adult ? ProtectionReading.Off : ProtectionReading.On, policy.Version);
+        else _keeper.Protection(policy.Blocker.Adult ? ProtectionReading.On : ProtectionReading.Off, policy.Version);
     }
 
     private static StreakKept? ReadKept() {

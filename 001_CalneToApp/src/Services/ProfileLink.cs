@@ -31,7 +31,7 @@ public sealed class ProfileLink(Account account)
     {
         if (Demo)
         {
-            return new AccountIdentity("Arjun", "arjun.m@example.com", null, new DateTimeOffset(2026, 3, 2, 10, 0, 0, TimeSpan.Zero), Verified: true);
+            return new AccountIdentity("Arjun", "arjun.m@example.com", null, new DateTimeOffset(2026, 3, 2, 10, 0, 0, TimeSpan.Zero), PhotoShown: null, PhotoSource: null, PhotoHeld: false);
         }
         JsonNode? json = await GetAsync("users/me");
         // AccountIdentity.Parse only ever sees the JSON of an ok answer; every failed read ends as
@@ -64,7 +64,7 @@ public sealed class ProfileLink(Account account)
     {
         try
         {
-            CalneTo.Core.Account.CalneToApi.Answer? answer = await account
+            CalneToApi.Answer? answer = await account
                 .CallAsync((api, token) => api.GetAsync(path, token));
             // A non-ok answer is dropped to null as well, so callers can't tell an error status
             // apart from no network.
@@ -115,7 +115,7 @@ public sealed class ProfileLink(Account account)
         }
         try
         {
-            CalneTo.Core.Account.CalneToApi.Answer? presign = await account
+            CalneToApi.Answer? presign = await account
                 .CallAsync(static (api, token) => api.SendTextAsync(HttpMethod.Post, "users/me/photo/presign", "{}", token));
             // A null answer from CallAsync is taken as there being no account to sign in with.
             if (presign is null)
@@ -158,7 +158,7 @@ public sealed class ProfileLink(Account account)
 
             // Only after the bytes are stored is the account pointed at file_url, with the
             // visibility sent alongside.
-            CalneTo.Core.Account.CalneToApi.Answer? set = await account
+            CalneToApi.Answer? set = await account
                 .CallAsync((api, token) => api.SendTextAsync(HttpMethod.Put, "users/me/photo",
                     new JsonObject { ["photo_url"] = fileUrl, ["shown"] = shown }.ToJsonString(), token));
             // bad_photo_url is checked first because that answer isn't Ok. A null answer at this
@@ -191,7 +191,7 @@ public sealed class ProfileLink(Account account)
         }
         try
         {
-            CalneTo.Core.Account.CalneToApi.Answer? answer = await account
+            CalneToApi.Answer? answer = await account
                 .CallAsync((api, token) => api.SendTextAsync(method, path, body?.ToJsonString(), token));
             if (answer is null)
             {

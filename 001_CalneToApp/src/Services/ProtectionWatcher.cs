@@ -7,7 +7,6 @@
  * after Start; Hurry changes the interval and Stop halts the timer.
  */
 using Microsoft.UI.Dispatching;
-using CalneTo.App.Platform;
 using CalneTo.Core.Ipc;
 using CalneTo.Core.Policy;
 

@@ -94,10 +94,10 @@ public sealed class UnlockInbox
                 while (!stop.IsCancellationRequested)
                 {
                     // With no member the loop makes no request and waits the delay Next gives for
-                    // Silent; otherwise the pull runs on the UI thread, sharing _pulling and
+                    // None; otherwise the pull runs on the UI thread, sharing _pulling and
                     // _lastPull with pulls the window starts.
                     var result = Member is null && !DemoOn
-                        ? UnlockPullResult.Silent : await OnUiAsync(() => PullAsync());
+                        ? UnlockPullResult.None : await OnUiAsync(() => PullAsync());
                     await Task.Delay(UnlockInboxLogic.Next(result), stop);
                 }
             }
@@ -116,12 +116,12 @@ public sealed class UnlockInbox
     public async Task<UnlockPullResult> PullAsync(bool force = false)
     {
         var now = DateTimeOffset.UtcNow;
-        // A skipped pull answers Silent, not Empty, so callers can tell that no request was made;
+        // A skipped pull answers None, as an empty one does;
         // Due compares _lastPull with now unless force is set.
         if (_pulling || !UnlockInboxLogic.Due(_lastPull, now, force))
-            return UnlockPullResult.Silent;
+            return UnlockPullResult.None;
         if (!DemoOn && (Member is null || Held))
-            return UnlockPullResult.Empty;
+            return UnlockPullResult.None;
         // Set before the first await on the UI thread, so a second caller sees it and backs off;
         // the finally clears it even when the request throws.
         _pulling = true;
@@ -145,10 +145,10 @@ public sealed class UnlockInbox
         var route = await LinkAsync(lockHeld);
         var (status, failure, body) = await route.PendingAsync(lockHeld);
         // _registered is passed so Judge can tell whether registration was already tried; verdicts
-        // not handled below, such as Pending, fall through to reading the body.
+        // not handled below, such as Signs, fall through to reading the body.
         switch (UnlocksApi.Judge(status, failure, _registered))
         {
-            case UnlockPullVerdict.NeedRegistration:
+            case UnlockPullVerdict.Register:
                 // Set before the attempt, so even a failed registration isn't tried again for this
                 // member; only the account handler resets it.
                 _registered = true;
@@ -156,36 +156,36 @@ public sealed class UnlockInbox
                 {
                     (status, failure, body) = await route.PendingAsync(lockHeld);
                     // The retried request is judged as coming from a registered device; anything
-                    // but Pending ends the pull as Empty, and Skewed also clears ServerSigns.
+                    // but Signs ends the pull as None, and DoesNotSign also clears ServerSigns.
                     var again = UnlocksApi.Judge(status, failure, true);
-                    if (again != UnlockPullVerdict.Pending)
+                    if (again != UnlockPullVerdict.Signs)
                     {
-                        if (again == UnlockPullVerdict.Skewed)
+                        if (again == UnlockPullVerdict.DoesNotSign)
                             SetSigns(false);
-                        return UnlockPullResult.Empty;
+                        return UnlockPullResult.None;
                     }
                 }
                 else
                 {
                     SetSigns(false);
-                    return UnlockPullResult.Empty;
+                    return UnlockPullResult.None;
                 }
                 break;
-            case UnlockPullVerdict.Skewed:
+            case UnlockPullVerdict.DoesNotSign:
                 SetSigns(false);
-                return UnlockPullResult.Empty;
-            case UnlockPullVerdict.Empty:
-                return UnlockPullResult.Empty;
+                return UnlockPullResult.None;
+            case UnlockPullVerdict.Unknown:
+                return UnlockPullResult.None;
         }
-        // A null list leaves ServerSigns as it was and ends the pull as Empty.
+        // A null list leaves ServerSigns as it was and ends the pull as None.
         var unlocks = UnlocksApi.ReadPending(body);
         if (unlocks is null)
-            return UnlockPullResult.Empty;
+            return UnlockPullResult.None;
         SetSigns(true);
-        // Starts as Silent and is folded with each proposal's kind, so the loop's next delay
-        // follows what happened; a Removed unlock returns at once and leaves the rest of the list
+        // Starts as None and is folded with each proposal's kind, so the loop's next delay
+        // follows what happened; an Opened unlock returns at once and leaves the rest of the list
         // for later.
-        var result = UnlockPullResult.Silent;
+        var result = UnlockPullResult.None;
         foreach (var signed in unlocks)
         {
             var token = UnlockInboxLogic.Peek(signed);
@@ -211,7 +211,7 @@ public sealed class UnlockInbox
                     break;
                 // Every attempt gets its own random id, so a retry is a separate proposal.
                 proposal = await _watcher.ProposeAsync(unlocking, $"unlock-{Guid.NewGuid():N}",
-                    signed, shown: null, acceptProtecting: false);
+                    signed);
                 if (proposal?.Outcome != "stale")
                     break;
             }
@@ -220,13 +220,13 @@ public sealed class UnlockInbox
             result = UnlockInboxLogic.Fold(result, kind);
             switch (kind)
             {
-                case ProposalDecisionKind.Removed:
+                case ProposalDecisionKind.Opened:
                     // Reason narrows the token's reason to a few known words, so any other value
                     // is logged as "other".
                     Log($"unlock used: {Reason(token.Reason)}");
                     Changed?.Invoke();
-                    return UnlockPullResult.Removed;
-                case ProposalDecisionKind.Declined:
+                    return UnlockPullResult.Opened;
+                case ProposalDecisionKind.RefusedForGood:
                     // Only refusals that Settled calls final record the nonce; other refusals let
                     // the same unlock be proposed again on a later pull.
                     if (proposal?.Refusal is { } refusal && UnlockInboxLogic.Settled(refusal))
@@ -258,12 +258,12 @@ public sealed class UnlockInbox
         UnlockPullResult? pulled = null;
         // A used code forces a pull that skips the pacing check to fetch what it may have
         // unlocked; that pull's result feeds into the answer.
-        if (judged.Kind == EmergencyCodeAnswerKind.Used)
+        if (judged.Kind == EmergencyCodeAnswerKind.Opened)
             pulled = await PullAsync(force: true);
         var answer = EmergencyAnswer.After(judged, pulled, DateTimeOffset.UtcNow);
-        // Used and Wrong drop the attempt id, so typing the same code later starts a new attempt;
+        // Opened and Wrong drop the attempt id, so typing the same code later starts a new attempt;
         // other kinds keep it.
-        if (answer.Kind is EmergencyAnswerKind.Used or EmergencyAnswerKind.Wrong)
+        if (answer.Kind is EmergencyAnswerKind.Opened or EmergencyAnswerKind.Wrong)
             _codeOps.Remove(code);
         return answer;
     }

@@ -93,11 +93,11 @@ internal sealed class AppleSignInWindow : Window
         {
             if (_closing) return;
             e.Cancel = true;
-            await EndAsync(new Reading(Outcome.Abandoned, null));
+            await EndAsync(new Reading(Outcome.Cancelled, null));
         };
         // A backstop for any other way the window ends; TrySetResult does nothing if EndAsync
         // already set a result.
-        Closed += (_, _) => _done.TrySetResult(new Reading(Outcome.Abandoned, null));
+        Closed += (_, _) => _done.TrySetResult(new Reading(Outcome.Cancelled, null));
 
         content.Loaded += async (_, _) => await OpenAsync();
     }
@@ -256,11 +256,9 @@ internal sealed class AppleSignInWindow : Window
     {
         if (AppleWeb.IsCallback(address))
         {
-            // The callback is never shown. With or without a code, unless it is
-            // still waiting, what it says ends the attempt.
+            // The callback is never shown. With or without a code, what it says ends the attempt.
             Reading reading = AppleWeb.Read(address!, _attempt);
-            if (reading.Outcome != Outcome.StillWaiting)
-                _ = DispatcherQueue.TryEnqueue(() => _ = EndAsync(reading));
+            _ = DispatcherQueue.TryEnqueue(() => _ = EndAsync(reading));
             return true;
         }
         // Pages that MayShow allows load here; every other address is cancelled and handed to the

@@ -26,6 +26,7 @@ using CalneTo.Core.Kip;
 using CalneTo.Core.Languages;
 using Windows.Storage.Streams;
 using Rect = Windows.Foundation.Rect;
+using Path = System.IO.Path;
 
 namespace CalneTo.App.Shell;
 

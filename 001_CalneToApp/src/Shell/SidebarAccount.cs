@@ -56,7 +56,7 @@ public sealed class SidebarAccount : SidebarButton
     _row.Children.Add(words);
 
     Content = _row;
-    ToolTipService.SetToolTip(this, "Your profile".T());
+    ToolTipService.SetToolTip(this, Lang.T("Your profile"));
   }
 
   /// <summary>

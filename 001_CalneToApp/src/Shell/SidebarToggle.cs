@@ -110,7 +110,7 @@ public sealed class SidebarToggle : SidebarButton
   /// </summary>
   private void Words()
   {
-    string word = _shown ? "Hide sidebar".T() : "Show sidebar".T();
+    string word = _shown ? Lang.T("Hide sidebar") : Lang.T("Show sidebar");
     AutomationProperties.SetName(this, word);
     ToolTipService.SetToolTip(this, $"{word} ({Keys})");
   }

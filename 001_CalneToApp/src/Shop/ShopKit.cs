@@ -252,7 +252,7 @@ internal static class ShopKit
     public static Button Sx(string text, Look look, Action action,
                             bool small = false,
                             bool enabled = true, string glyph = null,
-                            bool large = false)
+                            bool large = false, bool fill = false)
     {
         // If both large and small are set, large decides height and font (54 and 17), while small
         // still decides side padding and corner (14 and 12). A plain button is 46 high, with 16pt
@@ -317,7 +317,7 @@ internal static class ShopKit
         };
 
         // With no lip, the Background is the theme's clear brush, so nothing shows under the face.
-        // Buttons align right unless the caller changes it.
+        // Buttons align right unless fill stretches them or the caller changes it.
         var button = new Button {
             Style = (Style)Application.Current.Resources["SXPlainButton"],
             Content = face,
@@ -325,7 +325,7 @@ internal static class ShopKit
             CornerRadius = new CornerRadius(corner),
             Padding = new Thickness(0, 0, 0, lift),
             IsEnabled = enabled,
-            HorizontalAlignment = HorizontalAlignment.Right
+            HorizontalAlignment = fill ? HorizontalAlignment.Stretch : HorizontalAlignment.Right
         };
         // The automation name is the text alone; the glyph adds nothing to what is read.
         AutomationProperties.SetName(button, text);
@@ -674,17 +674,17 @@ internal static class ShopKit
         // Wearing shows only its word, in leaf ink; Coins puts a 12-pixel coin before the number.
         switch (caption.Kind)
         {
-            case Core.Kip.CaptionKind.Wearing:
+            case Core.Kip.CaptionKind.On:
                 row.Children.Add(Words(Core.Journey.KipWords.On, "SXLeafInkBrush"));
                 break;
-            case Core.Kip.CaptionKind.Coins:
+            case Core.Kip.CaptionKind.Price:
                 row.Children.Add(Coin(12));
                 row.Children.Add(Words(Core.Journey.KipWords.Number(caption.Value), "SXText3Brush"));
                 break;
-            case Core.Kip.CaptionKind.OpensAt:
+            case Core.Kip.CaptionKind.Opens:
             // OpensAt and FreeAtGate look the same here: a lock and the day from caption.Value.
             // Only CaptionWords tells them apart for screen readers.
-            case Core.Kip.CaptionKind.FreeAtGate:
+            case Core.Kip.CaptionKind.Gate:
                 // A small lock, sized to sit with the words.
                 var locked = Glyph(LockGlyph, 9, B("SXText3Brush"));
                 locked.VerticalAlignment = VerticalAlignment.Center;
@@ -696,7 +696,7 @@ internal static class ShopKit
                 // when place is "colour", and any other kind shows empty text.
                 var what = caption.Kind switch {
                     Core.Kip.CaptionKind.Yours => Core.Journey.KipWords.Yours,
-                    Core.Kip.CaptionKind.Original => place == "colour" ? Core.Journey.KipWords.HisOwn : Core.Journey.KipWords.Original,
+                    Core.Kip.CaptionKind.Free => place == "colour" ? Core.Journey.KipWords.HisOwn : Core.Journey.KipWords.Original,
                     Core.Kip.CaptionKind.Warrior => Core.Journey.KipWords.Warrior,
                     _ => ""
                 };
@@ -708,12 +708,12 @@ internal static class ShopKit
 
     // The same caption as a sentence, for a screen reader.
     public static string CaptionWords(Core.Kip.Caption caption, string place) => caption.Kind switch {
-        Core.Kip.CaptionKind.Wearing => Core.Journey.KipWords.WearingLabel,
+        Core.Kip.CaptionKind.On => Core.Journey.KipWords.WearingLabel,
         Core.Kip.CaptionKind.Yours => Core.Journey.KipWords.Yours,
-        Core.Kip.CaptionKind.Original => place == "colour" ? Core.Journey.KipWords.HisOwn : Core.Journey.KipWords.Original,
-        Core.Kip.CaptionKind.Coins => Core.Journey.KipWords.Coins(caption.Value),
-        Core.Kip.CaptionKind.OpensAt => Core.Journey.KipWords.OpensAt(caption.Value),
-        Core.Kip.CaptionKind.FreeAtGate => Core.Journey.KipWords.FreeAtGate(caption.Value),
+        Core.Kip.CaptionKind.Free => place == "colour" ? Core.Journey.KipWords.HisOwn : Core.Journey.KipWords.Original,
+        Core.Kip.CaptionKind.Price => Core.Journey.KipWords.Coins(caption.Value),
+        Core.Kip.CaptionKind.Opens => Core.Journey.KipWords.OpensAt(caption.Value),
+        Core.Kip.CaptionKind.Gate => Core.Journey.KipWords.FreeAtGate(caption.Value),
         _ => Core.Journey.KipWords.ComesWithWarrior
     };
 

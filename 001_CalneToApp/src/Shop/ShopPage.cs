@@ -249,7 +249,7 @@ public sealed class ShopPage : UserControl
             Detach();
             _page.Content = Frame(
                 Kit.Header(KipWords.ShopTitle, null, null, null),
-                _store.Loading || _store.Now == KipStore.Phase.Idle ? Opening() : Unavailable());
+                _store.Loading || _store.Now == KipStore.Phase.Unknown ? Opening() : Unavailable());
         }
 
         // Focus waits for Loaded because the dock button was just created in this draw and is not
@@ -709,7 +709,7 @@ public sealed class ShopPage : UserControl
             case MirrorActionKind.Warrior:
                 return ShopKit.Dock(KipWords.Trying, name, KipWords.ComesWithWarrior,
                     [ShopKit.Sx(KipWords.GetWarrior, ShopKit.Look.Primary, ShowWarrior, false, true, null, false)]);
-            case MirrorActionKind.Locked:
+            case MirrorActionKind.Opens:
                 return ShopKit.Dock(KipWords.Trying, name, KipWords.LockedLine(action.Day, action.Price), [Off(KipWords.OpensAt(action.Day))]);
             case MirrorActionKind.Gate:
                 // Days until the gate, at least 1: a gate on day 30 shows 2 on day 28, and 1 on
@@ -727,7 +727,7 @@ public sealed class ShopPage : UserControl
             default:
             {
                 var line = item != null
-                           && KipLogic.Drop(item, DateTimeOffset.Now) is { Kind: DropPhaseKind.Live } drop
+                           && KipLogic.Drop(item, DateTimeOffset.Now) is { Kind: DropPhaseKind.On } drop
                            && item.DropName is string dropName
                     ? KipWords.DropLine(dropName, drop.DaysLeft)
                     : KipWords.PriceLine(KipWords.Tier(item?.Tier), action.Price);

@@ -18,8 +18,6 @@ using CalneTo.App.Shell;
 using CalneTo.Core.Journey;
 using CalneTo.Core.Kip;
 using CalneTo.Core.Languages;
-using CalneTo.Core.Licensing;
-using CalneTo.Core.Update;
 using Windows.UI;
 
 namespace CalneTo.App.Shop;
@@ -162,7 +160,7 @@ internal sealed class ShopSheet : Grid
         // the default wear rather than failing.
         var moodWear = (EmberWear)(EmberWardrobe.Wear.TryGetValue(saving.Item.Id, out var w) ? w : 0);
         // A size of 208/3, about 69.3, fits just inside the 72-pixel box below.
-        var emberImage = new CalneTo.App.Shell.EmberView(208d / 3, EmberMood.Happy, EmberStage.Aware, EmberPose.Idle, moodWear, true, 1, false)
+        var emberImage = new CalneTo.App.Shell.EmberView(208d / 3, EmberMood.Happy, EmberStage.Glow, EmberPose.Idle, moodWear, true, 1, false)
         {
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Top,
@@ -246,7 +244,7 @@ internal sealed class ShopSheet : Grid
             // A kept day earns the coin itself, warm — the reward tells the truth.
             FrameworkElement mark = day.Mark switch
             {
-                PledgeMark.Kept => ShopKit.Coin(38),
+                PledgeMark.Pledged => ShopKit.Coin(38),
                 PledgeMark.Missed => MissedMark(),
                 _ => new Microsoft.UI.Xaml.Shapes.Ellipse { Width = 36, Height = 36, Fill = ShopKit.B("SXSunkBrush") },
             };

@@ -54,6 +54,41 @@ internal sealed class NightBand : Grid
     public int? Now { get; private set; }
     public bool Enabled { get; set; }
 
+    /// <summary>
+    /// Lays the band's parts on one canvas (track, the night's two possible pieces, the now line
+    /// and label, the sleeper, both knobs and five hour marks) and hooks the pointer and size
+    /// events. onDrag hears every move of a drag, onRelease where it lands.
+    /// </summary>
+    public NightBand(Grid sleeper, Action<int, int> onDrag, Action<int, int> onRelease)
+    {
+        (_sleeper, _onDrag, _onRelease) = (sleeper, onDrag, onRelease);
+        _canvas = new Canvas { Height = NightBandMath.Height, Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent) };
+        _track = new WindowsShapes.Rectangle { Height = Track, RadiusX = Track / 2, RadiusY = Track / 2, StrokeThickness = 1 };
+        _pieces = [.. Enumerable.Range(0, 2).Select(_ => new WindowsShapes.Rectangle { Height = Track, RadiusX = Track / 2, RadiusY = Track / 2 })];
+        _nowLine = new WindowsShapes.Rectangle { Width = 2, Height = TrackY - 34 };
+        _nowText = new TextBlock { FontSize = 12 };
+        _nowLabel = new Border { CornerRadius = new(10), BorderThickness = new(1), Padding = new(8, 2, 8, 3), Child = _nowText };
+        _moon = Knob(SleepPart.Bedtime);
+        _sun = Knob(SleepPart.Wake);
+        _marks = [.. Enumerable.Range(0, 5).Select(_ => new TextBlock { FontSize = 12, Foreground = Theme.Get("SXText3Brush") })];
+        _canvas.Children.Add(_track);
+        foreach (var piece in _pieces) _canvas.Children.Add(piece);
+        _canvas.Children.Add(_nowLine);
+        _canvas.Children.Add(_nowLabel);
+        _canvas.Children.Add(_sleeper);
+        _canvas.Children.Add(_moon);
+        _canvas.Children.Add(_sun);
+        foreach (var mark in _marks) _canvas.Children.Add(mark);
+        Children.Add(_canvas);
+        _canvas.PointerPressed += Pressed;
+        _canvas.PointerMoved += Moved;
+        _canvas.PointerReleased += Released;
+        _canvas.PointerCanceled += Canceled;
+        _canvas.PointerCaptureLost += Canceled;
+        _canvas.PointerExited += Exited;
+        SizeChanged += Resized;
+    }
+
     /// <summary>Takes new values and labels, then repaints and lays out.</summary>
     public void Update(int from, int to, bool on, int? now,
         string nowLabel, IReadOnlyList<string> marks,
@@ -148,8 +183,8 @@ internal sealed class NightBand : Grid
 
         var ends = Ends(From, To);
         // The 22 offset is half the 44-wide knob, centring each knob on its end.
-        Put(_moon, X(ends.Bedtime, w) - 22, 124);
-        Put(_sun, X(ends.WakeUp, w) - 22, 124);
+        Put(_moon, X(ends.From, w) - 22, 124);
+        Put(_sun, X(ends.To, w) - 22, 124);
 
         for (var i = 0; i < _marks.Length; i++)
         {
@@ -222,8 +257,8 @@ internal sealed class NightBand : Grid
             // 1.18 around the centred origin; release restores 1.
             size.ScaleX = size.ScaleY = held ? 1.18 : 1;
         }
-        Scale(_moon, part is SleepPart.Bedtime or SleepPart.Both);
-        Scale(_sun, part is SleepPart.WakeUp or SleepPart.Both);
+        Scale(_moon, part is SleepPart.Bedtime or SleepPart.Night);
+        Scale(_sun, part is SleepPart.Wake or SleepPart.Night);
     }
 
     /// <summary>
@@ -257,7 +292,7 @@ internal sealed class NightBand : Grid
         _canvas.CapturePointer(e.Pointer);  // drag outside still lands
         Held(part);
         Hover(true);
-        (part is SleepPart.WakeUp ? _sun : _moon).Focus(FocusState.Pointer);   // Tab can reach what the pointer grabbed
+        (part is SleepPart.Wake ? _sun : _moon).Focus(FocusState.Pointer);   // Tab can reach what the pointer grabbed
         e.Handled = true;
     }
 
@@ -288,6 +323,24 @@ internal sealed class NightBand : Grid
     private void Canceled(object sender, PointerRoutedEventArgs e)
     {
         LetGo(e);
+    }
+
+    /// <summary>
+    /// During a grip, feeds the pointer's minute to it and follows the window it gives; otherwise
+    /// only shows whether the pointer is over a part that can be gripped.
+    /// </summary>
+    private void Moved(object sender, PointerRoutedEventArgs e)
+    {
+        var point = e.GetCurrentPoint(_canvas).Position;
+        if (_grip is not { } grip)
+        {
+            Hover(Enabled && PartAt(point.X, point.Y, ActualWidth, From, To) is not null);
+            return;
+        }
+        grip.Move(MinuteAtX(point.X, ActualWidth), Seconds);
+        Move(grip.NowFrom, grip.NowTo);
+        _onDrag(grip.NowFrom, grip.NowTo);
+        e.Handled = true;
     }
 
     private void Exited(object sender, PointerRoutedEventArgs e)

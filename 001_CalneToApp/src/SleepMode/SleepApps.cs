@@ -172,7 +172,7 @@ internal static class SleepApps
         {
             var chunk = paths.Skip(start).Take(300).ToList();
             var body = JsonSerializer.Serialize(new IdentifyAsk(chunk), AgentJson.Default.IdentifyAsk);
-            var (answer, _) = await ServiceClient.AskAsync("identify", body, TimeSpan.FromSeconds(10));
+            var (answer, _, _) = await ServiceClient.AskAsync("identify", body, TimeSpan.FromSeconds(10));
             // A failed or empty answer leaves that chunk's slots null and the loop moves on to the
             // next chunk.
             if (answer is not { Ok: true }) continue;

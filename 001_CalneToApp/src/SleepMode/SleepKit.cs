@@ -121,9 +121,9 @@ internal static class SleepKit
         // case falls back to the brand wash and ink pair.
         var (hue, ink) = callout.Hue switch
         {
-            CalloutHue.Watch => ("SXSunTintBrush", "SXSunInkBrush"),
-            CalloutHue.Lock => ("SXCoralTintBrush", "SXCoralInkBrush"),
-            CalloutHue.Calm => ("SXLeafTintBrush", "SXLeafInkBrush"),
+            CalloutHue.Sun => ("SXSunTintBrush", "SXSunInkBrush"),
+            CalloutHue.Brand => ("SXCoralTintBrush", "SXCoralInkBrush"),
+            CalloutHue.Leaf => ("SXLeafTintBrush", "SXLeafInkBrush"),
             _ => ("SXBrandWashBrush", "SXBrandInkBrush"),
         };
 
@@ -261,7 +261,7 @@ internal static class SleepKit
         // Only FrameworkElement values can be centred vertically. Any other UIElement keeps its
         // default alignment in the row.
         if (value is FrameworkElement fe) fe.VerticalAlignment = VerticalAlignment.Center;
-        Grid.SetColumn(value, 2);
+        Grid.SetColumn((FrameworkElement)value, 2);
         row.Children.Add(value);
         return row;
     }
@@ -363,7 +363,7 @@ internal static class SleepKit
             // negative right margin pushes it past the glyph's edge.
             if (options[i].Flagged)
             {
-                glyphFrame.Children.Add(new Path
+                glyphFrame.Children.Add(new Microsoft.UI.Xaml.Shapes.Path
                 {
                     Data = Pieces.Geometry("M1.5,4.5 L5,8 L8,2.5 L11,8 L14.5,4.5 L13.3,12 L2.7,12 Z M2.7,13 L13.3,13 L13.3,14.8 L2.7,14.8 Z"),
                     Fill = on ? B("SXOnBrandBrush") : B("SXSunBrush"),

@@ -51,7 +51,7 @@ public sealed class SleepPage : UserControl
     /// <summary>
     /// Shared with the band, which shows it; DrawBand sets its mood on every draw.
     /// </summary>
-    private readonly EmberView _sleeper = new(92, EmberMood.Sleepy, EmberStage.Grown);
+    private readonly EmberView _sleeper = new(92, EmberMood.Sleepy, EmberStage.Bonfire);
     private readonly Border _bandCard;
     private readonly NightBand _band;
     /// <summary>
@@ -239,7 +239,7 @@ public sealed class SleepPage : UserControl
             };
             AutomationProperties.SetName(badge, Lang.T("A Warrior power"));
         }
-        return Kit.PushedHeader(Kit.Header(SleepWords.Title, trail: badge), _back);
+        return Kit.PushedHeader(Kit.Header(SleepWords.Title, trailing: badge), _back);
     }
 
     private void DrawWords(PolicyDocument policy, SleepDraft current, DateTimeOffset now)
@@ -463,7 +463,7 @@ public sealed class SleepPage : UserControl
             case SaveVerdictKind.Unchanged:
                 _draft = null;
                 break;
-            case SaveVerdictKind.Save:
+            case SaveVerdictKind.SavesNow:
                 _ = Save(next);
                 return;
             case SaveVerdictKind.Held:
@@ -475,7 +475,7 @@ public sealed class SleepPage : UserControl
                     ? new SleepNote.Strict(until)
                     : new SleepNote.Held(until);
                 break;
-            case SaveVerdictKind.Wait:
+            case SaveVerdictKind.Waits:
                 var phase = WaitPhase.Of(PolicyField.Sleep, policy, now);
                 // A finished wait saves straight away. A running wait drops the edit and notes
                 // when it ends.
@@ -586,7 +586,7 @@ public sealed class SleepPage : UserControl
                 switch (check.Kind)
                 {
                     case SaveVerdictKind.Unchanged:
-                    case SaveVerdictKind.Save:
+                    case SaveVerdictKind.SavesNow:
                         _ = Change(SleepModeRules.PlainOn, "on");
                         break;
                     case SaveVerdictKind.Held:
@@ -607,7 +607,7 @@ public sealed class SleepPage : UserControl
                 var off = TurnOff.Of(PolicyField.Sleep, policy, now);
                 switch (off.Kind)
                 {
-                    case TurnOffKind.Confirm:
+                    case TurnOffKind.StartsWait:
                         Show(SleepSheet.TurnOff(() => { CloseSheet(); _ = Change(SleepModeRules.Off, "off"); }, CloseSheet));
                         break;
                     case TurnOffKind.Held:

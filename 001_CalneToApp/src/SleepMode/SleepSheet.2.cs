@@ -16,7 +16,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Shapes;
 using CalneTo.App.Shell;
-using CalneTo.App.Shell.Controls;
 using CalneTo.Core.Guard;
 using CalneTo.Core.Journey;
 using CalneTo.Core.Languages;
@@ -80,6 +79,7 @@ internal sealed partial class SleepSheet : Grid
         boxes.Children.Add(boxesHost);
         boxes.Children.Add(field);
         boxes.Tapped += (_, _) => field.Focus(FocusState.Programmatic);
+        sheet._code = boxes;                                                  // what Fill(answer) lays out
 
         void RefreshBoxes()
         {
@@ -181,6 +181,31 @@ internal sealed partial class SleepSheet : Grid
         return sheet;
     }
 
+    /// <summary>The emergency code's boxes and field, set by EmergencyCode; null on every other sheet.</summary>
+    FrameworkElement? _code;
+
+    /// <summary>
+    /// Draws the emergency code sheet for the answer on screen: once the lock opened, the opened
+    /// view with Done; otherwise the code boxes with the answer's callout, if any, under them and
+    /// Cancel. The sheet's close action stays the one it was built with.
+    /// </summary>
+    void Fill(EmergencyAnswer? answer)
+    {
+        var close = _escape;
+        if (answer?.Kind == EmergencyAnswerKind.Opened)
+        {
+            Fill(EmergencyWords.OpenedTitle, EmergencyWords.OpenedLine, null, Ember(EmberMood.Relieved, 84), true,
+                [], [SleepKit.Primary(EmergencyWords.Done, close)], close);
+            return;
+        }
+        // The same boxes are laid out on every fill, so they leave the last fill's panel first.
+        (_code?.Parent as Panel)?.Children.Remove(_code);
+        var content = new List<UIElement> { _code! };
+        if (EmergencyWords.Callout(answer) is { } callout) content.Add(SleepKit.Callout(callout));
+        Fill(EmergencyWords.Title, EmergencyWords.Line, null, Ember(EmberMood.Caring, 84), true, content,
+            [SleepKit.Secondary(EmergencyWords.Cancel, close)], close);
+    }
+
     /// <summary>The boxes themselves: filled characters centred, the focus
     /// highlight on the caret's box, the borders coral when the code came
     /// out wrong.</summary>
@@ -232,7 +257,7 @@ internal sealed partial class SleepSheet : Grid
         // The locked note is added only when the caller says a lock is on.
         if (locked)
         {
-            content.Add(SleepKit.Callout(new SleepCallout(NewApps.LockedAllow)));
+            content.Add(SleepKit.Callout(new SleepCallout(NewApps.LockedAllow, CalloutHue.Brand, SleepGlyph.Lock)));
         }
 
         return Make(500, NewApps.AskTitle, NewApps.AskLine(apps),
@@ -251,7 +276,7 @@ internal sealed partial class SleepSheet : Grid
         if (found.Count > 0)
         {
             var rows = found.Select(b => SleepKit.SummaryRow(
-                b.Name, b.Kind == BrowserKind.AlwaysAllowed ? "\uEA18" : "\uE783",
+                b.Name, b.Kind == BrowserKind.Supported ? "\uEA18" : "\uE783",
                 SleepKit.Hue.Sun, OtherBrowsers.NoInternet)).ToArray();
             content.Add(SleepKit.Summary(OtherBrowsers.OnThisPc, rows));
         }
@@ -260,7 +285,7 @@ internal sealed partial class SleepSheet : Grid
         // so it sits under the callout rather than with the bottom buttons.
         if (defaultWarning is not null)
         {
-            content.Add(SleepKit.Callout(new SleepCallout(defaultWarning, CalloutHue.Sun, SleepGlyph.Link)));
+            content.Add(SleepKit.Callout(new SleepCallout(defaultWarning, CalloutHue.Sun, SleepGlyph.Alert)));
             var pick = SleepKit.Secondary(OtherBrowsers.ChooseDefault, chooseDefault);
             pick.HorizontalAlignment = HorizontalAlignment.Left;
             content.Add(pick);
@@ -289,11 +314,11 @@ internal sealed partial class SleepSheet : Grid
 
         content.Add(SleepKit.Callout(new SleepCallout(
             VpnApps.KillSwitchLine,
-            CalloutHue.Lilac, SleepGlyph.Link)));
+            CalloutHue.Brand, SleepGlyph.Alert)));
         // The extra warning callout is shown only when the VPN words offer one.
         if (VpnApps.AskWarning is { } warning)
         {
-            content.Add(SleepKit.Callout(new SleepCallout(warning, CalloutHue.Sun, SleepGlyph.Link)));
+            content.Add(SleepKit.Callout(new SleepCallout(warning, CalloutHue.Sun, SleepGlyph.Alert)));
         }
 
         return Make(500, VpnApps.AskTitle, VpnApps.AskLine(found_),
@@ -311,9 +336,9 @@ internal sealed partial class SleepSheet : Grid
             null, Ember(EmberMood.Wink, 84), true, [], [SleepKit.Primary(VpnApps.Ok, close)], close);
     }
 
-    SleepSheet(double width, Action escape)
+    SleepSheet(double width, Action close)
     {
-        _escape = escape;
+        _escape = close;
         // An alpha of 0x66 is 102 of 255, about 40 percent black over whatever lies behind the
         // sheet.
         var scrim = new Border { Background = new SolidColorBrush(Color.FromArgb(0x66, 0, 0, 0)) };
@@ -348,7 +373,7 @@ internal sealed partial class SleepSheet : Grid
     /// <summary>The shared sheet: eyebrow, title and line on the left, an
     /// ember badge turned to face the dialog on the right, content, then
     /// the buttons. Escape and the scrim always mean "not now".</summary>
-    void Fill(string title, string? line, string? eyebrow, FrameworkElement? lead, bool beside,
+    void Fill(string title, string? line, string? eyebrow, FrameworkElement? lead, bool big,
         IReadOnlyList<UIElement> content, IReadOnlyList<Button> buttons, Action escape)
     {
         // Each call resets the escape action and swaps the card's whole child, so filling again
@@ -371,7 +396,7 @@ internal sealed partial class SleepSheet : Grid
         var stack = new XamlControl.StackPanel { Spacing = 16 };
         // When the lead sits beside the text, it goes in a fixed 84-pixel, top-aligned column next
         // to a star-width text column. Otherwise the lead, if any, is stacked above the text.
-        if (lead is not null && beside)
+        if (lead is not null && big)
         {
             var head = new Grid { ColumnSpacing = 16 };
             head.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(84) });
@@ -427,32 +452,32 @@ internal sealed partial class SleepSheet : Grid
         AutomationProperties.SetName(this, line is null ? title : title + ". " + line);
     }
 
-    static SleepSheet Make(double width, string title, string? line, string? eyebrow, FrameworkElement? lead,
-        bool beside, IReadOnlyList<UIElement> content, IReadOnlyList<Button> buttons, Action escape)
+    static SleepSheet Make(double width, string title, string? text, string? mark, FrameworkElement? duck,
+        bool big, IReadOnlyList<UIElement> body, IReadOnlyList<Button> actions, Action close)
     {
-        // Passes the same escape action to both the constructor and Fill, so the scrim, Escape and
+        // Passes the same close action to both the constructor and Fill, so the scrim, Escape and
         // the stored action all agree from the start.
-        var sheet = new SleepSheet(width, escape);
-        sheet.Fill(title, line, eyebrow, lead, beside, content, buttons, escape);
+        var sheet = new SleepSheet(width, close);
+        sheet.Fill(title, text, mark, duck, big, body, actions, close);
         return sheet;
     }
 
     static FrameworkElement Ember(EmberMood mood, double size) => new EmberView(
-        size, mood, EmberStage.Calm, EmberPose.Standing, EmberWear.Bare, false, 1, false)
+        size, mood, EmberStage.Flame, EmberPose.Idle, EmberWear.None, false, 1, false)
     {
         HorizontalAlignment = HorizontalAlignment.Left,
         VerticalAlignment = VerticalAlignment.Top,
     };
 
     /// <summary>
-    /// Sets every given button's IsEnabled to the opposite of busy: true disables them all, false
+    /// Sets every given button's IsEnabled to the opposite of started: true disables them all, false
     /// enables them again.
     /// </summary>
-    static void Busy(bool busy, params Button[] buttons)
+    static void Busy(bool started, params Button[] buttons)
     {
         foreach (var button in buttons)
         {
-            button.IsEnabled = !busy;
+            button.IsEnabled = !started;
         }
     }
 
@@ -511,7 +536,7 @@ internal sealed partial class SleepSheet : Grid
     public static SleepSheet TurnOn(SleepSummary night, Action turnOn, Action cancel) => Make(
         480, Lang.T("Turn on Sleep mode?"),
         Lang.T("Every night, your apps rest except the ones you allow."),
-        null, Ember(EmberMood.Drowsy, 84), true,
+        null, Ember(EmberMood.Sleepy, 84), true,
         [NightCard(night)],
         [SleepKit.Secondary(Lang.T("Not now"), cancel), SleepKit.Primary(Lang.T("Turn on"), turnOn)],
         cancel);
@@ -546,7 +571,7 @@ internal sealed partial class SleepSheet : Grid
         bool never = Locks.IsNoDate(until);
         var rows = new List<FrameworkElement>
         {
-            SleepKit.SummaryRow(by == SleepHeldBy.PickedStrict ? Lang.T("Strict until") : Lang.T("Locked until"),
+            SleepKit.SummaryRow(by == SleepHeldBy.Strict ? Lang.T("Strict until") : Lang.T("Locked until"),
                 "\uE72E", SleepKit.Hue.Brand,
                 never ? Lang.T("Your key or card opens it")
                       : SleepWords.ShortWithTime(until, now)),
@@ -560,7 +585,7 @@ internal sealed partial class SleepSheet : Grid
         rows.Add(SleepKit.SummaryRow(Lang.T("After that"), "\uE785", SleepKit.Hue.Leaf,
             Lang.T("Turn it off or keep it on")));
         return Make(
-            480, Lang.F("{0} stays on", name), by == SleepHeldBy.PickedStrict
+            480, Lang.F("{0} stays on", name), by == SleepHeldBy.Strict
                 ? Lang.T("You made it strict on a strong day, so a hard night can’t undo it.")
                 : Lang.T("Uninstall lock is on. You chose it on a strong day, so a hard night can’t undo it."),
             null, Ember(EmberMood.Wink, 84), true, [SleepKit.Summary(null, [.. rows])],
@@ -575,10 +600,10 @@ internal sealed partial class SleepSheet : Grid
         var sheet = new SleepSheet(480, cancel);
         // Starts the picker at the end of the plan's first monthly choice, or at no pick when the
         // plan has no monthly choice.
-        DateTimeOffset? picked = plan.FirstChoice(CalneTo.Core.Policy.LockLength.Months) is { } first
+        DateTimeOffset? picked = plan.FirstChoice(CalneTo.Core.Policy.LockLength.Month) is { } first
             ? plan.End(first)
             : null;
-        BuildLock(sheet, night, plan, picked, now, onLock, cancel);
+        sheet.ShowLockPreambleStep(now, night, plan, picked, cancel, onLock);
         return sheet;
     }
 

@@ -29,7 +29,7 @@ internal sealed partial class SleepSheet : Grid
   public static SleepSheet StartWait(Action start, Action cancel) => Make(width: 460,
     title: Lang.T("Start the 72-hour wait?"),
     text: Lang.T("Sleep mode is locked, so a shorter night or another app waits 72 hours first. Until then, the night stays as it is."),
-    mark: null, duck: Ember(EmberMood.Sleeping, 72), big: false, body: System.Array.Empty<UIElement>(), actions: [
+    mark: null, duck: Ember(EmberMood.Sleepy, 72), big: false, body: System.Array.Empty<UIElement>(), actions: [
       SleepKit.Secondary(Lang.T("Not now"), cancel),
       SleepKit.Primary(Lang.T("Start the 72-hour wait"), start)], close: cancel);
 
@@ -40,7 +40,7 @@ internal sealed partial class SleepSheet : Grid
     // The keep-locked layout is used only when the phase is Waiting and also carries an end time;
     // any other phase, including Waiting without EndsAt, falls through to the start-the-wait
     // layout.
-    if (phase.Kind == WaitPhaseKind.Waiting && phase.EndsAt is { } ends)
+    if (phase.Kind == WaitPhaseKind.Running && phase.EndsAt is { } ends)
     {
       Button? keep = null;
       // keep is assigned before any click can run, so the lambda sees the real button rather than
@@ -55,7 +55,7 @@ internal sealed partial class SleepSheet : Grid
       });
       return Make(width: 460, title: Lang.F("Unlocking in {0}", SleepWords.Left(ends - now)),
         text: Lang.F("Sleep mode stays locked until {0}.", SleepWords.ShortWithTime(ends, now)),
-        mark: null, duck: Ember(EmberMood.Focused, 72), big: false, body: System.Array.Empty<UIElement>(),
+        mark: null, duck: Ember(EmberMood.Determined, 72), big: false, body: System.Array.Empty<UIElement>(),
         actions: [SleepKit.Secondary(Lang.T("Close"), close), keep], close: close);
     }
 
@@ -70,7 +70,7 @@ internal sealed partial class SleepSheet : Grid
     });
     return Make(width: 460, title: Lang.T("Unlock Sleep mode?"),
       text: Lang.T("Unlocking takes a 72-hour wait. Sleep mode stays on and locked until it ends, and you can cancel any time."),
-      mark: null, duck: Ember(EmberMood.Sleeping, 72), big: false, body: System.Array.Empty<UIElement>(),
+      mark: null, duck: Ember(EmberMood.Sleepy, 72), big: false, body: System.Array.Empty<UIElement>(),
       actions: [SleepKit.Secondary(Lang.T("Keep it locked"), close), start], close: close);
   }
 
@@ -91,7 +91,7 @@ internal sealed partial class SleepSheet : Grid
     {
       // Waiting needs an end time to show a countdown; without one, the switch drops through to
       // the reason picker.
-      case WaitPhaseKind.Waiting when phase.EndsAt is { } endsAt:
+      case WaitPhaseKind.Running when phase.EndsAt is { } endsAt:
         {
           Button? cancel = null;
           // Progress is the share of Ratchet.Cooldown already used. With a 72-hour cooldown and 18
@@ -109,7 +109,7 @@ internal sealed partial class SleepSheet : Grid
           cancel = SleepKit.Primary(Lang.T("Changed your mind? Cancel"), () => cancel!.IsEnabled = false);
           sheet.Fill(SleepWords.TurningOffIn(SleepWords.Left(endsAt - now)),
             Lang.F("Ready to turn off on {0}", SleepWords.ShortWithTime(endsAt, now)),
-            null, Ember(EmberMood.Focused, 72), big: false,
+            null, Ember(EmberMood.Determined, 72), big: false,
             new UIElement[] { bar, Note(Lang.T("Until then, it stays on"), Lang.T("If the urge passes, and it usually does, cancel with one tap. Nothing else changes."), "\uEA18", SleepKit.Hue.Leaf) },
             [SleepKit.Secondary(Lang.T("Close"), close), cancel], close);
           return sheet;
@@ -125,9 +125,9 @@ internal sealed partial class SleepSheet : Grid
           // The phase is checked again against the policy being edited, so the wait is cancelled
           // only if it is still Ready when the edit applies. The check uses the time captured when
           // the sheet was built, not the moment of the click.
-          keep = SleepKit.Primary(Lang.T("Keep it on"), async () => { Busy(started: true, off, keep); await propose(policy => { if (SleepModeRules.Phase(policy, key, now).Kind == WaitPhaseKind.Ready) SleepModeRules.CancelWait(policy, key); }); close(); });
+          keep = SleepKit.Primary(Lang.T("Keep it on"), async () => { Busy(started: true, off, keep); await propose(policy => { if (WaitPhase.Of(key, policy, now).Kind == WaitPhaseKind.Ready) SleepModeRules.CancelWait(policy, key); }); close(); });
           sheet.Fill(Lang.T("72 hours are up"), Lang.F("{0} can be turned off now. Still want to?", name),
-            null, Ember(EmberMood.Waiting, 72), big: false, new UIElement[]
+            null, Ember(EmberMood.Watch, 72), big: false, new UIElement[]
             {
               Kit.Text(SleepWords.ReadyUntil(lapsesAt, now), "SXCaption", "SXText3Brush"),
               Kit.Text(Lang.T("If you keep it on, nothing changes. If you turn it off, you can turn it back on any time in one tap."), "SXBody", "SXText2Brush"),
@@ -150,7 +150,7 @@ internal sealed partial class SleepSheet : Grid
     var answer = new Grid { ColumnSpacing = 12 };
     answer.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
     answer.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
-    answer.Children.Add(Ember(EmberMood.Sleeping, CodeBoxHeight));
+    answer.Children.Add(Ember(EmberMood.Sleepy, CodeBoxHeight));
     var bubble = TodayKit.Bubble(Lang.T("No wrong answers. What’s going on?"));
     bubble.VerticalAlignment = VerticalAlignment.Center;
     bubble.Margin = new(12, 0, 0, 0);
@@ -254,7 +254,7 @@ internal sealed partial class SleepSheet : Grid
     ]);
     Button[] actions = [SleepKit.Secondary(Lang.T("Not now"), close), SleepKit.Primary(Lang.T("See Warrior"), seeWarrior)];
     return Make(width: 440, title: title, text: line, mark: Lang.T("Warrior"),
-      duck: new EmberView(120, EmberMood.Peace, EmberStage.Assist) { HorizontalAlignment = HorizontalAlignment.Center },
+      duck: new EmberView(120, EmberMood.Calm, EmberStage.Flame) { HorizontalAlignment = HorizontalAlignment.Center },
       big: false, body: [rows], actions: actions, close: close);
   }
 
@@ -307,11 +307,11 @@ internal sealed partial class SleepSheet : Grid
         // Only the display name is matched, ignoring case in the current culture. A query that is
         // blank after trimming shows every app.
         if (query.Length > 0 && !app.Name.Contains(query, StringComparison.CurrentCultureIgnoreCase)) continue;
-        var box = new CheckBox { Content = app.Name, IsChecked = picked.Contains(app.Key) };
+        var box = new CheckBox { Content = app.Name, IsChecked = picked.Contains(app.Id) };
         // Adding a key that is already present, or removing one that is absent, leaves picked
         // unchanged.
-        box.Checked += (_, _) => picked.Add(app.Key);
-        box.Unchecked += (_, _) => picked.Remove(app.Key);
+        box.Checked += (_, _) => picked.Add(app.Id);
+        box.Unchecked += (_, _) => picked.Remove(app.Id);
         list.Children.Add(box);
       }
     }

@@ -28,6 +28,24 @@ internal sealed partial class SleepSheet : Microsoft.UI.Xaml.Controls.Grid
 {
     private sealed partial class KeyMaking
     {
+        public SleepSheet sheet;
+        public Action close;
+        /// <summary>Puts the made opener into the policy; null back means it locked.</summary>
+        public Func<LockOpener, Task<string>> seal;
+        /// <summary>When set, makes the field's text from the new key (for a sheet reopened on TypeBack).</summary>
+        public Func<string, string> fill;
+        public KeyStep step;
+        public bool copied, shared;
+        /// <summary>The one field reused across every render.</summary>
+        public TextBox field;
+        /// <summary>The key as shown and the opener made with it; both null until OnMake has run.</summary>
+        public string? shown;
+        public LockOpener? opener;
+        /// <summary>True while seal runs.</summary>
+        public bool busy;
+        /// <summary>What the last seal said went wrong, or null.</summary>
+        public string? problem;
+
         /// <summary>
         /// Detaches the reused field from the panel the previous render put it in, because a XAML
         /// element can have only one parent. Until OnMake has set both shown and opener, only a
@@ -109,7 +127,7 @@ internal sealed partial class SleepSheet : Microsoft.UI.Xaml.Controls.Grid
                 [
                     LockKit.KeyFace(key, false, 34),
                     actions,
-                    SleepKit.Callout(new SleepCallout(KeyLockWords.LoseIt + ". " + KeyLockWords.LoseItLine, CalloutHue.Warn, SleepGlyph.Warn)),
+                    SleepKit.Callout(new SleepCallout(KeyLockWords.LoseIt + ". " + KeyLockWords.LoseItLine, CalloutHue.Sun, SleepGlyph.Alert)),
                 ],
                 [SleepKit.Secondary(KeyLockWords.Cancel, close), savedIt], close);
         }
@@ -159,7 +177,7 @@ internal sealed partial class SleepSheet : Microsoft.UI.Xaml.Controls.Grid
             {
                 // Checks the text again because the submit hook in the field's Tag can fire while
                 // Next is disabled.
-                if (KeyLockModel.Check(field.Text, key) != TypeBack.Typed) return;
+                if (KeyLockModel.Check(field.Text, key) != TypeBack.Match) return;
                 step = KeyStep.LastLook;
                 Render();
             }
@@ -169,15 +187,15 @@ internal sealed partial class SleepSheet : Microsoft.UI.Xaml.Controls.Grid
                 var t = KeyLockModel.Check(field.Text, key);
                 // Maps the result to a three-state mark: Typed gives true, Wrong gives false, and
                 // any other result gives null, the neutral state.
-                LockKit.Mark(field, t == TypeBack.Typed ? true : t == TypeBack.Wrong ? false : (bool?)null);
+                LockKit.Mark(field, t == TypeBack.Match ? true : t == TypeBack.Mismatch ? false : (bool?)null);
                 said.Children.Clear();
-                if (t == TypeBack.Typed) said.Children.Add(Verdict("\uEC61", KeyLockWords.KeyMatches, "SXLeafInkBrush"));
-                else if (t == TypeBack.Wrong) said.Children.Add(Verdict("\uE783", KeyLockWords.KeyMismatch, "SXCoralInkBrush"));
+                if (t == TypeBack.Match) said.Children.Add(Verdict("\uEC61", KeyLockWords.KeyMatches, "SXLeafInkBrush"));
+                else if (t == TypeBack.Mismatch) said.Children.Add(Verdict("\uE783", KeyLockWords.KeyMismatch, "SXCoralInkBrush"));
                 // The lenient-input hint is always shown. It turns coral only when HasLookalikes
                 // finds such characters in the current text.
                 said.Children.Add(Kit.Text(KeyLockWords.KeyLenient, "SXCaption",
                     KeyLockModel.HasLookalikes(field.Text) ? "SXCoralInkBrush" : "SXText3Brush"));
-                next.IsEnabled = t == TypeBack.Typed;
+                next.IsEnabled = t == TypeBack.Match;
             }
         }
 
@@ -191,7 +209,7 @@ internal sealed partial class SleepSheet : Microsoft.UI.Xaml.Controls.Grid
             var head = new Grid { ColumnSpacing = 16 };
             head.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             head.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            head.Children.Add(new EmberView(72, EmberMood.Serious, EmberStage.Young, EmberPose.Idle, EmberWear.None, false, 1, false)
+            head.Children.Add(new EmberView(72, EmberMood.Firm, EmberStage.Flicker, EmberPose.Idle, EmberWear.None, false, 1, false)
             {
                 VerticalAlignment = VerticalAlignment.Center,
             });
@@ -254,7 +272,7 @@ internal sealed partial class SleepSheet : Microsoft.UI.Xaml.Controls.Grid
                 parts.Add(Kit.Stack(6, [hold, line]));
             }
             if (problem != null)
-                parts.Add(SleepKit.Callout(new SleepCallout(problem, CalloutHue.Error, SleepGlyph.Warn)));
+                parts.Add(SleepKit.Callout(new SleepCallout(problem, CalloutHue.Coral, SleepGlyph.Alert)));
             var back = SleepKit.Secondary(KeyLockWords.Back, BackToTypeBack);
             var notNow = SleepKit.Secondary(LockWords.NotNow, close);
             // Back and Not now are enabled or disabled together, both from the same busy flag.
@@ -333,6 +351,18 @@ internal sealed partial class SleepSheet : Microsoft.UI.Xaml.Controls.Grid
             Submit(proof);
         }
 
+        /// <summary>
+        /// Hands the proof to open and shows what came back. busy is cleared first, so the next
+        /// Render enables the field and buttons again.
+        /// </summary>
+        internal async void Submit(string proof)
+        {
+            var said = await open(proof);
+            busy = false;
+            answer = said;
+            Render();
+        }
+
         internal void Render()
         {
             (field.Parent as Panel)?.Children.Remove(field);
@@ -370,7 +400,7 @@ internal sealed partial class SleepSheet : Microsoft.UI.Xaml.Controls.Grid
                 callout.Tag = "answer";
                 body.Children.Add(callout);
             }
-            body.Children.Add(SleepKit.Callout(new SleepCallout(KeyLockWords.OnlyTheLock + ". " + KeyLockWords.OnlyTheLockLine, CalloutHue.Info, SleepGlyph.Info)));
+            body.Children.Add(SleepKit.Callout(new SleepCallout(KeyLockWords.OnlyTheLock + ". " + KeyLockWords.OnlyTheLockLine, CalloutHue.Brand, SleepGlyph.Alert)));
             var lost = LockKit.Link(KeyLockWords.LostKey, () =>
             {
                 page = OpenKeyPage.LostKey;

@@ -7,6 +7,8 @@
  * waits on a callback sets a busy flag and redraws with a spinner, a disabled Cancel and a no-op
  * close. The callback's reply then either closes the popup or is drawn as a refusal or answer.
  */
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
 using CalneTo.App.Shell;
 using CalneTo.App.Sos;
 using CalneTo.Core.Languages;
@@ -67,7 +69,7 @@ internal sealed partial class SleepSheet : Microsoft.UI.Xaml.Controls.Grid
                 body.Add(Kit.Stack(6, bar, hint));
             }
             // The refusal sits below the bar or spinner, in the warning style.
-            if (problem is not null) body.Add(SleepKit.Callout(new CalneTo.Core.SleepMode.SleepCallout(problem, CalneTo.Core.SleepMode.CalloutHue.Bad, CalneTo.Core.SleepMode.SleepGlyph.Warn)));
+            if (problem is not null) body.Add(SleepKit.Callout(new CalneTo.Core.SleepMode.SleepCallout(problem, CalneTo.Core.SleepMode.CalloutHue.Coral, CalneTo.Core.SleepMode.SleepGlyph.Alert)));
             var cancel = SleepKit.Secondary(LockWords.NotNow, close);
             // Nothing leaves while the lock is being worked out.
             cancel.IsEnabled = !busy;
@@ -81,15 +83,13 @@ internal sealed partial class SleepSheet : Microsoft.UI.Xaml.Controls.Grid
 
     // The day the user pushes the lock to. Picking an earlier date here would lose protection, so it
     // is refused before anything is said to the day keeper.
-    private void ShowExtendStep(LockPlan plan, DateTimeOffset until, DateTimeOffset now,
-                                Action<DateTimeOffset> next, Action close)
+    private void ShowExtendStep(LockPlan plan, DateTimeOffset until, DateTimeOffset now, string? refusal,
+                                DateTimeOffset? picked, Action<DateTimeOffset> next, Action close)
     {
         // The lock has already opened. The title then becomes LockAgain, the "currently opens"
         // line is dropped, and the button reads LockUntilShort rather than ExtendTo.
         bool ended = until <= now;
-        // Stays null until the day picker reports a choice, which keeps the action disabled.
-        DateTimeOffset? picked = null;
-        string? refusal = null;
+        // picked stays null until the day picker reports a choice, which keeps the action disabled.
 
         void Draw()
         {
@@ -112,8 +112,8 @@ internal sealed partial class SleepSheet : Microsoft.UI.Xaml.Controls.Grid
             // When the plan cannot lock, no picker is shown at all. Forever plans get the Warrior
             // text, and every other kind gets CheckingPlan.
             if (!plan.Limit.CanLock)
-                body.Add(SleepKit.Callout(new CalneTo.Core.SleepMode.SleepCallout(plan.Limit.Kind == LockLimitKind.Forever
-                    ? global::CalneTo.Core.Languages.Lang.T("Uninstall lock is part of Warrior.") : LockWords.CheckingPlan, CalneTo.Core.SleepMode.CalloutHue.Sky, CalneTo.Core.SleepMode.SleepGlyph.Warn)));
+                body.Add(SleepKit.Callout(new CalneTo.Core.SleepMode.SleepCallout(plan.Limit.Kind == LockLimitKind.NoLimit
+                    ? global::CalneTo.Core.Languages.Lang.T("Uninstall lock is part of Warrior.") : LockWords.CheckingPlan, CalneTo.Core.SleepMode.CalloutHue.Brand, CalneTo.Core.SleepMode.SleepGlyph.Alert)));
             else if (plan.CustomRange is { } range)
             {
                 // Each pick is stored and the whole step is redrawn, which updates the button
@@ -126,14 +126,14 @@ internal sealed partial class SleepSheet : Microsoft.UI.Xaml.Controls.Grid
                     body.Add(Protect.LockKit.TimeRow(plan, day, now, at => { picked = at; Draw(); }, false));
 
                 // On a paid plan the caption names the last day the plan reaches.
-                if (plan.Limit.Kind == LockLimitKind.ThroughPaidPlan && plan.Limit.Latest is { } paid)
+                if (plan.Limit.Kind == LockLimitKind.Until && plan.Limit.Latest is { } paid)
                     body.Add(Kit.Text(LockWords.PaidTo(paid.ToLocalTime().ToString("MMMM d, yyyy", System.Globalization.CultureInfo.CurrentCulture)),
                                       "SXCaption", "SXText3Brush"));
             }
-            else body.Add(SleepKit.Callout(new CalneTo.Core.SleepMode.SleepCallout(LockWords.TooSoon, CalneTo.Core.SleepMode.CalloutHue.Sky, CalneTo.Core.SleepMode.SleepGlyph.Hourglass)));
+            else body.Add(SleepKit.Callout(new CalneTo.Core.SleepMode.SleepCallout(LockWords.TooSoon, CalneTo.Core.SleepMode.CalloutHue.Brand, CalneTo.Core.SleepMode.SleepGlyph.Hourglass)));
 
             // Drawn last so it sits under the picker and caption.
-            if (refusal is not null) body.Add(SleepKit.Callout(new CalneTo.Core.SleepMode.SleepCallout(refusal, CalneTo.Core.SleepMode.CalloutHue.Bad, CalneTo.Core.SleepMode.SleepGlyph.Warn)));
+            if (refusal is not null) body.Add(SleepKit.Callout(new CalneTo.Core.SleepMode.SleepCallout(refusal, CalneTo.Core.SleepMode.CalloutHue.Coral, CalneTo.Core.SleepMode.SleepGlyph.Alert)));
 
             // The line names the current opening time only while the lock still runs.
             Fill(ended ? LockWords.LockAgain : LockWords.PushFurther, ended ? null :
@@ -196,7 +196,7 @@ internal sealed partial class SleepSheet : Microsoft.UI.Xaml.Controls.Grid
             (boxes.Parent as Microsoft.UI.Xaml.Controls.Panel)?.Children.Remove(boxes);
             // Once the code is accepted, Draw returns early with only Done, so the boxes are never
             // shown again.
-            bool accepted = answer?.Kind == EmergencyAnswerKind.Accepted;
+            bool accepted = answer?.Kind == EmergencyAnswerKind.Opened;
             // A round tile at the top, which turns green once the lock is open.
             var tile = new Border
             {
@@ -360,7 +360,7 @@ internal sealed partial class SleepSheet : Microsoft.UI.Xaml.Controls.Grid
 
             // The one refusal that keeps the button enabled. It reads SeeWarrior, and pressing it
             // still calls add with the entry.
-            bool sentHome = !entry.Adds && entry.PastReason == CalneTo.Core.Protect.SiteRefusal.RunsElsewhere;
+            bool sentHome = !entry.Adds && entry.PastReason == CalneTo.Core.Protect.SiteRefusal.NeedsWarrior;
             go.Content = entry.Adds ? CalneTo.Core.Protect.SitesWords.Add(entry)
                 : sentHome ? CalneTo.Core.Protect.SitesWords.SeeWarrior : CalneTo.Core.Protect.SitesWords.AddButton;
             go.IsEnabled = entry.Adds || sentHome;
@@ -376,12 +376,11 @@ internal sealed partial class SleepSheet : Microsoft.UI.Xaml.Controls.Grid
 
     // Before asking for a choice this big, the user is shown the tradeoff on its own, and the
     // duration picker comes one step later, once they have agreed to it.
-    private void ShowLockPreambleStep(DateTimeOffset now, CalneTo.Core.SleepMode.SleepSummary night, LockPlan plan,
+    private void ShowLockPreambleStep(DateTimeOffset now, SleepSummary night, LockPlan plan, DateTimeOffset? picked,
                                       Action cancel, Action<DateTimeOffset> onLock)
     {
-        // Shared by both inner steps, so going Back to the preamble and on again keeps the chosen
-        // day.
-        DateTimeOffset? picked = null;
+        // picked is shared by both inner steps, so going Back to the preamble and on again keeps
+        // the chosen day.
         // The steps are local functions declared below the return, and the preamble is always
         // shown first.
         ShowPreamble();
@@ -401,7 +400,7 @@ internal sealed partial class SleepSheet : Microsoft.UI.Xaml.Controls.Grid
             // Continue moves on without asking anything further. No date is chosen until step 2.
             Fill(Lang.T("Make Sleep mode strict?"),
                 Lang.T("Sleep mode stays on, and can’t be loosened, until a day you pick."),
-                Lang.F("Step {0} of {1}", 1, 2), Ember(CalneTo.Core.Journey.EmberMood.Pending, 84), true,
+                Lang.F("Step {0} of {1}", 1, 2), Ember(CalneTo.Core.Journey.EmberMood.Watch, 84), true,
                 new UIElement[] { NightCard(night), summary },
                 new[] { SleepKit.Secondary(Lang.T("Not now"), cancel), SleepKit.Primary(Lang.T("Continue"), ShowDurationPicker) }, cancel);
         }
@@ -503,7 +502,7 @@ internal sealed partial class SleepSheet : Microsoft.UI.Xaml.Controls.Grid
             {
                 body.Add(SleepKit.Callout(new CalneTo.Core.SleepMode.SleepCallout(
                     Lang.T("Your Warrior plan ends too soon for Strict. Once it renews, come back here."),
-                    CalneTo.Core.SleepMode.CalloutHue.Sky, CalneTo.Core.SleepMode.SleepGlyph.Warn)));
+                    CalneTo.Core.SleepMode.CalloutHue.Brand, CalneTo.Core.SleepMode.SleepGlyph.Alert)));
                 // make is disabled because there is no calendar to choose from.
                 make.IsEnabled = false;
             }

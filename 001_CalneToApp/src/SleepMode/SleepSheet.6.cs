@@ -15,6 +15,7 @@ using Microsoft.UI.Xaml.Media;
 using CalneTo.App.Protect;
 using CalneTo.App.Protect.Card;
 using CalneTo.App.Shell;
+using CalneTo.App.Sos;
 using CalneTo.Core.Languages;
 using CalneTo.Core.Policy;
 using CalneTo.Core.Protect;
@@ -30,6 +31,14 @@ internal sealed partial class SleepSheet : Grid
 {
     sealed partial class vc
     {
+        /// <summary>The step whose pick the calendar sets; its picked is that pick.</summary>
+        public vc? exz;
+        public DateTimeOffset? picked;
+        /// <summary>The first and last moment the plan lets the lock end.</summary>
+        public (DateTimeOffset, DateTimeOffset) range;
+        /// <summary>Redraws the step after a pick.</summary>
+        public Action eya = () => { };
+
         public void OnDatesPicked(CalendarView view, CalendarViewSelectedDatesChangedEventArgs e)
         {
             // A change that only removes dates adds nothing, so the current pick is kept.
@@ -320,6 +329,89 @@ internal sealed partial class SleepSheet : Grid
             face = null;
         }
 
+        /// <summary>
+        /// Makes the card once the sheet is on screen: the digest work runs on a worker thread,
+        /// and the fields are set and the page rendered back on the UI thread.
+        /// </summary>
+        public async void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            if (payload is not null || closed) return;
+            var now = DateTimeOffset.Now;
+            var (made, card) = await Task.Run(() => LockSecret.MakeCard(now, 100000));
+            if (closed) return;
+            payload = made;
+            opener = card;
+            modules = CardCode.Modules(made);
+            Render();
+        }
+
+        /// <summary>A sheet taken off screen drops the card data, so nothing renders into it later.</summary>
+        public void OnUnloaded(object sender, RoutedEventArgs e) => Scrub();
+
+        /// <summary>
+        /// The last look before locking with the card: what the lock does, then a hold that passes
+        /// the opener to seal. A null from seal means it locked, and the sheet closes with the card
+        /// data dropped; any other answer is shown under the hold bar.
+        /// </summary>
+        public void ShowLastLook(LockOpener made, string tag)
+        {
+            var parts = new List<UIElement>
+            {
+                Kit.Stack(12,
+                    Row("\uE74D", "SXCoralTintBrush", "SXCoralInkBrush", KeyLockWords.RowRemove, KeyLockWords.RowRemoveLine),
+                    Row("\uEA18", "SXBrandTintBrush", "SXBrandInkBrush", KeyLockWords.RowBlocker, KeyLockWords.RowBlockerLine),
+                    Row("\uED14", "SXSkyTintBrush", "SXSkyInkBrush", CardWords.RowOnlyCard(tag), KeyLockWords.RowLost)),
+            };
+            if (busy)
+            {
+                var locking = new StackPanel
+                {
+                    Orientation = Orientation.Horizontal, Spacing = 8,
+                    HorizontalAlignment = HorizontalAlignment.Center, MinHeight = CodeBoxHeight,
+                };
+                locking.Children.Add(new ProgressRing { IsActive = true, Width = 18, Height = 18, VerticalAlignment = VerticalAlignment.Center });
+                TextBlock label = Kit.Text(LockWords.Locking, "SXLabel", "SXText2Brush");
+                label.VerticalAlignment = VerticalAlignment.Center;
+                locking.Children.Add(label);
+                parts.Add(locking);
+            }
+            else
+            {
+                var hold = new HoldBar(LockWords.HoldToLock, LockWords.KeepHolding, LockWords.HoldToLock, async () =>
+                {
+                    if (busy) return;
+                    busy = true;
+                    problem = null;
+                    Render();
+                    var failed = await seal!(made);
+                    busy = false;
+                    if (failed == null)
+                    {
+                        Scrub();
+                        close!();
+                        return;
+                    }
+                    problem = failed;
+                    Render();
+                }, null, false);
+                TextBlock line = Kit.Text(LockWords.HoldLine, "SXCaption", "SXText3Brush");
+                line.HorizontalAlignment = HorizontalAlignment.Center;
+                parts.Add(Kit.Stack(6, hold, line));
+            }
+            if (problem != null)
+                parts.Add(SleepKit.Callout(new SleepCallout(problem, CalloutHue.Coral, SleepGlyph.Alert)));
+            var back = SleepKit.Secondary(KeyLockWords.Back, () =>
+            {
+                step = CardStep.ScanBack;
+                Render();
+            });
+            var notNow = SleepKit.Secondary(LockWords.NotNow, Cancel);
+            back.IsEnabled = notNow.IsEnabled = !busy;
+            sheet!.Fill(CardWords.LockWith(tag), null, KeyLockWords.LastLook, null, false, parts,
+                WithKeyLink([back, notNow]), busy ? () => { } : Cancel);
+            sheet.Refocus();
+        }
+
         public void Cancel()
         {
             // Cancelling is ignored while busy is set.
@@ -363,7 +455,7 @@ internal sealed partial class SleepSheet : Grid
                 // Any other step, including CardStep.LastLook set by Next after a match, goes to
                 // ezr.
                 default:
-                    ezr(opener, tag);
+                    ShowLastLook(opener, tag);
                     break;
             }
         }
@@ -418,8 +510,8 @@ internal sealed partial class SleepSheet : Grid
             if (outputBusy)
                 saving.Children.Add(new ProgressRing { IsActive = true, Width = 16, Height = 16, VerticalAlignment = VerticalAlignment.Center });
             var shown = new List<UIElement> { grid, saving };
-            if (outputProblem is not null) shown.Add(SleepKit.Callout(new SleepCallout(outputProblem, CalloutHue.Warn, SleepGlyph.Warning)));
-            shown.Add(SleepKit.Callout(new SleepCallout(CardWords.KeepOff + ". " + CardWords.KeepOffLine, CalloutHue.Quiet, SleepGlyph.Warning)));
+            if (outputProblem is not null) shown.Add(SleepKit.Callout(new SleepCallout(outputProblem, CalloutHue.Sun, SleepGlyph.Alert)));
+            shown.Add(SleepKit.Callout(new SleepCallout(CardWords.KeepOff + ". " + CardWords.KeepOffLine, CalloutHue.Brand, SleepGlyph.Alert)));
             var put = SleepKit.Primary(CardWords.PutAway, PutAway);
             // Put away depends on CardLockModel.CanGoOn over the printed and saved flags, and
             // stays off while an output is running.
@@ -460,7 +552,7 @@ internal sealed partial class SleepSheet : Grid
             nint window = WindowOf(sheet!);
             // With no window handle the print call is skipped and NoWindow is reported through the
             // usual problem text.
-            var verdict = window == 0 ? CardOutputResult.NoWindow
+            var verdict = window == 0 ? CardOutputResult.Unavailable
                 : await CardOutput.PrintAsync(window, printHost!, page, CardWords.FileName(tag));
             outputBusy = false;
             // A sheet closed during printing is not re-rendered or updated.
@@ -485,7 +577,7 @@ internal sealed partial class SleepSheet : Grid
             else
             {
                 nint window = WindowOf(sheet!);
-                verdict = window == 0 ? CardOutputResult.NoWindow
+                verdict = window == 0 ? CardOutputResult.Unavailable
                     : await CardOutput.SaveAsync(window, CardWords.FileName(tag), png);
                 // The image bytes are zeroed once the save has returned.
                 Array.Clear(png);

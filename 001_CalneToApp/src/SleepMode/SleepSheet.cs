@@ -140,7 +140,7 @@ internal sealed partial class SleepSheet : Grid
         Func<LockOpener, Task<string>> seal, Action close, Action useKey,
         CardStep start = CardStep.Make, CardLook startLook = CardLook.Ember)
     {
-        var flow = new CardLockFlow
+        var flow = new vm
         {
             close = close, useKey = useKey, seal = seal,
             step = start, look = startLook,
@@ -161,7 +161,7 @@ internal sealed partial class SleepSheet : Grid
         // Index 0 makes it the first child of the sheet, so it draws beneath everything added
         // after it.
         flow.sheet.Children.Insert(0, flow.printHost);
-        flow.Body();
+        flow.Render();
         flow.sheet.Loaded += flow.OnLoaded;
         flow.sheet.Unloaded += flow.OnUnloaded;
         return flow.sheet;
@@ -298,15 +298,15 @@ internal sealed partial class SleepSheet : Grid
         // and brand hue. The callout with the note is always present.
         if (items.Count > 0) body.Add(SleepKit.Summary(null,
             items.Select(item => SleepKit.SummaryRow(item, "\uE73E", SleepKit.Hue.Brand, "")).ToArray()));
-        body.Add(SleepKit.Callout(new SleepCallout(note, CalloutHue.Brand, SleepGlyph.Flower)));
-        return Make(500, title, line, null, Ember(EmberMood.Curious, 84), true, body,
+        body.Add(SleepKit.Callout(new SleepCallout(note, CalloutHue.Brand, SleepGlyph.Check)));
+        return Make(500, title, line, null, Ember(EmberMood.Wonder, 84), true, body,
             new[] { SleepKit.Secondary(ExtensionPowers.NotNow, cancel), SleepKit.Primary(ExtensionPowers.TurnOn, turnOn) }, cancel);
     }
 
     public static SleepSheet KeyLock(
         Func<LockOpener, Task<string>> seal, Action close, KeyStep start = KeyStep.Save, Func<string, string> fill = null)
     {
-        var flow = new KeyLockFlow
+        var flow = new KeyMaking
         {
             close = close, seal = seal, fill = fill,
             step = start,
@@ -314,8 +314,8 @@ internal sealed partial class SleepSheet : Grid
         };
         flow.sheet = new SleepSheet(480, flow.close);
         flow.field = KeyField();
-        flow.Body();
-        flow.sheet.Loaded += flow.OnLoaded;
+        flow.Render();
+        flow.sheet.Loaded += flow.OnMake;
         return flow.sheet;
     }
 
@@ -323,7 +323,7 @@ internal sealed partial class SleepSheet : Grid
         Func<string, Task<ProofAnswer>> open, bool codes, Action useCode, Action writeToSupport,
         Action close, OpenKeyPage page = OpenKeyPage.Open, string typed = null, ProofAnswer? shown = null)
     {
-        var flow = new OpenKeyLockFlow
+        var flow = new KeyOpening
         {
             open = open, close = close, page = page, codes = codes,
             useCode = useCode, writeToSupport = writeToSupport,
@@ -333,7 +333,7 @@ internal sealed partial class SleepSheet : Grid
         flow.field = KeyField();
         // Restores text typed earlier before Body builds the page around the field.
         if (typed is not null) flow.field.Text = typed;
-        flow.Body();
+        flow.Render();
         return flow.sheet;
     }
 
@@ -457,6 +457,21 @@ internal sealed partial class SleepSheet : Grid
     }
 
     /// <summary>
+    /// Once the lock is sealed, takes the key off the clipboard if CopyKey left it there; anything
+    /// else on the clipboard stays.
+    /// </summary>
+    static async Task ClearCopiedKeyAsync(string? key)
+    {
+        if (key is null) return;
+        try
+        {
+            var content = Clipboard.GetContent();
+            if (content.Contains(StandardDataFormats.Text) && await content.GetTextAsync() == key) Clipboard.Clear();
+        }
+        catch (Exception ex) when (ex is UnauthorizedAccessException or COMException) { }
+    }
+
+    /// <summary>
     /// Returns false when the element has no content island or the share interop throws; true means
     /// only that the share UI was asked to open.
     /// </summary>
@@ -519,7 +534,7 @@ internal sealed partial class SleepSheet : Grid
         flow.sheet = new SleepSheet(480, flow.close);
         // The first pick comes from LockModel.FirstPick for this plan, with a day as the length
         // passed in.
-        flow.picked = LockModel.FirstPick(flow.plan, LockLength.Day);
+        flow.picked = LockModel.FirstPick(flow.plan, LockLength.Week);
         flow.Body();
         return flow.sheet;
     }

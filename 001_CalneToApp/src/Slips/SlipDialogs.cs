@@ -245,8 +245,8 @@ static class SlipDialogs
 	{
 		// The companion is sized and staged by the streak day count passed in, and sits at rest
 		// beside the question.
-		var ember = new EmberView(124, EmberMood.Rest, EmberStages.ForDay(day),
-			EmberPose.Sit, EmberWear.None, false, 1, false);
+		var ember = new EmberView(124, EmberMood.Calm, EmberStages.ForDay(day),
+			EmberPose.Idle, EmberWear.None, false, 1, false);
 		// Keep doubles as the close action, so dismissing the sheet without choosing leaves the
 		// streak untouched.
 		return SideDialog.Build(SlipWords.ResetTitle, SlipWords.ResetLine(day),

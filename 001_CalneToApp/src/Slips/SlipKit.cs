@@ -49,7 +49,7 @@ internal static class SlipKit
         string? glyph = null, string? help = null, bool small = false)
     {
         // Adds right alignment on top of ShopKit.Sx, and a tooltip only when help is given.
-        var b = ShopKit.Sx(text, look, action, small: small, content: glyph);
+        var b = ShopKit.Sx(text, look, action, small: small, glyph: glyph);
         b.HorizontalAlignment = HorizontalAlignment.Right;
         if (help is not null) ToolTipService.SetToolTip(b, help);
         return b;
@@ -160,7 +160,7 @@ internal static class SlipKit
         var text = Kit.Nunito(number, 15,
             slip ? FontWeights.Black : FontWeights.ExtraBold,
             slip ? "SXOnBrandBrush" : (dimmed ? "SXText3Brush" : "SXTextBrush"),
-            stretchy: false);
+            wrap: false);
         if (slip) text.Foreground = ShopKit.Fixed(0xFFFFFF, 1); // white on the seed
         text.HorizontalAlignment = HorizontalAlignment.Center;
         text.VerticalAlignment = VerticalAlignment.Center;

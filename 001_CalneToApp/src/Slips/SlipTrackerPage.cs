@@ -165,17 +165,17 @@ public sealed class SlipTrackerPage : U.UserControl
         var big = SlipTrackerLogic.Body(_store.State, _store.Slips.Count);
         // True only when a loading skeleton gives way to real content; the whole new body then
         // fades in.
-        var coming = _shown == SlipBody.Loading && big != SlipBody.Loading;
+        var coming = _shown == SlipBody.Skeleton && big != SlipBody.Skeleton;
         // True when an empty or failed body turns into a timeline; only the timeline content
         // fades, leaving the calendar still.
-        var resolved = _shown is SlipBody.Empty or SlipBody.Failed && big == SlipBody.Timeline;
+        var resolved = _shown is SlipBody.Empty or SlipBody.FailedEmpty && big == SlipBody.List;
         // Updated before building, so the next Draw compares against this one.
         _shown = big;
         FrameworkElement result = big switch
         {
             SlipBody.Guest => Guest(),
-            SlipBody.Loading => Skeleton(_compact),
-            SlipBody.Empty or SlipBody.Failed => NoEntries(),
+            SlipBody.Skeleton => Skeleton(_compact),
+            SlipBody.Empty or SlipBody.FailedEmpty => NoEntries(),
             _ => WithEntries(),
         };
 
@@ -332,7 +332,7 @@ public sealed class SlipTrackerPage : U.UserControl
         var row = new U.Grid { ColumnSpacing = 14 };
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(14) });
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        row.Children.Add(SlipKit.Rail(above, below, SlipKit.B("SXSunkBrush"), fill: false));
+        row.Children.Add(SlipKit.Rail(above, below, SlipKit.B("SXSunkBrush"), hollow: true));
         var stack = new StackPanel { Spacing = 8 };
         stack.Children.Add(Block(132, 18));
         stack.Children.Add(Block(64, 11));
@@ -416,7 +416,7 @@ public sealed class SlipTrackerPage : U.UserControl
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         // A lone filled rail dot with no lines, so the empty card still looks like the start of a
         // timeline.
-        row.Children.Add(SlipKit.Rail(false, false, SlipKit.SlipSeed, fill: true));
+        row.Children.Add(SlipKit.Rail(false, false, SlipKit.SlipSeed, hollow: false));
 
         var stack = new StackPanel { Spacing = 10, HorizontalAlignment = HorizontalAlignment.Center, MaxWidth = 400 };
         var mark = Kit.Badge("\uE9D2", "SXBrandTintBrush", "SXBrandInkBrush", 56);
@@ -516,15 +516,15 @@ public sealed class SlipTrackerPage : U.UserControl
         head.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         head.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         head.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        var title = Kit.Fredoka(_month.ToString("MMMM yyyy", culture), 20);
+        var title = Kit.Fredoka(_month.ToString("MMMM yyyy", culture), 20, "SXTextBrush");
         title.VerticalAlignment = VerticalAlignment.Center;
         AutomationProperties.SetHeadingLevel(title, AutomationHeadingLevel.Level2);
         head.Children.Add(title);
         // Each arrow is enabled only when Paging reports earlier or later months to move to.
-        var back = SlipKit.IconKey("\uE76B", SlipWords.PreviousMonth, () => Turn(-1), enabled: earlier);
+        var back = SlipKit.IconKey("\uE76B", SlipWords.PreviousMonth, () => Turn(-1), 36, enabled: earlier);
         U.Grid.SetColumn(back, 1);
         head.Children.Add(back);
-        var forward = SlipKit.IconKey("\uE76C", SlipWords.NextMonth, () => Turn(1), enabled: later);
+        var forward = SlipKit.IconKey("\uE76C", SlipWords.NextMonth, () => Turn(1), 36, enabled: later);
         U.Grid.SetColumn(forward, 2);
         head.Children.Add(forward);
         stack.Children.Add(head);
@@ -553,7 +553,7 @@ public sealed class SlipTrackerPage : U.UserControl
             var has = marked.Contains(day);
             // A day counts as outside when there is no window at all or the day falls before its
             // start or after its end.
-            var outside = window is not { } w || day < w.start || day > w.end;
+            var outside = window is not { } w || day < w.Min || day > w.Max;
             var face = SlipKit.DayFace(day.ToString(culture), has, day == todayDay, outside, day == chosen);
             FrameworkElement cell = face;
             // Only days with a slip can be pressed; other cells are drawn but take no input.

@@ -73,15 +73,15 @@ internal static partial class SosKit
     /// <summary>The glyph a reason wears, for the pickers that pair them.</summary>
     public static string GlyphOf(SosReason r) => r switch
     {
-        SosReason.Medical => "\uE716",
-        SosReason.Fire => "\uE71E",
-        SosReason.Home => "\uE734",
-        SosReason.Traffic => "\uE95E",
-        SosReason.Weather => "\uE945",
-        SosReason.Trapped => "\uE80F",
-        SosReason.Outside => "\uE8E1",
-        SosReason.Person => "\uE72A",
-        SosReason.Other => "\uE909",
+        SosReason.Relationships => "\uE716",
+        SosReason.Focus => "\uE71E",
+        SosReason.SelfRespect => "\uE734",
+        SosReason.Health => "\uE95E",
+        SosReason.Energy => "\uE945",
+        SosReason.Family => "\uE80F",
+        SosReason.Confidence => "\uE8E1",
+        SosReason.Future => "\uE72A",
+        SosReason.Freedom => "\uE909",
         _ => "\uE706"
     };
 

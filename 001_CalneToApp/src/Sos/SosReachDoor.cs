@@ -21,10 +21,10 @@ internal static class SosReachDoor
         IReadOnlyList<AppInfo> handlers;
         // TrimEnd leaves the bare scheme name, without its colon.
         try { handlers = await Launcher.FindUriSchemeHandlersAsync("ms-phone:".TrimEnd(':')); }
-        catch (Exception) { return Known = SosReachWay.None; }
+        catch (Exception) { return (SosReachWay)(Known = SosReachWay.None); }
         // Only the handlers' package family names reach SosReach.Way; Known and the caller get the
         // same result.
-        return Known = SosReach.Way(handlers.Select(a => a.PackageFamilyName));
+        return (SosReachWay)(Known = SosReach.Way(handlers.Select(a => a.PackageFamilyName)));
     }
 
     // Opens the phone link app's front page. False, quietly, if it is

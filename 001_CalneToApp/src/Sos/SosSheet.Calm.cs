@@ -37,7 +37,7 @@ internal sealed partial class SosSheet : Grid
         var (chip, chipWords, chipMark) = SosKit.RoomChip();
         chip.Margin = new Microsoft.UI.Xaml.Thickness(0, 22, 0, 0);
 
-        var ember = new EmberView(128, EmberMood.ItsHard, first.Stage, EmberPose.BreathingUnderStars, EmberWear.None)
+        var ember = new EmberView(128, EmberMood.Caring, first.Stage, EmberPose.Breathe, EmberWear.None)
             // The scale goes under the ember's lower middle.
             { RenderTransformOrigin = new Point(0.53, 0.94) };
         var emberScale = new ScaleTransform();
@@ -48,7 +48,7 @@ internal sealed partial class SosSheet : Grid
 
         var phase = SosKit.Centered(Kit.Fredoka(SosWords.BreatheIn, 32, "SXTextBrush"));
         AutomationProperties.SetHeadingLevel(phase, AutomationHeadingLevel.Level1);
-        var left = SosKit.Centered(Kit.Nunito("", 16, FontWeights.Black, "SXText3Brush", size: false));
+        var left = SosKit.Centered(Kit.Nunito("", 16, FontWeights.Black, "SXText3Brush", wrap: false));
         left.Margin = new Microsoft.UI.Xaml.Thickness(0, 6, 0, 0);
         // What the room says. The slot is always full height, not collapsed until a
         // line arrives, so the page does not jump when the first line shows up.

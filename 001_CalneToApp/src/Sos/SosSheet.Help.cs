@@ -46,7 +46,7 @@ internal sealed partial class SosSheet : Grid
         HideReach();
         var column = new StackPanel { Spacing = 12, Padding = new Microsoft.UI.Xaml.Thickness(28) };
         var head = new StackPanel { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 14 };
-        head.Children.Add(new EmberView(60, EmberMood.Clear, _room.Stage, EmberPose.SittingWarmly, EmberWear.None));
+        head.Children.Add(new EmberView(60, EmberMood.Calm, _room.Stage, EmberPose.Hug, EmberWear.None));
         var title = Kit.Fredoka(call ? SosWords.ReachCallTitle : SosWords.ReachMessageTitle, 23, "SXTextBrush");
         title.VerticalAlignment = VerticalAlignment.Center;
         title.TextWrapping = TextWrapping.Wrap;

@@ -83,7 +83,7 @@ internal sealed partial class SosSheet : Grid
         words.Children.Add(title);
         words.Children.Add(SosKit.Wrapped(SosWords.ReasonsLine, 15, FontWeights.Bold, "SXText2Brush", 0));
         headline.Children.Add(words);
-        var face = new EmberView(92, EmberMood.Calm, facts.Stage, EmberPose.SittingWarmly, EmberWear.None)
+        var face = new EmberView(92, EmberMood.Calm, facts.Stage, EmberPose.Hug, EmberWear.None)
             { VerticalAlignment = VerticalAlignment.Bottom };
         AutomationProperties.SetAccessibilityView(face, AccessibilityView.Raw);
         Microsoft.UI.Xaml.Controls.Grid.SetColumn(face, 1);
@@ -112,8 +112,8 @@ internal sealed partial class SosSheet : Grid
 
         // Opens the picker: _editing makes RefreshNow choose Pick even with reasons saved, and
         // _kind None makes it rebuild.
-        var change = SosKit.Key(SosWords.Change, "\uE70F", "ghost", () => { _editing = true; _kind = Kind.None; Refresh(); }, primary: false);
-        var back = SosKit.Key(SosWords.Back, null, "primary", () => _room.Go(SosPlace.Calm), primary: false);
+        var change = SosKit.Key(SosWords.Change, "\uE70F", "ghost", () => { _editing = true; _kind = Kind.None; Refresh(); }, fill: false);
+        var back = SosKit.Key(SosWords.Back, null, "primary", () => _room.Go(SosPlace.Calm), fill: false);
         var buttons = Ends(change, back);
 
         return Page(head, Floor(column, buttons, new Microsoft.UI.Xaml.Thickness(40, 16, 40, 28), 24));
@@ -158,7 +158,7 @@ internal sealed partial class SosSheet : Grid
             _editing = false;
             _kind = Kind.None;
             Refresh();
-        }, primary: false);
+        }, fill: false);
 
         // Focus has to follow the move, or a keyboard user is left in a place that
         // no longer exists. It goes to the chip at the position it actually lands on.
@@ -197,7 +197,7 @@ internal sealed partial class SosSheet : Grid
         footer.Children.Add(count);
         column.Children.Add(footer);
 
-        var back = SosKit.Key(SosWords.Back, null, "ghost", BackFromPick, primary: false);
+        var back = SosKit.Key(SosWords.Back, null, "ghost", BackFromPick, fill: false);
         return Page(head, Floor(column, Ends(back, keep), new Microsoft.UI.Xaml.Thickness(40, 16, 40, 28), 24));
     }
 
@@ -213,11 +213,11 @@ internal sealed partial class SosSheet : Grid
         var column = new StackPanel();
 
         // Held in place: calm, and still breathing rather than resting.
-        var ember = kind == SosDoneKind.Held ? new EmberView(128, EmberMood.Clear, facts.Stage, EmberPose.Breathing, EmberWear.None)
-            : new EmberView(150, EmberMood.Proud, facts.Stage, EmberPose.Cheering, EmberWear.None);
-        AutomationProperties.SetName(ember, kind == SosDoneKind.Held ? SosWords.EmberStaying : SosWords.EmberGlad);
+        var ember = kind == SosDoneKind.LongNight ? new EmberView(128, EmberMood.Calm, facts.Stage, EmberPose.Breathe, EmberWear.None)
+            : new EmberView(150, EmberMood.Proud, facts.Stage, EmberPose.Cheer, EmberWear.None);
+        AutomationProperties.SetName(ember, kind == SosDoneKind.LongNight ? SosWords.EmberStaying : SosWords.EmberGlad);
         column.Children.Add(SosKit.EmberGlow(176, ember));
-        var title = SosKit.Centered(Kit.Fredoka(kind == SosDoneKind.Held ? SosWords.LongTitle(minutes) : SosWords.DoneTitle, 33, "SXTextBrush"));
+        var title = SosKit.Centered(Kit.Fredoka(kind == SosDoneKind.LongNight ? SosWords.LongTitle(minutes) : SosWords.DoneTitle, 33, "SXTextBrush"));
         title.Margin = new Microsoft.UI.Xaml.Thickness(0, 18, 0, 0);
         AutomationProperties.SetHeadingLevel(title, AutomationHeadingLevel.Level1);
         column.Children.Add(title);
@@ -235,7 +235,7 @@ internal sealed partial class SosSheet : Grid
         if (card is not null) { card.Margin = new Microsoft.UI.Xaml.Thickness(0, 22, 0, 0); column.Children.Add(card); }
 
         // A held room shows no strength question.
-        if (kind != SosDoneKind.Held)
+        if (kind != SosDoneKind.LongNight)
         {
             var strengthField = new StackPanel { Spacing = 9, Margin = new Microsoft.UI.Xaml.Thickness(0, 18, 0, 0) };
             var strengthWords = new Microsoft.UI.Xaml.Controls.Grid();
@@ -244,19 +244,19 @@ internal sealed partial class SosSheet : Grid
             optionalWords.HorizontalAlignment = HorizontalAlignment.Right;
             strengthWords.Children.Add(optionalWords);
             strengthField.Children.Add(strengthWords);
-            // allowClear lets the choice be undone; i is then null and the line returns to the
+            // untick lets the choice be undone; i is then null and the line returns to the
             // no-strength wording.
             strengthField.Children.Add(new SosKit.Segmented(SosWords.Strengths, null, SosWords.Strength, i =>
             {
                 strength = i;
                 line.Text = SosWords.DoneSays(kind, minutes, strength);
                 FadeIn(line, 250);
-            }, allowClear: true));
+            }, untick: true));
             column.Children.Add(strengthField);
         }
 
         FrameworkElement below;
-        if (kind == SosDoneKind.Held)
+        if (kind == SosDoneKind.LongNight)
         {
             below = new StackPanel { Spacing = 10, Children =
             {
@@ -319,7 +319,7 @@ internal sealed partial class SosSheet : Grid
 
             var column = new StackPanel { Spacing = 16, Padding = new Microsoft.UI.Xaml.Thickness(28) };
             var head = new StackPanel { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 14 };
-            head.Children.Add(new EmberView(60, EmberMood.Clear, _room.Stage, EmberPose.Standing, EmberWear.None));
+            head.Children.Add(new EmberView(60, EmberMood.Calm, _room.Stage, EmberPose.Idle, EmberWear.None));
             var words = new StackPanel { Spacing = 4, VerticalAlignment = VerticalAlignment.Center };
             var title = Kit.Fredoka(SosWords.MoreTitle, 23, "SXTextBrush");
             AutomationProperties.SetHeadingLevel(title, AutomationHeadingLevel.Level1);

@@ -27,14 +27,14 @@ internal sealed partial class SosSheet : Grid
         var corner = new Grid { Margin = new Microsoft.UI.Xaml.Thickness(20, 18, 20, 0) };
         corner.Children.Add(SosKit.RoundKey("\uE711", SosWords.NotNow, _room.CloseStart));
         // Raw: the sheet already carries this name, so the page is not announced twice.
-        var title = Kit.Nunito(SosWords.Title, 12.5, FontWeights.Black, "SXText3Brush", size: false);
+        var title = Kit.Nunito(SosWords.Title, 12.5, FontWeights.Black, "SXText3Brush", wrap: false);
         title.HorizontalAlignment = HorizontalAlignment.Center;
         title.VerticalAlignment = VerticalAlignment.Center;
         AutomationProperties.SetAccessibilityView(title, AccessibilityView.Raw);
         corner.Children.Add(title);
 
         var head = new StackPanel();
-        head.Children.Add(SosKit.EmberGlow(190, new EmberView(150, EmberMood.Clear, _room.Stage, EmberPose.Breathing, EmberWear.None)));
+        head.Children.Add(SosKit.EmberGlow(190, new EmberView(150, EmberMood.Calm, _room.Stage, EmberPose.Breathe, EmberWear.None)));
         var headline = SosKit.Centered(Kit.Fredoka(SosWords.StartTitle, 34, "SXTextBrush"));
         headline.Margin = new Microsoft.UI.Xaml.Thickness(0, 18, 0, 0);
         AutomationProperties.SetHeadingLevel(headline, AutomationHeadingLevel.Level1);
@@ -50,7 +50,7 @@ internal sealed partial class SosSheet : Grid
         var row = new Grid();
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        var labelWords = Kit.Nunito(caption, 13.5, FontWeights.ExtraBold, "SXText3Brush", size: false);
+        var labelWords = Kit.Nunito(caption, 13.5, FontWeights.ExtraBold, "SXText3Brush", wrap: false);
         labelWords.VerticalAlignment = VerticalAlignment.Bottom;
         row.Children.Add(labelWords);
         var value = Kit.Fredoka(SosWords.MinValue(minutes), 16, "SXTextBrush");

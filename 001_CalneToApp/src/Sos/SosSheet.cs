@@ -183,7 +183,7 @@ internal sealed partial class SosSheet : Grid
         FadeIn(page, 250);
         // Queued at low priority so the new page is in the tree before its first focusable control
         // is looked up; focus then starts inside the room.
-        DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () =>
+        DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () =>
             (FocusManager.FindFirstFocusableElement(page) as Control)?.Focus(FocusState.Pointer));
     }
 

@@ -38,9 +38,9 @@ internal static class ResetPieces
         // The ember for this day's stage, glowing above the copy.
         content.Children.Add(SideDialog.EmberGlow(172, new EmberView(
             136,
-            EmberMood.Keen,
+            EmberMood.Excited,
             stage,
-            EmberPose.Standing)));
+            EmberPose.Idle)));
         // Reassurance under the glow: the days-ago line from day 1 on,
         // otherwise only the day-0 line.
         FrameworkElement reassurance = SideDialog.ChangeLine(
@@ -132,8 +132,8 @@ internal static class ResetPieces
                 }
             }, fill: true, glyph: "\uE7A7");
         FrameworkElement card = SideDialog.Build(ResetWords.Title,
-            ResetWords.Line, content, facts, keepUnlessBusy, cardWidth: 760,
-            bodyMaxHeight: 230, footer: [keep, reset]);
+            ResetWords.Line, content, facts, keepUnlessBusy, width: 760,
+            stageWidth: 230, buttons: [keep, reset]);
         // Focus lands on Keep when the card loads, so keyboard activation reaches the
         // non-destructive choice first.
         card.Loaded += (_, _) => keep?.Focus(FocusState.Programmatic);

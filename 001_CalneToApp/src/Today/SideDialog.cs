@@ -87,7 +87,7 @@ internal static class SideDialog
         };
         // Cycle makes Tab wrap from the last focusable element back to the first, keeping keyboard
         // focus inside the sheet.
-        return new JourneySheet(sheet, close, width, background: Theme.Get("SXSurfaceBrush"), a11yTitle: title, stamp: true)
+        return new JourneySheet(sheet, close, width, background: Theme.Get("SXSurfaceBrush"), name: title)
         {
             TabFocusNavigation = KeyboardNavigationMode.Cycle,
         };

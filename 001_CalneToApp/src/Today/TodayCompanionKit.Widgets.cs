@@ -226,9 +226,9 @@ public static class TodayCompanionKit
     /// </summary>
     static string FactGlyph(FactGlyph glyph) => glyph switch
     {
-        CalneTo.Core.Today.FactGlyph.Eyes => "\uECAD",
-        CalneTo.Core.Today.FactGlyph.NoClock => "\uE9F9",
-        CalneTo.Core.Today.FactGlyph.Flame => "\uEA18",
+        CalneTo.Core.Today.FactGlyph.Flame => "\uECAD",
+        CalneTo.Core.Today.FactGlyph.Trophy => "\uE9F9",
+        CalneTo.Core.Today.FactGlyph.Shield => "\uEA18",
         _ => "\uE7BF"
     };
 

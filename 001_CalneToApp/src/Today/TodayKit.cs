@@ -149,10 +149,10 @@ public static class TodayKit
             VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment.Center };
         switch (day)
         {
-            case Core.Today.WeekDay.Stopped: dot.Fill = B("SXLeafBrush"); break;
-            case Core.Today.WeekDay.Failed: dot.Fill = FirstRun.Pieces.Paint(C(0xC8955E)); break;
+            case Core.Today.WeekDay.TodayOff: dot.Fill = B("SXLeafBrush"); break;
+            case Core.Today.WeekDay.Slip: dot.Fill = FirstRun.Pieces.Paint(C(0xC8955E)); break;
             case Core.Today.WeekDay.Today: dot.Stroke = B("SXLeafBrush"); dot.StrokeThickness = 1.5; break;
-            case Core.Today.WeekDay.BeforeMark: dot.Stroke = B("SXDisabledBrush"); dot.StrokeThickness = 1.5; break;
+            case Core.Today.WeekDay.Future: dot.Stroke = B("SXDisabledBrush"); dot.StrokeThickness = 1.5; break;
             default: dot.Fill = B("SXLineBrush"); break;
         }
         return dot;
@@ -176,8 +176,8 @@ public static class TodayKit
         // value.
         var scale = s switch
         {
-            Core.Journey.EmberStage.Spark => 0.55, Core.Journey.EmberStage.Flicker => 0.8, Core.Journey.EmberStage.Glow => 0.95, Core.Journey.EmberStage.Steady => 1.0,
-            Core.Journey.EmberStage.Bright => 1.05, Core.Journey.EmberStage.Hot => 1.10, Core.Journey.EmberStage.Blaze => 1.15, Core.Journey.EmberStage.Fire => 1.20, _ => 1.25,
+            Core.Journey.EmberStage.Spark => 0.55, Core.Journey.EmberStage.Flicker => 0.8, Core.Journey.EmberStage.Glow => 0.95, Core.Journey.EmberStage.Flame => 1.0,
+            Core.Journey.EmberStage.Blaze => 1.05, Core.Journey.EmberStage.Bonfire => 1.10, Core.Journey.EmberStage.Beacon => 1.15, Core.Journey.EmberStage.Sun => 1.20, _ => 1.25,
         };
         // Maps scale 0.55..1.25 onto 0.62..1.0. For Steady (1.0): 0.62 + 0.38 × 0.45 / 0.7 ≈
         // 0.864. The name is opacity, but the value is only used below as a size factor.
@@ -408,8 +408,8 @@ public static class TodayKit
         // not brand lime mixed into the coral set. Dyed paint is never engraved.
         var (well, mark, titleBrush, lift, lineBrush) = tone switch
         {
-            Core.Today.BannerTone.Coral => (FirstRun.Pieces.Paint(C(0xD94F4F)), (Brush)new SolidColorBrush(Microsoft.UI.Colors.White), B("SXCoralInkBrush"), B("SXCoralTintBrush"), B("SXText2Brush")),
-            Core.Today.BannerTone.Neutral => (FirstRun.Pieces.Paint(C(0x333341)), FirstRun.Pieces.Paint(C(0xFFE3C2)), (Brush)new SolidColorBrush(Microsoft.UI.Colors.White), FirstRun.Pieces.Paint(C(0x24242F)), FirstRun.Pieces.Paint(C(0xA9A9B4))),
+            Core.Today.BannerTone.Lost => (FirstRun.Pieces.Paint(C(0xD94F4F)), (Brush)new SolidColorBrush(Microsoft.UI.Colors.White), B("SXCoralInkBrush"), B("SXCoralTintBrush"), B("SXText2Brush")),
+            Core.Today.BannerTone.Info => (FirstRun.Pieces.Paint(C(0x333341)), FirstRun.Pieces.Paint(C(0xFFE3C2)), (Brush)new SolidColorBrush(Microsoft.UI.Colors.White), FirstRun.Pieces.Paint(C(0x24242F)), FirstRun.Pieces.Paint(C(0xA9A9B4))),
             _ => (B("SXBrandBrush"), B("SXOnBrandBrush"), B("SXBrandInkBrush"), B("SXBrandTintBrush"), B("SXText2Brush")),
         };
 
@@ -442,7 +442,7 @@ public static class TodayKit
         {
             // While busy, the button shows "…" and is disabled, so onAction cannot fire again. The
             // button takes the urgent coral look only for the Coral tone.
-            var button = SmallButton(busy ? "…" : action, tone == Core.Today.BannerTone.Coral, onAction);
+            var button = SmallButton(busy ? "…" : action, tone == Core.Today.BannerTone.Lost, onAction);
             button.IsEnabled = !busy;
             Microsoft.UI.Xaml.Controls.Grid.SetColumn(button, 2);
             grid.Children.Add(button);

@@ -255,7 +255,7 @@ public sealed class TodaySheet : Grid
         var tie = new SolidColorBrush(((SolidColorBrush)Theme.Get("SXSunBrush")).Color) { Opacity = 0.55 };
 
         // Both Off and On count as reached. Any other step, Warrior included, does not.
-        bool Reached(LadderRung w) => w.Step is LadderStep.Off or LadderStep.On;
+        bool Reached(LadderRung w) => w.Step is LadderStep.Ahead or LadderStep.Reached;
 
         // One half of an arch in one column of a cell: a sunk track,
         // with the lit stroke over it when that half is reached.
@@ -315,7 +315,7 @@ public sealed class TodaySheet : Grid
             pending = ahead;
 
             // Only the On step is the rung you stand on; Off rungs are reached but already passed.
-            var here = w.Step == LadderStep.On;
+            var here = w.Step == LadderStep.Reached;
 
             // The rung you stand on sits on a light wash of the leaf
             // colour.
@@ -395,7 +395,7 @@ public sealed class TodaySheet : Grid
                 w.Name,
                 11.5,
                 here ? FontWeights.Black : FontWeights.ExtraBold,
-                w.Step switch { LadderStep.On => "SXTextBrush", LadderStep.Off => "SXLeafInkBrush", LadderStep.Warrior => "SXSunInkBrush", _ => "SXText3Brush" },
+                w.Step switch { LadderStep.Reached => "SXTextBrush", LadderStep.Ahead => "SXLeafInkBrush", LadderStep.Warrior => "SXSunInkBrush", _ => "SXText3Brush" },
                 wrap: false);
             text.HorizontalAlignment = HorizontalAlignment.Center;
             text.TextAlignment = TextAlignment.Center;
@@ -770,7 +770,7 @@ public sealed class TodaySheet : Grid
         // sheet the same way.
         var sheet = new TodaySheet(col, done, width: 440);
         // Unlike the ladder's art, this Ember is exposed to screen readers under its own name.
-        var ember = new EmberView(120, EmberMood.Win, stage, EmberPose.Celebrating)
+        var ember = new EmberView(120, EmberMood.Triumphant, stage, EmberPose.Cheer)
         {
             HorizontalAlignment = HorizontalAlignment.Center,
         };
@@ -957,7 +957,7 @@ public sealed class TodaySheet : Grid
         // is returned, so it is set before any click can run Off.
         Button off = null, keep = null;
 
-        body.Children.Add(Head(Lang.T("Turn off the guard?"), streak, EmberMood.Sad, EmberPose.Surprised, stage));
+        body.Children.Add(Head(Lang.T("Turn off the guard?"), streak, EmberMood.Sad, EmberPose.Inspect, stage));
 
         // Slipping up is not the same thing as turning the guard off, so
         // it is the one thing this sheet adds: a way to start the streak
@@ -1010,7 +1010,7 @@ public sealed class TodaySheet : Grid
 
             // Every answer shows the same winning mood and celebrating pose; only the words
             // differ.
-            body.Children.Add(Head(title, line, EmberMood.Win, EmberPose.Celebrating, stage));
+            body.Children.Add(Head(title, line, EmberMood.Triumphant, EmberPose.Cheer, stage));
 
             var done = Wide(Kit.Primary(Lang.T("Got it"), (_, _) => close()));
             done.Margin = new(0, 8, 0, 0);
@@ -1058,7 +1058,7 @@ public sealed class TodaySheet : Grid
             Spacing = 16,
             Children =
             {
-                Head(Lang.T("Two steps to Strict"), Lang.T("Turn both on, and Strict starts by itself."), EmberMood.Hype, EmberPose.Flexing, EmberStage.Strict),
+                Head(Lang.T("Two steps to Strict"), Lang.T("Turn both on, and Strict starts by itself."), EmberMood.Excited, EmberPose.Cheer, EmberStage.Sun),
             },
         };
 
@@ -1125,7 +1125,7 @@ public sealed class TodaySheet : Grid
         // With a date, the line names the day through Day, month and day only. Without one, it
         // falls back to the key-or-card wording.
         var when = until is { } d ? Lang.F("Strict ends when your uninstall lock opens on {0}.", Day(d)) : Lang.T("Strict ends when your key or card opens your uninstall lock.");
-        col.Children.Add(Head(Lang.T("Leave Strict?"), when, EmberMood.Hype, EmberPose.Flexing, EmberStage.Strict));
+        col.Children.Add(Head(Lang.T("Leave Strict?"), when, EmberMood.Excited, EmberPose.Cheer, EmberStage.Sun));
 
         // Stay only closes. See my lock runs seeLock and does not close the sheet itself.
         var stay = Wide(Kit.Primary(Lang.T("Stay Strict"), (_, _) => close()));
@@ -1144,7 +1144,7 @@ public sealed class TodaySheet : Grid
         col.Children.Add(Head(
             Lang.T("Strict is for Warriors"),
             Lang.T("Everything On does, plus what makes Ember hard to get around."),
-            EmberMood.Hype, EmberPose.Flexing, EmberStage.Strict, Lang.T("Warrior")));
+            EmberMood.Excited, EmberPose.Cheer, EmberStage.Sun, Lang.T("Warrior")));
 
         // Each pair is a feature and whether the On column ticks it. The Strict column ticks all
         // four.
@@ -1160,7 +1160,7 @@ public sealed class TodaySheet : Grid
             PlansWords.UnlockStrict,
             ShopKit.Look.Premium,
             unlock,
-            peach: false, light: true, onArt: null, large: true)));
+            large: true)));
 
         col.Children.Add(Ghost(Lang.T("Not now"), close));
         return new TodaySheet(col, close, width: 440);

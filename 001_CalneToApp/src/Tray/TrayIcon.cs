@@ -224,8 +224,8 @@ internal sealed class TrayIcon : IDisposable
             for (int y = 0; y < h; y++)
                 Array.Copy(scaled, y * (int)w * 4, bgra, ((top + y) * size + left) * 4, (int)w * 4);
 
-            if (tone == TrayTone.Grey) Grey(bgra);
-            if (tone == TrayTone.Dot) Dot(bgra, size);
+            if (tone == TrayTone.Quiet) Grey(bgra);
+            if (tone == TrayTone.Problem) Dot(bgra, size);
             return TrayNative.MakeIcon(bgra, size);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Runtime.InteropServices.COMException)

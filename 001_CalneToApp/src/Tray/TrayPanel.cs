@@ -13,6 +13,7 @@ using Microsoft.UI;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
+using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
@@ -259,7 +260,7 @@ internal sealed class TrayPanel : Window
         {
             // The lambda captures this glance's Door, so a click acts on the glance that was drawn
             // with the button.
-            var button = TodayKit.SmallButton(_turningOn ? "…" : action, primary: false, () => Act(g.Door));
+            var button = TodayKit.SmallButton(_turningOn ? "…" : action, urge: false, () => Act(g.Door));
             button.HorizontalAlignment = HorizontalAlignment.Stretch;
             button.IsEnabled = !_turningOn;
             stack.Children.Add(button);
@@ -400,19 +401,19 @@ internal sealed class TrayPanel : Window
 
     private static Brush Dot(Core.Tray.TrayTone tone) => tone switch
     {
-        Core.Tray.TrayTone.Safe => Theme.Get("SXLeafBrush"),
-        Core.Tray.TrayTone.Caution => Theme.Get("SXCoralBrush"),
+        Core.Tray.TrayTone.Good => Theme.Get("SXLeafBrush"),
+        Core.Tray.TrayTone.Problem => Theme.Get("SXCoralBrush"),
         _ => Theme.Get("SXLineBrush"),
     };
 
     /// <summary>
     /// This returns a resource key rather than a brush, because the Kit text helpers take a key.
-    /// Any tone other than Safe or Caution gets the neutral secondary ink.
+    /// Any tone other than Good or Problem gets the neutral secondary ink.
     /// </summary>
     private static string Ink(Core.Tray.TrayTone tone) => tone switch
     {
-        Core.Tray.TrayTone.Safe => "SXLeafInkBrush",
-        Core.Tray.TrayTone.Caution => "SXCoralInkBrush",
+        Core.Tray.TrayTone.Good => "SXLeafInkBrush",
+        Core.Tray.TrayTone.Problem => "SXCoralInkBrush",
         _ => "SXText2Brush",
     };
 }

@@ -90,7 +90,7 @@ internal static class AboutUpdate
             Height = 40,
             CornerRadius = new CornerRadius(13),
             Background = Theme.Get("SXBrandTintBrush"),
-            Child = ShopKit.Glyph("\uE7B8", 20, Theme.Get("SXBrandInkBrush"), fill: true)
+            Child = ShopKit.Glyph("\uE7B8", 20, Theme.Get("SXBrandInkBrush"))
         };
         AutomationProperties.SetAccessibilityView(badge, AccessibilityView.Raw);
 

@@ -98,7 +98,7 @@ internal static class UpdateLink
         /// <summary>
         /// Asks the server whether the version is the latest.
         /// </summary>
-        public async Task<(AppVersionAnswer Answer, int? Build)?> AnswerAsync(string version, int build)
+        public async Task<(AppVersionAnswer Answer, int? CachedBuild)?> AnswerAsync(string version, int build)
         {
             /// <summary>
             /// The signed-in account's id.

@@ -46,8 +46,8 @@ internal static class UpdateSheets
 
         // Pose precedence: waving wins, then required shows the item pose, else presenting, so a
         // required offer that is waving still waves.
-        EmberView ember = new(84, required ? EmberMood.Fixing : EmberMood.Music, EmberStage.Adult,
-            waving ? EmberPose.Waving : required ? EmberPose.Item : EmberPose.Presenting, EmberWear.None, false, 1, false)
+        EmberView ember = new(84, required ? EmberMood.Thinking : EmberMood.Joy, EmberStage.Bonfire,
+            waving ? EmberPose.Wave : required ? EmberPose.Explain : EmberPose.Explain, EmberWear.None, false, 1, false)
         {
             VerticalAlignment = VerticalAlignment.Top,
             HorizontalAlignment = HorizontalAlignment.Center
@@ -127,16 +127,16 @@ internal static class UpdateSheets
     {
         // Builds the celebration after an update: a larger Ember, the updated title and line, a
         // tick row and a Go button on the page brush.
-        EmberView ember = new(150, EmberMood.Fixed, EmberStage.Adult, EmberPose.Presenting, EmberWear.None, false, 1, false) { Width = 150, Height = 150 };
+        EmberView ember = new(150, EmberMood.Pleased, EmberStage.Bonfire, EmberPose.Explain, EmberWear.None, false, 1, false) { Width = 150, Height = 150 };
         AutomationProperties.SetName(ember, UpdateWords.Unboxing);
 
         StackPanel body = new() { Spacing = 16, HorizontalAlignment = HorizontalAlignment.Center };
         FrameworkElement stays = SideDialog.TickRow(UpdateWords.UpdatedStays);
         stays.HorizontalAlignment = HorizontalAlignment.Center;
         body.Children.Add(stays);
-        body.Children.Add(FirstRun.Pieces.MomentButton(UpdateWords.Go, done, wrap: true));
+        body.Children.Add(FirstRun.Pieces.MomentButton(UpdateWords.Go, done, returnKey: true));
 
-        FirstRun.CentredMoment moment = new(ember, FirstRun.Pieces.Words(UpdateWords.UpdatedTitle(version), UpdateWords.UpdatedLine, wrap: false), body);
+        FirstRun.CentredMoment moment = new(ember, FirstRun.Pieces.Words(UpdateWords.UpdatedTitle(version), UpdateWords.UpdatedLine, hero: false), body);
 
         // Both the sheet's own close and the Go button call done, so either way ends the moment
         // the same way.

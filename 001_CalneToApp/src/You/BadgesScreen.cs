@@ -33,8 +33,8 @@ using CalneTo.Core.Moments;
 using static CalneTo.App.Shell.Kit;
 using Border = Microsoft.UI.Xaml.Controls.Border;
 using Grid = Microsoft.UI.Xaml.Controls.Grid;
-using SettingsKit = CalneTo.App.FirstRun.Everywhere.SettingsKit;
-using ProfileWords = CalneTo.App.FirstRun.Everywhere.ProfileWordsView;
+using SettingsKit = CalneTo.App.You.SettingsKit;
+using ProfileWords = CalneTo.App.You.ProfileWords;
 using Button = Microsoft.UI.Xaml.Controls.Button;
 using UserControl = Microsoft.UI.Xaml.Controls.UserControl;
 
@@ -157,7 +157,7 @@ public sealed class BadgesScreen : UserControl
                 {
                     var empty = new StackPanel { Spacing = 12, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(24, 40, 24, 0) };
                     // A null day falls back to 0 when choosing the ember stage.
-                    empty.Children.Add(new EmberView(110, EmberMood.Recovering, EmberStages.ForDay(_day() ?? 0)) { HorizontalAlignment = HorizontalAlignment.Center });
+                    empty.Children.Add(new EmberView(110, EmberMood.Hopeful, EmberStages.ForDay(_day() ?? 0)) { HorizontalAlignment = HorizontalAlignment.Center });
                     var title = Kit.Text(ProfileWords.FailedTitle, "SXTitle", "SXTextBrush");
                     title.TextAlignment = TextAlignment.Center;
                     title.HorizontalAlignment = HorizontalAlignment.Center;
@@ -217,7 +217,7 @@ public sealed class BadgesScreen : UserControl
 
     /// <summary>章ごとの色の見本.</summary>
     private static Microsoft.UI.Xaml.Media.Brush Swatch(BadgeTier t) => ShopKit.Fixed(
-        t switch { BadgeTier.Bronze => 0x8FD3FFu, BadgeTier.Silver => 0xBBA2FAu, BadgeTier.Gold => 0xFFD866u, _ => 0xF0AE74u }, 1.0);
+        t switch { BadgeTier.Rare => 0x8FD3FFu, BadgeTier.Epic => 0xBBA2FAu, BadgeTier.Legendary => 0xFFD866u, _ => 0xF0AE74u }, 1.0);
 
     /// <summary>進み具合の棒.</summary>
     private static Grid Bar(double value, double height)
@@ -244,7 +244,7 @@ public sealed class BadgesScreen : UserControl
                                    52, "SXTextBrush"));
         // With a known total the caption reads as "of total"; without one it uses the earned
         // wording.
-        var of = Kit.Text(page.Total is { } t ? ProfileWords.Of(t) : ProfileWords.Earned(page.Earned),
+        var of = Kit.Text(page.Total is { } all ? ProfileWords.Of(all) : ProfileWords.Earned(page.Earned),
                           "SXSubtitle", "SXText2Brush");
         of.TextWrapping = TextWrapping.NoWrap;
         of.VerticalAlignment = VerticalAlignment.Bottom;
@@ -435,7 +435,7 @@ public sealed class BadgesScreen : UserControl
 
         // `CloseSheet` is given to the sheet as its dismiss action, so closing from inside the
         // sheet also restores the layer.
-        Show(new JourneySheet(sheet, CloseSheet, maxWidth: 420, cardBrush: SettingsKit.B("SXPageBrush"), title: ProfileWords.SheetTitle(cell), doneOnly: true, equalQuit: true));
+        Show(new JourneySheet(sheet, CloseSheet, width: 420, background: SettingsKit.B("SXPageBrush"), name: ProfileWords.SheetTitle(cell)));
     }
 
     /// <summary>

@@ -157,7 +157,7 @@ internal sealed class EditProfile
         if (EditLogic.Check(_typed, _saved) == NameCheck.Ok)
         {
             Ask(YouWords.DiscardTitle, YouWords.DiscardLine, YouWords.DiscardKeep, Form,
-                YouWords.DiscardGo, _close, EmberMood.StayAsk);
+                YouWords.DiscardGo, _close, EmberMood.Teary);
             return;
         }
         // Nothing savable was typed, so the sheet closes without asking.
@@ -214,7 +214,7 @@ internal sealed class EditProfile
                 // counts as one; for example "Ana " counts 3 against the limit of 50.
                 int count = new StringInfo(_typed.Trim()).LengthInTextElements;
                 TextBlock tally = Kit.Text(YouWords.Count(count, 50), "SXCaption",
-                    check == NameCheck.Long ? "SXCoralInkBrush" : "SXText3Brush");
+                    check == NameCheck.TooLong ? "SXCoralInkBrush" : "SXText3Brush");
                 tally.HorizontalAlignment = HorizontalAlignment.Right;
                 nameLine.Children.Add(tally);
             }
@@ -431,7 +431,7 @@ internal sealed class EditProfile
         {
             buttons.Children.Add(Chip(YouWords.RemovePhoto, "\uE74D", false,
                 () => Ask(YouWords.RemoveTitle, YouWords.RemoveLine, YouWords.RemoveKeep, Form,
-                    YouWords.RemoveGo, () => _ = RemoveAsync(), EmberMood.StayAsk)));
+                    YouWords.RemoveGo, () => _ = RemoveAsync(), EmberMood.Teary)));
         }
 
         StackPanel stack = new() { Spacing = 12, HorizontalAlignment = HorizontalAlignment.Center };
@@ -455,7 +455,7 @@ internal sealed class EditProfile
             Background = SettingsKit.B("SXBrandTintBrush"),
         };
         // The ember is 0.78 of the disc, about 94 of 120, sitting on the bottom edge.
-        disc.Children.Add(new EmberView(PhotoSize * 0.78, EmberMood.IdleDefault, _stage)
+        disc.Children.Add(new EmberView(PhotoSize * 0.78, EmberMood.Neutral, _stage)
         {
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Bottom,

@@ -38,11 +38,10 @@ internal static class HelpSheet
         StackPanel stack = new() { Spacing = 16 };
         EmberView speaker = new(
             80,
-            EmberMood.Talk,
-            EmberStage.Runnable,
-            EmberPose.Wonder,
-            EmberWear.None,
-            skyBorn: false)
+            EmberMood.Explain,
+            EmberStage.Bonfire,
+            EmberPose.Think,
+            EmberWear.None)
         { VerticalAlignment = VerticalAlignment.Center };
         // 余烬说的是旁边的字，读屏从 TextBlock 读到，不必再播一遍。
         AutomationProperties.SetAccessibilityView(speaker, AccessibilityView.Raw);
@@ -81,10 +80,10 @@ internal static class HelpSheet
     private static void Feedback(ChallengeSheet sheet, Account account, Action close, Action? back)
     {
         // 寄反馈 —— 一封信从这台设备寄出：交给系统的 mailto。
-        FeedbackKind kind = FeedbackKind.Problem;
+        FeedbackKind kind = FeedbackKind.Bug;
         // These two locals are the only record of the picks: the chip handlers write them, and
         // Send reads whatever was picked last.
-        FeedbackUrgency urgency = FeedbackUrgency.Soon;
+        FeedbackUrgency urgency = FeedbackUrgency.Medium;
         StackPanel stack = new() { Spacing = 12 };
         stack.Children.Add(Kit.Text(SettingsWords.FeedbackIntro, "SXBody", "SXText2Brush"));
         StackPanel kinds = new() { Orientation = Orientation.Horizontal, Spacing = 8 };

@@ -74,7 +74,7 @@ internal static class LeaveSheets
         shell.Children.Add(inner);
         shell.Children.Add(buttons);
 
-        var sheet = new CalneTo.App.Journey.JourneySheet(shell, escape, 440, null, SettingsKit.B("SXSurfaceBrush"), title: title);
+        var sheet = new CalneTo.App.Journey.JourneySheet(shell, escape, 440, null, SettingsKit.B("SXSurfaceBrush"), name: title);
 
         // Enter takes the way home, and does nothing while the last answer is off:
         // that is "not this yet", not a third hit target.
@@ -119,7 +119,7 @@ internal static class LeaveSheets
             await signOut();
         });
         // go is passed before stay, so stay is last and takes focus.
-        return Dialog(YouWords.SignOutTitle, YouWords.SignOutLine(day), EmberMood.Pout, stage, EmberPose.Arms,
+        return Dialog(YouWords.SignOutTitle, YouWords.SignOutLine(day), EmberMood.Sad, stage, EmberPose.Hug,
             YouWords.SignOutEmber, null, () => { if (!leaving) keep(); }, go, stay);
     }
 
@@ -128,15 +128,15 @@ internal static class LeaveSheets
     /// only changes the title, and see is the other way out.
     /// </summary>
     public static CalneTo.App.Journey.JourneySheet Locked(ExitLock held, bool delete, EmberStage stage, Action ok, Action see) =>
-        Dialog(delete ? YouWords.LockedDelete : YouWords.LockedSignOut, YouWords.LockedLine(held), EmberMood.Bally, stage,
-            EmberPose.Arms, YouWords.LockedEmber, null, ok,
+        Dialog(delete ? YouWords.LockedDelete : YouWords.LockedSignOut, YouWords.LockedLine(held), EmberMood.Excited, stage,
+            EmberPose.Hug, YouWords.LockedEmber, null, ok,
             ShopKit.Sx(YouWords.LockedSee, ShopKit.Look.Secondary, see), Safe(YouWords.LockedOk, ok));
 
     /// <summary>The saved data is there but cannot be read, so leaving is held back
     /// rather than guessed at.</summary>
     public static CalneTo.App.Journey.JourneySheet Unreadable(EmberStage stage, Action ok) =>
-        Dialog(YouWords.LockUnreadableTitle, YouWords.LockUnreadableLine, EmberMood.Zonk, stage,
-            EmberPose.Still, YouWords.LockedEmber, null, ok, Safe(YouWords.LockedOk, ok));
+        Dialog(YouWords.LockUnreadableTitle, YouWords.LockUnreadableLine, EmberMood.Sleepy, stage,
+            EmberPose.Idle, YouWords.LockedEmber, null, ok, Safe(YouWords.LockedOk, ok));
 
     /// <summary>The first step of deleting the account. A renewing subscription gets
     /// its own note about billing.</summary>
@@ -156,7 +156,7 @@ internal static class LeaveSheets
                 Child = row,
             };
         }
-        return Dialog(YouWords.DeleteTitle, YouWords.DeleteLine, EmberMood.Zonk, stage, EmberPose.Still,
+        return Dialog(YouWords.DeleteTitle, YouWords.DeleteLine, EmberMood.Sleepy, stage, EmberPose.Idle,
             YouWords.DeleteEmber, panel, keep,
             SettingsKit.SecondaryDanger(YouWords.DeleteContinue, next),
             Safe(YouWords.DeleteKeep, keep));
@@ -164,6 +164,6 @@ internal static class LeaveSheets
 
     /// <summary>After someone chose to stay.</summary>
     public static CalneTo.App.Journey.JourneySheet Stayed(EmberStage stage, Action done) =>
-        Dialog(YouWords.StayedTitle, YouWords.StayedLine, EmberMood.Smile, stage, EmberPose.Clap,
+        Dialog(YouWords.StayedTitle, YouWords.StayedLine, EmberMood.Happy, stage, EmberPose.Cheer,
             YouWords.StayedEmber, null, done, Safe(YouWords.StayedDone, done));
 }

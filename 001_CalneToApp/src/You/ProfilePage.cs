@@ -91,7 +91,7 @@ public sealed class ProfilePage : UserControl
     /// Starts at the standalone width and the seed stage; DrawStage sets the real stage and mood,
     /// and Place sets the width.
     /// </summary>
-    readonly EmberView _ember = new(EmberAlone, EmberMood.Resting, EmberStage.Seed);
+    readonly EmberView _ember = new(EmberAlone, EmberMood.Calm, EmberStage.Spark);
     /// <summary>
     /// The photo and flame are positioned absolutely inside this canvas by Place.
     /// </summary>
@@ -254,12 +254,12 @@ public sealed class ProfilePage : UserControl
         // Still null after the refresh counts as off.
         if (host.Social.Enabled is not true) return null;
         // Both lists are requested before either is awaited, so they load together.
-        var followers = host.Social.ListAsync(SocialList.Followers);
-        var following = host.Social.ListAsync(SocialList.Following);
+        var followers = host.Social.ListAsync(SocialList.Followers, null, null);
+        var following = host.Social.ListAsync(SocialList.Following, null, null);
         var fans = (await followers).Page;
         // Builds the cell's figures from the first page of each list and the host's count of new
         // followers.
-        return ProfilePeople.From(fans, (await following).Page, host.Seen.NewFollowers());
+        return ProfilePeople.From(fans, (await following).Page, host.Seen.Count());
     }
 
     (IReadOnlyList<StreakSpan> Spans, IReadOnlyList<int> Shelf, int? Best)? History()
@@ -327,7 +327,7 @@ public sealed class ProfilePage : UserControl
             _column.Children.Add(pair);
         }
         // The lapsed-standing card shows only for a live signed-in account.
-        if (!ProfileLink.Demo && _account.SignedIn && _account.Standing.Kind is StandingKind.Lapsed)
+        if (!ProfileLink.Demo && _account.SignedIn && _account.Standing.Kind is StandingKind.Free)
             _column.Children.Add(new WarriorCard { Margin = new(0, 28, 0, 0) });
     }
 
@@ -417,7 +417,7 @@ public sealed class ProfilePage : UserControl
     {
         _ember.Stage = Stage;
         // Only a day of exactly 0 gets the newborn mood; an unknown day stays resting.
-        _ember.Mood = Day is 0 ? EmberMood.NewBorn : EmberMood.Resting;
+        _ember.Mood = Day is 0 ? EmberMood.Wonder : EmberMood.Calm;
         var photo = PhotoUri();
         var key = photo?.ToString();
         // Comparing addresses means a redraw with the same photo does not reload the picture.
@@ -431,7 +431,7 @@ public sealed class ProfilePage : UserControl
             if (photo is not null)
             {
                 // The mint ring, a page-coloured gap, then the picture itself.
-                var mint = EmberStages.Palette(Stage).Mint;
+                var mint = EmberStages.Palette(Stage).Rim;
                 // A 142-pixel mint disc, a 136-pixel page-coloured disc (128 + 8) leaving a
                 // 4-pixel gap, then the 128-pixel picture.
                 _photo.Children.Add(new Ellipse { Width = Portrait142, Height = Portrait142, Fill = ShopKit.Fixed(mint, 1) });
@@ -570,13 +570,13 @@ public sealed class ProfilePage : UserControl
         var rows = ProfileLayout.Rows(ProfileLayout.Cells(day, best, shelf is not null, _people is not null)
             .Select(cell => cell switch
             {
-                ProfileCell.Ember => Stat(Shape("M8,0.8 C8.6,3.6 12.8,5.8 12.8,10 C12.8,13 10.6,15.2 8,15.2 C5.4,15.2 3.2,13 3.2,10.2 C3.2,8.2 4.2,6.9 5.3,5.9 C5.3,7.6 6,8.7 7.1,9 C6.4,6.2 7.1,3.1 8,0.8 Z", "SXSunInkBrush"), "SXSunTintBrush", "0",
+                ProfileCell.NewSpark => Stat(Shape("M8,0.8 C8.6,3.6 12.8,5.8 12.8,10 C12.8,13 10.6,15.2 8,15.2 C5.4,15.2 3.2,13 3.2,10.2 C3.2,8.2 4.2,6.9 5.3,5.9 C5.3,7.6 6,8.7 7.1,9 C6.4,6.2 7.1,3.1 8,0.8 Z", "SXSunInkBrush"), "SXSunTintBrush", "0",
                     null, ProfileWords.NewSpark, "SXSunInkBrush"),
                 ProfileCell.Day => Stat(Shape("M8,0.8 C8.6,3.6 12.8,5.8 12.8,10 C12.8,13 10.6,15.2 8,15.2 C5.4,15.2 3.2,13 3.2,10.2 C3.2,8.2 4.2,6.9 5.3,5.9 C5.3,7.6 6,8.7 7.1,9 C6.4,6.2 7.1,3.1 8,0.8 Z", "SXLeafInkBrush"), "SXLeafTintBrush", Count(day ?? 0),
                     null, ProfileWords.DayStreak, "SXText3Brush"),
                 ProfileCell.Best => Stat(Shape(Trophy, "SXSunInkBrush"), "SXSunTintBrush",
                     best is Known<int>.Ready v ? Count(v.Value) : null, null, ProfileWords.BestStreak, "SXText3Brush"),
-                ProfileCell.Experience => Stat(Shape(Rosette, "SXBrandInkBrush"), "SXBrandTintBrush",
+                ProfileCell.Badges => Stat(Shape(Rosette, "SXBrandInkBrush"), "SXBrandTintBrush",
                     Count(shelf!.Earned), shelf.Total is { } total ? "/ " + Count(total) : null, ProfileWords.BadgesEarned, "SXText3Brush", null, (OpenBadges, ProfileWords.SeeAll)),
                 _ => People(_people!),
             }).ToList(), _compact);
@@ -1027,7 +1027,7 @@ public sealed class ProfilePage : UserControl
         // The ring is 12 pixels wider than the picture, so 6 shows on each side, and the picture
         // carries a 3-pixel surface-coloured stroke.
         var pair = new Grid { Width = size + 12, Height = size + 12 };
-        var mint = EmberStages.Palette(stage).Mint;
+        var mint = EmberStages.Palette(stage).Rim;
         pair.Children.Add(new Ellipse { Width = size + 12, Height = size + 12, Fill = ShopKit.Fixed(mint, 1) });
         // A given source is used as is; otherwise the photo is decoded at twice the drawn size.
         pair.Children.Add(new Ellipse
@@ -1116,10 +1116,10 @@ public sealed class ProfilePage : UserControl
         // preview shows the flame.
         FrameworkElement figure = photo is not null && shown && identity?.PhotoHeld is not true
             ? Portrait(photo, 40, Stage)
-            : new EmberView(52, EmberMood.Resting, Stage, default, default, true, 1, true);
+            : new EmberView(52, EmberMood.Calm, Stage, default, default, true, 1, true);
         figure.VerticalAlignment = VerticalAlignment.Center;
         var named = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-        string name = ProfileLink.Demo ? "Arjun" : identity?.Name is { Length: > 0 } own ? own : _account.User?.Name is { Length: > 0 } held ? held : ProfileWords.NoName;
+        string name = ProfileLink.Demo ? "Arjun" : identity?.Name is { Length: > 0 } own ? own : _account.User?.Name is { Length: > 0 } signedAs ? signedAs : ProfileWords.NoName;
         named.Children.Add(T.Nunito(name, 16, FontWeights.Black, "SXTextBrush"));
         // The days line appears only when the day is known.
         if (Day is { } day) named.Children.Add(T.Nunito(ProfileWords.SeenDays(day), 13, FontWeights.Bold, "SXText3Brush"));

@@ -104,7 +104,7 @@ internal sealed class RemindersView : UserControl
         if (Banner(page.Bar) is { } banner) _column.Children.Add(banner);
         _column.Children.Add(DayHead(page));
         _column.Children.Add(Stops(page));
-        _column.Children.Add(Kit.Nunito(ReminderWords.Skips, 13, Microsoft.UI.Text.FontWeights.Bold, "SXText3Brush", wrap: true));
+        _column.Children.Add(Kit.Nunito(ReminderWords.Skips, 13, Microsoft.UI.Text.FontWeights.Bold, "SXText3Brush"));
         _column.Children.Add(Away());
     }
 
@@ -115,16 +115,16 @@ internal sealed class RemindersView : UserControl
         // The notice title is always the same. Under BlockedByPolicy the second line is
         // ManagedLine or UnavailableLine, depending on ByPolicy. Every other case that is not None
         // shows BlockedLine.
-        body.Children.Add(Kit.Nunito(ReminderWords.BlockedTitle, 16, Microsoft.UI.Text.FontWeights.Black, "SXTextBrush", wrap: true));
+        body.Children.Add(Kit.Nunito(ReminderWords.BlockedTitle, 16, Microsoft.UI.Text.FontWeights.Black, "SXTextBrush"));
         // ByPolicy is read each time the notice is drawn.
         var line = bar switch
         {
-            ReminderPage.Banner.BlockedByPolicy => _center.ByPolicy
+            ReminderPage.Banner.Managed => _center.ByPolicy
                 ? ReminderWords.ManagedLine
                 : ReminderWords.UnavailableLine,
             _ => ReminderWords.BlockedLine,
         };
-        body.Children.Add(Kit.Nunito(line, 13, Microsoft.UI.Text.FontWeights.Bold, "SXText2Brush", wrap: true));
+        body.Children.Add(Kit.Nunito(line, 13, Microsoft.UI.Text.FontWeights.Bold, "SXText2Brush"));
 
         var stack = new StackPanel { Spacing = 12 };
         var head = new Grid { ColumnSpacing = 12 };
@@ -142,10 +142,10 @@ internal sealed class RemindersView : UserControl
         // Only Denied gets the primary button, and it calls _center.Allow. BlockedBySettings gets
         // a secondary button that opens Windows settings. BlockedByPolicy and any other case get
         // no action.
-        if (bar is ReminderPage.Banner.Denied)
-            stack.Children.Add(ShopKit.Sx(ReminderWords.BlockedAction, ShopKit.Look.Primary, _center.Allow, wrap: true));
-        else if (bar is ReminderPage.Banner.BlockedBySettings)
-            stack.Children.Add(ShopKit.Sx(ReminderWords.BlockedSettings, ShopKit.Look.Secondary, OpenWindowsSettings, wrap: true));
+        if (bar is ReminderPage.Banner.Ask)
+            stack.Children.Add(ShopKit.Sx(ReminderWords.BlockedAction, ShopKit.Look.Primary, _center.Allow));
+        else if (bar is ReminderPage.Banner.Settings)
+            stack.Children.Add(ShopKit.Sx(ReminderWords.BlockedSettings, ShopKit.Look.Secondary, OpenWindowsSettings));
 
         // The notice is announced politely once it exists.
         var notice = new Border
@@ -189,7 +189,7 @@ internal sealed class RemindersView : UserControl
         // redraw.
         text.Children.Add(Kit.Nunito(
             ReminderWords.HeadLine(page.Line, DateTimeOffset.Now, ReminderCenter.Zone, Culture),
-            Inset, Microsoft.UI.Text.FontWeights.Bold, "SXText2Brush", wrap: true));
+            Inset, Microsoft.UI.Text.FontWeights.Bold, "SXText2Brush"));
         Grid.SetColumn(text, 1);
         row.Children.Add(text);
         return row;
@@ -219,8 +219,8 @@ internal sealed class RemindersView : UserControl
     /// </summary>
     private static string GlyphOf(ReminderMoment m) => m switch
     {
-        ReminderMoment.WakeUp => "\uE706",
-        ReminderMoment.Noon => "\uE734",
+        ReminderMoment.Morning => "\uE706",
+        ReminderMoment.Evening => "\uE734",
         _ => "\uE708",
     };
 
@@ -381,7 +381,7 @@ internal sealed class RemindersView : UserControl
             card.Children.Add(Kit.Nunito(ReminderWords.AppLine + " · " + ReminderWords.Clock(stop.Minute, Culture),
                 13, Microsoft.UI.Text.FontWeights.ExtraBold, "SXText2Brush", wrap: false));
             card.Children.Add(Kit.Nunito(ReminderWords.Title(sample), 16, Microsoft.UI.Text.FontWeights.Black, "SXTextBrush", wrap: false));
-            card.Children.Add(Kit.Nunito(ReminderWords.Body(sample, _center.Journey), 15, Microsoft.UI.Text.FontWeights.Bold, "SXTextBrush", wrap: true));
+            card.Children.Add(Kit.Nunito(ReminderWords.Body(sample, _center.Journey), 15, Microsoft.UI.Text.FontWeights.Bold, "SXTextBrush"));
 
             var preview = new Border
             {

@@ -334,7 +334,7 @@ internal static class SettingsKit
         {
             CornerRadius = new(10),
             BorderThickness = new(1),
-            BorderBrush = ShopKit.Fixed(i == 0 ? 0xDBD8E6 : i == 1 ? 0x37363C : 0xA6A2B3),
+            BorderBrush = ShopKit.Fixed(i == 0 ? 0xDBD8E6u : i == 1 ? 0x37363Cu : 0xA6A2B3u),
         });
 
         Grid mark = new() { Width = 18, Height = 18 };

@@ -39,7 +39,7 @@ public sealed partial class SettingsPage : UserControl
     /// Wraps the whole frame; Show marks it covered and stops it taking pointer input while a sheet
     /// is up, and CloseSheet undoes both.
     /// </summary>
-    private readonly CoverableLayer _layer = new();
+    private readonly Slips.CoverableLayer _layer = new();
     private readonly StackPanel _column = new() { Spacing = 30 };
     private readonly ScrollViewer _scroll = new()
     {
@@ -348,6 +348,17 @@ public sealed partial class SettingsPage : UserControl
         && Community.People.PeopleHost.Current?.Social is { Enabled: true } social
         && social.Viewer.Member;
 
+    /// <summary>
+    /// Reads the social status when it is not yet known, so HasPeople can answer; the column is
+    /// drawn again once it is in.
+    /// </summary>
+    private async Task ReadPeopleAsync()
+    {
+        if (_doors.People is null || Community.People.PeopleHost.Current?.Social is not { Enabled: null } social) return;
+        await social.RefreshStatusAsync();
+        if (IsLoaded) DrawColumn();
+    }
+
     private bool Exits => Core.Me.SettingsLogic.HasExits(_account.SignedIn, _account.User?.IsGuest ?? false);
 
     /// <summary>
@@ -556,7 +567,7 @@ public sealed partial class SettingsPage : UserControl
         Grid icon = new() { Width = 40, Height = 40 };
         icon.Children.Add(Learn.LearnKit.Crown(22, SettingsKit.WarriorInk, true));
         Button warriorRow = SettingsKit.Pressable(
-            SettingsKit.Row(YouWords.Warrior, warriorLine, trailing: SettingsKit.Chevron(), icon: icon),
+            SettingsKit.Row(YouWords.Warrior, warriorLine, trailing: SettingsKit.Chevron(), lead: icon),
             () => Plans.PlansDoor.Open(), warriorLine is null ? YouWords.Warrior : $"{YouWords.Warrior}, {warriorLine}");
         return SettingsKit.Group(YouWords.Account, top, SettingsKit.Divider(), warriorRow);
     }
@@ -578,7 +589,7 @@ public sealed partial class SettingsPage : UserControl
             };
             // When reminders are not supported, ByPolicy picks the managed line over the
             // unavailable one; otherwise the line is described from the permission state.
-            string? onLine = center.Permission == Core.Reminders.ReminderPermission.NotSupported
+            string? onLine = center.Permission == Core.Reminders.ReminderPermission.Managed
                 ? center.ByPolicy ? Core.Reminders.ReminderWords.ManagedLine : Core.Reminders.ReminderWords.UnavailableLine
                 : Core.Reminders.ReminderWords.DeviceLine(center.Permission);
             Grid on = SettingsKit.Row(Core.Reminders.ReminderWords.OnThisPc, onLine, "\uE7F4", trailing: status);
@@ -763,7 +774,7 @@ public sealed partial class SettingsPage : UserControl
         {
             SettingsKit.Pressable(
                 SettingsKit.Row(SettingsWords.Longest, SettingsWords.LongestLine,
-                    trailing: SettingsKit.Chevron(), icon: trophyIcon),
+                    trailing: SettingsKit.Chevron(), lead: trophyIcon),
                 () => _doors.Longest?.Invoke(), SettingsWords.Longest),
         };
         // Your-people row only when HasPeople holds, with a divider before it.
@@ -813,7 +824,7 @@ public sealed partial class SettingsPage : UserControl
         row.Flyout = new Microsoft.UI.Xaml.Controls.Flyout
         {
             Placement = Microsoft.UI.Xaml.Controls.Primitives.FlyoutPlacementMode.BottomEdgeAlignedRight,
-            Content = Shell.GetApps.Card("windows-settings", interactive: true),
+            Content = Shell.GetApps.Card("windows-settings"),
             FlyoutPresenterStyle = Shell.GetApps.PresenterStyle(),
         };
         // Every mark named where a screen reader reads the row — the marks carry tooltips for
@@ -829,8 +840,8 @@ public sealed partial class SettingsPage : UserControl
 
     private FrameworkElement AboutSection()
     {
-        Shell.EmberView mascot = new(64, Core.Journey.EmberMood.Happy, Core.Journey.EmberStage.Champion,
-            Core.Journey.EmberPose.SittingAlone, Core.Journey.EmberWear.Plain, false, 1.0, false)
+        Shell.EmberView mascot = new(64, Core.Journey.EmberMood.Happy, Core.Journey.EmberStage.Sun,
+            Core.Journey.EmberPose.Idle, Core.Journey.EmberWear.None, false, 1.0, false)
             { VerticalAlignment = VerticalAlignment.Center };
         StackPanel words = new() { Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
         TextBlock wordmark = Shell.Kit.Fredoka("CalneTo", 22, "SXTextBrush");
@@ -1125,8 +1136,8 @@ public sealed partial class SettingsPage : UserControl
         // when the only matches are from protection; that group is then drawn below the card.
         if (found.All(g => g.Away))
         {
-            Shell.EmberView mascot = new(64, Core.Journey.EmberMood.Tired, Core.Journey.EmberStage.Champion,
-                Core.Journey.EmberPose.Standing, Core.Journey.EmberWear.Plain, false, 1.0, false)
+            Shell.EmberView mascot = new(64, Core.Journey.EmberMood.Sleepy, Core.Journey.EmberStage.Sun,
+                Core.Journey.EmberPose.Idle, Core.Journey.EmberWear.None, false, 1.0, false)
                 { VerticalAlignment = VerticalAlignment.Center };
             StackPanel words = new() { Spacing = 6, VerticalAlignment = VerticalAlignment.Center };
             TextBlock title = Shell.Kit.Fredoka(YouWords.NothingMatches(queryText), 20, "SXTextBrush");
@@ -1369,7 +1380,7 @@ public sealed partial class SettingsPage : UserControl
     {
         // Records the stay only if a model exists, then clears it and closes, so a second call
         // does nothing harmful.
-        _asking?.Stay(Core.Me.LeavingVia.Unsent);
+        _asking?.Stay(Core.Me.LeavingVia.Stop);
         _asking = null;
         CloseSheet();
     }
@@ -1385,7 +1396,7 @@ public sealed partial class SettingsPage : UserControl
             () =>
             {
                 // This path records a stay from the deleting page before clearing and closing.
-                asking.Stay(Core.Me.LeavingVia.DeletingPage);
+                asking.Stay(Core.Me.LeavingVia.Back);
                 _asking = null;
                 CloseSheet();
             },
@@ -1419,7 +1430,7 @@ public sealed partial class SettingsPage : UserControl
                 // deleting page.
                 if (!asking.Busy)
                 {
-                    asking.Stay(Core.Me.LeavingVia.DeletingPage);
+                    asking.Stay(Core.Me.LeavingVia.Back);
                     _asking = null;
                     CloseSheet();
                 }

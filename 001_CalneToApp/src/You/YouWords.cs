@@ -255,12 +255,12 @@ internal static class YouWords
     public static string Label(CalneTo.Core.Me.LeavingReason reason) => reason switch
     {
         CalneTo.Core.Me.LeavingReason.Urge     => L("I’m having an urge"),
-        CalneTo.Core.Me.LeavingReason.Blocks   => L("It blocks things I need"),
+        CalneTo.Core.Me.LeavingReason.BlocksTooMuch   => L("It blocks things I need"),
         CalneTo.Core.Me.LeavingReason.Slow     => L("It slows my PC down"),
-        CalneTo.Core.Me.LeavingReason.Broken   => L("Something isn’t working"),
+        CalneTo.Core.Me.LeavingReason.NotWorking   => L("Something isn’t working"),
         CalneTo.Core.Me.LeavingReason.Privacy  => L("I’m worried about privacy"),
         CalneTo.Core.Me.LeavingReason.Price    => L("Warrior costs too much"),
-        CalneTo.Core.Me.LeavingReason.NoLonger => L("I don’t need it any more"),
+        CalneTo.Core.Me.LeavingReason.NotNeeded => L("I don’t need it any more"),
         _                                    => L("Something else"),
     };
 
@@ -270,7 +270,7 @@ internal static class YouWords
         CalneTo.Core.Me.LeavingReason.Urge     => (L("This urge will pass in a few minutes. You’re stronger than it."), ""),
         CalneTo.Core.Me.LeavingReason.Privacy  => (L("CalneTo never keeps or sends what you browse: the blocking happens on this PC. We never sell your data, and there are no ads."), ""),
         CalneTo.Core.Me.LeavingReason.Price    => (L("Write to us about the price. We’ll do our best to help."), ""),
-        CalneTo.Core.Me.LeavingReason.Broken   => (L("Tell us what’s wrong. We’ll fix it as fast as we can."), ""),
+        CalneTo.Core.Me.LeavingReason.NotWorking   => (L("Tell us what’s wrong. We’ll fix it as fast as we can."), ""),
         CalneTo.Core.Me.LeavingReason.Slow     => (L("Tell us which PC you have. We’ll work on making Ember lighter."), ""),
         _                                    => null,
     };

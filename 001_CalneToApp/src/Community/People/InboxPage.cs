@@ -70,7 +70,7 @@ internal sealed class InboxPage : PeoplePageBase
         {
             Key = VirtualKey.F5,
         };
-        f5.Invoked += (_, e) =>
+        f5.Invoked += (sender, e) =>
         {
             e.Handled = true;
             _ = _inbox.OpenAsync();
@@ -99,7 +99,7 @@ internal sealed class InboxPage : PeoplePageBase
                 var why = _inbox.Failed switch
                 {
                     InboxCenter.Failure.Offline => T("You’re offline. Check your connection and try again."),
-                    InboxCenter.Failure.SessionEnded => T("Your session has ended. Sign in again to see your notifications."),
+                    InboxCenter.Failure.Session => T("Your session has ended. Sign in again to see your notifications."),
                     _ => T("Something went wrong on our side. Try again in a moment."),
                 };
                 _list.Children.Add(PeopleKit.Problem(T("Couldn’t load your inbox"), why, T("Try again"), () => _ = _inbox.OpenAsync(), true));
@@ -108,7 +108,7 @@ internal sealed class InboxPage : PeoplePageBase
 
         if (_inbox.Items.Count == 0)
         {
-            _list.Children.Add(PeopleKit.Empty(T("Nothing here yet"), T("Replies, reactions and updates will show up here."), EmberMood.Curious, EmberPose.ReadyToListen));
+            _list.Children.Add(PeopleKit.Empty(T("Nothing here yet"), T("Replies, reactions and updates will show up here."), EmberMood.Wonder, EmberPose.Reassure));
             // ShowToast still runs here, so deleting the last notification still gets its undo
             // toast.
             ShowToast();
@@ -160,7 +160,7 @@ internal sealed class InboxPage : PeoplePageBase
             : null;
         var row = PeopleKit.InboxRow(item, time, dot, () => Open(item), tap);
         Microsoft.UI.Xaml.Controls.MenuFlyout menu = new();
-        menu.Items.Add(PeopleKit.MenuItem(T("Delete"), "\uE74D", () => Delete(item), destructive: true));
+        menu.Items.Add(PeopleKit.MenuItem(T("Delete"), "\uE74D", () => Delete(item), danger: true));
         row.ContextFlyout = menu;
         return row;
     }
@@ -170,7 +170,7 @@ internal sealed class InboxPage : PeoplePageBase
         var landing = _inbox.Tapped(item);
         switch (landing.Kind)
         {
-            case LandingKind.AMember:
+            case LandingKind.Profile:
                 // The name comes from the landing, else from the member the notification names.
                 if (landing.Id is { } memberId)
                 {
@@ -181,7 +181,7 @@ internal sealed class InboxPage : PeoplePageBase
                 break;
 
             // These are not opened from the inbox.
-            case LandingKind.Nothing or LandingKind.Chat:
+            case LandingKind.None or LandingKind.Chat:
                 return;
         }
 

@@ -121,21 +121,21 @@ internal abstract class PeoplePageBase : UserControl
     {
         // A brake, so it says how long rather than that it’s broken.
         SocialRefusal.TooMany => Core.Languages.Lang.T("You’ve done that a lot just now. Try again in a few minutes."),
-        SocialRefusal.Limit => Core.Languages.Lang.T("You follow 2,000 people, the most there can be. Unfollow someone first."),
-        SocialRefusal.Refused or SocialRefusal.NotFound => Core.Languages.Lang.T("You can’t follow this person."),
-        SocialRefusal.WontBlock => Core.Languages.Lang.T("This account can’t be blocked."),
-        SocialRefusal.Unreachable => Core.Languages.Lang.T("This isn’t available right now. Try again later."),
-        SocialRefusal.NotSignedIn => Core.Languages.Lang.T("Sign in to do that."),
+        SocialRefusal.FollowingLimit => Core.Languages.Lang.T("You follow 2,000 people, the most there can be. Unfollow someone first."),
+        SocialRefusal.NotFollowable or SocialRefusal.Gone => Core.Languages.Lang.T("You can’t follow this person."),
+        SocialRefusal.NotBlockable => Core.Languages.Lang.T("This account can’t be blocked."),
+        SocialRefusal.Unavailable => Core.Languages.Lang.T("This isn’t available right now. Try again later."),
+        SocialRefusal.SignIn => Core.Languages.Lang.T("Sign in to do that."),
         _ => Core.Languages.Lang.T("Couldn’t do that. Check your connection and try again."),
     };
 
     /// <summary>What happened, named afterwards — <paramref name="nowFriends"/> only mattering for a follow.</summary>
     public static string Done(SocialChange change, string name, bool nowFriends) => change switch
     {
-        SocialChange.Followed => nowFriends ? Core.Languages.Lang.F("You and {0} are friends", name) : Core.Languages.Lang.F("You follow {0}", name),
-        SocialChange.Unfollowed => Core.Languages.Lang.F("You unfollowed {0}", name),
-        SocialChange.Removed => Core.Languages.Lang.F("{0} no longer follows you", name),
-        SocialChange.Blocked => Core.Languages.Lang.F("{0} is blocked", name),
+        SocialChange.Follow => nowFriends ? Core.Languages.Lang.F("You and {0} are friends", name) : Core.Languages.Lang.F("You follow {0}", name),
+        SocialChange.Unfollow => Core.Languages.Lang.F("You unfollowed {0}", name),
+        SocialChange.RemoveFollower => Core.Languages.Lang.F("{0} no longer follows you", name),
+        SocialChange.Block => Core.Languages.Lang.F("{0} is blocked", name),
         _ => Core.Languages.Lang.F("{0} is unblocked", name),
     };
 
@@ -148,19 +148,19 @@ internal abstract class PeoplePageBase : UserControl
         {
             PersonAsk.Unfollow => (Core.Languages.Lang.F("Unfollow {0}?", name),
                 Core.Languages.Lang.T("They aren’t told."),
-                Core.Languages.Lang.T("Unfollow"), false, SocialChange.Unfollowed),
-            PersonAsk.UnfollowFriend => (Core.Languages.Lang.F("Unfollow {0}?", name),
+                Core.Languages.Lang.T("Unfollow"), false, SocialChange.Unfollow),
+            PersonAsk.UnfollowFriends => (Core.Languages.Lang.F("Unfollow {0}?", name),
                 Core.Languages.Lang.T("You won’t be friends anymore, so you can’t mention each other. They aren’t told."),
-                Core.Languages.Lang.T("Unfollow"), false, SocialChange.Unfollowed),
+                Core.Languages.Lang.T("Unfollow"), false, SocialChange.Unfollow),
             PersonAsk.Remove => (Core.Languages.Lang.F("Remove {0} from your followers?", name),
                 Core.Languages.Lang.T("They stop following you and aren’t told. They can follow you again. To stop that, block them."),
-                Core.Languages.Lang.T("Remove"), true, SocialChange.Removed),
+                Core.Languages.Lang.T("Remove"), true, SocialChange.RemoveFollower),
             PersonAsk.Block => (Core.Languages.Lang.F("Block {0}?", name),
                 Core.Languages.Lang.T("You won’t see their messages or reactions, on any device. You stop following each other and can’t mention each other. They can’t open your profile.\n\nThey aren’t told. You can unblock them in Settings."),
-                Core.Languages.Lang.T("Block"), true, SocialChange.Blocked),
+                Core.Languages.Lang.T("Block"), true, SocialChange.Block),
             _ => (Core.Languages.Lang.F("Unblock {0}?", name),
                 Core.Languages.Lang.T("Their messages show again. You won’t follow each other unless you both choose to again."),
-                Core.Languages.Lang.T("Unblock"), false, SocialChange.Unblocked),
+                Core.Languages.Lang.T("Unblock"), false, SocialChange.Unblock),
         };
         // Confirming passes the change chosen above to run. Cancelling only closes the sheet.
         ShowSheet(PeopleKit.Dialog(title, body, action, destructive, () => run(change), CloseSheet));

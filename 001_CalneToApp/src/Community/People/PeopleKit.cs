@@ -13,6 +13,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
@@ -329,7 +330,7 @@ internal static class PeopleKit
         if (danger)
         {
             // The danger colour is chosen once, from the theme in force when the item is built.
-            item.Foreground = ShopKit.Fixed(Dark ? 0xFF7B80 : 0xC4313A);
+            item.Foreground = ShopKit.Fixed(Dark ? 0xFF7B80u : 0xC4313A);
         }
         // The menu item's click runs the caller's action directly, with no confirmation; callers
         // that need one pass an action that opens Dialog.
@@ -861,7 +862,7 @@ internal static class PeopleKit
         if (ember)
         {
             // The ember is the tired, standing egg pose, and it is left out when ember is false.
-            s.Children.Add(new EmberView(96, EmberMood.Tired, EmberStage.Egg, EmberPose.Stand, EmberWear.None, true, 1) { Height = 100, HorizontalAlignment = HorizontalAlignment.Center });
+            s.Children.Add(new EmberView(96, EmberMood.Sleepy, EmberStage.Spark, EmberPose.Idle, EmberWear.None, true, 1) { Height = 100, HorizontalAlignment = HorizontalAlignment.Center });
         }
         TextBlock t = Kit.Fredoka(title, 24, "SXTextBrush"); t.HorizontalAlignment = HorizontalAlignment.Center; t.TextWrapping = TextWrapping.Wrap; t.TextAlignment = TextAlignment.Center;
         s.Children.Add(t);
@@ -875,12 +876,12 @@ internal static class PeopleKit
     }
 
     /// <summary>An empty group's body — the place where a list or a search has no rows yet.</summary>
-    public static StackPanel Empty(string title, string line, EmberMood mood, EmberPose pose = EmberPose.Stand)
+    public static StackPanel Empty(string title, string line, EmberMood mood, EmberPose pose = EmberPose.Idle)
     {
         StackPanel s = new() { Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center, Padding = new Thickness(16, 24, 16, 24), MaxWidth = 460 };
         // Unlike Problem, the ember is always drawn here, in the mood and pose the caller picks,
         // and there is no button.
-        s.Children.Add(new EmberView(96, mood, EmberStage.Egg, pose) { Height = 100, HorizontalAlignment = HorizontalAlignment.Center });
+        s.Children.Add(new EmberView(96, mood, EmberStage.Spark, pose) { Height = 100, HorizontalAlignment = HorizontalAlignment.Center });
         TextBlock t = Kit.Text(title, "SXTitle", "SXTextBrush"); t.TextAlignment = TextAlignment.Center; s.Children.Add(t);
         TextBlock sub = Kit.Text(line, "SXBody", "SXText2Brush"); sub.TextAlignment = TextAlignment.Center; s.Children.Add(sub);
         return s;

@@ -88,13 +88,13 @@ internal sealed class PeoplePage : PeoplePageBase
     /// <summary>The search box above the list.</summary>
     private TextBox SearchField()
     {
-        var box = new TextBox
+        var box = Kit.Field(new TextBox
         {
             PlaceholderText = Prompt, FontSize = 14,
             FontFamily = (FontFamily)Application.Current.Resources["SXTextFont"], FontWeight = FontWeights.Bold,
             Height = 34, Padding = new(12, 6, 12, 6), CornerRadius = new(10),
             Background = Theme.Get("SXSunkBrush"), BorderThickness = new(0),
-        }.Field(Theme.Get("SXSunkBrush")); box.State("TextControlBackgroundPointerOver", Theme.Get("SXSunkBrush")); box.State("TextControlBorderBrushFocused", Theme.Get("SXBrandBrush")); box.State("TextControlForegroundFocused", Theme.Get("SXTextBrush"));
+        }, Theme.Get("SXSunkBrush")); Kit.State(box, "TextControlBackgroundPointerOver", Theme.Get("SXSunkBrush")); Kit.State(box, "TextControlBorderBrushFocused", Theme.Get("SXBrandBrush")); Kit.State(box, "TextControlForegroundFocused", Theme.Get("SXTextBrush"));
         AutomationProperties.SetName(box, Prompt);
         box.TextChanged += async (_, _) =>
         {
@@ -154,7 +154,7 @@ internal sealed class PeoplePage : PeoplePageBase
     {
         // An empty query means the whole list, so the welcome text for that tab is shown instead
         // of a no-match line.
-        if (list.Query.Length == 0) { _list.Children.Add(list.Kind == SocialList.Followers ? PeopleKit.Empty(Lang.T("No followers yet"), Lang.T("When someone follows you, they show here. Only you can see this list."), EmberMood.Smile) : PeopleKit.Empty(Lang.T("You don’t follow anyone yet"), Lang.T("Tap a face in the community, then Follow."), EmberMood.Smile)); return; }
+        if (list.Query.Length == 0) { _list.Children.Add(list.Kind == SocialList.Followers ? PeopleKit.Empty(Lang.T("No followers yet"), Lang.T("When someone follows you, they show here. Only you can see this list."), EmberMood.Happy) : PeopleKit.Empty(Lang.T("You don’t follow anyone yet"), Lang.T("Tap a face in the community, then Follow."), EmberMood.Happy)); return; }
         var none = Kit.Text(list.Kind == SocialList.Followers ? Lang.F("No one called “{0}” in your followers.", list.Query) : Lang.F("No one called “{0}” among who you follow.", list.Query), "SXBody", "SXText2Brush");
         none.HorizontalAlignment = HorizontalAlignment.Center;
         none.Margin = new(0, 24, 0, 0);
@@ -205,13 +205,13 @@ internal sealed class PeoplePage : PeoplePageBase
         // yet. On Following, it is an unfollow behind a confirmation, shown only for people who
         // aren't friends. Friends unfollow from the menu.
         if (list.Kind == SocialList.Followers && !p.YouFollow)
-            actions.Children.Add(PeopleKit.Follow(FollowState.Follows, true, () => Apply(SocialChange.Follow, p, list)));
+            actions.Children.Add(PeopleKit.Follow(FollowState.FollowBack, true, () => Apply(SocialChange.Follow, p, list)));
         else if (list.Kind == SocialList.Following && !p.Friends)
             actions.Children.Add(PeopleKit.Follow(FollowState.Following, true, () => Ask(PersonAsk.Unfollow, p.Name, c => Apply(c, p, list))));
         var menu = new MenuFlyout();
         menu.Items.Add(PeopleKit.MenuItem(Lang.T("View profile"), "\uE77B", () => Host.OpenPerson(p.UserId, p.Name), false));
-        // Unfollowing a friend asks with PersonAsk.End rather than PersonAsk.Unfollow.
-        if (p.YouFollow) menu.Items.Add(PeopleKit.MenuItem(Lang.T("Unfollow"), "\uE8FA", () => Ask(p.Friends ? PersonAsk.End : PersonAsk.Unfollow, p.Name, c => Apply(c, p, list)), false));
+        // Unfollowing a friend asks with PersonAsk.UnfollowFriends rather than PersonAsk.Unfollow.
+        if (p.YouFollow) menu.Items.Add(PeopleKit.MenuItem(Lang.T("Unfollow"), "\uE8FA", () => Ask(p.Friends ? PersonAsk.UnfollowFriends : PersonAsk.Unfollow, p.Name, c => Apply(c, p, list)), false));
         if (list.Kind == SocialList.Followers) menu.Items.Add(PeopleKit.MenuItem(Lang.T("Remove follower"), "\uE8F8", () => Ask(PersonAsk.Remove, p.Name, c => Apply(c, p, list)), false));
         menu.Items.Add(PeopleKit.MenuItem(Lang.F("Block {0}", p.Name), "\uE8F8", () => Ask(PersonAsk.Block, p.Name, c => Apply(c, p, list)), true));
         actions.Children.Add(PeopleKit.More(menu));

@@ -9,6 +9,7 @@
 using System.Globalization;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
+using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
@@ -43,7 +44,7 @@ internal sealed partial class PersonPage : PeoplePageBase
     /// Starts at size 170, which matches the layout Place uses when no photo is shown, so the first
     /// draw doesn't jump.
     /// </summary>
-    readonly EmberView ember = new(170, EmberMood.Normal, EmberStage.Egg, default, EmberWear.None, true, 1, false);
+    readonly EmberView ember = new(170, EmberMood.Neutral, EmberStage.Spark, default, EmberWear.None, true, 1, false);
     /// <summary>
     /// Place positions the photo and the creature on this 300 by 214 canvas. Its height matches the
     /// stage Grid built in Frame.
@@ -170,7 +171,7 @@ internal sealed partial class PersonPage : PeoplePageBase
         bool gone = facts?.Gone ?? false;
         // A failed load counts as failed only when the profile isn't also gone, so gone takes
         // priority.
-        bool failed = facts is { PersonState: Known.Failed, Gone: false };
+        bool failed = facts is { PersonState: Known.Unavailable, Gone: false };
         DrawHead(facts);
         DrawStage(p, gone, failed);
         while (column.Children.Count > 1) column.Children.RemoveAt(1);
@@ -181,7 +182,7 @@ internal sealed partial class PersonPage : PeoplePageBase
             DrawName(Lang.T("This profile isn’t available"), Lang.T("Go back to keep reading the room."));
             return;
         }
-        if (facts is null || facts.PersonState == Known.Unknown)
+        if (facts is null || facts.PersonState == Known.Loading)
         {
             // Not loaded yet: placeholders that keep their height until the profile is there.
             column.Children.Add(Bar(180, 22, new(0, 22, 0, 8)));
@@ -323,12 +324,12 @@ internal sealed partial class PersonPage : PeoplePageBase
     void DrawStage(Person person, bool gone, bool failed)
     {
         // Asleep for a profile that’s gone, and oops if it couldn’t be loaded.
-        ember.Mood = gone ? EmberMood.Asleep : failed ? EmberMood.Oops : EmberMood.Normal;
+        ember.Mood = gone ? EmberMood.Sleepy : failed ? EmberMood.Oops : EmberMood.Neutral;
         // A missing streak or day counts as day 0.
         ember.Stage = EmberStages.ForDay(person?.Streak?.Day ?? 0);
         ember.Wear = (EmberWear)(person?.Wear ?? 0);
         // Nothing to pair with until the profile itself is there.
-        ember.Pose = person is null || gone ? EmberPose.None : EmberPose.Resting;
+        ember.Pose = person is null || gone ? EmberPose.Idle : EmberPose.Idle;
         // No photo for a profile that’s gone.
         string url = gone ? null : person?.Photo;
         // The image is rebuilt only when the URL changes, since Draw runs on every store and
@@ -412,7 +413,7 @@ internal sealed partial class PersonPage : PeoplePageBase
         {
             // The button only sets the flag and opens sign-in. SignedIn sends the follow
             // afterwards.
-            stack.Children.Add(PeopleKit.Follow(FollowState.None, false, () => { followAfterSignIn = true; Host.SignIn(); }, true));
+            stack.Children.Add(PeopleKit.Follow(FollowState.Follow, false, () => { followAfterSignIn = true; Host.SignIn(); }, true));
             stack.Children.Add(Hint(Lang.T("You’ll sign in first.")));
             column.Children.Add(stack);
             return;
@@ -422,17 +423,17 @@ internal sealed partial class PersonPage : PeoplePageBase
         (Known known, Relationship result) = store.Relation;
         switch (known)
         {
-            case Known.Unknown:
+            case Known.Loading:
                 stack.Children.Add(PeopleKit.FollowSkeleton(false));
                 break;
-            case Known.Failed:
+            case Known.Unavailable:
                 stack.Children.Add(Hint(Lang.T("Couldn’t check whether you follow each other.")));
                 // Retries only the relation check, not the whole profile.
                 Button retry = ShopKit.Sx(Lang.T("Try again"), ShopKit.Look.Ghost, () => store.RetryRelationAsync());
                 retry.HorizontalAlignment = HorizontalAlignment.Center;
                 stack.Children.Add(retry);
                 break;
-            case Known.Known:
+            case Known.Ready:
             {
                 if (result is { YouBlocked: true })
                 {
@@ -461,7 +462,7 @@ internal sealed partial class PersonPage : PeoplePageBase
                     {
                         // Unfollowing or removing a friend asks for confirmation first, while
                         // following is sent straight away.
-                        if (result.YouFollow) Ask(result.Friends ? PersonAsk.RemoveFriend : PersonAsk.Unfollow, name, Change);
+                        if (result.YouFollow) Ask(result.Friends ? PersonAsk.UnfollowFriends : PersonAsk.Unfollow, name, Change);
                         else Change(SocialChange.Follow);
                     }, !busy));
                     // The hint uses only the first space-separated word of the name: "Sam Lee"
@@ -528,8 +529,8 @@ internal sealed partial class PersonPage : PeoplePageBase
         {
             (string text, string icon, bool destructive) = ask switch
             {
-                PersonAsk.Unfollow or PersonAsk.RemoveFriend => (Lang.T("Unfollow"), "\uE8FA", false),
-                PersonAsk.RemoveFollower => (Lang.T("Remove follower"), "\uE8F8", false),
+                PersonAsk.Unfollow or PersonAsk.UnfollowFriends => (Lang.T("Unfollow"), "\uE8FA", false),
+                PersonAsk.Remove => (Lang.T("Remove follower"), "\uE8F8", false),
                 PersonAsk.Block => (Lang.F("Block {0}", p.Name), "\uE8F8", true),
                 _ => (Lang.F("Unblock {0}", p.Name), "\uE8F8", false),
             };
@@ -560,9 +561,9 @@ internal sealed partial class PersonPage : PeoplePageBase
         RadioButtons reasons = new();
         foreach (Reason r in new Reason[]
         {
-            new(PhotoReportReason.NudityOrSexualContent, Lang.T("Nudity or sexual")),
-            new(PhotoReportReason.NotAPersonOrImpersonation, Lang.T("Not a person, or someone else")),
-            new(PhotoReportReason.HateOrViolence, Lang.T("Hateful or violent")),
+            new(PhotoReportReason.Sexual, Lang.T("Nudity or sexual")),
+            new(PhotoReportReason.NotPerson, Lang.T("Not a person, or someone else")),
+            new(PhotoReportReason.Hateful, Lang.T("Hateful or violent")),
             new(PhotoReportReason.Other, Lang.T("Something else")),
         })
             reasons.Items.Add(new RadioButton { Content = r.Text, Tag = r.Value });
@@ -589,6 +590,6 @@ internal sealed partial class PersonPage : PeoplePageBase
                 Say(ok ? Lang.T("Thanks. We’ll take a look.") : Lang.T("Couldn’t send that. Try again."));
             }));
         };
-        ShowSheet(new JourneySheet(body, CloseSheet, 440, SurfaceBrush: Theme.Get("SXSurfaceBrush"), Title: Lang.T("Report this photo")));
+        ShowSheet(new JourneySheet(body, CloseSheet, 440, background: Theme.Get("SXSurfaceBrush"), name: Lang.T("Report this photo")));
     }
 }

@@ -30,7 +30,7 @@ internal sealed class CommunitiesPage : ThreadsPageBase
     {
         // LoadAsync is not awaited, so the first Draw can still see Loading; an already loaded
         // store is reused instead of fetched again.
-        if (Hub.Communities.Phase is not ThreadsPhase.Loaded)
+        if (Hub.Communities.Phase is not ThreadsPhase.Ready)
             Hub.Communities.LoadAsync();
         SizeChanged += (_, e) =>
         {
@@ -60,15 +60,15 @@ internal sealed class CommunitiesPage : ThreadsPageBase
             case ThreadsPhase.Loading:
                 var skel = new StackPanel { Spacing = 12, Margin = new Thickness(0, 24, 0, 0) };
                 // i % 2 * 0.1 alternates the bar opacities 0.5, 0.6, 0.5, 0.6.
-                for (var i = 0; i < 4; i++) skel.Children.Add(ThreadsKit.Bar(height: 44, opacity: 0.5 + i % 2 * 0.1));
+                for (var i = 0; i < 4; i++) skel.Children.Add(new Border { Opacity = 0.5 + i % 2 * 0.1, Child = ThreadsKit.Bar(null, 44) });
                 stack.Children.Add(skel);
                 break;
             case ThreadsPhase.Failed:
                 stack.Children.Add(ThreadsKit.Notice(ThreadsWords.FailedCommunities, ThreadsWords.CheckConnection,
-                    EmberMood.Oops, w1: ThreadsWords.TryAgain,
-                    act1: () => store.LoadAsync(), size: 40));
+                    EmberMood.Oops, button: ThreadsWords.TryAgain,
+                    action: () => store.LoadAsync(), top: 40));
                 break;
-            case ThreadsPhase.Unauthorized:
+            case ThreadsPhase.Off:
                 // Queued on the dispatcher so it runs after this Draw returns, not while the body
                 // is being built.
                 DispatcherQueue.TryEnqueue(() => { Hub.NoteOff(); Host.Back(); });

@@ -135,7 +135,7 @@ sealed class CommunitySides : UserControl
             // Leave is queued at Low priority so the visible switch to Threads is drawn first.
             if (threads)
                 // At Low priority, behind the redraw.
-                DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, _link.Leave);
+                DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, _link.Leave);
             else if (_shownOn != null)  // not the first draw
                 _link.Enter();
         }

@@ -60,21 +60,21 @@ internal sealed class MyThreadsPage : ThreadsPageBase
             case ThreadsPhase.Loading:
                 var skeleton = new Microsoft.UI.Xaml.Controls.StackPanel { Margin = new Microsoft.UI.Xaml.Thickness(0, 16, 0, 0) };
                 // Three placeholder rows stand in for the list until the first load settles.
-                for (var i = 0; i < 3; i++) skeleton.Children.Add(ThreadsKit.RowSkeleton(threaded: false));
+                for (var i = 0; i < 3; i++) skeleton.Children.Add(ThreadsKit.RowSkeleton(excerpt: false));
                 column.Children.Add(skeleton);
                 break;
 
             case ThreadsPhase.Empty:
-                column.Children.Add(ThreadsKit.Notice(ThreadsWords.MineEmptyTitle, ThreadsWords.MineEmptyLine, EmberMood.Shy, null, null, EmberPose.Default, 40));
+                column.Children.Add(ThreadsKit.Notice(ThreadsWords.MineEmptyTitle, ThreadsWords.MineEmptyLine, EmberMood.Oops, null, null, EmberPose.Idle, 40));
                 break;
 
             case ThreadsPhase.Failed:
                 // Retry calls LoadAsync, the full load, not LoadIfNeededAsync.
-                column.Children.Add(ThreadsKit.Notice(ThreadsWords.FailedMine, ThreadsWords.CheckConnection, EmberMood.Worried, ThreadsWords.TryAgain, () => mine.LoadAsync(), EmberPose.Default, 40));
+                column.Children.Add(ThreadsKit.Notice(ThreadsWords.FailedMine, ThreadsWords.CheckConnection, EmberMood.Worried, ThreadsWords.TryAgain, () => mine.LoadAsync(), EmberPose.Idle, 40));
                 break;
 
-            // Signed out from elsewhere, so the page goes and this is said on the way out.
-            case ThreadsPhase.NeedsSignIn:
+            // Threads went off from elsewhere, so the page goes and this is said on the way out.
+            case ThreadsPhase.Off:
                 // Leaving is queued on the dispatcher rather than done inside Draw, so the note
                 // and Back run after this draw has finished. Until then the body still gets the
                 // header-only column.
@@ -167,11 +167,11 @@ internal sealed class MyThreadsPage : ThreadsPageBase
         // thread it was posted in.
         if (item.Kind is ThreadMineKind.Thread)
         {
-            core.Children.Add(ThreadsKit.T(item.ThreadTitle, 16, ThreadsKit.Weight.Semibold, ThreadsKit.B("SXTextBrush"), wrap: true, maxLines: 2, lineHeight: 21));
+            core.Children.Add(ThreadsKit.T(item.ThreadTitle, 16, ThreadsKit.Weight.Semibold, ThreadsKit.B("SXTextBrush"), wrap: true, lines: 2, lineHeight: 21));
         }
         else
         {
-            core.Children.Add(ThreadsKit.T(item.Excerpt, 15, ThreadsKit.Weight.Regular, ThreadsKit.B("SXTextBrush"), wrap: true, maxLines: 2, lineHeight: 21));
+            core.Children.Add(ThreadsKit.T(item.Excerpt, 15, ThreadsKit.Weight.Regular, ThreadsKit.B("SXTextBrush"), wrap: true, lines: 2, lineHeight: 21));
             core.Children.Add(ThreadsKit.T("In “" + item.ThreadTitle + "”", 13, ThreadsKit.Weight.Medium, ThreadsKit.B("SXText2Brush")));
         }
 
@@ -183,7 +183,7 @@ internal sealed class MyThreadsPage : ThreadsPageBase
         meta.Children.Add(as_);
 
         // A post that is still being checked says so in place of its visibility.
-        if (item.State is ThreadPostState.Pending or ThreadPostState.Checking)
+        if (item.State is ThreadPostState.Pending or ThreadPostState.Held)
         {
             meta.Children.Add(ThreadsKit.Pill(ThreadsWords.BeingChecked, ThreadsKit.Icon.Clock, "SXSunkBrush", "SXText2Brush"));
         }
@@ -230,7 +230,7 @@ internal sealed class MyThreadsPage : ThreadsPageBase
                         Say(item.Kind is ThreadMineKind.Thread ? ThreadsWords.ThreadDeleted : ThreadsWords.ReplyDeleted);
                     }
                 });
-        }, destructive: true) } });
+        }, danger: true) } });
         menu.VerticalAlignment = VerticalAlignment.Top;
         // The menu is greyed while item.Key is in Deleting, so a second delete can't start on the
         // same row. This is read at draw time, so it changes only on the next Draw.

@@ -40,17 +40,17 @@ internal sealed class OneCommunityPage : ThreadsPageBase
         // already loaded does not refetch them.
         Loaded += (_, _) =>
         {
-            if (Hub.Communities.Phase != ThreadsPhase.Done)
+            if (Hub.Communities.Phase != ThreadsPhase.Ready)
             {
                 Hub.Communities.LoadAsync();
             }
 
-            if (List.Phase == ThreadsPhase.Idle)
+            if (List.Phase == ThreadsPhase.Loading)
             {
                 List.LoadAsync();
             }
 
-            if (Top.Phase == ThreadsPhase.Idle)
+            if (Top.Phase == ThreadsPhase.Loading)
             {
                 Top.LoadAsync();
             }
@@ -65,7 +65,7 @@ internal sealed class OneCommunityPage : ThreadsPageBase
     /// or retired since the card was made. Held apart from still-arriving (so the
     /// person is not told a topic is gone while the answer is in flight), from
     /// failing (which has its own banner) and from having one to show.</summary>
-    private bool Gone => Topic is null && Hub.Communities.Phase == ThreadsPhase.Done;
+    private bool Gone => Topic is null && Hub.Communities.Phase == ThreadsPhase.Ready;
 
     protected override void Draw()
     {
@@ -78,7 +78,7 @@ internal sealed class OneCommunityPage : ThreadsPageBase
         if (Gone)
         {
             stack.Children.Add(ThreadsKit.Notice(
-                ThreadsWords.NoCommunity, mood: CalneTo.Core.Journey.EmberMood.Looking, top: 40));
+                ThreadsWords.NoCommunity, "", mood: CalneTo.Core.Journey.EmberMood.Watch, top: 40));
         }
         else
         {
@@ -113,7 +113,7 @@ internal sealed class OneCommunityPage : ThreadsPageBase
             // below.
             return Hub.Communities.Phase switch
             {
-                ThreadsPhase.Idle => ThreadsKit.Bar(null, 56, 0.5),
+                ThreadsPhase.Loading => ThreadsKit.Bar(null, 56, 0.5),
                 ThreadsPhase.Failed => ThreadsKit.Banner(
                     ThreadsWords.FailedCommunities, ThreadsWords.TryAgain,
                     () => Hub.Communities.LoadAsync()),
@@ -168,7 +168,7 @@ internal sealed class OneCommunityPage : ThreadsPageBase
         {
             var on = topic.Notify == true;
             actions.Children.Add(ThreadsKit.QuietIcon(
-                on ? ThreadsKit.Icon.Bell : ThreadsKit.Icon.BellOff,
+                on ? ThreadsKit.Icon.BellOn : ThreadsKit.Icon.Bell,
                 on ? Lang.T("Turn off new-thread alerts") : Lang.T("Get new-thread alerts"),
                 () => Bell(topic, !on)));
         }
@@ -224,9 +224,9 @@ internal sealed class OneCommunityPage : ThreadsPageBase
         grid.Children.Add(ThreadsKit.Segmented(
             [("active", ThreadsWords.SortName(ThreadSort.Active)),
              ("new", ThreadsWords.SortName(ThreadSort.New)),
-             ("top", ThreadsWords.SortName(ThreadSort.Top))],
-            Hub.Sort switch { ThreadSort.New => "new", ThreadSort.Top => "top", _ => "active" },
-            id => Hub.SetSort(id switch { "new" => ThreadSort.New, "top" => ThreadSort.Top, _ => ThreadSort.Active }),
+             ("top", ThreadsWords.SortName(ThreadSort.TopWeek))],
+            Hub.Sort switch { ThreadSort.New => "new", ThreadSort.TopWeek => "top", _ => "active" },
+            id => Hub.SetSort(id switch { "new" => ThreadSort.New, "top" => ThreadSort.TopWeek, _ => ThreadSort.Active }),
             false));
 
         var popUp = ThreadsKit.PopUp(
@@ -257,7 +257,7 @@ internal sealed class OneCommunityPage : ThreadsPageBase
         // The strip is left out when the feed is already sorted by top, or until the store has
         // finished without trouble. It is also left out when fewer than two visible threads
         // remain, so a lone card is never shown.
-        if (Hub.Sort == ThreadSort.Top || Top.Phase != ThreadsPhase.Done || Top.Trouble is not null || top.Count < 2)
+        if (Hub.Sort == ThreadSort.TopWeek || Top.Phase != ThreadsPhase.Ready || Top.Trouble is not null || top.Count < 2)
         {
             return null;
         }

@@ -121,7 +121,7 @@ sealed class ThreadComposerSheet : Grid
         // Notice text wraps without a line cap. Assertive live setting makes a screen reader
         // interrupt to read a new refusal or warning.
         _answerText = ThreadsKit.T("", 14, ThreadsKit.Weight.Medium,
-            ThreadsKit.B("SXCoralInkBrush"), wrap: true, maxLines: 0, lineHeight: 20);
+            ThreadsKit.B("SXCoralInkBrush"), wrap: true, lines: 0, lineHeight: 20);
         _answerText.TextTrimming = TextTrimming.None;
         AutomationProperties.SetLiveSetting(_answerText,
             Microsoft.UI.Xaml.Automation.Peers.AutomationLiveSetting.Assertive);
@@ -451,7 +451,7 @@ sealed class ThreadComposerSheet : Grid
         glyph.Margin = new Thickness(0, 1, 0, 0);
         line.Children.Add(glyph);
         var words = ThreadsKit.T(text, 13, ThreadsKit.Weight.Regular,
-            ThreadsKit.B("SXText3Brush"), wrap: true, maxLines: 0, lineHeight: 18);
+            ThreadsKit.B("SXText3Brush"), wrap: true, lines: 0, lineHeight: 18);
         words.TextTrimming = TextTrimming.None;
         Grid.SetColumn(words, 1); line.Children.Add(words);
         return new StackPanel { Children = { line } };
@@ -483,7 +483,7 @@ sealed class ThreadComposerSheet : Grid
         // True when this row matches the model. Public with isPublic true gives true; members-only
         // with isPublic false gives true. Any value other than the public one selects the lower
         // row.
-        bool on = (_composer.Visibility == ThreadVisibility.PublicOnCalneTo) == isPublic;
+        bool on = (_composer.Visibility == ThreadVisibility.Public) == isPublic;
         var grid = new Grid
         {
             ColumnSpacing = FieldRadius, Padding = new Thickness(14, 10, 14, 10),
@@ -515,7 +515,7 @@ sealed class ThreadComposerSheet : Grid
         Grid.SetColumn(glyph, 1);
         grid.Children.Add(glyph);
         var copy = ThreadsKit.T("", 15, ThreadsKit.Weight.Medium,
-            ThreadsKit.B(on ? "SXTextBrush" : "SXText2Brush"), wrap: true, maxLines: 0);
+            ThreadsKit.B(on ? "SXTextBrush" : "SXText2Brush"), wrap: true, lines: 0);
         copy.TextTrimming = TextTrimming.None;
         copy.VerticalAlignment = VerticalAlignment.Center;
         copy.Inlines.Add(new Microsoft.UI.Xaml.Documents.Run { Text = title });
@@ -532,7 +532,7 @@ sealed class ThreadComposerSheet : Grid
         // footer follows.
         var button = ThreadsKit.Plain(grid, () =>
         {
-            _composer.Visibility = isPublic ? ThreadVisibility.PublicOnCalneTo : ThreadVisibility.MembersOnly;
+            _composer.Visibility = isPublic ? ThreadVisibility.Public : ThreadVisibility.Members;
             DrawAudience();
             Checked();
         }, title);
@@ -741,9 +741,9 @@ sealed class ThreadComposerSheet : Grid
         // The title count is coloured as over when the Turbulent problem is present, and the body
         // count when TooLong is present. A null text from CountNear hides the count.
         Counted(_titleCount, ThreadComposer.CountNear(c.TitleCount, limits.TitleMax),
-            c.Problems.Contains(ThreadTextProblem.Turbulent));
+            c.Problems.Contains(ThreadTextProblem.TitleTooLong));
         Counted(_bodyCount, ThreadComposer.CountNear(c.BodyCount, limits.BodyMax),
-            c.Problems.Contains(ThreadTextProblem.TooLong));
+            c.Problems.Contains(ThreadTextProblem.BodyTooLong));
 
         var notice = Notice();
         // When there is no notice the privacy line shows; otherwise the notice row shows in its
@@ -764,9 +764,9 @@ sealed class ThreadComposerSheet : Grid
                         .AutomationEvents.LiveRegionChanged);
         }
 
-        // The timer runs only for a not-yet refusal whose notice still shows. Once the notice ends
+        // The timer runs only for a wait refusal whose notice still shows. Once the notice ends
         // or the refusal changes, the next Checked stops it.
-        bool consent = _refusal?.Kind == ComposerRefusalKind.NotYet && notice != null;
+        bool consent = _refusal?.Kind == ComposerRefusalKind.Wait && notice != null;
         if (consent && !_tick.IsRunning) _tick.Start();
         else if (!consent && _tick.IsRunning) _tick.Stop();
 
@@ -874,7 +874,7 @@ sealed class ThreadComposerSheet : Grid
         switch (outcome.Kind)
         {
             case PostOutcomeKind.Posted:
-            case PostOutcomeKind.Replied:
+            case PostOutcomeKind.Held:
                 // Success clears any earlier refusal so its notice cannot linger.
                 _refusal = null;
                 // A crisis flag hides the footer and shows the help body; _posted is only called
@@ -907,17 +907,15 @@ sealed class ThreadComposerSheet : Grid
                     },
                     true);
                 break;
-            case PostOutcomeKind.NeedsCommunity:
+            case PostOutcomeKind.Invalid:
             // Nothing is stored; Checked refreshes so the picker and notice show what is missing.
-            case PostOutcomeKind.Unchanged:
+            case PostOutcomeKind.Busy:
                 // The picker and the notice already say it.
                 Checked();
                 break;
             default:
-                // Moderated and suspected-duplicate refusals close the sheet without storing a
-                // refusal.
-                if (outcome.Refusal?.Kind is ThreadsRefusalKind.Moderated
-                    or ThreadsRefusalKind.SuspectedDuplicate)
+                // A moderation refusal closes the sheet without storing a refusal.
+                if (outcome.Refusal?.Kind is ThreadsRefusalKind.ContentRefused)
                 {
                     // Nothing for the writer to fix here: the sheet closes.
                     _close();

@@ -47,7 +47,7 @@ internal sealed class ThreadPage : ThreadsPageBase
 	/// Created on every Loaded and stopped on Unloaded. While it runs it only redraws the foot, so
 	/// a slow-mode countdown moves once per second.
 	/// </summary>
-	private DispatcherQueueTimer _tick;
+	private Microsoft.UI.Dispatching.DispatcherQueueTimer _tick;
 
 	// MARK: the bar
 
@@ -97,7 +97,7 @@ internal sealed class ThreadPage : ThreadsPageBase
 		// Otherwise Handled stays false and the keys pass on.
 		search.Invoked += (_, e) =>
 		{
-			if (!SheetOpen && _store.Phase == ThreadPhase.Loaded && _store.Thread is { } found && Link(found) is { } link)
+			if (!SheetOpen && _store.Phase == ThreadPhase.Ready && _store.Thread is { } found && Link(found) is { } link)
 			{
 				e.Handled = true;
 				Share(found, link);
@@ -111,14 +111,14 @@ internal sealed class ThreadPage : ThreadsPageBase
 		{
 			// Reloads when the thread is not loaded yet or the store reports it as stale. A fresh
 			// cached thread is shown without a request.
-			if (_store.Phase != ThreadPhase.Loaded || _store.Stale())
+			if (_store.Phase != ThreadPhase.Ready || _store.Stale())
 			{
 				_store.LoadAsync();
 			}
 
 			// Community names feed the bar's topic row in Place. They are requested once, unless
 			// already loaded or being read.
-			if (Hub.Communities.Phase != ThreadsPhase.Loaded && !Hub.Communities.Reading)
+			if (Hub.Communities.Phase != ThreadsPhase.Ready && !Hub.Communities.Reading)
 			{
 				Hub.Communities.LoadAsync();
 			}
@@ -153,7 +153,7 @@ internal sealed class ThreadPage : ThreadsPageBase
 	{
 		// Records the viewer's helpful state for this thread with the hub whenever a loaded thread
 		// is drawn.
-		if (_store.Phase == ThreadPhase.Loaded && _store.Thread is not null)
+		if (_store.Phase == ThreadPhase.Ready && _store.Thread is not null)
 		{
 			Hub.NoteHelpful(_id, _store.HelpfulOn);
 		}
@@ -185,13 +185,13 @@ internal sealed class ThreadPage : ThreadsPageBase
 
 			case ThreadPhase.Failed:
 				// A members-only refusal offers sign-in. Any other failure offers a retry, and
-				// adds a connection hint only for offline or timeout failures.
+				// adds a connection hint only for offline failures.
 				if (_store.Failure is { Kind: ThreadsRefusalKind.MembersOnly })
 				{
 					body.Children.Add(ThreadsKit.Notice(
 						ThreadsWords.MembersOnly,
 						ThreadsWords.MembersOnlyLine,
-						EmberMood.Calmed,
+						EmberMood.Calm,
 						ThreadsWords.SignIn,
 						Host.SignIn));
 				}
@@ -199,17 +199,17 @@ internal sealed class ThreadPage : ThreadsPageBase
 				{
 					body.Children.Add(ThreadsKit.Notice(
 						ThreadsWords.FailedThread,
-						_store.Failure?.Kind is ThreadsRefusalKind.Offline or ThreadsRefusalKind.Timeout
+						_store.Failure?.Kind is ThreadsRefusalKind.Offline
 							? ThreadsWords.CheckConnection
 							: null,
-						EmberMood.Resting,
+						EmberMood.Calm,
 						ThreadsWords.TryAgain,
 						Refresh));
 				}
 
 				break;
 
-			case ThreadPhase.Removed:
+			case ThreadPhase.Gone:
 				// The hub forgets the thread before the notice is shown, so the thread list should
 				// not offer it again.
 				Hub.RemoveThread(_id);
@@ -217,13 +217,13 @@ internal sealed class ThreadPage : ThreadsPageBase
 				body.Children.Add(ThreadsKit.Notice(
 					ThreadsWords.GoneTitle,
 					ThreadsWords.GoneLine,
-					EmberMood.Calmed,
+					EmberMood.Calm,
 					ThreadsWords.BackToThreads,
 					Host.Back));
 
 				break;
 
-			case ThreadPhase.Blocked:
+			case ThreadPhase.Off:
 				// Queued rather than run in place, so leaving the page happens after this Draw has
 				// finished setting the body.
 				DispatcherQueue.TryEnqueue(() =>
@@ -290,7 +290,7 @@ internal sealed class ThreadPage : ThreadsPageBase
 
 		// The topic and the compact title appear while loading or loaded with a thread at hand.
 		// Share and the overflow menu appear only once loaded.
-		if (_store.Thread is { } thread && _store.Phase is ThreadPhase.Loading or ThreadPhase.Loaded)
+		if (_store.Thread is { } thread && _store.Phase is ThreadPhase.Loading or ThreadPhase.Ready)
 		{
 			var middle = new Grid
 			{
@@ -319,7 +319,7 @@ internal sealed class ThreadPage : ThreadsPageBase
 		}
 
 		// Copying and delete now live in the overflow, which frees the bar for the ones that earn their place.
-		if (_store.Phase is ThreadPhase.Loaded && _store.Thread is { } read)
+		if (_store.Phase is ThreadPhase.Ready && _store.Thread is { } read)
 		{
 			var actions = new StackPanel
 			{
@@ -750,7 +750,7 @@ internal sealed class ThreadPage : ThreadsPageBase
 			row.Children.Add(Capsule(
 				ThreadsWords.HelpfulAction,
 				thread.HelpfulCount > 0 ? ThreadsFormat.Count(thread.HelpfulCount) : null,
-				_store.HelpfulOn ? ThreadsKit.Icon.HelpfulOn : ThreadsKit.Icon.HelpfulOff,
+				_store.HelpfulOn ? ThreadsKit.Icon.HelpfulOn : ThreadsKit.Icon.Helpful,
 				_store.HelpfulOn,
 				() => Helpful(ThreadTarget.Thread(thread.Id)),
 				_store.HelpfulBusy.Contains(ThreadStore.HelpfulKey(ThreadTarget.Thread(thread.Id)))));
@@ -914,7 +914,7 @@ internal sealed class ThreadPage : ThreadsPageBase
 		var button = ThreadsKit.Plain(face, () => { }, name, name);
 		button.VerticalAlignment = VerticalAlignment.Center;
 
-		button.Click += (_, _) => menu().ShowAt(button, new()
+		button.Click += (_, _) => menu().ShowAt(button, new FlyoutShowOptions
 		{
 			Placement = FlyoutPlacementMode.BottomEdgeAlignedRight,
 		});
@@ -1071,7 +1071,7 @@ internal sealed class ThreadPage : ThreadsPageBase
 			action.Children.Add(Quiet(
 				ThreadsWords.HelpfulAction,
 				reply.HelpfulCount > 0 ? ThreadsFormat.Count(reply.HelpfulCount) : null,
-				reply.MyHelpful ? ThreadsKit.Icon.HelpfulOn : ThreadsKit.Icon.HelpfulOff,
+				reply.MyHelpful ? ThreadsKit.Icon.HelpfulOn : ThreadsKit.Icon.Helpful,
 				reply.MyHelpful,
 				() => Helpful(ThreadTarget.Reply(reply.Id)),
 				_store.HelpfulBusy.Contains(ThreadStore.HelpfulKey(ThreadTarget.Reply(reply.Id)))));
@@ -1222,7 +1222,7 @@ internal sealed class ThreadPage : ThreadsPageBase
 							Background = ThreadsKit.B("SXSunkBrush"),
 						},
 
-						ThreadsKit.Bar(110),
+						ThreadsKit.Bar(110, 12),
 					},
 				},
 
@@ -1276,7 +1276,7 @@ internal sealed class ThreadPage : ThreadsPageBase
 	private void DrawFoot()
 	{
 		// Anything but a loaded thread clears the foot.
-		if (_store.Phase is not ThreadPhase.Loaded || _store.Thread is not { } thread)
+		if (_store.Phase is not ThreadPhase.Ready || _store.Thread is not { } thread)
 		{
 			_foot.Child = null;
 			return;
@@ -1416,7 +1416,7 @@ internal sealed class ThreadPage : ThreadsPageBase
 
 		var (state, wait) = _store.ReplyState(now);
 
-		if (state is ReplyStateKind.SlowedUntilTime && wait is not null)
+		if (state is ReplyStateKind.Waiting && wait is not null)
 		{
 			// Seconds may give null, and the message is then built with a null clock.
 			var clock = wait.Seconds(now) is { } seconds ? ThreadsFormat.Clock(seconds) : null;
@@ -1534,7 +1534,7 @@ internal sealed class ThreadPage : ThreadsPageBase
 		{
 			// Sending needs no post in flight, a Ready state as captured when this foot was built,
 			// and non-blank text. Whitespace alone keeps the button dim.
-			var ready = !_store.Posting && state is ReplyStateKind.Ready && _store.ReplyText.Trim().Length > 0;
+			var ready = !_store.Posting && state is ReplyStateKind.Open && _store.ReplyText.Trim().Length > 0;
 
 			sendButton.IsEnabled = ready;
 			sendKey.Background = ThreadsKit.B(ready ? "SXBrandBrush" : "SXSunkBrush");
@@ -1561,7 +1561,7 @@ internal sealed class ThreadPage : ThreadsPageBase
 
 		switch (result.Kind)
 		{
-			case ReplyOutcomeKind.Posted:
+			case ReplyOutcomeKind.Published:
 			case ReplyOutcomeKind.Held:
 				if (_box is not null)
 				{
@@ -1591,15 +1591,15 @@ internal sealed class ThreadPage : ThreadsPageBase
 				// After the layout lands, or the target is not created yet.
 				if (_store.LastPosted is { } posted)
 				{
-					DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () => Jump(posted));
+					DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () => Jump(posted));
 				}
 
 				break;
 
-			case ReplyOutcomeKind.TooLong:
+			case ReplyOutcomeKind.Invalid:
 				// Only the too-long problem is announced. Other problems under this outcome pass
 				// silently.
-				if (result.Problem == ThreadTextProblem.TooLong)
+				if (result.Problem == ThreadTextProblem.ReplyTooLong)
 				{
 					Say(ThreadsWords.ReplyTooLong);
 				}
@@ -1618,8 +1618,8 @@ internal sealed class ThreadPage : ThreadsPageBase
 
 				break;
 
-			case ReplyOutcomeKind.NotReady:
-				Say(ThreadsWords.Refusal(new ThreadsRefusal(ThreadsRefusalKind.NotReady)));
+			case ReplyOutcomeKind.Closed:
+				Say(ThreadsWords.Refusal(new ThreadsRefusal(ThreadsRefusalKind.NotOpen)));
 				break;
 		}
 

@@ -80,10 +80,10 @@ internal sealed class ThreadsHome : ThreadsPageBase {
     void LoadOnce() {
         // The communities are where a stranger starts, so they are read the moment the page is
         // open, together with the home feed.
-        if (Hub.Communities.Phase == ThreadsPhase.Idle && !Hub.Communities.Reading) {
+        if (Hub.Communities.Phase == ThreadsPhase.Loading && !Hub.Communities.Reading) {
             Hub.Communities.LoadAsync();
         }
-        if (Hub.HomeFeed.Phase == ThreadsPhase.Idle) {
+        if (Hub.HomeFeed.Phase == ThreadsPhase.Loading) {
             Hub.HomeFeed.LoadAsync();
         }
     }
@@ -189,7 +189,7 @@ internal sealed class ThreadsHome : ThreadsPageBase {
                 var slug = community.Slug;
                 chips.Children.Add(Chip(community.Name, false,
                     () => Host.Open(ThreadsRoute.OneCommunity(slug)),
-                    icon: ThreadsKit.CommunityIcon(slug), accessibleName: ThreadsWords.OpenCommunity(community.Name)));
+                    icon: ThreadsKit.CommunityIcon(slug), name: ThreadsWords.OpenCommunity(community.Name)));
             }
         }
         // The plus lives INSIDE the group, after the rooms, so as long as the rooms and the
@@ -213,7 +213,7 @@ internal sealed class ThreadsHome : ThreadsPageBase {
             // Language. On All or your communities, both sort and language show.
             var forYou = Hub.Feed == ThreadFeed.ForYou;
             var sort = ThreadsKit.PopUp(ThreadsFormat.Control(Hub.Sort, Hub.Languages, !forYou),
-                forYou ? ThreadsKit.Icon.Language : ThreadsKit.Icon.Sort,
+                forYou ? ThreadsKit.Icon.Globe : ThreadsKit.Icon.ChevronUpDown,
                 forYou ? ThreadsWords.Languages : ThreadsWords.SortAndLanguage, _sorting,
                 () => { });
             sort.Click += (_, _) => OpenSort(sort, !forYou);
@@ -271,7 +271,7 @@ internal sealed class ThreadsHome : ThreadsPageBase {
             panel.Children.Add(Heading(ThreadsWords.Sort));
             // Rows always come in this order. Each row's check is hub.Sort == sort, and picking a
             // row calls SetSort.
-            foreach (var sort in new[] { ThreadSort.Latest, ThreadSort.Active, ThreadSort.Pinned }) {
+            foreach (var sort in new[] { ThreadSort.New, ThreadSort.Active, ThreadSort.TopWeek }) {
                 panel.Children.Add(Row(ThreadsWords.SortName(sort), ThreadsWords.SortLine(sort),
                     hub.Sort == sort, () => hub.SetSort(sort)));
             }
@@ -288,7 +288,7 @@ internal sealed class ThreadsHome : ThreadsPageBase {
         panel.Children.Add(Row(ThreadsFormat.NativeName("en"), null, english,
             () => hub.SetLanguages(english ? [] : ["en"])));
         var note = ThreadsKit.T(Lang.T("With none ticked, threads in every language show."), 12,
-            color: B("SXText3Brush"));
+            ThreadsKit.Weight.Regular, B("SXText3Brush"));
         note.Margin = new Thickness(10, 8, 10, 4);
         panel.Children.Add(note);
         return panel;
@@ -301,16 +301,16 @@ internal sealed class ThreadsHome : ThreadsPageBase {
     /// </summary>
     FrameworkElement Shown() {
         // For You and All show their rows whatever phase the communities are in.
-        if (Hub.Feed == ThreadFeed.ForYou) return Feed(Hub.ForYouFeed, disclose: true,
+        if (Hub.Feed == ThreadFeed.ForYou) return Feed(Hub.ForYouFeed, showsCommunity: true,
             (ThreadsWords.EmptyTitle, ThreadsWords.EmptyLine));
-        if (Hub.Feed == ThreadFeed.All) return Feed(Hub.AllFeed, disclose: true,
+        if (Hub.Feed == ThreadFeed.All) return Feed(Hub.AllFeed, showsCommunity: true,
             (ThreadsWords.EmptyTitle, ThreadsWords.EmptyLine));
         // The first visit is checked before the communities' phase, so its own view handles
         // loading and failure.
         if (FirstVisit) return FirstVisitView();
         switch (Hub.Communities.Phase) {
             // Idle shows skeleton rows.
-            case ThreadsPhase.Idle:
+            case ThreadsPhase.Loading:
                 return ThreadsKit.RowSkeletons();
             // Failure shows the notice only when the joined feed has no rows. Otherwise it falls
             // through and the rows already held stay visible. The notice's retry calls Refresh.
@@ -320,18 +320,18 @@ internal sealed class ThreadsHome : ThreadsPageBase {
                     EmberMood.Confused,
                     ThreadsWords.TryAgain,
                     Refresh);
-            case ThreadsPhase.Passed:
+            case ThreadsPhase.Off:
                 // NoteOff is queued on the dispatcher rather than called while this draw is still
                 // building, and the body stays empty.
                 DispatcherQueue.TryEnqueue(Hub.NoteOff);
                 return new Border();
         }
         // The rooms have arrived: their own threads follow them below, asked once.
-        if (Hub.JoinedFeed.Phase == ThreadsPhase.Idle && !_joinedAsked) {
+        if (Hub.JoinedFeed.Phase == ThreadsPhase.Loading && !_joinedAsked) {
             _joinedAsked = true;
             Hub.JoinedFeed.LoadAsync();
         }
-        return Feed(Hub.JoinedFeed, disclose: true, (ThreadsWords.EmptyJoinedTitle, ThreadsWords.EmptyJoinedLine));
+        return Feed(Hub.JoinedFeed, showsCommunity: true, (ThreadsWords.EmptyJoinedTitle, ThreadsWords.EmptyJoinedLine));
     }
 
     /// <summary>
@@ -343,23 +343,23 @@ internal sealed class ThreadsHome : ThreadsPageBase {
         panel.Children.Add(ThreadsKit.Notice(
             ThreadsWords.FirstTitle,
             ThreadsWords.FirstLine,
-            EmberMood.Welcoming, null, null,
-            ThreadsKit.StarterPose, 24));
+            EmberMood.Happy, null, null,
+            EmberPose.Wave, 24));
         // The suggestions are capped to a narrower column than the page.
         var column = new StackPanel { MaxWidth = 540, HorizontalAlignment = HorizontalAlignment.Stretch };
         switch (Hub.Communities.Phase) {
-            // While communities are Idle, five placeholder bars stand in, the first with square
-            // corners.
-            case ThreadsPhase.Idle:
+            // While communities are loading, five placeholder bars stand in, the first with no gap
+            // above it.
+            case ThreadsPhase.Loading:
                 for (var i = 0; i < 5; i++)
-                    column.Children.Add(ThreadsKit.Bar(width: 40, height: 0.6, corner: i == 0 ? 0 : 12));
+                    column.Children.Add(ThreadsKit.Bar(null, 40, 0.6, i == 0 ? 0 : 12));
                 break;
             case ThreadsPhase.Failed:
                 // The suggestions and the catalogue both come from the same request.
                 column.Children.Add(ThreadsKit.Banner(ThreadsWords.FailedCommunities,
                     ThreadsWords.TryAgain, () => Hub.Communities.LoadAsync()));
                 break;
-            case ThreadsPhase.Passed:
+            case ThreadsPhase.Off:
                 // Handled as in Shown: NoteOff is queued and the column stays empty.
                 DispatcherQueue.TryEnqueue(Hub.NoteOff);
                 break;
@@ -381,7 +381,7 @@ internal sealed class ThreadsHome : ThreadsPageBase {
                             Background = B("SXLineSoftBrush"),
                             Margin = new Thickness(EmberMotion.CardPadding, 0, EmberMotion.CardPadding, 0),
                         });
-                    rooms.Children.Add(CommunityRow(starters[i], disclose: true));
+                    rooms.Children.Add(CommunityRow(starters[i]));
                 }
                 column.Children.Add(new Border {
                     Background = B("SXSurfaceBrush"),
@@ -417,7 +417,7 @@ internal sealed class ThreadsHome : ThreadsPageBase {
         var text = new StackPanel { Spacing = 1 };
         text.Children.Add(T(title, 15, ThreadsKit.Weight.Medium, B("SXTextBrush"), false));
         // A null line leaves the title alone in the row.
-        if (line is not null) text.Children.Add(T(line, 13, color: B("SXText3Brush")));
+        if (line is not null) text.Children.Add(T(line, 13, ThreadsKit.Weight.Regular, B("SXText3Brush")));
         grid.Children.Add(text);
         // The check is added only to the chosen row.
         if (on) {
@@ -425,7 +425,7 @@ internal sealed class ThreadsHome : ThreadsPageBase {
             Grid.SetColumn(check, 1);
             grid.Children.Add(check);
         }
-        var row = Plain(grid, pick, accessibleName: title);
+        var row = Plain(grid, pick, name: title);
         // The check is visual only, so the chosen row is also announced as Selected through its
         // item status.
         if (on) AutomationProperties.SetItemStatus(row, Lang.T("Selected"));

@@ -91,9 +91,9 @@ public sealed class ThreadsHost {
     /// Id.
     /// </summary>
     UIElement Make(ThreadsRoute route) => route.Kind switch {
-        ThreadsRouteKind.AllCommunities => new CommunitiesPage(this),
-        ThreadsRouteKind.OneCommunity => new OneCommunityPage(this, route.Id),
-        ThreadsRouteKind.MyThreads => new MyThreadsPage(this),
+        ThreadsRouteKind.Communities => new CommunitiesPage(this),
+        ThreadsRouteKind.Community => new OneCommunityPage(this, route.Id),
+        ThreadsRouteKind.Mine => new MyThreadsPage(this),
         _ => new ThreadPage(this, route.Id),
     };
 }

@@ -745,10 +745,10 @@ internal static class ThreadsKit {
 	}
 
 	/// <summary>How a place that could not be reached tells itself: an ember that is keeping its distance, one line of words, and a way out when there is one.</summary>
-	public static FrameworkElement Notice( string title, string line, EmberMood mood, string? button = null, Action? action = null, EmberPose pose = EmberPose.Watching, double top = 40 ) {
+	public static FrameworkElement Notice( string title, string line, EmberMood mood, string? button = null, Action? action = null, EmberPose pose = EmberPose.Inspect, double top = 40 ) {
 		// Capped at 520 wide and centred; top sets the space above the panel, 40 by default.
 		StackPanel panel = new() { Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center, MaxWidth = 520, Margin = new Thickness( 0, top, 0, 24 ) };
-		panel.Children.Add( new EmberView( 88, mood, EmberStage.Seedling, pose ) { Height = 92, HorizontalAlignment = HorizontalAlignment.Center } );
+		panel.Children.Add( new EmberView( 88, mood, EmberStage.Spark, pose ) { Height = 92, HorizontalAlignment = HorizontalAlignment.Center } );
 		TextBlock heading = T( title, 19, Weight.Semibold, B( "SXTextBrush" ), true );
 		heading.TextAlignment = TextAlignment.Center;
 		heading.HorizontalAlignment = HorizontalAlignment.Center;

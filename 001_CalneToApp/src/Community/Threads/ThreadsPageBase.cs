@@ -94,7 +94,7 @@ internal abstract class ThreadsPageBase : UserControl
 		// change raised during that draw queues another pass.
 		if (_drawQueued) return;
 		_drawQueued = true;
-		DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () => { _drawQueued = false; Draw(); });
+		DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () => { _drawQueued = false; Draw(); });
 	}
 
 	protected abstract void Draw();
@@ -147,9 +147,9 @@ internal abstract class ThreadsPageBase : UserControl
 		// page, and every other kind is shown as a toast.
 		switch (refusal.Kind)
 		{
-			case ThreadsRefusalKind.SignedOut: case ThreadsRefusalKind.SessionExpired:
+			case ThreadsRefusalKind.SignedOut:
 				Host.SignIn(); break;
-			case ThreadsRefusalKind.NotEnabled:
+			case ThreadsRefusalKind.Off:
 				Hub.NoteOff(); Host.Back(); break;
 			default:
 				Say(ThreadsWords.Refusal(refusal)); break;
@@ -334,17 +334,17 @@ internal abstract class ThreadsPageBase : UserControl
 		switch (feed.Phase)
 		{
 			case ThreadsPhase.Loading: stack.Children.Add(RowSkeletons()); break;
-			case ThreadsPhase.Empty: stack.Children.Add(Notice(empty.Title, empty.Sub, EmberMood.Shrug)); break;
+			case ThreadsPhase.Empty: stack.Children.Add(Notice(empty.Title, empty.Sub, EmberMood.Confused)); break;
 			case ThreadsPhase.Failed: stack.Children.Add(Notice(ThreadsWords.FailedThreads, ThreadsWords.CheckConnection, EmberMood.Calm, ThreadsWords.TryAgain, () => feed.RefreshAsync())); break;
 			// NotEnabled leaves the stack with only the top element and tells the hub after this
 			// build, through the dispatcher.
-			case ThreadsPhase.NotEnabled: DispatcherQueue.TryEnqueue(Hub.NoteOff); break;
+			case ThreadsPhase.Off: DispatcherQueue.TryEnqueue(Hub.NoteOff); break;
 			default:
 				// When a refresh failed but threads were already loaded, they stay shown under a
 				// banner whose wording tells offline apart from other failures.
 				if (feed.Trouble is { } trouble)
-					stack.Children.Add(Banner(trouble.Kind == ThreadsRefusalKind.Offline ? ThreadsWords.OfflineShown : ThreadsWords.StaleShown,
-						ThreadsWords.TryAgain, () => feed.RefreshAsync()).WithMargin(0, 0, 0, 12));
+					stack.Children.Add(new Border { Margin = new Thickness(0, 0, 0, 12), Child = Banner(trouble.Kind == ThreadsRefusalKind.Offline ? ThreadsWords.OfflineShown : ThreadsWords.StaleShown,
+						ThreadsWords.TryAgain, () => feed.RefreshAsync()) });
 				for (var index = 0; index < feed.Threads.Count; index++)
 				{
 					// Dividers go only between rows, never before the first.
@@ -410,9 +410,9 @@ internal abstract class ThreadsPageBase : UserControl
 		}
 		// The author's own thread offers Delete; anyone else's offers Report.
 		if (thread.Mine)
-			flyout.Items.Add(MenuItem(Lang.T("Delete…"), Icon.Trash, () => AskDelete(thread.Id, null), destructive: true));
+			flyout.Items.Add(MenuItem(Lang.T("Delete…"), Icon.Trash, () => AskDelete(thread.Id, null), danger: true));
 		else
-			flyout.Items.Add(MenuItem(Lang.T("Report…"), Icon.Report, () => Report(Hub.Thread(thread.Id), ThreadTarget.Thread(thread.Id)), destructive: true));
+			flyout.Items.Add(MenuItem(Lang.T("Report…"), Icon.Report, () => Report(Hub.Thread(thread.Id), ThreadTarget.Thread(thread.Id)), danger: true));
 		return flyout;
 	}
 
@@ -459,7 +459,7 @@ internal abstract class ThreadsPageBase : UserControl
 		// A fresh group name per sheet keeps these radio buttons from sharing a selection with any
 		// other group.
 		var group = "report-" + Guid.NewGuid().ToString("N");
-		foreach (var reason in new[] { ThreadReportReason.Spam, ThreadReportReason.Harassment, ThreadReportReason.Hate, ThreadReportReason.Sexual, ThreadReportReason.Violence, ThreadReportReason.Scam, ThreadReportReason.Other })
+		foreach (var reason in Enum.GetValues<ThreadReportReason>())
 		{
 			var option = new RadioButton { Content = T(ThreadsWords.Reason(reason), 15, Weight.Medium, B("SXTextBrush")), GroupName = group, MinHeight = 36 };
 			option.Checked += (_, _) => { picked = reason; if (send != null) send.IsEnabled = true; };

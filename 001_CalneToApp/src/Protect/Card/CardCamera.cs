@@ -88,7 +88,7 @@ internal sealed class CardCamera : ICardFrames
             // counts as not front.
             cameras.AddRange(found.Where(d => d.IsEnabled)
                 .Select(d => new CameraInfo(d.Id, d.Name,
-                    d.EnclosureLocation is null || d.EnclosureLocation.Panel != Panel.Front)));
+                    d.EnclosureLocation is null || d.EnclosureLocation.Panel != Windows.Devices.Enumeration.Panel.Front)));
             return cameras;
         }
         // The enumeration can throw, for instance when a camera's driver is a stub. No cameras is
@@ -122,7 +122,7 @@ internal sealed class CardCamera : ICardFrames
             catch (Exception ex) when (ex is COMException or UnauthorizedAccessException or InvalidOperationException or ArgumentException or NotSupportedException or NullReferenceException)
             {
                 // Release covers this and what was established further down, however far it got.
-                return Release(CameraStart.CaptureFailed);
+                return Release(CameraStart.Busy);
             }
 
             // Colour sources only, preferring a preview stream, then a record stream, then any
@@ -135,7 +135,7 @@ internal sealed class CardCamera : ICardFrames
                 .FirstOrDefault();
             if (source is null)
             {
-                return Release(CameraStart.NoMatchingSource);
+                return Release(CameraStart.NoCamera);
             }
 
             try
@@ -146,12 +146,12 @@ internal sealed class CardCamera : ICardFrames
                 var status = await _reader.StartAsync();
                 if (status != MediaFrameReaderStartStatus.Success)
                 {
-                    return Release(CameraStart.NoUsableSource);
+                    return Release(CameraStart.NoCamera);
                 }
             }
             catch (COMException)
             {
-                return Release(CameraStart.NoUsableSource);
+                return Release(CameraStart.NoCamera);
             }
 
             // The preview plays from the same frame source the reader reads, so what is shown is
@@ -166,7 +166,7 @@ internal sealed class CardCamera : ICardFrames
             {
                 _reader.FrameArrived -= OnFrame;
                 await _reader.StopAsync();
-                return Release(CameraStart.Stopped);
+                return Release(CameraStart.Busy);
             }
 
             return CameraStart.Started;
@@ -221,7 +221,7 @@ internal sealed class CardCamera : ICardFrames
                 // stopping was the point of the call, which finishes just below regardless.
                 catch (Exception ex) when (ex is COMException or ObjectDisposedException or InvalidOperationException) { }
             }
-            Release(CameraStart.Stopped);
+            Release(CameraStart.Busy);
         }
         finally { _gate.Release(); }
     }

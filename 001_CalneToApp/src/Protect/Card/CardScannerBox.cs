@@ -232,7 +232,7 @@ internal sealed class CardScannerBox:Microsoft.UI.Xaml.Controls.UserControl {
          var grey=await CardPictures.GreyAsync(file);
          // The decode runs off the UI thread: a picture is far bigger than the feed and
          // a slow one would freeze the page mid-scan.
-         var read=grey is null ? null : await System.Threading.Tasks.Task.Run(() => CardCode.ReadPicture(grey.Value.Luma,grey.Value.Width,grey.Value.Height));
+         var read=grey is null ? null : await System.Threading.Tasks.Task.Run(() => CardCode.ReadPicture(grey.Value.Gray,grey.Value.Width,grey.Value.Height));
          // A picture that fails to load gives a null read, which reaches PictureRead just like a
          // picture that holds no code.
          if(_loaded) _scanner.PictureRead(read,Now);
@@ -264,7 +264,7 @@ internal sealed class CardScannerBox:Microsoft.UI.Xaml.Controls.UserControl {
       // The overlay is rebuilt in full each time, so nothing from an earlier state is left behind.
       _overlay.Children.Clear();
       switch(state.Kind) {
-      case CalneTo.Core.Protect.ScanKind.NoAccess:
+      case CalneTo.Core.Protect.ScanKind.Denied:
          // The camera-off panel offers the device's camera privacy settings as the main way out,
          // and a picture as the other.
          _overlay.Children.Add(Panel(CalneTo.Core.Protect.CardWords.CameraOffTitle,CalneTo.Core.Protect.CardWords.CameraOffLine,
@@ -303,13 +303,13 @@ internal sealed class CardScannerBox:Microsoft.UI.Xaml.Controls.UserControl {
       // The status line under the box: its words, brush and icon for each state.
       var (text,brush,icon)=state.Kind switch {
          CalneTo.Core.Protect.ScanKind.Looking => (CalneTo.Core.Protect.CardWords.Looking,"SXText2Brush",(string?)null),
-         CalneTo.Core.Protect.ScanKind.Decoding => (CalneTo.Core.Protect.CardWords.Hint,"SXSunInkBrush",HandGlyph),
+         CalneTo.Core.Protect.ScanKind.Hint => (CalneTo.Core.Protect.CardWords.Hint,"SXSunInkBrush",HandGlyph),
          CalneTo.Core.Protect.ScanKind.Dark => (CalneTo.Core.Protect.CardWords.Dark,"SXSunInkBrush","\uE706"),
-         CalneTo.Core.Protect.ScanKind.Success => (CalneTo.Core.Protect.CardWords.Match,"SXLeafInkBrush","\uEC61"),
-         CalneTo.Core.Protect.ScanKind.Failed => (state.Line,"SXCoralInkBrush","\uE783"),
+         CalneTo.Core.Protect.ScanKind.Matched => (CalneTo.Core.Protect.CardWords.Match,"SXLeafInkBrush","\uEC61"),
+         CalneTo.Core.Protect.ScanKind.Wrong => (state.Line,"SXCoralInkBrush","\uE783"),
          CalneTo.Core.Protect.ScanKind.PictureReading => (CalneTo.Core.Protect.CardWords.PictureReading,"SXText2Brush",(string?)null),
          CalneTo.Core.Protect.ScanKind.PictureNone => (CalneTo.Core.Protect.CardWords.PictureNone,"SXCoralInkBrush",PhotoGlyph),
-         CalneTo.Core.Protect.ScanKind.NoAccess or CalneTo.Core.Protect.ScanKind.NoCamera or CalneTo.Core.Protect.ScanKind.Busy or CalneTo.Core.Protect.ScanKind.Lost
+         CalneTo.Core.Protect.ScanKind.Denied or CalneTo.Core.Protect.ScanKind.NoCamera or CalneTo.Core.Protect.ScanKind.Busy or CalneTo.Core.Protect.ScanKind.Lost
             => (CalneTo.Core.Protect.CardWords.OrPicture,"SXText3Brush",(string?)null),
          _ => ((string?)null,"SXText2Brush",(string?)null),
       };
@@ -427,7 +427,7 @@ internal sealed class CardScannerBox:Microsoft.UI.Xaml.Controls.UserControl {
    Microsoft.UI.Xaml.FrameworkElement Corners(CalneTo.Core.Protect.ScanKind kind) {
       // Green on a match, coral on a failure or a picture with no code, yellow while hinting
       // or too dark, white otherwise.
-      var color=kind switch { CalneTo.Core.Protect.ScanKind.Success=>0x7DB82Fu,CalneTo.Core.Protect.ScanKind.Failed or CalneTo.Core.Protect.ScanKind.PictureNone=>0xFF5A5Fu,CalneTo.Core.Protect.ScanKind.Decoding or CalneTo.Core.Protect.ScanKind.Dark=>0xFFC53Du,_=>0xFFFFFFu };
+      var color=kind switch { CalneTo.Core.Protect.ScanKind.Matched=>0x7DB82Fu,CalneTo.Core.Protect.ScanKind.Wrong or CalneTo.Core.Protect.ScanKind.PictureNone=>0xFF5A5Fu,CalneTo.Core.Protect.ScanKind.Hint or CalneTo.Core.Protect.ScanKind.Dark=>0xFFC53Du,_=>0xFFFFFFu };
       // The square is 62% of the box height, up to 220: a box of height 300 gives 186, with arms
       // of 33.48 and corners curving over 12.
       var length=System.Math.Min(_height*0.62,220);
