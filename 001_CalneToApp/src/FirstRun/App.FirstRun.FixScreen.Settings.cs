@@ -305,14 +305,14 @@ public sealed class FixScreen : Grid, IFirstRunScreen
         TextBlock body = Kit.Text(line, "SXBody", "SXText2Brush");
         body.TextWrapping = TextWrapping.Wrap;
         inner.Children.Add(body);
-        // Untried rows get no check button and no status note.
+        // Rows still to try (On) get no check button and no status note.
         if (status == SetupStatus.On)
         {
             return inner;
         }
         StackPanel actions = new() { Orientation = Orientation.Horizontal, Spacing = 14 };
         // A check button appears when the page's main action is Check, or when the status is Off
-        // or Pending. The button and Enter both start an unawaited refresh.
+        // or Starting. The button and Enter both start an unawaited refresh.
         if ((page.Primary is not null && page.Primary.Press == StepPress.CheckAgain)
             || status is SetupStatus.Off or SetupStatus.Starting)
         {

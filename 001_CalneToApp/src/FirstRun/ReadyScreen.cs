@@ -255,7 +255,7 @@ public sealed class ReadyRowView : Grid
     readonly Border _tile = new() { Width = 36, Height = 36, CornerRadius = new CornerRadius(11) };
     readonly Grid _mark = new() { VerticalAlignment = VerticalAlignment.Center };
     /// <summary>
-    /// Null until the first Show, so the constructor's Show(Pending) always builds the row.
+    /// Null until the first Show, so the constructor's Show(Waiting) always builds the row.
     /// </summary>
     ReadyRow? _shown;
 
@@ -357,7 +357,7 @@ public sealed class ReadyRowView : Grid
         }
 
         // The accessible name repeats the label and adds a spoken state for On and Working; Failed
-        // and Pending rely on the label text alone.
+        // and Waiting rely on the label text alone.
         AutomationProperties.SetName(this, _label.Text + row switch
         {
             ReadyRow.On => ", " + Lang.T("On"),

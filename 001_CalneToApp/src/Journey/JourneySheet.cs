@@ -474,7 +474,7 @@ internal sealed class JourneySheet : Grid
 
         // The place itself: a numbered badge for a milestone, a chest otherwise.
         StackPanel head = new() { Spacing = 6, HorizontalAlignment = HorizontalAlignment.Stretch };
-        // A Milestone gets a numbered badge sized 76 that reflects EverReached. Every other kind
+        // A Badge gets a numbered badge sized 76 that reflects EverReached. Every other kind
         // gets a chest.
         FrameworkElement mark = m.Kind == StopKind.Badge
             ? Art.Badge(m.Day, StopWords.Rarity(m.Day), 76, m.EverReached)

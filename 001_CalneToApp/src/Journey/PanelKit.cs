@@ -234,7 +234,7 @@ internal static class PanelKit
         var node = new Grid { Width = NodeSize, Height = NodeSize, IsHitTestVisible = false };
         FrameworkElement art;
 
-        // Read, Today and Now ignore the icon argument and draw a fixed Check or Sun glyph; the
+        // Done, Gold and Golden ignore the icon argument and draw a fixed Check or Sun glyph; the
         // other states draw the icon passed in.
         switch (state)
         {
@@ -267,7 +267,7 @@ internal static class PanelKit
                 node.Children.Add(BadgeSurface(Jc.B("SXSunTintBrush"), Jc.SunEdge));
                 art = Art.Glyph(TrailIcon.Star, 15, 2.4, Jc.P(0xFFC53D));
                 break;
-            // Catches Now and any other value not listed above.
+            // Catches Golden and any other value not listed above.
             default: // DayNodeState.Now
                 // Inset 6 grows this halo to 44 px, 6 px past the rail on every side, under the 32
                 // px filled badge.
@@ -642,7 +642,7 @@ internal static class PanelKit
         }
         else
         {
-            // Anything other than Leaf, Sun or Brand, Skipped included, gets no fill, the disabled
+            // Anything other than Done, Next or Open, Later included, gets no fill, the disabled
             // ink and the line-coloured edge.
             (Brush? fill, Brush ink, Brush edge) = state switch
             {

@@ -444,7 +444,7 @@ internal static class LearnKit
             halo.Children.Add(glow);
             stone.Children.Add(halo);
         }
-        // Done and Next have their own face and lip. Locked and every other state share the grey
+        // Read and Next have their own face and lip. Upcoming and every other state share the grey
         // pair.
         var (face, lower) = state switch
         {
@@ -458,7 +458,7 @@ internal static class LearnKit
         // raised to 2.5.
         if (state == LessonStone.Next)
             stone.Children.Add(new Ellipse { Width = side, Height = side, Stroke = B("SXBrandBrush"), StrokeThickness = Math.Max(side * 0.05, 2.5), VerticalAlignment = VerticalAlignment.Top });
-        // Locked stones show their one-based number. Any state other than Done, Next or Locked
+        // Upcoming stones show their one-based number. Any state other than Read, Next or Upcoming
         // shows an outlined crown.
         FrameworkElement mark = state switch
         {
@@ -510,7 +510,7 @@ internal static class LearnKit
         var bead = new Ellipse { Width = side, Height = side };
         switch (kind)
         {
-            // Current is a filled brand disc; Ahead and Unseen are rings in the brand and disabled
+            // Read is a filled brand disc; Started and NotYet are rings in the brand and disabled
             // brushes.
             case LessonBead.Read:
                 bead.Fill = B("SXBrandBrush");

@@ -896,7 +896,7 @@ public sealed partial class TodayPage : UserControl
                 if (_playedId != id || _phase == CeremonyPhase.Done
                     || _reset.Moment?.Id != id || XamlRoot is null) return;
 
-                // A step with a phase advances the ember and the pill, and Fresh adds sparks; a
+                // A step with a phase advances the ember and the pill, and Rekindled adds sparks; a
                 // step without a phase ends the ceremony.
                 if (next is { } phase)
                 {

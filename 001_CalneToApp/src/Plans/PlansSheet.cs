@@ -230,7 +230,7 @@ internal sealed class PlansSheet : Grid
         // Settled before Page is read, so the flag and the face agree; otherwise a member would
         // keep a dead sign-in flag that could surface later.
         if (_signingIn && Member) _signingIn = false;           // a member has no sign-in page
-        // Only the NoMember notice depends on the standing; it is dropped here, so a gift buyer
+        // Only the Offline notice depends on the standing; it is dropped here, so a buyer
         // who has just become a Warrior no longer sees it.
         if (_account.Standing.IsWarrior && _note == PlansNote.Offline) _note = PlansNote.None;  // the standing arrived, so the notice goes
         var page = Page;
@@ -754,11 +754,11 @@ internal sealed class PlansSheet : Grid
     private static FrameworkElement NoteLine(PlansNote note)
     {
         var words = PlansWords.Note(note);
-        // Failed is Cool and NoMember is Alert; every other note, AlreadySubscribed and Overdue
-        // among them, is Quiet.
+        // Failed is Brand and Offline is Coral; every other note, Already and Overdue
+        // among them, is Sun.
         var hue = note == PlansNote.Failed ? CalloutHue.Brand : note == PlansNote.Offline ? CalloutHue.Coral : CalloutHue.Sun;
-        // Failed and AlreadySubscribed share the stop glyph, Overdue gets refresh, and the rest,
-        // NoMember among them, get the clock.
+        // Failed and Already share the alert glyph, Overdue gets the hourglass, and the rest,
+        // Offline among them, get the clock.
         var glyph = note is PlansNote.Failed or PlansNote.Already ? SleepGlyph.Alert : note == PlansNote.Overdue ? SleepGlyph.Hourglass : SleepGlyph.Clock;
         return SleepKit.Callout(new SleepCallout(words, hue, glyph));
     }
@@ -777,7 +777,7 @@ internal sealed class PlansSheet : Grid
             // A buyer without an account signs in first, in the sheet.
             case BuyKind.SignInFirst: StartSignIn(); return;
             case BuyKind.Offline:
-                // A gift bought by someone who is not yet a Warrior is flagged with NoMember; Draw
+                // A buy that couldn't reach the checkout, by someone not yet a Warrior, is flagged Offline; Draw
                 // drops it once the standing arrives.
                 if (!_account.Standing.IsWarrior) _note = PlansNote.Offline;
                 break;
@@ -795,7 +795,7 @@ internal sealed class PlansSheet : Grid
     /// <summary>Open again: the same road the Buy uses, no second path.</summary>
     private async Task ReopenAsync()
     {
-        // Same reset as BuyAsync; the waiting face shows only Failed or AlreadySubscribed from
+        // Same reset as BuyAsync; the waiting face shows only Failed or Already from
         // here.
         _note = PlansNote.None;
         BuyOutcome outcome;
@@ -821,7 +821,7 @@ internal sealed class PlansSheet : Grid
         ManageKind kind;
         try { kind = await _seller.ManageAsync(place); }
         catch (Exception e) { AppErrors.Note(e); kind = ManageKind.Failed; }
-        // AskHuman opens the contact door and still goes on to re-read the standing below.
+        // Support opens the contact door and still goes on to re-read the standing below.
         if (kind == ManageKind.Support) _doors.Contact();
         _manageFailed = kind == ManageKind.Failed;
         // The standing is read again whatever the manage result, so the status face reflects any
@@ -958,7 +958,7 @@ internal sealed class PlansSheet : Grid
         }
         // What Open again ran into, if anything.
         var note = _note;
-        // Only the outcomes Open again can cause are shown here; Overdue and NoMember belong to
+        // Only the outcomes Open again can cause are shown here; Overdue and Offline belong to
         // the tiers face.
         if (note == PlansNote.Failed || note == PlansNote.Already)
             stack.Children.Add(NoteLine(note));

@@ -344,7 +344,7 @@ public sealed class RemovePage : UserControl
                 stage = Stage(EmberMood.Proud, RemovalWords.RemovedTitle, RemovalWords.RemovedBody);
                 panel.Children.Add(Parts(RemovalParts.Marks(new RemovalSight(), true, true)));
                 // The restart callout is added only when the note is WindowsDidNot.
-                if (_view.Note == RemovalNote.Failed)
+                if (_view.Note == RemovalNote.Restart)
                     panel.Children.Add(SleepKit.Callout(new SleepCallout(RemovalWords.RestartNote,
                         CalloutHue.Sun, SleepGlyph.Clock)));
                 panel.Children.Add(PageButton(RemovalWords.Close, true, Exit));
@@ -363,7 +363,7 @@ public sealed class RemovePage : UserControl
                         _view.Note == RemovalNote.Failed ? SleepGlyph.Alert : SleepGlyph.Alert)));
                 if (Refusal() is { } refusal)
                     panel.Children.Add(SleepKit.Callout(new SleepCallout(refusal, CalloutHue.Brand, SleepGlyph.Alert)));
-                panel.Children.Add(PageButton(_view.Note == RemovalNote.Failed ? RemovalWords.TryAgain : RemovalWords.Remove,
+                panel.Children.Add(PageButton(_view.Note == RemovalNote.Cancelled ? RemovalWords.TryAgain : RemovalWords.Remove,
                     !_pressing && Refusal() is null, () => _ = PressAsync()));
                 break;
         }

@@ -548,7 +548,7 @@ public sealed partial class SitesPage : UserControl
         {
             // A "no match" line says the same thing as the rows below, so it is only said when
             // there are no rows to say it.
-            if (why is not (SiteRefusal.NotASite or SiteRefusal.NotASite) || rows.Count == 0)
+            if (why is not (SiteRefusal.NotASite or SiteRefusal.WordLength) || rows.Count == 0)
                 _below.Children.Add(Hint(SitesWords.Refusal(why, _tab), why));
         }
 
@@ -974,6 +974,7 @@ public sealed partial class SitesPage : UserControl
                 actions.Children.Add(remove);
                 break;
             }
+            case TurnOffKind.Ready:
             case TurnOffKind.StartsWait:
             {
                 Button remove = new()

@@ -671,7 +671,7 @@ internal static class ShopKit
             Orientation = Orientation.Horizontal, Spacing = 4,
             VerticalAlignment = VerticalAlignment.Center
         };
-        // Wearing shows only its word, in leaf ink; Coins puts a 12-pixel coin before the number.
+        // On shows only its word, in leaf ink; Price puts a 12-pixel coin before the number.
         switch (caption.Kind)
         {
             case Core.Kip.CaptionKind.On:
@@ -682,7 +682,7 @@ internal static class ShopKit
                 row.Children.Add(Words(Core.Journey.KipWords.Number(caption.Value), "SXText3Brush"));
                 break;
             case Core.Kip.CaptionKind.Opens:
-            // OpensAt and FreeAtGate look the same here: a lock and the day from caption.Value.
+            // Opens and Gate look the same here: a lock and the day from caption.Value.
             // Only CaptionWords tells them apart for screen readers.
             case Core.Kip.CaptionKind.Gate:
                 // A small lock, sized to sit with the words.
@@ -692,7 +692,7 @@ internal static class ShopKit
                 row.Children.Add(Words(Core.Journey.KipWords.Day(caption.Value), "SXText3Brush"));
                 break;
             default:
-                // The default case covers Yours, Original and Warrior. Original reads differently
+                // The default case covers Yours, Free and Warrior. Free reads differently
                 // when place is "colour", and any other kind shows empty text.
                 var what = caption.Kind switch {
                     Core.Kip.CaptionKind.Yours => Core.Journey.KipWords.Yours,

@@ -77,10 +77,10 @@ public sealed class TodaySheet : Grid
     /// </summary>
     private static string LevelGlyph(LevelId id) => id switch
     {
-        LevelId.On => "\uEA18",
-        LevelId.Strict => "\uE721",
-        LevelId.Just => "\uE774",
-        LevelId.Nothing => "\uE708",
+        LevelId.Adult => "\uEA18",
+        LevelId.SafeSearch => "\uE721",
+        LevelId.EveryBrowser => "\uE774",
+        LevelId.Sleep => "\uE708",
         _ => "\uE72E",
     };
 
@@ -480,13 +480,13 @@ public sealed class TodaySheet : Grid
         Grid.SetColumn(name, 1);
         grid.Children.Add(name);
 
-        // Only On gets a mark with no action. Cannot shows the row's action text as a button, with
+        // Only On gets a mark with no action. Act shows the row's action text as a button, with
         // a null action becoming an empty label. Warrior gets the badge, and any other state a
         // chevron; all of them run open.
         FrameworkElement mark = row.State switch
         {
             LevelState.On => Tick(),
-            LevelState.Cannot => TodayKit.SmallButton(row.Action ?? "", false, open),
+            LevelState.Act => TodayKit.SmallButton(row.Action ?? "", false, open),
             LevelState.Warrior => WarriorMark(open),
             _ => Chevron(row.Title, open),
         };
@@ -503,7 +503,7 @@ public sealed class TodaySheet : Grid
             grid,
             row.State == LevelState.On ? $"{row.Title}: {TodayWords.On}"
             : row.State == LevelState.Warrior ? $"{row.Title}: {TodayWords.Warrior}"
-            : row.State == LevelState.Cannot ? $"{row.Title}: {row.Action}"
+            : row.State == LevelState.Act ? $"{row.Title}: {row.Action}"
             : row.Title);
         return grid;
     }

@@ -112,7 +112,7 @@ internal sealed class RemindersView : UserControl
     {
         if (bar is ReminderPage.Banner.None) return null;
         var body = new StackPanel { Spacing = 4 };
-        // The notice title is always the same. Under BlockedByPolicy the second line is
+        // The notice title is always the same. Under Managed the second line is
         // ManagedLine or UnavailableLine, depending on ByPolicy. Every other case that is not None
         // shows BlockedLine.
         body.Children.Add(Kit.Nunito(ReminderWords.BlockedTitle, 16, Microsoft.UI.Text.FontWeights.Black, "SXTextBrush"));
@@ -139,8 +139,8 @@ internal sealed class RemindersView : UserControl
         head.Children.Add(body);
         stack.Children.Add(head);
 
-        // Only Denied gets the primary button, and it calls _center.Allow. BlockedBySettings gets
-        // a secondary button that opens Windows settings. BlockedByPolicy and any other case get
+        // Only Ask gets the primary button, and it calls _center.Allow. Settings gets
+        // a secondary button that opens Windows settings. Managed and any other case get
         // no action.
         if (bar is ReminderPage.Banner.Ask)
             stack.Children.Add(ShopKit.Sx(ReminderWords.BlockedAction, ShopKit.Look.Primary, _center.Allow));
@@ -215,7 +215,7 @@ internal sealed class RemindersView : UserControl
     }
 
     /// <summary>
-    /// WakeUp and Noon have their own glyphs; every other moment falls through to the third one.
+    /// Morning and Evening have their own glyphs; every other moment falls through to the third one.
     /// </summary>
     private static string GlyphOf(ReminderMoment m) => m switch
     {

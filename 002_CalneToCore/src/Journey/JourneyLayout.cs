@@ -2,7 +2,8 @@
  * Holds fixed layout measures for a timeline of day rows grouped into chapter sections, along with
  * two helpers. OpenAbove returns 240 minus an open chapter's midpoint, so a midpoint of 100 gives
  * 140. TodayPlace sorts a y position against a chapter: with top 100 and bottom 300, y 90 gives
- * -1, y 270 gives 1 because it passes 260, and y 200 gives 0.
+ * -1, y 270 gives 1 because it passes 260, and y 200 gives 0. The constructor lays a model's trail out
+ * into those sections.
  */
 namespace CalneTo.Core.Journey;
 
@@ -35,6 +36,43 @@ public sealed class JourneyLayout
     /// <summary>スタンプ目玉の判定。章の上端に目玉（上余り 28 に照準）/ 下端に染み（底へ沈む）/ 内側は静かな日付（0 番に出す）。</summary>
     public static int TodayPlace(double y, double top, double bottom) =>
         y < top ? -1 : y > bottom - 40 ? 1 : 0;
+
+    /// <summary>
+    /// Lays the model's trail out by chapter: each chapter row gets a header band (FirstGap of
+    /// road over the band's 60, so the 68 the header row stands in), then one row per stop of
+    /// that chapter's days; a chapter with no stops shown gets a BandGap-high gap after it. The
+    /// whole trail is laid in one pass, so the road runs on unbroken from row to row.
+    /// </summary>
+    public JourneyLayout(JourneyModel model)
+    {
+        var entries = new List<TrailEntry>();
+        var days = model.Chapters.Select(r => model.Nodes.Where(n => Chapters.Of(n.Day) == r.Chapter).ToList()).ToList();
+        int stones = days.Sum(d => d.Count), seen = 0;
+        for (var i = 0; i < model.Chapters.Count; i++)
+        {
+            entries.Add(TrailEntry.Band(FirstGap));
+            foreach (var node in days[i])
+            {
+                entries.Add(TrailEntry.Stone(TrailKinds.Of(node.Stop), seen == 0, seen == stones - 1));
+                seen++;
+            }
+            // The gap is a band of road BandGap high: Layout adds the band's 60 to the gap given.
+            if (days[i].Count == 0 && i < model.Chapters.Count - 1) entries.Add(TrailEntry.Band(BandGap - TrailLayout.Band));
+        }
+        var geos = TrailLayout.Layout(entries);
+        var sections = new List<ChapterSection>();
+        var at = 0;
+        for (var i = 0; i < model.Chapters.Count; i++)
+        {
+            var band = geos[at++];
+            var rows = days[i].Select(node => new DayRow(node, geos[at++])).ToList();
+            // The header takes the band's last HeaderHeight.
+            var section = new ChapterSection(model.Chapters[i], band, band.Height - HeaderHeight, rows);
+            if (days[i].Count == 0 && i < model.Chapters.Count - 1) { var gap = geos[at++]; section.GapAfter = new Gap(gap, gap.Height); }
+            sections.Add(section);
+        }
+        Sections = sections;
+    }
 
     /// <summary>章ごとの区画。</summary>
     public IReadOnlyList<ChapterSection> Sections { get; }

@@ -19,4 +19,4 @@ public enum SosReason
 
 public enum SosPlace { Calm, Reasons }
 
-public enum SosReachWay { PhoneLink, Phone }
+public enum SosReachWay { PhoneLink, Phone, None }

@@ -45,6 +45,14 @@ public sealed class JourneyFriends
     private DateTimeOffset _sparksAskedAt;
 
     /// <summary>Where this server's friends are read from.</summary>
+    /// <summary>One server's friends, read through <paramref name="trail"/>; nothing is known until the first refresh.</summary>
+    public JourneyFriends(FriendsTrail trail, Func<DateTimeOffset>? now = null)
+    {
+        Trail = trail;
+        _now = now ?? (() => DateTimeOffset.UtcNow);
+        State = FriendsState.Unknown;
+    }
+
     public FriendsTrail Trail { get; }
     /// <summary>The table as last seen.</summary>
     public FriendsState State { get; private set; }
