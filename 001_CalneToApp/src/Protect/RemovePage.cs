@@ -343,7 +343,7 @@ public sealed class RemovePage : UserControl
             case RemovalStage.Removed:
                 stage = Stage(EmberMood.Proud, RemovalWords.RemovedTitle, RemovalWords.RemovedBody);
                 panel.Children.Add(Parts(RemovalParts.Marks(new RemovalSight(), true, true)));
-                // The restart callout is added only when the note is WindowsDidNot.
+                // The restart callout is added only when the note is Restart.
                 if (_view.Note == RemovalNote.Restart)
                     panel.Children.Add(SleepKit.Callout(new SleepCallout(RemovalWords.RestartNote,
                         CalloutHue.Sun, SleepGlyph.Clock)));
@@ -351,8 +351,8 @@ public sealed class RemovePage : UserControl
                 break;
 
             // Ready, and any stage not matched above: the Remove button works only while no press
-            // runs and no refusal exists, and after a RefusedToStart note its text becomes Try
-            // again. A NotRemoved note gets an amber warning callout, and any other note gets a
+            // runs and no refusal exists, and after a Cancelled note its text becomes Try
+            // again. A Failed note gets an amber warning callout, and any other note gets a
             // neutral one.
             default:
                 stage = Stage(EmberMood.Thinking, RemovalWords.ReadyTitle, RemovalWords.ReadyBody);
