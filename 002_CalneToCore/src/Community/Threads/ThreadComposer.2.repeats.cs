@@ -1,0 +1,19 @@
+/*
+ * Repeat of ComposerRefusalKind (the one built is in Threads.cs), cut from ThreadComposer.2.cs so
+ * the type is declared once; kept in the tree, out of the build (README).
+ */
+namespace CalneTo.Core.Community.Threads;
+
+/// <summary>Why the composer could not send what was written.</summary>
+public enum ComposerRefusalKind
+{
+    Contact,
+    LinksLocked,
+    LinkNotAllowed,
+    Duplicate,
+    Wording,
+    Wait,
+    Offline,
+    Restricted,
+    Failed,
+}
