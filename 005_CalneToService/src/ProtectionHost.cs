@@ -707,8 +707,9 @@ internal sealed partial class ProtectionHost : BackgroundService
     /// <summary>
     /// Undoes each piece in turn: firewall filters, DNS routing, the route record, browser policy
     /// and native host keys. Errors from the record and the keys are swallowed so the later steps
-    /// still run. With keepData the data folders stay; otherwise each one is deleted, ignoring IO
-    /// and access errors.
+    /// still run. With keepData the data folders stay; otherwise what CalneTo wrote under each
+    /// person's account goes (RemovePersonal) and each data folder is deleted, ignoring IO and
+    /// access errors.
     /// </summary>
     public static void RemoveAll(ILogger logger, bool keepData = false)
     {
@@ -722,6 +723,7 @@ internal sealed partial class ProtectionHost : BackgroundService
         catch (Exception e) when (e is IOException
             or UnauthorizedAccessException or SecurityException) { }
         if (keepData) return;
+        RemovePersonal(logger);
         foreach (string folder in new[]
         {
             ResolverParts.Files.Folder,

@@ -3,9 +3,10 @@
  * Core's ServiceClient against the running service: recheck runs a check and answers the status
  * after it; identify answers a null for a path that isn't a full path on disk; usage answers
  * one count per id asked; the removal gate answers its kind; a rules manifest whose bundle
- * doesn't verify against the pinned keys is refused and the rules in force are kept; the agent's
- * beat carries the policy version and a rest report naming no app is answered; and the browser
- * operations turn away a program that is neither the app nor the host.
+ * doesn't verify against the pinned keys is refused and the rules in force are kept; a time the
+ * time source signed with a key that isn't pinned is refused and the clock stays untrusted; the
+ * agent's beat carries the policy version and a rest report naming no app is answered; and the
+ * browser operations turn away a program that is neither the app nor the host.
  */
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -81,6 +82,19 @@ public sealed class ServiceOpsTests(ServiceFixture service) : IClassFixture<Serv
         var (answer, _, _) = await ServiceClient.AskAsync("check-rules", timeout: TimeSpan.FromSeconds(60));
         Assert.Equal("bundle refused: signature or version", answer!.Status!.RulesCheck);
         Assert.Equal(service.First.RulesVersion, answer.Status.RulesVersion);
+    }
+
+    [Fact]
+    public async Task ATimeSignedByNoPinnedKeyIsRefusedAndTheClockStaysUntrusted()
+    {
+        ProtectionStatus status = service.First;
+        for (int i = 0; i < 40 && status.TimeCheck == "not asked yet"; i++)
+        {
+            await Task.Delay(250);
+            status = (await ServiceClient.StatusAsync())!;
+        }
+        Assert.Equal("refused: UnknownKey", status.TimeCheck);
+        Assert.False(status.TimeTrusted);
     }
 
     [Fact]

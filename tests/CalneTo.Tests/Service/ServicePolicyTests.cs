@@ -1,7 +1,8 @@
 /*
  * Policy changes over the service's pipe, decided by the running service's PolicyAuthority: a
  * tightening is accepted and is the policy in force afterwards, while turning the adult blocker
- * off inside an uninstall lock, with no unlock, is not accepted and leaves the blocker on.
+ * off inside an uninstall lock, with no unlock, is not accepted and leaves the blocker on; inside
+ * that lock the removal gate names it and a removal asked without an unlock is refused too.
  */
 using System.Text.Json.Nodes;
 using CalneTo.Core.Ipc;
@@ -34,7 +35,7 @@ public sealed class ServicePolicyTests(ServiceFixture service) : IClassFixture<S
     }
 
     [Fact]
-    public async Task TurningTheAdultBlockerOffInsideALockIsNotAccepted()
+    public async Task InsideALockTurningTheAdultBlockerOffOrRemovingIsNotAccepted()
     {
         Assert.True(service.First.AdultBlocker);
         JsonObject locking = await PolicyAsync();
@@ -47,6 +48,13 @@ public sealed class ServicePolicyTests(ServiceFixture service) : IClassFixture<S
         policy["blocker"]!["adult"] = false;
         JsonObject decision = await ProposeAsync(policy, "loosen-" + Guid.NewGuid().ToString("N"));
         Assert.NotEqual("accepted", decision["outcome"]!.GetValue<string>());
+        Assert.True((await ServiceClient.StatusAsync())!.AdultBlocker);
+
+        // The removal flow's gate names the lock, and a removal asked without an unlock is refused.
+        var gate = JsonNode.Parse((await ServiceClient.AskAsync("removal-gate")).Answer!.Body!)!;
+        Assert.Equal("LockedUntil", gate["kind"]!.GetValue<string>());
+        var removal = JsonNode.Parse((await ServiceClient.AskAsync("remove")).Answer!.Body!)!;
+        Assert.NotEqual("accepted", removal["outcome"]!.GetValue<string>());
         Assert.True((await ServiceClient.StatusAsync())!.AdultBlocker);
     }
 }

@@ -96,12 +96,22 @@ internal sealed class ServiceRun : IAsyncDisposable
     /// <summary>
     /// An install folder holding copies of the example pipe client under the app's name
     /// (CalneTo.exe) and the browser host's (Browsers/calneto-nmh.exe), so each copy is the
-    /// program the service takes it for.
+    /// program the service takes it for. With <paramref name="realHost"/> Browsers/ holds the
+    /// built host instead, laid out as a run here lays it out.
     /// </summary>
-    public static string InstallFolderWithClients()
+    public static string InstallFolderWithClients(bool realHost = false)
     {
         string install = Directory.CreateTempSubdirectory("calneto-install-").FullName;
-        foreach (var (folder, name) in new[] { (install, "CalneTo.exe"), (Path.Combine(install, "Browsers"), "calneto-nmh.exe") })
+        string browsers = Path.Combine(install, "Browsers");
+        if (realHost)
+        {
+            Directory.CreateDirectory(browsers);
+            foreach (string file in new[] { "calneto-nmh.dll", "calneto-nmh.deps.json", "calneto-nmh.runtimeconfig.json",
+                         "CalneTo.Core.dll", "BouncyCastle.Cryptography.dll", "kernel32.dll.so" })
+                File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(browsers, file));
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "calneto-nmh"), Path.Combine(browsers, "calneto-nmh.exe"));
+        }
+        foreach (var (folder, name) in realHost ? new[] { (install, "CalneTo.exe") } : new[] { (install, "CalneTo.exe"), (browsers, "calneto-nmh.exe") })
         {
             Directory.CreateDirectory(folder);
             foreach (string file in new[] { "CalneTo.PipeClient.dll", "CalneTo.PipeClient.deps.json",
