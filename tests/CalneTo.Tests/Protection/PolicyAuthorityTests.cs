@@ -24,7 +24,7 @@ public sealed class PolicyAuthorityTests : IDisposable
     }
 
     [Fact]
-    public void Tightening_is_kept_and_loosening_without_proof_is_not()
+    public void Tightening_and_a_lock_are_kept_and_loosening_inside_the_lock_is_not()
     {
         var authority = new PolicyAuthority(_folder, new Boot());
         authority.Load();
