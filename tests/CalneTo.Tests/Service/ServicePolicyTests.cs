@@ -1,6 +1,7 @@
 /*
  * Policy changes over the service's pipe, decided by the running service's PolicyAuthority: a
- * tightening is accepted and is the policy in force afterwards, while turning the adult blocker
+ * tightening is accepted and is the policy in force afterwards, and the device it names is the one
+ * the device op answers, while turning the adult blocker
  * off inside an uninstall lock, with no unlock, is not accepted and leaves the blocker on; inside
  * that lock the removal gate names it and a removal asked without an unlock is refused too.
  */
@@ -16,22 +17,24 @@ public sealed class ServicePolicyTests(ServiceFixture service) : IClassFixture<S
     private static async Task<JsonObject> PolicyAsync()
         => JsonNode.Parse((await ServiceClient.AskAsync("policy")).Answer!.Body!)!.AsObject();
 
-    private static async Task<JsonObject> ProposeAsync(JsonObject policy, string op)
+    private static async Task<JsonObject> ProposeAsync(JsonObject policy, string op, string? device = null)
     {
-        var body = new JsonObject { ["policy"] = policy, ["op"] = op }.ToJsonString();
+        var body = new JsonObject { ["policy"] = policy, ["op"] = op, ["device"] = device }.ToJsonString();
         var (answer, _, error) = await ServiceClient.AskAsync("propose", body);
         Assert.Null(error);
         return JsonNode.Parse(answer!.Body!)!.AsObject();
     }
 
     [Fact]
-    public async Task ATighteningIsAcceptedAndKept()
+    public async Task ATighteningIsAcceptedAndKeptAndItsDeviceIsBound()
     {
         JsonObject policy = await PolicyAsync();
         policy["blocker"]!["strict"] = true;
-        JsonObject decision = await ProposeAsync(policy, "tighten-" + Guid.NewGuid().ToString("N"));
+        JsonObject decision = await ProposeAsync(policy, "tighten-" + Guid.NewGuid().ToString("N"), "device-1");
         Assert.Equal("accepted", decision["outcome"]!.GetValue<string>());
         Assert.True((await PolicyAsync())["blocker"]!["strict"]!.GetValue<bool>());
+        var device = JsonNode.Parse((await ServiceClient.AskAsync("device")).Answer!.Body!)!;
+        Assert.Equal("device-1", device["id"]!.GetValue<string>());
     }
 
     [Fact]
