@@ -88,19 +88,15 @@ internal sealed class ResolverParts
     }
 
     /// <summary>
-    /// The family-safe resolver the family line asks, reached at its literal addresses; it answers
-    /// a blocked name with the unspecified address. CALNETO_FAMILY_DOH puts one at another address.
+    /// The family line's DNS-over-HTTPS road. Provider addresses are never written into the code:
+    /// the family route comes from the install's configuration (CALNETO_FAMILY_DOH), reached at its
+    /// literal address, and answers a blocked name with the unspecified address. With none set the
+    /// family line has no route, and questions go on to the network upstream.
     /// </summary>
-    private static readonly FamilyRoute Family = new("cloudflare-family",
-        ["1.1.1.3", "1.0.0.3", "2606:4700:4700::1113", "2606:4700:4700::1003"],
-        new Uri("https://family.cloudflare-dns.com/dns-query"), ["0.0.0.0", "::"]);
-
-    /// <summary>One DNS-over-HTTPS road per family route.</summary>
     private static IReadOnlyList<(FamilyRoute Route, IDnsUpstream Upstream)> FamilyRoutes()
     {
-        FamilyRoute route = ServiceSettings.FamilyDoh is { } doh
-            ? Family with { Id = "family", Addresses = [doh.Host], Endpoint = doh }
-            : Family;
+        if (ServiceSettings.FamilyDoh is not { } doh) return [];
+        var route = new FamilyRoute("family", [doh.Host], doh, ["0.0.0.0", "::"]);
         return [(route, new DohUpstream(route))];
     }
 }

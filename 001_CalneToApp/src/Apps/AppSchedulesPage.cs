@@ -308,7 +308,7 @@ public sealed partial class AppSchedulesPage : UserControl
 
         _body.Children.Clear();
         // Without policy or apps, the body holds placeholders only for reach values at or before
-        // Answered; other reach values leave it empty under their callout.
+        // Ready; other reach values leave it empty under their callout.
         if (doc is null || _apps is null)
         {
             if (inputs.Reach <= ProtectReach.Ready) _body.Children.Add(Placeholders());
@@ -381,7 +381,7 @@ public sealed partial class AppSchedulesPage : UserControl
     private FrameworkElement Card(AppRule rule, PickableApp app, int minute)
     {
         var name = app?.Name ?? SleepWords.FallbackName(rule.BundleID);
-        // An app missing from this PC gets a letter icon and a Missing day bar with zero use and
+        // An app missing from this PC gets a letter icon and an Unknown day bar with zero use and
         // no rests; clicking it still opens its sheet.
         if (app is null) return ScheduleKit.Card(name, ScheduleWords.Line(rule), SleepKit.LetterIcon(name, 56),
             ScheduleWords.NotOnThisPc, true, true, ScheduleKit.DayBar(ScheduleCard.BarKind.Unknown, 0, Array.Empty<DayPiece>(), null, 10), ScheduleWords.HoldsAgain, "", () => Open(rule.BundleID));

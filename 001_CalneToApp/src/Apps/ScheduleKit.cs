@@ -54,7 +54,7 @@ internal static class ScheduleKit
         Theme.Current != ElementTheme.Dark ? SleepKit.B("SXBrandLipBrush") : SleepKit.B("SXBrandBrush");
 
     /// <summary>
-    /// For Day, rests and now are in minutes of a 1440-minute day. For Quota, used is a share where
+    /// For Rests, rests and now are in minutes of a 1440-minute day. For Used, used is a share where
     /// 1 means fully used. Any other kind shows only a soft track.
     /// </summary>
     public static FrameworkElement DayBar(

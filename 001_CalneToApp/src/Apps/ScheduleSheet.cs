@@ -405,7 +405,7 @@ sealed class ScheduleSheet : Grid
             }
         }
 
-        // A Scheduled verdict means saving starts a waiting period; the footer relabels Save to
+        // A Waits verdict means saving starts a waiting period; the footer relabels Save to
         // match.
         if (verdict.Kind == SaveVerdictKind.Waits)
         {
@@ -428,7 +428,7 @@ sealed class ScheduleSheet : Grid
         }
 
         // Saving needs a loaded policy, a valid draft, no blocking warnings and a verdict of
-        // Allowed or Scheduled. Unchanged and Refused never allow it.
+        // SavesNow or Waits. Unchanged and Held never allow it.
         var canSave = !_busy && policy is not null &&
             !_draft.NeverRested && problems.Count == 0 &&
             !_draft.OpensAllDay && !atWarrior && !missing &&
@@ -665,7 +665,7 @@ sealed class ScheduleSheet : Grid
 
     FrameworkElement TimesPart(int now)
     {
-        // SpecificTimes windows are blocked hours; for the other kind, the windows are open hours.
+        // BlockedAt windows are blocked hours; for the other kind, the windows are open hours.
         var blocks = _draft.Kind == RuleKind.BlockedAt;
         var windows = _draft.Windows;
         // The union keeps overlapping windows from being counted twice. For example, 9:00 to 12:00
@@ -884,7 +884,7 @@ sealed class ScheduleSheet : Grid
         if (_existing is not null && policy is not null)
         {
             // Removal is judged on its own verdict. The button is enabled only when removal is
-            // Allowed or Scheduled, and the confirmation is told whether removal would wait.
+            // SavesNow or Waits, and the confirmation is told whether removal would wait.
             var removal = SaveVerdict.Of(Field, policy, Removed(policy), now);
             var remove = SleepKit.Danger(ScheduleWords.RemoveSchedule,
                 () => _askRemove(_name, removal.Kind == SaveVerdictKind.Waits, RemoveAsync));

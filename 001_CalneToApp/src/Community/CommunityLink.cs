@@ -309,7 +309,7 @@ public sealed class CommunityLink
                     }
                     message.Write(buffer, 0, result.Count);
                     // A message over 1 MiB (1,048,576 bytes) ends the read; with no close status
-                    // set, the close is then classed as Abnormal.
+                    // set, the close is then classed as Dropped.
                     if (message.Length > 1 << 20)
                     {
                         break;

@@ -255,6 +255,11 @@ internal sealed class CommunityMenuLayer : Grid
         CommunityAction.Share => "\uE72D",
         CommunityAction.Edit => "\uE70F",
         CommunityAction.Delete => "\uE74D",
+        CommunityAction.Pin => "\uE7C1",
+        CommunityAction.Translate => "\uE716",
+        CommunityAction.OpenLink => "\uE77B",
+        CommunityAction.Select => "\uE8F8",
+        CommunityAction.Info => "\uE740",
         _ => "\uE74E",
     };
 

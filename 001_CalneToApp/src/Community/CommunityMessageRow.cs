@@ -455,7 +455,7 @@ sealed class CommunityMessageRow : Grid
         }
         else
         {
-            // Any content other than Normal and Deleted shows the hidden word, in italic and
+            // Any content other than Text and Deleted shows the hidden word, in italic and
             // muted.
             text.Inlines.Add(new Run
             {

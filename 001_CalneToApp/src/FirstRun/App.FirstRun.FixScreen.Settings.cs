@@ -295,7 +295,7 @@ public sealed class FixScreen : Grid, IFirstRunScreen
     {
         StackPanel inner = new() { Spacing = 10, Margin = new Thickness(40, 0, 0, 0) };
         StepPage page = SetupWords.Page(layer, status, false);
-        // An untried layer shows FixWords.OnLine in place of the page body, and Checking then
+        // A layer that is on shows FixWords.OnLine in place of the page body, and Checking then
         // overrides both.
         string line = status == SetupStatus.On ? FixWords.OnLine(layer) : page.Body;
         if (status == SetupStatus.Checking)
@@ -305,7 +305,7 @@ public sealed class FixScreen : Grid, IFirstRunScreen
         TextBlock body = Kit.Text(line, "SXBody", "SXText2Brush");
         body.TextWrapping = TextWrapping.Wrap;
         inner.Children.Add(body);
-        // Rows still to try (On) get no check button and no status note.
+        // Rows that are On get no check button and no status note.
         if (status == SetupStatus.On)
         {
             return inner;

@@ -317,7 +317,7 @@ public sealed class FirstRunView : Grid
 
     private void Retest()
     {
-        // The tracker moves first, since OpenTest runs only when the step is now TestIt and
+        // The tracker moves first, since OpenTest runs only when the step is now Test and
         // otherwise returns without checking.
         Move(p => p.Retest());
         OpenTest();

@@ -101,8 +101,8 @@ public sealed class SaveStreakScreen : UserControl, IFirstRunScreen
         felt.Children.Add(Pieces.Note(OnGuardWords.Started(start), "SXText3Brush"));
 
         var options = new SignInOptions(account);
-        // Busy(true) always enters Busy, but Busy(false) returns to Ready only while still Busy,
-        // so a Failed or Done set before the busy flag clears is not overwritten.
+        // Busy(true) always enters Busy, but Busy(false) returns to Idle only while still Busy,
+        // so a Failed or Saved set before the busy flag clears is not overwritten.
         options.Busy += busy =>
         {
             if (busy) { Set(SignInPhase.Busy); return; }
@@ -189,7 +189,7 @@ public sealed class SaveStreakScreen : UserControl, IFirstRunScreen
     {
         // Reduced motion uses a very large elapsed time, so every phase reads as long settled.
         var t = Frames.ReduceMotion ? 1e6 : now - _since;
-        // Ready always shows the idle face, whatever the elapsed time.
+        // Idle always shows the idle face, whatever the elapsed time.
         _ember.Mood = _phase == SignInPhase.Idle ? EmberMood.Neutral : SignInMotion.Face(_phase, t);
         // Body returns x and y shift, then x and y scale; reduced motion holds the identity pose.
         var body = Frames.ReduceMotion ? (0.0, 0.0, 1.0, 1.0) : SignInMotion.Body(_phase, t, _wasBusy);

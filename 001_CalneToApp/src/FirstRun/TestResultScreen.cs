@@ -34,7 +34,7 @@ public sealed class TestResultScreen : UserControl, IFirstRunScreen
 {
     readonly ProtectionTestOutcome _outcome;
     /// <summary>
-    /// At most one of these is set, by the Passed or Blocked branch; Tick drives whichever is
+    /// At most one of these is set, by the Blocked or NotBlocked branch; Tick drives whichever is
     /// non-null and skips the other.
     /// </summary>
     readonly PassedHero? _passed;
@@ -48,7 +48,7 @@ public sealed class TestResultScreen : UserControl, IFirstRunScreen
     // Each element that rises in, with the curve giving its progress at time t.
     readonly List<(FrameworkElement Element, Func<double, double> Start)> _rises = [];
     /// <summary>
-    /// Passed gives carry-on. Blocked gives fix, since _fix is set only then. Offline finds _fix
+    /// Blocked (the test passed) gives carry-on. NotBlocked gives fix, since _fix is set only then. Offline finds _fix
     /// null and falls back to retry.
     /// </summary>
     public System.Action Default => _outcome == ProtectionTestOutcome.Blocked
@@ -126,7 +126,7 @@ public sealed class TestResultScreen : UserControl, IFirstRunScreen
         // Hidden keeps the Escape accelerator from appearing in this control's tooltip.
         KeyboardAcceleratorPlacementMode = KeyboardAcceleratorPlacementMode.Hidden;
 
-        // Passed reads two phrases joined by a period; the other outcomes read one line each.
+        // Blocked reads two phrases joined by a period; the other outcomes read one line each.
         Loaded += (_, _) => Announce.Polite(this, outcome switch {
             ProtectionTestOutcome.Blocked => FirstRunWords.TestPassed + ". " + FirstRunWords.SteppedIn,
             ProtectionTestOutcome.NotBlocked => FirstRunWords.NotBlockedTitle,

@@ -187,8 +187,8 @@ public sealed class WelcomeBackScreen : UserControl, IFirstRunScreen
         var options = new SignInOptions(_account);
         options.Busy += busy =>
         {
-            // When busy ends, the phase only returns to Idle if it is still Searching, so an
-            // Offline or Signed phase set in the meantime is kept.
+            // When busy ends, the phase only returns to Idle if it is still Busy, so a
+            // Failed or Saved phase set in the meantime is kept.
             if (busy) Set(SignInPhase.Busy);
             else if (_phase == SignInPhase.Busy) Set(SignInPhase.Idle);
         };
@@ -202,7 +202,7 @@ public sealed class WelcomeBackScreen : UserControl, IFirstRunScreen
     {
         // Repeated or late success notifications do nothing once the state has left SignIn.
         if (_state != State.SignIn) return;
-        // The phase is set to Signed before the state changes, so the burst starts and the face
+        // The phase is set to Saved before the state changes, so the burst starts and the face
         // and body motion restart from this moment.
         Set(SignInPhase.Saved);
         _state = State.SignedIn;
@@ -221,7 +221,7 @@ public sealed class WelcomeBackScreen : UserControl, IFirstRunScreen
 
     private void Set(SignInPhase phase)
     {
-        // Records whether the phase being left was Searching, so the body motion can react to busy
+        // Records whether the phase being left was Busy, so the body motion can react to busy
         // ending.
         _wasBusy = _phase == SignInPhase.Busy;
         _phase = phase;

@@ -75,8 +75,8 @@ public sealed class GardenPage : UserControl
     /// <summary>The facts on screen.</summary>
     private GardenFacts? _facts;
     /// <summary>
-    /// Starts as Loading; Prime moves it to Refreshing when a kept copy exists, and LoadAsync later
-    /// sets Shown, Offline or Error.
+    /// Starts as Loading; Prime moves it to Checking when a kept copy exists, and LoadAsync later
+    /// sets Fresh, Offline or ServerError.
     /// </summary>
     private GardenState _state = GardenState.Loading;
     /// <summary>How many flowers there were before an update arrived, so the newest one can be told from every other by entering alone. Set only when the update changed the total.</summary>
@@ -256,7 +256,7 @@ public sealed class GardenPage : UserControl
     /// <summary>Shows the kept garden at once, before a fresh read arrives.</summary>
     private void Prime()
     {
-        // With no kept garden the state stays Loading; a kept copy is marked Refreshing because a
+        // With no kept garden the state stays Loading; a kept copy is marked Checking because a
         // fresh read is still to come.
         var kept = _store.Kept(DateTimeOffset.Now);
         if (kept is not null)
@@ -275,7 +275,7 @@ public sealed class GardenPage : UserControl
         {
             return;
         }
-        // Refreshing keeps the copy already held on screen; Loading means there is nothing to show
+        // Checking keeps the copy already held on screen; Loading means there is nothing to show
         // yet.
         _state = _facts is null ? GardenState.Loading : GardenState.Checking;
         // Only the retry path redraws before the read, so the unavailable message gives way to the
@@ -335,7 +335,7 @@ public sealed class GardenPage : UserControl
             return;
         }
 
-        // Error picks the server line and Offline the other one; both offer a retry that calls
+        // ServerError picks the server line and Offline the other one; both offer a retry that calls
         // LoadAsync with refresh set.
         var server = _state == GardenState.ServerError;
         _yours.Content = GardenKit.Message(GardenWords.UnavailableTitle, server ? GardenWords.UnavailableServerLine : GardenWords.UnavailableLine, 24, 12, [GardenKit.Cloud(), new EmberView(132, EmberMood.Worried)], button: GardenWords.Retry, action: () => LoadAsync(refresh: true), retryGlyph: true);

@@ -238,7 +238,7 @@ internal sealed class JourneySheet : Grid
         header.Children.Add(line);
 
         FrameworkElement status;
-        // Current shows a progress bar with a caption, and Upcoming shows a lock chip. Any other
+        // Now shows a progress bar with a caption, and Locked shows a lock chip. Any other
         // state falls to default and shows a check chip in the chapter's hue.
         switch (sheet.State)
         {
@@ -313,8 +313,8 @@ internal sealed class JourneySheet : Grid
     private static FrameworkElement Tile(ChapterRow row, bool selected, Action action)
     {
         Jc.Hue hue = Jc.Hue.Of(Chapters.Number(row.Chapter));
-        // Walked and Current chapters count as owed and get a full-opacity flame on their hue's
-        // tint. Upcoming ones are dimmed to 0.45 on the sunk brush.
+        // Done and Now chapters count as owed and get a full-opacity flame on their hue's
+        // tint. Locked ones are dimmed to 0.45 on the sunk brush.
         bool owed = row.State is ChapterState.Done or ChapterState.Now;
         FrameworkElement flame = TodayKit.Flame(Chapters.Stage(row.Chapter), 26);
         flame.Opacity = owed ? 1 : 0.45;

@@ -401,7 +401,7 @@ internal static class PanelKit
             // Spanning all columns and aligning left and top puts the canvas origin on the grid's
             // origin, so x = 16 is the node's centre. The stroke starts at y = 46, 4 px below the
             // node's bottom at 10 + 32 = 42. Its dash array is zero-length dashes with round caps,
-            // which draw dots, spaced 40/19 × 3.8 = 8 px apart. A Walked link uses its own brush;
+            // which draw dots, spaced 40/19 × 3.8 = 8 px apart. A Passed link uses its own brush;
             // every other link uses PathAhead.
             Grid.SetColumnSpan(underlay, 3);
             grid.Children.Add(underlay);

@@ -689,7 +689,7 @@ internal static class LearnKit
     // ---- the course path: every stone joined by threads, the next stone labelled above ----
     public static FrameworkElement Trail(CourseTrail trail)
     {
-        // Walked has one entry per stone: Done, Done, Next, Locked gives true, true, false, false.
+        // Walked has one entry per stone: Read, Read, Next, Upcoming gives true, true, false, false.
         // The last stone's entry is always false and is never read, since Chain asks for only n -
         // 1 links.
         var walked = Walked(trail.Stones);

@@ -801,7 +801,7 @@ internal sealed class PlansSheet : Grid
         BuyOutcome outcome;
         try { outcome = await _seller.ReopenAsync(); }
         catch (Exception e) { AppErrors.Note(e); outcome = BuyOutcome.Failed; }
-        // Mirrors BuyAsync's mapping except for Gift, which this path does not handle.
+        // Mirrors BuyAsync's mapping except for Offline, which this path does not handle.
         switch (outcome.Kind)
         {
             case BuyKind.AlreadyWarrior: _note = PlansNote.Already; break;

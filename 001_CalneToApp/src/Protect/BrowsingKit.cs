@@ -145,9 +145,9 @@ internal static class BrowsingKit
             var name = Kit.Nunito(row.Name, 15, FontWeights.Black, "SXTextBrush");
             name.VerticalAlignment = VerticalAlignment.Center;
             grid.Children.Add(name);
-            // The order of the arms decides the result. An Enable row with openBrowsers null skips
+            // The order of the arms decides the result. A NeedsCalneTo row with openBrowsers null skips
             // the second arm and falls through to the default, showing its Words as a quiet
-            // caption, just like any other state that is not Ready.
+            // caption, just like any other state that is not Connected.
             FrameworkElement status = row.State switch
             {
                 BrowserLinkState.Connected => SleepKit.Glyph("\uE73E", 14, SleepKit.B("SXLeafInkBrush")),
@@ -158,7 +158,7 @@ internal static class BrowsingKit
             Grid.SetColumn(status, 1);
             grid.Children.Add(status);
             // Screen readers hear the name and words joined by a comma, so a row named A with
-            // words B reads "A, B". This holds even for a Ready row, whose words are not shown on
+            // words B reads "A, B". This holds even for a Connected row, whose words are not shown on
             // screen.
             AutomationProperties.SetName(grid, row.Name + ", " + row.Words);
             column.Children.Add(grid);

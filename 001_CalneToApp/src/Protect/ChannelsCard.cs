@@ -143,7 +143,7 @@ public sealed class ChannelsCard : UserControl
   public void TakeFocus() => DispatcherQueue.TryEnqueue(() => _field.Focus(FocusState.Programmatic));
 
   /// <summary>
-  /// Exposes the policy only when protection reach is Managed; otherwise every handler treats the
+  /// Exposes the policy only when protection reach is Ready; otherwise every handler treats the
   /// card as unmanaged and does nothing.
   /// </summary>
   private PolicyDocument? Policy() =>
@@ -158,7 +158,7 @@ public sealed class ChannelsCard : UserControl
     var youtube = policy?.YouTube;
     var outcome = SleepWords.Outcome(_outcome, DateTimeOffset.Now);
     // Joins everything the visuals depend on, for example
-    // "False|HideTheseChannels|a,b|True|False||…|False"; the channel list is part of the key, so
+    // "False|Block|a,b|True|False||…|False"; the channel list is part of the key, so
     // an edit to it redraws even when the mode is unchanged.
     var key = $"{policy is null}|{youtube?.ChannelMode}|{(youtube is null ? "" : string.Join(",", youtube.Channels))}|{browsing.Carried}|{_busy}|{_problem}|{outcome}|{_all}";
     if (key == _drawn) return;

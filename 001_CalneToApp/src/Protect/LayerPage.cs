@@ -327,7 +327,7 @@ public sealed partial class LayerPage : UserControl
         var intro = Shell.Kit.Text(BrowsersPage.Intro, "SXBody", "SXText2Brush");
         intro.MaxWidth = 640; intro.HorizontalAlignment = HorizontalAlignment.Left;
         _content.Children.Add(intro);
-        // Stopped means the engine is not answering; Stranger means its status cannot be read.
+        // Unreachable means the engine is not answering; CantRead means its status cannot be read.
         // Each gets its own callout, of different severity.
         if (i.Reach == ProtectReach.Unreachable)
             _content.Children.Add(SleepKit.Callout(
@@ -384,7 +384,7 @@ public sealed partial class LayerPage : UserControl
 
     /// <summary>
     /// Like DoorCard, plus a danger note when protection was lost and a caption from the registry
-    /// read; the tile turns coral when the mark is Gone.
+    /// read; the tile turns coral when the mark is NotConnected.
     /// </summary>
     FrameworkElement ProtectionCard(BrowsersStatus? links, BrowserReach.Read? read,
                                     PolicyDocument? policy, DateTimeOffset now)
@@ -418,7 +418,7 @@ public sealed partial class LayerPage : UserControl
         };
 
     /// <summary>
-    /// Builds the title row with its status pill, and the sentence beneath. FoundTrouble uses the
+    /// Builds the title row with its status pill, and the sentence beneath. Broken uses the
     /// shared mark pill while the other kinds go through RowPill. The whole stack is given one
     /// spoken name so screen readers read title, state and sentence together.
     /// </summary>
@@ -443,7 +443,7 @@ public sealed partial class LayerPage : UserControl
     }
 
     /// <summary>
-    /// One short note under a card's sentence. Warn and Danger share a glyph and differ in ink; any
+    /// One short note under a card's sentence. Sun and Coral share a glyph and differ in ink; any
     /// other hue uses brand ink, with a separate glyph for clock notes.
     /// </summary>
     static FrameworkElement CardNote(SleepCallout note)
@@ -592,7 +592,7 @@ public sealed partial class LayerPage : UserControl
     }
 
     /// <summary>
-    /// Connected, Waits and Ready use coloured pills, Gone and FoundTrouble a coral chip, and any
+    /// On, Locked and SetUp use coloured pills, NotConnected and Broken a coral chip, and any
     /// other kind falls back to the shared mark pill.
     /// </summary>
     static FrameworkElement RowPill(RowMark mark) => mark.Kind switch

@@ -269,7 +269,7 @@ public sealed partial class PowerPage : UserControl
         // never reached.
         var waiting = policy == null || _apps == null ? null
             : NewApps.Waiting(_apps, a => a.Id, policy, a => a.WindowsOwn);
-        // Each waiting app is named with its wait phase, for example "a:Counting,b:Elapsed". A
+        // Each waiting app is named with its wait phase, for example "a:Running,b:Ready". A
         // wait that moves from counting to elapsed therefore changes the key and redraws even when
         // nothing else did.
         string waitingSaid = policy == null || waiting == null ? ""
@@ -984,7 +984,7 @@ public sealed partial class PowerPage : UserControl
         if (_otherBrowsers is { } read
             && OtherBrowsers.DefaultWarning(read.Found, read.DefaultPath) is { } warning)
         {
-            // Caution hue while the switch is on, leaf while it is off.
+            // Sun hue while the switch is on, leaf while it is off.
             _content.Children.Add(SleepKit.Callout(new SleepCallout(warning,
                 on ? CalloutHue.Sun : CalloutHue.Leaf, SleepGlyph.Lock)));
             // Opens the system default-apps settings; the launch task is discarded.
@@ -1021,7 +1021,7 @@ public sealed partial class PowerPage : UserControl
             if (_browsers.Programs is { } programs
                 && programs.GetValueOrDefault(row.Name) is { } at)
                 AppIcons.KnowFile("browser:" + row.Name, at);
-            // Linked gives a check. Reachable gives a link only when an open-browsers action was
+            // Connected gives a check. NeedsCalneTo gives a link only when an open-browsers action was
             // passed in; otherwise, and for every other state, the row's words show as plain text.
             FrameworkElement lead = row.State switch
             {

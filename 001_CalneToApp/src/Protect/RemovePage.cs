@@ -2,7 +2,7 @@
  * Shows a removal page that reads the installed product, its removal route and the removal gate,
  * then draws one of six stages: loading, held, asleep, ready, removing or removed. LoadAsync fills
  * _product, _route and _view and calls Draw, and Draw rebuilds the whole content from those fields
- * each time. PressAsync checks the gate again, switches to Removing and hands over to RemovalLink,
+ * each time. PressAsync checks the gate again, switches to HandingOver and hands over to RemovalLink,
  * while a half-second dispatcher timer driven by Look refreshes the part marks inside a reused
  * host. Once a removal is under way or done, loads are ignored and both ways back are shut. A held
  * page can lay an emergency-code sheet or a clock-fix sheet over the page, and closing either one
@@ -55,7 +55,7 @@ public sealed class RemovePage : UserControl
 
     private string _product = "";
     /// <summary>
-    /// Starts in Loading, so the first Draw, which runs before LoadAsync finishes, shows the
+    /// Starts in Checking, so the first Draw, which runs before LoadAsync finishes, shows the
     /// checking state.
     /// </summary>
     private RemovalView _view = new(RemovalStage.Checking);
@@ -106,7 +106,7 @@ public sealed class RemovePage : UserControl
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
         });
         Content = _root;
-        // Alt+Left goes back just like the header button, but during Removing and Removed it is
+        // Alt+Left goes back just like the header button, but during HandingOver and Removed it is
         // swallowed without effect, which matches the collapsed back button.
         var back2 = new KeyboardAccelerator { Key = VirtualKey.Left, Modifiers = VirtualKeyModifiers.Menu };
         back2.Invoked += (_, e) =>
@@ -135,7 +135,7 @@ public sealed class RemovePage : UserControl
                 _unlocks.Changed += Redraw;
                 _ = _unlocks.PullAsync();
             }
-            // Draws the Loading stage at once; LoadAsync replaces it when the product and the gate
+            // Draws the Checking stage at once; LoadAsync replaces it when the product and the gate
             // have been read.
             Draw();
             _ = LoadAsync();
@@ -159,7 +159,7 @@ public sealed class RemovePage : UserControl
     private async Task LoadAsync(RemovalNote note = RemovalNote.None)
     {
         // The stage is checked before the awaits and again after them, because a press can move
-        // the page to Removing in the meantime; without the second check a late load would
+        // the page to HandingOver in the meantime; without the second check a late load would
         // overwrite the progress view.
         if (_view.Stage is RemovalStage.HandingOver or RemovalStage.Removed) return;
         // The product is read on the thread pool, and the route is then derived from it
@@ -220,7 +220,7 @@ public sealed class RemovePage : UserControl
         // For this one remaining value the product and the route are read again before the next
         // view is built.
         if (remaining == 4) { _product = await Task.Run(RemovalLink.Product); _route = RemovalLink.Route(_product); }
-        // Only a NotRemoved end reads the gate again; the other ends pass an open gate to
+        // Only a ReadAgain end reads the gate again; the other ends pass an open gate to
         // RemovalModel.After.
         var again = end == HandOverEnd.ReadAgain ? await RemovalLink.ReadGateAsync() : RemovalGate.Open;
         _view = RemovalModel.After(end, again, _route != RemovalRoute.None);
@@ -229,7 +229,7 @@ public sealed class RemovePage : UserControl
 
     /// <summary>
     /// Serves both as the start call and as the tick handler: each tick refreshes the marks, and
-    /// the timer stops itself once the stage leaves Removing.
+    /// the timer stops itself once the stage leaves HandingOver.
     /// </summary>
     private void Look()
     {
@@ -258,7 +258,7 @@ public sealed class RemovePage : UserControl
         try
         {
             var sight = await Task.Run(RemovalLink.Sight);
-            // Throws away a Sight result that arrives after the stage has left Removing.
+            // Throws away a Sight result that arrives after the stage has left HandingOver.
             if (_view.Stage != RemovalStage.HandingOver) return;
             _partsHost.Child = Parts(RemovalParts.Marks(sight, _started, false));
         }
@@ -312,7 +312,7 @@ public sealed class RemovePage : UserControl
 
                     stage = Stage(gate.Kind == RemovalGateKind.CheckingTime ? EmberMood.Thinking : EmberMood.Wonder, title, line, extras: [.. extras]);
                     panel.Children.Add(Parts(null));
-                    // The emergency card appears only while the gate's kind is AdultWaiting.
+                    // The emergency card appears only while the gate's kind is WaitsUntil.
                     if (gate.Kind == RemovalGateKind.WaitsUntil) panel.Children.Add(EmergencyCard());
 
                     // The held button is disabled and has no action; its text from HeldButton is
@@ -321,10 +321,10 @@ public sealed class RemovePage : UserControl
                     break;
                 }
 
-            case RemovalStage.Held:
+            case RemovalStage.NotInstalled:
                 stage = Stage(EmberMood.Thinking, RemovalWords.NotInstalledTitle, RemovalWords.NotInstalledBody);
                 panel.Children.Add(Parts(null));
-                // The Asleep stage shows Remove disabled.
+                // The NotInstalled stage shows Remove disabled.
                 panel.Children.Add(PageButton(RemovalWords.Remove, false));
                 break;
 
@@ -459,7 +459,7 @@ public sealed class RemovePage : UserControl
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-            // Checking and Working show a spinning ring, Done shows a filled badge, and Pending or
+            // WaitingForOk and Working show a spinning ring, Done shows a filled badge, and Waiting or
             // no mark shows an outlined circle.
             FrameworkElement lead = mark switch
             {
@@ -478,7 +478,7 @@ public sealed class RemovePage : UserControl
             lead.HorizontalAlignment = HorizontalAlignment.Center;
             grid.Children.Add(lead);
 
-            // Only Pending dims the part name; a row with no mark keeps the normal text brush.
+            // Only Waiting dims the part name; a row with no mark keeps the normal text brush.
             var names = Kit.Text(RemovalWords.Parts[i], "SXSubtitle",
                 mark == PartMark.Waiting ? "SXText3Brush" : "SXTextBrush");
             names.VerticalAlignment = VerticalAlignment.Center;

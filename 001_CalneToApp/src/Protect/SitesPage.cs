@@ -376,7 +376,7 @@ public sealed partial class SitesPage : UserControl
         _below.Children.Clear();
         if (entry is not null) EntryRows(entry, rows);
         // With a policy, the list is drawn. Without one, the skeleton is drawn only while loading;
-        // the External and Unreadable cases already have a notice above.
+        // the CantRead and Unreachable cases already have a notice above.
         if (policy is not null) ListRows(policy, rows, entry, now, hiddenSearch, suggestions);
         // Before the protection has answered at all there is nothing here to be empty about.
         else if (inputs.Reach == ProtectReach.Loading) _below.Children.Add(Skeleton());
@@ -626,8 +626,8 @@ public sealed partial class SitesPage : UserControl
 
     private FrameworkElement Hint(string text, SiteRefusal? refusal)
     {
-        // An empty glyph chooses the crown path below instead of a font icon. BrowserSet,
-        // WrongKind and NeedsWarrior each get their own ink; everything else is informational
+        // An empty glyph chooses the crown path below instead of a font icon. NotCarried,
+        // WordLength and NeedsWarrior each get their own ink; everything else is informational
         // grey.
         var (glyph, ink) = refusal switch
         {
@@ -951,8 +951,8 @@ public sealed partial class SitesPage : UserControl
 
         // The 32 minimum keeps the name column the same width on rows without a button.
         var actions = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, MinWidth = 32 };
-        // Kept rows offer Keep, rows that are free to remove get a danger button, and delayed or
-        // word-wait rows get a small icon button. Any other kind, such as Locked, gets no button
+        // Waiting rows offer Keep, rows that are free to remove get a danger button, and Ready or
+        // StartsWait rows get a small icon button. Any other kind, such as Held, gets no button
         // and shows only its pill.
         switch (row.Removal.Kind)
         {
@@ -1393,7 +1393,7 @@ public sealed partial class SitesPage : UserControl
                 break;
             case SleepOutcome.Waiting waiting:
                 var keys = waits.Select(i => SiteList.Field(kind, i).Key).ToList();
-                // Trace: three items, two of them WordWait, give two keys and a remainder of 1 for
+                // Trace: three items, two of them StartsWait, give two keys and a remainder of 1 for
                 // the message, with an undo that keeps those two. With no waiting items the toast
                 // has no undo.
                 Say(SitesWords.WaitStarted(kind, items, keys.Count, Math.Max(0, items.Count - keys.Count), waiting.Until, DateTimeOffset.Now), keys.Count == 0 ? null : new Undo.Keep(keys));

@@ -270,7 +270,7 @@ public sealed partial class UninstallLockPage : UserControl
         grid.Children.Add(mark);
         Grid.SetColumn(text, 1);
         grid.Children.Add(text);
-        // The same padding is used for the Reading card, so the two states line up.
+        // The same padding is used for the Loading card, so the two states line up.
         return SleepKit.Section(grid, new(20, 18, 20, 18));
     }
 
@@ -476,7 +476,7 @@ public sealed partial class UninstallLockPage : UserControl
         }
 
         // A chosen key or card replaces the day button, both when picking and when the choice is
-        // TooBig. The button needs the way to be offered, KeyLockModel.CanMake on the current
+        // TooSoon. The button needs the way to be offered, KeyLockModel.CanMake on the current
         // plan, no refusal and nothing in flight.
         if (phase.Kind is LockPhaseKind.TooSoon or LockPhaseKind.Picking)
         {
@@ -820,7 +820,7 @@ public sealed partial class UninstallLockPage : UserControl
     /// <summary>What a proof that was sent did, said in words this account holder can act on.</summary>
     async Task<ProofAnswer> OpenWithKeyAsync(string proof)
     {
-        // A refusal is answered as MustUpdate without sending the proof.
+        // A refusal is answered as NotOpened without sending the proof.
         if (Refusal() is not null) return ProofAnswer.NotOpened;
         _busy = true;
         // Sends the proof with the opening edit under the "key-open" tag. The card sheet uses this

@@ -115,7 +115,7 @@ internal sealed class AppleSignInWindow : Window
         using CancellationTokenRegistration abort = cancel.Register(() =>
         {
             // Close is queued onto the window's thread and passes through the Closing handler, so
-            // a cancel ends as Abandoned through EndAsync.
+            // a cancel ends as Cancelled through EndAsync.
             try { window?.DispatcherQueue.TryEnqueue(() => window.Close()); }
             catch { }
         });

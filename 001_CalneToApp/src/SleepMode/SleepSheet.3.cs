@@ -37,8 +37,8 @@ internal sealed partial class SleepSheet : Grid
   /// the wait.</summary>
   public static SleepSheet Unlock(WaitPhase phase, DateTimeOffset now, Func<Action<PolicyDocument>, Task> propose, Action close)
   {
-    // The keep-locked layout is used only when the phase is Waiting and also carries an end time;
-    // any other phase, including Waiting without EndsAt, falls through to the start-the-wait
+    // The keep-locked layout is used only when the phase is Running and also carries an end time;
+    // any other phase, including Running without EndsAt, falls through to the start-the-wait
     // layout.
     if (phase.Kind == WaitPhaseKind.Running && phase.EndsAt is { } ends)
     {
@@ -89,7 +89,7 @@ internal sealed partial class SleepSheet : Grid
     name ??= SleepWords.Title; // the sheet speaks for whatever it's turning off; the default reads as it did
     switch (phase.Kind)
     {
-      // Waiting needs an end time to show a countdown; without one, the switch drops through to
+      // Running needs an end time to show a countdown; without one, the switch drops through to
       // the reason picker.
       case WaitPhaseKind.Running when phase.EndsAt is { } endsAt:
         {
@@ -137,7 +137,7 @@ internal sealed partial class SleepSheet : Grid
         }
     }
 
-    // Every other phase ends up here, including Lapsed, a Waiting phase with no end, and a Ready
+    // Every other phase ends up here, including Lapsed, a Running phase with no end, and a Ready
     // phase with no lapse time. The reason chosen decides which edit is proposed.
     Reason? reason = null;
     Button? start = null;

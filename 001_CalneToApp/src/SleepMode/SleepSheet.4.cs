@@ -185,7 +185,7 @@ internal sealed partial class SleepSheet : Microsoft.UI.Xaml.Controls.Grid
             void Check()
             {
                 var t = KeyLockModel.Check(field.Text, key);
-                // Maps the result to a three-state mark: Typed gives true, Wrong gives false, and
+                // Maps the result to a three-state mark: Match gives true, Mismatch gives false, and
                 // any other result gives null, the neutral state.
                 LockKit.Mark(field, t == TypeBack.Match ? true : t == TypeBack.Mismatch ? false : (bool?)null);
                 said.Children.Clear();

@@ -109,10 +109,10 @@ internal sealed partial class SleepSheet : Microsoft.UI.Xaml.Controls.Grid
                 });
             action.IsEnabled = picked is DateTimeOffset d && plan.Fits(LockChoice.Date(d)) && refusal is null;
 
-            // When the plan cannot lock, no picker is shown at all. Forever plans get the Warrior
+            // When the plan cannot lock, no picker is shown at all. NeedsWarrior plans get the Warrior
             // text, and every other kind gets CheckingPlan.
             if (!plan.Limit.CanLock)
-                body.Add(SleepKit.Callout(new CalneTo.Core.SleepMode.SleepCallout(plan.Limit.Kind == LockLimitKind.NoLimit
+                body.Add(SleepKit.Callout(new CalneTo.Core.SleepMode.SleepCallout(plan.Limit.Kind == LockLimitKind.NeedsWarrior
                     ? global::CalneTo.Core.Languages.Lang.T("Uninstall lock is part of Warrior.") : LockWords.CheckingPlan, CalneTo.Core.SleepMode.CalloutHue.Brand, CalneTo.Core.SleepMode.SleepGlyph.Alert)));
             else if (plan.CustomRange is { } range)
             {
@@ -157,7 +157,7 @@ internal sealed partial class SleepSheet : Microsoft.UI.Xaml.Controls.Grid
         var codeBox = new TextBox { PlaceholderText = EmergencyWords.Placeholder, InputScope = new Microsoft.UI.Xaml.Input.InputScope { Names = { new Microsoft.UI.Xaml.Input.InputScopeName { NameValue = Microsoft.UI.Xaml.Input.InputScopeNameValue.Number } } }, MinWidth = 0 };
         ToolTipService.SetToolTip(codeBox, EmergencyWords.BoxHint);
 
-        // The last reply from send. Wrong marks the boxes, Accepted swaps the whole step for the
+        // The last reply from send. Wrong marks the boxes, Opened swaps the whole step for the
         // opened view, and null means nothing has been sent yet.
         EmergencyAnswer? answer = null;
         var boxesHost = new Border();

@@ -550,7 +550,7 @@ internal sealed partial class SleepSheet : Grid
             Render();
             var page = CardArt.PrintPage(look, tag, madeAt, code);
             nint window = WindowOf(sheet!);
-            // With no window handle the print call is skipped and NoWindow is reported through the
+            // With no window handle the print call is skipped and Unavailable is reported through the
             // usual problem text.
             var verdict = window == 0 ? CardOutputResult.Unavailable
                 : await CardOutput.PrintAsync(window, printHost!, page, CardWords.FileName(tag));

@@ -1,6 +1,6 @@
 /*
  * Builds the app's modal sheets through static factories that each create a small flow object,
- * hand it the caller's callbacks, attach it to a new sheet and let its Body or Judge fill in the
+ * hand it the caller's callbacks, attach it to a new sheet and let its Body, Render or Judge fill in the
  * content. Some flows also hook the sheet's Loaded and Unloaded events, and AddMany keeps its text
  * box and Judge on the sheet so Paste can feed text in from outside. Shared helpers build the chip
  * groups, the two-look switch, output buttons, the key field, verdict lines and icon rows. Refocus
@@ -331,7 +331,7 @@ internal sealed partial class SleepSheet : Grid
         flow.sheet = new SleepSheet(480, flow.close);
         flow.answer = shown;
         flow.field = KeyField();
-        // Restores text typed earlier before Body builds the page around the field.
+        // Restores text typed earlier before Render builds the page around the field.
         if (typed is not null) flow.field.Text = typed;
         flow.Render();
         return flow.sheet;
@@ -532,7 +532,7 @@ internal sealed partial class SleepSheet : Grid
             next = next, until = until, close = close,
         };
         flow.sheet = new SleepSheet(480, flow.close);
-        // The first pick comes from LockModel.FirstPick for this plan, with a day as the length
+        // The first pick comes from LockModel.FirstPick for this plan, with a week as the length
         // passed in.
         flow.picked = LockModel.FirstPick(flow.plan, LockLength.Week);
         flow.Body();

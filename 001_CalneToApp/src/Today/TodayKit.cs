@@ -140,7 +140,7 @@ public static class TodayKit
     }
 
     /// <summary>
-    /// One 7x7 week dot: filled for Stopped and Failed days, ringed for Today and BeforeMark, and a
+    /// One 7x7 week dot: filled for TodayOff and Slip days, ringed for Today and Future, and a
     /// plain line-coloured fill for any other value.
     /// </summary>
     static FrameworkElement Dot(Core.Today.WeekDay day)
@@ -179,7 +179,7 @@ public static class TodayKit
             Core.Journey.EmberStage.Spark => 0.55, Core.Journey.EmberStage.Flicker => 0.8, Core.Journey.EmberStage.Glow => 0.95, Core.Journey.EmberStage.Flame => 1.0,
             Core.Journey.EmberStage.Blaze => 1.05, Core.Journey.EmberStage.Bonfire => 1.10, Core.Journey.EmberStage.Beacon => 1.15, Core.Journey.EmberStage.Sun => 1.20, _ => 1.25,
         };
-        // Maps scale 0.55..1.25 onto 0.62..1.0. For Steady (1.0): 0.62 + 0.38 × 0.45 / 0.7 ≈
+        // Maps scale 0.55..1.25 onto 0.62..1.0. For Flame (1.0): 0.62 + 0.38 × 0.45 / 0.7 ≈
         // 0.864. The name is opacity, but the value is only used below as a size factor.
         var opacity = 0.62 + 0.38 * (scale - 0.55) / 0.7;
         var gradient = new LinearGradientBrush { StartPoint = new(0.5, 0), EndPoint = new(0.5, 1) };
@@ -187,7 +187,7 @@ public static class TodayKit
         gradient.GradientStops.Add(new() { Color = C(m), Offset = 0.5 });
         gradient.GradientStops.Add(new() { Color = C(i), Offset = 1 });
         // Outer flame: 74% of size wide by full size high, both times the factor. At size 18 for
-        // Steady that is about 11.5 x 15.6, with the stage gradient running top to bottom.
+        // Flame that is about 11.5 x 15.6, with the stage gradient running top to bottom.
         flame.Children.Add(FlameShape(size * 0.74 * opacity, size * opacity, gradient, 0));
         // Inner flame: roughly half the outer one, in the top gradient colour at 0.95 opacity,
         // raised by 6% of the size so it sits inside the outer flame's base.
@@ -441,7 +441,7 @@ public static class TodayKit
         if (action is not null)
         {
             // While busy, the button shows "…" and is disabled, so onAction cannot fire again. The
-            // button takes the urgent coral look only for the Coral tone.
+            // button takes the urgent coral look only for the Lost tone.
             var button = SmallButton(busy ? "…" : action, tone == Core.Today.BannerTone.Lost, onAction);
             button.IsEnabled = !busy;
             Microsoft.UI.Xaml.Controls.Grid.SetColumn(button, 2);

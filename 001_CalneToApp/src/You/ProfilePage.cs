@@ -326,7 +326,7 @@ public sealed class ProfilePage : UserControl
             pair.Margin = new(0, 28, 0, 0);
             _column.Children.Add(pair);
         }
-        // The lapsed-standing card shows only for a live signed-in account.
+        // The Warrior card shows only for a live signed-in account on a free standing.
         if (!ProfileLink.Demo && _account.SignedIn && _account.Standing.Kind is StandingKind.Free)
             _column.Children.Add(new WarriorCard { Margin = new(0, 28, 0, 0) });
     }

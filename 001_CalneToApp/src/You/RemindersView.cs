@@ -104,7 +104,7 @@ internal sealed class RemindersView : UserControl
         if (Banner(page.Bar) is { } banner) _column.Children.Add(banner);
         _column.Children.Add(DayHead(page));
         _column.Children.Add(Stops(page));
-        _column.Children.Add(Kit.Nunito(ReminderWords.Skips, 13, Microsoft.UI.Text.FontWeights.Bold, "SXText3Brush"));
+        _column.Children.Add(Kit.Nunito(ReminderWords.Skips, 13, Microsoft.UI.Text.FontWeights.Bold, "SXText3Brush", wrap: true));
         _column.Children.Add(Away());
     }
 
@@ -115,7 +115,7 @@ internal sealed class RemindersView : UserControl
         // The notice title is always the same. Under Managed the second line is
         // ManagedLine or UnavailableLine, depending on ByPolicy. Every other case that is not None
         // shows BlockedLine.
-        body.Children.Add(Kit.Nunito(ReminderWords.BlockedTitle, 16, Microsoft.UI.Text.FontWeights.Black, "SXTextBrush"));
+        body.Children.Add(Kit.Nunito(ReminderWords.BlockedTitle, 16, Microsoft.UI.Text.FontWeights.Black, "SXTextBrush", wrap: true));
         // ByPolicy is read each time the notice is drawn.
         var line = bar switch
         {
@@ -124,7 +124,7 @@ internal sealed class RemindersView : UserControl
                 : ReminderWords.UnavailableLine,
             _ => ReminderWords.BlockedLine,
         };
-        body.Children.Add(Kit.Nunito(line, 13, Microsoft.UI.Text.FontWeights.Bold, "SXText2Brush"));
+        body.Children.Add(Kit.Nunito(line, 13, Microsoft.UI.Text.FontWeights.Bold, "SXText2Brush", wrap: true));
 
         var stack = new StackPanel { Spacing = 12 };
         var head = new Grid { ColumnSpacing = 12 };
@@ -189,7 +189,7 @@ internal sealed class RemindersView : UserControl
         // redraw.
         text.Children.Add(Kit.Nunito(
             ReminderWords.HeadLine(page.Line, DateTimeOffset.Now, ReminderCenter.Zone, Culture),
-            Inset, Microsoft.UI.Text.FontWeights.Bold, "SXText2Brush"));
+            Inset, Microsoft.UI.Text.FontWeights.Bold, "SXText2Brush", wrap: true));
         Grid.SetColumn(text, 1);
         row.Children.Add(text);
         return row;
@@ -381,7 +381,7 @@ internal sealed class RemindersView : UserControl
             card.Children.Add(Kit.Nunito(ReminderWords.AppLine + " · " + ReminderWords.Clock(stop.Minute, Culture),
                 13, Microsoft.UI.Text.FontWeights.ExtraBold, "SXText2Brush", wrap: false));
             card.Children.Add(Kit.Nunito(ReminderWords.Title(sample), 16, Microsoft.UI.Text.FontWeights.Black, "SXTextBrush", wrap: false));
-            card.Children.Add(Kit.Nunito(ReminderWords.Body(sample, _center.Journey), 15, Microsoft.UI.Text.FontWeights.Bold, "SXTextBrush"));
+            card.Children.Add(Kit.Nunito(ReminderWords.Body(sample, _center.Journey), 15, Microsoft.UI.Text.FontWeights.Bold, "SXTextBrush", wrap: true));
 
             var preview = new Border
             {

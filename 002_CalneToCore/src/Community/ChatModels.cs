@@ -35,6 +35,11 @@ public enum CommunityAction
     OpenMedia,
     SaveMedia,
     CopyText,
+    Pin,
+    Translate,
+    OpenLink,
+    Select,
+    Info,
 }
 
 /// <summary>A WebSocket close frame's code, named by when it means to be heard.</summary>

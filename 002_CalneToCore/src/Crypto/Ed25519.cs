@@ -26,7 +26,9 @@ public static class Ed25519
     {
         if (signature.Length != SignatureSize || publicKey.Length != KeySize) return false;
         var verifier = new Ed25519Signer();
-        verifier.Init(false, new Ed25519PublicKeyParameters(publicKey.ToArray()));
+        // A 32-byte key that is no point on the curve is refused by BouncyCastle with an ArgumentException.
+        try { verifier.Init(false, new Ed25519PublicKeyParameters(publicKey.ToArray())); }
+        catch (ArgumentException) { return false; }
         var bytes = message.ToArray();
         verifier.BlockUpdate(bytes, 0, bytes.Length);
         return verifier.VerifySignature(signature.ToArray());

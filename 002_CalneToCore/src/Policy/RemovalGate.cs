@@ -13,7 +13,7 @@ namespace CalneTo.Core.Policy;
 /// <summary>
 /// What currently holds off uninstall. The order is fixed: the uninstall
 /// lock while its instant lies ahead, and, once it has passed, an
-/// untrusted clock (ClockBack); then a strict sleep period; then the
+/// untrusted clock (CheckingTime); then a strict sleep period; then the
 /// latest running cooldown, leaving out allow-list and known-app keys.
 /// A missing policy with the service installed reads as Unreadable.
 /// </summary>

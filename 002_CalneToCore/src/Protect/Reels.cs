@@ -4,7 +4,7 @@
  * builds one switch's model from its name, its policy field, its read, on and off actions, and the
  * confirmation shown before turning it off. RowLine and Waits walk VideoSwitches.All, so their
  * text follows the order of the rows. Each switch's callout comes from WaitPhase read against that
- * switch's own field. Mark only looks at the policy when the reach is Complete or NoService and
+ * switch's own field. Mark only looks at the policy when the reach is Ready and
  * otherwise passes null.
  */
 using CalneTo.Core.Languages;

@@ -63,7 +63,7 @@ public static class RemovalModel
     };
 
     /// <summary>
-    /// The stage is always Removed with an open gate. Only the two restart codes add the Restarting
+    /// The stage is always Removed with an open gate. Only the two restart codes add the Restart
     /// note, so exit 3010 reads as removed and restarting, while exit 0 or null carries no note.
     /// </summary>
     public static RemovalView Finished(int? exit) => new(

@@ -8,7 +8,7 @@ namespace CalneTo.Core.Updates;
 public static class WindowsDownload
 {
     /// <summary>The download page.</summary>
-    public const string Link = "https://calneto.app/download/windows";
+    public const string Link = "https://product.example/download/windows";
 
     /// <summary>The download page with a tag naming where it was opened from.</summary>
     public static Uri For(string from) => new($"{Link}?s={Uri.EscapeDataString(from)}");

@@ -1,3 +1,6 @@
+/*
+ * A read-only view over an array that its maker keeps to itself, for the door lists handed out.
+ */
 using System.Collections.ObjectModel;
 
 namespace CalneTo.Protection.Extension;

@@ -1,3 +1,6 @@
+/*
+ * A read-only copy of a sequence, taken once, for the door lists handed out.
+ */
 using System.Collections.ObjectModel;
 
 namespace CalneTo.Protection.Extension;

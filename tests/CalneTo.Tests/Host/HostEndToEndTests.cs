@@ -84,7 +84,8 @@ public sealed class HostEndToEndTests(HostServiceFixture service) : IClassFixtur
         using Process host = StartHost(service.Host, "abcdefghijklmnopabcdefghijklmnop");
         try { await SendAsync(host, """{"type":"hello","v":1}"""); }
         catch (IOException) { } // it may have left already
-        Assert.Equal("", await host.StandardOutput.ReadToEndAsync());
+        using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        Assert.Equal("", await host.StandardOutput.ReadToEndAsync(limit.Token));
         Assert.Equal(0, await ExitAsync(host));
     }
 }

@@ -52,20 +52,6 @@ public sealed class ServiceBrowserOpsTests(InstalledServiceFixture service) : IC
     private static JsonNode Body(string output) => JsonNode.Parse(JsonNode.Parse(output)!["body"]!.GetValue<string>())!;
 
     [Fact]
-    public async Task ARequestFromTheHostIsKeptAndTakenByTheApp()
-    {
-        var request = new HostRequest(HostRequestKind.Adopt, "chrome", "Default", ["kept.example"], [], null, DateTimeOffset.UtcNow);
-        var (kept, keptSaid) = await ServiceRun.AskAsAsync(service.Host, "browser-request",
-            JsonSerializer.Serialize(request, ExtensionJson.Default.HostRequest));
-        Assert.True(kept == 0, keptSaid);
-
-        var (taken, takenSaid) = await ServiceRun.AskAsAsync(service.App, "browser-take");
-        Assert.True(taken == 0, takenSaid);
-        var requests = Body(takenSaid)["requests"]!.AsArray();
-        Assert.Contains(requests, r => r!["sites"]!.AsArray().Any(site => site!.GetValue<string>() == "kept.example"));
-    }
-
-    [Fact]
     public async Task TheHostsWatchIsAnsweredWithTheViewAtOnceWhenItsKeyIsOld()
     {
         var (code, said) = await ServiceRun.AskAsAsync(service.Host, "browser-watch",

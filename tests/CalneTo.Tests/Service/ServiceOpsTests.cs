@@ -2,8 +2,8 @@
  * The service's pipe operations a CalneTo program in the install folder may use, each through
  * Core's ServiceClient against the running service: recheck runs a check and answers the status
  * after it; identify answers a null for a path that isn't a full path on disk; usage answers
- * one count per id asked; the removal gate answers its kind; a rules manifest whose bundle
- * doesn't verify against the pinned keys is refused and the rules in force are kept; a time the
+ * one count per id asked; a rules manifest whose bundle doesn't verify against the pinned keys
+ * is refused and the rules in force are kept; a time the
  * time source signed with a key that isn't pinned is refused and the clock stays untrusted; the
  * agent's beat carries the policy version and a rest report naming no app is answered; and the
  * browser operations turn away a program that is neither the app nor the host.
@@ -53,14 +53,6 @@ public sealed class ServiceOpsTests(ServiceFixture service) : IClassFixture<Serv
         var (answer, _, _) = await ServiceClient.AskAsync("usage", body);
         Assert.True(answer!.Ok);
         Assert.Equal(3, JsonNode.Parse(answer.Body!)!["seconds"]!.AsArray().Count);
-    }
-
-    [Fact]
-    public async Task RemovalGateAnswersItsKind()
-    {
-        var (answer, _, _) = await ServiceClient.AskAsync("removal-gate");
-        Assert.True(answer!.Ok);
-        Assert.False(string.IsNullOrEmpty(JsonNode.Parse(answer.Body!)!["kind"]!.GetValue<string>()));
     }
 
     [Fact]

@@ -5,7 +5,7 @@
  * allowed name is answered through the upstream stand-in, and the stand-in firewall holds the
  * plan's filters; the status comes back over the pipe through Core's ServiceClient, the test being
  * a program in the install folder. The second serves the pipe with an install folder the test's
- * program isn't in, and the caller is turned away before its request is read.
+ * program isn't in, and the caller is turned away unanswered, its request never handled.
  */
 using CalneTo.Core.Dns;
 using CalneTo.Core.Ipc;

@@ -114,7 +114,7 @@ internal abstract class PeoplePageBase : UserControl
     protected PeopleHost Host { get; }
 
     /// <summary>
-    /// Refused and NotFound share one message, and any unlisted refusal gets the generic connection
+    /// NotFollowable and Gone share one message, and any unlisted refusal gets the generic connection
     /// message.
     /// </summary>
     public static string Refusal(SocialRefusal r) => r switch

@@ -323,7 +323,7 @@ internal sealed partial class PersonPage : PeoplePageBase
 
     void DrawStage(Person person, bool gone, bool failed)
     {
-        // Asleep for a profile that’s gone, and oops if it couldn’t be loaded.
+        // Sleepy for a profile that’s gone, and oops if it couldn’t be loaded.
         ember.Mood = gone ? EmberMood.Sleepy : failed ? EmberMood.Oops : EmberMood.Neutral;
         // A missing streak or day counts as day 0.
         ember.Stage = EmberStages.ForDay(person?.Streak?.Day ?? 0);

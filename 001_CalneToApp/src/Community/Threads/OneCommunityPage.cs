@@ -35,8 +35,8 @@ internal sealed class OneCommunityPage : ThreadsPageBase
     public OneCommunityPage(ThreadsHost host, string slug) : base(host)
     {
         _slug = slug;
-        // The community list reloads whenever it is not Done, so a failed or idle list is fetched
-        // again. The feed and the top-week store load only from Idle, so returning to a page that
+        // The community list reloads whenever it is not Ready, so a failed or idle list is fetched
+        // again. The feed and the top-week store load only from Loading, so returning to a page that
         // already loaded does not refetch them.
         Loaded += (_, _) =>
         {
@@ -108,8 +108,8 @@ internal sealed class OneCommunityPage : ThreadsPageBase
         var topic = Topic;
         if (topic is null)
         {
-            // With no topic yet, Idle shows a placeholder bar, Failed a retry banner, and any
-            // other phase an empty border; Done with no topic is covered by the Gone notice drawn
+            // With no topic yet, Loading shows a placeholder bar, Failed a retry banner, and any
+            // other phase an empty border; Ready with no topic is covered by the Gone notice drawn
             // below.
             return Hub.Communities.Phase switch
             {

@@ -738,8 +738,8 @@ sealed class ThreadComposerSheet : Grid
         // each call instead of patched.
         var c = _composer.Check;
         var limits = _composer.Limits;
-        // The title count is coloured as over when the Turbulent problem is present, and the body
-        // count when TooLong is present. A null text from CountNear hides the count.
+        // The title count is coloured as over when the TitleTooLong problem is present, and the body
+        // count when BodyTooLong is present. A null text from CountNear hides the count.
         Counted(_titleCount, ThreadComposer.CountNear(c.TitleCount, limits.TitleMax),
             c.Problems.Contains(ThreadTextProblem.TitleTooLong));
         Counted(_bodyCount, ThreadComposer.CountNear(c.BodyCount, limits.BodyMax),

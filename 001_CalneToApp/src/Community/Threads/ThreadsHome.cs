@@ -41,7 +41,7 @@ internal sealed class ThreadsHome : ThreadsPageBase {
     bool _onShow;
     /// <summary>
     /// Ensures the joined feed is requested at most once by this page, however often Shown runs
-    /// while that feed is still Idle.
+    /// while that feed is still Loading.
     /// </summary>
     bool _joinedAsked;
     /// <summary>
@@ -72,7 +72,7 @@ internal sealed class ThreadsHome : ThreadsPageBase {
         filterWrap.Children.Add(_filterHost);
         Grid.SetRow(filterWrap, 1);
         _frame.Children.Add(filterWrap);
-        // Loading waits for Loaded. If Loaded fires again, the Idle checks in LoadOnce keep it
+        // Loading waits for Loaded. If Loaded fires again, the Loading checks in LoadOnce keep it
         // from starting a second load.
         Loaded += (_, _) => LoadOnce();
     }
@@ -231,7 +231,7 @@ internal sealed class ThreadsHome : ThreadsPageBase {
         _keepStarters = false;
         if (Hub.Feed == feed) return;
         Hub.Feed = feed;
-        // LoadOnce starts the communities or home feed if either is still Idle. Draw then rebuilds
+        // LoadOnce starts the communities or home feed if either is still Loading. Draw then rebuilds
         // for the new feed.
         LoadOnce();
         Draw();
@@ -309,7 +309,7 @@ internal sealed class ThreadsHome : ThreadsPageBase {
         // loading and failure.
         if (FirstVisit) return FirstVisitView();
         switch (Hub.Communities.Phase) {
-            // Idle shows skeleton rows.
+            // Loading shows skeleton rows.
             case ThreadsPhase.Loading:
                 return ThreadsKit.RowSkeletons();
             // Failure shows the notice only when the joined feed has no rows. Otherwise it falls

@@ -143,7 +143,7 @@ internal abstract class ThreadsPageBase : UserControl
 	/// <summary>What the shared answers mean here.</summary>
 	protected void Answer(ThreadsRefusal refusal)
 	{
-		// SignedOut and SessionExpired both go to sign-in, NotEnabled tells the hub and leaves the
+		// SignedOut goes to sign-in, Off tells the hub and leaves the
 		// page, and every other kind is shown as a toast.
 		switch (refusal.Kind)
 		{
@@ -336,7 +336,7 @@ internal abstract class ThreadsPageBase : UserControl
 			case ThreadsPhase.Loading: stack.Children.Add(RowSkeletons()); break;
 			case ThreadsPhase.Empty: stack.Children.Add(Notice(empty.Title, empty.Sub, EmberMood.Confused)); break;
 			case ThreadsPhase.Failed: stack.Children.Add(Notice(ThreadsWords.FailedThreads, ThreadsWords.CheckConnection, EmberMood.Calm, ThreadsWords.TryAgain, () => feed.RefreshAsync())); break;
-			// NotEnabled leaves the stack with only the top element and tells the hub after this
+			// Off leaves the stack with only the top element and tells the hub after this
 			// build, through the dispatcher.
 			case ThreadsPhase.Off: DispatcherQueue.TryEnqueue(Hub.NoteOff); break;
 			default:

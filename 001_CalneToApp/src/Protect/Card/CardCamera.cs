@@ -160,7 +160,7 @@ internal sealed class CardCamera : ICardFrames
             _preview = new MediaPlayerElement { AutoPlay = true, Source = _source };
             // The handler is attached only after the preview exists, and only then is the
             // generation checked: a stop that came in meanwhile detaches it, stops the reader and
-            // releases everything, and the start reports Stopped.
+            // releases everything, and the start reports Busy.
             _reader.FrameArrived += OnFrame;
             if (generation != _generation)
             {

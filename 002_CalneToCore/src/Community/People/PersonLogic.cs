@@ -108,7 +108,7 @@ public static class PersonLogic
         if (r.YouBlocked) return [PersonAsk.Unblock];
         List<PersonAsk> rows = [];
         // Blocked people return before this step. Block is always added last, so a friend who also
-        // follows you gives Unfriend, Remove, Block.
+        // follows you gives UnfollowFriends, Remove, Block.
         if (r.YouFollow) rows.Add(r.Friends ? PersonAsk.UnfollowFriends : PersonAsk.Unfollow);
         if (r.FollowsYou) rows.Add(PersonAsk.Remove);
         rows.Add(PersonAsk.Block);

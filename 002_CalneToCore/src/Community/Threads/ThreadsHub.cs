@@ -96,7 +96,7 @@ public sealed class ThreadsHub : ThreadsStoreBase {
             var r = await ThreadsCall.RunAsync(_send, ThreadsApi.Config(), ThreadsConfig.Read)
                 .ConfigureAwait(true);
             // Enabled turns the area on and pushes the limits into Composer; disabled or an
-            // Unsupported refusal turns it off; any other failure leaves Switch as it was, so a
+            // Off refusal turns it off; any other failure leaves Switch as it was, so a
             // later check can retry.
             if (r.Ok) {
                 if (r.Value.Enabled) {
