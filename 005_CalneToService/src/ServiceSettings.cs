@@ -41,7 +41,7 @@ internal static class ServiceSettings
 
     private static string? Read(string name) => Environment.GetEnvironmentVariable(name) is { Length: > 0 } value ? value : null;
 
-    /// <summary>A comma-separated list of address[:port] (IPv6 in brackets when a port is given); null when unset.</summary>
+    /// <summary>A comma-separated list of address[:port] (IPv6 in brackets when a port is given); null when unset or when none reads.</summary>
     private static IReadOnlyList<IPEndPoint>? Endpoints(string? text, int port)
     {
         if (text is null) return null;
@@ -51,6 +51,6 @@ internal static class ServiceSettings
             if (IPEndPoint.TryParse(part, out var endpoint))
                 list.Add(endpoint.Port == 0 ? new IPEndPoint(endpoint.Address, port) : endpoint);
         }
-        return list;
+        return list.Count > 0 ? list : null;
     }
 }

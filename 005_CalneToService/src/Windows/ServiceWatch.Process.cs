@@ -34,9 +34,9 @@ internal sealed partial class ServiceWatch
             return false;
         if (status != ServiceControllerStatus.Stopped)
             return Kill();
-        SetAutomatic();
         try
         {
+            SetAutomatic();
             using var controller = new ServiceController(Name);
             controller.Start();
             return true;
