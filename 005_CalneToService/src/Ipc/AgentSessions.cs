@@ -29,7 +29,7 @@ internal sealed class AgentSessions : IDisposable
         if (!OperatingSystem.IsWindows())
         {
             var sessions = new HashSet<uint>();
-            foreach (var stat in StatLines())
+            foreach (var (_, stat) in StatLines())
             {
                 // Fields after the name: state, ppid, pgrp, session, tty_nr.
                 if (stat.Length > 4 && stat[4] != "0" && uint.TryParse(stat[3], out uint sid) && sid != 0)
@@ -63,8 +63,12 @@ internal sealed class AgentSessions : IDisposable
         {
             try
             {
-                // The session leader's owner, read from its status.
-                var uid = File.ReadLines($"/proc/{session}/status").FirstOrDefault(l => l.StartsWith("Uid:", StringComparison.Ordinal))
+                // The session leader's owner, read from its status; when the leader has gone, the
+                // owner of a process left in the session.
+                string? pid = Directory.Exists($"/proc/{session}") ? session.ToString()
+                    : StatLines().FirstOrDefault(s => s.Fields.Length > 3 && s.Fields[3] == session.ToString()).Pid;
+                if (pid is null) return null;
+                var uid = File.ReadLines($"/proc/{pid}/status").FirstOrDefault(l => l.StartsWith("Uid:", StringComparison.Ordinal))
                     ?.Split('\t', StringSplitOptions.RemoveEmptyEntries).ElementAtOrDefault(1);
                 return uid is null ? null : "S-1-22-1-" + uid;
             }
@@ -161,8 +165,8 @@ internal sealed class AgentSessions : IDisposable
         _started.Clear();
     }
 
-    /// <summary>Each process's /proc stat fields after its name.</summary>
-    private static IEnumerable<string[]> StatLines()
+    /// <summary>Each process's id and its /proc stat fields after its name.</summary>
+    private static IEnumerable<(string Pid, string[] Fields)> StatLines()
     {
         foreach (var folder in Directory.EnumerateDirectories("/proc"))
         {
@@ -174,7 +178,7 @@ internal sealed class AgentSessions : IDisposable
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
             // The name sits in parentheses and may hold spaces, so the fields start after the last ')'.
             if (text is not null && text.LastIndexOf(')') is var close and > 0)
-                yield return text[(close + 1)..].Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                yield return (Path.GetFileName(folder), text[(close + 1)..].Split(' ', StringSplitOptions.RemoveEmptyEntries));
         }
     }
 
