@@ -14,13 +14,15 @@ public sealed class AgentSessionsTests
     private static string Run(string program, params string[] arguments)
     {
         using var process = Process.Start(new ProcessStartInfo(program, arguments) { RedirectStandardOutput = true })!;
-        return process.StandardOutput.ReadLine()!.Trim();
+        string line = process.StandardOutput.ReadLine()!.Trim();
+        process.WaitForExit();
+        return line;
     }
 
     [Fact]
     public void ASessionWhoseLeaderHasGoneIsTheAccountOfWhatIsLeftInIt()
     {
-        // setsid's shell leads a new session, starts a sleeper in it and exits.
+        // setsid's shell leads a new session, starts a sleeper in it and exits; setsid waits for it.
         var sleeper = Process.GetProcessById(int.Parse(Run("setsid", "-w", "sh", "-c", "sleep 30 >/dev/null & echo $!")));
         try
         {
