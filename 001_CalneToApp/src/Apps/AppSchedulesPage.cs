@@ -220,7 +220,7 @@ public sealed partial class AppSchedulesPage : UserControl
         // null when the service isn't answering.
         var doc = Policy();
         var ids = doc is null ? null : doc.Apps.Select(r => r.BundleID).Concat(doc.Sites
-            .Where(s => s.Kind == RuleKind.BlockedAt).SelectMany(s => ScheduleDraft.SiteUsageIds(s.Host)))
+            .Where(s => s.Kind == RuleKind.Limit).SelectMany(s => ScheduleDraft.SiteUsageIds(s.Host)))
             .Distinct(StringComparer.OrdinalIgnoreCase).Take(300).ToList();
         IReadOnlyDictionary<string, double> usage = null;
         // The demo usage is checked before the service is asked.
@@ -330,7 +330,7 @@ public sealed partial class AppSchedulesPage : UserControl
             : ScheduleWords.NothingScheduledMatches(typed), "SXBody", "SXText2Brush"));
         else cardsBox.Children.Add(ScheduleKit.CardGrid(cards));
         // Shown whenever any website has a time limit.
-        if (doc.Sites.Any(s => s.Kind == RuleKind.BlockedAt)) cardsBox.Children.Add(Protect.PowerPage.Footnote(BrowsingWords.BudgetNote, "\uE946"));
+        if (doc.Sites.Any(s => s.Kind == RuleKind.Limit)) cardsBox.Children.Add(Protect.PowerPage.Footnote(BrowsingWords.BudgetNote, "\uE946"));
         _body.Children.Add(cardsBox);
 
         // Apps already scheduled, by id ignoring case, are left out of the tile list.
@@ -467,7 +467,7 @@ public sealed partial class AppSchedulesPage : UserControl
         var draft = ScheduleDraft.ForSite(host, existing, limits);
         var others = doc.Apps.Select(r => (r, NameOf(r.BundleID)))
             .Concat(doc.Sites.Where(r => r.Host != draft.AppId).Select(r => (ScheduleDraft.AsRule(r), r.Host)))
-            .Where(p => limits || p.Item1.Kind != RuleKind.BlockedAt)
+            .Where(p => limits || p.Item1.Kind != RuleKind.Limit)
             .OrderBy(p => p.Item2, StringComparer.CurrentCultureIgnoreCase).ToList();
         _sheet = new ScheduleSheet(draft.AppId, draft, existing is null ? null : ScheduleDraft.AsRule(existing), others,
             _watcher, _account.Warrior, UsedSeconds("site:" + draft.AppId), _usage is not null && limits, Propose, AskRemove, CloseOver, _openSites);

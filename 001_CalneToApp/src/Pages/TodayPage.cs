@@ -620,7 +620,7 @@ public sealed partial class TodayPage : UserControl
         // A best of 0 is passed as null, and the guard level is passed as 0 unless the reading
         // allows switching.
         return TodayFacts.Of(
-            reading.Status is TodayStatus.Unreachable or TodayStatus.NotSetUp,
+            reading.Status is TodayStatus.Off or TodayStatus.Unreachable or TodayStatus.NotSetUp,
             days,
             best > 0 ? best : null,
             reading.CanSwitch ? reading.GuardOn : 0,

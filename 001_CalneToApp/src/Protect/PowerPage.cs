@@ -1179,9 +1179,9 @@ public sealed partial class PowerPage : UserControl
         _content.Children.Add(intro);
         // An unverified reach gets a caution note and an undecidable one a leaf note. The Reading
         // reach adds nothing here.
-        if (inputs.Reach == ProtectReach.CantRead) _content.Children.Add(SleepKit.Callout(
+        if (inputs.Reach == ProtectReach.Unreachable) _content.Children.Add(SleepKit.Callout(
             new SleepCallout(ProtectWords.NotAnsweringTitle + ". " + ProtectWords.NotAnsweringLine, CalloutHue.Sun, SleepGlyph.Lock)));
-        else if (inputs.Reach == ProtectReach.Unreachable) _content.Children.Add(SleepKit.Callout(
+        else if (inputs.Reach == ProtectReach.CantRead) _content.Children.Add(SleepKit.Callout(
             new SleepCallout(ProtectWords.CantReadTitle + ". " + ProtectWords.CantReadLine, CalloutHue.Leaf, SleepGlyph.Lock)));
         // Reels.SaysNotCarried decides from the reach and the policy whether the not-connected
         // note shows.

@@ -361,9 +361,9 @@ public sealed partial class SitesPage : UserControl
         _notice.Children.Clear();
         // Shown whenever the protection stops answering, so the person reaching for these lists
         // knows why they are not working.
-        if (inputs.Reach == ProtectReach.CantRead)
+        if (inputs.Reach == ProtectReach.Unreachable)
             _notice.Children.Add(SleepKit.Callout(new SleepCallout($"{ProtectWords.NotAnsweringTitle}. {ProtectWords.NotAnsweringLine}", Core.SleepMode.CalloutHue.Sun, SleepGlyph.Alert)));
-        else if (inputs.Reach == ProtectReach.Unreachable)
+        else if (inputs.Reach == ProtectReach.CantRead)
             _notice.Children.Add(SleepKit.Callout(new SleepCallout(ProtectWords.CantReadLine, Core.SleepMode.CalloutHue.Sun, SleepGlyph.Alert)));
         // Words are refused without a browsing connection, so the reason is shown above the field,
         // which is disabled in that case.

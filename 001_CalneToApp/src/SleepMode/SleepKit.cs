@@ -122,7 +122,7 @@ internal static class SleepKit
         var (hue, ink) = callout.Hue switch
         {
             CalloutHue.Sun => ("SXSunTintBrush", "SXSunInkBrush"),
-            CalloutHue.Brand => ("SXCoralTintBrush", "SXCoralInkBrush"),
+            CalloutHue.Coral => ("SXCoralTintBrush", "SXCoralInkBrush"),
             CalloutHue.Leaf => ("SXLeafTintBrush", "SXLeafInkBrush"),
             _ => ("SXBrandWashBrush", "SXBrandInkBrush"),
         };

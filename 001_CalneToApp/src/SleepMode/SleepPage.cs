@@ -607,7 +607,7 @@ public sealed class SleepPage : UserControl
                 var off = TurnOff.Of(PolicyField.Sleep, policy, now);
                 switch (off.Kind)
                 {
-                    case TurnOffKind.StartsWait:
+                    case TurnOffKind.AtOnce:
                         Show(SleepSheet.TurnOff(() => { CloseSheet(); _ = Change(SleepModeRules.Off, "off"); }, CloseSheet));
                         break;
                     case TurnOffKind.Held:

@@ -140,7 +140,7 @@ public static class TodayKit
     }
 
     /// <summary>
-    /// One 7x7 week dot: filled for TodayOff and Slip days, ringed for Today and Future, and a
+    /// One 7x7 week dot: filled for Clean and Slip days, ringed for Today and Future, and a
     /// plain line-coloured fill for any other value.
     /// </summary>
     static FrameworkElement Dot(Core.Today.WeekDay day)
@@ -149,7 +149,7 @@ public static class TodayKit
             VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment.Center };
         switch (day)
         {
-            case Core.Today.WeekDay.TodayOff: dot.Fill = B("SXLeafBrush"); break;
+            case Core.Today.WeekDay.Clean: dot.Fill = B("SXLeafBrush"); break;
             case Core.Today.WeekDay.Slip: dot.Fill = FirstRun.Pieces.Paint(C(0xC8955E)); break;
             case Core.Today.WeekDay.Today: dot.Stroke = B("SXLeafBrush"); dot.StrokeThickness = 1.5; break;
             case Core.Today.WeekDay.Future: dot.Stroke = B("SXDisabledBrush"); dot.StrokeThickness = 1.5; break;
