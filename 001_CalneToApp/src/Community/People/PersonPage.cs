@@ -329,7 +329,7 @@ internal sealed partial class PersonPage : PeoplePageBase
         ember.Stage = EmberStages.ForDay(person?.Streak?.Day ?? 0);
         ember.Wear = (EmberWear)(person?.Wear ?? 0);
         // Nothing to pair with until the profile itself is there.
-        ember.Pose = person is null || gone ? EmberPose.Idle : EmberPose.Idle;
+        ember.Pose = person is null || gone ? EmberPose.Idle : EmberPose.Breathe;
         // No photo for a profile that’s gone.
         string url = gone ? null : person?.Photo;
         // The image is rebuilt only when the URL changes, since Draw runs on every store and
