@@ -198,6 +198,9 @@ public sealed partial class UninstallLockPage : UserControl
     /// <summary>Lays out the whole page, only when something it shows has changed.</summary>
     void Draw()
     {
+        // The camera is looked for once, as soon as the card lock is offered. It starts before the
+        // key is read, so a search that answers at once has drawn its own result by then.
+        if (_cameraFound is null && CardOffered) _ = FindCameraAsync();
         var inputs    = Inputs();
         var now       = inputs.Now;
         // The policy is used only when the watcher is connected. Otherwise it is treated as
@@ -490,6 +493,8 @@ public sealed partial class UninstallLockPage : UserControl
             if (_way == LockWay.Card)
             {
                 if (Refusal() is { } refusalCard) foot.Children.Add(SleepKit.Callout(new(refusalCard, CalloutHue.Coral, SleepGlyph.Alert)));
+                // With no camera the card is still offered, since a picture of it opens the lock too.
+                if (_cameraFound == false) foot.Children.Add(SleepKit.Callout(new(CardWords.NoCameraSetup, CalloutHue.Brand, SleepGlyph.Alert)));
                 // The card path also uses KeyLockModel.CanMake for its plan check.
                 foot.Children.Add(Wide(CardWords.MakeCard, CardOffered && KeyLockModel.CanMake(Plan(), now) && Refusal() is null && !_busy, ShowMakeCard));
                 foot.Children.Add(Caption(KeyLockWords.PlanEnds));

@@ -36,8 +36,9 @@ public sealed class EmberView : Grid
     /// <summary>The system's "show animations" setting turned off.</summary>
     public static bool ReduceMotion => !new Windows.UI.ViewManagement.UISettings().AnimationsEnabled;
 
-    /// <summary>Where the player's trace goes; null when tracing is off.</summary>
-    public static string? TraceFile { get; set; }
+    /// <summary>Where the player's trace goes, from CALNETO_EMBER_TRACE read once at start; null when
+    /// tracing is off, and an empty variable counts the same as an unset one.</summary>
+    public static string? TraceFile { get; set; } = Environment.GetEnvironmentVariable("CALNETO_EMBER_TRACE") is { Length: > 0 } path ? path : null;
 
     /// <summary>Wakes or sleeps every ember, and tells the player.</summary>
     public static void SetAwake(bool awake)

@@ -87,6 +87,8 @@ internal sealed partial class SleepSheet : Grid
     string key = (field ?? PolicyField.Sleep).Key;
     Action<PolicyDocument> turnOff = offEdit ?? SleepModeRules.Off;
     name ??= SleepWords.Title; // the sheet speaks for whatever it's turning off; the default reads as it did
+    // The cancel below goes through OffFlow, which cancels the wait on key and then closes.
+    var flow = new OffFlow { propose = propose, key = key, close = close, turnOff = turnOff };
     switch (phase.Kind)
     {
       // Running needs an end time to show a countdown; without one, the switch drops through to
@@ -106,7 +108,8 @@ internal sealed partial class SleepSheet : Grid
             CornerRadius = new(4),
             Foreground = SleepKit.B("SXBrandBrush"),
           };
-          cancel = SleepKit.Primary(Lang.T("Changed your mind? Cancel"), () => cancel!.IsEnabled = false);
+          var prompt = new CancelPrompt { flow = flow };
+          cancel = prompt.cancel = SleepKit.Primary(Lang.T("Changed your mind? Cancel"), prompt.Cancel);
           sheet.Fill(SleepWords.TurningOffIn(SleepWords.Left(endsAt - now)),
             Lang.F("Ready to turn off on {0}", SleepWords.ShortWithTime(endsAt, now)),
             null, Ember(EmberMood.Determined, 72), big: false,
@@ -142,9 +145,10 @@ internal sealed partial class SleepSheet : Grid
     Reason? reason = null;
     Button? start = null;
     // The reason chooses the edit: DontNeed cancels the wait on the field's key, TooRestrictive
-    // clears the Sleep lock whichever field is shown, and every other reason applies turnOff.
+    // clears the Sleep lock whichever field is shown, and every other reason applies turnOff. The
+    // sheet closes once the proposal has finished, whatever its outcome.
     start = SleepKit.Primary(Lang.T("Start the 72-hour wait"),
-      async () => { Busy(started: true, start); await propose(reason == Reason.DontNeed ? policy => SleepModeRules.CancelWait(policy, key) : reason == Reason.TooRestrictive ? policy => policy.Sleep.Locked = false : turnOff); });
+      async () => { Busy(started: true, start); await propose(reason == Reason.DontNeed ? policy => SleepModeRules.CancelWait(policy, key) : reason == Reason.TooRestrictive ? policy => policy.Sleep.Locked = false : turnOff); close(); });
     // Start stays disabled until a tile is picked. Refresh below keeps it in step with reason.
     start.IsEnabled = false;
     var answer = new Grid { ColumnSpacing = 12 };

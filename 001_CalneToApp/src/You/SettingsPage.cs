@@ -242,6 +242,7 @@ public sealed partial class SettingsPage : UserControl
                 center.ReadPermission();
             }
             ReadPeopleAsync();
+            _ = ReadUnreadAsync();
             // Restores the offset kept across an appearance switch. UpdateLayout runs first so the
             // extent is measured and the jump is not clamped to an unmeasured height; the slot is
             // emptied so it is used once.
@@ -357,6 +358,26 @@ public sealed partial class SettingsPage : UserControl
         if (_doors.People is null || Community.People.PeopleHost.Current?.Social is not { Enabled: null } social) return;
         await social.RefreshStatusAsync();
         if (IsLoaded) DrawColumn();
+    }
+
+    /// <summary>
+    /// Asks the inbox for its unread count, as Today's bell does, so InboxRow can show it; the
+    /// column is drawn again once a new count is in. An answer that can't be read leaves the last
+    /// count standing.
+    /// </summary>
+    private async Task ReadUnreadAsync()
+    {
+        if (!HasInbox) return;
+        try
+        {
+            var the = await Community.People.PeopleLink.Live(_account)(Core.Community.People.InboxApi.UnreadCount());
+            if (the is { Ok: true } && Core.Today.InboxBell.Read(the.Json) is { } unread && unread != _unread)
+            {
+                _unread = unread;
+                if (IsLoaded) DrawColumn();
+            }
+        }
+        catch (Exception e) when (e is System.Net.Http.HttpRequestException or TaskCanceledException) { }
     }
 
     private bool Exits => Core.Me.SettingsLogic.HasExits(_account.SignedIn, _account.User?.IsGuest ?? false);
