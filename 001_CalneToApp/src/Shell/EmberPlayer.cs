@@ -308,6 +308,9 @@ internal sealed class EmberPlayer
             }
             else if (root.TryGetProperty("spares", out var s) && s.TryGetInt32(out var spares))
                 _spares = spares;
+            // The page's trace lines go to the trace file, one message a line.
+            else if (root.TryGetProperty("trace", out _) && EmberView.TraceFile is { } file)
+                File.AppendAllText(file, json + System.Environment.NewLine);
             else if (!root.TryGetProperty("trace", out _) && root.TryGetProperty("failed", out _))
                 Fail();
         }

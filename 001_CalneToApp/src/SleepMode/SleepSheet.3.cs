@@ -122,13 +122,14 @@ internal sealed partial class SleepSheet : Grid
       case WaitPhaseKind.Ready when phase.LapsesAt is { } lapsesAt:
         {
           Button? off = null, keep = null;
-          // The off button turns itself back on only when propose reports false, so a failed
-          // attempt can be retried.
-          off = SleepKit.Danger(Lang.F("Turn off {0}", name), async () => { Busy(started: true, off, keep); if (!await propose(turnOff)) off!.IsEnabled = true; });
+          // OffPrompt keeps both buttons busy while the proposal runs, closes the sheet when it
+          // succeeds and releases them when it fails, so a failed attempt can be retried.
+          var prompt = new OffPrompt { flow = flow };
+          off = prompt.off = SleepKit.Danger(Lang.F("Turn off {0}", name), prompt.TurnOff);
           // The phase is checked again against the policy being edited, so the wait is cancelled
           // only if it is still Ready when the edit applies. The check uses the time captured when
           // the sheet was built, not the moment of the click.
-          keep = SleepKit.Primary(Lang.T("Keep it on"), async () => { Busy(started: true, off, keep); await propose(policy => { if (WaitPhase.Of(key, policy, now).Kind == WaitPhaseKind.Ready) SleepModeRules.CancelWait(policy, key); }); close(); });
+          keep = prompt.keep = SleepKit.Primary(Lang.T("Keep it on"), async () => { Busy(started: true, off, keep); await propose(policy => { if (WaitPhase.Of(key, policy, now).Kind == WaitPhaseKind.Ready) SleepModeRules.CancelWait(policy, key); }); close(); });
           sheet.Fill(Lang.T("72 hours are up"), Lang.F("{0} can be turned off now. Still want to?", name),
             null, Ember(EmberMood.Watch, 72), big: false, new UIElement[]
             {
