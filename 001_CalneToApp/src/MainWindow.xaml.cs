@@ -535,7 +535,7 @@ public sealed partial class MainWindow : Window
         // and turn sleep on.
         _journey.Slip = new SlipHost(
             () => _streak.Reset() is not null, () => _streak.PastDays, SleepForSlip, TurnOnSleepForSlipAsync);
-        _garden = new GardenStore(_account, _streak);
+        _garden = new GardenStore(_account, _streak, _kip);
         _journey.GardenFacts = _garden.Kept;
         // The streak link is an installed feature: a portable run never starts it.
         _streakLink = AppInfo.Installed ? new StreakLink(_account, _streak) : null;

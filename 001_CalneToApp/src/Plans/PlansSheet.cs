@@ -777,9 +777,9 @@ internal sealed class PlansSheet : Grid
             // A buyer without an account signs in first, in the sheet.
             case BuyKind.SignInFirst: StartSignIn(); return;
             case BuyKind.Offline:
-                // A buy that couldn't reach the checkout, by someone not yet a Warrior, is flagged Offline; Draw
-                // drops it once the standing arrives.
-                if (!_account.Standing.IsWarrior) _note = PlansNote.Offline;
+                // A buy that couldn't reach the checkout for want of a connection is flagged Offline;
+                // Draw drops it once the standing arrives.
+                _note = PlansNote.Offline;
                 break;
             // Non-null store lists go to PlansPage.Of, which then shows the paused face; a null
             // list becomes an empty one, so the face still shows.

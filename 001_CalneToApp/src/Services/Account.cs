@@ -2,7 +2,8 @@
  * Holds this PC's sign-in to the account server. The sign-in is saved in the data folder
  * (account.json: the access token and the user) and read back at start; ForgetSaved deletes it.
  * CallAsync hands the server client and the bearer token to a call, so every authenticated
- * request goes out under the signed-in account. RefreshPlanAsync reads billing/entitlement into
+ * request goes out under the signed-in account; a 401 to that token signs this PC out and answers
+ * null, which callers read as signed out. RefreshPlanAsync reads billing/entitlement into
  * the plan and standing, RefreshStreakAsync the running streak (streaks/active), and
  * RefreshBestAsync the longest streak from the user's streak history. Changed fires after any of
  * these changes what the account shows.
@@ -10,6 +11,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
@@ -17,6 +19,7 @@ using CalneTo.Core.Billing;
 using CalneTo.Core.Garden;
 using CalneTo.Core.Policy;
 using CalneTo.Core.Streak;
+using Microsoft.UI.Dispatching;
 
 namespace CalneTo.App.Services;
 
@@ -25,6 +28,10 @@ public sealed class Account
 {
     private readonly CalneToApi _api;
     private string? _token;
+
+    /// <summary>The thread the account was made on (the window's), where a sign-out found by a call
+    /// made elsewhere is told through Changed.</summary>
+    private readonly DispatcherQueue? _ui = DispatcherQueue.GetForCurrentThread();
 
     /// <summary>Where the sign-in is kept between runs.</summary>
     private static string SavedFile => Path.Combine(AppInfo.DataFolder, "account.json");
@@ -88,8 +95,19 @@ public sealed class Account
     /// <summary>The longest streak on the account, in days; 0 until read.</summary>
     public int BestDays { get; private set; }
 
-    /// <summary>One authenticated call: the client and the bearer token (null when signed out).</summary>
-    public Task<CalneToApi.Answer?> CallAsync(Func<CalneToApi, string?, Task<CalneToApi.Answer?>> call) => call(_api, _token);
+    /// <summary>One authenticated call: the client and the bearer token (null when signed out).
+    /// A 401 to the token sent means the sign-in has ended: this PC signs out and the call answers
+    /// null. A call made while signed out (sign-in's own posts) gets the server's answer as it is.</summary>
+    public async Task<CalneToApi.Answer?> CallAsync(Func<CalneToApi, string?, Task<CalneToApi.Answer?>> call)
+    {
+        var token = _token;
+        var answer = await call(_api, token);
+        if (token is null || answer?.Status != HttpStatusCode.Unauthorized) return answer;
+        // Only the sign-in the call went out under ends; a newer one made meanwhile stays.
+        void Ended() { if (_token == token) SignOutHere(); }
+        if (_ui is { HasThreadAccess: false }) _ui.TryEnqueue(Ended); else Ended();
+        return null;
+    }
 
     /// <summary>An authenticated GET whose body comes back raw with its ETag.</summary>
     public Task<CalneToApi.RawAnswer> GetRawAsync(string path, string? ifNoneMatch = null) => _api.GetRawAsync(path, ifNoneMatch, _token);
@@ -109,11 +127,15 @@ public sealed class Account
         try
         {
             var answer = await CallAsync((api, token) => api.GetAsync(WebBilling.EntitlementPath, token));
-            if (answer is not { Ok: true, Json: var json })
+            // A 401 has signed this PC out, which leaves it free.
+            if (answer is null && !SignedIn) return false;
+            if (answer is not { Ok: true, Json: var body })
             {
                 Set(Plan, WarriorStanding.Unreadable);
                 return null;
             }
+            // The entitlement sits under data, as in every billing answer (PlansLink).
+            var json = body?["data"];
             var standing = WarriorStanding.Of(json);
             if (standing.Kind == StandingKind.Unreadable)
             {
@@ -203,6 +225,8 @@ public sealed class Account
             File.Delete(SavedFile);
             return true;
         }
+        // No data folder: nothing was ever saved, so none is left behind.
+        catch (DirectoryNotFoundException) { return true; }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return false; }
     }
 

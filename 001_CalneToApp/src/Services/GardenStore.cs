@@ -25,6 +25,7 @@ public sealed class GardenStore
 {
     private readonly Account _account;
     private readonly PcStreak _streak;
+    private readonly CalneTo.Core.Kip.KipStore _kip;
     private IReadOnlyList<StreakRow>? _rows;
     private DateTimeOffset? _rowsAt;
     /// <summary>
@@ -40,10 +41,11 @@ public sealed class GardenStore
         s_public.DefaultRequestHeaders.UserAgent.ParseAdd("CalneTo-Windows/" + AppInfo.Version);
     }
 
-    public GardenStore(Account account, PcStreak streak)
+    public GardenStore(Account account, PcStreak streak, CalneTo.Core.Kip.KipStore kip)
     {
         _account = account;
         _streak = streak;
+        _kip = kip;
         // Both loads swallow read and parse errors, so construction does not fail on a missing or
         // damaged file.
         LoadRows();
@@ -64,8 +66,8 @@ public sealed class GardenStore
         var rows = _account.SignedIn && _rowsOwner == _account.User?.Id ? _rows : null;
         var local = _streak.LocalStreak;
         var signedIn = _account.SignedIn;
-        // The rows' read time is passed only while signed in.
-        return GardenHistory.Facts(rows, signedIn, local.Past, local.StartMs, now, 0, signedIn ? _rowsAt : null);
+        // The rows' read time is passed only while signed in; the ember wears what Kip holds.
+        return GardenHistory.Facts(rows, signedIn, local.Past, local.StartMs, now, 0, _kip.Look, signedIn ? _rowsAt : null);
     }
 
     /// <summary>

@@ -1,9 +1,10 @@
 /*
  * Turns the user's streak history into garden facts. Signed in with rows read, each row with a
  * start is one plant (ended rows carry their end); otherwise the plants come from the local
- * streak's past and running streak. LastPage tells the page walk when to stop, and Merge joins
- * the pages, keeping the first row of each id.
+ * streak's past and running streak, and the ember wears what Kip's look shows. LastPage tells
+ * the page walk when to stop, and Merge joins the pages, keeping the first row of each id.
  */
+using CalneTo.Core.Kip;
 using CalneTo.Core.Streak;
 
 namespace CalneTo.Core.Garden;
@@ -12,9 +13,9 @@ namespace CalneTo.Core.Garden;
 public static class GardenHistory
 {
     /// <summary>The garden at now: from the rows when signed in and they are known, else from the
-    /// local past streaks and the running one (startMs).</summary>
+    /// local past streaks and the running one (startMs). The ember wears the piece Kip's look shows.</summary>
     public static GardenFacts? Facts(IReadOnlyList<StreakRow>? rows, bool signedIn, IReadOnlyList<PastStreak> past,
-        long? startMs, DateTimeOffset now, int emberDay, DateTimeOffset? savedAt)
+        long? startMs, DateTimeOffset now, int emberDay, KipLook? look, DateTimeOffset? savedAt)
     {
         var nowMs = now.ToUnixTimeMilliseconds();
         List<GardenPlant> plants;
@@ -29,7 +30,7 @@ public static class GardenHistory
             plants = past.Select(p => new GardenPlant(StreakMath.Days(p.EndMs - p.StartMs), At(p.EndMs), At(p.StartMs))).ToList();
             if (startMs is { } start) plants.Add(new GardenPlant(StreakMath.Days(nowMs - start), null, At(start)));
         }
-        return new GardenFacts(now, plants, emberDay, 0, savedAt);
+        return new GardenFacts(now, plants, emberDay, EmberWardrobe.WearIndex(look), savedAt);
     }
 
     /// <summary>True when the page just read is the last: the server says there is no more, or
