@@ -12,7 +12,6 @@
  */
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Windows.System;
 using CalneTo.App.Plans;
 using CalneTo.App.Shell;
 using CalneTo.App.Shop;
@@ -99,7 +98,8 @@ internal sealed class LessonView : LearnPage
             case LessonPage.Kinds.Part:
                 var part = facts.Parts[at.Index];
                 stack.Children.Add(LearnKit.Heading(part.Title, "SXTitle"));
-                foreach (var block in LearnBlocks.Draw(part.Blocks, LessonLooks.Ctas(facts, Doors.CanOpen), Browse, Doors.Act))
+                foreach (var block in LearnBlocks.Draw(part.Blocks, LessonLooks.Ctas(facts, Doors.CanOpen),
+                    uri => LibraryPage.Browse(uri.AbsoluteUri), Doors.Act))
                     stack.Children.Add(block);
                 break;
             case LessonPage.Kinds.Gate:
@@ -177,15 +177,6 @@ internal sealed class LessonView : LearnPage
         _firstPicks.Clear();
         Appeared();
         Draw();
-    }
-
-    // A tapped link opens in the browser, as the library's videos do: https only.
-    private static void Browse(Uri uri)
-    {
-        if (uri.Scheme == "https")
-        {
-            _ = Launcher.LaunchUriAsync(uri);
-        }
     }
 
     // The wide reader: the rail at the side column's width, the reading in the rest.

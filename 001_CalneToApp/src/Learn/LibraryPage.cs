@@ -322,7 +322,7 @@ internal sealed class LibraryPage : LearnPage
         return LearnKit.Plain(frame, () => Browse(video.WatchUrl), name: video.Title);
     }
 
-    private static void Browse(string url)
+    internal static void Browse(string url)
     {
         if (Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.Scheme == "https")
         {
