@@ -168,7 +168,7 @@ internal sealed class ChallengesPlace : UserControl
             return;
         }
         var shown = ShownId;
-        if (shown is not null) View(shown).Refresh();
+        if (shown is not null) View(shown, own: pushed is not null).Refresh();
     }
 
     /// <summary>
