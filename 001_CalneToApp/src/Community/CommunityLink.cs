@@ -380,5 +380,13 @@ public sealed class CommunityLink
             }
             catch (OperationCanceledException) { break; }
         }
+        // A loop that ends by itself clears _run so the next account change can start a new one.
+        OnUi(() =>
+        {
+            if (_run != null && _run.Token == stop)
+            {
+                _run = null;
+            }
+        });
     }
 }
