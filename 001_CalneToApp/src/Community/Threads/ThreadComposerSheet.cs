@@ -708,10 +708,10 @@ sealed class ThreadComposerSheet : Grid
         // A FlyoutPresenter caps its width by default. Raising MaxWidth to 600 lets the 552-wide
         // grid plus 6px padding on each side (564) show without clipping.
         var style = new Style(typeof(FlyoutPresenter));
-        style.Setters.Add(new Setter(BackgroundProperty, ThreadsKit.B("SXSurfaceBrush")));
-        style.Setters.Add(new Setter(BorderBrushProperty, ThreadsKit.B("SXLineBrush")));
-        style.Setters.Add(new Setter(CornerRadiusProperty, new CornerRadius(14)));
-        style.Setters.Add(new Setter(PaddingProperty, new Thickness(6)));
+        style.Setters.Add(new Setter(Control.BackgroundProperty, ThreadsKit.B("SXSurfaceBrush")));
+        style.Setters.Add(new Setter(Control.BorderBrushProperty, ThreadsKit.B("SXLineBrush")));
+        style.Setters.Add(new Setter(Control.CornerRadiusProperty, new CornerRadius(14)));
+        style.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(6)));
         style.Setters.Add(new Setter(MaxWidthProperty, SheetWidth));
         flyout.FlyoutPresenterStyle = style;
         // _picking is set before ShowAt so DrawPlace paints the brand border while open. Closed,
