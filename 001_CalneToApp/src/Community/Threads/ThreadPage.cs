@@ -1499,13 +1499,29 @@ internal sealed class ThreadPage : ThreadsPageBase
 			_box = field;
 		}
 
-		// The box is kept across rebuilds, so it leaves its old parent first.
+		// The box is kept across rebuilds, so it leaves its old parent first. Focus and caret are
+		// carried over to the new parent.
+		var focus = _box.FocusState;
+		var start = _box.SelectionStart;
+		var length = _box.SelectionLength;
+
 		if (_box.Parent is Panel panel)
 		{
 			panel.Children.Remove(_box);
 		}
 
 		line.Children.Add(_box);
+
+		if (focus != FocusState.Unfocused)
+		{
+			var kept = _box;
+
+			DispatcherQueue.TryEnqueue(() =>
+			{
+				kept.Focus(focus);
+				kept.Select(start, length);
+			});
+		}
 
 		var iconBase = new Border
 		{
