@@ -266,7 +266,7 @@ public sealed class WelcomeBackScreen : UserControl, IFirstRunScreen
             .ToArray();
 
         // Centred over the ember's head.
-        var confetti = new ConfettiLayer(SignInMotion.ConfettiBits, w / 2, h * 0.40 - (360 - h) / 2)
+        var confetti = new ConfettiLayer(SignInMotion.ConfettiBits, w / 2 - (w - 360) / 2, h * 0.40 - (h - 360) / 2)
         { Width = 360, Height = 360 };
         Canvas.SetLeft(confetti, (w - 360) / 2); Canvas.SetTop(confetti, (h - 360) / 2);
         effects.Children.Add(confetti);
