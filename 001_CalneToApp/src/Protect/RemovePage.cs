@@ -150,10 +150,10 @@ public sealed class RemovePage : UserControl
     }
 
     /// <summary>
-    /// Queues Draw on the page's dispatcher, so the redraw always runs on the UI thread whichever
-    /// thread raises Changed.
+    /// Queues a fresh load of the gate on the page's dispatcher, so the reload and its redraw
+    /// always run on the UI thread whichever thread raises Changed.
     /// </summary>
-    private void Redraw() => DispatcherQueue.TryEnqueue(Draw);
+    private void Redraw() => DispatcherQueue.TryEnqueue(() => _ = LoadAsync());
 
     /// <summary>Reads the product and the gate again and redraws, unless a removal is under way or done.</summary>
     private async Task LoadAsync(RemovalNote note = RemovalNote.None)
