@@ -44,6 +44,7 @@ internal sealed class AppleSignInWindow : Window
 
     private bool _shown;     // Apple's page has shown at least once; a later failed load doesn't replace it.
     private bool _closing;   // End once.
+    private bool _ready;     // The web view's settings and handlers are in place.
 
     /// <summary>
     /// One attempt per window: its Url is loaded on open and on retry, Read checks the callback
@@ -226,6 +227,7 @@ internal sealed class AppleSignInWindow : Window
                 else if (!_shown)
                     Failed();
             };
+            _ready = true;
             core.Navigate(_attempt.Url.AbsoluteUri);
         }
         catch (Exception e)
@@ -325,13 +327,13 @@ internal sealed class AppleSignInWindow : Window
         hint.TextAlignment = TextAlignment.Center;
         panel.Children.Add(headline);
         panel.Children.Add(hint);
-        // If the web view exists, only the navigation is repeated; if not, OpenAsync runs the
+        // If the web view was fully set up, only the navigation is repeated; if not, OpenAsync runs the
         // whole setup again, building a new environment when the faulted one was dropped.
         Button retry = Kit.Primary(SignInWords.TryAgain, (_, _) =>
         {
             Loading();
             CoreWebView2? core = _web.CoreWebView2;
-            if (core is not null) core.Navigate(_attempt.Url.AbsoluteUri);
+            if (_ready && core is not null) core.Navigate(_attempt.Url.AbsoluteUri);
             else _ = OpenAsync();
         });
         retry.HorizontalAlignment = HorizontalAlignment.Center;
