@@ -283,6 +283,7 @@ sealed class Shimmer
 		/// </remarks>
 		story.Completed += (_, _) =>
 		{
+			story.Stop();
 			host.Children.Remove(was);
 			// Hit testing and opacity are restored on the removed element, so it can be shown
 			// again later as it was.
