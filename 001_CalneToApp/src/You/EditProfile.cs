@@ -172,6 +172,7 @@ internal sealed class EditProfile
     {
         // Marks the form as the current view for Back.
         _over = null;
+        _host.Background = SettingsKit.B("SXPageBrush");
         _host.Children.Clear();
         _host.RowDefinitions.Clear();
         // Row 0 holds the scrolling body and takes the free height; row 1 is the footer, sized to
@@ -920,7 +921,7 @@ internal sealed class EditProfile
                 // either outcome, including a caught failure.
                 _busy = true;
                 // The upload keeps the current show setting, treating an unknown one as shown.
-                failed = await _link.PutPhotoAsync(jpeg, _me?.PhotoShown ?? true);
+                failed = await _link.PutPhotoAsync(jpeg, _shown);
             }
             catch (Exception e) when (e is COMException or System.ArgumentException)
             {
