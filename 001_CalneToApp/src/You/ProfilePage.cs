@@ -211,8 +211,16 @@ public sealed class ProfilePage : UserControl
     /// redraws as each answer lands.</summary>
     async Task ReadAsync()
     {
-        // Non-members read nothing, so _me stays Loading and the page keeps its guest form.
-        if (!Member) return;
+        // Non-members read nothing; the fields go back to Loading or null and the page keeps its
+        // guest form.
+        if (!Member)
+        {
+            _me = new Known<AccountIdentity>.Loading();
+            _badges = new Known<BadgesPage>.Loading();
+            _people = null;
+            Draw();
+            return;
+        }
         // All five reads start before any await, so they run together. They are then awaited in a
         // fixed order, so the redraws follow that order even when a later read finishes first.
         var account = _link.IdentityAsync();
