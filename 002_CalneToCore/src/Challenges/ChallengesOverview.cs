@@ -40,6 +40,6 @@ public sealed record ChallengesOverview(
         var seen = new HashSet<string>();
         // seen.Add returns false for an id already taken, so the earliest list wins. A challenge
         // in both Yours and Active appears once, as its Yours row.
-        return Yours.Concat(Active).Concat(Upcoming).Concat(Recent).Where(r => seen.Add(r.Id));
+        return Yours.Concat(Active).Concat(Upcoming).Concat(Recent).Where(r => seen.Add(r.Id)).ToList();
     }
 }
