@@ -114,8 +114,13 @@ public sealed class ChallengesStore
                 // Cleared before the request, so an ask that comes while this pass waits sets it
                 // again and forces one more pass.
                 _again = false;
+                Follow();
                 var ticket = _fence;
+                var owner = _owner;
                 var a = await TryAsync(ChallengesApi.Overview()).ConfigureAwait(true);
+                // An answer fetched for an account that is no longer current is dropped, and
+                // one more pass fetches for the account that is.
+                if (owner != _account()) { _again = true; continue; }
                 // A join that landed while this was out has already laid out the
                 // overview it wanted; this answer is older than that.
                 if (ticket != _fence) continue;
@@ -254,11 +259,12 @@ public sealed class ChallengesStore
         if (Overview is { } o)
             Overview = WithYou(o, id);
         Tell();
+        var owner = _account();
         var fresh = await TryAsync(ChallengesApi.Overview()).ConfigureAwait(true);
         await Delay(TimeSpan.FromMilliseconds(1150)).ConfigureAwait(true);
-        // The refetch is applied only after the delay and only if it already lists the account as
-        // in; otherwise the locally patched overview stays.
-        if (fresh is { Ok: true } && ChallengesWire.Overview(fresh.Json) is { } o2
+        // The refetch is applied only after the delay, only for the account it was fetched for and
+        // only if it already lists the account as in; otherwise the locally patched overview stays.
+        if (fresh is { Ok: true } && owner == _account() && ChallengesWire.Overview(fresh.Json) is { } o2
             && IsIn(o2, id))
             Overview = o2;
         // Removing the phase ends idempotency, so a later call for this id sends a new join.
