@@ -24,10 +24,9 @@ public static class CommunityLogic
     public static IReadOnlyList<CommunityMessage> Order(IEnumerable<CommunityMessage> messages)
     {
         // Pairs each message with its input position and parsed date once, so the comparator never
-        // reparses and keeps the server order; the index makes the otherwise unstable List.Sort
-        // deterministic.
+        // reparses and keeps the server order; the index breaks the remaining ties by input order.
         var keyed = messages.Select((m, i) => (i, m, d: Date(m.CreatedAt))).ToList();
-        keyed.Sort((a, b) =>
+        InsertionSort(keyed, (a, b) =>
         {
             // Seq decides only when both messages have a positive seq and they differ, so seq 3
             // sorts before seq 5 even if its createdAt is later; a missing or zero seq on either
@@ -39,6 +38,17 @@ public static class CommunityLogic
             return a.i.CompareTo(b.i);
         });
         return keyed.Select(e => e.m).ToList();
+    }
+
+    private static void InsertionSort<T>(List<T> list, Comparison<T> compare)
+    {
+        for (var i = 1; i < list.Count; i++)
+        {
+            var item = list[i];
+            var j = i - 1;
+            while (j >= 0 && compare(list[j], item) > 0) { list[j + 1] = list[j]; j--; }
+            list[j + 1] = item;
+        }
     }
 
     /// <summary>
