@@ -157,15 +157,18 @@ public sealed class CommunityRoom
         // sync is still the authoritative bulk source, though: applying nothing (the old
         // fallback) dropped the newest messages whenever a sync was the first thing to run.
         bool stale = sync.LastSeq > 0 && sync.LastSeq < LastSeq;
-        // Any one of these replaces the window instead of merging: not Live, nothing held, a
-        // server demand, or a stale sync. Example: LastSeq 40 and sync.LastSeq 35 is stale, so the
-        // window becomes the sync's messages.
-        bool snapshot = (!Live || LastSeq == 0 || sync.SnapshotRequired) || stale;
+        // Any one of these replaces the window instead of merging: not Live, nothing held, or a
+        // server demand, unless the sync is stale. Example: LastSeq 40 and sync.LastSeq 35 is
+        // stale, so it only adds messages not already held that are not behind the live cursor.
+        bool snapshot = !stale && (!Live || LastSeq == 0 || sync.SnapshotRequired);
         if (snapshot)
         {
             _messages = CommunityLogic.Order(sync.Messages).ToList();
             HasOlder = _messages.Count > 0;
         }
+        else if (stale)
+            Upsert(sync.Messages.Where(m => Message(m.Id) is null
+                && (!Live || m.Cursor is not { } s || s > LastSeq)).ToList());
         else Upsert(sync.Messages);
         // Mutations run after the messages are placed, so an edit or delete can land on a message
         // that arrived in this same sync.
@@ -173,8 +176,8 @@ public sealed class CommunityRoom
 
         Live = true;
         // On a merge, LastSeq never drops. On a snapshot the old value is ignored. Merge example:
-        // LastSeq 40, sync 45, newest message 44 gives 45. Snapshot example: a stale sync at 35
-        // with newest message 35 gives 35.
+        // LastSeq 40, sync 45, newest message 44 gives 45. Stale example: LastSeq 40 and a sync
+        // at 35 keeps 40.
         LastSeq = Math.Max(Math.Max(snapshot ? 0 : LastSeq, sync.LastSeq),
             _messages.Select(m => m.Cursor ?? 0).DefaultIfEmpty(0).Max());
         // A positive cursor from the server replaces EventSeq. Otherwise an existing value is
