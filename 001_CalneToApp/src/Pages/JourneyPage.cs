@@ -585,7 +585,7 @@ public sealed partial class JourneyPage : UserControl
     /// Friends named in the planned motion, arriving or hopping, are gathered as riding and handed
     /// to TrailFriendsNow.Of with the trail's day bounds. Ordinal comparison matches ids exactly.
     /// </summary>
-    private TrailFriendsNow FriendsNow(JourneyModel model) {
+    private TrailFriendsNow? FriendsNow(JourneyModel model) {
         var planned = _friends.Planned?.Motion;
         var extra = planned?.Arrive ?? System.Array.Empty<string>();
         var travel = planned?.Hops.Select(h => h.Id) ?? System.Array.Empty<string>();

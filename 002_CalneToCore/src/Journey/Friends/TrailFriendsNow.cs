@@ -23,10 +23,10 @@ public sealed record TrailFriendsNow(
 
     /// The trail as its shell sees it — one object, one bridge read where JS
     /// used to assemble five things across the same frame.
-    public static TrailFriendsNow Of(FriendsState state, int myDay, int first, int last, IReadOnlySet<string>? waiting = null)
+    public static TrailFriendsNow? Of(FriendsState state, int myDay, int first, int last, IReadOnlySet<string>? waiting = null)
     {
         if (state.Kind == FriendsKind.Guest) return new(state, [], new Dictionary<int, StoneFriends>(), null, new HashSet<string>());
-        if (state.Kind != FriendsKind.On || state.Read is not { } read) return null!;
+        if (state.Kind != FriendsKind.On || state.Read is not { } read) return null;
         IReadOnlyList<TrailFriend> on = FriendsLogic.OnTrail(read.Friends, myDay, 50);
         // A missing waiting set becomes an empty one, so Waiting is never null on this path.
         return new(state, on, FriendsLogic.ByStone(on, first, last), FriendsLogic.CrewOf(read.Friends, myDay), waiting ?? new HashSet<string>());
