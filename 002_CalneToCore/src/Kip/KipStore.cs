@@ -356,14 +356,16 @@ public sealed class KipStore
         // The new look is shown before the server answers.
         _writes++; State = beforeChange with { Closet = before with { Look = next } };
         Changed?.Invoke();
+        var owner = _owner; var left = _departures;
         var raw = await TryAsync(KipApi.Look(next));
         // Taken as the server says: what it held already when it refused the ask,
         // or what it now has, when it accepted
         var (served, saved) = raw is null ? (before.Look, false)
             : KipOutcomes.Wear(raw.Status, raw.Json, next, before.Look);
-        // The closet is rebuilt from the one held before the change, with only the look the server
-        // served; no answer puts the old look back.
-        State = (State ?? beforeChange) with { Closet = before with { Look = served } };
+        // The current closet takes only the look the server served; no answer puts the old look
+        // back. After a sign-out or account change nothing is written.
+        if (_owner != owner || _departures != left || State is not { } current) return saved;
+        State = current with { Closet = (current.Closet ?? before) with { Look = served } };
         Changed?.Invoke();
         return saved;
     }
@@ -377,7 +379,7 @@ public sealed class KipStore
         var (ok, goal) = KipOutcomes.Goal(raw.Status, raw.Json);
         if (!ok) return false;
         // The goal stored is the server's echo, not the requested item.
-        _writes++; State = State with { Goal = goal }; Changed?.Invoke();
+        if (State is { } held) { _writes++; State = held with { Goal = goal }; Changed?.Invoke(); }
         return true;
     }
     /// Moves the seen marker forward and tells the server.
