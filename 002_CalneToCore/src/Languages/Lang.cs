@@ -88,6 +88,7 @@ public sealed class LangTable
         var entries = new System.Collections.Generic.Dictionary<string, Entry>(StringComparer.Ordinal);
         try
         {
+            if (json.StartsWith(System.Text.Encoding.UTF8.Preamble)) json = json[System.Text.Encoding.UTF8.Preamble.Length..];
             var reader = new System.Text.Json.Utf8JsonReader(json, new System.Text.Json.JsonReaderOptions
             {
                 // Comments are skipped and trailing commas allowed.
@@ -129,7 +130,7 @@ public sealed class LangTable
                 }
             }
         }
-        catch (System.Text.Json.JsonException) { entries.Clear(); }
+        catch (System.Exception e) when (e is System.Text.Json.JsonException or System.FormatException) { entries.Clear(); }
         // Invalid JSON throws partway through, so the entries read before the error are cleared as
         // well and no table is left half filled.
         return new(tag, entries, english);
