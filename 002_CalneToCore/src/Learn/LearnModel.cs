@@ -486,7 +486,17 @@ public sealed class LearnModel
             // The predecessor is a completion source that the finally block always resolves, so
             // awaiting it does not throw.
             if (previous != null) await previous;
-            var rows = await Task.Run(() => change(_store));
+            IReadOnlyDictionary<string, LearnProgressRow> rows;
+            try
+            {
+                rows = await Task.Run(() => change(_store));
+            }
+            catch
+            {
+                // A failed write still counts as answered, so later results are shown again.
+                using (_state.EnterScope()) _changes--;
+                throw;
+            }
             using (_state.EnterScope())
             {
                 // Decrementing and showing under one lock keeps a concurrent sync from seeing a
