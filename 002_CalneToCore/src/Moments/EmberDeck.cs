@@ -185,7 +185,7 @@ public sealed partial class EmberDeck : IEquatable<EmberDeck?>
         // number yields null rather than a wrapped seed.
         if (json is not JsonObject obj
             || obj["seed"] is not JsonValue seedNode
-            || !seedNode.TryGetValue(out long seed)
+            || !TryReadSeed(seedNode, out long seed)
             || seed is < 0 or > uint.MaxValue)
         {
             return null;
@@ -213,6 +213,17 @@ public sealed partial class EmberDeck : IEquatable<EmberDeck?>
         }
 
         return new EmberDeck((uint)seed, piles);
+    }
+
+    private static bool TryReadSeed(JsonValue node, out long seed)
+    {
+        if (node.TryGetValue(out uint u))
+        {
+            seed = u;
+            return true;
+        }
+
+        return node.TryGetValue(out seed);
     }
 
     /// <summary>The string ids in a JSON array — anything that isn't one is dropped rather than coerced.</summary>
