@@ -46,7 +46,7 @@ public sealed class MomentsStore
   /// </summary>
   private Local _local;
   /// <summary>
-  /// Owner of the cached State, restored from state.json at construction.
+  /// Owner of the cached State, restored from state.json at construction, or else from local.json.
   /// </summary>
   private string? _owner;
   /// <summary>
@@ -78,6 +78,7 @@ public sealed class MomentsStore
       State = MomentsState.Parse(cached["state"]);
     }
     _local = ReadLocal() ?? new Local();
+    _owner ??= _local.Owner;
   }
 
   private long NowMs => _now().ToUnixTimeMilliseconds();
