@@ -116,9 +116,9 @@ public sealed class LockOpenerJsonConverter : JsonConverter<LockOpener>
                     break;
                 case "madeAt":
                     madeAt = null;
-                    if (reader.TokenType == JsonTokenType.Number && reader.TryGetDouble(out var ms))
+                    if (reader.TokenType == JsonTokenType.Number && reader.TryGetDouble(out _))
                     {
-                        try { madeAt = EpochMillisecondsJsonConverter.FromMilliseconds(ms); }
+                        try { madeAt = new EpochMillisecondsJsonConverter().Read(ref reader, typeof(DateTimeOffset), options); }
                         catch (JsonException) { madeAt = null; }
                     }
                     break;

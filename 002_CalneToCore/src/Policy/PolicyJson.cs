@@ -136,7 +136,22 @@ public sealed class EpochMillisecondsJsonConverter : JsonConverter<DateTimeOffse
         if (reader.TokenType != JsonTokenType.Number || !reader.TryGetDouble(out var ms))
             throw new JsonException("A date is a number of epoch milliseconds.");
 
+        // Inside the range, the number's text is read exactly, so a tick written out comes back.
+        if (reader.TryGetDecimal(out var exact) && exact > MinMilliseconds && exact < MaxMilliseconds)
+            return FromExactMilliseconds(exact);
+
         return FromMilliseconds(ms);
+    }
+
+    private static DateTimeOffset FromExactMilliseconds(decimal ms)
+    {
+        var floor = decimal.Floor(ms);
+        var ticks = (long)floor * TimeSpan.TicksPerMillisecond
+                  + (long)decimal.Round((ms - floor) * TimeSpan.TicksPerMillisecond);
+        return new DateTimeOffset(
+            Math.Clamp(DateTimeOffset.UnixEpoch.UtcTicks + ticks,
+                       DateTimeOffset.MinValue.UtcTicks, DateTimeOffset.MaxValue.UtcTicks),
+            TimeSpan.Zero);
     }
 
     public override void Write(
@@ -171,9 +186,9 @@ public sealed class EpochMillisecondsJsonConverter : JsonConverter<DateTimeOffse
             rest += TimeSpan.TicksPerMillisecond;
         }
 
-        // The whole part is added as a long and only the sub-millisecond fraction comes from a
-        // division, so FromMilliseconds can take it apart again the same way.
-        writer.WriteNumberValue(milliseconds + rest / (double)TimeSpan.TicksPerMillisecond);
+        // The whole part is added as a long and the sub-millisecond fraction as a decimal, so the
+        // number written is exact and Read can take it apart again without a double's rounding.
+        writer.WriteNumberValue(milliseconds + rest / (decimal)TimeSpan.TicksPerMillisecond);
     }
 
     // Ticks from the milliseconds the device wrote: whole milliseconds and the fraction rounded to
