@@ -134,7 +134,7 @@ public static class PolicyRecovery
         // No policy, no last good, no copy. On a machine that had one
         // this is not a first run, just the record of what was locked,
         // and the caller must not open it without checking.
-        if (unreadable || lastGood != null)
+        if (unreadable || lastGood != null || lockCopy != null)
             return new Loaded(doc, Source.Unknown, true);
 
         // Reached only when none of the three files existed, and it skips the adult default.
