@@ -106,9 +106,9 @@ public static class SiteList
         if (text.Length == 0) return null;
 
         // Empty pieces are dropped, so "a.com,,b.com" gives two parts; a single part is handled by
-        // One with the whole trimmed text.
+        // One with that part, and no part at all by One with the whole trimmed text.
         var parts = text.Split([',', ';', '\n', '\r'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        return parts.Length <= 1 ? One(text, tab, policy, warrior, words) : Many(parts, policy, warrior, words);
+        return parts.Length <= 1 ? One(parts.Length == 1 ? parts[0] : text, tab, policy, warrior, words) : Many(parts, policy, warrior, words);
     }
 
     /// <summary>
