@@ -85,6 +85,7 @@ public sealed class SlipsStore
             .Where(s => !server.Any(r => r.Id == s.Id));
         Slips = Sorted(server.Concat(mine));
         _files.SaveList(account, server);
+        HadCopy = false;
         State = Phase.Ready;
         Tell();
     }
