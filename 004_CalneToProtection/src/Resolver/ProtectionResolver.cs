@@ -125,6 +125,10 @@ public sealed class ProtectionResolver(
         // This lowercased name keys both split-DNS matching and in-flight sharing, so differently
         // cased asks of one name join one attempt.
         var name = HostName.Normalised(question.Name) ?? question.Name.ToLowerInvariant();
+        // One 8 s budget covers every upstream ask made for this question, taken together.
+        using var questionBudget = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
+        questionBudget.CancelAfter(QuestionBudget);
+        cancellation = questionBudget.Token;
 
         // On a hit, the out flag is the stored block verdict. A remembered family block is
         // answered NXDOMAIN, and anything else is the stored reply rewritten for this client.
@@ -420,7 +424,7 @@ public sealed class ProtectionResolver(
         // Example: an A ask for "Example.COM." matches a reply for "example.com" of type A,
         // because the trailing dot is trimmed and case is ignored. An AAAA reply to that ask does
         // not match.
-        return heard.Type == sent.Type && heard.Class == sent.Class
+        return reply.Id == asked.Id && heard.Type == sent.Type && heard.Class == sent.Class
             && string.Equals(heard.Name.TrimEnd('.'), sent.Name.TrimEnd('.'), StringComparison.OrdinalIgnoreCase)
                 ? reply
                 : null;
