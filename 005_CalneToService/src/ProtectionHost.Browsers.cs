@@ -487,6 +487,7 @@ internal sealed partial class ProtectionHost
         long lastAddress = -1;
         int lastShut = -1;
         int lastTrips = 0;
+        bool writeFailed = false;
         while (!stopping.IsCancellationRequested)
         {
             try
@@ -532,10 +533,11 @@ internal sealed partial class ProtectionHost
                 var doorPrograms = DoorPlan.Programs(pass.ShutPrograms,
                     CallerCheck.InstallFolder, WindowsFolder);
                 long addressVersion = _doorAddresses.Version;
-                // The filters are rewritten when the pass changed or new addresses were learned.
+                // The filters are rewritten when the pass changed, the last write failed or new
+                // addresses were learned.
                 // While doors are shut they are also rewritten in the first two seconds of each
                 // half minute, seconds 0-1 and 30-31.
-                if (pass.Changed || addressVersion != lastAddress
+                if (pass.Changed || writeFailed || addressVersion != lastAddress
                     || (doorPrograms.Count > 0
                         && passNow.Second % 30 < 2))
                 {
@@ -547,9 +549,11 @@ internal sealed partial class ProtectionHost
                         // The address version is recorded only after a successful write, so a
                         // failed one is tried again next pass.
                         lastAddress = addressVersion;
+                        writeFailed = false;
                     }
                     catch (FirewallException e)
                     {
+                        writeFailed = true;
                         logger.LogWarning(e,
                             "A browser's door couldn't be shut "
                             + "this time; trying again.");
