@@ -130,13 +130,6 @@ internal sealed class DnsRouting
                     "The name-resolution policy didn't take; setting each adapter's DNS server instead.");
             }
 
-            // When the rule attempt was skipped, the rule is still written here, so the adapter
-            // path always leaves both mechanisms in place.
-            if (!tryRule)
-            {
-                WriteRule();
-            }
-
             // Adapters already overridden are pointed at loopback again, while their recorded
             // originals are kept.
             OverrideAdapters();
