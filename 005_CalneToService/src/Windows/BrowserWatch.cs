@@ -149,8 +149,8 @@ internal sealed class BrowserWatch : IProgramReader
             hives = [];
         }
 
-        // Only hive names with this prefix are read, and their _Classes companions are skipped.
-        foreach (var hive in hives.Where(s => s.StartsWith("S-1-5-21-", StringComparison.Ordinal) && !s.EndsWith("_Classes", StringComparison.Ordinal)))
+        // Only hive names with these prefixes are read, and their _Classes companions are skipped.
+        foreach (var hive in hives.Where(s => (s.StartsWith("S-1-5-21-", StringComparison.Ordinal) || s.StartsWith("S-1-12-1-", StringComparison.Ordinal)) && !s.EndsWith("_Classes", StringComparison.Ordinal)))
         {
             Read(users, hive + "\\");
         }

@@ -124,7 +124,8 @@ internal static class NativeHostKeys
             foreach (var sid in Registry.Users.GetSubKeyNames())
             {
                 // a user profile's hive, not its classes hive
-                if (!sid.StartsWith("S-1-5-21-", StringComparison.Ordinal) ||
+                if (!(sid.StartsWith("S-1-5-21-", StringComparison.Ordinal) ||
+                      sid.StartsWith("S-1-12-1-", StringComparison.Ordinal)) ||
                     sid.EndsWith("_Classes", StringComparison.Ordinal))
                 {
                     continue;
