@@ -52,4 +52,44 @@ public sealed class CommunityRulesTests
         again.Read(me);
         Assert.Equal(["b", "c"], again.Room.Messages.Select(m => m.Id));
     }
+
+    /// <summary>Live frames that land while a catch-up is out stay, deletes included; the
+    /// catch-up's older answer does not replace them.</summary>
+    [Fact]
+    public async Task Stale_catch_up_keeps_the_live_frames()
+    {
+        CommunityStore store = null!;
+        store = new CommunityStore(request =>
+        {
+            if (request.Path.StartsWith("community/messages/sync", StringComparison.Ordinal))
+            {
+                store.Receive(new CommunityEvent.Message(CommunityMessage.From(Row("c", 3))!));
+                store.Receive(new CommunityEvent.Message(CommunityMessage.From(Row("d", 4))!));
+                store.Receive(new CommunityEvent.Deleted("c"));
+            }
+            return Server(request);
+        }, CommunityFiles.Memory());
+        store.Read(new CommunityStore.Reader("me", "Me"));
+
+        await store.LoadAsync();
+        await store.CatchUpAsync();
+
+        Assert.Equal(["b", "d"], store.Room.Messages.Select(m => m.Id));
+        Assert.Equal(4, store.Room.LastSeq);
+    }
+
+    /// <summary>A page whose seqs run against createdAt, every other message without a seq,
+    /// keeps its order when the room orders it again.</summary>
+    [Fact]
+    public void Mixed_seq_page_keeps_its_order_when_ordered_again()
+    {
+        var page = Enumerable.Range(0, 19).Select(i => new CommunityMessage
+        {
+            Id = "m" + i, Seq = i % 2 == 0 ? 19 - i : null, CreatedAt = $"2025-03-10T10:00:{i:00}.000Z",
+        }).ToList();
+
+        var once = CommunityLogic.Order(page);
+
+        Assert.Equal(once.Select(m => m.Id), CommunityLogic.Order(once).Select(m => m.Id));
+    }
 }
