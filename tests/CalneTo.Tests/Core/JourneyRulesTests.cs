@@ -44,6 +44,18 @@ public sealed class JourneyRulesTests
         Assert.Equal((Next.CheckInLate, Slot.Next), (late.Next, late.CheckIn));
     }
 
+    /// <summary>A streak's golden days are its own check-ins from its start, not the last streak's.</summary>
+    [Fact]
+    public void Golden_days_count_from_the_streak_start()
+    {
+        var start = Day.AddDays(2);
+        var log = new DailyLog()
+            .CheckIn(new CheckInAnswer(true), Day.AddHours(9), Day.AddDays(-5).ToUnixTimeMilliseconds(), 5, TimeZoneInfo.Utc)
+            .CheckIn(new CheckInAnswer(true), start.AddDays(1).AddHours(9), start.ToUnixTimeMilliseconds(), 1, TimeZoneInfo.Utc);
+
+        Assert.Equal([1], log.GoldenDays(start.ToUnixTimeMilliseconds()));
+    }
+
     /// <summary>The next paying stop is the coming gate, or the badge once that gate has paid.</summary>
     [Fact]
     public void Next_pay_skips_a_gate_already_paid()
