@@ -54,4 +54,31 @@ public sealed class PolicyAuthorityTests : IDisposable
         Assert.Equal("waiting", loosened.Outcome);
         Assert.True(authority.Policy.Blocker.Adult);
     }
+
+    /// <summary>A lock date with a tick past the millisecond comes back from disk unchanged.</summary>
+    [Fact]
+    public void A_lock_date_is_read_back_from_disk_to_the_tick()
+    {
+        var authority = new PolicyAuthority(_folder, new Boot());
+        authority.Load();
+        var until = DateTimeOffset.FromUnixTimeMilliseconds(DateTimeOffset.UtcNow.AddDays(7).ToUnixTimeMilliseconds()).AddTicks(1);
+        var locked = authority.Policy.Copy();
+        locked.Locks.UninstallUntil = until;
+        Assert.Equal("accepted", authority.Propose(new PolicyProposal(locked, "lock")).Outcome);
+
+        var reread = new PolicyAuthority(_folder, new Boot());
+        reread.Load();
+        Assert.Equal(until, reread.Policy.Locks.UninstallUntil);
+    }
+
+    /// <summary>A lock copy that will not read, with no policy or last good beside it, is not a
+    /// first run.</summary>
+    [Fact]
+    public void An_unreadable_lock_copy_alone_is_not_a_first_run()
+    {
+        File.WriteAllText(Path.Combine(_folder, "lock.json"), "{");
+        var authority = new PolicyAuthority(_folder, new Boot());
+        authority.Load();
+        Assert.Equal(PolicyRecovery.Source.Unknown, authority.LoadedFrom);
+    }
 }
