@@ -75,4 +75,13 @@ public sealed class ProtectRulesTests
         var held = SaveVerdict.Of(PolicyField.Sleep, strict, turnedOff, now);
         Assert.Equal((SaveVerdictKind.Held, strict.Sleep.LockedUntil), (held.Kind, held.Until));
     }
+
+    /// <summary>One site typed with a trailing separator is that one site.</summary>
+    [Fact]
+    public void One_site_with_a_trailing_comma_is_added()
+    {
+        var entry = SiteList.Of("example.com,", new PolicyDocument(), false)!;
+        Assert.Equal(["example.com"], entry.Sites);
+        Assert.Null(entry.Refusal);
+    }
 }
