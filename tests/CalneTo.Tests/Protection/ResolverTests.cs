@@ -18,12 +18,25 @@ public sealed class ResolverTests
     private sealed class Upstream : IDnsUpstream
     {
         public int Asked;
+        /// <summary>Added to the asked ID in the reply; 0 echoes it.</summary>
+        public ushort IdShift;
         public Task<byte[]> AskAsync(ReadOnlyMemory<byte> query, CancellationToken cancellation)
         {
             Interlocked.Increment(ref Asked);
             var reply = DnsMessage.Parse(query.Span)!.Reply(DnsMessage.Rcodes.NoError);
+            reply.Id += IdShift;
             reply.Answers.Add(new(reply.Questions[0].Name, DnsMessage.Types.A, DnsClass.Internet, 300, [192, 0, 2, 1]));
             return Task.FromResult(reply.Encode());
+        }
+    }
+
+    /// <summary>Never answers: waits until it is given up on.</summary>
+    private sealed class Silent : IDnsUpstream
+    {
+        public async Task<byte[]> AskAsync(ReadOnlyMemory<byte> query, CancellationToken cancellation)
+        {
+            await Task.Delay(Timeout.Infinite, cancellation).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
+            return null!;
         }
     }
 
@@ -49,5 +62,35 @@ public sealed class ResolverTests
         Assert.Equal(DnsMessage.Rcodes.NoError, allowed.Rcode);
         Assert.Equal([192, 0, 2, 1], allowed.Answers.Single().Data);
         Assert.Equal(1, upstream.Asked);
+    }
+
+    [Fact]
+    public async Task A_reply_carrying_another_id_is_not_served()
+    {
+        var upstream = new Upstream { IdShift = 1 };
+        var resolver = new ProtectionResolver(new RulesStore(PolicyAuthority.RulesFor(new PolicyDocument(), Baseline.Load())),
+            new FamilyChain([]), upstream, new AnswerCache(), new ResolverStats(), new SelfTestProbe());
+
+        var answer = DnsMessage.Parse(await resolver.ResolveAsync(Query("www.example.org"), default))!;
+
+        Assert.Equal(DnsMessage.Rcodes.ServFail, answer.Rcode);
+        Assert.Empty(answer.Answers);
+    }
+
+    [Fact]
+    public async Task Silent_upstreams_keep_the_client_no_longer_than_one_question_budget()
+    {
+        var policy = new PolicyDocument();
+        policy.Blocker.Adult = true;
+        var route = new FamilyRoute("family", ["192.0.2.53"], new Uri("https://192.0.2.53/dns-query"), ["0.0.0.0"]);
+        var resolver = new ProtectionResolver(new RulesStore(PolicyAuthority.RulesFor(policy, Baseline.Load())),
+            new FamilyChain([(route, new Silent())]), new Silent(), new AnswerCache(), new ResolverStats(), new SelfTestProbe());
+
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        var answer = DnsMessage.Parse(await resolver.ResolveAsync(Query("www.example.org"), default))!;
+
+        // The family route gives up at 2.5 s and the public ask then has what is left of the 8 s.
+        Assert.Equal(DnsMessage.Rcodes.ServFail, answer.Rcode);
+        Assert.True(clock.Elapsed < ProtectionResolver.QuestionBudget + TimeSpan.FromSeconds(1), clock.Elapsed.ToString());
     }
 }
