@@ -93,7 +93,7 @@ public sealed record InboxItem(
 
     public long? CreatedMs => Streak.WireTime.Ms(CreatedAt);
 
-    /// <summary>Who the notification is about (Bug #5777), scanning the established roles
+    /// <summary>Who the notification is about, scanning the established roles
     /// in the order they outrank each other. Without a named identity it falls through to
     /// <see cref="Title"/>, which already reads as a sentence.</summary>
     public (string Id, string Name, string Photo)? About
@@ -123,7 +123,7 @@ public sealed record InboxItem(
         return (id, name, Metadata.TryGetValue(role + "_photo", out var p) && p.Length > 0 ? p : null);
     }
 
-    /// <summary>Where tapping it takes (Bug #5777). The server's own route is authoritative:
+    /// <summary>Where tapping it takes. The server's own route is authoritative:
     /// it already knows a streak is ended rather than started, and names any ward it refers
     /// to. Only when there is no usable route do we recompose one from the notification's
     /// context, so an insight "see more" still opens the streak and a control notification
@@ -148,7 +148,7 @@ public sealed record InboxItem(
         }
     }
 
-    /// <summary>The exact title the inbox shows (Bug #5777).</summary>
+    /// <summary>The exact title the inbox shows.</summary>
     ///
     /// <remarks>The people types compose their own sentence from the actor; the title is
     /// left as the server stored it whenever we have nothing better.</remarks>
@@ -180,7 +180,7 @@ public sealed record InboxItem(
     };
 
     /// <summary>The server names a kind of glyph rather than sending one, but none of those
-    /// names is a thing phones draw, so the app keeps the mapping (bug #5807). An explicit
+    /// names is a thing phones draw, so the app keeps the mapping. An explicit
     /// <see cref="Icon"/> on the record still wins.</summary>
     public string? Glyph => Icon ?? Type switch
     {
@@ -231,7 +231,7 @@ public static class InboxApi
     /// page is Page(25).
     /// </summary>
     public const int PageSize = 25;
-    /// <summary>Asks for the named identity in each notification's payload (bug #5777). Left
+    /// <summary>Asks for the named identity in each notification's payload. Left
     /// out, a server that has not deployed that yet answers exactly as it always did, so the
     /// app never has to care which side got there first.</summary>
     public const int Contract = 1;
