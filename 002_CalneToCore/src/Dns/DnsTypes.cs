@@ -360,7 +360,7 @@ public sealed class DnsMessage
         BinaryPrimitives.WriteUInt32BigEndian(intervals[16..], ttl);
         soa.AddRange(intervals.ToArray());
 
-        response.Authority = [new Record(zone, Types.Soa, 1, ttl, soa.ToArray())];
+        response.Authority = [new Record(zone, Types.Soa, DnsClass.Internet, ttl, soa.ToArray())];
 
         return response;
     }
