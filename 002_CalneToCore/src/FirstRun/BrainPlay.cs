@@ -166,9 +166,9 @@ public sealed class BrainPlay
                 saidFirst.Add(beat);
             }
 
-            // The literals 1, 79, 1 are full stage alpha, KipX and full visibility.
+            // The literal 1s are full stage alpha and full visibility.
             return new BrainPlay(beat, words, BrainTimes.Settled(p), (int)p < (int)beat,
-                (int)p < (int)beat, reading.Pace, start, showing, 1, 79, 1);
+                (int)p < (int)beat, reading.Pace, start, showing, 1, BrainStage.KipX, 1);
         }
 
         if ((int)beat == 0 && !saidFirst.Contains(beat) && reading.Pace != SayPace.Glance)
