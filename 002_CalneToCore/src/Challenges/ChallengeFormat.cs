@@ -122,7 +122,7 @@ public static class ChallengeFormat
     /// by keeping only ASCII letters and digits, upper-cased.
     /// </summary>
     public static string Pretty(string code) =>
-        code.Length == 6 ? code[..3] + "-" + code[3..] : code;
+        code.Length == ChallengeCodes.Length ? code[..3] + "-" + code[3..] : code;
 
     public static string CleanCode(string text) =>
         new([.. text.Where(char.IsAsciiLetterOrDigit).Select(char.ToUpperInvariant)]);

@@ -184,7 +184,7 @@ public static class ChallengeMapping
         return new(now, mapped, myStreaks, protectionOn, d.IsPublic,
             d.Description?.Trim() is { Length: > 0 } text ? text : null,
             Millis(d.CreatedAt), d.InviteCode != null
-                    && ChallengeFormat.CleanCode(d.InviteCode) is { } clean && clean.Length == 6
+                    && ChallengeFormat.CleanCode(d.InviteCode) is { } clean && clean.Length == ChallengeCodes.Length
                 ? clean : null,
             d.LiveStats is { } live ? new(live.Surviving ?? 0, live.Fallen ?? 0,
                 live.Inactive ?? 0, live.Left ?? 0) : null,

@@ -367,7 +367,7 @@ public sealed class ChallengesStore
             // returned title falls back to the requested one.
             var inv = made.InviteCode is { } ic ? ChallengeCodes.Clean(ic) : null;
             return new Created(made.Id, made.Title.Length == 0 ? n.Title : made.Title,
-                inv is { Length: 6 } ? inv : null, n.Start, n.End, n.Cap, false);
+                inv is { Length: ChallengeCodes.Length } ? inv : null, n.Start, n.End, n.Cap, false);
         }
         finally { Creating = false; Tell(); }
     }
@@ -404,7 +404,7 @@ public sealed class ChallengesStore
     {
         // Any other length returns NotFound without sending a request.
         var req = key.Length == 36 ? ChallengesApi.Detail(key)
-            : key.Length == 6 ? ChallengesApi.Invite(key)
+            : key.Length == ChallengeCodes.Length ? ChallengesApi.Invite(key)
             : null;
         if (req is null) return new Lookup.NotFound();
         var a = await TryAsync(req).ConfigureAwait(true);

@@ -72,7 +72,7 @@ public sealed class JoinCodeModel
         if (Busy) return;
         var key = ChallengeCodes.Clean(text);
         Code = key;
-        if (key.Length == 6) { Look(key); return; }                                // a full code — ask
+        if (key.Length == ChallengeCodes.Length) { Look(key); return; }            // a full code — ask
         _ticket++;                                                                 // not one — drop anything in flight
         State = new JoinCodeState.Typing();
         // Any edit clears a Failed join back to Idle.
@@ -89,7 +89,7 @@ public sealed class JoinCodeModel
         if (key is null) { Typed(text); return; }
         // Code is only set to a parsed key of exactly 6 characters; a key of another length is
         // still looked up, but the field is left empty.
-        Code = key.Length == 6 ? key : "";
+        Code = key.Length == ChallengeCodes.Length ? key : "";
         Look(key);
     }
 
