@@ -80,7 +80,7 @@ public static class ChallengeForms
         // Seven midnights from today, each stepped by civil days so they stay on midnight across a
         // clock change; today and tomorrow come from the same calls StartOf makes, so the IndexOf
         // below finds them.
-        var week = Enumerable.Range(0, 7).Select(i => AddDays(today, i, zone)).ToList();
+        var week = Enumerable.Range(0, WeekDays).Select(i => AddDays(today, i, zone)).ToList();
         var name = form.Typed ? form.Name : suggest(days);
         var start = offset == today ? StartWord.Today : offset == week[1] ? StartWord.Tomorrow : StartWord.Date;
         // A start past the strip, such as a date two weeks out picked in the field, gives -1 and

@@ -11,13 +11,13 @@ namespace CalneTo.Core.Challenges;
 
 public sealed record CreateForm
 {
-    public int Days { get; init; } = 30;
+    public int Days { get; init; } = ChallengeForms.DefaultDays;
     public string Name { get; init; } = "";
     public bool Typed { get; init; }
     public StartPick Start { get; init; }
     public long? Picked { get; init; }
     public bool IsPublic { get; init; }
-    public int Cap { get; init; } = 20;
+    public int Cap { get; init; } = ChallengeForms.DefaultCap;
 }
 
 public sealed record CreateFacts(long Now, bool PublicAllowed = false, int? Clean = null);
