@@ -82,7 +82,7 @@ public sealed record ScheduleDraft
         TeamId = existing?.TeamID;
         NeverRested = neverRested;
         Kind = existing?.Kind ?? RuleKind.Limit;
-        LimitMinutes = existing?.LimitMinutes ?? 60;
+        LimitMinutes = existing?.LimitMinutes ?? ScheduleRules.DefaultLimit;
         // Existing windows are used only when the kind matches and the list isn't empty. For
         // example, an existing BlockedAt rule with two windows fills BlockedWindows and leaves
         // AllowedWindows at the default. ToList copies the list, so later edits don't touch the
@@ -167,7 +167,7 @@ public sealed record ScheduleDraft
     /// <summary>
     /// Apps cap at 1439 minutes, one short of a full day.
     /// </summary>
-    public int MaxLimit => IsSite ? SiteRule.LimitRange.High : 1439;
+    public int MaxLimit => IsSite ? SiteRule.LimitRange.High : ScheduleRules.MaxLimit;
 
     // Treats any dotted text as a host even when https:// is missing, matching KeywordField.
     public static string? TypedSite(string text)
@@ -506,7 +506,7 @@ public sealed record ScheduleDraft
             case RuleKind.Limit:
                 // A missing limit keeps the draft's own, and the result is clamped to [Step,
                 // 1439].
-                LimitMinutes = Math.Min(Math.Max(other.LimitMinutes ?? LimitMinutes, Step), 1439);
+                LimitMinutes = Math.Min(Math.Max(other.LimitMinutes ?? LimitMinutes, Step), ScheduleRules.MaxLimit);
                 break;
             // An empty window list leaves the draft's existing windows as they are.
             case RuleKind.AllowedAt when other.Windows.Count > 0:

@@ -335,16 +335,16 @@ public static class ScheduleWords {
     "Drag a white handle to change a time. Click a lilac part of the day to open it there.");
 
   /// <summary>A group's title with its count: "Blocked times · 2 of 3".</summary>
-  public static string BlockedTimes(int count) => Lang.F("Blocked times · {0} of {1}", count, 3);
+  public static string BlockedTimes(int count) => Lang.F("Blocked times · {0} of {1}", count, ScheduleDraft.MaxWindows);
 
   /// <summary>The group for the times the app is allowed.</summary>
-  public static string OpenTimes(int count) => Lang.F("Open times · {0} of {1}", count, 3);
+  public static string OpenTimes(int count) => Lang.F("Open times · {0} of {1}", count, ScheduleDraft.MaxWindows);
 
   /// <summary>A group's button for one more time.</summary>
   public static string AddATime => Lang.T("Add a time");
 
   /// <summary>A group's note for what one day can be given.</summary>
-  public static string UpTo => Lang.F("Up to {0} times", 3);
+  public static string UpTo => Lang.F("Up to {0} times", ScheduleDraft.MaxWindows);
 
   /// <summary>The word before a time's start.</summary>
   public static string From => Lang.T("From");
