@@ -58,7 +58,7 @@ public struct HelpFrame(double kipX, double kipY, double kipW)
     /// Defaults to the full streak of 90, the same as HelpTimes.Days, so Settled(Grow) already
     /// shows the finished count.
     /// </summary>
-    public int Day = 90;
+    public int Day = HelpTimes.Days;
     public double Browser = 0, BrowserX = 0, BrowserY = 0, BrowserScale = 1;
 
     // The blocking (act 1).
@@ -413,14 +413,13 @@ public sealed class HelpSayTimes
         // Times the title to end 120 ms after the beat's span plays out at 1.3×, but never sooner
         // than 200 ms after the stage opens. With no reading, a block beat and a 900 ms title:
         // 2300/1.3 + 120 − 900 ≈ 989.
-        HeadAt = Math.Max(StageIn + 200, Change + span / 1.3 + 120 - titleMs);
+        HeadAt = Math.Max(StageIn + 200, Change + span / HelpTimes.Tempo + 120 - titleMs);
         LastUntil = Said.Count == 0 ? 0 : Said[^1].Until!.Value;
         // The beat's last moving frame: 2650 (Proud) for the block, and 2950 + 340 for the growth,
         // when Beacon's pop ends.
-        var last = beat == HelpBeat.Block ? 2650 : HelpTimes.StageAt(HelpTimes.Days) + 340;
-        // The 1.3 here is the same value as HelpTimes.Tempo. A block beat with no reading ends its
-        // frames at 2650/1.3 + 300 ≈ 2338 ms.
-        var frames = Change + last / 1.3 + 300;
+        var last = beat == HelpBeat.Block ? HelpTimes.Proud : HelpTimes.StageAt(HelpTimes.Days) + 340;
+        // A block beat with no reading ends its frames at 2650/1.3 + 300 ≈ 2338 ms.
+        var frames = Change + last / HelpTimes.Tempo + 300;
         // The head settles after the title is said, or when the frames end if that is later.
         End = Said.Count == 0 ? frames : Math.Max(frames, HeadAt + titleMs + 500);
     }
