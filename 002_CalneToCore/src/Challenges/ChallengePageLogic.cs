@@ -70,7 +70,7 @@ public static class ChallengePageLogic
             you, preview ? null : f.Cohort, result,
             Note: f.Note?.Trim() switch { { Length: > 0 } t => t, _ => null },
             CreatedAt: f.CreatedAt, Code: f.Code,
-            SpotsLeft: c.Cap is { } cap && c.People is { } n0 ? Math.Max(cap - n0, 0) : null,
+            SpotsLeft: c.Cap is { } cap && c.People is { } taken ? Math.Max(cap - taken, 0) : null,
             Mine: c.Role == ChallengeRole.Creator,
             CanLeave: joined && ours && c.Role is not ChallengeRole.Creator,
             CanInvite: joined && ours,

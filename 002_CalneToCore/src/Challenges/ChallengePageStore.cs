@@ -178,10 +178,10 @@ public sealed class ChallengePageStore
         JoinPhase = JoinPhase.Joined; _owner.Tell();
 
         var celebrated = _owner.Now;
-        var d2 = await _owner.TryAsync(ChallengesApi.Detail(Id));
+        var detail = await _owner.TryAsync(ChallengesApi.Detail(Id));
         // A fresh read during the Joined phase replaces the join answer when it parses. Otherwise
         // the earlier copy stays held.
-        if (d2 is { Ok: true } && ChallengesWire.Detail(d2.Json) is { } fresh) _held = fresh;
+        if (detail is { Ok: true } && ChallengesWire.Detail(detail.Json) is { } fresh) _held = fresh;
         await _owner.Pad(celebrated, 1150);
 
         _arriving = false;

@@ -44,8 +44,8 @@ public sealed record ChallengeRibbon(IReadOnlyList<RibbonMark> Marks, IReadOnlyL
                 int from = Math.Max(r.Start, 1), to = Math.Min(r.End, n);
                 // A run ending yesterday while a current run exists is stretched to today, so 2–6
                 // on day 7 becomes 2–7.
-                if (day is int d0 && to == d0 - 1 && m.Run.Current is not null)
-                    to = d0;   // a run still going reaches today
+                if (day is int today && to == today - 1 && m.Run.Current is not null)
+                    to = today;   // a run still going reaches today
                 // Single-day runs get no bar.
                 if (to - from + 1 > 1)
                     runs.Add((from, to));

@@ -254,9 +254,9 @@ public static class ChallengesLogic
             var span = ordered[i];
             // A span with no end is still going, so it is taken to reach `until`. Each span is
             // then cut to the window and to `until`, whichever ends first.
-            var until2 = span.End ?? until;
+            var spanEnd = span.End ?? until;
             var lo = Math.Max(span.Start, c.Start);
-            var hi = Math.Min(Math.Min(until2, until), c.End - 1);
+            var hi = Math.Min(Math.Min(spanEnd, until), c.End - 1);
             if (lo <= hi)
             {
                 var loDay = Clamp(ChallengeDays.DayOf(c.Start, lo, zone), days);

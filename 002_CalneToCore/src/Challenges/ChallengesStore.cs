@@ -264,9 +264,9 @@ public sealed class ChallengesStore
         await Delay(TimeSpan.FromMilliseconds(1150)).ConfigureAwait(true);
         // The refetch is applied only after the delay, only for the account it was fetched for and
         // only if it already lists the account as in; otherwise the locally patched overview stays.
-        if (fresh is { Ok: true } && owner == _account() && ChallengesWire.Overview(fresh.Json) is { } o2
-            && IsIn(o2, id))
-            Overview = o2;
+        if (fresh is { Ok: true } && owner == _account() && ChallengesWire.Overview(fresh.Json) is { } fetched
+            && IsIn(fetched, id))
+            Overview = fetched;
         // Removing the phase ends idempotency, so a later call for this id sends a new join.
         joins.Remove(id);
         Tell();

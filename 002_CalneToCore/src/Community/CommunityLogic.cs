@@ -224,18 +224,18 @@ public static class CommunityLogic
         zone ??= TimeZoneInfo.Local;
         // Already-ordered input (the Room's paged windows — Order is monotone across pages,
         // PARITY.md000032) skips the sort; a fresh fetch is unordered.
-        var ordered2 = ordered ? messages.ToList() : Order(messages);
+        var inOrder = ordered ? messages.ToList() : Order(messages);
         // The Room's context re-resolution: parent authors/hues resolve against ALL
         // fetched messages, the visible ones included.
         var authors = new Dictionary<string, string>();
         // TryAdd keeps the first author for a repeated id, and the map is filled before hiding, so
         // a reply to a hidden person's message still resolves its parent author.
-        foreach (var m in ordered2) authors.TryAdd(m.Id, m.UserId);
+        foreach (var m in inOrder) authors.TryAdd(m.Id, m.UserId);
         // Today is the calendar date of now in the display zone, computed the same way as each
         // message's day below.
         var today = TimeZoneInfo.ConvertTime(now ?? DateTimeOffset.UtcNow, zone).Date;
-        var shaped = new List<(CommunityMessage r, DateTimeOffset? d, DateTime? day)>(ordered2.Count);
-        foreach (var ask in ordered2)
+        var shaped = new List<(CommunityMessage r, DateTimeOffset? d, DateTime? day)>(inOrder.Count);
+        foreach (var ask in inOrder)
         {
             // Hiding replaces m with a modified copy made by with, so the caller's messages are
             // not changed.
@@ -261,13 +261,13 @@ public static class CommunityLogic
             shaped.Add((m, at, at is { } d ? TimeZoneInfo.ConvertTime(d, zone).Date : null));
         }
         var rows = new List<ChatRow>(shaped.Count + 8);
-        DateTime? day0 = null;
+        DateTime? dividerDay = null;
         for (var i = 0; i < shaped.Count; i++)
         {
             var (r, at, day) = shaped[i];
             // A divider is added only when a dated message lands on a different day from the last
             // divider; undated messages add none and leave the tracked day as it was.
-            if (day is { } dt && dt != day0)
+            if (day is { } dt && dt != dividerDay)
             {
                 // Midnight of that day in the zone as an instant; its Unix seconds become the
                 // divider's id, so the same day always gets the same id.
@@ -275,7 +275,7 @@ public static class CommunityLogic
                     zone.GetUtcOffset(dt));
                 rows.Add(new ChatRow.Day(instant.ToUnixTimeSeconds().ToString(CultureInfo.InvariantCulture),
                     DayLabel(dt, today)));
-                day0 = dt;
+                dividerDay = dt;
             }
             // The run seams: break on a new user or, with both sides dated, a new day.
             bool SameRun(string aUser, DateTime? aDay, string bUser, DateTime? bDay) =>

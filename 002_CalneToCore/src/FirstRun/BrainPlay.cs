@@ -459,8 +459,8 @@ public sealed class BrainPlay
         var relight = RelightAt;
         if (relight != null)
         {
-            var at2 = relight.Value;
-            k.Flare = Time.Hump(Time.Span(n, at2, at2 + 260));
+            var relitAt = relight.Value;
+            k.Flare = Time.Hump(Time.Span(n, relitAt, relitAt + 260));
         }
 
         return k;

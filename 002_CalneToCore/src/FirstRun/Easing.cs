@@ -149,14 +149,14 @@ public static class PopKeys
         const double total = 420;
         if (t >= total)
             return (1, 1);
-        var t5 = t / total;
-        if (t5 < 0.6)
+        var fraction = t / total;
+        if (fraction < 0.6)
         {
-            var h = Curve.Pop[t5 / 0.6];
+            var h = Curve.Pop[fraction / 0.6];
             return (Time.Lerp(0.4, 1.12, h), Math.Clamp(h, 0, 1));
         }
 
-        return (Time.Lerp(1.12, 1, Curve.Pop[(t5 - 0.6) / 0.4]), 1);
+        return (Time.Lerp(1.12, 1, Curve.Pop[(fraction - 0.6) / 0.4]), 1);
     }
 }
 

@@ -48,14 +48,14 @@ public sealed record ScheduleCard(
                 if (usedSeconds is not { } used)
                     return new ScheduleCard(line, false, BarKind.Unknown, 0, [], null, ScheduleWords.UseUnreadable, "");
                 // Seconds are cut down to whole minutes, so 599 s counts as 9 minutes.
-                var used2 = (int)(used / 60);
-                var left = budget - used2;
+                var usedMinutes = (int)(used / 60);
+                var left = budget - usedMinutes;
                 // Example: budget 60 and 3900 s used give 65 minutes and left -5. The bar fill is
                 // min(65/60, 1) = 1 and the foot reads UsedOf(60, 60) and UsedUpToday. A budget of
                 // 0 fills the bar to 0 instead of dividing by zero.
                 return new ScheduleCard(line, left <= 0 && !neverRested, BarKind.Used,
-                    budget > 0 ? Math.Min(used2 / (double)budget, 1) : 0, [], null,
-                    ScheduleWords.UsedOf(Math.Min(used2, budget), budget),
+                    budget > 0 ? Math.Min(usedMinutes / (double)budget, 1) : 0, [], null,
+                    ScheduleWords.UsedOf(Math.Min(usedMinutes, budget), budget),
                     left > 0 ? ScheduleWords.Left(left) : ScheduleWords.UsedUpToday);
             }
         }
