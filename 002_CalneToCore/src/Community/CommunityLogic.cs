@@ -53,7 +53,7 @@ public static class CommunityLogic
 
     /// <summary>
     /// The server's createdAt as a date; null when unparseable. An explicit RoundtripKind parse,
-    /// not DateTimeOffset.Parse (PARITY.md000011).
+    /// not DateTimeOffset.Parse.
     /// </summary>
     public static DateTimeOffset? Date(string text)
     {
@@ -63,7 +63,7 @@ public static class CommunityLogic
         if (text is null || text.Length < 20 || text[4] != '-' || text[7] != '-'
             || text[10] is not ('T' or 't') || text[13] != ':' || text[16] != ':')
             return null;
-        // A fractional tail longer than any runtime parses (PARITY.md000011).
+        // A fractional tail longer than any runtime parses.
         var dot = text.IndexOf('.', 19);
         // Only a dot directly after the seconds counts as a fraction, since the search from 19
         // could also find a dot later in the string.
@@ -83,7 +83,7 @@ public static class CommunityLogic
     }
 
     /// <summary>
-    /// The epoch stamp for a timestamp (optimistic rows; PARITY.md000032): UTC, millisecond
+    /// The epoch stamp for a timestamp (optimistic rows): UTC, millisecond
     /// precision, no offset.
     /// </summary>
     public static string Stamp(DateTimeOffset at) =>
@@ -109,7 +109,7 @@ public static class CommunityLogic
     }
 
     /// <summary>
-    /// The sender's avatar hue index (PARITY.md000033): a 32-bit FNV-1a hash of the user id,
+    /// The sender's avatar hue index: a 32-bit FNV-1a hash of the user id,
     /// modulo 8; null for a blank id (the neutral fallback).
     /// </summary>
     public static int? Hue(string userId)
@@ -222,8 +222,8 @@ public static class CommunityLogic
     {
         // Passing both zone and now gives fixed output independent of the machine.
         zone ??= TimeZoneInfo.Local;
-        // Already-ordered input (the Room's paged windows — Order is monotone across pages,
-        // PARITY.md000032) skips the sort; a fresh fetch is unordered.
+        // Already-ordered input (the Room's paged windows — Order is monotone across pages)
+        // skips the sort; a fresh fetch is unordered.
         var inOrder = ordered ? messages.ToList() : Order(messages);
         // The Room's context re-resolution: parent authors/hues resolve against ALL
         // fetched messages, the visible ones included.
@@ -240,7 +240,7 @@ public static class CommunityLogic
             // Hiding replaces m with a modified copy made by with, so the caller's messages are
             // not changed.
             var m = ask;
-            // Local hiding (PARITY.md000037).
+            // Local hiding.
             if (hidden?.People is { Count: > 0 } people)
             {
                 // A hidden person's messages are dropped entirely, so they never become neighbours

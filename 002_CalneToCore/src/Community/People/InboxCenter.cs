@@ -12,7 +12,7 @@ using CalneTo.Core.Languages;
 
 namespace CalneTo.Core.Community.People;
 
-// The one Notifications reader the bell and the popup share (P5.2). The bell
+// The one Notifications reader the bell and the popup share. The bell
 // is only ever a lens on this; closing the popup marks nothing read and clears
 // the "new" dots of that opening.
 public sealed class InboxCenter(KipTransport send)

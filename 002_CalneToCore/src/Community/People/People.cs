@@ -45,7 +45,7 @@ public sealed record PublicStreaks(PublicStreakRow? Active, PublicStreakRow? Lon
             PublicStreakRow.Read(o["longest_streak"]), Wire.Int(o["total_streaks"]));
 }
 
-// One person reader (P5.2.5): Profile, button state and report availability
+// One person reader: Profile, button state and report availability
 // come from ONE card, and a late answer must never overwrite the person the
 // user has since opened — the same generation discipline the card itself
 // uses, applied one level up.
