@@ -70,16 +70,16 @@ public static class PersonLogic
     public static PersonFacts Merge(PersonFacts? old, PersonFacts next)
     {
         if (old == null || old.Id != next.Id) return next;
-        PersonFacts F = next;
+        PersonFacts merged = next;
         // A gone person clears any person data, even when an older ready copy exists.
-        if (next.Gone) return F with { PersonState = Known.Unavailable, Person = null };
+        if (next.Gone) return merged with { PersonState = Known.Unavailable, Person = null };
         // A ready person is kept over a newer one that is not ready. The relation is kept only
         // when the new one is Unavailable, so any other relation state still replaces it.
         if (next.PersonState != Known.Ready && old.PersonState == Known.Ready)
-            F = F with { PersonState = Known.Ready, Person = old.Person };
+            merged = merged with { PersonState = Known.Ready, Person = old.Person };
         if (next.RelationState == Known.Unavailable && old.RelationState == Known.Ready)
-            F = F with { RelationState = Known.Ready, Relation = old.Relation };
-        return F;
+            merged = merged with { RelationState = Known.Ready, Relation = old.Relation };
+        return merged;
     }
 
     public static string Link(string id) => $"https://quitapp.example/profile/{PeopleApi.Segment(id)}";
