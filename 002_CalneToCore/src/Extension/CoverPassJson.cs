@@ -1,6 +1,6 @@
 /*
  * The source-generated CoverPassJson context for the cover-pass records (CoverPassFile and
- * PassGrant in Claim.cs, PassAsk and PassAnswer in CoverPassFile.cs, DoorFrontView.cs). It
+ * PassGrant in Claim.cs, PassAsk and PassAnswer in PassAsk.cs, DoorFrontView.cs). It
  * serializes them as compact, unindented JSON, reaching PassGrant through CoverPassFile's list,
  * and leaves out any property whose value is null.
  */
