@@ -109,7 +109,7 @@ public static class SetupMotion
         var start = done ? 0 : -150 * (1 - gather * gather);
         // The settle swell starts at 1.8 and eases to 1 between 640 ms and Clock (820 ms); it
         // multiplies both flare scales below.
-        var settl = 1 + 0.8 * (1 - Curve.Std[Time.Span(t, 250 + 390, Clock)]);
+        var swell = 1 + 0.8 * (1 - Curve.Std[Time.Span(t, 250 + 390, Clock)]);
         // flare is 0 before Land; below, it widens x by up to 25% and narrows y by up to 20%.
         var flare = done ? 1 - Curve.Emph[Time.Span(t, Land, 840)] : 0;
         // Moods in order: Happy until 200 ms, Explain until 700, Proud until 1900, then Happy
@@ -119,7 +119,7 @@ public static class SetupMotion
 
         return new(mood, (1 - Curve.Emph[Time.Span(t, 0, CheckLook)]) * HopHeight - hop,
             Curve.Emph[Time.Span(t, 0, Ring1)], start, -200 * (1 - Curve.Emph[gather]),
-            settl * (1 + 0.25 * flare), settl * (1 - 0.2 * flare),
+            swell * (1 + 0.25 * flare), swell * (1 - 0.2 * flare),
             Time.Span(t, Spark, Spark + 80) * (1 - Time.Span(t, Proud, Proud + 140)),
             0.6 * Time.Span(t, FillMs, FillMs + 140) * (1 - Time.Span(t, 640, 740)),
             Time.PopAt(t, Flare, FlareEnd), Time.Open(Time.Span(t, Land, Next)),
