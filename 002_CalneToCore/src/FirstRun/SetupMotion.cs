@@ -123,8 +123,8 @@ public static class SetupMotion
             Time.Span(t, Spark, Spark + 80) * (1 - Time.Span(t, Proud, Proud + 140)),
             0.6 * Time.Span(t, FillMs, FillMs + 140) * (1 - Time.Span(t, 640, 740)),
             Time.PopAt(t, Flare, FlareEnd), Time.Open(Time.Span(t, Land, Next)),
-            Time.Open(Time.Span(t, Land, 1020)), Curve.Emph[Time.Span(t, Land, 1200)],
-            Time.PopAt(t, 1200, TagEnd), Curve.Emph[Time.Span(t, 1200, 1400)]);
+            Time.Open(Time.Span(t, Land, 1020)), Curve.Emph[Time.Span(t, Land, GlowEnd)],
+            Time.PopAt(t, Tag, TagEnd), Curve.Emph[Time.Span(t, Tag, 1400)]);
     }
 
     /// <summary>
@@ -142,10 +142,10 @@ public static class SetupMotion
         return new(
             arrived ? EmberMood.Triumphant : EmberMood.Relieved,
             arrived ? EmberPose.Idle : EmberPose.Explain,
-            6 * Curve.Emph[Time.Span(t, 200, 280)] - 6 * Curve.Std[Time.Span(t, 280, 480)],
+            6 * Curve.Emph[Time.Span(t, Push, 280)] - 6 * Curve.Std[Time.Span(t, 280, 480)],
             (1 - Curve.Emph[Time.Span(t, 0, CheckLook)]) * 14,
             Curve.Emph[Time.Span(t, 0, Ring1)],
-            Time.Open(Time.Span(t, Ring1, Hop)), Time.Open(Time.Span(t, 320, Clock)),
+            Time.Open(Time.Span(t, Ring1, Hop)), Time.Open(Time.Span(t, Ring2, Clock)),
             Time.PopAt(t, Passed, FlareEnd),
             settled, (1 - settled) * -6);
     }
