@@ -346,7 +346,7 @@ public static class BrainTimes
             Sheen = Time.Lerp(s.Sheen, .45, dim),
             Lift = Time.Lerp(s.Lift, 0, dim),
             Sink = Time.Lerp(s.Sink, 8, dim),
-            Lean = s.Lean * (1 - Curve.Out[Time.Span(t, 0, 400)]),
+            Lean = s.Lean * (1 - Curve.Out[Time.Span(t, 0, BrainTimes.LeanRestMs)]),
             Step = s.Step * (1 - Curve.Out[Time.Span(t, 0, BrainTimes.LeanRestMs)]),
             Glow = s.Glow * (1 - Curve.Out[Time.Span(t, 0, BrainTimes.LeanRestMs)]),
             Slump = Time.Lerp(s.Slump, 1, dim),
