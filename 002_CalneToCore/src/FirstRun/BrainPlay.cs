@@ -321,7 +321,7 @@ public sealed class BrainPlay
         }
 
         var r = Times.StageRise(n);
-        return (14 * (1 - r), 0.96 + 0.04 * r);
+        return (SayTimes.StageRise * (1 - r), SayTimes.StageFrom + 0.04 * r);
     }
 
     /// <summary>
@@ -344,7 +344,7 @@ public sealed class BrainPlay
     /// A partly hidden Kip fades in to full over 320 ms; for example, kipShown 0 reaches 1 at n =
     /// 320.
     /// </summary>
-    public double KipIn(double n) => KipShown < 1 ? KipShown + (1 - KipShown) * Curve.Decel[Time.Span(n, 0, 320)] : 1;
+    public double KipIn(double n) => KipShown < 1 ? KipShown + (1 - KipShown) * Curve.Decel[Time.Span(n, 0, SayTimes.KipInMs)] : 1;
 
     /// <summary>
     /// During narration, checks run in time order: the handed-over look until the first line, the

@@ -20,7 +20,7 @@ public sealed class BrainSayTimes
     {
         Said = sayFirst ? SayTimes.Sentences(intro, pace) : [];
         StageIn = Said.Count > 0 ? Said[^1].Until!.Value + SayTimes.Exit : 0;
-        Change = Said.Count == 0 ? 0 : beat == BrainBeat.Healthy ? StageIn : StageIn + 200;
+        Change = Said.Count == 0 ? 0 : beat == BrainBeat.Healthy ? StageIn : StageIn + SayTimes.ChangeAfter;
         var headMs = SaidTiming.TextMs(heading, SaidPace.Brisk);
         var gap = beat switch
         {
@@ -32,8 +32,8 @@ public sealed class BrainSayTimes
         // For non-Healthy beats, the heading is placed so it finishes about gap + 120 ms after
         // Change, but never earlier than 200 ms after StageIn.
         HeadAt = beat == BrainBeat.Healthy
-            ? Change + 120
-            : Math.Max(StageIn + 200, Change + gap + 120 - headMs);
+            ? Change + SayTimes.HealthyHead
+            : Math.Max(StageIn + SayTimes.HeadAfterIn, Change + gap + SayTimes.HeadSettle - headMs);
         var reaction = beat switch
         {
             BrainBeat.Healthy => 0,
@@ -41,10 +41,10 @@ public sealed class BrainSayTimes
             BrainBeat.Dulled => 1700,
             _ => 4220,
         };
-        End = Math.Max(Math.Max(HeadAt + headMs + 500, Change + reaction + 300), StageIn + 420);
+        End = Math.Max(Math.Max(HeadAt + headMs + 500, Change + reaction + 300), StageIn + SayTimes.StageInMs);
         LastUntil = Said.Count > 0 ? Said[^1].Until!.Value : 0;
         // Healthy has no reaction offset, so it falls back to 0 and the StageIn + 260 floor wins.
-        KipReacts = Math.Max(StageIn + 260, (beat switch { BrainBeat.Healthy => (double?)null, BrainBeat.Flooded => 250, BrainBeat.Dulled => 300, _ => 150 }) is { } react ? Change + react : 0);
+        KipReacts = Math.Max(StageIn + SayTimes.LookMs, (beat switch { BrainBeat.Healthy => (double?)null, BrainBeat.Flooded => BrainTimes.FloodKip, BrainBeat.Dulled => BrainTimes.DimKip, _ => BrainTimes.HealKip }) is { } react ? Change + react : 0);
     }
 
     public IReadOnlyList<Said> Said

@@ -402,7 +402,7 @@ public sealed class HelpSayTimes
     {
         // Without sayFirst there are no lines, and every time below collapses so the frames start
         // at 0.
-        Said = sayFirst ? SayTimes.Sentences(intro, pace, 200) : [];
+        Said = sayFirst ? SayTimes.Sentences(intro, pace, SayTimes.SayAt) : [];
         // Relies on the last line having an Until value, because of the null-forgiving operator.
         StageIn = Said.Count == 0 ? 0 : Said[^1].Until!.Value + SayTimes.Exit;
         Change = Said.Count == 0 ? 0 : StageIn + ChangeAfter;
@@ -413,7 +413,7 @@ public sealed class HelpSayTimes
         // Times the title to end 120 ms after the beat's span plays out at 1.3×, but never sooner
         // than 200 ms after the stage opens. With no reading, a block beat and a 900 ms title:
         // 2300/1.3 + 120 − 900 ≈ 989.
-        HeadAt = Math.Max(StageIn + 200, Change + span / HelpTimes.Tempo + 120 - titleMs);
+        HeadAt = Math.Max(StageIn + SayTimes.HeadAfterIn, Change + span / HelpTimes.Tempo + SayTimes.HeadSettle - titleMs);
         LastUntil = Said.Count == 0 ? 0 : Said[^1].Until!.Value;
         // The beat's last moving frame: 2650 (Proud) for the block, and 2950 + 340 for the growth,
         // when Beacon's pop ends.

@@ -237,7 +237,7 @@ public sealed class HelpPlay
             return (0, 1);
         var risen = Times.StageRise(n);
         // Half risen, the words sit 7 lower at 0.98 size; fully risen, at 0 and 1.
-        return (14 * (1 - risen), 0.96 + 0.04 * risen);
+        return (SayTimes.StageRise * (1 - risen), SayTimes.StageFrom + 0.04 * risen);
     }
 
     /// <summary>The heading's clock: running when stepping forward from another frame, none otherwise.</summary>
