@@ -40,7 +40,7 @@ public sealed record InboxLanding(
     => p.TryGetValue(key, out var v) && v.Length > 0 ? v : null;
 
   /// <summary>A thread id: 8 lowercase base36 characters. Checked before routing on it.</summary>
-  public static bool ThreadId(string? id)
+  public static bool IsThreadId(string? id)
     => id is { Length: 8 } && id.All(c => c is (>= 'a' and <= 'z') or (>= '0' and <= '9'));
 
   /// <summary>
@@ -55,7 +55,7 @@ public sealed record InboxLanding(
     {
       "home" => Home(Param(p, "tab")),
       // A thread reference lands the thread opened, on the reply when one came with it.
-      "chat" or "community" => Param(p, "thread_id") is { } t && ThreadId(t)
+      "chat" or "community" => Param(p, "thread_id") is { } t && IsThreadId(t)
             ? new(LandingKind.Thread, t, Extra: Param(p, "reply_id"))
             : new(LandingKind.Chat, Param(p, "message_id")),
       "premium" => new(LandingKind.Warrior, Param(p, "grant_id")),
@@ -127,7 +127,7 @@ public sealed record InboxLanding(
       "achievement_unlocked" => new(LandingKind.Settings),
       // A missing or unparseable thread id lands the today tab.
       "community_new_threads" or "thread_reply" or "reply_reply" =>
-              Lookup("thread_id") is { } t && ThreadId(t)
+              Lookup("thread_id") is { } t && IsThreadId(t)
                   ? new(LandingKind.Thread, t, Extra: Lookup("reply_id"))
                   : new(LandingKind.Tab, "today"),
       "admin_chat_response" => new(LandingKind.Inbox),
