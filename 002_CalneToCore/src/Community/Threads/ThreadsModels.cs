@@ -119,7 +119,7 @@ public enum ThreadsRefusalKind
 /// kind is already running and this one was not sent.</summary>
 /// <remarks>
 /// A dedicated result rather than a raw <c>bool</c>, so a fresh enum member widens the
-/// switch instead of self-inverting a <c>true</c> test (0.1.146) — and never nests as
+/// switch instead of self-inverting a <c>true</c> test — and never nests as
 /// <c>Result&lt;Result&lt;T, ThreadsRefusal&gt;, ThreadsRefusal&gt;</c>.
 /// </remarks>
 /// <example>
