@@ -203,7 +203,7 @@ public static class FieldSprites
     /// </summary>
     public static (IReadOnlyList<Cell> Cells, IReadOnlyList<(int Width, int Height)> Pages) Pack(
         IReadOnlyList<(int Width, int Height)> sizes,
-        int page = 2048,
+        int page = Page,
         int pad = 2)
     {
         var cells = new Cell[sizes.Count];
