@@ -58,7 +58,7 @@ public sealed class BrainPlay
         {
             var arrive = new Walk(kipFrom, KipMid, 170, KipReach, WalkArc);
             Toward = arrive;
-            Aside = new Walk(arrive.Place(Times.LastUntil), BrainStage.KipX, Times.LastUntil + 110, KipReach, WalkArc);
+            Aside = new Walk(arrive.Place(Times.LastUntil), BrainStage.KipX, Times.LastUntil + CrouchMs, KipReach, WalkArc);
         }
         else if (from != null)
         {
@@ -175,7 +175,7 @@ public sealed class BrainPlay
         {
             saidFirst.Add(beat);
             return new BrainPlay(beat, words, BrainTimes.Settled(beat), true, true,
-                reading.Pace, start, null, 0, 196.5, 0);
+                reading.Pace, start, null, 0, KipMid, 0);
         }
 
         return new BrainPlay(beat, words, null, true, false, reading.Pace,
@@ -422,18 +422,18 @@ public sealed class BrainPlay
                 k.Sy *= 1 - 0.08 * q;
                 k.Sx *= 1 + 0.05 * q;
             }
-            else if (n >= arrive && n < arrive + 480)
+            else if (n >= arrive && n < arrive + Walk.StepMs)
             {
-                var landing = Time.Hump(Time.Span(n, arrive, arrive + 480));
+                var landing = Time.Hump(Time.Span(n, arrive, arrive + Walk.StepMs));
                 var settle = 1 - Curve.Out[Time.Span(n, arrive, arrive + 120)];
                 k.Sy *= 1 - 0.08 * settle + 0.05 * landing;
                 k.Sx *= 1 + 0.05 * settle - 0.03 * landing;
                 k.Turn += (at.To > at.From ? 6.0 : -6.0) * landing;
             }
-            else if (n >= arrive + 480)
+            else if (n >= arrive + Walk.StepMs)
             {
-                var rest = Time.Hump(Time.Span(n, arrive + 480,
-                    arrive + 480 + 140));
+                var rest = Time.Hump(Time.Span(n, arrive + Walk.StepMs,
+                    arrive + Walk.StepMs + 140));
                 k.Sy *= 1 - 0.07 * rest;
                 k.Sx *= 1 + 0.05 * rest;
             }

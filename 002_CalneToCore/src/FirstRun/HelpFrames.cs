@@ -408,7 +408,7 @@ public sealed class HelpSayTimes
         Change = Said.Count == 0 ? 0 : StageIn + ChangeAfter;
         // The frames run at 1.3x tempo, so the frame clock's own time is the change's plus
         // the beat's own span over the tempo.
-        var span = beat == HelpBeat.Block ? 2300 : HelpTimes.StageAt(HelpTimes.Days);
+        var span = beat == HelpBeat.Block ? HelpTimes.Word : HelpTimes.StageAt(HelpTimes.Days);
         var titleMs = SaidTiming.TextMs(title, SaidPace.Brisk);
         // Times the title to end 120 ms after the beat's span plays out at 1.3×, but never sooner
         // than 200 ms after the stage opens. With no reading, a block beat and a 900 ms title:

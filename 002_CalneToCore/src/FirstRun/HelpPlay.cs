@@ -170,7 +170,7 @@ public sealed class HelpPlay
         // Without a spoken part the beat's own motion plays, 1.3 times as fast when stepping
         // forward from a previous frame: n 100 samples it at 130.
         if (!SayFirst)
-            return HelpTimes.Frame(Beat, From, Forward, Forward && From is not null ? n * 1.3 : n);
+            return HelpTimes.Frame(Beat, From, Forward, Forward && From is not null ? n * HelpTimes.Tempo : n);
         // During the speech the stage holds the previous frame, or this beat's settled frame if
         // there is none.
         if (n < Times.StageIn)
@@ -263,7 +263,7 @@ public sealed class HelpPlay
         var e = Time.Span(t, 60, 540);
         var lift = Curve.InOut[e];
         var clear = Math.Min(Math.Sqrt(Math.Pow(TellX - from.KipX, 2) + Math.Pow(TellY - from.KipY, 2)) / TellReach, 1);
-        var unhang = Curve.Decel[Time.Span(t, 0, 320)];
+        var unhang = Curve.Decel[Time.Span(t, 0, SayTimes.KipInMs)];
         var targetW = Time.Lerp(from.KipW, TellW, lift);
         // A Kip not fully visible starts offset by 1344 / width, about 7.5 at width 180, times his
         // transparency. The offset eases away over the first 320 ms as his alpha rises.
