@@ -8,7 +8,7 @@ using System.Text.Json.Serialization;
 
 namespace CalneTo.Core.Journey;
 
-/// <summary>What the sobriety check-in asks (ADR-0047).</summary>
+/// <summary>What the sobriety check-in asks.</summary>
 public sealed record CheckInAnswer
 {
     public CheckInAnswer(bool clean, int mood = -1, int urges = 0, string note = "")
@@ -36,7 +36,7 @@ public sealed record CheckInAnswer
     public string Note { get; init; } = "";
 }
 
-/// <summary>Why a day was lost (ADR-0047).</summary>
+/// <summary>Why a day was lost.</summary>
 public sealed record SlipAnswer : IEquatable<SlipAnswer>
 {
     public const int NoteMax = 500;
@@ -77,7 +77,7 @@ public sealed record SlipAnswer : IEquatable<SlipAnswer>
     public override int GetHashCode() => HashCode.Combine(Triggers.Count, When, Note);
 }
 
-/// <summary>A day's own record (ADR-0047).</summary>
+/// <summary>A day's own record.</summary>
 public sealed partial record DailyEntry
 {
     [JsonPropertyName("pledgedAt")]

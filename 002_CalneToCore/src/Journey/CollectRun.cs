@@ -8,7 +8,7 @@
  */
 namespace CalneTo.Core.Journey;
 
-/// <summary>The motion and the numbers of one collection (ADR-0044): the run, one whole
+/// <summary>The motion and the numbers of one collection: the run, one whole
 /// and none of the time.</summary>
 /// <remarks>
 /// <para>

@@ -541,7 +541,7 @@ public sealed class LearnStore(
     }
 
     /// <summary>
-    /// Drain the worker until it passes with nothing left tagged <c>Dirty</c> -- the #86
+    /// Drain the worker until it passes with nothing left tagged <c>Dirty</c> -- the
     /// quiescence discipline, applied here before the client grows a third sync site.
     /// </summary>
     private async Task DrainAsync(bool pull) {

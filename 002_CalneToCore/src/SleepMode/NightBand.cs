@@ -17,7 +17,7 @@ namespace CalneTo.Core.SleepMode;
 /// piece of track with no crease at midnight (the old clock drew two arcs
 /// for a night across midnight — and the middle of one of them, the very
 /// part of the crossing, went mute). Plain ratio of width:minutes, so the
-/// mapping can never disagree with the XAML (issue #2098).
+/// mapping can never disagree with the XAML.
 public static class NightBandMath
 {
     public const double Height = 212;
@@ -28,13 +28,13 @@ public static class NightBandMath
     public const double Inset = 40;
     /// Mid-height. Top margin: the sleeper on the nightstand reaches above it.
     /// The track used to sit at the very bottom of the 80 px frame, starving
-    /// the clock face ten notches of air (issue #2108).
+    /// the clock face ten notches of air.
     public const double TrackY = 136, Track = 20, Knob = 44, MarksY = 188;
     public const double SleeperWidth = 140, SleeperHeight = 112;
     public const double Reach = 26;
     /// Off the endpoint onto the bar itself. Decided by the part, so whatever
     /// the bar passes over — wake and dinner reception alike — never takes the
-    /// touch (issue #2108).
+    /// touch.
     public const double BarReach = 14;
 
     /// <summary>
@@ -84,8 +84,8 @@ public static class NightBandMath
         (AfterNoon(from) + SleepDialGrip.Span(from, to) / 2) % 1440;
 
     /// What the thumb is on: the end itself, or the night — so the desk knows
-    /// what to pick up (issue #1012). The tap line rides the bar: the wake touch
-    /// used to live only in the endpoint and died over dinner (issue #2108).
+    /// what to pick up. The tap line rides the bar: the wake touch
+    /// used to live only in the endpoint and died over dinner.
     public static SleepPart? PartAt(double x, double y, double width, int from, int to)
     {
         // Distances are measured from the middle of the track, y = 146.
@@ -171,14 +171,14 @@ public sealed class SleepDialGrip
     public int NowTo { get; private set; }
     public bool Limited { get; private set; }
 
-    /// What the dots land on: the end itself, or the night (issue #1012, #1013).
+    /// What the dots land on: the end itself, or the night.
     public int Detent => Part == SleepPart.Wake ? NowTo : NowFrom;
 
     /// Track positions, not clock numbers: a turn across midnight is the
     /// shortest step, and the night's own length never eats the movement.
     /// True the first time the movement presses against a limit — the window
-    /// shortest/longest allows (issue #1008).
-    /// `time` drives how long the hand is read back when the window lands (#1013).
+    /// shortest/longest allows.
+    /// `time` drives how long the hand is read back when the window lands.
     public bool Move(double minute, double time = 0)
     {
         // A jump across the day's seam counts as the short way: from 1430 to 10 the raw step -1420
@@ -222,7 +222,7 @@ public sealed class SleepDialGrip
             // The end that holds still stays where it was — no rounding of its
             // own. While the window sits short or long of its limit, so does
             // the held end: the touch is free to come back the way it left,
-            // not snap back to a step of its own (issue #1008).
+            // not snap back to a step of its own.
             double end = awake ? To - bounded : From + bounded;
             // At a limit the Sticks test is skipped so the end always reaches the bound; otherwise
             // a stick returns before the history is touched.
@@ -274,7 +274,7 @@ public sealed class SleepDialGrip
     }
 
     /// Whether a raw position is close enough to one of the current's points
-    /// to let them stand (issue #1013).
+    /// to let them stand.
     internal static bool Sticks(double raw, int showing)
     {
         // Distance is taken around the day: raw 1438 against showing 0 gives min(1438, 2) = 2,
@@ -350,7 +350,7 @@ public sealed record SleepDraft(int From, int To, IReadOnlyList<string> AllowApp
 
     /// What a fresh pick adds to the list: one the app already holds keeps its
     /// spot — the picker offers the whole machine, so opening it again and
-    /// saving must not shuffle what is there (issue #2108). The rest are new
+    /// saving must not shuffle what is there. The rest are new
     /// and in order: a run of digits counts as a number, so Opera 9 files
     /// before Opera 10.
     public static IReadOnlyList<string> Chosen(IReadOnlyList<string> current, IReadOnlySet<string> picked,
