@@ -99,7 +99,7 @@ public sealed record KipItem(
             Price: Wire.Int(o["price"]), OpensAt: Wire.Int(o["opens_at"]), TrailDay: Wire.Int(o["trail_day"]),
             DropFrom: Wire.Str(o["drop_from"]), DropUntil: Wire.Str(o["drop_until"]), DropName: Wire.Str(o["drop_name"]),
             Retired: Wire.Bool(o["retired"], false),
-            Sort: (int?)Wire.Int(o["sort"]) ?? 0);
+            Sort: Wire.Int(o["sort"]) ?? 0);
     }
 }
 
@@ -138,12 +138,12 @@ public sealed record KipRules(int Pledge = 10, int CheckIn = 10, int Read = 5, i
         // Each key falls back on its own. For example, {"pledge":20} gives Pledge 20, and every
         // other rule keeps its default.
         return new KipRules(
-            Pledge: (int?)Wire.Int(o["pledge"])             ?? d.Pledge,
-            CheckIn: (int?)Wire.Int(o["checkin"])            ?? d.CheckIn,
-            Read: (int?)Wire.Int(o["read"])                 ?? d.Read,
-            Golden: (int?)Wire.Int(o["golden"])              ?? d.Golden,
-            WeekNeeds: (int?)Wire.Int(o["week_needs"])        ?? d.WeekNeeds,
-            WeekBonus: (int?)Wire.Int(o["week_bonus"])        ?? d.WeekBonus,
-            CheckInOpensMin: (int?)Wire.Int(o["checkin_opens_min"]) ?? d.CheckInOpensMin);
+            Pledge: Wire.Int(o["pledge"])             ?? d.Pledge,
+            CheckIn: Wire.Int(o["checkin"])            ?? d.CheckIn,
+            Read: Wire.Int(o["read"])                 ?? d.Read,
+            Golden: Wire.Int(o["golden"])              ?? d.Golden,
+            WeekNeeds: Wire.Int(o["week_needs"])        ?? d.WeekNeeds,
+            WeekBonus: Wire.Int(o["week_bonus"])        ?? d.WeekBonus,
+            CheckInOpensMin: Wire.Int(o["checkin_opens_min"]) ?? d.CheckInOpensMin);
     }
 }
