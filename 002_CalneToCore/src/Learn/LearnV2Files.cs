@@ -19,7 +19,7 @@ public sealed class LearnV2Files(ILearnDisk disk)
             // The length check comes before each append, so the result is at most 96 characters,
             // and every rejected rune adds a single underscore.
             if (clean.Length == 96) break;
-            var c = (int)rune.Value;
+            var c = rune.Value;
             clean.Append((c is >= 97 and <= 122 || c is >= 48 and <= 57 || c == 45) ? (char)rune.Value : '_');
         }
         return clean.ToString();

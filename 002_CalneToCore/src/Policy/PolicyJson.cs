@@ -167,7 +167,7 @@ public sealed class EpochMillisecondsJsonConverter : JsonConverter<DateTimeOffse
 
         // The split into whole milliseconds and a remainder is done in ticks — dividing a binary
         // double by 10 000 would leave an inexact remainder.
-        var unix = ((TimeSpan)(value - DateTimeOffset.UnixEpoch)).Ticks;
+        var unix = (value - DateTimeOffset.UnixEpoch).Ticks;
         // DivRem truncates toward zero, so for a date before the epoch the remainder is negative:
         // for example, -15001 ticks gives -1 millisecond and a remainder of -5001 ticks.
         var milliseconds = Math.DivRem(unix, TimeSpan.TicksPerMillisecond, out var rest);

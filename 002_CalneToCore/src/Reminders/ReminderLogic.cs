@@ -204,7 +204,7 @@ public static class ReminderLogic
         // A streak exists only with protection on and a start time; a fire before the start is
         // clamped to 0 ms and counts as day 0.
         if (inputs.ProtectionOn && inputs.StreakStart is { } startedAt)
-            streakDay = (int)CalneTo.Core.Streak.StreakMath.Days(Math.Max(fire.ToUnixTimeMilliseconds() - startedAt.ToUnixTimeMilliseconds(), 0));
+            streakDay = CalneTo.Core.Streak.StreakMath.Days(Math.Max(fire.ToUnixTimeMilliseconds() - startedAt.ToUnixTimeMilliseconds(), 0));
 
         if (streakDay is null)
         {
