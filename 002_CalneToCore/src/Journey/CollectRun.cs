@@ -111,7 +111,7 @@ public double Bump(long t) => Tosses ? CoinToss.Bump(t, Count, Launch) : 1;
         // For example, with a landing at 1500, t = 1800 gives 0.5, while t = 1499 or 2101 gives
         // null.
         double a = t - CoinToss.Landed(Count, Launch);
-        return a >= 0 && a <= PlusMs ? a / 600 : null;
+        return a >= 0 && a <= PlusMs ? a / PlusMs : null;
     }
 
     /// <summary>The fade of the card's weight at time <paramref name="t"/>: opacity 0→1 over the

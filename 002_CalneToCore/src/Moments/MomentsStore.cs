@@ -23,7 +23,7 @@ using WireTime = CalneTo.Core.Streak.WireTime;
 public sealed class MomentsStore
 {
   /// <summary>How long a played key is remembered on this device: sixty days.</summary>
-  public const long PlayedKeptMs = 60L * 86_400_000;
+  public const long PlayedKeptMs = 60 * MomentsPlanner.DayMs;
 
   /// <summary>
   /// Only the network-type exceptions it throws are absorbed, by TryAsync; any other exception

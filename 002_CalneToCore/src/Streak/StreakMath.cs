@@ -15,10 +15,10 @@ public static class StreakMath
     /// A gap longer than this since the last sign of life is not trusted for duration arithmetic
     /// (48 h).
     /// </summary>
-    public const long TrustGapMs = 48 * 3_600_000L;
+    public const long TrustGapMs = 48 * HourMs;
 
     /// <summary>Still running by the server's reckoning while within this of the clock.</summary>
-    public const long RunningWindowMs = 12 * 3_600_000L;
+    public const long RunningWindowMs = 12 * HourMs;
 
     public const long HourMs = 3_600_000L;
     public const long DayMs = 86_400_000L;
