@@ -24,13 +24,13 @@ public sealed class YouTube : IEquatable<YouTube>, IJsonOnDeserialized
     [JsonPropertyName("channels")]
     public List<string> Channels
     {
-        get { return bfl; }
+        get { return channels; }
         // A null assignment, as from a JSON null, becomes an empty list, so Channels is never
         // null.
         [param: global::System.Diagnostics.CodeAnalysis.AllowNull]
-        set { bfl = value ?? new List<string>(); }
+        set { channels = value ?? new List<string>(); }
     }
-    private List<string> bfl = new();
+    private List<string> channels = new();
 
     /// The handle a raw string names. Accepts `@handle`, `youtube.com/@handle`, or an
     /// `https://www.youtube.com/@handle` URL — a pasted URL with a path or query is the
