@@ -314,14 +314,14 @@ public sealed class StreakLedger : IEquatable<StreakLedger> {
             bool told = false;
 
             if (heldId is not null) {
-                var acceptaccount = StreakAcross.ChangeOf(heldId, null, previous, me);
-                if (acceptaccount is not null) {
+                var change = StreakAcross.ChangeOf(heldId, null, previous, me);
+                if (change is not null) {
                     told = true;
-                    if (!Quiet) Tell(StreakNews.From(acceptaccount, nowMs));
+                    if (!Quiet) Tell(StreakNews.From(change, nowMs));
 
                     // Only a reset or end with a known time closes the local run. The run is
                     // appended as (mine, at) and a new one is started at that same moment.
-                    if (acceptaccount.At is long f && acceptaccount.Told is StreakAcross.Told.Reset or StreakAcross.Told.Off) {
+                    if (change.At is long f && change.Told is StreakAcross.Told.Reset or StreakAcross.Told.Off) {
                         // The closing time is clamped between the local start and now. With mine
                         // 100 and now 900, a reported 50 becomes 100.
                         long at = Math.Min(Math.Max(f, mine), nowMs);
