@@ -260,7 +260,7 @@ public sealed class AppUpdates
 
         await _delay(Bye);
 
-        var goneway = await _door.GoAsync();
+        var went = await _door.GoAsync();
 
         // If Showing was replaced during the wait, the call that replaced it has already reset
         // Waving and raised Changed.
@@ -269,7 +269,7 @@ public sealed class AppUpdates
 
         // A required offer stays on screen even after the door goes, and a failed go keeps the
         // offer so it can be tried again.
-        if (ask.Offer.Required || !goneway)
+        if (ask.Offer.Required || !went)
         {
             Waving = false;
         }
