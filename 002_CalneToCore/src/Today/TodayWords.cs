@@ -407,7 +407,7 @@ public static class TodayWords
         var paused = reading.Status == TodayStatus.Paused;
         // When protection is paused or not set up, the every-browser row offers Set up. In any
         // other unguarded state it shows as plainly Off, with no action.
-        var invested = reading.Status is TodayStatus.Paused or TodayStatus.NotSetUp;
+        var offersSetUp = reading.Status is TodayStatus.Paused or TodayStatus.NotSetUp;
 
         // The five rows keep the ladder's fixed order: adult, SafeSearch, every browser, sleep,
         // lock.
@@ -417,7 +417,7 @@ public static class TodayWords
             Row(LevelId.SafeSearch, "SafeSearch", safeish, TurnOn),
             every
                 ? new LevelRow(LevelId.EveryBrowser, Lang.T("Every browser and app"), LevelState.On)
-                : invested
+                : offersSetUp
                     ? new LevelRow(LevelId.EveryBrowser, Lang.T("Every browser and app"), LevelState.Act, SetUp)
                     : new LevelRow(LevelId.EveryBrowser, Lang.T("Every browser and app"), LevelState.Off),
             Paid(LevelId.Sleep, Lang.T("Sleep mode"), sleep, TurnOn),
@@ -428,12 +428,12 @@ public static class TodayWords
         // the headline and label follow the reading.
         var on = reading.GuardOn;
         // True for a free user whose three free layers are on while sleep and lock are not.
-        var free_on = free && adult && safeish && every && !sleep && !locked;
+        var freeOn = free && adult && safeish && every && !sleep && !locked;
         // A count of zero wins first, then the free wording, then the plain count, such as "3 of 5
         // on".
         var headline = on == 0
             ? Lang.T("Nothing is on yet")
-            : free_on
+            : freeOn
                 ? Lang.T("Everything free is on")
                 : Lang.F("{0} of 5 on", on);
 
