@@ -77,11 +77,11 @@ public sealed partial class CheckInDraft
         if (Saved) return;
         // Clamped to 0–5, so from 4 a step of +3 lands on 5, in line with CanMore and the 5+ that
         // UrgesShown prints.
-        Urges = Math.Clamp(Urges + by, 0, 5);
+        Urges = Math.Clamp(Urges + by, 0, CheckInAnswer.UrgesMax);
     }
 
     public bool CanFewer => Urges > 0;
-    public bool CanMore => Urges < 5;
+    public bool CanMore => Urges < CheckInAnswer.UrgesMax;
 
     /// <summary>The note as typed, before trimming; the text box keeps what is in it (arch. §9.9.4).</summary>
     public void SetNote(string? note)
@@ -90,7 +90,7 @@ public sealed partial class CheckInDraft
         note ??= "";
         // Cut to the first 500 characters. Trimming happens only in Answer, so spaces typed at the
         // ends stay in the box.
-        Note = note.Length > 500 ? note[..500] : note;
+        Note = note.Length > CheckInAnswer.NoteMax ? note[..CheckInAnswer.NoteMax] : note;
     }
 
     /// <summary>Which button sends the drawer: "Continue" on the new slip's card, "Save" the first time an
