@@ -101,7 +101,7 @@ public sealed class SlipFlow
     /// <summary>Keeps the note at 500 characters, so nobody writes an essay
     /// a screen cannot show back.</summary>
     public void Write(string text) =>
-        Note = text.Length > 500 ? text[..500] : text;
+        Note = text.Length > SlipAnswer.NoteMax ? text[..SlipAnswer.NoteMax] : text;
 
     /// <summary>
     /// Whether the host should draw "Skip". Only the voluntary steps skip,
