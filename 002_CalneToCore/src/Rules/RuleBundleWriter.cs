@@ -86,7 +86,7 @@ public sealed class RuleBundleWriter
         writer.Write(0u);
         // 48 is the header length the offsets assume, and each table entry is 24 bytes (uint,
         // uint, ulong, ulong); with six sections the first payload starts at 48 + 144 = 192.
-        var offset = (ulong)(48 + sections.Count * 24);
+        var offset = (ulong)(RuleBundle.HeaderSize + sections.Count * RuleBundle.EntrySize);
         foreach (var section in sections)
         {
             var (kind, (count, payload)) = section;
