@@ -213,7 +213,7 @@ public sealed class SlipsStore
     public async Task ToldAsync(long atMs)
     {
         if (Member() is not { } account) return;
-        if (_files.Marks().TryGetValue(account, out long mark) && Math.Abs(atMs - mark) < 600_000)
+        if (_files.Marks().TryGetValue(account, out long mark) && Math.Abs(atMs - mark) < SlipTrackerLogic.SameSlipMs)
             return;
         Mark(account, atMs);
         Enqueue(new PendingSlip(account, new Slip(Guid.NewGuid().ToString("D"),
