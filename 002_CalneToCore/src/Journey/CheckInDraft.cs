@@ -8,7 +8,7 @@
 namespace CalneTo.Core.Journey;
 
 /// <summary>
-/// What the answer drawer holds while it is open, with what may be done to it (arch. §9.9.2).
+/// What the answer drawer holds while it is open, with what may be done to it.
 ///
 /// The window does the drawing and the round trip to the host; what comes out of here is the answer
 /// the host gets.
@@ -42,7 +42,7 @@ public sealed partial class CheckInDraft
     public bool Failed { get; private set; }
 
     /// <summary>Whether something was saved to the host. After that the answer is the host's word, not the
-    /// drawer's, so nothing here is altered and the drawer is shut (arch. §9.9.2).</summary>
+    /// drawer's, so nothing here is altered and the drawer is shut.</summary>
     public bool Saved { get; private set; }
 
     /// <summary>What would be saved. A day that has not been said out loud yet is a clean one; a slip
@@ -83,7 +83,7 @@ public sealed partial class CheckInDraft
     public bool CanFewer => Urges > 0;
     public bool CanMore => Urges < CheckInAnswer.UrgesMax;
 
-    /// <summary>The note as typed, before trimming; the text box keeps what is in it (arch. §9.9.4).</summary>
+    /// <summary>The note as typed, before trimming; the text box keeps what is in it.</summary>
     public void SetNote(string? note)
     {
         if (Saved) return;

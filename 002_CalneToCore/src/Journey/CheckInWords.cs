@@ -8,12 +8,12 @@ namespace CalneTo.Core.Journey;
 
 /// <summary>
 /// What the evening card says: whether the day was clean, and then the mood, the urge count and the
-/// note, which may be taken or left (arch. §9).
+/// note, which may be taken or left.
 /// </summary>
 public static class CheckInWords
 {
     /// <summary>
-    /// The eyebrow. Day n is the number the streak card uses, which is not the calendar date (arch. §9.9.1).
+    /// The eyebrow. Day n is the number the streak card uses, which is not the calendar date.
     /// </summary>
     public static string Eyebrow(int? day) =>
         day is { } d ? Lang.F("Evening check-in · Day {0}", d) : Lang.T("Evening check-in");
@@ -62,7 +62,7 @@ public static class CheckInWords
     public static string Fewer => Lang.T("One fewer");
     public static string More => Lang.T("One more");
 
-    /// <remarks>5 and up shows as "5+" (arch. §9, §13.9).</remarks>
+    /// <remarks>5 and up shows as "5+".</remarks>
     public static string UrgesShown(int n) =>
         n < 5 ? n.ToString(System.Globalization.CultureInfo.CurrentCulture)
               : $"{5}+";

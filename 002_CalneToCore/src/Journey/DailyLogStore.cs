@@ -7,19 +7,19 @@
 namespace CalneTo.Core.Journey;
 
 /// <summary>
-/// Files the grey log away safely (arch. §9.9). The whole of it sits in one file, <c>daily-log.json</c>,
+/// Files the grey log away safely. The whole of it sits in one file, <c>daily-log.json</c>,
 /// next to the settings, where the app already keeps its state.
 ///
 /// Quitting must never cost a day, so the file is never written in place: the new copy goes to a sibling
 /// file and then replaces the old one in a single rename, which is atomic on one drive. Killed mid-save,
 /// the file is either the old, complete log or the new one; never a half-written one. Read the same way:
 /// whatever fails to parse is set aside as <c>daily-log.json.unreadable-…</c> and the day starts afresh,
-/// rather than the whole log silently going back to zero (§9.14).
+/// rather than the whole log silently going back to zero.
 ///
 /// Without a path the log is held in memory for the rest of the run. <see cref="Write"/> says whether
 /// the file took it.
 ///
-/// A joiner never opens this file. The host's copy is the only one there is (arch. §9.13).</summary>
+/// A joiner never opens this file. The host's copy is the only one there is.</summary>
 public sealed class DailyLogStore
 {
     /// <summary>
@@ -46,7 +46,7 @@ public sealed class DailyLogStore
             // TryFromJson alone decides what counts as readable; the raw text is set aside only
             // after it fails.
             if (DailyLog.TryFromJson(raw, out var log)) return log;
-            // Keep what is there: somebody may be able to read their own log off it (§9.14).
+            // Keep what is there: somebody may be able to read their own log off it.
             if (!string.IsNullOrWhiteSpace(raw))
                 File.Copy(Path, $"{Path}.unreadable-{DateTime.UtcNow:yyyyMMddHHmmss}", overwrite: true);
             return new DailyLog();

@@ -9,7 +9,7 @@ namespace CalneTo.Core.Journey;
 /// The hold the pledge is made with, as a small state machine the UI ticks from a timer.
 ///
 /// It climbs while the button is held and unwinds once it is not: <c>seconds</c> to fill, <c>drain</c>
-/// seconds to empty again (arch. §9.2.1). Every press and release is the UI telling it so; nothing here
+/// seconds to empty again. Every press and release is the UI telling it so; nothing here
 /// keeps time on its own, which is what makes it testable. <see cref="Reset"/> empties it again, as it
 /// does at each midnight.</summary>
 public sealed class PledgeHold

@@ -17,7 +17,7 @@ public enum SlipWhen
 }
 
 /// <summary>
-/// Reduction (§17.3), added after the shipped shape. The three slots line up with SlipWriting.HELPS
+/// Reduction, added after the shipped shape. The three slots line up with SlipWriting.HELPS
 /// on Android, and every reduction is last-value-wins. The server's closed enum also holds learned
 /// and relapse-prevention as a transition kept; reducing does not return blocking, which still lives
 /// in the policy authority and the separate recovery stage, so this fix never writes those rows.

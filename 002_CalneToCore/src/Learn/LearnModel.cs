@@ -152,8 +152,8 @@ public sealed class LearnModel
         }
         else
         {
-            // Colour takes precedence over app freshness (management decision 18
-            // §2a): merge the cached progress before anything else, then let the
+            // Colour takes precedence over app freshness:
+            // merge the cached progress before anything else, then let the
             // refresh overwrite the catalog fields — and only those.
             using (_state.EnterScope()) _progress = new Dictionary<string, LearnProgressRow>(library.Rows, StringComparer.Ordinal);
             // The fallback races the refresh: with a two-second wait and a five-second refresh,
@@ -166,7 +166,7 @@ public sealed class LearnModel
             await fallback;
         }
         // The progress load any workstation does on open: ahead only over the wire,
-        // and always the ahead half of an unsynced device's merge (decision 18 §2b).
+        // and always the ahead half of an unsynced device's merge.
         var synced = await Task.Run(() => _store.SyncAsync(pull: true));
         // The synced rows replace memory only if no local change is still waiting in the chain.
         ShowRows(synced);
@@ -210,7 +210,7 @@ public sealed class LearnModel
     }
 
     // The unavailable state's retry: it refreshes the catalog and forces a progress
-    // sync too (decision 18 §7). A request already in the air is not repeated.
+    // sync too. A request already in the air is not repeated.
     public async Task RetryAsync()
     {
         if (Refreshing) return;
@@ -255,7 +255,7 @@ public sealed class LearnModel
     }
 
     // After a save is answered the server's view is the truth — unless local changes
-    // are waiting behind it, and then those win when the chain writes them (§2).
+    // are waiting behind it, and then those win when the chain writes them.
     void ShowRowsLocked(IReadOnlyDictionary<string, LearnProgressRow> rows)
     {
         // Example: two changes are handed and _changes is 2. The first write's answer arrives
@@ -320,8 +320,8 @@ public sealed class LearnModel
     }
 
     // Every lesson opened: cached body first, cache-checked wire body behind it. The
-    // cache check is the §4 semantic gate turned per-lesson; a stale body whose
-    // re-fetch fails is still served, never swapped for a seed (§7).
+    // cache check is the semantic gate turned per-lesson; a stale body whose
+    // re-fetch fails is still served, never swapped for a seed.
     public async Task<bool> OpenAsync(string slug)
     {
         bool first;
@@ -380,7 +380,7 @@ public sealed class LearnModel
 
     // The owed refetch of a locked lesson, retried across spaced waits: a lesson still
     // locked waits again, a failed fetch stops at once, reported as offline or refused.
-    // `confirm` first runs device association so the request carries it (decision 18 §2e).
+    // `confirm` first runs device association so the request carries it.
     public async Task<LearnUnlock> FetchOwedAsync(string slug, bool confirm = false, CancellationToken cancel = default)
     {
         if (confirm) await _confirmWarrior();
@@ -414,7 +414,7 @@ public sealed class LearnModel
     }
 
     // The screens' progress intents. Memory and tab first; then one chain behind them
-    // — per-lesson latest-row, never merge-at-flush (§8). A record that moves nothing
+    // — per-lesson latest-row, never merge-at-flush. A record that moves nothing
     // sends nothing.
     public void Record(string slug, int step, int steps)
     {
@@ -459,7 +459,7 @@ public sealed class LearnModel
     }
 
     // One save at a time carries every local change through the store: a later
-    // change waits for the one before it, so changes reach the store in order (§8).
+    // change waits for the one before it, so changes reach the store in order.
     // The chain is its own task — it must outlive the first appearance's fallback and its cancel.
     void Hand(Func<LearnStore, IReadOnlyDictionary<string, LearnProgressRow>> change)
     {

@@ -6,7 +6,7 @@
  */
 namespace CalneTo.Core.Learn;
 
-// One lesson's progress row: the exact wire shape of II.3, every row independent in
+// One lesson's progress row: the exact wire shape, every row independent in
 // both directions. Every field explains itself; Dirty is local bookkeeping, not wire.
 public sealed record LearnProgressRow(
     string Slug,
@@ -26,7 +26,7 @@ public sealed record LearnProgressRow(
     public double Fraction => Completed ? 1.0 : StepCount > 0 ? Math.Clamp((double)LastStep / StepCount, 0.0, 1.0) : 0.0;
 }
 
-// The clamps and the greater-key rule of the positive ledger, per-lesson field by field (§8).
+// The clamps and the greater-key rule of the positive ledger, per-lesson field by field.
 public static class LearnProgressMerge
 {
     /// <summary>
@@ -74,7 +74,7 @@ public static class LearnProgressMerge
     }
 
     // Field by field: the later-written quiz pair, the earliest start and finish, and
-    // the greater steps and write time of the two rows (§8).
+    // the greater steps and write time of the two rows.
     public static LearnProgressRow WithServer(LearnProgressRow? local, LearnProgressRow server)
     {
         // A row known only to the server is taken as clean.
@@ -88,7 +88,7 @@ public static class LearnProgressMerge
             ? Math.Min(a, b)
             : local.CompletedAt ?? server.CompletedAt;
         // The local half is still ahead of the server's — a save still in the air, or
-        // one whose rewrite failed on the way out (§8) — and it keeps its marking.
+        // one whose rewrite failed on the way out — and it keeps its marking.
         var dirty = local.LastStep > server.LastStep || local.StepCount > server.StepCount
             || (local.Completed && !server.Completed)
             || (localQuiz && (local.QuizCorrect != server.QuizCorrect || local.QuizTotal != server.QuizTotal));

@@ -142,7 +142,7 @@ public sealed class LearnStore(
     /// <summary>
     /// Fetch the catalog. Called from the visible-fetch path -- never per repaint (item I) --
     /// and it must return on a miss, which is why this and <see cref="FetchLessonAsync"/> stay
-    /// two calls and not one <c>WhenAll</c> (item E2).
+    /// two calls and not one <c>WhenAll</c>.
     /// </summary>
     public async Task<(LearnLibrary Library, LearnOutcome Outcome)> RefreshAsync(
             bool warrior, bool force = false) {

@@ -12,12 +12,12 @@ using System.Security.Cryptography;
 using System.Text;
 
 /// <summary>
-/// Maps a v1 <see cref="LearnContent"/> (the already-parsed <c>learn.md</c>) to the v2 model per
-/// spec §6.5 — the floor that keeps the Learn screens rendering correct course/lesson content
-/// before the server emits any v2 document (§6.3: *"the current priority — content of already
+/// Maps a v1 <see cref="LearnContent"/> (the already-parsed <c>learn.md</c>) to the v2 model
+/// — the floor that keeps the Learn screens rendering correct course/lesson content
+/// before the server emits any v2 document (*"the current priority — content of already
 /// parsed v1 md is an absolute priority"*).
 ///
-/// Exhaustive mapping (§6.5) and its honest v2-only gaps:
+/// Exhaustive mapping and its honest v2-only gaps:
 ///   - a track → a course titled/subtitled like the track;
 ///   - an article → a lesson keyed on the article SLUG (links are by content key, never position),
 ///     with the minutes and the explicit cta carried over and <c>stepCount</c> counted from the
@@ -29,12 +29,12 @@ using System.Text;
 /// Gaps that need no server value and stay absent: <c>LearnCourse.Href</c>/<c>TraineeStage</c>
 /// and <c>LearnLessonMeta.OpenMode</c> — v1's category grouping IS the traineeStage routing
 /// today, so <c>null</c> means exactly that (the same rule the document's wire form uses).
-/// Gaps that need a LIVE SERVER decision and therefore stay absent only on this floor (spec §13):
+/// Gaps that need a LIVE SERVER decision and therefore stay absent only on this floor:
 /// <c>NextSlug</c> (<c>neutral</c>'s order is curated per stage server-side — this client must
 /// NOT compute one) and <c>TryThis</c>/<c>Questions</c>/<c>Documents</c> (the authored
-/// encoding/schema/keys are §13's known client contract). <c>Revision</c> is a deterministic
+/// encoding/schema/keys are the known client contract). <c>Revision</c> is a deterministic
 /// client hash of the v1 article — v1 carries none, and the exact wire key may not be
-/// fabricated (spec §6.2).
+/// fabricated.
 /// </summary>
 public static class LearnV1Fallback
 {
@@ -99,7 +99,7 @@ public static class LearnV1Fallback
 
   /// <summary>
   /// A deterministic per-article revision WITHOUT inventing the server's exact key format
-  /// (spec §6.2 — the wire form may not be fabricated): a stable hash of the v1 article's
+  /// (the wire form may not be fabricated): a stable hash of the v1 article's
   /// content. v1 carries no per-article revision, so this is the floor's own.
   /// </summary>
   public static string Rev(LearnArticle a)

@@ -71,7 +71,7 @@ public enum ScanKind
     Paused,
 }
 
-/// <summary>What the summary card offers on a given turn; null hides the button (§9.10).</summary>
+/// <summary>What the summary card offers on a given turn; null hides the button.</summary>
 public enum SummaryAction { TurnOn, Fix, SetUp }
 
 /// <summary>

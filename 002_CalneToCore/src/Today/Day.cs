@@ -14,7 +14,7 @@ public enum TodayStatus
     Paused,
     Off,
     Unreachable,
-    /// <summary>Nothing distributed yet; shown before a slip (§18.3.4).</summary>
+    /// <summary>Nothing distributed yet; shown before a slip.</summary>
     NotSetUp,
 }
 
@@ -53,7 +53,7 @@ public enum TodayRowId
 public enum PowerBadge { None, On, Warrior, Note, Act, Fix }
 
 /// <summary>
-/// 1.0.0's shared rescue (§3.3). Lost means a guard that WAS set up has lost a layer —
+/// 1.0.0's shared rescue. Lost means a guard that WAS set up has lost a layer —
 /// the helper could not be reached, or it could not route — and is never shown before
 /// the first signed answer: a first look is not an alarm. Each names the action that recovers it.
 /// </summary>
@@ -80,6 +80,6 @@ public enum CeremonyPhase { Nod, Dimming, Ember, Rekindled, Done }
 /// <summary>
 /// Every way the week strip colors a day. Slip is one-pixel red at 55%, on whichever
 /// circle it belongs to — red because a slip is still a slip, and only that much
-/// because the 21 days are not a score (§18.4.6).
+/// because the 21 days are not a score.
 /// </summary>
 public enum WeekDay { Clean, Slip, Today, TodayOff, Future }
