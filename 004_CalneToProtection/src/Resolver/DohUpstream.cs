@@ -19,10 +19,10 @@ using CalneTo.Core.Dns;
 namespace CalneTo.Protection.Resolver;
 
 /// <summary>
-/// The prepared encrypted answer road (21.3.h). DNS over HTTPS straight to the route's own provider address — no system DNS name is
+/// The prepared encrypted answer road. DNS over HTTPS straight to the route's own provider address — no system DNS name is
 /// ever resolved on the path and there is no stub in the middle — carrying the byte-for-byte POST form of RFC 8484
 /// ("application/dns-message"). The provider names (e.g. dns.google / dns64.dns.google) live only in the
-/// policy's family routes, carried by the admin profile or the console's privileged install flow, never hardcoded here (21.c).
+/// policy's family routes, carried by the admin profile or the console's privileged install flow, never hardcoded here.
 /// </summary>
 public sealed class DohUpstream : IDnsUpstream, IDisposable
 {
@@ -47,7 +47,7 @@ public sealed class DohUpstream : IDnsUpstream, IDisposable
             UseProxy = false,
             UseCookies = false,
             AllowAutoRedirect = false,
-            // The answer road dials the declared route address directly — no system DNS name is resolved on the path (21.3.h).
+            // The answer road dials the declared route address directly — no system DNS name is resolved on the path.
             ConnectCallback = (context, ct) => ConnectAsync(addresses, context.DnsEndPoint.Port, ct),
         };
         // The whole request times out after four seconds by default. HTTP/2 is asked for, and the

@@ -18,11 +18,11 @@ using CalneTo.Core.Dns;
 namespace CalneTo.Protection.Resolver;
 
 /// <summary>
-/// The plain relay road to one provider (21.3.g/21.3.h): each address of the route gets its own attempt under a short per-server
+/// The plain relay road to one provider: each address of the route gets its own attempt under a short per-server
 /// budget (two seconds by default, IPv4 addresses before IPv6 — a dead server must never hold the whole answer to its end),
 /// UDP first with a TC=1 answer upgraded to TCP. Silence (null) makes the
 /// caller try the next provider; the protections of every hop are the caller's (Accept + match + suitability). The endpoints are the
-/// provider's own public recursives — the spec 22.a route allow-list names them by exact address. Constructs nothing by default.
+/// provider's own public recursives — the route allow-list names them by exact address. Constructs nothing by default.
 /// </summary>
 public sealed class PlainDnsUpstream : IDnsUpstream
 {
@@ -44,7 +44,7 @@ public sealed class PlainDnsUpstream : IDnsUpstream
         _id = id;
     }
 
-    /// <summary>Builds one provider leg's road from the policy's literal route form (21.3.g), port 53 whatever the stored form carried.</summary>
+    /// <summary>Builds one provider leg's road from the policy's literal route form, port 53 whatever the stored form carried.</summary>
     public static PlainDnsUpstream ForRoute(FamilyRoute route) =>
         new(route.Id, () => route.Addresses.Select(a => new System.Net.IPEndPoint(IPAddress.Parse(a), 53)).ToList());
 

@@ -15,10 +15,10 @@ using CalneTo.Core.Rules;
 namespace CalneTo.Protection.Resolver;
 
 /// <summary>
-/// The split-horizon secondary path (phase 21.3.g) — this rig IS the enterprise "split-horizon resolver" node. Each route is a PRIVATE
+/// The split-horizon secondary path — this rig IS the enterprise "split-horizon resolver" node. Each route is a PRIVATE
 /// SUFFIX answered by that network's own nameservers, so the work laptop can resolve its own hosts while they never leak to the public
 /// resolvers. It constructs NOTHING: the operator declared the routes, sitting next to the secondary-DNS addresses on the admin panel
-/// (it is the admin's network — the trusted install flow 21.c, never a policy fetch). Empty routes are the initial state and the normal
+/// (it is the admin's network — the trusted install flow, never a policy fetch). Empty routes are the initial state and the normal
 /// state; the path answers nothing and the primary family path serves every query.
 /// </summary>
 public sealed class SplitDns
@@ -27,18 +27,18 @@ public sealed class SplitDns
     public static readonly SplitDns None = new(Array.Empty<(string Suffix, IReadOnlyList<System.Net.IPEndPoint> Authoritative)>());
 
     /// <summary>Dot-less names that may be routed — private namespaces that exist nowhere on the public internet, so a route
-    /// cannot swallow a public TLD and a collision with real resolution is impossible (21.3.g).</summary>
+    /// cannot swallow a public TLD and a collision with real resolution is impossible.</summary>
     public static readonly IReadOnlySet<string> PrivateLabels = new HashSet<string>(StringComparer.Ordinal)
     {
         "lan", "home", "internal", "intranet", "corp", "localdomain", "private", "office", "domain",
     };
 
-    /// <summary>Whether an UNVALIDATED suffix may become a route (21.3.g): a dotted name obeys the one host-name rule (so "*" and
+    /// <summary>Whether an UNVALIDATED suffix may become a route: a dotted name obeys the one host-name rule (so "*" and
     /// every wildcard is out — a route captures exactly one suffix and the longest route wins, and a "*.x" form would make that
-    /// boundary ambiguous) and may not be DNS delegation infrastructure — the arpa zones hold the 22.f reverse cache and the
+    /// boundary ambiguous) and may not be DNS delegation infrastructure — the arpa zones hold the reverse cache and the
     /// rebinding guard, so a route swallowing them would hang their ANSWERS between the two cross-coupled toggles (the same bite
     /// story as OpenDnsPeers) — while a dot-less one must be the private namespace the admin designated; list declaration
-    /// order and file order are never the precedence. "home.arpa" is the the sole exception: reserved private DNS delegation infrastructure — the one name a split route may capture without touching the 22.f cache or rebinding guard (21.3.g).
+    /// order and file order are never the precedence. "home.arpa" is the the sole exception: reserved private DNS delegation infrastructure — the one name a split route may capture without touching the reverse cache or rebinding guard.
     /// </summary>
     public static bool IsAcceptable(string suffix) => suffix.Contains('.')
         ? AllowEntry.IsAcceptable(suffix) && !suffix.EndsWith(".arpa", StringComparison.Ordinal) || suffix == "home.arpa"
