@@ -195,7 +195,7 @@ internal static class Program
     {
         foreach (var message in messages)
         {
-            if (message.Length > 1048576) continue; // refuse to build a frame Chrome would kill us for
+            if (message.Length > NativeFraming.MaxOutgoing) continue; // refuse to build a frame Chrome would kill us for
             try
             {
                 _stdout.Write(NativeFraming.Frame(message));
