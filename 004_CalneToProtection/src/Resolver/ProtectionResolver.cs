@@ -65,12 +65,12 @@ public sealed class ProtectionResolver(
         // Bits 11 to 14 of the flags hold the OPCODE. For example, flags 0x2800 shift down to 5,
         // which is not 0, so the query gets rcode 4.
         if ((query.Flags >> 11 & 0xF) != 0)                  // not a standard query
-            return query.Reply(4).Encode();                  // NOTIMP
+            return query.Reply(DnsMessage.Rcodes.NotImp).Encode();
 
         // Everything below reads Questions[0], so a query with zero or several questions is turned
         // away here with rcode 1.
         if (query.Questions.Count != 1)
-            return query.Reply(1).Encode();                  // FORMERR
+            return query.Reply(DnsMessage.Rcodes.FormErr).Encode();
 
         // Probe names are answered before any rule or upstream is consulted, so neither a block
         // rule nor an outage can hide them.
@@ -412,7 +412,7 @@ public sealed class ProtectionResolver(
 
         // FORMERR, NOTIMP and REFUSED mean that box will not serve the question,
         // not that no one will.
-        if (reply.Rcode is 1 or 4 or 5)
+        if (reply.Rcode is DnsMessage.Rcodes.FormErr or DnsMessage.Rcodes.NotImp or DnsMessage.Rcodes.Refused)
             return null;
         // Rcodes 1, 4 and 5 are rejected above, while SERVFAIL and NXDOMAIN pass here and are
         // served as answers.
