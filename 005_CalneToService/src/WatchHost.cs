@@ -28,7 +28,7 @@ internal static class WatchHost
         {
             Id = (ushort)Random.Shared.Next(ushort.MaxValue + 1),
             Flags = 0x0100,
-            Questions = { new DnsMessage.Question(Name, DnsMessage.Types.A, 1) },
+            Questions = { new DnsMessage.Question(Name, DnsMessage.Types.A, DnsClass.Internet) },
         };
         using var socket = new Socket(server.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
         using var limit = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
