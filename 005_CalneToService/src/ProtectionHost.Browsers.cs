@@ -164,10 +164,10 @@ internal sealed partial class ProtectionHost
     }
 
     private ServiceAnswer Answer(ServiceRequest request, string body)
-        => new(1, request.Id, true, null, null, body);
+        => new(ServicePipe.Version, request.Id, true, null, null, body);
 
     private static ServiceAnswer Refuse(ServiceRequest request, string why)
-        => new(1, request.Id, false, why, null, null);
+        => new(ServicePipe.Version, request.Id, false, why, null, null);
 
     private static T? Read<T>(string? body, JsonTypeInfo<T> type) where T : class
     {

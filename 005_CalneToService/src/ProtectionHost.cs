@@ -807,7 +807,7 @@ internal sealed partial class ProtectionHost : BackgroundService
                 if (caller.Session is { } beating)
                     lock (_agentLock)
                         _beats[beating] = DateTimeOffset.UtcNow;
-                return new(1, request.Id, true, null, null,
+                return new(ServicePipe.Version, request.Id, true, null, null,
                     JsonSerializer.Serialize(
                         new AgentBeat(need, _authority.Policy.Version),
                         AgentJson.Default.AgentBeat));
@@ -827,7 +827,7 @@ internal sealed partial class ProtectionHost : BackgroundService
                 // or doesn't exist gives null in its own place, so the ids line up with the paths
                 // asked for.
                 if (which is null || which.Paths.Count > 300)
-                    return new(1, request.Id, false, "unreadable identify",
+                    return new(ServicePipe.Version, request.Id, false, "unreadable identify",
                         null, null);
                 // Identities are read on the thread pool, since reading each file may be slow.
                 var ids = await Task.Run(() => which.Paths
@@ -835,7 +835,7 @@ internal sealed partial class ProtectionHost : BackgroundService
                         || !File.Exists(path)
                             ? null : AppIdentity.OfFile(path, null).Id)
                     .ToList()).ConfigureAwait(false);
-                return new(1, request.Id, true, null, null,
+                return new(ServicePipe.Version, request.Id, true, null, null,
                     JsonSerializer.Serialize(new IdentifyAnswer(ids),
                         AgentJson.Default.IdentifyAnswer));
             }
@@ -851,7 +851,7 @@ internal sealed partial class ProtectionHost : BackgroundService
                 }
                 catch (JsonException) { }
                 if (ask is null)
-                    return new(1, request.Id, false, "unreadable rest",
+                    return new(ServicePipe.Version, request.Id, false, "unreadable rest",
                         null, null);
                 // Pid 0 means the agent names no app, only its idle and front state.
                 CalneTo.Core.Guard.WindowsApp? app = ask.Pid == 0 ? null
@@ -875,7 +875,7 @@ internal sealed partial class ProtectionHost : BackgroundService
                 // With no app, the foreground time is already recorded, so the answer is empty:
                 // nothing resting and nothing let through.
                 if (ask.Pid == 0)
-                    return new(1, request.Id, true, null, null,
+                    return new(ServicePipe.Version, request.Id, true, null, null,
                         JsonSerializer.Serialize(
                             new RestAnswer(null, null, false, false, null),
                             AgentJson.Default.RestAnswer));
@@ -914,7 +914,7 @@ internal sealed partial class ProtectionHost : BackgroundService
                 DoorFrontView? door = rest is null && app is not null
                     && caller.Session is { } asking
                         ? DoorFrontOf(asking, app.Path) : null;
-                return new(1, request.Id, true, null, null,
+                return new(ServicePipe.Version, request.Id, true, null, null,
                     JsonSerializer.Serialize(
                         new RestAnswer(kind, rest?.Until, letThrough, warned, door),
                         AgentJson.Default.RestAnswer));
@@ -932,13 +932,13 @@ internal sealed partial class ProtectionHost : BackgroundService
                 catch (JsonException) { }
                 // Over 300 ids, an unreadable body or no usage book are all refused the same way.
                 if (ask is null || ask.Ids.Count > 300 || _usage is null)
-                    return new(1, request.Id, false, "unreadable usage",
+                    return new(ServicePipe.Version, request.Id, false, "unreadable usage",
                         null, null);
                 Dictionary<string, double> seconds = _usage.Today(ask.Ids,
                     ScheduleNow(), TimeZoneInfo.Local);
                 // Seconds come back in the order the ids were asked, with 0 for any id that has
                 // none, together with whether the time is trusted.
-                return new(1, request.Id, true, null, null,
+                return new(ServicePipe.Version, request.Id, true, null, null,
                     JsonSerializer.Serialize(new UsageAnswer(
                         [.. ask.Ids.Select(id => seconds.GetValueOrDefault(id))],
                         _authority!.Now().IsTrusted),
@@ -946,17 +946,17 @@ internal sealed partial class ProtectionHost : BackgroundService
             }
 
             case "status":
-                return new(1, request.Id, true, null, Status(caller), null);
+                return new(ServicePipe.Version, request.Id, true, null, Status(caller), null);
 
             case "recheck":
                 // The nudge is set before the check, so this check also makes the keeper look
                 // again, and the answer carries the status after it.
                 Interlocked.Exchange(ref _nudged, 1);
                 await CheckAsync(CancellationToken.None).ConfigureAwait(false);
-                return new(1, request.Id, true, null, Status(caller), null);
+                return new(ServicePipe.Version, request.Id, true, null, Status(caller), null);
 
             case "policy":
-                return new(1, request.Id, true, null, null,
+                return new(ServicePipe.Version, request.Id, true, null, null,
                     Encoding.UTF8.GetString(PolicyJson.Encode(_authority!.Policy)));
 
             case "propose":
@@ -965,7 +965,7 @@ internal sealed partial class ProtectionHost : BackgroundService
                 if (request.Body is null || !PolicyJson.TryDecode(
                     Encoding.UTF8.GetBytes(request.Body),
                     AuthorityJson.Default.PolicyProposal, out proposal))
-                    return new(1, request.Id, false, "unreadable proposal",
+                    return new(ServicePipe.Version, request.Id, false, "unreadable proposal",
                         null, null);
                 // HoldBack only decides whether this is logged; the proposal goes on either way.
                 if (VpnApps.HoldBack(_authority!.Policy, proposal!.Policy))
@@ -981,13 +981,13 @@ internal sealed partial class ProtectionHost : BackgroundService
                     : _authority.Propose(proposal);
                 logger.LogInformation("Proposal {Op}: {Outcome}.",
                     proposal.Op, decision.Outcome);
-                return new(1, request.Id, true, null, null,
+                return new(ServicePipe.Version, request.Id, true, null, null,
                     Encoding.UTF8.GetString(PolicyJson.Encode(decision,
                         AuthorityJson.Default.PolicyDecision)));
             }
 
             case "device":
-                return new(1, request.Id, true, null, null,
+                return new(ServicePipe.Version, request.Id, true, null, null,
                     Encoding.UTF8.GetString(PolicyJson.Encode(
                         new DeviceAnswer(_authority!.Device),
                         UnlockIpcJson.Default.DeviceAnswer)));
@@ -995,7 +995,7 @@ internal sealed partial class ProtectionHost : BackgroundService
             case "removal-gate":
             {
                 var gate = _authority!.RemovalGate();
-                return new(1, request.Id, true, null, null,
+                return new(ServicePipe.Version, request.Id, true, null, null,
                     Encoding.UTF8.GetString(PolicyJson.Encode(
                         new RemovalGateAnswer(gate.Kind.ToString(), gate.Until),
                         AuthorityJson.Default.RemovalGateAnswer)));
@@ -1009,13 +1009,13 @@ internal sealed partial class ProtectionHost : BackgroundService
                 if (request.Body is not null && !PolicyJson.TryDecode(
                     Encoding.UTF8.GetBytes(request.Body),
                     AuthorityJson.Default.PolicyProposal, out removal))
-                    return new(1, request.Id, false, "unreadable removal",
+                    return new(ServicePipe.Version, request.Id, false, "unreadable removal",
                         null, null);
                 PolicyDecision decision = _authority!.ProposeRemoval(
                     "remove-" + Guid.NewGuid().ToString("N"),
                     removal?.Unlock, removal?.Proof, removal?.Device);
                 logger.LogWarning("Removal asked: {Outcome}.", decision.Outcome);
-                return new(1, request.Id, true, null, null,
+                return new(ServicePipe.Version, request.Id, true, null, null,
                     Encoding.UTF8.GetString(PolicyJson.Encode(decision,
                         AuthorityJson.Default.PolicyDecision)));
             }
@@ -1024,14 +1024,14 @@ internal sealed partial class ProtectionHost : BackgroundService
                 if (_updater is not null)
                     await _updater.CheckOnceAsync(CancellationToken.None)
                         .ConfigureAwait(false);
-                return new(1, request.Id, true, null, Status(caller), null);
+                return new(ServicePipe.Version, request.Id, true, null, Status(caller), null);
         }
 
         // Any other operation starting with "browser-" goes to HandleBrowserAsync; everything else
         // is unknown.
         if (request.Op.StartsWith("browser-", StringComparison.Ordinal))
             return await HandleBrowserAsync(request, caller).ConfigureAwait(false);
-        return new(1, request.Id, false, "unknown operation", null, null);
+        return new(ServicePipe.Version, request.Id, false, "unknown operation", null, null);
     }
 
     private async Task KeepAgentsAsync(CancellationToken stopping)
