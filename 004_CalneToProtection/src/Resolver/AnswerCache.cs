@@ -98,9 +98,9 @@ public sealed class AnswerCache
         var answer = entry.Answer.Clone();
 
         answer.Answers = answer.Answers
-            .Select(r => r with { Ttl = (uint)(r.Ttl > elapsed ? r.Ttl - elapsed : 0) }).ToList();
+            .Select(r => r with { Ttl = r.Ttl > elapsed ? r.Ttl - elapsed : 0 }).ToList();
         answer.Authority = answer.Authority
-            .Select(r => r with { Ttl = (uint)(r.Ttl > elapsed ? r.Ttl - elapsed : 0) }).ToList();
+            .Select(r => r with { Ttl = r.Ttl > elapsed ? r.Ttl - elapsed : 0 }).ToList();
         return answer;
     }
 
