@@ -96,7 +96,7 @@ internal sealed partial class RestFirewall : IDisposable
 
         // A dynamic session's filters and sublayer disappear when its handle closes, including
         // when the service stops. The transaction wait is 10,000 ms.
-        var session = new FWPM_SESSION0 { txnWaitTimeoutInMSec = 10000, flags = (uint)FWPM_SESSION_FLAG_DYNAMIC };
+        var session = new FWPM_SESSION0 { txnWaitTimeoutInMSec = 10000, flags = FWPM_SESSION_FLAG_DYNAMIC };
         Check(FwpmEngineOpen0(RpcAuthnWinNt, null, session, out var engine), "open");
 
         // fixed pins both strings while the sublayer struct holds raw pointers to them, and the
