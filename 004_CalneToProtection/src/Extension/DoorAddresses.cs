@@ -86,8 +86,7 @@ public sealed class DoorAddresses {
             }
 
             // Ordered, so the same set of addresses always prints the same way.
-            IReadOnlyList<IPAddress> order = [.. _until.Keys.OrderBy(a => a.AddressFamily).ThenBy(a => Convert.ToHexString(a.GetAddressBytes()), StringComparer.Ordinal)];
-            return order;
+            return [.. _until.Keys.OrderBy(a => a.AddressFamily).ThenBy(a => Convert.ToHexString(a.GetAddressBytes()), StringComparer.Ordinal)];
         }
     }
 }

@@ -46,13 +46,12 @@ public static class FirewallPlan
         plan.Add(new FirewallRule("Loopback", true, 14, Loopback: true));
         plan.Add(new FirewallRule("DNS elsewhere", false, 10, 53, 53));
         plan.Add(new FirewallRule("DNS over TLS elsewhere", false, 10, 853, 853));
-        var plans = plan;
         // VPN permits are added even when there is no bundle, so an early return still contains
         // them.
-        plans.AddRange(VpnRules(vpnDnsServers));
+        plan.AddRange(VpnRules(vpnDnsServers));
         if (rules.Bundle is null)
         {
-            return plans;
+            return plan;
         }
         foreach (var address in rules.Bundle.AddressRules())
         {
@@ -68,11 +67,11 @@ public static class FirewallPlan
             {
                 continue;
             }
-            plans.Add(new FirewallRule(
+            plan.Add(new FirewallRule(
                 address.Reason == AddressReason.TorRelay ? "Tor relay" : "Encrypted DNS by address",
                 false, 9, address.FirstPort, address.LastPort, address.Network, address.Prefix));
         }
-        return plans;
+        return plan;
     }
 
     /// <summary>
