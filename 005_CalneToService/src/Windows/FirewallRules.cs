@@ -70,12 +70,10 @@ internal static partial class FirewallRules
                         var v6Layer = layer == PInvoke.FWPM_LAYER_ALE_AUTH_CONNECT_V6;
 
                         // the right family belongs in the right layer
-                        var address = rule.Network;
-
                         // A rule with an IPv4 network is skipped in the V6 layer, an IPv6 one in
                         // the V4 layer, and a rule without a network goes into both. Rules with a
                         // v4 network, a v6 network and none give 1 + 1 + 2 = 4.
-                        if (address is { } network && network.IsIPv4 == v6Layer)
+                        if (rule.Network is { } network && network.IsIPv4 == v6Layer)
                         {
                             continue;
                         }
@@ -137,11 +135,10 @@ internal static partial class FirewallRules
                     foreach (var layer in Layers)
                     {
                         var v6Layer = layer == PInvoke.FWPM_LAYER_ALE_AUTH_CONNECT_V6;
-                        var address = rule.Network;
 
                         // The same family split as in Apply, so each rule yields one or two
                         // filters.
-                        if (address is { } network && network.IsIPv4 == v6Layer)
+                        if (rule.Network is { } network && network.IsIPv4 == v6Layer)
                             continue;
 
                         AddFilter(engine, layer, rule, appId);
