@@ -111,12 +111,12 @@ public class ProgramCutKeeper
 
         // Registration is the judge's second input and part of each cached verdict, so it is kept
         // as a set for lookups below.
-        HashSet<string> asked = new(registered.Select(BrowserIdentity.NormalPath), StringComparer.OrdinalIgnoreCase);
+        HashSet<string> registeredPaths = new(registered.Select(BrowserIdentity.NormalPath), StringComparer.OrdinalIgnoreCase);
         List<string> order = new();
         HashSet<string> added = new(StringComparer.OrdinalIgnoreCase);
         // Running programs come first, then registered, then restored. A path met twice keeps its
         // first place, so a browser that is both running and registered is judged once.
-        foreach (string path in running.Select(BrowserIdentity.NormalPath).Concat(asked).Concat(_restored))
+        foreach (string path in running.Select(BrowserIdentity.NormalPath).Concat(registeredPaths).Concat(_restored))
         {
             if (added.Add(path))
             {
@@ -135,9 +135,9 @@ public class ProgramCutKeeper
         List<string> cutting = new();
         foreach (string path in order)
         {
-            bool browser = asked.Contains(path);
+            bool isRegistered = registeredPaths.Contains(path);
             _judged.TryGetValue(path, out Judged? remembered);
-            if (remembered is null || sweep || !_seen.Contains(path) || remembered.Registered != browser)
+            if (remembered is null || sweep || !_seen.Contains(path) || remembered.Registered != isRegistered)
             {
                 FileStamp? stamp = _reader.Stamp(path);
                 if (stamp is null)
@@ -148,13 +148,13 @@ public class ProgramCutKeeper
                     _restored.Remove(path);
                     continue;
                 }
-                if (remembered is null || remembered.Stamp != stamp.Value || remembered.Registered != browser)
+                if (remembered is null || remembered.Stamp != stamp.Value || remembered.Registered != isRegistered)
                 {
                     ProgramFacts? read = _reader.Read(path);
                     // An unreadable file is judged not to be cut. The judge sees the normalised
                     // path in place of whatever path the reader put in the facts.
-                    bool cut = read is not null && _judge(read with { Path = path }, browser);
-                    remembered = new(stamp.Value, cut, browser);
+                    bool cut = read is not null && _judge(read with { Path = path }, isRegistered);
+                    remembered = new(stamp.Value, cut, isRegistered);
                     // Once 4096 verdicts are held, those for programs outside this pass are
                     // dropped before the new one is stored.
                     if (_judged.Count >= 4096)
