@@ -127,7 +127,7 @@ public sealed class DoorKeeper
 
     // A door that no longer asks to close forgets when it was shut; one that newly asks to close starts its clock.
     foreach ((uint Session, LockedBrowser Browser) key in _quietSince.Keys
-               .Where(k => !doors.TryGetValue(k, out DoorState now) || now.Ask != DoorAsk.NotAnswering).ToList())
+               .Where(k => !doors.TryGetValue(k, out DoorState door) || door.Ask != DoorAsk.NotAnswering).ToList())
     {
       _quietSince.Remove(key);
     }
@@ -135,8 +135,8 @@ public sealed class DoorKeeper
     foreach (KeyValuePair<(uint Session, LockedBrowser Browser), DoorState> pair in doors)
     {
       (uint Session, LockedBrowser Browser) began = pair.Key;
-      DoorState now2 = pair.Value;
-      if (now2.Ask == DoorAsk.NotAnswering && !_quietSince.ContainsKey(began))
+      DoorState door = pair.Value;
+      if (door.Ask == DoorAsk.NotAnswering && !_quietSince.ContainsKey(began))
       {
         _quietSince[began] = world.Now;
       }
@@ -178,10 +178,10 @@ public sealed class DoorKeeper
       foreach (KeyValuePair<(uint Session, LockedBrowser Browser), DoorState> pair in raw)
       {
         (uint Session, LockedBrowser Browser) key = pair.Key;
-        DoorState ask = pair.Value;
+        DoorState door = pair.Value;
         // Only shut doors are opened for a passing family, and only those keys are remembered as
         // passing.
-        if (ask.IsShut && passingNow(key.Session, key.Browser))
+        if (door.IsShut && passingNow(key.Session, key.Browser))
         {
           doors[key] = DoorState.Open;
           passing.Add(key);
