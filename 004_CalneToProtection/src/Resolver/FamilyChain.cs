@@ -150,7 +150,7 @@ public sealed class FamilyChain
 
     public void Failed(FamilyRoute route)
     {
-        bool came;
+        bool wentDown;
         using (_lock.EnterScope())
         {
             var wasDown = IsDown();
@@ -159,15 +159,15 @@ public sealed class FamilyChain
             _failedAt[route.Id] = _time.GetUtcNow();
             // True only on the step from up to down, which happens when the last route without a
             // failure fails.
-            came = !wasDown && IsDown();
-            if (came)
+            wentDown = !wasDown && IsDown();
+            if (wentDown)
             {
                 // The question that just failed counts as the try: the next
                 // one waits its turn.
                 _lastDownTry = _time.GetUtcNow();
             }
         }
-        if (came)
+        if (wentDown)
         {
             DownChanged?.Invoke(true);
         }
