@@ -145,8 +145,8 @@ public sealed class ProtectionResolver(
             // A fresh plain-DNS client is built per question from the matched entry. The policy's
             // message goes out as it is, without the random ID that AskAsync would give it, and
             // Accept still checks the echoed question.
-            var private_ = new PlainDnsUpstream("split:" + local.Item1, () => local.Item2);
-            var answered = Accept(await private_.AskAsync(forward.Message.Encode(), cancellation).ConfigureAwait(false), forward.Message);
+            var splitUpstream = new PlainDnsUpstream("split:" + local.Suffix, () => local.Authoritative);
+            var answered = Accept(await splitUpstream.AskAsync(forward.Message.Encode(), cancellation).ConfigureAwait(false), forward.Message);
             if (answered is not null)
             {
                 // Stored with the blocked flag false, because a split-DNS answer is never judged
@@ -177,8 +177,8 @@ public sealed class ProtectionResolver(
             {
                 // Example: an MX question for a name is settled by asking the family line for that
                 // name's A record, and a block verdict there makes the MX reply NXDOMAIN too.
-                var classes = new DnsMessage.Question(question.Name, DnsMessage.Types.A, DnsClass.Internet);
-                if (await ClassifyAsync(classes, generation, cancellation).ConfigureAwait(false) == true)        // only a positive verdict: an inconclusive lookup must never turn a healthy site away
+                var addressQuestion = new DnsMessage.Question(question.Name, DnsMessage.Types.A, DnsClass.Internet);
+                if (await ClassifyAsync(addressQuestion, generation, cancellation).ConfigureAwait(false) == true)        // only a positive verdict: an inconclusive lookup must never turn a healthy site away
                     return Blocked(query);
             }
 
