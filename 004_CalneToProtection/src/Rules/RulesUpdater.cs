@@ -132,13 +132,13 @@ public sealed class RulesUpdater(
 
 			// A Manifest whose manifest is null does not match this case and reaches the default
 			// throw.
-			case RulesDownload.ManifestOutcome.Manifest ({ } manifest, var id):
+			case RulesDownload.ManifestOutcome.Manifest ({ } manifest, var etag):
 
 				// When no download is wanted, the manifest's tag and version are stored as
 				// adopted, so later checks send the validator.
-				if (!RulesDownload.Wants(manifest, inForce)) return Done(state with { Failures = 0, ETag = id, ETagVersion = manifest.Version, Adopted = true }, now, spread, null, "up to date", inForce);
+				if (!RulesDownload.Wants(manifest, inForce)) return Done(state with { Failures = 0, ETag = etag, ETagVersion = manifest.Version, Adopted = true }, now, spread, null, "up to date", inForce);
 
-				return await DownloadAsync(manifest, id, state, now, spread, inForce, cancellation).ConfigureAwait(false);
+				return await DownloadAsync(manifest, etag, state, now, spread, inForce, cancellation).ConfigureAwait(false);
 
 			default: throw new InvalidOperationException();
 		}
