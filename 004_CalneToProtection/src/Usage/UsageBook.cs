@@ -340,12 +340,12 @@ public sealed class UsageBook(IBootClock boot)
         {
             // Warnings are written only when there is a day and at least one key; sorting them
             // ordinally makes the same set produce the same bytes.
-            var last = _warnedDay is { } day && _warned.Count > 0
+            var warnedToday = _warnedDay is { } day && _warned.Count > 0
                 ? new Warned(day, [.. _warned.Order(StringComparer.Ordinal)])
                 : null;
             // Serializing under the lock captures a consistent state, while the file write below
             // happens outside it and holds no caller up.
-            bytes = JsonSerializer.SerializeToUtf8Bytes(new Saved(_ledger, _last, last), UsageJson.Default.Saved);
+            bytes = JsonSerializer.SerializeToUtf8Bytes(new Saved(_ledger, _last, warnedToday), UsageJson.Default.Saved);
             _dirty = false;
         }
 
