@@ -229,10 +229,10 @@ internal sealed partial class ProtectionHost
                     return Refuse(request, "unreadable");
                 // Applied requests are closed in the box for the session's user, and the number
                 // reported back is logged when it is positive.
-                int left = _requestBox.Done(user, applied.Ids);
-                if (left > 0)
+                int removed = _requestBox.Done(user, applied.Ids);
+                if (removed > 0)
                     logger.LogInformation("Requests from CalneTo in a browser "
-                        + "applied: {Count}.", left);
+                        + "applied: {Count}.", removed);
                 return Answer(request, "{}");
             }
 
