@@ -59,7 +59,7 @@ internal static partial class FirewallRules
             // been added or one has failed.
             Check(PInvoke.FwpmGetAppIdFromFileName0(serviceExePath, out var appId), "app id");
 
-            var appliedRules = 0;
+            var appliedFilters = 0;
 
             try
             {
@@ -81,7 +81,7 @@ internal static partial class FirewallRules
                         AddFilter(engine, layer, rule, appId);
 
                         // Counts filters, not rules, so the return value can exceed plan.Count.
-                        appliedRules++;
+                        appliedFilters++;
                     }
                 }
             }
@@ -97,7 +97,7 @@ internal static partial class FirewallRules
             Check(PInvoke.FwpmTransactionCommit0(engine), "commit");
 
             // Returned only after the commit succeeds.
-            return appliedRules;
+            return appliedFilters;
         }
         catch
         {
