@@ -258,11 +258,11 @@ internal sealed class DnsRouting
     /// <summary>Creates or updates the rule in the service store, and in the machine store when that carries other rules.</summary>
     private void WriteRule()
     {
-        WriteEngine(ServiceStore);
+        WriteRuleTo(ServiceStore);
 
         if (PolicyStoreHasOtherRules())
         {
-            WriteEngine(MachineStore);
+            WriteRuleTo(MachineStore);
         }
     }
 
@@ -277,7 +277,7 @@ internal sealed class DnsRouting
     }
 
     /// <summary>Writes the rule, pointing every name at the loopback resolver, to one store.</summary>
-    private static void WriteEngine(string store)
+    private static void WriteRuleTo(string store)
     {
         // CreateSubKey also opens an existing rule key, so a rewrite overwrites the values in
         // place and never makes a second rule.
