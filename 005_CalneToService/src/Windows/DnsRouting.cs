@@ -502,12 +502,12 @@ internal sealed class DnsRouting
                 Flags = PInvoke.DNS_SETTING_NAMESERVER | (ipv6 ? PInvoke.DNS_SETTING_IPV6 : default),
                 NameServer = text
             };
-            var failed = PInvoke.SetInterfaceDnsSettings(adapter, in set);
+            var result = PInvoke.SetInterfaceDnsSettings(adapter, in set);
             // Failure is logged rather than thrown, so the remaining adapters and families are
             // still processed.
-            if (failed != WIN32_ERROR.ERROR_SUCCESS)
+            if (result != WIN32_ERROR.ERROR_SUCCESS)
             {
-                _logger.LogWarning("Setting an adapter's DNS failed ({Result}).", failed);
+                _logger.LogWarning("Setting an adapter's DNS failed ({Result}).", result);
             }
         }
     }
