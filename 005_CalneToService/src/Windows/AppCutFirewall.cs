@@ -27,7 +27,7 @@ namespace CalneTo.Service.Windows;
 internal partial class AppCutFirewall : IAppCut, IDisposable
 {
     private readonly AppCutSet _set;
-    private global::Windows.Win32.FwpmEngineClose0SafeHandle? engine;
+    private global::Windows.Win32.FwpmEngineClose0SafeHandle? _engine;
 
     /// <summary>The filters each program has, so a program that goes can have its own removed.</summary>
     private readonly Dictionary<string, List<ulong>> _filters = new(StringComparer.OrdinalIgnoreCase);
@@ -50,15 +50,15 @@ internal partial class AppCutFirewall : IAppCut, IDisposable
             return;
         }
 
-        var sh = Engine();
-        Check(PInvoke.FwpmTransactionBegin0(sh, 0), "begin");
+        var engine = Engine();
+        Check(PInvoke.FwpmTransactionBegin0(engine, 0), "begin");
         try
         {
             foreach (var path in _filters.Keys.Where(p => !wanted.Contains(p)).ToList())
             {
                 foreach (var id in _filters[path])
                 {
-                    _ = PInvoke.FwpmFilterDeleteById0(sh, id);
+                    _ = PInvoke.FwpmFilterDeleteById0(engine, id);
                 }
                 _ = _filters.Remove(path);
             }
@@ -68,16 +68,16 @@ internal partial class AppCutFirewall : IAppCut, IDisposable
             {
                 if (File.Exists(group.Key))
                 {
-                    _filters[group.Key] = Add(sh, group.Key, [.. group]);
+                    _filters[group.Key] = Add(engine, group.Key, [.. group]);
                 }
             }
-            Check(PInvoke.FwpmTransactionCommit0(sh), "commit");
+            Check(PInvoke.FwpmTransactionCommit0(engine), "commit");
         }
         catch
         {
             // Aborting alone would leave _filters out of step with the engine; closing the session
             // discards every filter, so both start again from empty.
-            _ = PInvoke.FwpmTransactionAbort0(sh);
+            _ = PInvoke.FwpmTransactionAbort0(engine);
             Dispose();
             throw;
         }
@@ -96,14 +96,14 @@ internal partial class AppCutFirewall : IAppCut, IDisposable
 
     private unsafe SafeHandle Engine()
     {
-        if (engine is { IsInvalid: false, IsClosed: false })
+        if (_engine is { IsInvalid: false, IsClosed: false })
         {
-            return engine;
+            return _engine;
         }
         // A transaction in this session waits up to 10000 ms, that is 10 seconds, for the engine's
         // lock before failing.
         var session = new FWPM_SESSION0 { txnWaitTimeoutInMSec = 10000, flags = PInvoke.FWPM_SESSION_FLAG_DYNAMIC };
-        Check(PInvoke.FwpmEngineOpen0(PInvoke.RPC_C_AUTHN_WINNT, null, session, out var e), "open");
+        Check(PInvoke.FwpmEngineOpen0(PInvoke.RPC_C_AUTHN_WINNT, null, session, out var engine), "open");
         // The strings stay pinned while the sublayer is added, since the struct holds raw pointers
         // to them.
         fixed (char* name = _set.SubLayerName, description = _set.SubLayerDescription)
@@ -114,20 +114,20 @@ internal partial class AppCutFirewall : IAppCut, IDisposable
                 displayData = new FWPM_DISPLAY_DATA0 { name = name, description = description },
                 weight = _set.SubLayerWeight
             };
-            var added = PInvoke.FwpmSubLayerAdd0(e, subLayer, default);
+            var added = PInvoke.FwpmSubLayerAdd0(engine, subLayer, default);
             // Success and one other status are accepted; any other status closes the new handle
             // before throwing, so the session is not left open.
             if (added is not 0 and not 0x80320009)
             {
-                e.Dispose();
+                engine.Dispose();
                 Check(added, "add a cut's sublayer");
             }
         }
-        engine = e;
+        _engine = engine;
         // A newly opened session holds none of a closed session's filters, so the map starts
         // empty.
         _filters.Clear();
-        return e;
+        return engine;
     }
 
     private static void Check(uint status, string what)
@@ -140,8 +140,8 @@ internal partial class AppCutFirewall : IAppCut, IDisposable
 
     public void Dispose()
     {
-        engine?.Dispose();
-        engine = null;
+        _engine?.Dispose();
+        _engine = null;
         _filters.Clear();
         GC.SuppressFinalize(this);
     }
