@@ -30,8 +30,8 @@ internal static class AppIdentity
 
     public static WindowsApp OfFile(string path, string? packageFamily = null)
     {
-        var s = SignatureOf(path);
-        return WindowsApp.Of(path, s.Signer, packageFamily, s.Product, s.OriginalFile);
+        var signature = SignatureOf(path);
+        return WindowsApp.Of(path, signature.Signer, packageFamily, signature.Product, signature.OriginalFile);
     }
 
     /// <summary>Whose code it is, what it calls itself, and what its build calls itself (which survives renaming).</summary>
@@ -54,9 +54,9 @@ internal static class AppIdentity
                 return Signature.None;
             }
             // A rewritten file changes its write time or length, so it is read again.
-            if (s_known.TryGetValue(path, out var k) && k.Written == file.LastWriteTimeUtc && k.Length == file.Length)
+            if (s_known.TryGetValue(path, out var known) && known.Written == file.LastWriteTimeUtc && known.Length == file.Length)
             {
-                return k.Signature;
+                return known.Signature;
             }
             var signature = Read(path);
             // The cache is emptied whole once it holds more than 512 paths, so the new entry
@@ -87,8 +87,8 @@ internal static class AppIdentity
     /// <summary>The package family a process runs in, or <c>null</c> if it does not run in one.</summary>
     private static unsafe string? PackageFamily(uint pid)
     {
-        var p = PInvoke.OpenProcess(PROCESS_ACCESS_RIGHTS.PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
-        if (p.IsNull)
+        var process = PInvoke.OpenProcess(PROCESS_ACCESS_RIGHTS.PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
+        if (process.IsNull)
         {
             return null;
         }
@@ -99,11 +99,11 @@ internal static class AppIdentity
             // Zero is success. The returned length counts the terminating null, so a 20-character
             // family gives 21 and 20 characters are kept. A length of 1 or less means an empty
             // name and gives null.
-            return PInvoke.GetPackageFamilyName(p, &length, buffer) == 0 && length > 1 ? new string(buffer, 0, (int)length - 1) : null;
+            return PInvoke.GetPackageFamilyName(process, &length, buffer) == 0 && length > 1 ? new string(buffer, 0, (int)length - 1) : null;
         }
         finally
         {
-            _ = PInvoke.CloseHandle(p);
+            _ = PInvoke.CloseHandle(process);
         }
     }
 }
