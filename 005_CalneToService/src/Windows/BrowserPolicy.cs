@@ -35,15 +35,15 @@ internal sealed class BrowserPolicy(ILogger logger)
         // Holds one record per changed value, named "policy key|value name", plus the lists of
         // extension entries that were added.
         using var state = Registry.LocalMachine.CreateSubKey(StateKey, true)!;
-        foreach (var p in Base)
+        foreach (var setting in Base)
         {
-            changed += Write(state, p);
+            changed += Write(state, setting);
         }
         if (lockIn)
         {
-            foreach (var s in BrowserSettings.LockIn)
+            foreach (var setting in BrowserSettings.LockIn)
             {
-                changed += Write(state, s);
+                changed += Write(state, setting);
             }
             foreach (var path in BrowserSettings.ExtensionSettingsKeys)
             {
@@ -52,9 +52,9 @@ internal sealed class BrowserPolicy(ILogger logger)
         }
         else
         {
-            foreach (var s in BrowserSettings.LockIn)
+            foreach (var setting in BrowserSettings.LockIn)
             {
-                changed += Restore(state, s);
+                changed += Restore(state, setting);
             }
             foreach (var path in BrowserSettings.ExtensionSettingsKeys)
             {
@@ -73,20 +73,20 @@ internal sealed class BrowserPolicy(ILogger logger)
     /// <summary>Whether every value is still the one we write, so a user's or another tool's change to one of them is noticed.</summary>
     public static bool LockInHolds()
     {
-        foreach (var s in BrowserSettings.LockIn)
+        foreach (var setting in BrowserSettings.LockIn)
         {
-            using var k = Registry.LocalMachine.OpenSubKey(s.Key);
+            using var key = Registry.LocalMachine.OpenSubKey(setting.Key);
             // A missing key or value reads as null, which never equals the expected text, so it
             // counts as not holding.
-            if (object.Equals(k?.GetValue(s.Name)?.ToString(), s.Text) == false)
+            if (object.Equals(key?.GetValue(setting.Name)?.ToString(), setting.Text) == false)
             {
                 return false;
             }
         }
         foreach (var path in BrowserSettings.ExtensionSettingsKeys)
         {
-            using var k = Registry.LocalMachine.OpenSubKey(path);
-            if (!BrowserSettings.Holds(k?.GetValue("ExtensionSettings") as string, path == Policies + "Mozilla\\Firefox"))
+            using var key = Registry.LocalMachine.OpenSubKey(path);
+            if (!BrowserSettings.Holds(key?.GetValue("ExtensionSettings") as string, path == Policies + "Mozilla\\Firefox"))
             {
                 return false;
             }
@@ -95,47 +95,47 @@ internal sealed class BrowserPolicy(ILogger logger)
     }
 
     /// <summary>A value of our own has its parent created with it; one we changed had its own key's value recorded first, so it can be set back to what it was (or removed, if there was none).</summary>
-    private static int Write(RegistryKey state, PolicyValue s)
+    private static int Write(RegistryKey state, PolicyValue setting)
     {
-        using var key = Registry.LocalMachine.CreateSubKey(s.Key, true)!;
-        var recorded = key.GetValue(s.Name);
+        using var key = Registry.LocalMachine.CreateSubKey(setting.Key, true)!;
+        var recorded = key.GetValue(setting.Name);
         // Values are compared by their text form, so a number read back is matched as its decimal
         // text.
-        if (object.Equals(recorded?.ToString(), s.Text))
+        if (object.Equals(recorded?.ToString(), setting.Text))
         {
             return 0;
         }
-        var mark = s.Key + "|" + s.Name;
+        var mark = setting.Key + "|" + setting.Name;
         // Only the first change is recorded, so a later rewrite, after something else altered the
         // value, keeps the original; a prior string "automatic" is stored as "String:automatic".
         if (state.GetValue(mark) == null)
         {
-            state.SetValue(mark, recorded == null ? MissingMark : $"{key.GetValueKind(s.Name)}:{recorded}");
+            state.SetValue(mark, recorded == null ? MissingMark : $"{key.GetValueKind(setting.Name)}:{recorded}");
         }
-        key.SetValue(s.Name, s.Value, s.IsNumber ? RegistryValueKind.DWord : RegistryValueKind.String);
+        key.SetValue(setting.Name, setting.Value, setting.IsNumber ? RegistryValueKind.DWord : RegistryValueKind.String);
         return 1;
     }
 
     /// <summary>Writes back what was recorded (or removes our value if there was nothing), forgets the record, and returns 1 if there was one to act on.</summary>
-    private static int Restore(RegistryKey? state, PolicyValue s, bool unrecordedToo = false)
+    private static int Restore(RegistryKey? state, PolicyValue setting, bool unrecordedToo = false)
     {
-        var mark = s.Key + "|" + s.Name;
+        var mark = setting.Key + "|" + setting.Name;
         var was = state?.GetValue(mark) as string;
         if (was == null && !unrecordedToo)
         {
             return 0;
         }
         was ??= MissingMark;
-        using (var key = Registry.LocalMachine.OpenSubKey(s.Key, true))
+        using (var key = Registry.LocalMachine.OpenSubKey(setting.Key, true))
         {
             if (key != null)
             {
                 if (was == MissingMark)
                 {
                     // Remove what is still ours, leave a value something else has put there alone.
-                    if (object.Equals(key.GetValue(s.Name)?.ToString(), s.Text))
+                    if (object.Equals(key.GetValue(setting.Name)?.ToString(), setting.Text))
                     {
-                        key.DeleteValue(s.Name, false);
+                        key.DeleteValue(setting.Name, false);
                     }
                 }
                 else
@@ -147,7 +147,7 @@ internal sealed class BrowserPolicy(ILogger logger)
                     var value = was[(separator + 1)..];
                     // A DWord record is parsed back to int with the invariant culture; any other
                     // kind is written back as its text.
-                    key.SetValue(s.Name, kind == RegistryValueKind.DWord ? int.Parse(value, CultureInfo.InvariantCulture) : value, kind);
+                    key.SetValue(setting.Name, kind == RegistryValueKind.DWord ? int.Parse(value, CultureInfo.InvariantCulture) : value, kind);
                 }
             }
         }
@@ -222,18 +222,18 @@ internal sealed class BrowserPolicy(ILogger logger)
         // The key is opened without creating it, so state is null when nothing was ever recorded,
         // and only the unrecordedToo restores still act.
         using var state = Registry.LocalMachine.OpenSubKey(StateKey, true);
-        foreach (var s in BrowserSettings.LockIn)
+        foreach (var setting in BrowserSettings.LockIn)
         {
-            _ = Restore(state, s);
+            _ = Restore(state, setting);
         }
         foreach (var path in BrowserSettings.ExtensionSettingsKeys)
         {
             _ = Unmerge(state, path);
         }
-        foreach (var s in Base)
+        foreach (var setting in Base)
         {
             // At this point our value goes, whether or not the state says it is ours.
-            _ = Restore(state, s, unrecordedToo: true);
+            _ = Restore(state, setting, unrecordedToo: true);
         }
         // This runs only after every restore has read its record; false means a missing key raises
         // no error.
