@@ -65,25 +65,25 @@ public static class PersonalKeys
         {
             return false;
         }
-        string v = localServer.Trim();
+        string command = localServer.Trim();
         string exe, rest;
         // A quoted executable ends at the closing quote. An unquoted one ends at the first space,
         // so an unquoted path with a space in it is cut short and then fails the install check.
-        if (v.StartsWith('"'))
+        if (command.StartsWith('"'))
         {
-            int close = v.IndexOf('"', 1);
+            int close = command.IndexOf('"', 1);
             if (close < 0)
             {
                 return false;
             }
-            exe = v.Substring(1, close - 1);
-            rest = v.Substring(close + 1);
+            exe = command.Substring(1, close - 1);
+            rest = command.Substring(close + 1);
         }
         else
         {
-            int space = v.IndexOf(' ');
-            exe = space < 0 ? v : v.Substring(0, space);
-            rest = space < 0 ? "" : v.Substring(space);
+            int space = command.IndexOf(' ');
+            exe = space < 0 ? command : command.Substring(0, space);
+            rest = space < 0 ? "" : command.Substring(space);
         }
         // For example, "C:\Apps\CalneTo\CalneTo.exe" ----AppNotificationActivated: splits into that
         // path and the flag, and leading spaces after the quote are trimmed before the prefix
