@@ -143,8 +143,8 @@ internal sealed class RouteWorld : IRouteWorld
         try
         {
             // A missing key gives null here, so Decode receives null.
-            using var r = Registry.LocalMachine.OpenSubKey(RegistryKey);
-            return HandBackRecord.Decode(r?.GetValue(HandBackValue) as string);
+            using var key = Registry.LocalMachine.OpenSubKey(RegistryKey);
+            return HandBackRecord.Decode(key?.GetValue(HandBackValue) as string);
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or System.Security.SecurityException) { return null; }
     }
