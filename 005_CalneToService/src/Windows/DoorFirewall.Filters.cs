@@ -7,7 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using Windows.Win32;
-using Door = CalneTo.Protection.Extension.DoorPlan;
+using CalneTo.Protection.Extension;
 
 namespace CalneTo.Service.Windows;
 
@@ -23,7 +23,7 @@ internal sealed partial class DoorFirewall
         unsafe
         {
             return WfpFilter.Add(engine, v6 ? PInvoke.FWPM_LAYER_ALE_AUTH_CONNECT_V6 : PInvoke.FWPM_LAYER_ALE_AUTH_CONNECT_V4,
-                Door.SubLayer, null, "CalneTo door: reachable", permit: true, weight: BlockWeight + 4,
+                DoorPlan.SubLayer, null, "CalneTo door: reachable", permit: true, weight: BlockWeight + 4,
                 persistent: false, network: address, prefix: v6 ? 128 : 32);
         }
     }
@@ -36,9 +36,9 @@ internal sealed partial class DoorFirewall
         {
             return
             [
-                WfpFilter.Add(engine, PInvoke.FWPM_LAYER_ALE_AUTH_CONNECT_V4, Door.SubLayer, null, "CalneTo door: shut",
+                WfpFilter.Add(engine, PInvoke.FWPM_LAYER_ALE_AUTH_CONNECT_V4, DoorPlan.SubLayer, null, "CalneTo door: shut",
                     permit: false, weight: BlockWeight, persistent: false, appId: appId, loopback: false),
-                WfpFilter.Add(engine, PInvoke.FWPM_LAYER_ALE_AUTH_CONNECT_V6, Door.SubLayer, null, "CalneTo door: shut",
+                WfpFilter.Add(engine, PInvoke.FWPM_LAYER_ALE_AUTH_CONNECT_V6, DoorPlan.SubLayer, null, "CalneTo door: shut",
                     permit: false, weight: BlockWeight, persistent: false, appId: appId, loopback: false),
             ];
         }

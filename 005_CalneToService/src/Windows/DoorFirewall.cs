@@ -14,7 +14,7 @@ using Windows.Win32.Foundation;
 using Windows.Win32.NetworkManagement.WindowsFilteringPlatform;
 using Windows.Win32.Security;
 using Windows.Win32.System.Rpc;
-using Door = CalneTo.Protection.Extension.DoorPlan;
+using CalneTo.Protection.Extension;
 
 namespace CalneTo.Service.Windows;
 
@@ -146,7 +146,7 @@ internal sealed partial class DoorFirewall : IDisposable
         {
             var oursSubLayer = new FWPM_SUBLAYER0
             {
-                subLayerKey = Door.SubLayer,
+                subLayerKey = DoorPlan.SubLayer,
                 displayData = new FWPM_DISPLAY_DATA0 { name = name, description = description },
                 weight = 0xFFFC,
             };
