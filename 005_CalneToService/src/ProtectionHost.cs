@@ -499,14 +499,14 @@ internal sealed partial class ProtectionHost : BackgroundService
             FileStamp? stamp = reader.Stamp(path);
             // A file whose stamp can't be read gives null and is not cached, so it is read again
             // on the next ask.
-            if (stamp is not { } now) return null;
+            if (stamp is not { } current) return null;
             if (_read.TryGetValue(path, out var known)
-                && known.Stamp == now) return known.Facts;
+                && known.Stamp == current) return known.Facts;
             var facts = reader.Read(path);
             // The cache is bounded by clearing it all once it reaches 4096 paths; the files are
             // simply read again afterwards.
             if (_read.Count >= 4096) _read.Clear();
-            _read[path] = (now, facts);
+            _read[path] = (current, facts);
             return facts;
         }
     }
@@ -755,9 +755,9 @@ internal sealed partial class ProtectionHost : BackgroundService
                     .ConfigureAwait(false);
             }
             catch (OperationCanceledException) { break; }
-            string now = DnsRulesSignature();
-            if (now == last) continue;
-            last = now;
+            string current = DnsRulesSignature();
+            if (current == last) continue;
+            last = current;
             logger.LogInformation("Name-resolution rules changed; "
                 + "checking now.");
             // A change is handled like a network change: resolver state reset, keeper nudged, and
