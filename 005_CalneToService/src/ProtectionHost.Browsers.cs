@@ -285,7 +285,7 @@ internal sealed partial class ProtectionHost
                     // The browser is the verified one above the host, or "other". Seconds are cut
                     // to whole seconds, and Make may give null, in which case nothing is counted.
                     SiteUsage? made = SiteUsage.Make(usage.Day, usage.Host,
-                        (long)usage.Seconds,
+                        usage.Seconds,
                         (reporting is { } kind ? LockedBrowsers.Wire(kind) : null)
                             ?? "other",
                         usage.Profile, _authority.Policy, now, TimeZoneInfo.Local);
