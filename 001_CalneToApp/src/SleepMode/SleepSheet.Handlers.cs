@@ -3,9 +3,9 @@
  * controls and delegates, so each Click or event can be wired to a method. The off prompts share
  * one OffFlow, whose propose delegate applies an edit to the PolicyDocument and reports whether it
  * went through, and whose close ends the sheet. AppPicker and AppRow keep a set of picked app ids
- * and redraw rows as they toggle. vm walks the card setup: it waits for a payload, shows the card
- * to print or save, then asks for it to be scanned back before going on, and every screen is
- * rebuilt from its fields by Render.
+ * and redraw rows as they toggle. CardLockFlow walks the card setup: it waits for a payload, shows
+ * the card to print or save, then asks for it to be scanned back before going on, and every screen
+ * is rebuilt from its fields by Render.
  */
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
@@ -29,15 +29,15 @@ namespace CalneTo.App.SleepMode;
 
 internal sealed partial class SleepSheet : Grid
 {
-    sealed partial class vc
+    sealed partial class CalendarPick
     {
         /// <summary>The step whose pick the calendar sets; its picked is that pick.</summary>
-        public vc? exz;
+        public CalendarPick? step;
         public DateTimeOffset? picked;
         /// <summary>The first and last moment the plan lets the lock end.</summary>
         public (DateTimeOffset, DateTimeOffset) range;
         /// <summary>Redraws the step after a pick.</summary>
-        public Action eya = () => { };
+        public Action redraw = () => { };
 
         public void OnDatesPicked(CalendarView view, CalendarViewSelectedDatesChangedEventArgs e)
         {
@@ -46,12 +46,12 @@ internal sealed partial class SleepSheet : Grid
             DateTimeOffset day = e.AddedDates[0].ToLocalTime();
             // Only the day comes from the calendar; the time of day is kept from the current pick,
             // or from range.Item1 if nothing is picked yet.
-            TimeSpan at = (exz!.picked ?? range.Item1).ToLocalTime().TimeOfDay;
+            TimeSpan at = (step!.picked ?? range.Item1).ToLocalTime().TimeOfDay;
             // The offset is looked up for the new day itself rather than reused, so a time of
             // 21:30 stays 21:30 local even when the new day falls on the other side of a daylight
             // saving change. Clamp then pulls the result back inside range.
-            exz.picked = Clamp(new DateTimeOffset(day.Date + at, TimeZoneInfo.Local.GetUtcOffset(day.Date + at)), range);
-            eya();
+            step.picked = Clamp(new DateTimeOffset(day.Date + at, TimeZoneInfo.Local.GetUtcOffset(day.Date + at)), range);
+            redraw();
         }
     }
 
@@ -290,7 +290,7 @@ internal sealed partial class SleepSheet : Grid
         }
     }
 
-    sealed partial class vm
+    sealed partial class CardLockFlow
     {
         /// <summary>
         /// Set by Scrub. Async output methods check it after each await, so a card closed mid-print
@@ -453,7 +453,7 @@ internal sealed partial class SleepSheet : Grid
                     ShowScanBack();
                     break;
                 // Any other step, including CardStep.LastLook set by Next after a match, goes to
-                // ezr.
+                // ShowLastLook.
                 default:
                     ShowLastLook(opener, tag);
                     break;

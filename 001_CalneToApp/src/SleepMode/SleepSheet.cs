@@ -140,7 +140,7 @@ internal sealed partial class SleepSheet : Grid
         Func<LockOpener, Task<string>> seal, Action close, Action useKey,
         CardStep start = CardStep.Make, CardLook startLook = CardLook.Ember)
     {
-        var flow = new vm
+        var flow = new CardLockFlow
         {
             close = close, useKey = useKey, seal = seal,
             step = start, look = startLook,
