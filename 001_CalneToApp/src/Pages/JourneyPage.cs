@@ -32,9 +32,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Windows.Foundation;
 using Windows.System;
-using FK = CalneTo.App.Journey.FriendsKit;
-using FL = CalneTo.App.Journey.FriendsLink;
-using KK = CalneTo.App.Shell.Kit;
 
 namespace CalneTo.App.Pages;
 
@@ -168,16 +165,16 @@ public sealed partial class JourneyPage : UserControl
             // Nulling the trail makes ShowFriends, TryPlay and the keyboard shortcut all stand
             // down while a gate card is up.
             _trail = null;
-            _page.Content = KK.Page(Lang.T("Journey"), KK.Card(KK.Stack(14,
-                KK.Text(Lang.T("Sign in to walk your journey"), "SXTitle"),
-                KK.Text(Lang.T("Your days, Ember’s chapters and today’s pledge follow your CalneTo account on every device."), "SXBody"),
-                KK.Primary(Lang.T("Sign in"), (_, _) => _signIn())), "SXBrandWashBrush", "SXBrandTintBrush"));
+            _page.Content = Kit.Page(Lang.T("Journey"), Kit.Card(Kit.Stack(14,
+                Kit.Text(Lang.T("Sign in to walk your journey"), "SXTitle"),
+                Kit.Text(Lang.T("Your days, Ember’s chapters and today’s pledge follow your CalneTo account on every device."), "SXBody"),
+                Kit.Primary(Lang.T("Sign in"), (_, _) => _signIn())), "SXBrandWashBrush", "SXBrandTintBrush"));
             return;
         }
         if (!_store.Loaded) {
             // Registering with nothing on screen reads as frozen, not as busy — one quiet line until facts arrive.
             _trail = null;
-            _page.Content = KK.Page(Lang.T("Journey"), KK.Card(KK.Text(Lang.T("Reading your journey…"), "SXBody")));
+            _page.Content = Kit.Page(Lang.T("Journey"), Kit.Card(Kit.Text(Lang.T("Reading your journey…"), "SXBody")));
             return;
         }
         var now = JourneyStore.Now();
@@ -206,7 +203,7 @@ public sealed partial class JourneyPage : UserControl
         // then, From falls back to the bottom centre.
         _slots.Clear();
         headStack.Children.Add(PanelKit.GardenButton(_openGarden));
-        var head = KK.Header(Lang.T("Journey"), null, null, headStack);
+        var head = Kit.Header(Lang.T("Journey"), null, null, headStack);
         head.Margin = new Thickness(32, 4, 32, 20);
         root.Children.Add(head);
 
@@ -268,7 +265,7 @@ public sealed partial class JourneyPage : UserControl
     /// </summary>
     private FrameworkElement Panel(JourneyFacts facts, JourneyModel model) {
         var stack = new StackPanel { Padding = new Thickness(0, 0, 0, 32) };
-        var over = KK.Overline(JourneyPanel.Title(facts.StreakDay));
+        var over = Kit.Overline(JourneyPanel.Title(facts.StreakDay));
         over.Foreground = Theme.Get("SXText3Brush");
         over.Margin = new Thickness(4, 0, 4, 12);
         AutomationProperties.SetHeadingLevel(over, AutomationHeadingLevel.Level2);
@@ -280,7 +277,7 @@ public sealed partial class JourneyPage : UserControl
             card.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             card.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             card.Children.Add(PanelKit.Node(DayNodeState.Next, TrailIcon.Flag));
-            var line = KK.Text(JourneyPanel.Copy.NoStreak, "SXBody", "SXText2Brush");
+            var line = Kit.Text(JourneyPanel.Copy.NoStreak, "SXBody", "SXText2Brush");
             line.TextWrapping = TextWrapping.Wrap;
             line.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(line, 1);
@@ -540,7 +537,7 @@ public sealed partial class JourneyPage : UserControl
                     _tossLayer.Children.Add(face);
                 }
             if (run.Plus(now) is { } rise) {
-                var plus = KK.Fredoka($"+{run.Amount}", 16, "SXSunInkBrush");
+                var plus = Kit.Fredoka($"+{run.Amount}", 16, "SXSunInkBrush");
                 // The label starts 22 pixels below the target and fades as it climbs. At rise 0.5
                 // it is half transparent and 7 pixels above its start.
                 plus.Opacity = 1 - rise;
@@ -609,9 +606,9 @@ public sealed partial class JourneyPage : UserControl
 
     /// <summary>The crew chip is also how someone asks people to walk along.</summary>
     private Button Chip(TrailFriendsNow tf) => tf is { Lonely: false, Crew: var crew } && crew is not null
-        ? FK.Chip(crew.Faces, KipWords.Number(crew.Walking), FriendsWords.ChipDescription(crew.Walking),
+        ? FriendsKit.Chip(crew.Faces, KipWords.Number(crew.Walking), FriendsWords.ChipDescription(crew.Walking),
             () => OpenCrew(null, null))
-        : FK.Chip(System.Array.Empty<TrailFriend>(), null, FriendsWords.ChipEmptyDescription, OpenInvite);
+        : FriendsKit.Chip(System.Array.Empty<TrailFriend>(), null, FriendsWords.ChipEmptyDescription, OpenInvite);
 
     /// <summary>Service data landed. Refresh the friends, redraw an open friends sheet, then try the reveal.</summary>
     private void FriendsChanged() {
