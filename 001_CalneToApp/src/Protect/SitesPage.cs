@@ -14,8 +14,8 @@ using CalneTo.App.Shell;
 using CalneTo.Core.Policy;
 using CalneTo.Core.Protect;
 using CalneTo.Core.SleepMode;
-using CS = CalneTo.App.Challenges.ChallengesKit;
-using CS1 = CalneTo.App.FirstRun.Pieces;
+using ChallengesKit = CalneTo.App.Challenges.ChallengesKit;
+using Pieces = CalneTo.App.FirstRun.Pieces;
 using L = CalneTo.Core.Languages.Lang;
 using Microsoft.UI;
 using Microsoft.UI.Input;
@@ -398,7 +398,7 @@ public sealed partial class SitesPage : UserControl
     private FrameworkElement Tabs(CalneTo.Core.Policy.PolicyDocument? policy)
     {
         string Name(BlockList kind, string name) => policy is null ? name : $"{name} · {SiteList.Items(kind, policy).Count}";
-        return CS.Segmented(
+        return ChallengesKit.Segmented(
             [Name(BlockList.Sites, SitesWords.SitesTab), Name(BlockList.Words, SitesWords.WordsTab)],
             _tab == BlockList.Sites ? 0 : 1,
             n => Switch(n == 0 ? BlockList.Sites : BlockList.Words),
@@ -666,7 +666,7 @@ public sealed partial class SitesPage : UserControl
     {
         var crown = new Microsoft.UI.Xaml.Shapes.Path
         {
-            Data = CS1.Geometry("M1.5,4.5 L5,8 L8,2.5 L11,8 L14.5,4.5 L13.3,12 L2.7,12 Z M2.7,13 L13.3,13 L13.3,14.8 L2.7,14.8 Z"),
+            Data = Pieces.Geometry("M1.5,4.5 L5,8 L8,2.5 L11,8 L14.5,4.5 L13.3,12 L2.7,12 Z M2.7,13 L13.3,13 L13.3,14.8 L2.7,14.8 Z"),
             Fill = ink,
             Stretch = Stretch.Uniform,
             Width = 13,
