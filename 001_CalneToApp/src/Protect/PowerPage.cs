@@ -38,9 +38,7 @@ using VirtualKey = Windows.System.VirtualKey;
 using VirtualKeyModifiers = Windows.System.VirtualKeyModifiers;
 using Grid = Microsoft.UI.Xaml.Controls.Grid;
 using Border = Microsoft.UI.Xaml.Controls.Border;
-using SBrush = Microsoft.UI.Xaml.Media.SolidColorBrush;
 using Launcher = Windows.System.Launcher;
-using UriLink = System.Uri;
 
 namespace CalneTo.App.Protect;
 
@@ -517,7 +515,7 @@ public sealed partial class PowerPage : UserControl
             toggle.Resources[key] = SleepKit.B("SXLeafBrush");
         foreach (string key in new[] { "ToggleSwitchKnobFillOn",
             "ToggleSwitchKnobFillOnPointerOver", "ToggleSwitchKnobFillOnPressed" })
-            toggle.Resources[key] = new SBrush(Colors.White);
+            toggle.Resources[key] = new SolidColorBrush(Colors.White);
         AutomationProperties.SetName(toggle, name ?? spec.Name);
         // Guards against the Toggled event that the handler sets off itself when it puts IsOn
         // back.
@@ -989,7 +987,7 @@ public sealed partial class PowerPage : UserControl
                 on ? CalloutHue.Sun : CalloutHue.Leaf, SleepGlyph.Lock)));
             // Opens the system default-apps settings; the launch task is discarded.
             var open = SleepKit.Secondary(OtherBrowsers.ChooseDefault,
-                () => _ = Launcher.LaunchUriAsync(new UriLink(@"ms-settings:defaultapps")));
+                () => _ = Launcher.LaunchUriAsync(new Uri(@"ms-settings:defaultapps")));
             open.HorizontalAlignment = HorizontalAlignment.Left;
             _content.Children.Add(open);
         }
@@ -1125,7 +1123,7 @@ public sealed partial class PowerPage : UserControl
         Show(SleepSheet.OtherBrowsersAsk(read.Found,
             OtherBrowsers.DefaultWarning(read.Found, read.DefaultPath),
             () => { CloseSheet(); _ = Change(spec.On, spec.Field.Key + "-on"); }, CloseSheet,
-            () => _ = Launcher.LaunchUriAsync(new UriLink(@"ms-settings:defaultapps"))));
+            () => _ = Launcher.LaunchUriAsync(new Uri(@"ms-settings:defaultapps"))));
     }
 
     // ---- watch, and choose what to watch on ------------------------------
