@@ -7,7 +7,7 @@
  * attach handlers that keep adjusting their own elements after they are returned.
  */
 using System.Linq;
-using SapWindows = Windows.UI.Color;
+using Color = Windows.UI.Color;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
@@ -39,7 +39,7 @@ public static class TodayKit
     /// Turns a packed 0xRRGGBB value into a colour through FirstRun.Pieces.Hex; used only for the
     /// few fixed colours that do not come from the theme.
     /// </summary>
-    static SapWindows C(uint rgb) => FirstRun.Pieces.Hex(rgb);
+    static Color C(uint rgb) => FirstRun.Pieces.Hex(rgb);
     /// <summary>
     /// Reads a font straight from application resources and casts it, so the key must exist there
     /// and hold a FontFamily.
@@ -227,7 +227,7 @@ public static class TodayKit
         radial.GradientStops.Add(new() { Color = colour, Offset = 0 });
         // The outer stop keeps the same RGB at alpha 0, so the fade goes to transparent without
         // drifting toward another hue.
-        radial.GradientStops.Add(new() { Color = SapWindows.FromArgb(0, colour.R, colour.G, colour.B), Offset = 1 });
+        radial.GradientStops.Add(new() { Color = Color.FromArgb(0, colour.R, colour.G, colour.B), Offset = 1 });
         var glow = new Microsoft.UI.Xaml.Shapes.Rectangle { Fill = radial, MaxWidth = 560, HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Stretch,
             IsHitTestVisible = false };
         // Neither the root nor the glow takes hit tests, so the glow never catches clicks meant
@@ -390,7 +390,7 @@ public static class TodayKit
     /// On gets the Strict pair. On takes its colour from the brand brush, which must be a
     /// SolidColorBrush.
     /// </summary>
-    internal static (SapWindows colour, Brush on) ModePaint(SwitchMode m) => m switch
+    internal static (Color colour, Brush on) ModePaint(SwitchMode m) => m switch
     {
         SwitchMode.Off => (C(0xD93A42), new SolidColorBrush(Microsoft.UI.Colors.White)),
         SwitchMode.On => (((SolidColorBrush)B("SXBrandBrush")).Color, B("SXOnBrandBrush")),
