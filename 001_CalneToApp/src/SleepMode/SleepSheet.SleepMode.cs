@@ -24,7 +24,6 @@ using CalneTo.Core.Protect;
 using CalneTo.Core.SleepMode;
 using Windows.System;
 using Windows.UI;
-using XamlSb = System.Text.StringBuilder;
 using XamlControl = Microsoft.UI.Xaml.Controls;
 using Lang = CalneTo.Core.Languages.Lang;
 using Kit = CalneTo.App.Shell.Kit;
