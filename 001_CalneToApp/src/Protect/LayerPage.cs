@@ -168,10 +168,10 @@ public sealed partial class LayerPage : UserControl
 
         // Alt+Left goes back, the same as the header's back arrow; marking it handled keeps it
         // from reaching other handlers.
-        var back2 = new KeyboardAccelerator { Key = Windows.System.VirtualKey.Left,
+        var backKey = new KeyboardAccelerator { Key = Windows.System.VirtualKey.Left,
             Modifiers = Windows.System.VirtualKeyModifiers.Menu };
-        back2.Invoked += (_, e) => { e.Handled = true; _back(); };
-        KeyboardAccelerators.Add(back2);
+        backKey.Invoked += (_, e) => { e.Handled = true; _back(); };
+        KeyboardAccelerators.Add(backKey);
         Loaded += (_, _) =>
         {
             // Subscriptions are made on Loaded and dropped on Unloaded, so a page that leaves the
@@ -863,16 +863,16 @@ public sealed partial class LayerPage : UserControl
     {
         var lock_ = LayerPages.Mark(LayerPageId.NetworkLock, i);
         var guard = LayerPages.Mark(LayerPageId.BackupGuard, i);
-        var fix1 = LayerPages.Fix(LayerPageId.NetworkLock, i);
-        var fix2 = LayerPages.Fix(LayerPageId.BackupGuard, i);
+        var lockFix = LayerPages.Fix(LayerPageId.NetworkLock, i);
+        var guardFix = LayerPages.Fix(LayerPageId.BackupGuard, i);
         var waiting = LayerPages.Waiting(LayerPageId.NetworkLock, i);
-        var covers1 = LayerPages.Covers(LayerPageId.NetworkLock, i);
-        var covers2 = LayerPages.Covers(LayerPageId.BackupGuard, i);
+        var lockCovers = LayerPages.Covers(LayerPageId.NetworkLock, i);
+        var guardCovers = LayerPages.Covers(LayerPageId.BackupGuard, i);
         var checked_ = StaysOn.CheckedLine(i);
         // The signature includes the layout flag and each cover row's Covered value, so a change
         // to either one rebuilds the page.
-        var drawn = string.Join("|", i.Reach, lock_, guard, fix1, fix2, waiting, checked_, _partsBeside,
-            string.Join(",", covers1.Concat(covers2).Select(c => c.Covered)));
+        var drawn = string.Join("|", i.Reach, lock_, guard, lockFix, guardFix, waiting, checked_, _partsBeside,
+            string.Join(",", lockCovers.Concat(guardCovers).Select(c => c.Covered)));
         if (drawn == _drawn) { return; }
         _drawn = drawn;
 
@@ -887,20 +887,20 @@ public sealed partial class LayerPage : UserControl
                     CalloutHue.Sun, SleepGlyph.Alert)));
         // A lock Fix card takes the place of the lock's wait callout; the two are never shown
         // together.
-        if (fix1 is not null) _content.Children.Add(FixCard(fix1));
+        if (lockFix is not null) _content.Children.Add(FixCard(lockFix));
         else if (waiting is not null) _content.Children.Add(SleepKit.Callout(waiting));
         // The guard's Fix card is added only when it differs from the lock's, so one shared
         // problem does not appear twice.
-        if (fix2 is not null && !Equals(fix2, fix1)) _content.Children.Add(FixCard(fix2));
+        if (guardFix is not null && !Equals(guardFix, lockFix)) _content.Children.Add(FixCard(guardFix));
 
         var intro = Shell.Kit.Text(StaysOn.Intro, "SXBody", "SXText2Brush");
         _content.Children.Add(intro);
         _content.Children.Add(Drawing());
 
         var lockCard = PartCard(ProtectWords.NetworkLock, EthernetGlyph, lock_, StaysOn.LockPlain,
-            checked_, covers1, [LayerPages.LockOnlyNames, LayerPages.LockFootnote]);
+            checked_, lockCovers, [LayerPages.LockOnlyNames, LayerPages.LockFootnote]);
         var backupCard = PartCard(ProtectWords.BackupGuard, "\uEA18", guard, StaysOn.GuardPlain,
-            checked_, covers2, [LayerPages.GuardFootnote]);
+            checked_, guardCovers, [LayerPages.GuardFootnote]);
 
         // Side by side, two equal star columns give both cards the same width whatever their text.
         if (_partsBeside)
@@ -927,41 +927,41 @@ public sealed partial class LayerPage : UserControl
     {
         var outer = new StackPanel { Spacing = 16 };
 
-        var part1 = new Grid { ColumnSpacing = 8 };
+        var lockPart = new Grid { ColumnSpacing = 8 };
         // Five columns: the nodes take 1 part each and the two arrows between them 0.6, so with
         // three nodes the arrows get 1.2 of 4.2 parts of the width.
         foreach (var width in new double[] { 1, 0.6, 1, 0.6, 1 })
-            part1.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(width, GridUnitType.Star) });
-        part1.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        part1.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        Place(part1, Node(AppsGlyph, StaysOn.Apps, false), 0);
-        Place(part1, Arrow(), 1);
-        Place(part1, Node("\uEA18", "CalneTo", true), 2);
-        Place(part1, Arrow(), 3);
-        Place(part1, Node(GlobeGlyph, StaysOn.Internet, false), 4);
+            lockPart.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(width, GridUnitType.Star) });
+        lockPart.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        lockPart.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        Place(lockPart, Node(AppsGlyph, StaysOn.Apps, false), 0);
+        Place(lockPart, Arrow(), 1);
+        Place(lockPart, Node("\uEA18", "CalneTo", true), 2);
+        Place(lockPart, Arrow(), 3);
+        Place(lockPart, Node(GlobeGlyph, StaysOn.Internet, false), 4);
         // The crossed-out path sits below the one it refuses, so it covers none of the nodes.
         var crossed = CrossedPath(StaysOn.OwnLookups);
         // The crossed path spans all five columns in the second row.
         Grid.SetRow(crossed, 1); Grid.SetColumnSpan(crossed, 5);
-        part1.Children.Add(crossed);
-        outer.Children.Add(Part(ProtectWords.NetworkLock, part1));
+        lockPart.Children.Add(crossed);
+        outer.Children.Add(Part(ProtectWords.NetworkLock, lockPart));
 
         outer.Children.Add(new Rectangle { Height = 1, Fill = SleepKit.B("SXLineSoftBrush") });
 
-        var part2 = new Grid { ColumnSpacing = 8 };
+        var guardPart = new Grid { ColumnSpacing = 8 };
         // Three columns, with the middle one a little wider for the both-ways glyph and its
         // caption.
         foreach (var width in new double[] { 1, 1.2, 1 })
-            part2.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(width, GridUnitType.Star) });
-        Place(part2, Node(EyeGlyph, "CalneTo Watch", false), 0);
+            guardPart.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(width, GridUnitType.Star) });
+        Place(guardPart, Node(EyeGlyph, "CalneTo Watch", false), 0);
         var pair = Shell.Kit.Stack(4,
             SleepKit.Glyph(BothWaysGlyph, 20, SleepKit.B("SXBrandInkBrush"), true),
             Centered(Shell.Kit.Text(StaysOn.EachOther, "SXCaption", "SXText2Brush")));
         pair.VerticalAlignment = VerticalAlignment.Center;
         pair.HorizontalAlignment = HorizontalAlignment.Center;
-        Place(part2, pair, 1);
-        Place(part2, Node("\uEA18", "CalneTo Service", true), 2);
-        outer.Children.Add(Part(ProtectWords.BackupGuard, part2));
+        Place(guardPart, pair, 1);
+        Place(guardPart, Node("\uEA18", "CalneTo Service", true), 2);
+        outer.Children.Add(Part(ProtectWords.BackupGuard, guardPart));
 
         var frame = SleepKit.Section(outer, new Thickness(20, 16, 20, 18));
         // The diagram is drawn from shapes, so it is given a spoken name built from the plain

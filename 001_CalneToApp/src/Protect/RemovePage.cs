@@ -108,13 +108,13 @@ public sealed class RemovePage : UserControl
         Content = _root;
         // Alt+Left goes back just like the header button, but during HandingOver and Removed it is
         // swallowed without effect, which matches the collapsed back button.
-        var back2 = new KeyboardAccelerator { Key = VirtualKey.Left, Modifiers = VirtualKeyModifiers.Menu };
-        back2.Invoked += (_, e) =>
+        var backKey = new KeyboardAccelerator { Key = VirtualKey.Left, Modifiers = VirtualKeyModifiers.Menu };
+        backKey.Invoked += (_, e) =>
         {
             e.Handled = true;
             if (_view.Stage != RemovalStage.HandingOver && _view.Stage != RemovalStage.Removed) _back();
         };
-        KeyboardAccelerators.Add(back2);
+        KeyboardAccelerators.Add(backKey);
 
         // Redraws only when the width crosses WideFrom; resizes that stay within one layout leave
         // the tree alone.

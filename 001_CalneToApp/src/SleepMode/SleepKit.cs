@@ -254,10 +254,10 @@ internal static class SleepKit
         };
         tile.VerticalAlignment = VerticalAlignment.Center;
         row.Children.Add(tile);
-        var name2 = KitText.Text(name, "SXLabel", "SXText2Brush");
-        name2.VerticalAlignment = VerticalAlignment.Center;
-        Grid.SetColumn(name2, 1);
-        row.Children.Add(name2);
+        var nameText = KitText.Text(name, "SXLabel", "SXText2Brush");
+        nameText.VerticalAlignment = VerticalAlignment.Center;
+        Grid.SetColumn(nameText, 1);
+        row.Children.Add(nameText);
         // Only FrameworkElement values can be centred vertically. Any other UIElement keeps its
         // default alignment in the row.
         if (value is FrameworkElement fe) fe.VerticalAlignment = VerticalAlignment.Center;

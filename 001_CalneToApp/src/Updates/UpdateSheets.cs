@@ -77,13 +77,13 @@ internal static class UpdateSheets
             : ShopKit.Sx(UpdateWords.Later, ShopKit.Look.Secondary, later, true, !waving);
         Button go = ShopKit.Sx(UpdateWords.Update, ShopKit.Look.Primary, update, true, !waving);
 
-        StackPanel row2 = new() { Orientation = Orientation.Horizontal, Spacing = 12, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(24) };
-        row2.Children.Add(side);
-        row2.Children.Add(go);
+        StackPanel buttons = new() { Orientation = Orientation.Horizontal, Spacing = 12, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(24) };
+        buttons.Children.Add(side);
+        buttons.Children.Add(go);
 
         StackPanel parts = new();
         parts.Children.Add(content);
-        parts.Children.Add(row2);
+        parts.Children.Add(buttons);
 
         // Dismissing calls later only for an optional offer that is not waving; every other
         // dismissal does nothing.

@@ -420,10 +420,10 @@ public sealed class BadgesScreen : UserControl
             sheet.Children.Add(Card(wins));
         }
 
-        var done2 = ShopKit.Sx(ProfileWords.Done, ShopKit.Look.Primary, CloseSheet, false, true, null, true);
-        done2.HorizontalAlignment = HorizontalAlignment.Stretch;
-        done2.Margin = new Thickness(0, 8, 0, 0);
-        sheet.Children.Add(done2);
+        var doneButton = ShopKit.Sx(ProfileWords.Done, ShopKit.Look.Primary, CloseSheet, false, true, null, true);
+        doneButton.HorizontalAlignment = HorizontalAlignment.Stretch;
+        doneButton.Margin = new Thickness(0, 8, 0, 0);
+        sheet.Children.Add(doneButton);
         // `_share` is called with the badge key each time an earned badge opens, and a non-null
         // link adds the Share button.
         if (cell.Earned && _share?.Invoke(cell.Key) is { } link)

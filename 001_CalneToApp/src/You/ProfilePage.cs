@@ -723,8 +723,8 @@ public sealed class ProfilePage : UserControl
         var label = SettingsKit.Head(title); label.VerticalAlignment = VerticalAlignment.Center; head.Children.Add(label);
         if (link is (var word, var open))
         {
-            var link2 = SlipKit.Pressable(T.Nunito(word, 14, FontWeights.ExtraBold, "SXBrandInkBrush"), open, word); link2.HorizontalAlignment = HorizontalAlignment.Right;
-            head.Children.Add(link2);
+            var linkButton = SlipKit.Pressable(T.Nunito(word, 14, FontWeights.ExtraBold, "SXBrandInkBrush"), open, word); linkButton.HorizontalAlignment = HorizontalAlignment.Right;
+            head.Children.Add(linkButton);
         }
         var pair = new Grid();
         pair.RowDefinitions.Add(new() { Height = GridLength.Auto });
@@ -929,14 +929,14 @@ public sealed class ProfilePage : UserControl
             flame.Margin = new(0, 0, 0, 2);
             AutomationProperties.SetName(flame, ProfileWords.ShelfFlame(age));
             Grid.SetColumn(flame, i); flames.Children.Add(flame);
-            var age2 = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 3, HorizontalAlignment = HorizontalAlignment.Center };
+            var ageRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 3, HorizontalAlignment = HorizontalAlignment.Center };
             // Only the first flame gets the crown, and its age is drawn in sun ink.
             if (i is 0)
-                age2.Children.Add(LearnKit.Crown(11, SettingsKit.B("SXSunInkBrush"), true));
-            age2.Children.Add(T.Fredoka(Count(age), 17, i is 0 ? "SXSunInkBrush" : "SXTextBrush"));
+                ageRow.Children.Add(LearnKit.Crown(11, SettingsKit.B("SXSunInkBrush"), true));
+            ageRow.Children.Add(T.Fredoka(Count(age), 17, i is 0 ? "SXSunInkBrush" : "SXTextBrush"));
             var unit = T.Nunito(ProfileWords.Unit(age), 11, FontWeights.ExtraBold, "SXText2Brush");
             unit.HorizontalAlignment = HorizontalAlignment.Center;
-            var pair = T.Stack(0, age2, unit);
+            var pair = T.Stack(0, ageRow, unit);
             pair.HorizontalAlignment = HorizontalAlignment.Center;
             Grid.SetColumn(pair, i); ages.Children.Add(pair);
         }

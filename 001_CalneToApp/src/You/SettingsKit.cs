@@ -146,19 +146,19 @@ internal static class SettingsKit
 
         // An explicit lead always wins; the glyph is used only when no lead is passed, and is
         // drawn centred in a Slot-sized square (40 by 40, icon size 20).
-        FrameworkElement? lead2 = lead;
-        if (lead2 is null && glyph is not null)
-            lead2 = new Grid
+        FrameworkElement? shownLead = lead;
+        if (shownLead is null && glyph is not null)
+            shownLead = new Grid
             {
                 Width = Slot, Height = Slot,
                 Children = { Glyph(glyph, GlyphSize, glyphInk ?? B("SXTextBrush")) }
             };
-        if (lead2 is not null)
+        if (shownLead is not null)
         {
             // The lead is left in column 0 by default, and centring it keeps it level with the
             // texts whether the row has one line or two.
-            lead2.VerticalAlignment = VerticalAlignment.Center;
-            row.Children.Add(lead2);
+            shownLead.VerticalAlignment = VerticalAlignment.Center;
+            row.Children.Add(shownLead);
         }
 
         StackPanel texts = new()
@@ -179,13 +179,13 @@ internal static class SettingsKit
 
         // The trailing element is added only if it is a FrameworkElement; any other UIElement that
         // is passed is not placed in the row.
-        if (trailing is FrameworkElement trailing2)
+        if (trailing is FrameworkElement trailingElement)
         {
-            trailing2.VerticalAlignment = VerticalAlignment.Center;
-            Grid.SetColumn(trailing2, 2);
-            row.Children.Add(trailing2);
+            trailingElement.VerticalAlignment = VerticalAlignment.Center;
+            Grid.SetColumn(trailingElement, 2);
+            row.Children.Add(trailingElement);
         }
-        if (lead2 is null)
+        if (shownLead is null)
             Grid.SetColumnSpan(texts, 1);
 
         return row;
@@ -442,9 +442,9 @@ internal static class SettingsKit
         underline.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
         underline.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
         underline.Children.Add(new Ellipse { Width = Inset, Height = Inset, Fill = B("SXBrandBrush"), VerticalAlignment = VerticalAlignment.Center });
-        Border bar2 = new() { Height = 5, CornerRadius = new(2.5), Background = soft, VerticalAlignment = VerticalAlignment.Center };
-        Grid.SetColumn(bar2, 1);
-        underline.Children.Add(bar2);
+        Border softBar = new() { Height = 5, CornerRadius = new(2.5), Background = soft, VerticalAlignment = VerticalAlignment.Center };
+        Grid.SetColumn(softBar, 1);
+        underline.Children.Add(softBar);
         Grid.SetRow(underline, 1);
         content.Children.Add(underline);
 
