@@ -565,9 +565,9 @@ public sealed partial class MainWindow : Window
                 return;
             }
             slipsFor = _account.User?.Id;
-            if (Pages.Content is Slips.SlipTrackerPage stracker)
+            if (Pages.Content is Slips.SlipTrackerPage tracker)
             {
-                stracker.Refresh();
+                tracker.Refresh();
             }
         };
         // Stops the streak link and unlock inbox when the window really closes; a hide does not
@@ -1471,9 +1471,9 @@ public sealed partial class MainWindow : Window
         // Example: past runs (100, 200) and (300, 400) plus a live start of 500 give three spans,
         // the last one open.
         var spans = local.Past.Select(p => new Core.Challenges.Span(p.StartMs, p.EndMs)).ToList();
-        if (local.StartMs is { } livSt)
+        if (local.StartMs is { } liveStart)
         {
-            spans.Add(new Core.Challenges.Span(livSt, null));
+            spans.Add(new Core.Challenges.Span(liveStart, null));
         }
         IReadOnlyList<Core.Challenges.Span> ordered = [.. spans.OrderBy(s => s.Start)];
         // Current only while the guard answers with adult blocking on.

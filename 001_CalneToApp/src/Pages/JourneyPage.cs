@@ -303,9 +303,9 @@ public sealed partial class JourneyPage : UserControl
         // Rows and glyphs line up index for index. A golden step adds one more glyph, so the last
         // row still gets a link drawn to it.
         var rows = JourneyPanel.Rows(s, pays);
-        var di = JourneyPanel.GoldenStepOf(s, pays);
+        var golden = JourneyPanel.GoldenStepOf(s, pays);
         var glyphs = rows.Select(r => JourneyPanel.Node(r.Slot)).ToList();
-        if (di != null) glyphs.Add(di.Earned ? DayNodeState.Golden : DayNodeState.Gold);
+        if (golden != null) glyphs.Add(golden.Earned ? DayNodeState.Golden : DayNodeState.Gold);
 
         var list = new StackPanel { Spacing = 14 };
         for (var i = 0; i < rows.Count; i++) {
@@ -335,10 +335,10 @@ public sealed partial class JourneyPage : UserControl
                 : row.Kind is JourneyPanel.Kind.CheckIn ? 1 : 2] = step;
             list.Children.Add(step);
         }
-        if (di != null)
-            list.Children.Add(PanelKit.Step(di.Earned ? DayNodeState.Golden : DayNodeState.Gold,
-                TrailIcon.Star, di.Title, di.Line,
-                Theme.Get(di.Earned ? "SXSunInkBrush" : "SXText2Brush"), Theme.Get("SXSunInkBrush"), null, null));
+        if (golden != null)
+            list.Children.Add(PanelKit.Step(golden.Earned ? DayNodeState.Golden : DayNodeState.Gold,
+                TrailIcon.Star, golden.Title, golden.Line,
+                Theme.Get(golden.Earned ? "SXSunInkBrush" : "SXText2Brush"), Theme.Get("SXSunInkBrush"), null, null));
         return PanelKit.Surface(list, new Thickness(18, 14, 18, 14));
     }
 

@@ -972,10 +972,10 @@ internal sealed class PlansSheet : Grid
         // Below a hairline: checking again, writing to us, and the receipt line.
         stack.Children.Add(LearnKit.Hairline("SXLineSoftBrush"));
         stack.Children.Add(Kit.Text(PlansWords.StillWaiting, "SXCaption", "SXText3Brush"));
-        var askagain = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        askagain.Children.Add(ShopKit.Sx(PlansWords.CheckAgain, ShopKit.Look.Ghost, () => CheckAgainAsync(), small: true));
-        askagain.Children.Add(ShopKit.Sx(PlansWords.WriteToUs, ShopKit.Look.Ghost, _doors.Contact, small: true));
-        stack.Children.Add(askagain);
+        var askAgain = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        askAgain.Children.Add(ShopKit.Sx(PlansWords.CheckAgain, ShopKit.Look.Ghost, () => CheckAgainAsync(), small: true));
+        askAgain.Children.Add(ShopKit.Sx(PlansWords.WriteToUs, ShopKit.Look.Ghost, _doors.Contact, small: true));
+        stack.Children.Add(askAgain);
         stack.Children.Add(Kit.Text(PlansWords.Receipt, "SXCaption", "SXText3Brush"));
         return stack;
     }

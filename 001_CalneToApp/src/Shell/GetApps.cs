@@ -205,8 +205,8 @@ public static class GetApps {
         Child = Kit.Nunito(Soon, 12, FontWeights.ExtraBold, "SXText2Brush", false)
       };
     }
-    if (badge is FrameworkElement bite) {
-      bite.VerticalAlignment = VerticalAlignment.Center;
+    if (badge is FrameworkElement badgeElement) {
+      badgeElement.VerticalAlignment = VerticalAlignment.Center;
     }
 
     // Plate and badge size to their content and the words take the remaining star width, so a

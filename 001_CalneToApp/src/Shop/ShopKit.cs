@@ -485,10 +485,10 @@ internal static class ShopKit
         AutomationProperties.SetLiveSetting(words, AutomationLiveSetting.Polite);
 
         // The words column stretches, and the buttons column takes only the width they need.
-        var deed = new Grid { ColumnSpacing = 14 };
-        deed.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        deed.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        deed.Children.Add(words);
+        var columns = new Grid { ColumnSpacing = 14 };
+        columns.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        columns.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        columns.Children.Add(words);
 
         var actions = new StackPanel {
             Spacing = 8,
@@ -498,7 +498,7 @@ internal static class ShopKit
         // Buttons stack top to bottom in the order passed; none passed leaves an empty column.
         foreach (var button in buttons) actions.Children.Add(button);
         Grid.SetColumn(actions, 1);
-        deed.Children.Add(actions);
+        columns.Children.Add(actions);
 
         // MinHeight lets the card grow past DockHeight when the words wrap.
         return new Border {
@@ -508,7 +508,7 @@ internal static class ShopKit
             CornerRadius = new CornerRadius(20),
             Padding = new Thickness(20, 14, 14, 14),
             MinHeight = DockHeight,
-            Child = deed
+            Child = columns
         };
     }
 

@@ -128,7 +128,7 @@ internal sealed class NightBand : Grid
         _nowLabel.Background = Theme.Get("SXSunkBrush");
         _nowLabel.BorderBrush = Theme.Get("SXLineSoftBrush");
         _nowText.Foreground = Theme.Get("SXText2Brush");
-        if (_moon.Content is Border haul) haul.BorderBrush = Theme.Get(On ? "SXBrandBrush" : "SXLineBrush");
+        if (_moon.Content is Border moonBorder) moonBorder.BorderBrush = Theme.Get(On ? "SXBrandBrush" : "SXLineBrush");
     }
 
     private static void Put(UIElement e, double x, double y)

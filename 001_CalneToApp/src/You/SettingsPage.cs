@@ -830,10 +830,10 @@ public sealed partial class SettingsPage : UserControl
         foreach ((Shell.StoreMark.Platform platform, string name) in Shell.GetApps.Stores)
         {
             UIElement mark = Shell.StoreMark.Draw(platform, 15, true);
-            if (mark is FrameworkElement stair)
+            if (mark is FrameworkElement markElement)
             {
-                stair.VerticalAlignment = VerticalAlignment.Center;
-                ToolTipService.SetToolTip(stair, name);
+                markElement.VerticalAlignment = VerticalAlignment.Center;
+                ToolTipService.SetToolTip(markElement, name);
             }
             marks.Children.Add(mark);
         }
