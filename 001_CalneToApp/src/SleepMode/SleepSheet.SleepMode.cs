@@ -451,13 +451,13 @@ internal sealed partial class SleepSheet : Grid
         AutomationProperties.SetName(this, line is null ? title : title + ". " + line);
     }
 
-    static SleepSheet Make(double width, string title, string? text, string? mark, FrameworkElement? duck,
+    static SleepSheet Make(double width, string title, string? text, string? mark, FrameworkElement? lead,
         bool big, IReadOnlyList<UIElement> body, IReadOnlyList<Button> actions, Action close)
     {
         // Passes the same close action to both the constructor and Fill, so the scrim, Escape and
         // the stored action all agree from the start.
         var sheet = new SleepSheet(width, close);
-        sheet.Fill(title, text, mark, duck, big, body, actions, close);
+        sheet.Fill(title, text, mark, lead, big, body, actions, close);
         return sheet;
     }
 

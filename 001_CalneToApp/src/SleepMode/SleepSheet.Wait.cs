@@ -29,7 +29,7 @@ internal sealed partial class SleepSheet : Grid
   public static SleepSheet StartWait(Action start, Action cancel) => Make(width: 460,
     title: Lang.T("Start the 72-hour wait?"),
     text: Lang.T("Sleep mode is locked, so a shorter night or another app waits 72 hours first. Until then, the night stays as it is."),
-    mark: null, duck: Ember(EmberMood.Sleepy, 72), big: false, body: System.Array.Empty<UIElement>(), actions: [
+    mark: null, lead: Ember(EmberMood.Sleepy, 72), big: false, body: System.Array.Empty<UIElement>(), actions: [
       SleepKit.Secondary(Lang.T("Not now"), cancel),
       SleepKit.Primary(Lang.T("Start the 72-hour wait"), start)], close: cancel);
 
@@ -55,7 +55,7 @@ internal sealed partial class SleepSheet : Grid
       });
       return Make(width: 460, title: Lang.F("Unlocking in {0}", SleepWords.Left(ends - now)),
         text: Lang.F("Sleep mode stays locked until {0}.", SleepWords.ShortWithTime(ends, now)),
-        mark: null, duck: Ember(EmberMood.Determined, 72), big: false, body: System.Array.Empty<UIElement>(),
+        mark: null, lead: Ember(EmberMood.Determined, 72), big: false, body: System.Array.Empty<UIElement>(),
         actions: [SleepKit.Secondary(Lang.T("Close"), close), keep], close: close);
     }
 
@@ -70,7 +70,7 @@ internal sealed partial class SleepSheet : Grid
     });
     return Make(width: 460, title: Lang.T("Unlock Sleep mode?"),
       text: Lang.T("Unlocking takes a 72-hour wait. Sleep mode stays on and locked until it ends, and you can cancel any time."),
-      mark: null, duck: Ember(EmberMood.Sleepy, 72), big: false, body: System.Array.Empty<UIElement>(),
+      mark: null, lead: Ember(EmberMood.Sleepy, 72), big: false, body: System.Array.Empty<UIElement>(),
       actions: [SleepKit.Secondary(Lang.T("Keep it locked"), close), start], close: close);
   }
 
@@ -259,7 +259,7 @@ internal sealed partial class SleepSheet : Grid
     ]);
     Button[] actions = [SleepKit.Secondary(Lang.T("Not now"), close), SleepKit.Primary(Lang.T("See Warrior"), seeWarrior)];
     return Make(width: 440, title: title, text: line, mark: Lang.T("Warrior"),
-      duck: new EmberView(120, EmberMood.Calm, EmberStage.Flame) { HorizontalAlignment = HorizontalAlignment.Center },
+      lead: new EmberView(120, EmberMood.Calm, EmberStage.Flame) { HorizontalAlignment = HorizontalAlignment.Center },
       big: false, body: [rows], actions: actions, close: close);
   }
 
@@ -286,7 +286,7 @@ internal sealed partial class SleepSheet : Grid
     IReadOnlyList<PickableApp> apps = [];
     search.TextChanged += (_, _) => Render();
 
-    var sheet = Make(width: 480, title: Lang.T("Let apps through at night"), text: null, mark: null, duck: null, big: false, body: [search, frame],
+    var sheet = Make(width: 480, title: Lang.T("Let apps through at night"), text: null, mark: null, lead: null, big: false, body: [search, frame],
       actions: [SleepKit.Secondary(Lang.T("Cancel"), cancel), SleepKit.Primary(Lang.T("Done"), () => done(picked))], close: cancel);
     sheet.Loaded += async (_, _) =>
     {
