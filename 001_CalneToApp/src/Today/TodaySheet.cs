@@ -667,7 +667,6 @@ public sealed class TodaySheet : Grid
                 // empty status.
                 AutomationProperties.SetItemStatus(tile, on ? Lang.T("Selected") : "");
 
-                var piece0 = piece;
                 tile.Click += async (_, _) =>
                 {
                     // Pressing the one already worn answers nothing.
@@ -688,7 +687,7 @@ public sealed class TodaySheet : Grid
                     // it is plain which one is holding the picture now.
                     foreach (var t in tiles)
                     {
-                        t.Button.Opacity = t.Piece == piece0 ? 1 : 0.6;
+                        t.Button.Opacity = t.Piece == piece ? 1 : 0.6;
                     }
 
                     // The ring goes into this tile's own art grid, top right, in the corner the
@@ -707,7 +706,7 @@ public sealed class TodaySheet : Grid
                     // Whatever the answer, the ring goes, the flag clears and every tile returns
                     // to full opacity. Success closes the sheet; failure leaves it open and shows
                     // the message.
-                    var ok = await pick(piece0);
+                    var ok = await pick(piece);
                     saving = false;
                     art.Children.Remove(working);
                     foreach (var t in tiles)
