@@ -16,7 +16,7 @@ public partial class App : Application
     Window? _window;
     Agent.AgentHost? _agent;
     Mutex? _agentOnly;
-    Mutex? _one;
+    Mutex? _windowOnly;
 
     public App()
     {
@@ -49,10 +49,10 @@ public partial class App : Application
             return;
         }
         var argv = Environment.GetCommandLineArgs().Skip(1).ToArray();
-        var oneCopy = true;
         var sos = argv.Contains("--sos", StringComparer.OrdinalIgnoreCase);
         var remove = argv.Contains("--remove", StringComparer.OrdinalIgnoreCase);
         var page = Core.Extension.HostRequest.PageFromArguments(argv);
+        var oneCopy = true;
         if (oneCopy && !BeTheOne(sos, remove, page)) { Exit(); return; }
 
         var openLater = StartNotifications();
@@ -69,13 +69,13 @@ public partial class App : Application
     // it keeps trying for up to ten seconds.
     bool BeTheOne(bool sos, bool remove, string? page)
     {
-        _one = new Mutex(false, "Local\\CalneTo.App");
+        _windowOnly = new Mutex(false, "Local\\CalneTo.App");
         var deadline = DateTimeOffset.UtcNow + TimeSpan.FromSeconds(10);
         bool mine;
         while (true)
         {
             // WaitOne(0) polls without blocking; an abandoned mutex still counts as acquired.
-            try { if (_one.WaitOne(0)) { mine = true; break; } }
+            try { if (_windowOnly.WaitOne(0)) { mine = true; break; } }
             catch (AbandonedMutexException) { mine = true; break; }
             // The running copy is asked only when the mutex is taken; if it accepts, this copy
             // leaves.
