@@ -52,8 +52,7 @@ public partial class App : Application
         var sos = argv.Contains("--sos", StringComparer.OrdinalIgnoreCase);
         var remove = argv.Contains("--remove", StringComparer.OrdinalIgnoreCase);
         var page = Core.Extension.HostRequest.PageFromArguments(argv);
-        var oneCopy = true;
-        if (oneCopy && !BeTheOne(sos, remove, page)) { Exit(); return; }
+        if (!BeTheOne(sos, remove, page)) { Exit(); return; }
 
         var openLater = StartNotifications();
         var window = new MainWindow();

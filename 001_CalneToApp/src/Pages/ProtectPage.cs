@@ -250,7 +250,7 @@ public sealed partial class ProtectPage : UserControl
         // group for assistive technology.
         foreach (var chip in top.Chips) chips.Children.Add(ChipView(chip));
         AutomationProperties.SetName(chips, ProtectWords.LayersLabel);
-        var card = new Border
+        return new Border
         {
             Padding = new Thickness(20, 18, 20, 18),
             CornerRadius = new CornerRadius(20),
@@ -258,7 +258,6 @@ public sealed partial class ProtectPage : UserControl
             BorderBrush = Theme.Get("SXLineSoftBrush"), BorderThickness = new Thickness(1),
             Child = Kit.Stack(18, grid, chips),
         };
-        return card;
     }
 
     // One layer chip: a status dot, the layer's title and a chevron in a pill

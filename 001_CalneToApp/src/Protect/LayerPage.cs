@@ -199,8 +199,7 @@ public sealed partial class LayerPage : UserControl
     Grid Header()
     {
         var header = Shell.Kit.Header(LayerPages.Title(_id), line: null);
-        var grid = Shell.Kit.PushedHeader(header, _back);
-        return grid;
+        return Shell.Kit.PushedHeader(header, _back);
     }
 
     /// <summary>

@@ -272,8 +272,7 @@ public sealed class RemovePage : UserControl
     private Grid Header()
     {
         // PushedHeader hands back its back button so that Draw can hide it during removal.
-        var grid = Kit.PushedHeader(Kit.Header(RemovalWords.Remove), _back, out _backButton);
-        return grid;
+        return Kit.PushedHeader(Kit.Header(RemovalWords.Remove), _back, out _backButton);
     }
 
     private void Draw()

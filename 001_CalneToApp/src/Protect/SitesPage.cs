@@ -664,7 +664,7 @@ public sealed partial class SitesPage : UserControl
     /// </summary>
     private static FrameworkElement Crown(Brush ink)
     {
-        var crown = new Microsoft.UI.Xaml.Shapes.Path
+        return new Microsoft.UI.Xaml.Shapes.Path
         {
             Data = Pieces.Geometry("M1.5,4.5 L5,8 L8,2.5 L11,8 L14.5,4.5 L13.3,12 L2.7,12 Z M2.7,13 L13.3,13 L13.3,14.8 L2.7,14.8 Z"),
             Fill = ink,
@@ -673,7 +673,6 @@ public sealed partial class SitesPage : UserControl
             Height = 13,
             VerticalAlignment = VerticalAlignment.Center
         };
-        return crown;
     }
 
     /// <summary>

@@ -1223,7 +1223,7 @@ public sealed class TodaySheet : Grid
     /// </summary>
     private static FrameworkElement Tick(bool yes)
     {
-        var mark = new FontIcon
+        return new FontIcon
         {
             Glyph = yes ? "\uE73E" : "\uE738",
             FontSize = yes ? 14 : 12,
@@ -1232,6 +1232,5 @@ public sealed class TodaySheet : Grid
             Foreground = Theme.Get(yes ? "SXLeafInkBrush" : "SXText3Brush"),
             HorizontalAlignment = HorizontalAlignment.Center,
         };
-        return mark;
     }
 }
