@@ -785,14 +785,14 @@ public sealed partial class MainWindow : Window
             return;
         }
         _passRects = rects.ToArray();
-        var untracked = InputNonClientPointerSource.GetForWindowId(AppWindow.Id);
+        var nonClient = InputNonClientPointerSource.GetForWindowId(AppWindow.Id);
         if (_passRects.Length == 0)
         {
             // No exempt control left: the region is cleared rather than set to an empty list.
-            untracked.ClearRegionRects(NonClientRegionKind.Passthrough);
+            nonClient.ClearRegionRects(NonClientRegionKind.Passthrough);
             return;
         }
-        untracked.SetRegionRects(NonClientRegionKind.Passthrough, _passRects);
+        nonClient.SetRegionRects(NonClientRegionKind.Passthrough, _passRects);
     }
 
     /// <summary>The title strip stocked with the toggle, passed through there.</summary>

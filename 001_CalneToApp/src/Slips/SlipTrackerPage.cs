@@ -367,10 +367,10 @@ public sealed class SlipTrackerPage : U.UserControl
         column.Margin = new Thickness(0, 0, 0, 16);
         grid.Children.Add(new ScrollViewer { Content = column, VerticalScrollBarVisibility = ScrollBarVisibility.Hidden });
 
-        var side_ = new U.Grid { RowSpacing = 10 };
-        side_.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        side_.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-        side_.Children.Add(SlipKit.SectionLabel(SlipWords.Timeline));
+        var timelineColumn = new U.Grid { RowSpacing = 10 };
+        timelineColumn.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        timelineColumn.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+        timelineColumn.Children.Add(SlipKit.SectionLabel(SlipWords.Timeline));
         // The right margin keeps content clear of the scrollbar; top alignment keeps a short
         // timeline from stretching.
         side.Margin = new Thickness(0, 0, 4, 24);
@@ -379,9 +379,9 @@ public sealed class SlipTrackerPage : U.UserControl
         // Its own scroll, so a longer history scrolls here and the calendar column stays put (§9.6.8).
         _timelineScroll = new ScrollViewer { Content = side, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         U.Grid.SetRow(_timelineScroll, 1);
-        side_.Children.Add(_timelineScroll);
-        U.Grid.SetColumn(side_, 1);
-        grid.Children.Add(side_);
+        timelineColumn.Children.Add(_timelineScroll);
+        U.Grid.SetColumn(timelineColumn, 1);
+        grid.Children.Add(timelineColumn);
         return grid;
     }
 

@@ -98,16 +98,16 @@ internal sealed partial class SosSheet : Grid
         // The best-run row shows only when the facts carry one.
         if (facts.BestDays is { } best)
         {
-            var best_ = new StackPanel { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 14,
+            var bestRow = new StackPanel { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 14,
                 Margin = new Microsoft.UI.Xaml.Thickness(4, 18, 4, 0) };
             var flame = TodayKit.Flame(EmberStages.ForDay(best), 40);
             AutomationProperties.SetAccessibilityView(flame, AccessibilityView.Raw);
-            best_.Children.Add(flame);
-            var wordsB = new StackPanel { Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
-            wordsB.Children.Add(Kit.Fredoka(SosWords.Best(best), 18, "SXTextBrush"));
-            wordsB.Children.Add(Kit.Nunito(SosWords.BestLine, 14, FontWeights.Bold, "SXText2Brush"));
-            best_.Children.Add(wordsB);
-            column.Children.Add(best_);
+            bestRow.Children.Add(flame);
+            var bestWords = new StackPanel { Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
+            bestWords.Children.Add(Kit.Fredoka(SosWords.Best(best), 18, "SXTextBrush"));
+            bestWords.Children.Add(Kit.Nunito(SosWords.BestLine, 14, FontWeights.Bold, "SXText2Brush"));
+            bestRow.Children.Add(bestWords);
+            column.Children.Add(bestRow);
         }
 
         // Opens the picker: _editing makes RefreshNow choose Pick even with reasons saved, and

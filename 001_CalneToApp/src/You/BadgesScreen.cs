@@ -101,11 +101,11 @@ public sealed class BadgesScreen : UserControl
         Content = _root;
 
         // Alt+← で戻る. シートが前にあるあいだは戻りません.
-        var back2 = new KeyboardAccelerator { Key = VirtualKey.Left, Modifiers = VirtualKeyModifiers.Menu };
+        var backKey = new KeyboardAccelerator { Key = VirtualKey.Left, Modifiers = VirtualKeyModifiers.Menu };
         // The key press is marked handled even while a sheet is open, so it is swallowed instead
         // of going back.
-        back2.Invoked += (_, e) => { e.Handled = true; if (_sheet is null) _back(); };
-        KeyboardAccelerators.Add(back2);
+        backKey.Invoked += (_, e) => { e.Handled = true; if (_sheet is null) _back(); };
+        KeyboardAccelerators.Add(backKey);
         // Hidden placement keeps the shortcut from appearing in tooltips.
         KeyboardAcceleratorPlacementMode = KeyboardAcceleratorPlacementMode.Hidden;
 

@@ -95,19 +95,19 @@ internal static class LanguageRow
         heading.VerticalAlignment = VerticalAlignment.Center;
         AutomationProperties.SetHeadingLevel(heading, AutomationHeadingLevel.Level1);
         header.Children.Add(heading);
-        var close_ = new Button();
-        close_.Style = (Style)Application.Current.Resources["SXPlainButton"];
-        close_.Content = new Border
+        var closeButton = new Button();
+        closeButton.Style = (Style)Application.Current.Resources["SXPlainButton"];
+        closeButton.Content = new Border
         {
             Width = 32, Height = 32, CornerRadius = new CornerRadius(16),
             Background = SettingsKit.B("SXSunkBrush"),
             Child = SettingsKit.Glyph("\uE711", 12, SettingsKit.B("SXText2Brush"), true),
         };
-        AutomationProperties.SetName(close_, Lang.T("Close"));
-        ToolTipService.SetToolTip(close_, Lang.T("Close"));
-        close_.Click += (_, _) => close();
-        Grid.SetColumn(close_, 1);
-        header.Children.Add(close_);
+        AutomationProperties.SetName(closeButton, Lang.T("Close"));
+        ToolTipService.SetToolTip(closeButton, Lang.T("Close"));
+        closeButton.Click += (_, _) => close();
+        Grid.SetColumn(closeButton, 1);
+        header.Children.Add(closeButton);
         grid.Children.Add(header);
 
         var note = Kit.Nunito(Lang.F("{0} speaks your phone’s language. Pick another one only if you want to.", "CalneTo"),
