@@ -920,17 +920,17 @@ public sealed partial class MainWindow : Window
         _rows.Clear();
         foreach (var place in Places.Sidebar)
         {
-            Places_Add(place);
+            AddPlaceRow(place);
         }
         PlaceList.Children.Add(SidebarHairline.Make());
         foreach (var place in Places.Yours)
         {
-            Places_Add(place, Places.Keys(place));
+            AddPlaceRow(place, Places.Keys(place));
         }
         DrawFoot();
     }
 
-    private void Places_Add(Place place, string? keys = null)
+    private void AddPlaceRow(Place place, string? keys = null)
     {
         var row = new SidebarRow(place, keys);
         // A pane pick is a fresh doorway: the back stack holds pages to return to, not steps.
