@@ -300,13 +300,12 @@ internal sealed partial class SleepSheet : Grid
     /// line and any warning, then Not now and Turn on.</summary>
     public static SleepSheet VpnAppsAsk(IReadOnlyList<FoundVpn> found, Action turnOn, Action cancel)
     {
-        var found_ = found;
         // One dialog always: the found rows when there are any, then the
         // always-on paragraph either way.
         var content = new List<UIElement>();
-        if (found_.Count > 0)
+        if (found.Count > 0)
         {
-            var rows = found_.Select(v => SleepKit.SummaryRow(
+            var rows = found.Select(v => SleepKit.SummaryRow(
                 v.Name, "\uEA18", SleepKit.Hue.Sun, VpnApps.NoInternet)).ToArray();
             content.Add(SleepKit.Summary(VpnApps.OnThisPc, rows));
         }
@@ -320,7 +319,7 @@ internal sealed partial class SleepSheet : Grid
             content.Add(SleepKit.Callout(new SleepCallout(warning, CalloutHue.Sun, SleepGlyph.Alert)));
         }
 
-        return Make(500, VpnApps.AskTitle, VpnApps.AskLine(found_),
+        return Make(500, VpnApps.AskTitle, VpnApps.AskLine(found),
             null, Ember(EmberMood.Wink, 84), true, content,
             [SleepKit.Secondary(VpnApps.NotNow, cancel), SleepKit.Primary(VpnApps.TurnOn, turnOn)], cancel);
     }
