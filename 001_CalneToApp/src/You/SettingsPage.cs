@@ -1378,9 +1378,8 @@ public sealed partial class SettingsPage : UserControl
         _asking = new Core.Me.LeavingModel(_doors.Day(), _account.Warrior,
             new Core.Me.TypedWord(YouWords.Word, "delete"), _link.TellAsync, null,
             Services.MeLink.Build, System.Globalization.CultureInfo.CurrentUICulture.Name, Services.MeLink.Device);
-        Core.Journey.EmberStage delStage = stage;
         Core.Me.MeWarrior? delUser = _account.WarriorMe;
-        Show(LeaveSheets.Delete(delStage,
+        Show(LeaveSheets.Delete(stage,
             delUser is not null && Core.Me.SettingsLogic.Renews(delUser),
             StayFromFirst, OpenDeleting));
     }
