@@ -21,7 +21,7 @@ internal sealed class SosLink(ProtectionWatcher watcher, PcStreak streak, Func<i
     : ISosLock
 {
     /// <summary>
-    /// The hard gate behind the lock button (Readme §14 #45): PC protection is what this PC has to
+    /// The hard gate behind the lock button: PC protection is what this PC has to
     /// offer, and if the Mac has not said so out loud the switch stays dark — no effect to announce.
     /// SOS also rides a credentialled policy proposal (Readme §11.3.2): no credential, no button.
     /// </summary>
@@ -37,13 +37,13 @@ internal sealed class SosLink(ProtectionWatcher watcher, PcStreak streak, Func<i
     /// </summary>
     public bool AdultBlockerOn => watcher.Policy is { } p ? p.Blocker.Adult : (watcher.Status?.AdultBlocker ?? false);
 
-    /// <summary>set by the window: an indicator whose sender fails must unlight (Readme §14 #45-b)</summary>
+    /// <summary>set by the window: an indicator whose sender fails must unlight</summary>
     public Action<DateTimeOffset>? Refused { get; set; }
 
     /// <summary>
     /// "Lock apps for an hour" reaches here only through the room's bar in the OPEN state: the call
     /// is the trigger, the open popover is the consent. Shown is not sent — the PC is asking for an
-    /// hour from now, where the user is asking for the lock they can already see (next ask #3).
+    /// hour from now, where the user is asking for the lock they can already see.
     /// </summary>
     public bool StartSos(DateTimeOffset until)
     {
