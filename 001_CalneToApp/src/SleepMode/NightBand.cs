@@ -15,7 +15,7 @@ using Microsoft.UI.Xaml.Media;
 using CalneTo.App.Shell;
 using CalneTo.Core.SleepMode;
 using Windows.System;
-using WindowsShapes = Microsoft.UI.Xaml.Shapes;
+using Shapes = Microsoft.UI.Xaml.Shapes;
 using static CalneTo.Core.SleepMode.NightBandMath;
 
 namespace CalneTo.App.SleepMode;
@@ -24,9 +24,9 @@ namespace CalneTo.App.SleepMode;
 internal sealed class NightBand : Grid
 {
     private readonly Canvas _canvas;
-    private readonly WindowsShapes.Rectangle _track;
-    private readonly WindowsShapes.Rectangle[] _pieces;
-    private readonly WindowsShapes.Rectangle _nowLine;
+    private readonly Shapes.Rectangle _track;
+    private readonly Shapes.Rectangle[] _pieces;
+    private readonly Shapes.Rectangle _nowLine;
     private readonly Border _nowLabel;
     private readonly TextBlock _nowText;
     private readonly Grid _sleeper;
@@ -63,9 +63,9 @@ internal sealed class NightBand : Grid
     {
         (_sleeper, _onDrag, _onRelease) = (sleeper, onDrag, onRelease);
         _canvas = new Canvas { Height = NightBandMath.Height, Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent) };
-        _track = new WindowsShapes.Rectangle { Height = Track, RadiusX = Track / 2, RadiusY = Track / 2, StrokeThickness = 1 };
-        _pieces = [.. Enumerable.Range(0, 2).Select(_ => new WindowsShapes.Rectangle { Height = Track, RadiusX = Track / 2, RadiusY = Track / 2 })];
-        _nowLine = new WindowsShapes.Rectangle { Width = 2, Height = TrackY - 34 };
+        _track = new Shapes.Rectangle { Height = Track, RadiusX = Track / 2, RadiusY = Track / 2, StrokeThickness = 1 };
+        _pieces = [.. Enumerable.Range(0, 2).Select(_ => new Shapes.Rectangle { Height = Track, RadiusX = Track / 2, RadiusY = Track / 2 })];
+        _nowLine = new Shapes.Rectangle { Width = 2, Height = TrackY - 34 };
         _nowText = new TextBlock { FontSize = 12 };
         _nowLabel = new Border { CornerRadius = new(10), BorderThickness = new(1), Padding = new(8, 2, 8, 3), Child = _nowText };
         _moon = Knob(SleepPart.Bedtime);
