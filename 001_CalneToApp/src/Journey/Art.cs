@@ -215,7 +215,7 @@ internal static class Art
     private static Path Fill(string d, uint rgb, double alpha = 1) => new()
     {
         Data = Pieces.Geometry(Spell(d)),
-        Fill = Jc.P(rgb, alpha)
+        Fill = JourneyColors.P(rgb, alpha)
     };
 
     /// <summary>
@@ -248,7 +248,7 @@ internal static class Art
         // Layers bottom to top: shadow disc, lit face, rim ring, leaf, leaf vein, white highlight
         // arc.
         var art = new Canvas { Width = 24, Height = 24 };
-        art.Children.Add(At(new Ellipse { Width = 21, Height = 21, Fill = Jc.P(0xD08A0E, 1) }, 1.5, 2.5));
+        art.Children.Add(At(new Ellipse { Width = 21, Height = 21, Fill = JourneyColors.P(0xD08A0E, 1) }, 1.5, 2.5));
         // Absolute mapping puts centre and radius in the face ellipse's own 21-unit space: the
         // centre is 35% across and 30% down (7.35/21, 6.3/21) and the radius is 0.8 of the
         // diameter.
@@ -260,18 +260,18 @@ internal static class Art
             RadiusX = 16.8,
             RadiusY = 16.8
         };
-        shine.GradientStops.Add(new GradientStop { Color = Jc.C(0xFFE48A, 1), Offset = 0 });
-        shine.GradientStops.Add(new GradientStop { Color = Jc.C(0xFFC53D, 1), Offset = 0.55 });
-        shine.GradientStops.Add(new GradientStop { Color = Jc.C(0xF0A91C, 1), Offset = 1 });
+        shine.GradientStops.Add(new GradientStop { Color = JourneyColors.C(0xFFE48A, 1), Offset = 0 });
+        shine.GradientStops.Add(new GradientStop { Color = JourneyColors.C(0xFFC53D, 1), Offset = 0.55 });
+        shine.GradientStops.Add(new GradientStop { Color = JourneyColors.C(0xF0A91C, 1), Offset = 1 });
         // The face sits 1.4 units above the shadow disc (1.1 against 2.5), so only a crescent of
         // shadow shows below.
         art.Children.Add(At(new Ellipse { Width = 21, Height = 21, Fill = shine }, 1.5, 1.1));
         // The ring's centre, 4.4+7.6 by 4+7.6, is 12 by 11.6, the same as the face's 1.5+10.5 by
         // 1.1+10.5.
-        art.Children.Add(At(new Ellipse { Width = 15.2, Height = 15.2, Stroke = Jc.P(0xE5A01C, 1), StrokeThickness = 1.4 }, 4.4, 4));
+        art.Children.Add(At(new Ellipse { Width = 15.2, Height = 15.2, Stroke = JourneyColors.P(0xE5A01C, 1), StrokeThickness = 1.4 }, 4.4, 4));
         art.Children.Add(Fill("M8.2 15.4C8.2 10.6 11 7.8 16 7.6C16 12.4 13 15.4 8.2 15.4Z", 0xE09A12));
-        art.Children.Add(Stroke("M8.6 15C10.4 12.8 12.2 11.2 14.4 9.8", Jc.P(0xFFE7A0, 1), 1.1));
-        art.Children.Add(Stroke("M6 8.2C7 6 9 4.8 11 4.6", Jc.P(0xFFFFFF, 0.75), 1.5));
+        art.Children.Add(Stroke("M8.6 15C10.4 12.8 12.2 11.2 14.4 9.8", JourneyColors.P(0xFFE7A0, 1), 1.1));
+        art.Children.Add(Stroke("M6 8.2C7 6 9 4.8 11 4.6", JourneyColors.P(0xFFFFFF, 0.75), 1.5));
         return Scaled(art, 24, 24, size, size);
     }
 
@@ -283,7 +283,7 @@ internal static class Art
         static Rectangle R(double x, double y, double w, double h, double r, uint rgb)
         {
             var d = new Rectangle { Width = w, Height = h, RadiusX = r, RadiusY = r };
-            d.Fill = Jc.P(rgb, 1);
+            d.Fill = JourneyColors.P(rgb, 1);
             return At(d, x, y);
         }
         // Order matters: body, base strip, plank line, lid fill, lid outline, vertical strap,
@@ -296,16 +296,16 @@ internal static class Art
             {
                 R(8, 28, 48, 28, 5, 0xB07A45),
                 R(8, 50, 48, 6, 3, 0x93623A),
-                Stroke("M14 34L50 34", Jc.P(0xC9925A, 1), 2),
+                Stroke("M14 34L50 34", JourneyColors.P(0xC9925A, 1), 2),
                 Fill("M8 26C8 12 56 12 56 26L56 30L8 30Z", 0xC9864A),
-                Stroke("M8 26C8 12 56 12 56 26", Jc.P(0x9C6232, 1), 3),
+                Stroke("M8 26C8 12 56 12 56 26", JourneyColors.P(0x9C6232, 1), 3),
                 R(28, 14, 8, 16, 0, 0xFFC53D),
                 R(6, 27, 52, 6, 3, 0xE0A21A),
                 R(27, 30, 10, 13, 3, 0xFFC53D)
             }
         };
         // The keyhole on the clasp.
-        art.Children.Add(At(new Ellipse { Width = 4, Height = 4, Fill = Jc.P(0x93623A, 1) }, 30, 34));
+        art.Children.Add(At(new Ellipse { Width = 4, Height = 4, Fill = JourneyColors.P(0x93623A, 1) }, 30, 34));
         // The height keeps the 64:60 field ratio: size 64 gives 60, size 32 gives 30.
         return Scaled(art, 64, 60, size, size * 60 / 64);
     }
@@ -320,9 +320,9 @@ internal static class Art
             Height = 40,
             Children =
             {
-                Stroke("M16 39L16 5", Jc.B("SXText2Brush"), 2.6),
+                Stroke("M16 39L16 5", JourneyColors.B("SXText2Brush"), 2.6),
                 Fill("M16 5.6C20.2 3.2 23.6 7.7 30.6 5.6L30.6 15.6C23.6 17.7 20.2 13.2 16 15.6Z", 0xFFC53D, 1),
-                Stroke("M16 5.6C20.2 3.2 23.6 7.7 30.6 5.6L30.6 15.6C23.6 17.7 20.2 13.2 16 15.6Z", Jc.P(0xE0A21A, 1), 2)
+                Stroke("M16 5.6C20.2 3.2 23.6 7.7 30.6 5.6L30.6 15.6C23.6 17.7 20.2 13.2 16 15.6Z", JourneyColors.P(0xE0A21A, 1), 2)
             }
         }, 32, 40, 32, 40);
         if (pointsLeft)
@@ -360,17 +360,17 @@ internal static class Art
             steamG.RenderTransform = sway;
         }
         // The stem rises from the pivot at 134,60 to 134,18.
-        steamG.Children.Add(Stroke("M134 60C134 46 132 32 134 18", Jc.P(0x4FA82F, 1), 5.5));
+        steamG.Children.Add(Stroke("M134 60C134 46 132 32 134 18", JourneyColors.P(0x4FA82F, 1), 5.5));
         // Leaves come in pairs: A and B low on the stem, C and D at its top, each lower one with a
         // paler crest line.
         const string scallopA = "M134 48C128.72 35.28 115.72 32.28 108 42C112.318 47.022 125.318 50.022 134 48Z";
         steamG.Children.Add(Fill(scallopA, 0x5DBE37, 1));
-        var crestA = Stroke("M131.4 47.4Q121.6 42.3 111.6 42.8", Jc.P(0xC4F0A4, 1), 1.6);
+        var crestA = Stroke("M131.4 47.4Q121.6 42.3 111.6 42.8", JourneyColors.P(0xC4F0A4, 1), 1.6);
         crestA.Opacity = 0.75;
         steamG.Children.Add(crestA);
         const string scallopB = "M134 42C145.58 50.22 158.58 45.72 160 33C153.477 30.978 140.477 35.478 134 42Z";
         steamG.Children.Add(Fill(scallopB, 0x7BD34E, 1));
-        var crestB = Stroke("M136.6 41.1Q147.9 40.2 156.4 34.3", Jc.P(0xC4F0A4, 1), 1.6);
+        var crestB = Stroke("M136.6 41.1Q147.9 40.2 156.4 34.3", JourneyColors.P(0xC4F0A4, 1), 1.6);
         crestB.Opacity = 0.75;
         steamG.Children.Add(crestB);
         const string scallopC = "M134 20C124 21 112 15 108 4C121 1 131 9 134 20Z";
@@ -383,7 +383,7 @@ internal static class Art
         // covers the stem's foot at y 60 and the pot never turns.
         placed.Children.Add(Fill("M112 64L156 64L150 98C149 102 119 102 118 98Z", 0xE0855A));
         placed.Children.Add(Fill("M111 56L157 56C159.761 56 162 58.239 162 61L162 64C162 66.761 159.761 69 157 69L111 69C108.239 69 106 66.761 106 64L106 61C106 58.239 108.239 56 111 56Z", 0xF09A6C));
-        placed.Children.Add(Stroke("M112 69L156 69", Jc.P(0xC86E45, 1), 2));
+        placed.Children.Add(Stroke("M112 69L156 69", JourneyColors.P(0xC86E45, 1), 2));
         art.Children.Add(placed);
         return Scaled(art, 120, 158, width, height);
     }
@@ -429,11 +429,11 @@ internal static class Art
                 BadgeRarity.Epic => [0xF1EAFF, 0xBBA2FA, 0x8D63EA, 0x3E1F85, 0xA884FA, 0x8250E6, 0x5429AE, 0x3E1F85],
                 _ => [0xFFF8DC, 0xFFD866, 0xE6A41A, 0x8F5A00, 0xFFD75E, 0xFFB82E, 0xDB8A00, 0x7A5000]
             })
-            : (Jc.Dark
+            : (JourneyColors.Dark
                 ? (uint[])[0x6F6893, 0x4F4872, 0x3B355B, 0x221D3E, 0x575079, 0x443E66, 0x332D52, 0xA9A3C6]
                 : [0xF8F7FA, 0xDBD8E6, 0xCBC6DB, 0xA9A3BE, 0xE8E6F0, 0xDDD9E8, 0xC3BED4, 0x8E8A9C]);
         // Earned badges take the rarity's inks, with any unknown rarity using the last set;
-        // unearned ones ignore rarity and use one grey set picked by Jc.Dark.
+        // unearned ones ignore rarity and use one grey set picked by JourneyColors.Dark.
         var cvs = new Canvas { Width = 168, Height = 216 };
         // The full shield moved 6 units down, as a drop shadow.
         cvs.Children.Add(new Path { Data = Pieces.Geometry(Shield(1, 6)), Fill = bss((sets[2], 0), (sets[3], 1)) });
@@ -467,15 +467,15 @@ internal static class Art
         // Larger digits start higher: 76 gives a top of 42.32, 44 gives 64.08.
         var digitTop = 94 - digitSize * 0.68;
         // A dropped copy of the digits under the face.
-        cvs.Children.Add(At(Digits(Jc.P(earned ? sets[3] : sets[2], 1)), 0, digitTop + 5));
+        cvs.Children.Add(At(Digits(JourneyColors.P(earned ? sets[3] : sets[2], 1)), 0, digitTop + 5));
         // The face copy is white when earned, otherwise sets[4], and sits 5 units above its
         // shadow.
-        cvs.Children.Add(At(Digits(earned ? (Brush)new SolidColorBrush(Microsoft.UI.Colors.White) : Jc.P(sets[4], 1)), 0, digitTop));
+        cvs.Children.Add(At(Digits(earned ? (Brush)new SolidColorBrush(Microsoft.UI.Colors.White) : JourneyColors.P(sets[4], 1)), 0, digitTop));
 
         // The ribbon: notched ends either side, a dropped plinth, then the band.
         uint[] band = earned
             ? [0xFFFDF7, 0xF0E1C6, 0xE9D6B4, 0xC4A979, 0x9E8355]
-            : (Jc.Dark
+            : (JourneyColors.Dark
                 ? (uint[])[sets[0], sets[1], sets[2], sets[3], sets[3]]
                 : [0xFFFFFF, 0xE8E6F0, 0xDBD8E6, 0xBDB7CF, 0xA9A3BE]);
         // Notched ribbon tails at each side in band[3], followed by darker fold triangles in
@@ -498,7 +498,7 @@ internal static class Art
             FontSize = 17,
             FontFamily = (FontFamily)Application.Current.Resources["SXTextBlackFont"],
             FontWeight = Microsoft.UI.Text.FontWeights.Black,
-            Foreground = Jc.P(sets[7], earned ? 1 : 0.7),
+            Foreground = JourneyColors.P(sets[7], earned ? 1 : 0.7),
             Width = 168,
             TextAlignment = TextAlignment.Center,
             // 0.12em, in thousandths.
@@ -533,7 +533,7 @@ internal static class Art
         };
         foreach (var (rgb, at) in stops)
         {
-            b.GradientStops.Add(new GradientStop { Color = Jc.C(rgb, 1), Offset = at });
+            b.GradientStops.Add(new GradientStop { Color = JourneyColors.C(rgb, 1), Offset = at });
         }
         return b;
     }

@@ -81,7 +81,7 @@ internal sealed class CheckInSheet
         _draft = new CheckInDraft(initial, pick); // the sheet edits a copy
         // Build runs after _draft is set and before Refresh below, which relies on every field
         // Build assigns.
-        Sheet = new JourneySheet(Build(), close, width: 600, maxHeight: 660, background: Jc.B("SXSurfaceBrush"),
+        Sheet = new JourneySheet(Build(), close, width: 600, maxHeight: 660, background: JourneyColors.B("SXSurfaceBrush"),
             name: CheckInWords.Eyebrow(day));
         // PreviewKeyDown tunnels down from the sheet, so Enter is seen here before a focused text
         // box or button handles it.
@@ -236,8 +236,8 @@ internal sealed class CheckInSheet
         bodyFrame.Children.Add(scroll);
         // The hairlines lie over the scroller's edges and ignore the pointer, so they never block
         // scrolling or clicks.
-        Border above = new() { Height = 1, Background = Jc.B("SXLineSoftBrush"), VerticalAlignment = VerticalAlignment.Top, IsHitTestVisible = false };
-        Border below = new() { Height = 1, Background = Jc.B("SXLineSoftBrush"), VerticalAlignment = VerticalAlignment.Bottom, IsHitTestVisible = false };
+        Border above = new() { Height = 1, Background = JourneyColors.B("SXLineSoftBrush"), VerticalAlignment = VerticalAlignment.Top, IsHitTestVisible = false };
+        Border below = new() { Height = 1, Background = JourneyColors.B("SXLineSoftBrush"), VerticalAlignment = VerticalAlignment.Bottom, IsHitTestVisible = false };
         bodyFrame.Children.Add(above);
         bodyFrame.Children.Add(below);
         void ShowShadows()
@@ -256,8 +256,8 @@ internal sealed class CheckInSheet
         sheet.Children.Add(bodyFrame);
 
         // The failure notice sits on the left; the two buttons share the right.
-        Grid footer = new() { Background = Jc.B("SXSunkBrush"), Padding = new Thickness(24, 16, 24, 16), ColumnSpacing = 10,
-            BorderBrush = Jc.B("SXLineSoftBrush"), BorderThickness = new Thickness(0, 1, 0, 0) };
+        Grid footer = new() { Background = JourneyColors.B("SXSunkBrush"), Padding = new Thickness(24, 16, 24, 16), ColumnSpacing = 10,
+            BorderBrush = JourneyColors.B("SXLineSoftBrush"), BorderThickness = new Thickness(0, 1, 0, 0) };
         // The star column holds the notice and pushes Cancel and Save to the right edge.
         footer.ColumnDefinitions.Add(new ColumnDefinition());
         footer.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -283,7 +283,7 @@ internal sealed class CheckInSheet
     private static FrameworkElement FailedRow(string text)
     {
         StackPanel row = new() { Orientation = Orientation.Horizontal, Spacing = 8, VerticalAlignment = VerticalAlignment.Center };
-        FrameworkElement glyph = Art.GlyphOf(["M10.3 4.6a2 2 0 0 1 3.4 0l7 12.2a2 2 0 0 1-1.7 3H5a2 2 0 0 1-1.7-3z", "M12 9.8v4M12 16.8v.2"], 18, 2.2, Jc.B("SXCoralInkBrush"));
+        FrameworkElement glyph = Art.GlyphOf(["M10.3 4.6a2 2 0 0 1 3.4 0l7 12.2a2 2 0 0 1-1.7 3H5a2 2 0 0 1-1.7-3z", "M12 9.8v4M12 16.8v.2"], 18, 2.2, JourneyColors.B("SXCoralInkBrush"));
         glyph.VerticalAlignment = VerticalAlignment.Center;
         row.Children.Add(glyph);
         TextBlock line = SheetKit.Words(text, 14, FontWeights.ExtraBold, "SXCoralInkBrush", false);
@@ -324,7 +324,7 @@ internal sealed class CheckInSheet
         b.HorizontalAlignment = HorizontalAlignment.Stretch;
         b.HorizontalContentAlignment = HorizontalAlignment.Stretch;
         // Hover outlines an unchosen face lightly; leaving repaints the tiles from the chosen mood.
-        b.PointerEntered += (_, _) => { if (_draft.Mood != i) face2.BorderBrush = Jc.P(0xA08CF3, 0.5); };
+        b.PointerEntered += (_, _) => { if (_draft.Mood != i) face2.BorderBrush = JourneyColors.P(0xA08CF3, 0.5); };
         // Refreshing on exit restores the right border whether or not the tile is chosen.
         b.PointerExited += (_, _) => Refresh(noteChanged: false);
         return (b, face2, name);
@@ -334,7 +334,7 @@ internal sealed class CheckInSheet
     private Button StepKey(string path, string name, int by)
     {
         Grid key = new() { Width = 34, Height = 34 };
-        key.Children.Add(new Ell { Fill = Jc.B("SXSunkBrush"), Stroke = Jc.B("SXLineBrush"), StrokeThickness = 1 });
+        key.Children.Add(new Ell { Fill = JourneyColors.B("SXSunkBrush"), Stroke = JourneyColors.B("SXLineBrush"), StrokeThickness = 1 });
         Grid icon = new() { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         key.Children.Add(icon);
         Button b = Art.Pressable(key, () =>
@@ -358,7 +358,7 @@ internal sealed class CheckInSheet
         key.IsEnabled = enabled;
         (Grid icon, string path) = ((Grid, string))key.Tag;
         icon.Children.Clear();
-        icon.Children.Add(Art.GlyphOf([path], 14, 2.6, Jc.B(enabled ? "SXTextBrush" : "SXDisabledBrush")));
+        icon.Children.Add(Art.GlyphOf([path], 14, 2.6, JourneyColors.B(enabled ? "SXTextBrush" : "SXDisabledBrush")));
     }
 
     /// <summary>A fresh pick redraws the note area; the newly chosen card celebrates.</summary>
@@ -408,9 +408,9 @@ internal sealed class CheckInSheet
         {
             bool on = _draft.Mood == i;
             (Button button, Border face, TextBlock text) = _moodTiles[i];
-            face.Background = Jc.B(on ? "SXBrandWashBrush" : "SXSurfaceBrush");
-            face.BorderBrush = on ? Jc.P(0xA08CF3, 1) : Jc.B("SXLineBrush");
-            text.Foreground = Jc.B(on ? "SXBrandInkBrush" : "SXText3Brush");
+            face.Background = JourneyColors.B(on ? "SXBrandWashBrush" : "SXSurfaceBrush");
+            face.BorderBrush = on ? JourneyColors.P(0xA08CF3, 1) : JourneyColors.B("SXLineBrush");
+            text.Foreground = JourneyColors.B(on ? "SXBrandInkBrush" : "SXText3Brush");
             button.IsTabStop = answered;
             // The chosen tile reports the localized Selected status; the others report an empty
             // status.
@@ -453,12 +453,12 @@ internal sealed class CheckInSheet
                 ColumnSpacing = 12,
                 Padding = new Thickness(14, 12, 14, 12),
                 CornerRadius = new CornerRadius(20),
-                Background = Jc.B("SXBrandWashBrush"),
+                Background = JourneyColors.B("SXBrandWashBrush"),
                 VerticalAlignment = VerticalAlignment.Top,
             };
             notice.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             notice.ColumnDefinitions.Add(new ColumnDefinition());
-            Grid emberFrame = new() { Width = 52, Height = 52, CornerRadius = new CornerRadius(16), Background = Jc.B("SXBrandTintBrush"), VerticalAlignment = VerticalAlignment.Center };
+            Grid emberFrame = new() { Width = 52, Height = 52, CornerRadius = new CornerRadius(16), Background = JourneyColors.B("SXBrandTintBrush"), VerticalAlignment = VerticalAlignment.Center };
             EmberView emberCheer = new(46, EmberMood.Hopeful, _stage, EmberPose.Idle, EmberWear.None, false, 1, false) { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, IsHitTestVisible = false };
             emberFrame.Children.Add(emberCheer);
             // The clip keeps the 46-unit ember inside the 52 by 52 frame.
@@ -497,7 +497,7 @@ internal sealed class CheckInSheet
             _noteBox.TextChanged += (_, _) => { if (_noteBox != null) _draft.SetNote(_noteBox.Text); }; // remembered for redraws
             note.Children.Add(_noteBox);
             StackPanel private_ = new() { Orientation = Orientation.Horizontal, Spacing = 6 };
-            FrameworkElement lock_ = Art.Glyph(TrailIcon.Lock, 13, 2.2, Jc.B("SXText3Brush"));
+            FrameworkElement lock_ = Art.Glyph(TrailIcon.Lock, 13, 2.2, JourneyColors.B("SXText3Brush"));
             lock_.VerticalAlignment = VerticalAlignment.Center;
             private_.Children.Add(lock_);
             TextBlock lockText = SheetKit.Words(CheckInWords.OnlyYou, 12.5, FontWeights.Bold, "SXText3Brush", false);
@@ -553,9 +553,9 @@ internal sealed class CheckInSheet
 
             // The tick sits in the top corner and pops in when the card is picked.
             Grid tickFrame = new() { Width = 24, Height = 24, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(12), IsHitTestVisible = false };
-            tickFrame.Children.Add(new Ell { Stroke = Jc.P(0x8E8A9C, 0x6E6B78), StrokeThickness = 2 });
+            tickFrame.Children.Add(new Ell { Stroke = JourneyColors.P(0x8E8A9C, 0x6E6B78), StrokeThickness = 2 });
             _tick = new Grid { RenderTransform = _pop, RenderTransformOrigin = new Point(.5, .5) };
-            _tick.Children.Add(new Ell { Fill = Jc.P(Solid) });
+            _tick.Children.Add(new Ell { Fill = JourneyColors.P(Solid) });
             FrameworkElement check = Art.Glyph(TrailIcon.Check, 15, 3.2, OnSolid);
             check.HorizontalAlignment = HorizontalAlignment.Center;
             check.VerticalAlignment = VerticalAlignment.Center;
@@ -588,7 +588,7 @@ internal sealed class CheckInSheet
         /// <summary>
         /// Ink for glyphs drawn on that fill.
         /// </summary>
-        private Brush OnSolid => _clean ? new SolidColorBrush(Colors.White) : Jc.B("SXOnBrandBrush");
+        private Brush OnSolid => _clean ? new SolidColorBrush(Colors.White) : JourneyColors.B("SXOnBrandBrush");
 
         public void Set(bool picked, bool motion)
         {
@@ -604,16 +604,16 @@ internal sealed class CheckInSheet
 
         private void Look()
         {
-            _face.Background = _picked ? (_clean ? Jc.P(0xF3FAE6, 0x2A3A1A) : Jc.B("SXBrandWashBrush")) : Jc.B("SXSurfaceBrush");
+            _face.Background = _picked ? (_clean ? JourneyColors.P(0xF3FAE6, 0x2A3A1A) : JourneyColors.B("SXBrandWashBrush")) : JourneyColors.B("SXSurfaceBrush");
             // When picked, the card's solid colour wins over hover; otherwise hover only changes
             // the border.
-            _face.BorderBrush = _picked ? Jc.P(Solid) : (_hover ? Jc.P(0xA08CF3, 0.5) : Jc.B("SXLineBrush"));
-            _tile.Fill = _picked ? Jc.P(Solid) : Jc.B(_clean ? "SXLeafTintBrush" : "SXBrandTintBrush");
-            Brush ink = _picked ? OnSolid : Jc.B(_clean ? "SXLeafInkBrush" : "SXBrandInkBrush");
+            _face.BorderBrush = _picked ? JourneyColors.P(Solid) : (_hover ? JourneyColors.P(0xA08CF3, 0.5) : JourneyColors.B("SXLineBrush"));
+            _tile.Fill = _picked ? JourneyColors.P(Solid) : JourneyColors.B(_clean ? "SXLeafTintBrush" : "SXBrandTintBrush");
+            Brush ink = _picked ? OnSolid : JourneyColors.B(_clean ? "SXLeafInkBrush" : "SXBrandInkBrush");
             // The glyph is rebuilt on every Look so it takes the current ink.
             _glyphs.Children.Clear();
             _glyphs.Children.Add(Art.GlyphOf(_clean ? LeafPaths : SproutPaths, 24, 2.4, ink));
-            _words.Foreground = _picked ? Jc.B(_clean ? "SXLeafInkBrush" : "SXBrandInkBrush") : Jc.B("SXTextBrush");
+            _words.Foreground = _picked ? JourneyColors.B(_clean ? "SXLeafInkBrush" : "SXBrandInkBrush") : JourneyColors.B("SXTextBrush");
             _tick.Visibility = _picked ? Visibility.Visible : Visibility.Collapsed;
             if (!_picked) _pop.ScaleX = _pop.ScaleY = 1;
         }

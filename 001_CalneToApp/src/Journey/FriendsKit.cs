@@ -74,7 +74,7 @@ internal static class FriendsKit
 
     /// <summary>The colour a person's ring wears: the colour of the chapter of the day they are on. A friend with
     /// no day on them counts as day 0.</summary>
-    public static Jc.Hue Ring(TrailFriend f) => Jc.Hue.Of(Chapters.Number(Chapters.Of(f.Day ?? 0)));
+    public static JourneyColors.Hue Ring(TrailFriend f) => JourneyColors.Hue.Of(Chapters.Number(Chapters.Of(f.Day ?? 0)));
 
     /// <summary>The face under any glyph: their ring, in their hue, with a hole disc in what is behind them.
     /// Their picture when the card has one; the hue is what paints where no picture is given, or while one

@@ -187,7 +187,7 @@ internal static partial class FriendsSheets
         // Walk(true), and the method returns before the switch is built.
         if (!walking)
         {
-            foot.Background = Jc.B("SXSunkBrush");
+            foot.Background = JourneyColors.B("SXSunkBrush");
             var off = Line(FriendsWords.WalkOffLine, 13, "SXText2Brush", false, false);
             off.VerticalAlignment = VerticalAlignment.Center;
             foot.Children.Add(off);
@@ -256,7 +256,7 @@ internal static partial class FriendsSheets
                 Width = Math.Max(x1 - x0 - 2, 2),
                 Height = 8,
                 CornerRadius = new CornerRadius(4),
-                Background = Jc.P(Jc.Hue.Of(Chapters.Number(c)).Face),
+                Background = JourneyColors.P(JourneyColors.Hue.Of(Chapters.Number(c)).Face),
             };
             Canvas.SetLeft(wash, x0);
             Canvas.SetTop(wash, base_ + 24);
@@ -333,11 +333,11 @@ internal static partial class FriendsSheets
         if (trail is { } mark)
             p.Children.Add(new ContentPresenter
             {
-                Content = Art.Glyph(mark, 16, 2.4, Jc.B("SXTextBrush")),
+                Content = Art.Glyph(mark, 16, 2.4, JourneyColors.B("SXTextBrush")),
                 VerticalAlignment = VerticalAlignment.Center,
             });
         else if (icon != null)
-            p.Children.Add(FriendsKit.Glyph(icon, 15, Jc.B("SXTextBrush")));
+            p.Children.Add(FriendsKit.Glyph(icon, 15, JourneyColors.B("SXTextBrush")));
         p.Children.Add(new TextBlock { Text = text, VerticalAlignment = VerticalAlignment.Center });
         return p;
     }

@@ -75,8 +75,8 @@ internal sealed class JourneySheet : Grid
         {
             MaxWidth = width,
             MaxHeight = height ?? maxHeight ?? 640,
-            Background = background ?? Jc.B("SXSurfaceBrush"),
-            BorderBrush = Jc.B("SXLineBrush"),
+            Background = background ?? JourneyColors.B("SXSurfaceBrush"),
+            BorderBrush = JourneyColors.B("SXLineBrush"),
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(20),
             Padding = padding ?? new Thickness(0),
@@ -144,7 +144,7 @@ internal sealed class JourneySheet : Grid
         // Clamping keeps the fill inside the track: 1.3 draws a full bar and -0.2 draws none.
         value = Math.Clamp(value, 0, 1);
         Grid track = new() { Height = height };
-        track.Children.Add(new Border { CornerRadius = new CornerRadius(height / 2), Background = Jc.B("SXSunkBrush") });
+        track.Children.Add(new Border { CornerRadius = new CornerRadius(height / 2), Background = JourneyColors.B("SXSunkBrush") });
         Border bar = new() { CornerRadius = new CornerRadius(height / 2), Background = fill, HorizontalAlignment = HorizontalAlignment.Left };
         // The width is set in SizeChanged because the track's width is known only after layout.
         // The floor of one height keeps a started bar a full rounded pill: track 300, value 0.02,
@@ -159,12 +159,12 @@ internal sealed class JourneySheet : Grid
     }
 
     /// <summary>A small tinted label with an icon.</summary>
-    private static FrameworkElement Chip(string text, TrailIcon icon, Jc.Hue? hue)
+    private static FrameworkElement Chip(string text, TrailIcon icon, JourneyColors.Hue? hue)
     {
         // With no hue, the ink and the pill fall back to theme brushes. With a hue, icon and label
         // take hue.Text and the pill takes hue.Tint. The label's foreground is overwritten after
         // Kit.Nunito, so the brush key passed there does not show.
-        Brush ink = hue?.Text ?? Jc.B("SXText2Brush");
+        Brush ink = hue?.Text ?? JourneyColors.B("SXText2Brush");
         StackPanel inner = new() { Orientation = Orientation.Horizontal, Spacing = 6, VerticalAlignment = VerticalAlignment.Center };
         FrameworkElement glyph = Art.Glyph(icon, 13, 2.6, ink);
         glyph.VerticalAlignment = VerticalAlignment.Center;
@@ -174,7 +174,7 @@ internal sealed class JourneySheet : Grid
         inner.Children.Add(label);
         Border pill = new()
         {
-            Background = hue?.Tint ?? Jc.B("SXSunkBrush"),
+            Background = hue?.Tint ?? JourneyColors.B("SXSunkBrush"),
             CornerRadius = new CornerRadius(16), MinHeight = 32,
             Padding = new Thickness(12, 0, 12, 0),
             HorizontalAlignment = HorizontalAlignment.Left,
@@ -207,7 +207,7 @@ internal sealed class JourneySheet : Grid
         ChapterSheetModel sheet, Action<Chapter> pick, Action close)
     {
         Chapter chapter = sheet.Chapter;
-        Jc.Hue hue = Jc.Hue.Of(Chapters.Number(chapter));
+        JourneyColors.Hue hue = JourneyColors.Hue.Of(Chapters.Number(chapter));
         // Ahead is true for an upcoming chapter and also whenever the current day is before the
         // chapter's first day. It goes to ChapterGrowth.Of with the model's starting stage and day
         // and the chapter's own stage.
@@ -279,7 +279,7 @@ internal sealed class JourneySheet : Grid
         if (sheet.Best is int reach)
         {
             StackPanel farthest = new() { Orientation = Orientation.Horizontal, Spacing = 6, Margin = new Thickness(0, 4, 0, 0) };
-            FrameworkElement mark = Art.Glyph(TrailIcon.Medal, 16, 2.2, Jc.B("SXSunInkBrush"));
+            FrameworkElement mark = Art.Glyph(TrailIcon.Medal, 16, 2.2, JourneyColors.B("SXSunInkBrush"));
             mark.VerticalAlignment = VerticalAlignment.Center;
             farthest.Children.Add(mark);
             farthest.Children.Add(Kit.Text(Lang.F("You’ve walked to Day {0} before", reach), "SXLabel", "SXSunInkBrush"));
@@ -312,7 +312,7 @@ internal sealed class JourneySheet : Grid
 
     private static FrameworkElement Tile(ChapterRow row, bool selected, Action action)
     {
-        Jc.Hue hue = Jc.Hue.Of(Chapters.Number(row.Chapter));
+        JourneyColors.Hue hue = JourneyColors.Hue.Of(Chapters.Number(row.Chapter));
         // Done and Now chapters count as owed and get a full-opacity flame on their hue's
         // tint. Locked ones are dimmed to 0.45 on the sunk brush.
         bool owed = row.State is ChapterState.Done or ChapterState.Now;
@@ -324,8 +324,8 @@ internal sealed class JourneySheet : Grid
         Border tile = new()
         {
             MinHeight = 44, CornerRadius = new CornerRadius(12),
-            Background = owed ? hue.Tint : Jc.B("SXSunkBrush"),
-            BorderBrush = selected ? Jc.B("SXBrandInkBrush") : null,
+            Background = owed ? hue.Tint : JourneyColors.B("SXSunkBrush"),
+            BorderBrush = selected ? JourneyColors.B("SXBrandInkBrush") : null,
             BorderThickness = new Thickness(selected ? 3 : 0),
             Child = flame,
         };
@@ -337,7 +337,7 @@ internal sealed class JourneySheet : Grid
                 tile,
                 // A dot under the current chapter.
                 new Ellipse { Width = 6, Height = 6, Fill = row.State == ChapterState.Now
-                    ? Jc.P(0xA08CF3, 1) : null },
+                    ? JourneyColors.P(0xA08CF3, 1) : null },
             },
         };
         // The pressable's spoken label gives the chapter number and its stage title. The selected
@@ -351,7 +351,7 @@ internal sealed class JourneySheet : Grid
         return pressable;
     }
 
-    private static FrameworkElement Growing(ChapterGrowth growth, Jc.Hue hue)
+    private static FrameworkElement Growing(ChapterGrowth growth, JourneyColors.Hue hue)
     {
         Grid area = new() { Height = 200 };
         // The transform origin at (0.5, 1) makes scaling and rotation pivot on the ember's bottom
@@ -482,13 +482,13 @@ internal sealed class JourneySheet : Grid
         mark.HorizontalAlignment = HorizontalAlignment.Center;
         mark.VerticalAlignment = VerticalAlignment.Center;
         Grid shield = new() { Width = 112, Height = 112, HorizontalAlignment = HorizontalAlignment.Center };
-        shield.Children.Add(new Ellipse { Fill = Jc.StopDisc });
+        shield.Children.Add(new Ellipse { Fill = JourneyColors.StopDisc });
         // Dash array values count in stroke thicknesses, so with thickness 4 each dash is 9.6 and
         // each gap 6.4. The margin of 2 keeps half the stroke from being clipped at the disc's
         // edge.
         shield.Children.Add(new Ellipse
         {
-            Stroke = Jc.StopRing, StrokeThickness = 4,
+            Stroke = JourneyColors.StopRing, StrokeThickness = 4,
             StrokeDashArray = new DoubleCollection { 2.4, 1.6 }, Margin = new Thickness(2),
         });
         shield.Children.Add(mark);
@@ -499,7 +499,7 @@ internal sealed class JourneySheet : Grid
             Text = StopWords.Eyebrow(m).ToUpper(CultureInfo.CurrentCulture), FontSize = 12,
             FontWeight = FontWeights.Black,
             FontFamily = (FontFamily)Microsoft.UI.Xaml.Application.Current.Resources["SXTextBlackFont"],
-            CharacterSpacing = 83, Foreground = Jc.B("SXBrandInkBrush"),
+            CharacterSpacing = 83, Foreground = JourneyColors.B("SXBrandInkBrush"),
             Margin = new Thickness(0, 2, 0, 0),
         };
         head.Children.Add(Centered(eyebrow));
@@ -517,7 +517,7 @@ internal sealed class JourneySheet : Grid
         // How far there is to walk, against the days already kept.
         StackPanel distance = new() { Spacing = 8 };
         // The bar takes the stop's Progress, which Bar clamps to 0..1.
-        distance.Children.Add(Bar(m.Progress, Jc.P(0x7DB82F, 1), 14));
+        distance.Children.Add(Bar(m.Progress, JourneyColors.P(0x7DB82F, 1), 14));
         Grid spread = new();
         spread.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         spread.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -540,7 +540,7 @@ internal sealed class JourneySheet : Grid
             Grid mint = new() { Width = 36, Height = 36 };
             mint.Children.Add(new Border
             {
-                CornerRadius = new CornerRadius(12), Background = Jc.B("SXSunTintBrush"),
+                CornerRadius = new CornerRadius(12), Background = JourneyColors.B("SXSunTintBrush"),
             });
             FrameworkElement stack = Art.Coin(24);
             stack.HorizontalAlignment = HorizontalAlignment.Center;
@@ -557,7 +557,7 @@ internal sealed class JourneySheet : Grid
             panel.Children.Add(new Border
             {
                 Padding = new Thickness(14, 2, 14, 2), CornerRadius = new CornerRadius(20),
-                BorderBrush = Jc.B("SXLineBrush"), BorderThickness = new Thickness(2),
+                BorderBrush = JourneyColors.B("SXLineBrush"), BorderThickness = new Thickness(2),
                 Child = pay,
             });
         }
@@ -579,12 +579,12 @@ internal sealed class JourneySheet : Grid
 
         // The scene's fixed 520×640 size matches the width and height passed to the sheet, so the
         // card stretches to exactly this scene.
-        Grid scene = new() { Width = 520, Height = 640, Background = Jc.MomentWash };
+        Grid scene = new() { Width = 520, Height = 640, Background = JourneyColors.MomentWash };
 
         // A rising ground the ember stands on, dimmed in the dark theme.
         FrameworkElement hill = Hill(520, 200);
         hill.VerticalAlignment = VerticalAlignment.Bottom;
-        hill.Opacity = Jc.Dark ? 0.4 : 1;
+        hill.Opacity = JourneyColors.Dark ? 0.4 : 1;
         scene.Children.Add(hill);
 
         // The confetti canvas ignores hit testing, so pieces drawn over the callout never block
@@ -599,7 +599,7 @@ internal sealed class JourneySheet : Grid
         };
         StackPanel words = new() { Spacing = 8, MaxWidth = 360, HorizontalAlignment = HorizontalAlignment.Center };
         TextBlock eyebrow = Centered(Kit.Text(StageUpLogic.Eyebrow(show).ToUpper(CultureInfo.CurrentCulture), "SXOverline"));
-        eyebrow.Foreground = Jc.MomentEyebrow;
+        eyebrow.Foreground = JourneyColors.MomentEyebrow;
         TextBlock title = Centered(Kit.Text(EmberStages.Title(show.Stage), "SXDisplay", "SXTextBrush"));
         AutomationProperties.SetHeadingLevel(title, AutomationHeadingLevel.Level1);
         TextBlock line = Centered(Kit.Text(JourneyWords.StageLine(show.Stage), "SXBody", "SXText2Brush"));
@@ -655,7 +655,7 @@ internal sealed class JourneySheet : Grid
         callout.RenderTransform = jolt;
         // Passing seen as close means the scrim and Escape also mark the celebration as seen, just
         // like the button.
-        JourneySheet sheet = new(scene, seen, width: 520, height: 640, background: Jc.B("SXPageBrush"),
+        JourneySheet sheet = new(scene, seen, width: 520, height: 640, background: JourneyColors.B("SXPageBrush"),
             name: EmberStages.Title(show.Stage));
         // In quiet mode every element keeps its built state, full opacity and the grown stage,
         // with no confetti layers at all.
@@ -767,11 +767,11 @@ internal sealed class JourneySheet : Grid
         // it to the requested size, which is 520×200 for the celebration.
         Canvas geometry = new() { Width = 390, Height = 96 };
         geometry.Children.Add(new Path { Data = Pieces.Geometry("M0 70C90 52 170 30 270 30C330 30 370 40 390 46L390 96L0 96Z"),
-            Fill = Jc.P(0x8FE09A, 1) });
+            Fill = JourneyColors.P(0x8FE09A, 1) });
         geometry.Children.Add(new Path { Data = Pieces.Geometry("M0 84C110 70 210 52 300 54C340 55 372 62 390 66L390 96L0 96Z"),
-            Fill = Jc.P(0x3DB94F, 0.5) });
+            Fill = JourneyColors.P(0x3DB94F, 0.5) });
         geometry.Children.Add(new Path { Data = Pieces.Geometry("M206 42Q210 32 214 42M218 40Q221 32 224 40M352 40Q356 30 360 40M60 66Q63 58 66 66"),
-            Stroke = Jc.P(0x3DB94F, 1), StrokeThickness = 3,
+            Stroke = JourneyColors.P(0x3DB94F, 1), StrokeThickness = 3,
             StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round });
         return Art.Scaled(geometry, 390, 96, width, height);
     }

@@ -88,7 +88,7 @@ internal static class PanelKit
             // At 0 the track alone is drawn; Arc clamps anything above 0.9999, so a goal at 1 or
             // beyond shows a ring that is just short of closed.
             if (progress > 0)
-                ring.Children.Add(Arc(15, 15, 12.5, progress, Jc.P(0xE0A21A), 3.2));
+                ring.Children.Add(Arc(15, 15, 12.5, progress, JourneyColors.P(0xE0A21A), 3.2));
             // A 20 px coin inside the ring, smaller than the bare 22 px coin so it clears the
             // track.
             var coin = Art.Coin(20);
@@ -110,7 +110,7 @@ internal static class PanelKit
 
         // The chip wraps the horizontal panel built above, and its Press handler is handed on to
         // Pressable below.
-        var chip = new Art.Lip(double.NaN, 36, 18, Jc.B("SXSunTintBrush"), Jc.SunEdge, 3, null, 2, inside);
+        var chip = new Art.Lip(double.NaN, 36, 18, JourneyColors.B("SXSunTintBrush"), JourneyColors.SunEdge, 3, null, 2, inside);
         (string Name, int Price)? saving = coins.GoalPrice is { } price
             ? (coins.GoalName ?? "", price) : null;
         // The spoken label comes from KipWords.Chip with the balance and a (name, price) pair that
@@ -239,41 +239,41 @@ internal static class PanelKit
         switch (state)
         {
             case DayNodeState.Done:
-                node.Children.Add(BadgeSurface(Jc.B("SXLeafTintBrush"), Jc.P(0x7DB82F)));
-                art = Art.Glyph(TrailIcon.Check, 16, 3, Jc.B("SXLeafInkBrush"));
+                node.Children.Add(BadgeSurface(JourneyColors.B("SXLeafTintBrush"), JourneyColors.P(0x7DB82F)));
+                art = Art.Glyph(TrailIcon.Check, 16, 3, JourneyColors.B("SXLeafInkBrush"));
                 break;
             case DayNodeState.Next:
                 // Inset 5 makes a 42 px wash that overhangs the rail by 5 px on each side through
                 // a negative margin; the 32 px tinted badge sits on top of it.
-                node.Children.Add(BadgeSurface(Jc.B("SXBrandWashBrush"), null, 5));
-                node.Children.Add(BadgeSurface(Jc.B("SXBrandTintBrush"), Jc.P(0xA08CF3)));
-                art = Art.Glyph(icon, 16, 2.4, Jc.B("SXBrandInkBrush"));
+                node.Children.Add(BadgeSurface(JourneyColors.B("SXBrandWashBrush"), null, 5));
+                node.Children.Add(BadgeSurface(JourneyColors.B("SXBrandTintBrush"), JourneyColors.P(0xA08CF3)));
+                art = Art.Glyph(icon, 16, 2.4, JourneyColors.B("SXBrandInkBrush"));
                 break;
             case DayNodeState.Open:
-                node.Children.Add(BadgeSurface(Jc.B("SXSurfaceBrush"), Jc.B("SXLineBrush")));
-                art = Art.Glyph(icon, 16, 2.4, Jc.B("SXText2Brush"));
+                node.Children.Add(BadgeSurface(JourneyColors.B("SXSurfaceBrush"), JourneyColors.B("SXLineBrush")));
+                art = Art.Glyph(icon, 16, 2.4, JourneyColors.B("SXText2Brush"));
                 break;
             case DayNodeState.Later:
                 // Dashed outline: the far days read as a path, not as homework.
-                var dashed = BadgeSurface(null, Jc.B("SXLineBrush"));
+                var dashed = BadgeSurface(null, JourneyColors.B("SXLineBrush"));
                 dashed.Width = dashed.Height = KeyHeight; // 30, inside the 32 rail
                 // Dash values are in units of stroke thickness, so with the 2 px stroke this gives
                 // 4 px dashes and 4 px gaps.
                 dashed.StrokeDashArray = [2, 2];
                 node.Children.Add(dashed);
-                art = Art.Glyph(icon, 16, 2.4, Jc.B("SXDisabledBrush"));
+                art = Art.Glyph(icon, 16, 2.4, JourneyColors.B("SXDisabledBrush"));
                 break;
             case DayNodeState.Gold:
-                node.Children.Add(BadgeSurface(Jc.B("SXSunTintBrush"), Jc.SunEdge));
-                art = Art.Glyph(TrailIcon.Star, 15, 2.4, Jc.P(0xFFC53D));
+                node.Children.Add(BadgeSurface(JourneyColors.B("SXSunTintBrush"), JourneyColors.SunEdge));
+                art = Art.Glyph(TrailIcon.Star, 15, 2.4, JourneyColors.P(0xFFC53D));
                 break;
             // Catches Golden and any other value not listed above.
             default: // DayNodeState.Now
                 // Inset 6 grows this halo to 44 px, 6 px past the rail on every side, under the 32
                 // px filled badge.
-                node.Children.Add(BadgeSurface(Jc.P(0xFFC53D, 0.14), null, 6));
-                node.Children.Add(BadgeSurface(Jc.P(0xFFC53D), null));
-                art = Art.Glyph(TrailIcon.Star, 17, 2.6, Jc.P(0x19171F));
+                node.Children.Add(BadgeSurface(JourneyColors.P(0xFFC53D, 0.14), null, 6));
+                node.Children.Add(BadgeSurface(JourneyColors.P(0xFFC53D), null));
+                art = Art.Glyph(TrailIcon.Star, 17, 2.6, JourneyColors.P(0x19171F));
                 break;
         }
 
@@ -376,7 +376,7 @@ internal static class PanelKit
                 X1 = NodeSize / 2,
                 X2 = NodeSize / 2,
                 Y1 = 46,
-                Stroke = link == DayLink.Passed ? Jc.P(0x7DB82F) : (Brush)Jc.PathAhead,
+                Stroke = link == DayLink.Passed ? JourneyColors.P(0x7DB82F) : (Brush)JourneyColors.PathAhead,
                 StrokeThickness = 3.8,
                 StrokeDashArray = [0, 40 / 19.0],
                 StrokeDashCap = PenLineCap.Round,
@@ -412,8 +412,8 @@ internal static class PanelKit
     /// <summary>The shared box: surface, hairline edge, the page's own radius.</summary>
     public static Border Surface(UIElement child, Thickness padding) => new()
     {
-        Background = Jc.B("SXSurfaceBrush"),
-        BorderBrush = Jc.B("SXLineSoftBrush"),
+        Background = JourneyColors.B("SXSurfaceBrush"),
+        BorderBrush = JourneyColors.B("SXLineSoftBrush"),
         BorderThickness = new Thickness(1),
         CornerRadius = new CornerRadius(20),
         Padding = padding,
@@ -454,7 +454,7 @@ internal static class PanelKit
             // The 14 px top and bottom margins stop the divider short of the box's edges.
             var divider = new Border
             {
-                Background = Jc.B("SXLineSoftBrush"),
+                Background = JourneyColors.B("SXLineSoftBrush"),
                 Margin = new Thickness(0, StepGap, 0, StepGap),
             };
             Grid.SetColumn(divider, 1);
@@ -492,13 +492,13 @@ internal static class PanelKit
         grid.Children.Add(marker);
 
         var words = new StackPanel { Spacing = 1, VerticalAlignment = VerticalAlignment.Center };
-        var heading = Words(title, StepGap, FontWeights.Black, Jc.B("SXTextBrush"));
+        var heading = Words(title, StepGap, FontWeights.Black, JourneyColors.B("SXTextBrush"));
         // Two lines at most for the heading; the detail below has the same cap.
         heading.MaxLines = 2;
         words.Children.Add(heading);
         if (line is not null)
         {
-            var detail = Words(line, 12.5, FontWeights.ExtraBold, Jc.B("SXText3Brush"));
+            var detail = Words(line, 12.5, FontWeights.ExtraBold, JourneyColors.B("SXText3Brush"));
             detail.MaxLines = 2;
             words.Children.Add(detail);
         }
@@ -510,7 +510,7 @@ internal static class PanelKit
         var name = line is null ? title : $"{title}, {line}";
         if (action is not null)
         {
-            var chevron = Art.GlyphOf(["M9.5 5.5 16 12l-6.5 6.5"], 20, 2.6, Jc.Chevron);
+            var chevron = Art.GlyphOf(["M9.5 5.5 16 12l-6.5 6.5"], 20, 2.6, JourneyColors.Chevron);
             chevron.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(chevron, 2);
             grid.Children.Add(chevron);
@@ -545,7 +545,7 @@ internal static class PanelKit
         var words = JourneyWords.Strip(s, coins);
         var nudge = s.Next == Next.Golden; // the one moment the strip holds colour: the place asking to be set
         // The same edge brush is passed to both of the card's edge arguments below.
-        var edge = nudge ? Jc.SunEdge : Jc.B("SXLineBrush");
+        var edge = nudge ? JourneyColors.SunEdge : JourneyColors.B("SXLineBrush");
 
         var grid = new Grid
         {
@@ -560,15 +560,15 @@ internal static class PanelKit
 
         // In the nudge state, the Sun glyph with a 2.6 stroke replaces the step's own icon.
         var icon = Art.Glyph(nudge ? TrailIcon.Star : words.Icon, 24, nudge ? 2.6 : 2.5,
-            Jc.P(nudge ? 0x19171Fu : 0x1B1433u));
+            JourneyColors.P(nudge ? 0x19171Fu : 0x1B1433u));
         icon.HorizontalAlignment = HorizontalAlignment.Center;
         icon.VerticalAlignment = VerticalAlignment.Center;
-        var bubble = new Art.Lip(44, 44, StepGap, Jc.P(nudge ? 0xFFC53Du : 0xA08CF3u), Jc.P(nudge ? 0xE0A21Au : 0x5640C2u), 3, null, 2, icon);
+        var bubble = new Art.Lip(44, 44, StepGap, JourneyColors.P(nudge ? 0xFFC53Du : 0xA08CF3u), JourneyColors.P(nudge ? 0xE0A21Au : 0x5640C2u), 3, null, 2, icon);
         bubble.VerticalAlignment = VerticalAlignment.Center;
         grid.Children.Add(bubble);
 
         var text = new StackPanel { Spacing = 3, VerticalAlignment = VerticalAlignment.Center };
-        text.Children.Add(Words(words.Title, 16, FontWeights.Black, Jc.B("SXTextBrush")));
+        text.Children.Add(Words(words.Title, 16, FontWeights.Black, JourneyColors.B("SXTextBrush")));
         var detail = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
         // In coin mode the detail line is led by a 15 px coin.
         if (coins)
@@ -579,7 +579,7 @@ internal static class PanelKit
         }
         // Wrapping is off, so the detail line stays on a single line.
         detail.Children.Add(Words(words.Line, 13, FontWeights.ExtraBold,
-            Jc.B(nudge ? "SXText2Brush" : "SXText3Brush"), wrap: false));
+            JourneyColors.B(nudge ? "SXText2Brush" : "SXText3Brush"), wrap: false));
         text.Children.Add(detail);
         Grid.SetColumn(text, 1);
         grid.Children.Add(text);
@@ -593,7 +593,7 @@ internal static class PanelKit
         Grid.SetColumn(slots, 2);
         grid.Children.Add(slots);
 
-        var card = new Art.Lip(double.NaN, double.NaN, 20, nudge ? Jc.B("SXSunTintBrush") : Jc.B("SXSurfaceBrush"), edge, 4, edge, 2, grid);
+        var card = new Art.Lip(double.NaN, double.NaN, 20, nudge ? JourneyColors.B("SXSunTintBrush") : JourneyColors.B("SXSurfaceBrush"), edge, 4, edge, 2, grid);
 
         // Voiced as the strip reads, the sentence and every step's state.
         string said = words.Title + ", " + words.Plain + ". " + JourneyWords.SlotSaid(s.Pledge, Lang.T("Pledge")) + ". " + JourneyWords.SlotSaid(s.CheckIn, Lang.T("Check-in")) + ". " + JourneyWords.SlotSaid(s.Read, Lang.T("Read"));
@@ -646,10 +646,10 @@ internal static class PanelKit
             // ink and the line-coloured edge.
             (Brush? fill, Brush ink, Brush edge) = state switch
             {
-                Slot.Done => (Jc.B("SXLeafTintBrush"), Jc.B("SXLeafInkBrush"), Jc.P(0x7DB82F)),
-                Slot.Next => (Jc.B("SXSunTintBrush"), Jc.B("SXSunInkBrush"), Jc.P(0xFFC53D)),
-                Slot.Open => (Jc.B("SXSurfaceBrush"), Jc.B("SXSunInkBrush"), Jc.SunEdge),
-                _ => ((Brush?)null, Jc.B("SXDisabledBrush"), Jc.B("SXLineBrush")),
+                Slot.Done => (JourneyColors.B("SXLeafTintBrush"), JourneyColors.B("SXLeafInkBrush"), JourneyColors.P(0x7DB82F)),
+                Slot.Next => (JourneyColors.B("SXSunTintBrush"), JourneyColors.B("SXSunInkBrush"), JourneyColors.P(0xFFC53D)),
+                Slot.Open => (JourneyColors.B("SXSurfaceBrush"), JourneyColors.B("SXSunInkBrush"), JourneyColors.SunEdge),
+                _ => ((Brush?)null, JourneyColors.B("SXDisabledBrush"), JourneyColors.B("SXLineBrush")),
             };
             var badge = new Ellipse { Fill = fill, Stroke = edge, StrokeThickness = 2 };
             // Dash values are in stroke units: 4 px dashes and gaps on the 2 px edge.
@@ -682,8 +682,8 @@ internal static class PanelKit
                 Margin = new Thickness(0, 0, -4, -3),
                 Children =
                 {
-                    new Ellipse { Fill = Jc.B("SXSurfaceBrush") },
-                    new Ellipse { Width = 11, Height = 11, Fill = Jc.P(0x7DB82F) },
+                    new Ellipse { Fill = JourneyColors.B("SXSurfaceBrush") },
+                    new Ellipse { Width = 11, Height = 11, Fill = JourneyColors.P(0x7DB82F) },
                     check,
                 },
             };

@@ -88,8 +88,8 @@ internal static class PledgeSheet
         // With no day, as for the start pledge, the eyebrow shows only the head words.
         if (day is { } d)
         {
-            eyebrow.Inlines.Add(new Run { Text = " · ", Foreground = Jc.B("SXText3Brush") });
-            eyebrow.Inlines.Add(new Run { Text = PledgeWords.Day(d), Foreground = Jc.B("SXText3Brush") });
+            eyebrow.Inlines.Add(new Run { Text = " · ", Foreground = JourneyColors.B("SXText3Brush") });
+            eyebrow.Inlines.Add(new Run { Text = PledgeWords.Day(d), Foreground = JourneyColors.B("SXText3Brush") });
         }
         eyebrow.HorizontalAlignment = HorizontalAlignment.Center;
         eyebrow.VerticalAlignment = VerticalAlignment.Center;
@@ -121,7 +121,7 @@ internal static class PledgeSheet
         // The transparent ellipse gives the whole Box square a hit-testable surface, so a press
         // anywhere on the circle reaches the face's pointer handlers.
         face.Children.Add(new Ellipse { Width = Box, Height = Box, Fill = new SolidColorBrush(Colors.Transparent) });
-        face.Children.Add(new Ellipse { Width = Lane, Height = Lane, Stroke = Jc.B("SXBrandTintBrush"), StrokeThickness = Track });
+        face.Children.Add(new Ellipse { Width = Lane, Height = Lane, Stroke = JourneyColors.B("SXBrandTintBrush"), StrokeThickness = Track });
         // Paint clears and rebuilds this grid's single arc on every redraw. The overlays have hit
         // testing off so they never swallow the press meant for the face.
         var fill = new Grid { Width = Lane, Height = Lane, IsHitTestVisible = false };
@@ -129,7 +129,7 @@ internal static class PledgeSheet
         var disc = new Ellipse { Width = Disc, Height = Disc, IsHitTestVisible = false };
         face.Children.Add(disc);
         var label = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, IsHitTestVisible = false };
-        var flame = Art.Glyph(TrailIcon.Pledge, 34, 2.25, Jc.B("SXOnBrandBrush"));
+        var flame = Art.Glyph(TrailIcon.Pledge, 34, 2.25, JourneyColors.B("SXOnBrandBrush"));
         flame.HorizontalAlignment = HorizontalAlignment.Center;
         label.Children.Add(flame);
         label.Children.Add(SheetKit.Centered(SheetKit.Words(PledgeWords.Hold, 16, FontWeights.Black, "SXOnBrandBrush")));
@@ -266,9 +266,9 @@ internal static class PledgeSheet
             double progress = sealed_ ? 1 : hold.Progress;
             if (progress > 0)
             {
-                fill.Children.Add(SheetKit.Arc(Lane, Track, progress, Jc.P(0xA08CF3u, 1)));
+                fill.Children.Add(SheetKit.Arc(Lane, Track, progress, JourneyColors.P(0xA08CF3u, 1)));
             }
-            disc.Fill = Jc.P(sealed_ ? 0x7DB82Fu : 0xA08CF3u, 1);
+            disc.Fill = JourneyColors.P(sealed_ ? 0x7DB82Fu : 0xA08CF3u, 1);
             label.Visibility = sealed_ ? Visibility.Collapsed : Visibility.Visible;
             check.Visibility = sealed_ ? Visibility.Visible : Visibility.Collapsed;
             title.Text = sealed_ ? PledgeWords.TitleDone : PledgeWords.Title;
@@ -282,7 +282,7 @@ internal static class PledgeSheet
                     Phase.Done => PledgeWords.Made,
                     _ => PledgeWords.HoldFor,
                 };
-            status.Foreground = Jc.B(phase switch
+            status.Foreground = JourneyColors.B(phase switch
             {
                 Phase.Failed => "SXCoralInkBrush",
                 Phase.Done => "SXLeafInkBrush",

@@ -15,7 +15,7 @@ using Microsoft.UI.Xaml.Shapes;
 using CalneTo.App.Shell;
 using Windows.Foundation;
 using Windows.UI;
-using static CalneTo.App.Journey.Jc;
+using static CalneTo.App.Journey.JourneyColors;
 using FontWeight = Windows.UI.Text.FontWeight;
 using Path = Microsoft.UI.Xaml.Shapes.Path;
 namespace CalneTo.App.Journey;

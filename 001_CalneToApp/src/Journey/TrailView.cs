@@ -270,7 +270,7 @@ internal sealed class TrailView : Grid
         Children.Add(_edges);
         Children.Add(_lineHost);
 
-        var lip = new Art.Lip(52, 48, 24, Jc.P(0xA08CF3), Jc.P(0x5640C2), 4,
+        var lip = new Art.Lip(52, 48, 24, JourneyColors.P(0xA08CF3), JourneyColors.P(0x5640C2), 4,
             null, 2, null);
         _back = Art.Pressable(lip, () => GoToToday(), JourneyWords.BackToToday, lip.Press);
         _back.HorizontalAlignment = HorizontalAlignment.Right;
@@ -431,7 +431,7 @@ internal sealed class TrailView : Grid
         {
             _pinnedSection = visible;
             _pinned.Children.Clear();
-            var band = new Grid { Height = 68, Background = Jc.B("SXPageBrush"), VerticalAlignment = VerticalAlignment.Top };
+            var band = new Grid { Height = 68, Background = JourneyColors.B("SXPageBrush"), VerticalAlignment = VerticalAlignment.Top };
             var section = _slots[visible].Section;
             var (lip, label) = BandLip(section, w);
             // The pinned band itself is not hit-testable, so the press lives on a
@@ -453,7 +453,7 @@ internal sealed class TrailView : Grid
             var fade = new LinearGradientBrush { StartPoint = new(0.5, 0), EndPoint = new(0.5, 1) };
             // The cast requires the page brush to be a SolidColorBrush; its colour is reused at
             // zero alpha so the fade ends fully transparent.
-            var cream = ((SolidColorBrush)Jc.B("SXPageBrush")).Color;
+            var cream = ((SolidColorBrush)JourneyColors.B("SXPageBrush")).Color;
             fade.GradientStops.Add(new() { Color = cream, Offset = 0 });
             fade.GradientStops.Add(new() { Color = Color.FromArgb(0x00, cream.R, cream.G, cream.B), Offset = 1 });
             var column = new StackPanel { Width = w, HorizontalAlignment = HorizontalAlignment.Center };
@@ -491,7 +491,7 @@ internal sealed class TrailView : Grid
             _place = place;
             PlaceChanged?.Invoke(place);
             _back.Visibility = place == 0 ? Visibility.Collapsed : Visibility.Visible;
-            var mark = Art.Glyph(place < 0 ? TrailIcon.ArrowDown : TrailIcon.ArrowUp, 24, 2.8, Jc.P(0x1B1433));
+            var mark = Art.Glyph(place < 0 ? TrailIcon.ArrowDown : TrailIcon.ArrowUp, 24, 2.8, JourneyColors.P(0x1B1433));
             mark.HorizontalAlignment = HorizontalAlignment.Center; mark.VerticalAlignment = VerticalAlignment.Center;
             // The chevron is swapped into the button's lip face only when the place changes.
             if (_back.Content is Art.Lip lipInside) lipInside.Face.Child = mark;
@@ -545,7 +545,7 @@ internal sealed class TrailView : Grid
     {
         var label = Kit.Text(text, "SXCaption", "SXTextBrush");
         label.TextWrapping = TextWrapping.Wrap;
-        var bubble = new Border { Background = Jc.B("SXSurfaceBrush"), BorderBrush = Jc.B("SXLineBrush"), BorderThickness = new(2),
+        var bubble = new Border { Background = JourneyColors.B("SXSurfaceBrush"), BorderBrush = JourneyColors.B("SXLineBrush"), BorderThickness = new(2),
             CornerRadius = new(16), Padding = new(12, 10, 12, 10), Child = label };
         var tail = new Canvas { Height = 12, Width = 176 };
         var fill = new Polygon();
@@ -555,12 +555,12 @@ internal sealed class TrailView : Grid
         fill.Points.Add(new(117, -2));
         fill.Points.Add(new(126, 10));
         fill.Points.Add(new(135, -2));
-        fill.Fill = Jc.B("SXSurfaceBrush");
+        fill.Fill = JourneyColors.B("SXSurfaceBrush");
         var edge = new Polyline();
         edge.Points.Add(new(117, 0));
         edge.Points.Add(new(126, 10));
         edge.Points.Add(new(135, 0));
-        edge.Stroke = Jc.B("SXLineBrush"); edge.StrokeThickness = 2; edge.StrokeLineJoin = PenLineJoin.Round;
+        edge.Stroke = JourneyColors.B("SXLineBrush"); edge.StrokeThickness = 2; edge.StrokeLineJoin = PenLineJoin.Round;
         tail.Children.Add(edge); tail.Children.Add(fill);
         var column = new StackPanel { Width = 176, IsHitTestVisible = false,
             Children = { bubble, tail } };
@@ -615,10 +615,10 @@ internal sealed class TrailView : Grid
             geometry.Figures.Add(figure);
             var path = new Path { Data = geometry, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round };
             // Walked segments are solid and 10 thick; the rest are 7 thick and dashed.
-            if (segment.Passed) { path.Stroke = Jc.PathPassed; path.StrokeThickness = 10; }
+            if (segment.Passed) { path.Stroke = JourneyColors.PathPassed; path.StrokeThickness = 10; }
             else
             {
-                path.Stroke = Jc.PathAhead; path.StrokeThickness = 7; path.StrokeDashCap = PenLineCap.Round;
+                path.Stroke = JourneyColors.PathAhead; path.StrokeThickness = 7; path.StrokeDashCap = PenLineCap.Round;
                 // Dash lengths are in multiples of the stroke thickness, so this is a 2 px dash
                 // and a 14 px gap; round caps grow each dash into a dot.
                 path.StrokeDashArray = new() { 2.0 / 7.0, 2.0 };
@@ -648,13 +648,13 @@ internal sealed class TrailView : Grid
         var row = section.Row;
         // Goal text and progress come from JourneyWords, the colour from the chapter's number.
         var (goal, progress) = JourneyWords.Band(row, _model);
-        var hue = Jc.Hue.Of(Chapters.Number(row.Chapter));
+        var hue = JourneyColors.Hue.Of(Chapters.Number(row.Chapter));
         bool locked = row.State == ChapterState.Locked;
         var content = BandFace(hue, Chapters.Stage(row.Chapter),
             JourneyWords.ChapterName(Chapters.Number(row.Chapter)),
             EmberStages.Title(Chapters.Stage(row.Chapter)), progress, goal, locked, chevron: true);
         // The lip is w minus 32 wide, which the pinned hit target mirrors.
-        var lip = new Art.Lip(w - 32, 56, 18, Jc.P(hue.Face), Jc.P(hue.Lip), 4,
+        var lip = new Art.Lip(w - 32, 56, 18, JourneyColors.P(hue.Face), JourneyColors.P(hue.Lip), 4,
             null, 2, content);
         // The accessible label joins chapter name, stage title and goal.
         var label = $"{JourneyWords.ChapterName(Chapters.Number(row.Chapter))}, {EmberStages.Title(Chapters.Stage(row.Chapter))}, {goal}";
@@ -663,7 +663,7 @@ internal sealed class TrailView : Grid
 
     /// <summary>The chapter card's face: the stage's flame, the chapter name and
     /// title, a progress bar (or a lock) with the goal, and an optional chevron.</summary>
-    public static FrameworkElement BandFace(Jc.Hue hue, EmberStage stage,
+    public static FrameworkElement BandFace(JourneyColors.Hue hue, EmberStage stage,
         string chapter, string title, double progress, string goal, bool locked, bool chevron)
     {
         var ink = hue.Ink;
@@ -706,7 +706,7 @@ internal sealed class TrailView : Grid
         else
         {
             var ruler = new Grid { Height = 6, VerticalAlignment = VerticalAlignment.Center };
-            ruler.Children.Add(new Border { CornerRadius = new(3), Background = hue.DarkInk ? Jc.DarkTrack : new SolidColorBrush(Color.FromArgb(0x52, 0xFF, 0xFF, 0xFF)) });
+            ruler.Children.Add(new Border { CornerRadius = new(3), Background = hue.DarkInk ? JourneyColors.DarkTrack : new SolidColorBrush(Color.FromArgb(0x52, 0xFF, 0xFF, 0xFF)) });
             var fill = new Border { CornerRadius = new(3), Background = ink, HorizontalAlignment = HorizontalAlignment.Left };
             // The fill width follows the bar's width times progress clamped to 0..1; a 200 px bar
             // at 0.35 fills 70 px, and a progress of 1.4 fills it all.
@@ -749,7 +749,7 @@ internal sealed class TrailView : Grid
             // The halo is 14 px larger than the stone each way and shifted 7 px so it stays
             // centred.
             var halo = new Border { Width = size + 14, Height = height + 14, CornerRadius = new(26),
-                BorderBrush = Jc.P(0xC8BBFF), BorderThickness = new(3), IsHitTestVisible = false };
+                BorderBrush = JourneyColors.P(0xC8BBFF), BorderThickness = new(3), IsHitTestVisible = false };
             Canvas.SetLeft(halo, x - size / 2 - 7); Canvas.SetTop(halo, y - height / 2 - 7);
             row.Children.Add(halo);
         }
@@ -831,11 +831,11 @@ internal sealed class TrailView : Grid
         double tx = x + sd * 58, ty = cy + 14;
         // Tufts too close to either column edge are skipped altogether.
         if (tx <= 22 || tx >= w - 22) return;
-        Dot(Jc.TuftA, 9, tx - 7, ty);
-        Dot(Jc.TuftB, 11, tx + 5, ty - 3);
-        Dot(Jc.TuftA, 5, tx + 1, ty - 7);
+        Dot(JourneyColors.TuftA, 9, tx - 7, ty);
+        Dot(JourneyColors.TuftB, 11, tx + 5, ty - 3);
+        Dot(JourneyColors.TuftA, 5, tx + 1, ty - 7);
         // Odd days get a fourth dot, coloured by whether the day leaves 1 or 3 when divided by 4.
-        if (day % 2 == 1) Dot(Jc.P(day % 4 == 1 ? 0xFFC53Du : 0xFFA3A6u), 4, tx + 8, ty - 12);
+        if (day % 2 == 1) Dot(JourneyColors.P(day % 4 == 1 ? 0xFFC53Du : 0xFFA3A6u), 4, tx + 8, ty - 12);
     }
 
     /// <summary>A stone: a lipped face in its kind's colours with its label. A stone
@@ -852,20 +852,20 @@ internal sealed class TrailView : Grid
         double stroke = 2;
         switch (node.Kind)
         {
-            case TrailKind.Past: face = Jc.P(0x7DB82F); lip = Jc.P(0x3F6B0E); break;
-            case TrailKind.Golden: face = Jc.P(0xFFC53D); lip = Jc.P(0xE0A21A); break;
-            case TrailKind.Future: face = Jc.FutureFace; lip = Jc.FutureLip;
-                line = Jc.B("SXLineBrush"); break;
-            case TrailKind.Today: face = Jc.P(0xA08CF3); lip = Jc.P(0x5640C2); break;
+            case TrailKind.Past: face = JourneyColors.P(0x7DB82F); lip = JourneyColors.P(0x3F6B0E); break;
+            case TrailKind.Golden: face = JourneyColors.P(0xFFC53D); lip = JourneyColors.P(0xE0A21A); break;
+            case TrailKind.Future: face = JourneyColors.FutureFace; lip = JourneyColors.FutureLip;
+                line = JourneyColors.B("SXLineBrush"); break;
+            case TrailKind.Today: face = JourneyColors.P(0xA08CF3); lip = JourneyColors.P(0x5640C2); break;
             case TrailKind.Badge: case TrailKind.Chest:
-                face = Jc.B("SXSunTintBrush");
-                lip = Jc.SunEdge; line = Jc.P(0xFFDC7A); stroke = 3; break;
+                face = JourneyColors.B("SXSunTintBrush");
+                lip = JourneyColors.SunEdge; line = JourneyColors.P(0xFFDC7A); stroke = 3; break;
             default:     // Locked / StartHere
                 // A node with no hue falls back to hue 1.
-                var hue = Jc.Hue.Of(node.Hue ?? 1);
-                face = Jc.B("SXSurfaceBrush");
-                lip = Jc.FutureLip;
-                line = node.Kind == TrailKind.GateDone ? Jc.P(0x7DB82F) : Jc.P(hue.Face);
+                var hue = JourneyColors.Hue.Of(node.Hue ?? 1);
+                face = JourneyColors.B("SXSurfaceBrush");
+                lip = JourneyColors.FutureLip;
+                line = node.Kind == TrailKind.GateDone ? JourneyColors.P(0x7DB82F) : JourneyColors.P(hue.Face);
                 stroke = 3; break;
         }
 
@@ -897,24 +897,24 @@ internal sealed class TrailView : Grid
                 // kind.
                 var numeral = Kit.Fredoka(node.Number!, 18, "SXTextBrush");
                 numeral.Foreground = node.Kind == TrailKind.Past ? new SolidColorBrush(Colors.White)
-                    : node.Kind == TrailKind.Golden ? Jc.P(0x19171F) : Jc.B("SXText3Brush");
+                    : node.Kind == TrailKind.Golden ? JourneyColors.P(0x19171F) : JourneyColors.B("SXText3Brush");
                 content = numeral; break;
             case TrailKind.Today:
                 var stack = new StackPanel();
                 var pos = Kit.Fredoka(node.Number!, 22, "SXTextBrush");
-                pos.Foreground = Jc.P(0x1B1433); pos.HorizontalAlignment = HorizontalAlignment.Center;
+                pos.Foreground = JourneyColors.P(0x1B1433); pos.HorizontalAlignment = HorizontalAlignment.Center;
                 stack.Children.Add(pos);
                 // The today label is optional and shown uppercase under the number.
                 if (node.TodayLabel is { } tl)
                 {
                     var t = Kit.Nunito(tl.ToUpper(CultureInfo.CurrentCulture), 10, FontWeights.Black, "SXTextBrush", false);
-                    t.Foreground = Jc.P(0x1B1433); t.CharacterSpacing = 60;
+                    t.Foreground = JourneyColors.P(0x1B1433); t.CharacterSpacing = 60;
                     t.HorizontalAlignment = HorizontalAlignment.Center; t.Margin = new(0, -3, 0, 0);
                     stack.Children.Add(t);
                 }
                 content = stack; break;
             case TrailKind.Badge:
-                content = Art.Glyph(TrailIcon.Star, 27, 2.3, Jc.MedalInk); break;
+                content = Art.Glyph(TrailIcon.Star, 27, 2.3, JourneyColors.MedalInk); break;
             case TrailKind.Chest:
                 content = Art.Chest(38); break;
             default:
@@ -937,17 +937,17 @@ internal sealed class TrailView : Grid
         // The reaching stone wears a sparkle chip on its upper shoulder.
         if (node.Kind == TrailKind.Golden)
         {
-            var spark = Art.Glyph(TrailIcon.Sparkle, 13, 2.6, Jc.P(0xE0A21A));
+            var spark = Art.Glyph(TrailIcon.Sparkle, 13, 2.6, JourneyColors.P(0xE0A21A));
             spark.HorizontalAlignment = HorizontalAlignment.Center; spark.VerticalAlignment = VerticalAlignment.Center;
-            Put(new Art.Lip(22, 20, 11, new SolidColorBrush(Colors.White), Jc.P(0xE0A21A), 2,
+            Put(new Art.Lip(22, 20, 11, new SolidColorBrush(Colors.White), JourneyColors.P(0xE0A21A), 2,
                 null, 2, spark),
                 22, 7, -7);
         }
         if (node.Kind == TrailKind.Gate)
         {
-            var padlock = Art.Glyph(TrailIcon.Lock, 13, 2.6, Jc.P(0x1B1433));
+            var padlock = Art.Glyph(TrailIcon.Lock, 13, 2.6, JourneyColors.P(0x1B1433));
             padlock.HorizontalAlignment = HorizontalAlignment.Center; padlock.VerticalAlignment = VerticalAlignment.Center;
-            Put(new Art.Lip(24, 22, 11, Jc.P(0xA08CF3), Jc.P(0x5640C2), 2,
+            Put(new Art.Lip(24, 22, 11, JourneyColors.P(0xA08CF3), JourneyColors.P(0x5640C2), 2,
                 null, 2, padlock),
                 24,  4, 40);
         }
@@ -970,7 +970,7 @@ internal sealed class TrailView : Grid
         pill.Children.Add(apple);
         var label = Kit.Fredoka(text, 13, "SXSunInkBrush"); label.VerticalAlignment = VerticalAlignment.Center;
         pill.Children.Add(label);
-        return new Art.Lip(double.NaN, 22, 11, Jc.B("SXSurfaceBrush"), Jc.SunEdge, 2,
+        return new Art.Lip(double.NaN, 22, 11, JourneyColors.B("SXSurfaceBrush"), JourneyColors.SunEdge, 2,
             null, 2, pill);
     }
 

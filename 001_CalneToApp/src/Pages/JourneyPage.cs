@@ -638,7 +638,7 @@ public sealed partial class JourneyPage : UserControl
     private void OpenFriendsSheet(Func<UIElement> body, string name) {
         if (_sheet != null && _friendsBody == null) return;     // another sheet got there first
         EndShow();                                               // taps beat the landing reveal
-        ShowSheet(new JourneySheet(body(), CloseSheet, width: 460, background: Jc.P(0x19171Fu), name: name));
+        ShowSheet(new JourneySheet(body(), CloseSheet, width: 460, background: JourneyColors.P(0x19171Fu), name: name));
         // Set after ShowSheet, so a friends sheet that replaces another friends sheet keeps its
         // rebuild on landings.
         _friendsBody = body;

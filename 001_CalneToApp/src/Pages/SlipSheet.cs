@@ -30,7 +30,7 @@ internal sealed class SlipSheet
     {
         _flow = flow;
         _close = close;
-        Sheet = new JourneySheet(Build(), close, width: 560, maxHeight: 680, background: Jc.B("SXSurfaceBrush"),
+        Sheet = new JourneySheet(Build(), close, width: 560, maxHeight: 680, background: JourneyColors.B("SXSurfaceBrush"),
             name: SlipWords.Title);
         _recheck = Sheet.DispatcherQueue.CreateTimer();
         _recheck.Interval = TimeSpan.FromSeconds(2);

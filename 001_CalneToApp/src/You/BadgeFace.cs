@@ -34,12 +34,12 @@ internal static class BadgeFace
         var medal = new Grid
         {
             Width = d, Height = d, CornerRadius = new CornerRadius(d / 2),
-            Background = earned ? Jc.P(Jc.Sun500) : Jc.P(0xE8E6F0u, 0x3B355Bu),
-            BorderBrush = earned ? Jc.P(Jc.Sun600) : Jc.P(0xC3BED4u, 0x221D3Eu),
+            Background = earned ? JourneyColors.P(JourneyColors.Sun500) : JourneyColors.P(0xE8E6F0u, 0x3B355Bu),
+            BorderBrush = earned ? JourneyColors.P(JourneyColors.Sun600) : JourneyColors.P(0xC3BED4u, 0x221D3Eu),
             BorderThickness = new Thickness(d / 16),
             VerticalAlignment = VerticalAlignment.Center,
         };
-        var trophy = Art.Glyph(TrailIcon.Medal, d * 0.5, 2.4, earned ? Jc.P(0x7A5000u) : Jc.P(0x8E8A9Cu));
+        var trophy = Art.Glyph(TrailIcon.Medal, d * 0.5, 2.4, earned ? JourneyColors.P(0x7A5000u) : JourneyColors.P(0x8E8A9Cu));
         trophy.HorizontalAlignment = HorizontalAlignment.Center;
         trophy.VerticalAlignment = VerticalAlignment.Center;
         medal.Children.Add(trophy);

@@ -20,7 +20,7 @@ namespace CalneTo.App.Journey;
 /// owns its own face, its wash, its text color. Text reads the hue and the
 /// active theme.
 /// </summary>
-internal static class Jc
+internal static class JourneyColors
 {
     // ===== Scales =====
     public const uint Leaf300 = 0xC4F28C, Leaf500 = 0x7DB82F, Leaf700 = 0x3F6B0E;
