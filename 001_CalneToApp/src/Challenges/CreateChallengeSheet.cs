@@ -398,8 +398,8 @@ internal sealed class CreateChallengeSheet
         // above 40 characters.
         _nameMark.Visibility = m.Suggested ? Visibility.Visible : Visibility.Collapsed;
         _nameCount.Visibility = m.Suggested ? Visibility.Collapsed : Visibility.Visible;
-        _nameCount.Text = $"{m.NameCount} / 40";
-        _nameCount.Foreground = m.NameCount > 40
+        _nameCount.Text = $"{m.NameCount} / {ChallengeForms.NameMax}";
+        _nameCount.Foreground = m.NameCount > ChallengeForms.NameMax
             ? ChallengesKit.B("SXCoralInkBrush") : ChallengesKit.B("SXText3Brush");
 
         // The green room. Day 1 reads as a word where one fits -- today, tomorrow -- with its date
@@ -620,8 +620,8 @@ internal sealed class CreateChallengeSheet
             cap.Text = Lang.F("Up to {0} people, you included", _form.Cap);
             // The steppers dim at 2 and 100 people. The limits themselves come from Fewer and
             // More.
-            fewer.Opacity = _form.Cap > 2 ? 1 : 0.4;
-            more.Opacity = _form.Cap < 100 ? 1 : 0.4;
+            fewer.Opacity = _form.Cap > ChallengeForms.MinCap ? 1 : 0.4;
+            more.Opacity = _form.Cap < ChallengeForms.MaxCap ? 1 : 0.4;
         }
         // Each press edits the form and then repaints this page, because Update only refreshes the
         // form body.

@@ -157,7 +157,7 @@ internal sealed class ManageChallengeSheet
         {
             // The limit is written in as a fixed 40 beside whatever NameLength reports for the raw
             // text.
-            count.Text = $"{ChallengeForms.NameLength(field.Text)} / {40}";
+            count.Text = $"{ChallengeForms.NameLength(field.Text)} / {ChallengeForms.NameMax}";
             save!.Enabled = ChallengeForms.CanRename(field.Text, current);
             save.Busy = _store.Busy;
             cancel.Enabled = !_store.Busy;
