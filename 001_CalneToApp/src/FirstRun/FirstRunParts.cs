@@ -304,7 +304,7 @@ public sealed class StoryScreen : StageScreen
     /// <summary>
     /// Only the last of the four beats gets a labelled button; the earlier ones pass null.
     /// </summary>
-    private void Beat(int index) => Foot(4, index, index == 3 ? FirstRunWords.ShowMeHow : null);
+    private void Beat(int index) => Foot(FirstRunProgress.StoryBeats, index, index == 3 ? FirstRunWords.ShowMeHow : null);
 }
 
 // How to switch the helper on, in two beats.
@@ -338,7 +338,7 @@ public sealed class HelpScreen : StageScreen
     /// <summary>
     /// Only the second beat carries the SwitchMeOn label.
     /// </summary>
-    private void Beat(int index) => Foot(2, index, index == 1 ? FirstRunWords.SwitchMeOn : null);
+    private void Beat(int index) => Foot(FirstRunProgress.HelpBeats, index, index == 1 ? FirstRunWords.SwitchMeOn : null);
 }
 
 // Offer to open the test, with Ember, and the wait while it's being checked.
