@@ -109,13 +109,13 @@ public sealed class WelcomeBackScreen : UserControl, IFirstRunScreen
         {
             var missed = new CentredFlow { Spacing = 8 };
             missed.Children.Add(Pieces.Chip(FirstRunWords.YourStreak,
-                "M8,0.8 C8.6,3.6 12.8,5.8 12.8,10 C12.8,13 10.6,15.2 8,15.2 C5.4,15.2 3.2,13 3.2,10.2 C3.2,8.2 4.2,6.9 5.3,5.9 C5.3,7.6 6,8.7 7.1,9 C6.4,6.2 7.1,3.1 8,0.8 Z", "Sun"));
+                Pieces.FlameShape, "Sun"));
             missed.Children.Add(Pieces.Chip(FirstRunWords.YourBadges,
-                "M8,1 A5,5 0 1 1 7.99,1 Z M8,3.2 A2.8,2.8 0 1 0 8.01,3.2 Z M5.2,10.4 L3.6,15.2 L5.9,14.3 L7.1,16 L8,11.4 Z M10.8,10.4 L12.4,15.2 L10.1,14.3 L8.9,16 L8,11.4 Z", "Brand"));
+                Pieces.RosetteShape, "Brand"));
             missed.Children.Add(Pieces.Chip(FirstRunWords.YourGarden,
-                "M14.5,1.5 C6.5,1.5 2,5.5 2,10.8 C2,12.1 2.4,13.2 3,14.1 L1.8,15.3 L2.8,16 L4,14.9 C5.1,15.5 6.3,15.8 7.6,15.8 C12.4,15.8 14.5,10.6 14.5,1.5 Z M4.4,13.7 C6,10.3 8.4,7.8 11.4,6 C8.2,8.3 6.2,10.8 5,14.3 Z", "Leaf"));
+                Pieces.LeafShape, "Leaf"));
             missed.Children.Add(Pieces.Chip(FirstRunWords.Warrior,
-                "M1.5,4.5 L5,8 L8,2.5 L11,8 L14.5,4.5 L13.3,12 L2.7,12 Z M2.7,13 L13.3,13 L13.3,14.8 L2.7,14.8 Z", "Sun"));
+                Pieces.CrownShape, "Sun"));
             AutomationProperties.SetName(missed, FirstRunWords.ComesBack);
             words.Children.Add(missed);
         }

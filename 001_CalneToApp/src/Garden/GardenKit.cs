@@ -200,7 +200,7 @@ internal static class GardenKit
     /// A three-point crown.
     public static FrameworkElement Crown(double size, Brush ink) => new Path
     {
-        Data = Pieces.Geometry("M1.5,4.5 L5,8 L8,2.5 L11,8 L14.5,4.5 L13.3,12 L2.7,12 Z M2.7,13 L13.3,13 L13.3,14.8 L2.7,14.8 Z"),
+        Data = Pieces.Geometry(Pieces.CrownShape),
         Fill = ink, Stretch = Stretch.Uniform,
         Width = size, Height = size, VerticalAlignment = VerticalAlignment.Center
     };

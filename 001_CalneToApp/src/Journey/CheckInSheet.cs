@@ -210,7 +210,7 @@ internal sealed class CheckInSheet
         StackPanel stepper = new() { Orientation = Orientation.Horizontal, Spacing = 4, VerticalAlignment = VerticalAlignment.Center };
         // The key passes -1 or +1 to the draft; CanFewer and CanMore decide when Refresh disables
         // it.
-        _fewer = StepKey("M6 12h12", CheckInWords.Fewer, -1);
+        _fewer = StepKey(SheetKit.MinusPath, CheckInWords.Fewer, -1);
         stepper.Children.Add(_fewer);
         _urgesCount = Kit.Fredoka("0", 26, "SXTextBrush");
         _urgesCount.MinWidth = 46;
@@ -219,7 +219,7 @@ internal sealed class CheckInSheet
         // The step keys' names carry the count (see Refresh), so the number itself stays silent.
         AutomationProperties.SetAccessibilityView(_urgesCount, AccessibilityView.Raw);
         stepper.Children.Add(_urgesCount);
-        _more = StepKey("M12 6v12M6 12h12", CheckInWords.More, 1);
+        _more = StepKey(SheetKit.PlusPath, CheckInWords.More, 1);
         stepper.Children.Add(_more);
         Grid.SetColumn(stepper, 1);
         urges.Children.Add(stepper);

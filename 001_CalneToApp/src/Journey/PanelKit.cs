@@ -510,7 +510,7 @@ internal static class PanelKit
         var name = line is null ? title : $"{title}, {line}";
         if (action is not null)
         {
-            var chevron = Art.GlyphOf(["M9.5 5.5 16 12l-6.5 6.5"], 20, 2.6, JourneyColors.Chevron);
+            var chevron = Art.GlyphOf([Art.ChevronPath], 20, 2.6, JourneyColors.Chevron);
             chevron.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(chevron, 2);
             grid.Children.Add(chevron);

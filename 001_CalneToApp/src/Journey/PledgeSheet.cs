@@ -96,7 +96,7 @@ internal static class PledgeSheet
         eyebrow.TextAlignment = TextAlignment.Center;
         Grid.SetColumn(eyebrow, 1);
         head.Children.Add(eyebrow);
-        var close_ = SheetKit.RoundKey("M6.5 6.5l11 11M17.5 6.5l-11 11", PledgeWords.Close, close);
+        var close_ = SheetKit.RoundKey(SheetKit.CrossPath, PledgeWords.Close, close);
         close_.HorizontalAlignment = HorizontalAlignment.Center;
         close_.VerticalAlignment = VerticalAlignment.Center;
         Grid.SetColumn(close_, 2);

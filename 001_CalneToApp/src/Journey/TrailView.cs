@@ -723,7 +723,7 @@ internal sealed class TrailView : Grid
 
         if (chevron)
         {
-            var chev = Art.GlyphOf(new[] { "M9.5 5.5 16 12l-6.5 6.5" }, 20, 3, ink);
+            var chev = Art.GlyphOf(new[] { Art.ChevronPath }, 20, 3, ink);
             chev.Opacity = 0.9; chev.VerticalAlignment = VerticalAlignment.Center; Grid.SetColumn(chev, 2);
             grid.Children.Add(chev);
         }

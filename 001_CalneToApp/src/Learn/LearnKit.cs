@@ -179,7 +179,7 @@ internal static class LearnKit
         // distorting it.
         var shape = new Microsoft.UI.Xaml.Shapes.Path
         {
-            Data = FirstRun.Pieces.Geometry("M1.5,4.5 L5,8 L8,2.5 L11,8 L14.5,4.5 L13.3,12 L2.7,12 Z M2.7,13 L13.3,13 L13.3,14.8 L2.7,14.8 Z"),
+            Data = FirstRun.Pieces.Geometry(FirstRun.Pieces.CrownShape),
             Stretch = Stretch.Uniform,
             Width = size,
             Height = size,
