@@ -194,7 +194,7 @@ internal sealed class ChallengeView : UserControl
                 Width = 28, Height = 28, CornerRadius = new(14), VerticalAlignment = VerticalAlignment.Center,
                 Margin = new(12, 4, 0, 0), Background = ChallengesKit.B("SXSurfaceBrush"),
                 BorderBrush = ChallengesKit.B("SXLineSoftBrush"), BorderThickness = new(1),
-                Child = ShopKit.Glyph("\uE70D", 11, ChallengesKit.B("SXText2Brush")),
+                Child = ShopKit.Glyph(ChallengesKit.DownGlyph, 11, ChallengesKit.B("SXText2Brush")),
             };
             var face = new StackPanel { Orientation = Orientation.Horizontal };
             face.Children.Add(titleRow);
@@ -216,7 +216,7 @@ internal sealed class ChallengeView : UserControl
         var kindRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
         // The glyph is the only part of this row that depends on IsPublic. The words come from
         // KindLine.
-        kindRow.Children.Add(ShopKit.Glyph(m.IsPublic ? "\uE774" : "\uE72E", 12, ChallengesKit.B("SXText3Brush")));
+        kindRow.Children.Add(ShopKit.Glyph(m.IsPublic ? ChallengesKit.GlobeGlyph : ChallengesKit.LockGlyph, 12, ChallengesKit.B("SXText3Brush")));
         kindRow.Children.Add(ChallengesKit.Words(KindLine(m), 13, FontWeights.ExtraBold, "SXText3Brush", false));
         mid.Children.Add(kindRow);
         grid.Children.Add(mid);
@@ -225,7 +225,7 @@ internal sealed class ChallengeView : UserControl
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, VerticalAlignment = VerticalAlignment.Center };
         // The invite icon appears only when the viewer may invite. More is always present.
         if (m.CanInvite)
-            actions.Children.Add(ChallengesKit.QuietIcon("\uE72D", Lang.T("Invite people"), () => CopyInvite(m)));
+            actions.Children.Add(ChallengesKit.QuietIcon(ChallengesKit.ShareGlyph, Lang.T("Invite people"), () => CopyInvite(m)));
         actions.Children.Add(More(m));
         grid.Children.Add(actions);
         Grid.SetColumn(actions, 2);
@@ -255,7 +255,7 @@ internal sealed class ChallengeView : UserControl
         // The menu always holds How It Works. Copy code needs both invite rights and a code.
         // Manage needs ownership and invite rights. Leave needs CanLeave and is set apart below a
         // separator in coral.
-        var button = ChallengesKit.QuietIcon("\uE712", Lang.T("More"));
+        var button = ChallengesKit.QuietIcon(ChallengesKit.MoreGlyph, Lang.T("More"));
         var flyout = new MenuFlyout { Placement = Microsoft.UI.Xaml.Controls.Primitives.FlyoutPlacementMode.BottomEdgeAlignedRight };
 
         var how = new MenuFlyoutItem { Text = Lang.T("How It Works") };
@@ -433,13 +433,13 @@ internal sealed class ChallengeView : UserControl
                 : Lang.F("It’s capped at {0} people. Start your own instead.", cap);
             return ChallengesKit.Callout(
                 Lang.F("{0} is full", m.Challenge.Title) + " · " + why,
-                "SXBrandTintBrush", "SXBrandInkBrush", "\uE716");
+                "SXBrandTintBrush", "SXBrandInkBrush", ChallengesKit.PeopleGlyph);
         }
         // A failed join takes priority over the streak note so the failure is what the viewer
         // sees.
         if (_store.JoinPhase == JoinPhase.Failed)
             return ChallengesKit.Callout(Lang.T("That didn’t go through. Try again."),
-                "SXCoralTintBrush", "SXCoralInkBrush", "\uE7BA");
+                "SXCoralTintBrush", "SXCoralInkBrush", SheetPieces.WarningGlyph);
 
         // Nothing has been promised yet when this runs, so it says what is true
         // either way: after the join goes through, your days are already yours.
@@ -455,7 +455,7 @@ internal sealed class ChallengeView : UserControl
         return ChallengesKit.Callout(text,
             counted ? "SXLeafTintBrush" : "SXBrandTintBrush",
             counted ? "SXLeafInkBrush" : "SXBrandInkBrush",
-            counted ? "\uE8BE" : "\uE734");
+            counted ? "\uE8BE" : ChallengesKit.StarGlyph);
     }
 
     FrameworkElement Ribbon(ChallengePageModel m)
@@ -547,14 +547,14 @@ internal sealed class ChallengeView : UserControl
         var three = new StackPanel { Spacing = 2 };
         three.Children.Add(ChallengesKit.ListRow(Lang.T("How it works"),
             Lang.T("Ranks, new seeds, joining late"),
-            ChallengesKit.GlyphTile("\uE736", "SXBrandTintBrush", "SXBrandInkBrush"),
+            ChallengesKit.GlyphTile(ChallengesKit.BookGlyph, "SXBrandTintBrush", "SXBrandInkBrush"),
             ChallengesKit.Chevron(), ShowRules));
         // The invite row shows the formatted code when there is one. Either way, tapping it copies
         // the full invite.
         if (invite)
             three.Children.Add(ChallengesKit.ListRow(Lang.T("Invite people"),
                 m.Code is { } code ? Lang.F("Code {0} · copy the invite", ChallengeFormat.Pretty(code)) : Lang.T("Copy the invite"),
-                ChallengesKit.GlyphTile("\uE72D", "SXSkyTintBrush", "SXSkyInkBrush"),
+                ChallengesKit.GlyphTile(ChallengesKit.ShareGlyph, "SXSkyTintBrush", "SXSkyInkBrush"),
                 ChallengesKit.Chevron(), () => CopyInvite(m)));
         return ChallengesKit.Surface(three, new Thickness(8), 20);
     }
@@ -564,9 +564,9 @@ internal sealed class ChallengeView : UserControl
     /// </summary>
     static (string Icon, string Text)[] RuleRows =>
     [
-        ("\uE734", Lang.T("Ranked by the longest clean run inside the dates. Ties share a place.")),
+        (ChallengesKit.StarGlyph, Lang.T("Ranked by the longest clean run inside the dates. Ties share a place.")),
         ("\uE8BE", Lang.T("A slip starts a new seed. You stay in, and your best run still counts.")),
-        ("\uE823", Lang.T("Joined late? If you were clean before Day 1, every day counts.")),
+        (ChallengesKit.ClockGlyph, Lang.T("Joined late? If you were clean before Day 1, every day counts.")),
         ("\uED1A", Lang.T("Others see your name, your face and your run. Never what was blocked.")),
     ];
 
@@ -610,7 +610,7 @@ internal sealed class ChallengeView : UserControl
                     Child = Center(CalneTo.App.Shell.Kit.Fredoka(c.ToString(), 22, "SXTextBrush")) });
             AutomationProperties.SetName(keys, Lang.F("Invite code {0}", ChallengeFormat.Pretty(code)));
             grid.Children.Add(keys);
-            var copy = ChallengesKit.QuietIcon("\uE8C8", Lang.T("Copy the code"), () => Copy(ChallengeFormat.Pretty(code), Lang.T("Code copied")));
+            var copy = ChallengesKit.QuietIcon(ChallengesKit.CopyGlyph, Lang.T("Copy the code"), () => Copy(ChallengeFormat.Pretty(code), Lang.T("Code copied")));
             Grid.SetColumn(copy, 1);
             grid.Children.Add(copy);
             stack.Children.Add(grid);
@@ -621,7 +621,7 @@ internal sealed class ChallengeView : UserControl
             m.Code is not null ? Lang.T("A friend types the code into Join with a code, or opens the link.")
                                : Lang.T("Anyone you send the invite to can join until the last day."),
             14, FontWeights.ExtraBold, "SXText3Brush"));
-        var btn = ShopKit.Sx(Lang.T("Copy the invite"), ShopKit.Look.Primary, () => CopyInvite(m), false, true, "\uE72D", false);
+        var btn = ShopKit.Sx(Lang.T("Copy the invite"), ShopKit.Look.Primary, () => CopyInvite(m), false, true, ChallengesKit.ShareGlyph, false);
         btn.HorizontalAlignment = HorizontalAlignment.Stretch;
         stack.Children.Add(btn);
         return ChallengesKit.Surface(stack, new Thickness(22, 20, 22, 20));

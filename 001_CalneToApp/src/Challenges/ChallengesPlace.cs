@@ -346,7 +346,7 @@ internal sealed class ChallengesPlace : UserControl
             Button? card = null;
             card = StripCard(Lang.T("Next up"), ChallengeFormat.Challenges(strip.Next.Count),
                 strip.Next.Any(r => r.Challenge == shown), true,
-                ChallengesKit.GlyphTile("\uE787", "SXSunkBrush", "SXText2Brush", 30),
+                ChallengesKit.GlyphTile(ChallengesKit.CalendarGlyph, "SXSunkBrush", "SXText2Brush", 30),
                 () => SwitcherOf([new("next", Lang.T("Next up"), strip.Next, null, null)], shown!).ShowAt(card));
             row.Children.Add(card);
         }
@@ -389,7 +389,7 @@ internal sealed class ChallengesPlace : UserControl
         content.Children.Add(words);
         if (opens)
         {
-            var chevron = ShopKit.Glyph("\uE70D", 10, ChallengesKit.B("SXText3Brush"), true);
+            var chevron = ShopKit.Glyph(ChallengesKit.DownGlyph, 10, ChallengesKit.B("SXText3Brush"), true);
             chevron.VerticalAlignment = VerticalAlignment.Center;
             content.Children.Add(chevron);
         }
@@ -413,8 +413,8 @@ internal sealed class ChallengesPlace : UserControl
     private FrameworkElement HeaderKeys()
     {
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        row.Children.Add(new SheetKey(Lang.T("Join with a code"), SheetKey.Look.Quiet, OpenJoin, "\uE8EC", null));
-        var make = new SheetKey(Lang.T("New challenge"), SheetKey.Look.Primary, OpenCreate, "\uE710", null);
+        row.Children.Add(new SheetKey(Lang.T("Join with a code"), SheetKey.Look.Quiet, OpenJoin, SheetPieces.TicketGlyph, null));
+        var make = new SheetKey(Lang.T("New challenge"), SheetKey.Look.Primary, OpenCreate, ChallengesKit.AddGlyph, null);
         // The tooltip names the Ctrl+N shortcut registered in the constructor.
         ToolTipService.SetToolTip(make, Lang.T("Create a challenge") + " (Ctrl+N)");
         row.Children.Add(make);
@@ -455,7 +455,7 @@ internal sealed class ChallengesPlace : UserControl
         var words = new StackPanel { Spacing = 4, VerticalAlignment = VerticalAlignment.Center };
         words.Children.Add(Kit.Fredoka(ChallengesBoard.Over(ChallengeFormat.Name(r.Challenge, _zone)), 26, "SXTextBrush"));
         var line = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
-        line.Children.Add(ShopKit.Glyph("\uE734", 13, ChallengesKit.B("SXSunBrush"), true));
+        line.Children.Add(ShopKit.Glyph(ChallengesKit.StarGlyph, 13, ChallengesKit.B("SXSunBrush"), true));
         line.Children.Add(ChallengesKit.Words(Lang.T("See how you did"), 14, FontWeights.ExtraBold, "SXText2Brush"));
         words.Children.Add(line);
         Grid.SetColumn(words, 1);
@@ -490,7 +490,7 @@ internal sealed class ChallengesPlace : UserControl
         body.HorizontalAlignment = HorizontalAlignment.Center;
         panel.Children.Add(body);
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 6, 0, 0) };
-        actions.Children.Add(ShopKit.Sx(Lang.T("Create a challenge"), ShopKit.Look.Primary, OpenCreate, glyph: "\uE710"));
+        actions.Children.Add(ShopKit.Sx(Lang.T("Create a challenge"), ShopKit.Look.Primary, OpenCreate, glyph: ChallengesKit.AddGlyph));
         actions.Children.Add(ShopKit.Sx(Lang.T("Join with a code"), ShopKit.Look.Secondary, OpenJoin));
         panel.Children.Add(actions);
         // Challenges already on the board are listed below the two ways of starting one.

@@ -118,8 +118,8 @@ internal sealed class CreateChallengeSheet
         // ------------------------------------------------------------------- the length
         // A step button either side of the count. The slider under it can be held and dragged,
         // and it carries the stops worth landing on.
-        _less = SheetPieces.Stepper("\uE738", Lang.T("One day fewer"), () => Step(-1));
-        _more = SheetPieces.Stepper("\uE710", Lang.T("One day more"), () => Step(+1));
+        _less = SheetPieces.Stepper(SheetPieces.MinusGlyph, Lang.T("One day fewer"), () => Step(-1));
+        _more = SheetPieces.Stepper(ChallengesKit.AddGlyph, Lang.T("One day more"), () => Step(+1));
 
         // The slider has one notch per choosable length.
         _track = new Slider
@@ -188,8 +188,8 @@ internal sealed class CreateChallengeSheet
         };
 
         // ------------------------------------------------------------------- the green room
-        (_day1Row, _day1Value) = SheetPieces.FormRow("\uE787", Lang.T("Day 1"), ShowDay1);
-        (_whoRow, _whoValue) = SheetPieces.FormRow("\uE72E", Lang.T("Who can join"), ShowWho);
+        (_day1Row, _day1Value) = SheetPieces.FormRow(ChallengesKit.CalendarGlyph, Lang.T("Day 1"), ShowDay1);
+        (_whoRow, _whoValue) = SheetPieces.FormRow(ChallengesKit.LockGlyph, Lang.T("Who can join"), ShowWho);
 
         // Cancel closes the sheet, but only while no create request is in flight.
         _cancel = new SheetKey(Lang.T("Cancel"), SheetKey.Look.Quiet, Cancel);
@@ -419,10 +419,10 @@ internal sealed class CreateChallengeSheet
 
         // The footline says why the button is held back, or how the challenge is won.
         if (_failed)
-            SheetPieces.SetFoot(_foot, "\uE7BA", Lang.T("The challenge wasn’t made. Check your connection and try again."), true);
+            SheetPieces.SetFoot(_foot, SheetPieces.WarningGlyph, Lang.T("The challenge wasn’t made. Check your connection and try again."), true);
         else if (!m.CanSend)
-            SheetPieces.SetFoot(_foot, "\uE70F", Lang.T("Give it a name to create it."), true);
-        else SheetPieces.SetFoot(_foot, "\uE734", Lang.T("Longest clean run wins. A slip just plants a new seed."), false);
+            SheetPieces.SetFoot(_foot, SheetPieces.PencilGlyph, Lang.T("Give it a name to create it."), true);
+        else SheetPieces.SetFoot(_foot, ChallengesKit.StarGlyph, Lang.T("Longest clean run wins. A slip just plants a new seed."), false);
 
         // While a request is in flight, the cancel key, name box and slider are locked and the
         // create key shows its busy state.
@@ -560,7 +560,7 @@ internal sealed class CreateChallengeSheet
             Paint();
         };
         Button otherRow;
-        (otherRow, chosen) = SheetPieces.FormRow("\uE787", Lang.T("Another date"), () =>
+        (otherRow, chosen) = SheetPieces.FormRow(ChallengesKit.CalendarGlyph, Lang.T("Another date"), () =>
         {
             calendar.Visibility = calendar.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
             // When the calendar opens it shows the month of the current Day 1, not today's month.
@@ -604,7 +604,7 @@ internal sealed class CreateChallengeSheet
         // A challenge is private: only people with the code or link get in.
         stack.Children.Add(SheetPieces.Well(ChallengesKit.ListRow(Lang.T("Private"),
             Lang.T("Only people with your code or link"),
-            ChallengesKit.GlyphTile("\uE72E", "SXBrandTintBrush", "SXBrandInkBrush"))));
+            ChallengesKit.GlyphTile(ChallengesKit.LockGlyph, "SXBrandTintBrush", "SXBrandInkBrush"))));
 
         // The cap reads as a sentence about the people in it, with a stepper either side.
         var cap = Kit.Fredoka("", 20, "SXTextBrush");
@@ -625,8 +625,8 @@ internal sealed class CreateChallengeSheet
         }
         // Each press edits the form and then repaints this page, because Update only refreshes the
         // form body.
-        fewer = SheetPieces.Stepper("\uE738", Lang.T("Fewer people"), () => { Edit(f => f with { Cap = ChallengeForms.Fewer(f.Cap) }); Paint(); });
-        more = SheetPieces.Stepper("\uE710", Lang.T("More people"), () => { Edit(f => f with { Cap = ChallengeForms.More(f.Cap) }); Paint(); });
+        fewer = SheetPieces.Stepper(SheetPieces.MinusGlyph, Lang.T("Fewer people"), () => { Edit(f => f with { Cap = ChallengeForms.Fewer(f.Cap) }); Paint(); });
+        more = SheetPieces.Stepper(ChallengesKit.AddGlyph, Lang.T("More people"), () => { Edit(f => f with { Cap = ChallengeForms.More(f.Cap) }); Paint(); });
         var cue = new Grid { ColumnSpacing = 14 };
         cue.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         cue.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -640,7 +640,7 @@ internal sealed class CreateChallengeSheet
 
         // Inviting comes after creating, and going it alone is fine.
         var footnote = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        footnote.Children.Add(ShopKit.Glyph("\uE72D", 15, ChallengesKit.B("SXText3Brush"), bold: true));
+        footnote.Children.Add(ShopKit.Glyph(ChallengesKit.ShareGlyph, 15, ChallengesKit.B("SXText3Brush"), bold: true));
         var noteText = SheetPieces.Text(Lang.T("You can invite people right after you create it. Doing it alone is fine too."), quiet: true);
         footnote.Children.Add(noteText);
         stack.Children.Add(footnote);
@@ -692,7 +692,7 @@ internal sealed class CreateChallengeSheet
             () => _toast(SheetPieces.Copy(made.Code is { } c ? ChallengeFormat.Pretty(c) : invite)
                 ? (made.Code is null ? Lang.T("Invite copied") : Lang.T("Code copied"))
                 : Lang.T("That didn’t go through. Try again.")),
-            glyph: "\uE8C8")
+            glyph: ChallengesKit.CopyGlyph)
         { VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(tapCopy, 1);
         copy.Children.Add(tapCopy);
@@ -711,7 +711,7 @@ internal sealed class CreateChallengeSheet
         // Always copies the full invite, code or no code.
         var share = new SheetKey(Lang.T("Copy the invite"), SheetKey.Look.Primary,
             () => _toast(SheetPieces.Copy(invite) ? Lang.T("Invite copied") : Lang.T("That didn’t go through. Try again.")),
-            glyph: "\uE72D") { HorizontalAlignment = HorizontalAlignment.Stretch };
+            glyph: ChallengesKit.ShareGlyph) { HorizontalAlignment = HorizontalAlignment.Stretch };
         actions.Children.Add(share);
         var go = new SheetKey(Lang.T("Go to the challenge"), SheetKey.Look.Secondary, () => _open(made.Id)) { HorizontalAlignment = HorizontalAlignment.Stretch };
         Grid.SetColumn(go, 1);

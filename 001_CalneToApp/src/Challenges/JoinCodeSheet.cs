@@ -265,7 +265,7 @@ namespace CalneTo.App.Challenges
                             // Focus returns to the field after pasting, so typing can go on from
                             // the keyboard.
                             _field.Focus(FocusState.Programmatic);
-                        }, glyph: "\uE77F") { HorizontalAlignment = HorizontalAlignment.Center });
+                        }, glyph: SheetPieces.PasteGlyph) { HorizontalAlignment = HorizontalAlignment.Center });
 
                     // Points people with a share link or an old long ID at the
                     // same field.
@@ -276,7 +276,7 @@ namespace CalneTo.App.Challenges
                         HorizontalAlignment = HorizontalAlignment.Center,
                         Margin = new Thickness(0, 14, 0, 0),
                     };
-                    waysIn.Children.Add(ShopKit.Glyph("\uE71B", 15, ChallengesKit.B("SXText3Brush")));
+                    waysIn.Children.Add(ShopKit.Glyph(SheetPieces.LinkGlyph, 15, ChallengesKit.B("SXText3Brush")));
                     waysIn.Children.Add(SheetPieces.Text(
                         Lang.T("Got a link instead? Paste it here. Old long IDs work too."),
                         true, false));
@@ -320,7 +320,7 @@ namespace CalneTo.App.Challenges
                         HorizontalAlignment = HorizontalAlignment.Center,
                         Children =
                         {
-                            ShopKit.Glyph("\uE73E", 14,
+                            ShopKit.Glyph(ChallengesKit.CheckGlyph, 14,
                                           ChallengesKit.B("SXLeafInkBrush")),
                             ChallengesKit.Words(Lang.T("Found it"), 15,
                                                 FontWeights.Black, "SXLeafInkBrush"),
@@ -371,7 +371,7 @@ namespace CalneTo.App.Challenges
                         HorizontalAlignment = HorizontalAlignment.Center,
                         Children =
                         {
-                            ShopKit.Glyph("\uE73E", 14,
+                            ShopKit.Glyph(ChallengesKit.CheckGlyph, 14,
                                           ChallengesKit.B("SXLeafInkBrush")),
                             ChallengesKit.Words(Lang.T("You’re already in this one."),
                                                 15, FontWeights.Black, "SXLeafInkBrush"),

@@ -554,7 +554,7 @@ internal sealed class LongestBoard : StackPanel
 
     Button RefreshKey()
     {
-        var icon = ShopKit.Glyph("\uE72C", 15, ChallengesKit.B("SXText2Brush"));
+        var icon = ShopKit.Glyph(ChallengesKit.RefreshGlyph, 15, ChallengesKit.B("SXText2Brush"));
         // Rotating around the centre keeps the glyph turning in place. _spin is already
         // initialised as a field when the constructor calls this method.
         icon.RenderTransformOrigin = new Point(.5, .5);

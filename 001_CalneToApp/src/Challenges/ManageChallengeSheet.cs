@@ -84,21 +84,21 @@ internal sealed class ManageChallengeSheet
             m.Code is { } code
                 ? CoreLang.F("Code {0} · copy the invite", ChallengeFormat.Pretty(code))
                 : CoreLang.T("Copy the invite"),
-            ChallengesKit.GlyphTile("\uE72D", "SXBrandTintBrush", "SXBrandInkBrush"),
+            ChallengesKit.GlyphTile(ChallengesKit.ShareGlyph, "SXBrandTintBrush", "SXBrandInkBrush"),
             action: () => _toast(SheetPieces.Copy(invite) ? CoreLang.T("Invite copied") : Failed)));
         stack.Children.Add(ChallengesKit.ListRow(
             CoreLang.T("Rename"), CoreLang.T("Everyone in it sees the new name"),
-            ChallengesKit.GlyphTile("\uE70F", "SXSunkBrush", "SXText2Brush"), action: Rename));
+            ChallengesKit.GlyphTile(SheetPieces.PencilGlyph, "SXSunkBrush", "SXText2Brush"), action: Rename));
         stack.Children.Add(ChallengesKit.ListRow(
             CoreLang.T("Change the end"), CoreLang.T("The end, any time"),
-            ChallengesKit.GlyphTile("\uE787", "SXSunkBrush", "SXText2Brush"), action: ChangeEnd));
+            ChallengesKit.GlyphTile(ChallengesKit.CalendarGlyph, "SXSunkBrush", "SXText2Brush"), action: ChangeEnd));
 
         // A button is opinionated about its own text colour, so ours is made
         // out of a row's parts instead. The danger is the row's, not restyling
         // a thing until it stops looking like a button.
         FrameworkElement end = ChallengesKit.ListRow(
             CoreLang.T("End the challenge"), CoreLang.T("For everyone. Runs so far still count."),
-            ChallengesKit.GlyphTile("\uE7C1", "SXCoralTintBrush", "SXCoralInkBrush"),
+            ChallengesKit.GlyphTile(ChallengesKit.FlagGlyph, "SXCoralTintBrush", "SXCoralInkBrush"),
             action: EndIt);
         // This match reaches into the row's layout: a Button holding a Grid whose first StackPanel
         // starts with the title TextBlock. If the row is built any other way, the match fails
@@ -272,14 +272,14 @@ internal sealed class ManageChallengeSheet
 
         // Each step recomputes the state from the current pick and moves picked to its neighbour.
         // While a save is pending, the pick stays as it is.
-        shorter = SheetPieces.Stepper("\uE738", CoreLang.T("A day shorter"), () =>
+        shorter = SheetPieces.Stepper(SheetPieces.MinusGlyph, CoreLang.T("A day shorter"), () =>
         {
             EndChange e = Shown();
             if (!e.CanShorter || _store.Busy) return;
             picked = e.Shorter;
             Refresh();
         });
-        longer = SheetPieces.Stepper("\uE710", CoreLang.T("A day longer"), () =>
+        longer = SheetPieces.Stepper(ChallengesKit.AddGlyph, CoreLang.T("A day longer"), () =>
         {
             EndChange e = Shown();
             if (!e.CanLonger || _store.Busy) return;

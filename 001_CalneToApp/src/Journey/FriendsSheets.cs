@@ -127,7 +127,7 @@ internal static partial class FriendsSheets
         Grid.SetColumn(spark, 1);
         row.Children.Add(spark);
 
-        var hide = Ghost(f.Hidden ? FriendsWords.Show : FriendsWords.Hide, f.Hidden ? "\uE7B3" : "\uED1A", () => doors.Hide(f.Id, !f.Hidden));
+        var hide = Ghost(f.Hidden ? FriendsWords.Show : FriendsWords.Hide, f.Hidden ? FriendsKit.Eye : FriendsKit.EyeOff, () => doors.Hide(f.Id, !f.Hidden));
         Grid.SetColumn(hide, 2);
         row.Children.Add(hide);
         return row;
@@ -163,8 +163,8 @@ internal static partial class FriendsSheets
         if (!sentToday) stack.Children.Add(Line(left > 0 ? FriendsWords.SparkLine : FriendsWords.SparkNoneLeftLine, 12, "SXText3Brush", true, true));
 
         var more = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center };
-        more.Children.Add(Ghost(FriendsWords.ViewProfile, "\uE77B", () => doors.Profile(f)));
-        more.Children.Add(Ghost(f.Hidden ? FriendsWords.Show : FriendsWords.Hide, f.Hidden ? "\uE7B3" : "\uED1A", () => doors.Hide(f.Id, !f.Hidden)));
+        more.Children.Add(Ghost(FriendsWords.ViewProfile, FriendsKit.Person, () => doors.Profile(f)));
+        more.Children.Add(Ghost(f.Hidden ? FriendsWords.Show : FriendsWords.Hide, f.Hidden ? FriendsKit.Eye : FriendsKit.EyeOff, () => doors.Hide(f.Id, !f.Hidden)));
         stack.Children.Add(more);
         return stack;
     }
@@ -369,7 +369,7 @@ internal static partial class FriendsSheets
         stack.Children.Add(new Border { Height = 6 });
         // Guests are sent to sign in; signed-in users are sent to find friends in the community.
         var go = guest ? Kit.Primary(FriendsWords.SignIn, (_, _) => doors.SignIn()) : Kit.Primary(FriendsWords.Find, (_, _) => doors.Community());
-        ((ContentControl)go).Content = Labelled(guest ? FriendsWords.SignIn : FriendsWords.Find, guest ? "\uE77B" : "\uE716");
+        ((ContentControl)go).Content = Labelled(guest ? FriendsWords.SignIn : FriendsWords.Find, guest ? FriendsKit.Person : FriendsKit.People);
         AutomationProperties.SetName(go, guest ? FriendsWords.SignIn : FriendsWords.Find);
         go.HorizontalAlignment = HorizontalAlignment.Stretch;
         stack.Children.Add(go);

@@ -98,7 +98,7 @@ internal sealed class CoursePage : LearnPage
 		if (next != null)
 		{
 			var slug = next.Slug;
-			var go = LearnKit.Sx(progress != null ? LearnWords.ContinueCourse : LearnWords.ReadAgain, Look.Primary, () => open(LearnRoute.Lesson(slug)), false, true, progress != null ? "\uE72A" : "\uE72C");
+			var go = LearnKit.Sx(progress != null ? LearnWords.ContinueCourse : LearnWords.ReadAgain, Look.Primary, () => open(LearnRoute.Lesson(slug)), false, true, progress != null ? LearnKit.ArrowGlyph : LearnKit.RefreshGlyph);
 			go.Margin = new Thickness(0, 4, 0, 0);
 			stack.Children.Add(go);
 		}

@@ -949,7 +949,7 @@ internal static class LearnKit
         var beads = Beads(row.Beads, 10, row.BeadsDescription);
         Grid.SetColumn(beads, 3);
         content.Children.Add(beads);
-        var mark = Glyph("\uE76C", 13, B("SXText3Brush")); // chevron
+        var mark = Glyph(ChevronGlyph, 13, B("SXText3Brush")); // chevron
         mark.VerticalAlignment = VerticalAlignment.Center;
         Grid.SetColumn(mark, 4);
         content.Children.Add(mark);

@@ -185,7 +185,7 @@ internal sealed class LibraryPage : LearnPage
             line.TextAlignment = TextAlignment.Center;
             line.Margin = new Thickness(0, 8, 0, 0);
             column.Children.Add(line);
-            var retry = LearnKit.Sx(LearnWords.Retry, ShopKit.Look.Secondary, () => { Model.RetryAsync(); }, false, true, "\uE72C", true, false);
+            var retry = LearnKit.Sx(LearnWords.Retry, ShopKit.Look.Secondary, () => { Model.RetryAsync(); }, false, true, LearnKit.RefreshGlyph, true, false);
             retry.HorizontalAlignment = HorizontalAlignment.Center;
             retry.Margin = new Thickness(0, 20, 0, 0);
             column.Children.Add(retry);
@@ -233,14 +233,14 @@ internal sealed class LibraryPage : LearnPage
                 Height = 40,
                 CornerRadius = new CornerRadius(12),
                 Background = LearnKit.B("SXCoralTintBrush"),
-                Child = LearnKit.Glyph("\uF5B0", 16, LearnKit.B("SXCoralInkBrush"), bold: true),
+                Child = LearnKit.Glyph(LearnKit.PlayGlyph, 16, LearnKit.B("SXCoralInkBrush"), bold: true),
             });
             var words2 = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             words2.Children.Add(LearnKit.Styled(LearnWords.OpenPlaylist, "SXSubtitle", "SXTextBrush"));
             words2.Children.Add(LearnKit.Styled(LearnWords.OpensYouTube, "SXCaption", "SXText3Brush"));
             Grid.SetColumn(words2, 1);
             open.Children.Add(words2);
-            var chevron = LearnKit.Glyph("\uE8A7", 16, LearnKit.B("SXText3Brush"), bold: true);
+            var chevron = LearnKit.Glyph(LearnKit.ExternalGlyph, 16, LearnKit.B("SXText3Brush"), bold: true);
             chevron.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(chevron, 2);
             open.Children.Add(chevron);
@@ -277,7 +277,7 @@ internal sealed class LibraryPage : LearnPage
             Background = LearnKit.Fixed(0, 0.55),
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
-            Child = LearnKit.Glyph("\uF5B0", 16, LearnKit.Fixed(0xFFFFFF, 1), bold: true),
+            Child = LearnKit.Glyph(LearnKit.PlayGlyph, 16, LearnKit.Fixed(0xFFFFFF, 1), bold: true),
         });
         // The duration badge is added at the bottom-right only when DurationLabel is not null.
         if (video.DurationLabel is { } duration)
@@ -310,7 +310,7 @@ internal sealed class LibraryPage : LearnPage
         var title = LearnKit.Nunito(string.IsNullOrWhiteSpace(video.Title) ? LearnWords.Untitled : video.Title, 14, Microsoft.UI.Text.FontWeights.Black, "SXTextBrush", true, null);
         title.MaxLines = 2;
         line.Children.Add(title);
-        var chevron = LearnKit.Glyph("\uE8A7", 14, LearnKit.B("SXText3Brush"), bold: true);
+        var chevron = LearnKit.Glyph(LearnKit.ExternalGlyph, 14, LearnKit.B("SXText3Brush"), bold: true);
         Grid.SetColumn(chevron, 1);
         line.Children.Add(chevron);
         words.Children.Add(line);
