@@ -292,7 +292,7 @@ internal sealed partial class FieldCard : Grid
         var hint = new StackPanel {Orientation = Orientation.Horizontal, Spacing = 5, HorizontalAlignment = HorizontalAlignment.Right};
         hint.Children.Add(new FontIcon
         {
-            Glyph = "\uE721", FontFamily = new("Segoe Fluent Icons,Segoe MDL2 Assets"), FontSize = 11,
+            Glyph = "\uE721", FontFamily = new(GardenKit.Icons), FontSize = 11,
             Foreground = GardenKit.B("SXText3Brush"), FontWeight = FontWeights.Bold,
         });
         hint.Children.Add(GardenKit.Nunito(w.Hint, 12, FontWeights.ExtraBold, GardenKit.B("SXText3Brush")));
