@@ -26,7 +26,6 @@ using System.Collections.Generic;
 using Collections = System.Collections;
 using C = CalneTo.Core.Challenges.Challenge;
 using Colors = Microsoft.UI.Colors;
-using Upstream = Microsoft.UI.Xaml.Controls;
 
 namespace CalneTo.App.Challenges;
 
@@ -244,7 +243,7 @@ internal static class ChallengesKit
 	/// <summary>
 	/// The trailing mark for rows whose tap navigates somewhere.
 	/// </summary>
-	public static Upstream.FontIcon Chevron() => ShopKit.Glyph(ChevronGlyph, 12, B("SXText3Brush"), true);
+	public static FontIcon Chevron() => ShopKit.Glyph(ChevronGlyph, 12, B("SXText3Brush"), true);
 
 	/// <summary>The page's one number, huge in Fredoka, over its line. The lead, a stamp, sits beside it.</summary>
 	public static FrameworkElement BigStat(string value, string line, string ink = "SXTextBrush", FrameworkElement lead = null)
@@ -256,7 +255,7 @@ internal static class ChallengesKit
 		texts.Children.Add(Words(line, 14, FontWeights.ExtraBold, "SXText3Brush"));
 		// Without a lead, the bare text stack is returned and no horizontal row is built.
 		if (lead == null) return texts;
-		var row = new StackPanel { Orientation = Upstream.Orientation.Horizontal, Spacing = 12 };
+		var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
 		lead.VerticalAlignment = VerticalAlignment.Bottom;
 		// The caller's lead is bottom-aligned and raised 3px in place, which overwrites any margin
 		// it already had.
@@ -276,7 +275,7 @@ internal static class ChallengesKit
 			Tone.Sun => ("SXSunTintBrush", "SXSunInkBrush"),
 			_ => ("SXBrandTintBrush", "SXBrandInkBrush"),
 		};
-		var row = new StackPanel { Orientation = Upstream.Orientation.Horizontal, Spacing = 8, VerticalAlignment = VerticalAlignment.Center };
+		var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, VerticalAlignment = VerticalAlignment.Center };
 		// The default check is drawn in the tone's ink, but a caller-supplied icon keeps its own
 		// colors.
 		row.Children.Add(icon ?? ShopKit.Glyph(CheckGlyph, 15, B(ink), true));
@@ -326,7 +325,7 @@ internal static class ChallengesKit
 	{
 		// Spacing is zero because each count row carries its own vertical padding and divider.
 		var stack = new StackPanel { Spacing = 0 };
-		var head = new StackPanel { Orientation = Upstream.Orientation.Horizontal, Spacing = 8 };
+		var head = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
 		head.Children.Add(Kit.Fredoka(ChallengeFormat.Number(c.Standing), 34, "SXTextBrush"));
 		var standing = Words(Lang.T("still standing"), 18, FontWeights.Black, "SXTextBrush");
 		standing.VerticalAlignment = VerticalAlignment.Bottom;
@@ -383,7 +382,7 @@ internal static class ChallengesKit
 		// A null foot leaves out the whole footer, clock icon included.
 		if (foot != null)
 		{
-			var footer = new StackPanel { Orientation = Upstream.Orientation.Horizontal, Spacing = 6, Margin = new Thickness(0, 12, 0, 0) };
+			var footer = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Margin = new Thickness(0, 12, 0, 0) };
 			footer.Children.Add(ShopKit.Glyph(ClockGlyph, 13, B("SXText3Brush"), true));
 			footer.Children.Add(Words(foot, 13, FontWeights.ExtraBold, "SXText3Brush"));
 			stack.Children.Add(footer);
@@ -459,7 +458,7 @@ internal static class ChallengesKit
 	{
 		// The negative spacing overlaps each badge by 27% of its size; at 24px that is -6.48. The
 		// surface-colored 2px ring keeps the overlapped edges apart.
-		var row = new StackPanel { Orientation = Upstream.Orientation.Horizontal, Spacing = -size * 0.27 };
+		var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = -size * 0.27 };
 		// Only the first limit faces are drawn; a limit of zero or less yields an empty strip, and
 		// no count of the rest is shown.
 		foreach (var (f, i) in faces.Take(limit).Select((f, i) => (f, i)))
@@ -507,7 +506,7 @@ internal static class ChallengesKit
 		row.Children.Add(face);
 
 		var texts = new StackPanel { Spacing = 1, VerticalAlignment = VerticalAlignment.Center };
-		var nameLine = new StackPanel { Orientation = Upstream.Orientation.Horizontal, Spacing = 6 };
+		var nameLine = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
 		// An empty name is shown as the localized "Someone".
 		nameLine.Children.Add(Words(m.Name.Length > 0 ? m.Name : Lang.T("Someone"), 15, FontWeights.Black, "SXTextBrush"));
 		// The "You" badge is added only when the row is the user's and the shown name is not
@@ -707,7 +706,7 @@ internal static class ChallengesKit
 	public static Flyout SwitcherFlyout(IReadOnlyList<BoardSection> sections, string shown, IReadOnlyDictionary<string, JoinPhase> joins, Action<RowTarget> pick, Action<string> join)
 	{
 		// The flyout opens under its anchor, aligned to the anchor's left edge.
-		var flyout = new Flyout { Placement = Upstream.Primitives.FlyoutPlacementMode.BottomEdgeAlignedLeft };
+		var flyout = new Flyout { Placement = Microsoft.UI.Xaml.Controls.Primitives.FlyoutPlacementMode.BottomEdgeAlignedLeft };
 		var root = new StackPanel { Spacing = 2, Width = 380, Padding = new Thickness(4) };
 		foreach (var section in sections)
 		{
@@ -737,8 +736,8 @@ internal static class ChallengesKit
 			}
 		}
 		// The list scrolls once it would pass 520px of height.
-		flyout.Content = new ScrollViewer { Content = root, MaxHeight = 520, VerticalScrollBarVisibility = Upstream.ScrollBarVisibility.Auto };
-		var presenter = new Style(typeof(Upstream.FlyoutPresenter));
+		flyout.Content = new ScrollViewer { Content = root, MaxHeight = 520, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+		var presenter = new Style(typeof(FlyoutPresenter));
 		presenter.Setters.Add(new Setter(Control.BackgroundProperty, B("SXSurfaceBrush")));
 		presenter.Setters.Add(new Setter(Control.BorderBrushProperty, B("SXLineBrush")));
 		presenter.Setters.Add(new Setter(Control.CornerRadiusProperty, new CornerRadius(16)));
