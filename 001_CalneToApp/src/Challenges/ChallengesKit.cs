@@ -24,7 +24,6 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using Collections = System.Collections;
-using C = CalneTo.Core.Challenges.Challenge;
 using Colors = Microsoft.UI.Colors;
 
 namespace CalneTo.App.Challenges;
@@ -415,7 +414,7 @@ internal static class ChallengesKit
 		AutomationProperties.SetAccessibilityView(root, AccessibilityView.Raw);
 		// The double modulo keeps the index in range even when HueOf is negative; with eight
 		// colors, -3 becomes (-3 + 8) % 8 = 5.
-		var hue = (C.HueOf(id) % FaceHues.Length + FaceHues.Length) % FaceHues.Length;
+		var hue = (Challenge.HueOf(id) % FaceHues.Length + FaceHues.Length) % FaceHues.Length;
 		if (face.Anonymous || name.Trim().Length == 0)
 		{
 			root.Children.Add(new Microsoft.UI.Xaml.Shapes.Ellipse { Fill = B("SXSunkBrush") });
