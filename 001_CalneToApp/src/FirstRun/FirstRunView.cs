@@ -23,7 +23,6 @@ using CalneTo.Core.Setup;
 using Windows.Foundation;
 using Windows.System;
 using Window = Microsoft.UI.Xaml.Window;
-using WinUiScreenReader = Windows.UI.ViewManagement.AccessibilitySettings;
 
 namespace CalneTo.App.FirstRun;
 
