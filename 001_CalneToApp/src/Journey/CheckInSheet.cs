@@ -23,7 +23,7 @@ using CalneTo.Core.Journey;
 using CalneTo.Core.Languages;
 using Windows.Foundation;
 using Windows.System;
-using Ell = Microsoft.UI.Xaml.Shapes.Ellipse;
+using Ellipse = Microsoft.UI.Xaml.Shapes.Ellipse;
 
 namespace CalneTo.App.Journey;
 
@@ -334,7 +334,7 @@ internal sealed class CheckInSheet
     private Button StepKey(string path, string name, int by)
     {
         Grid key = new() { Width = 34, Height = 34 };
-        key.Children.Add(new Ell { Fill = JourneyColors.B("SXSunkBrush"), Stroke = JourneyColors.B("SXLineBrush"), StrokeThickness = 1 });
+        key.Children.Add(new Ellipse { Fill = JourneyColors.B("SXSunkBrush"), Stroke = JourneyColors.B("SXLineBrush"), StrokeThickness = 1 });
         Grid icon = new() { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         key.Children.Add(icon);
         Button b = Art.Pressable(key, () =>
@@ -516,7 +516,7 @@ internal sealed class CheckInSheet
     {
         private readonly bool _clean;
         private readonly Border _face;
-        private readonly Ell _tile;
+        private readonly Ellipse _tile;
         private readonly Grid _glyphs;
         private readonly TextBlock _words;
         private readonly Grid _tick;
@@ -540,7 +540,7 @@ internal sealed class CheckInSheet
             content.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             content.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             Grid glyph = new() { Width = 46, Height = 46, VerticalAlignment = VerticalAlignment.Center, RenderTransform = _hop, RenderTransformOrigin = new Point(.5, .5) };
-            _tile = new Ell();
+            _tile = new Ellipse();
             glyph.Children.Add(_tile);
             _glyphs = new Grid { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
             glyph.Children.Add(_glyphs);
@@ -553,9 +553,9 @@ internal sealed class CheckInSheet
 
             // The tick sits in the top corner and pops in when the card is picked.
             Grid tickFrame = new() { Width = 24, Height = 24, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(12), IsHitTestVisible = false };
-            tickFrame.Children.Add(new Ell { Stroke = JourneyColors.P(0x8E8A9C, 0x6E6B78), StrokeThickness = 2 });
+            tickFrame.Children.Add(new Ellipse { Stroke = JourneyColors.P(0x8E8A9C, 0x6E6B78), StrokeThickness = 2 });
             _tick = new Grid { RenderTransform = _pop, RenderTransformOrigin = new Point(.5, .5) };
-            _tick.Children.Add(new Ell { Fill = JourneyColors.P(Solid) });
+            _tick.Children.Add(new Ellipse { Fill = JourneyColors.P(Solid) });
             FrameworkElement check = Art.Glyph(TrailIcon.Check, 15, 3.2, OnSolid);
             check.HorizontalAlignment = HorizontalAlignment.Center;
             check.VerticalAlignment = VerticalAlignment.Center;
