@@ -27,7 +27,7 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using CalneTo.App.Shell;
 using CalneTo.Core.Languages;
-using P = Microsoft.UI.Xaml.Shapes.Path;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace CalneTo.App.FirstRun;
 
@@ -371,7 +371,7 @@ public static class Pieces
         // hue builds two resource keys: "Leaf", for instance, reads SXLeafInkBrush for the shape
         // and SXLeafTintBrush for its well, so hue must name a pair the theme defines.
         // Stretch.Uniform scales the path into 13 by 13.
-        var petal = new P { Data = Geometry(shape), Fill = Theme.Get("SX" + hue + "InkBrush"), Stretch = Stretch.Uniform, Width = 13, Height = 13 };
+        var petal = new Path { Data = Geometry(shape), Fill = Theme.Get("SX" + hue + "InkBrush"), Stretch = Stretch.Uniform, Width = 13, Height = 13 };
         var well = new Border
         {
             Width = 26,
@@ -466,7 +466,7 @@ public static class Pieces
         return field;
     }
 
-    public static P Star(double size, Color color) => new()
+    public static Path Star(double size, Color color) => new()
     {
         Data = StarGeometry(size),
         Fill = Paint(color),
