@@ -11,7 +11,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using CalneTo.App.Shell;
 using CalneTo.Core.Journey;
-using Languages = CalneTo.Core.Languages.Lang;
 
 namespace CalneTo.App.FirstRun;
 

@@ -18,27 +18,27 @@ using CalneTo.App.Services;
 using CalneTo.App.Shell;
 using CalneTo.Core.FirstRun;
 using CalneTo.Core.Journey;
-using Languages = CalneTo.Core.Languages.Lang;
+using CalneTo.Core.Languages;
 
 namespace CalneTo.App.FirstRun;
 
 /// <summary>
-/// Localized strings for the save and reminder screens, each looked up through Languages.T every
+/// Localized strings for the save and reminder screens, each looked up through Lang.T every
 /// time the property is read.
 /// </summary>
 public static class KeepItWords
 {
-    public static string SaveTitle => Languages.T("Save your streak");
-    public static string SaveLine => Languages.T("Sign in to keep it, even on a new PC.");
-    public static string Guest => Languages.T("Continue as guest");
-    public static string RemindTitle => Languages.T("Can I remind you?");
-    public static string RemindLine => Languages.T("A morning pledge, and a nudge on hard nights.");
-    public static string TurnOn => Languages.T("Turn on reminders");
-    public static string NotNow => Languages.T("Not now");
-    public static string SampleTitle => Languages.T("Ember · Day 1");
-    public static string SampleTime => Languages.T("now");
-    public static string SampleBody => Languages.T("I’m flickering. Click to check in.");
-    public static string Discreet => Languages.T("Discreet: it never says what CalneTo is for.");
+    public static string SaveTitle => Lang.T("Save your streak");
+    public static string SaveLine => Lang.T("Sign in to keep it, even on a new PC.");
+    public static string Guest => Lang.T("Continue as guest");
+    public static string RemindTitle => Lang.T("Can I remind you?");
+    public static string RemindLine => Lang.T("A morning pledge, and a nudge on hard nights.");
+    public static string TurnOn => Lang.T("Turn on reminders");
+    public static string NotNow => Lang.T("Not now");
+    public static string SampleTitle => Lang.T("Ember · Day 1");
+    public static string SampleTime => Lang.T("now");
+    public static string SampleBody => Lang.T("I’m flickering. Click to check in.");
+    public static string Discreet => Lang.T("Discreet: it never says what CalneTo is for.");
 }
 
 public sealed class SaveStreakScreen : UserControl, IFirstRunScreen
