@@ -97,7 +97,7 @@ internal static class FriendsKit
                .Tap(t =>
                {
                    // Hue index 4 gets dark ink and every other index gets white.
-                   t.Foreground = ((uint)(hue == 4 ? 0x19171FU : 0xFFFFFFU)).P();
+                   t.Foreground = (hue == 4 ? 0x19171FU : 0xFFFFFFU).P();
                    t.HorizontalAlignment = HorizontalAlignment.Center;
                    t.VerticalAlignment = VerticalAlignment.Center;
                })));

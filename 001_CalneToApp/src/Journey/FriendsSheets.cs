@@ -155,7 +155,7 @@ internal static partial class FriendsSheets
         var sentToday = f.SparkSentAt is { } sent && sent.ToLocalTime().Date == DateTimeOffset.Now.Date;
         var left = read?.SparksLeft ?? 0;
         var spark = Kit.Primary(sentToday ? FriendsWords.SparkSent : FriendsWords.SendSpark, (_, _) => doors.Spark(f.Id));
-        ((ContentControl)spark).Content = Labelled(sentToday ? FriendsWords.SparkSent : FriendsWords.SendSpark, "\uE945");
+        spark.Content = Labelled(sentToday ? FriendsWords.SparkSent : FriendsWords.SendSpark, "\uE945");
         AutomationProperties.SetName(spark, sentToday ? FriendsWords.SparkSentTo(f.Name) : FriendsWords.SparkTo(f.Name));
         spark.IsEnabled = !sentToday && !f.Away && left > 0 && !friends.Sending.Contains(f.Id);
         spark.HorizontalAlignment = HorizontalAlignment.Stretch;
@@ -234,7 +234,7 @@ internal static partial class FriendsSheets
         // result is never below 14. For example, if the furthest walker is on day 20 and the first
         // chapter lasting to day 22 or later ends on day 29, the end is 30.
         var end = Math.Max(Chapters.All.Where(c => Chapters.Last(c) >= top + 2).Cast<Chapter?>().FirstOrDefault()
-                      is { } found ? (int)Math.Min(Chapters.Last(found) + 1, 400) : top + 10, 14);
+                      is { } found ? Math.Min(Chapters.Last(found) + 1, 400) : top + 10, 14);
         // This maps a day onto x: it clamps the day into 0..end, then scales it across the width
         // between the two pads. With w 420 and end 30, day 15 gives 15/30×392+14 = 210.
         double Px(int d) => (double)Math.Clamp(d, 0, end) / end * (w - PAD * 2) + PAD;
@@ -248,7 +248,7 @@ internal static partial class FriendsSheets
             var c = chapters[i];
             // The first wash always starts at day 0, so the rule has no bare stretch on its left.
             var x0 = Px(i == 0 ? 0 : Chapters.First(c));
-            var x1 = Px((int)Math.Min(Chapters.Last(c) + 1, end));
+            var x1 = Px(Math.Min(Chapters.Last(c) + 1, end));
             // Subtracting 2 leaves a small gap between neighbouring washes, and the width never
             // drops below 2.
             var wash = new Border
@@ -347,7 +347,7 @@ internal static partial class FriendsSheets
         // The button's content is replaced with an icon-and-text panel, so the text is set again
         // as the automation name.
         var c = Kit.Secondary(text, (_, _) => action());
-        ((ContentControl)c).Content = Labelled(text, icon);
+        c.Content = Labelled(text, icon);
         AutomationProperties.SetName(c, text);
         return c;
     }
@@ -369,7 +369,7 @@ internal static partial class FriendsSheets
         stack.Children.Add(new Border { Height = 6 });
         // Guests are sent to sign in; signed-in users are sent to find friends in the community.
         var go = guest ? Kit.Primary(FriendsWords.SignIn, (_, _) => doors.SignIn()) : Kit.Primary(FriendsWords.Find, (_, _) => doors.Community());
-        ((ContentControl)go).Content = Labelled(guest ? FriendsWords.SignIn : FriendsWords.Find, guest ? FriendsKit.Person : FriendsKit.People);
+        go.Content = Labelled(guest ? FriendsWords.SignIn : FriendsWords.Find, guest ? FriendsKit.Person : FriendsKit.People);
         AutomationProperties.SetName(go, guest ? FriendsWords.SignIn : FriendsWords.Find);
         go.HorizontalAlignment = HorizontalAlignment.Stretch;
         stack.Children.Add(go);

@@ -376,7 +376,7 @@ internal static class PanelKit
                 X1 = NodeSize / 2,
                 X2 = NodeSize / 2,
                 Y1 = 46,
-                Stroke = link == DayLink.Passed ? JourneyColors.P(0x7DB82F) : (Brush)JourneyColors.PathAhead,
+                Stroke = link == DayLink.Passed ? JourneyColors.P(0x7DB82F) : JourneyColors.PathAhead,
                 StrokeThickness = 3.8,
                 StrokeDashArray = [0, 40 / 19.0],
                 StrokeDashCap = PenLineCap.Round,

@@ -92,9 +92,9 @@ internal static class SheetKit
     public static Button RoundKey(string glyphPath, string name, Action action, double size = 28)
     {
         var face = new Grid { Width = size, Height = size };
-        face.Children.Add(new Ellipse { Fill = (Brush)B("SXSunkBrush") });
+        face.Children.Add(new Ellipse { Fill = B("SXSunkBrush") });
         // The glyph is half the key's size, 14 for the default 28, centred on the sunk disc.
-        FrameworkElement glyph = Art.GlyphOf([glyphPath], size * 0.5, 2.4, (Brush)B("SXText2Brush"));
+        FrameworkElement glyph = Art.GlyphOf([glyphPath], size * 0.5, 2.4, B("SXText2Brush"));
         glyph.HorizontalAlignment = HorizontalAlignment.Center;
         glyph.VerticalAlignment = VerticalAlignment.Center;
         face.Children.Add(glyph);
@@ -107,12 +107,12 @@ internal static class SheetKit
     /// Presentation only, hidden from assistive technology.</summary>
     public static Border SpaceKeycap()
     {
-        FrameworkElement glyph = Art.GlyphOf(["M5 10.5v3.5h14v-3.5"], 14, 2.6, (Brush)B("SXText2Brush"));
+        FrameworkElement glyph = Art.GlyphOf(["M5 10.5v3.5h14v-3.5"], 14, 2.6, B("SXText2Brush"));
         glyph.HorizontalAlignment = HorizontalAlignment.Center;
         glyph.VerticalAlignment = VerticalAlignment.Center;
         var keycap = new Border
         {
-            Background = (Brush)B("SXSurfaceBrush"), BorderBrush = (Brush)B("SXLineBrush"), BorderThickness = new(1),
+            Background = B("SXSurfaceBrush"), BorderBrush = B("SXLineBrush"), BorderThickness = new(1),
             CornerRadius = new(5), Padding = new(5, 0, 5, 0), MinWidth = 22, Height = 20, VerticalAlignment = VerticalAlignment.Center,
             Child = glyph,
         };
@@ -135,7 +135,7 @@ internal static class SheetKit
         content.Children.Add(words);
         // CornerRadius 16 is half of MinHeight 32, so at that height both ends are full
         // semicircles; the smaller left padding sits the coin close to the edge.
-        return new Border { Background = (Brush)B("SXSunTintBrush"), CornerRadius = new(16),
+        return new Border { Background = B("SXSunTintBrush"), CornerRadius = new(16),
             Padding = new(6, 0, 12, 0), HorizontalAlignment = HorizontalAlignment.Center, Child = content,
             MinHeight = 32 };
     }

@@ -1121,8 +1121,8 @@ internal static class LearnKit
         // Uses SelectedCard with 16 padding and a 20 radius; the result is capped at 360 wide and
         // kept at the left.
         var card2 = SelectedCard(body, M, 20);
-        ((FrameworkElement)card2).MaxWidth = 360;
-        ((FrameworkElement)card2).HorizontalAlignment = HorizontalAlignment.Left;
+        card2.MaxWidth = 360;
+        card2.HorizontalAlignment = HorizontalAlignment.Left;
         return card2;
     }
 
