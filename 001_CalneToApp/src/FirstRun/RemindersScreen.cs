@@ -114,7 +114,7 @@ public sealed class RemindersScreen : UserControl, IFirstRunScreen
         // Gives the card one accessible name made of the title and body, so it is read out as a
         // single notification.
         AutomationProperties.SetName(toast, KeepItWords.SampleTitle + ". " + KeepItWords.SampleBody);
-        var stack = new StackPanel
+        return new StackPanel
         {
             Spacing = 10, Width = 330,
             Children =
@@ -131,7 +131,6 @@ public sealed class RemindersScreen : UserControl, IFirstRunScreen
                 }
             }
         };
-        return stack;
     }
 
     private void Tick(double now)

@@ -1523,21 +1523,19 @@ internal sealed class ThreadPage : ThreadsPageBase
 			});
 		}
 
-		var iconBase = new Border
+		var sendKey = new Border
 		{
 			Width = 44,
 			Height = 44,
 			CornerRadius = new(22),
 		};
 
-		var sendKey = iconBase;
-
 		// While posting, the send glyph is swapped for a spinner.
 		var glyph = _store.Posting
 			? (FrameworkElement)new ProgressRing { IsActive = true, Width = 18, Height = 18 }
 			: ThreadsKit.Glyph(ThreadsKit.Icon.Send, 18, ThreadsKit.B("SXOnBrandBrush"), 2.4);
 
-		iconBase.Child = glyph;
+		sendKey.Child = glyph;
 
 		var sendButton = ThreadsKit.Plain(sendKey, Send, ThreadsWords.Send, ThreadsWords.Send + " (Ctrl+Enter)");
 		sendButton.VerticalAlignment = VerticalAlignment.Bottom;
