@@ -33,7 +33,7 @@ sealed class ScheduleSheet : Grid
     /// <summary>
     /// Passed to SheetCard as the card width, with 760 beside it.
     /// </summary>
-    const double Width640 = 640;
+    const double SheetWidth = 640;
     /// <summary>
     /// Fixed widths in the time rows for the number disc, each of the two time buttons and the
     /// remove button. The other columns size to their content or take what is left.
@@ -152,7 +152,7 @@ sealed class ScheduleSheet : Grid
         Grid.SetRow(foot, 1);
         card.Children.Add(foot);
 
-        var bordered = Shell.Kit.SheetCard(Width640, 760);
+        var bordered = Shell.Kit.SheetCard(SheetWidth, 760);
         bordered.Child = card;
         Children.Add(bordered);
 
