@@ -17,7 +17,7 @@ namespace CalneTo.App.FirstRun;
 public sealed class CentredMoment : UserControl
 {
     const double Lift = 34;
-    const double Margin16 = 16;
+    const double EdgeMargin = 16;
 
     readonly Grid _room = new();
     readonly StackPanel _column;
@@ -73,11 +73,11 @@ public sealed class CentredMoment : UserControl
         double top = free <= 204 ? free / 3 : (free - 68) / 2;
         // When the column is taller than the viewport, free space is negative, and this still
         // leaves a 16 px top.
-        top = Math.Max(top, Margin16);
+        top = Math.Max(top, EdgeMargin);
         // Sub-pixel differences are ignored, so the margin is not reassigned, and layout not
         // re-run, for no visible change.
         if (Math.Abs(_column.Margin.Top - top) > 0.5)
-            _column.Margin = new Thickness(0, top, 0, Margin16);
+            _column.Margin = new Thickness(0, top, 0, EdgeMargin);
         _room.MinHeight = room;
     }
 }
