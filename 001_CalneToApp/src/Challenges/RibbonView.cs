@@ -32,8 +32,8 @@ internal sealed class RibbonView : Grid
 {
     // Pad keeps the first and last days off the card's edges; Line is
     // the height the days sit on; LabelTop is where the captions go;
-    // Height_ is the height of the whole view.
-    private const double Pad = 10, Line = 74, LabelTop = 92, Height_ = 116;
+    // ViewHeight is the height of the whole view.
+    private const double Pad = 10, Line = 74, LabelTop = 92, ViewHeight = 116;
 
     private readonly ChallengeRibbon _ribbon;
     private readonly EmberMood _mood;
@@ -46,7 +46,7 @@ internal sealed class RibbonView : Grid
         _ribbon = ribbon;
         _mood = mood;
         _stage = stage;
-        Height = Height_;
+        Height = ViewHeight;
         Children.Add(_canvas);
 
         AutomationProperties.SetName(this, summary);
