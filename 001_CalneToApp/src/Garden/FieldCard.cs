@@ -44,7 +44,7 @@ internal sealed partial class FieldCard : Grid
     /// <summary>
     /// Used as the height of the "you" bubble in DrawOverlay.
     /// </summary>
-    private const double ShadowReach = 18;
+    private const double BubbleHeight = 18;
     /// <summary>
     /// How far the lens shadow sits below the glass, in DIPs.
     /// </summary>
@@ -726,7 +726,7 @@ internal sealed partial class FieldCard : Grid
             Canvas.SetTop(halo, cy - you.Height * 0.45 - 25);
             _overlay.Children.Add(halo);
             var tag = new StackPanel();
-            var bubble = new Border {Height = ShadowReach, CornerRadius = new(9),
+            var bubble = new Border {Height = BubbleHeight, CornerRadius = new(9),
                 Background = PlantArt.Paint(0xa08cf3, 1),
                 Padding = new(8, 0, 8, 0)};
             var word = GardenKit.Nunito(_words.You, 11, FontWeights.Black, GardenKit.B("SXOnBrandBrush"), false);
