@@ -650,15 +650,15 @@ internal static class ChallengesKit
 		// bar, then two equal cards. The loading text names the whole stack for screen readers.
 		var stack = new StackPanel { Spacing = 22 };
 		AutomationProperties.SetName(stack, loading);
-		stack.Children.Add(Kit.Row(16, cat(52, 52, 17), Kit.Stack(8, cat(320, 28), cat(200, 14))));
+		stack.Children.Add(Kit.Row(16, Block(52, 52, 17), Kit.Stack(8, Block(320, 28), Block(200, 14))));
 		stack.Children.Add(Kit.Row(44,
-			Kit.Stack(8, cat(140, 40), cat(110, 14)),
-			Kit.Stack(8, cat(110, 40), cat(90, 14))));
+			Kit.Stack(8, Block(140, 40), Block(110, 14)),
+			Kit.Stack(8, Block(110, 40), Block(90, 14))));
 		// A NaN width lets this block size to its container. It is the third child added, which is
 		// why it is found by index two below and set to stretch; otherwise the Left alignment from
 		// cat would collapse it. Adding or reordering children above it changes which element that
 		// index reaches.
-		stack.Children.Add(cat(double.NaN, 56, 28));
+		stack.Children.Add(Block(double.NaN, 56, 28));
 		var pair = new Grid { ColumnSpacing = 24 };
 		pair.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 		pair.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -752,7 +752,7 @@ internal static class ChallengesKit
 	/// A sunk, rounded, left-aligned block of fixed size used by Skeleton; the radius is 10 unless
 	/// given.
 	/// </summary>
-	internal static Border cat(double w, double h, double r = 10) => new()
+	internal static Border Block(double w, double h, double r = 10) => new()
 	{
 		Width = w,
 		Height = h,
