@@ -46,11 +46,11 @@ internal static class FriendsLink
 
     private sealed class FileKeep : IFriendsKeep
     {
-        private readonly string fys;
+        private readonly string _file;
         private JsonObject? _values;
 
 
-        public FileKeep(string file) => fys = file;
+        public FileKeep(string file) => _file = file;
 
         private JsonObject Values()
         {
@@ -58,7 +58,7 @@ internal static class FriendsLink
             try
             {
                 // A missing file, or a root that is not an object such as an array, leaves null.
-                _values = File.Exists(fys) ? JsonNode.Parse(File.ReadAllText(fys)) as JsonObject : null;
+                _values = File.Exists(_file) ? JsonNode.Parse(File.ReadAllText(_file)) as JsonObject : null;
             }
             catch (Exception ex) when (
                 ex is IOException
@@ -80,7 +80,7 @@ internal static class FriendsLink
             else o[key] = value;
             try
             {
-                File.WriteAllText(fys, o.ToJsonString());
+                File.WriteAllText(_file, o.ToJsonString());
             }
             catch (Exception ex) when (
                 ex is IOException
