@@ -127,9 +127,9 @@ internal sealed class PeoplePage : PeoplePageBase
                 _list.Children.Add(PeopleKit.Problem(list.Kind == SocialList.Followers ? Lang.T("Couldn’t load your followers") : Lang.T("Couldn’t load who you follow"), Lang.T("Check your connection and try again."), Lang.T("Try again"), () => list.LoadAsync(_search.Text.Trim()), true));
                 break;
             // Every other phase, Ready included, draws the people. An empty result goes to
-            // PeoplePageEmpty instead.
+            // DrawEmpty instead.
             default:
-                if (list.People.Count == 0) { PeoplePageEmpty(list); break; }
+                if (list.People.Count == 0) { DrawEmpty(list); break; }
                 var rows = list.People.Select<SocialPerson, UIElement>(p => Row(p, list)).ToList();
                 if (list.LoadingMore) rows.Add(PeopleKit.RowSkeleton(1)); // the next page, arriving
                 _list.Children.Add(PeopleKit.RowCard(rows));
@@ -150,7 +150,7 @@ internal sealed class PeoplePage : PeoplePageBase
     /// The empty list: a welcome when nothing was searched, and a plain line
     /// when a search finds no one.
     /// </summary>
-    private void PeoplePageEmpty(PeopleList list)
+    private void DrawEmpty(PeopleList list)
     {
         // An empty query means the whole list, so the welcome text for that tab is shown instead
         // of a no-match line.
