@@ -436,13 +436,13 @@ internal static class Art
         // unearned ones ignore rarity and use one grey set picked by JourneyColors.Dark.
         var cvs = new Canvas { Width = 168, Height = 216 };
         // The full shield moved 6 units down, as a drop shadow.
-        cvs.Children.Add(new Path { Data = Pieces.Geometry(Shield(1, 6)), Fill = bss((sets[2], 0), (sets[3], 1)) });
-        cvs.Children.Add(new Path { Data = Pieces.Geometry(Shield(1, 0)), Fill = bss((sets[0], 0), (sets[1], 0.2), (sets[2], 0.6), (sets[1], 0.84), (sets[2], 1)) });
+        cvs.Children.Add(new Path { Data = Pieces.Geometry(Shield(1, 6)), Fill = Gradient((sets[2], 0), (sets[3], 1)) });
+        cvs.Children.Add(new Path { Data = Pieces.Geometry(Shield(1, 0)), Fill = Gradient((sets[0], 0), (sets[1], 0.2), (sets[2], 0.6), (sets[1], 0.84), (sets[2], 1)) });
         // Shield(.865) is an inner ring scaled about 84,102 whose ramp runs dark to light, the
         // reverse of the outer face.
-        cvs.Children.Add(new Path { Data = Pieces.Geometry(Shield(.865)), Fill = bss((sets[3], 0), (sets[2], 0.5), (sets[0], 1)) });
+        cvs.Children.Add(new Path { Data = Pieces.Geometry(Shield(.865)), Fill = Gradient((sets[3], 0), (sets[2], 0.5), (sets[0], 1)) });
         // The innermost plate, at 0.8 of the full size, takes its own three inks.
-        cvs.Children.Add(new Path { Data = Pieces.Geometry(Shield(.8)), Fill = bss((sets[4], 0), (sets[5], 0.6), (sets[6], 1)) });
+        cvs.Children.Add(new Path { Data = Pieces.Geometry(Shield(.8)), Fill = Gradient((sets[4], 0), (sets[5], 0.6), (sets[6], 1)) });
 
         // Longer counts take a smaller digit so every value fits the shield.
         var value = days.ToString(System.Globalization.CultureInfo.CurrentCulture);
@@ -489,7 +489,7 @@ internal static class Art
         var plinth = Fill("M12 141C50 150 118 150 156 141L156 167C118 176 50 176 12 167Z", band[3]);
         plinth.RenderTransform = new TranslateTransform { Y = 3 };
         cvs.Children.Add(plinth);
-        cvs.Children.Add(new Path { Data = Pieces.Geometry("M12 141C50 150 118 150 156 141L156 167C118 176 50 176 12 167Z"), Fill = bss((band[0], 0), (band[1], 1)) });
+        cvs.Children.Add(new Path { Data = Pieces.Geometry("M12 141C50 150 118 150 156 141L156 167C118 176 50 176 12 167Z"), Fill = Gradient((band[0], 0), (band[1], 1)) });
 
         // The unit label sits on the band at y 148; unearned badges draw it at 0.7 alpha.
         cvs.Children.Add(At(new TextBlock
@@ -522,7 +522,7 @@ internal static class Art
     }
 
     /// <summary>A top-to-bottom gradient through opaque colour stops.</summary>
-    internal static LinearGradientBrush bss(params (uint rgb, double at)[] stops)
+    internal static LinearGradientBrush Gradient(params (uint rgb, double at)[] stops)
     {
         // With relative mapping, 0 is the shape's top edge and 1 its bottom; stops are added in
         // the given order at full alpha.
