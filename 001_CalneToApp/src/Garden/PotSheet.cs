@@ -31,7 +31,7 @@ internal sealed class PotSheet : StackPanel
 {
     private readonly PotDetail _detail;
     /// <summary>
-    /// The height is fixed, while the width comes from layout; both reach _w and _h through
+    /// The height is fixed, while the width comes from layout; both reach _width and _height through
     /// SizeChanged.
     /// </summary>
     private readonly Grid _plot = new() { Height = 214, CornerRadius = new(26) };
@@ -64,7 +64,7 @@ internal sealed class PotSheet : StackPanel
     /// These stay zero until the first SizeChanged, and Draw skips the plot art while either is
     /// zero.
     /// </summary>
-    private double _w, _h;
+    private double _width, _height;
 
     public PotSheet(PotDetail detail, DateTimeOffset now, CultureInfo culture)
     {
@@ -137,8 +137,8 @@ internal sealed class PotSheet : StackPanel
         // animation Time is 1e6, the settled frame.
         _plot.SizeChanged += (_, e) =>
         {
-            _w = e.NewSize.Width;
-            _h = e.NewSize.Height;
+            _width = e.NewSize.Width;
+            _height = e.NewSize.Height;
             Draw(Time);
         };
         AutomationProperties.SetName(_plot, GardenWords.PotDescription(plant, stage, range));
@@ -289,16 +289,16 @@ internal sealed class PotSheet : StackPanel
     {
         // For example, a plot 214 high gives rise 168; a plant of height 60 then scales by 168/200
         // = 0.84 (capped at 1.06), and the rim sits at 214 − 12 − 44·0.84 ≈ 165.
-        double rise = _h - 34 - 12;
+        double rise = _height - 34 - 12;
         double scale = Math.Min(1.06, rise / (140 + PlantStages.Height(_detail.Stage)));
-        return (_w / 2, _h - 12 - 44 * scale, scale);
+        return (_width / 2, _height - 12 - 44 * scale, scale);
     }
 
     private void Draw(double time)
     {
         // Before layout there is no plot size, so only the growth line and the fading text are
         // animated.
-        if (_w <= 0 || _h <= 0)
+        if (_width <= 0 || _height <= 0)
         {
             _line.Draw(time);
             Rise(time);
