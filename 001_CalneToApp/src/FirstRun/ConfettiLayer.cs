@@ -18,11 +18,11 @@ namespace CalneTo.App.FirstRun;
 public sealed class ConfettiLayer : Canvas
 {
     private readonly (ConfettiBit bit, Shape shape, CompositeTransform move)[] _bits;
-    private readonly double _x, _y;
+    private readonly double _fromX, _fromY;
 
     public ConfettiLayer(IReadOnlyList<ConfettiBit> bits, double fromX, double fromY)
     {
-        _x = fromX; _y = fromY; IsHitTestVisible = false;
+        _fromX = fromX; _fromY = fromY; IsHitTestVisible = false;
         _bits = [.. bits.Select(b =>
         {
             Shape s = b.Round ? new Ellipse { Width = b.W, Height = b.H } : new Rectangle { Width = b.W, Height = b.H, RadiusX = 1.5, RadiusY = 1.5 };
@@ -48,8 +48,8 @@ public sealed class ConfettiLayer : Canvas
             move.Rotation = spin * 180 / System.Math.PI;
             // Subtracting half the size centres each shape on the burst point plus its offset, and
             // the centred transform keeps spin and squash about that middle.
-            move.TranslateX = _x + dx - b.W / 2;
-            move.TranslateY = _y + dy - b.H / 2;
+            move.TranslateX = _fromX + dx - b.W / 2;
+            move.TranslateY = _fromY + dy - b.H / 2;
         }
     }
 }
