@@ -226,7 +226,7 @@ internal static class DoorFaces
         }
 
         // The footer: one button per offered move; all but the quiet kind stretch.
-        var path2 = new StackPanel { Spacing = 6, Margin = new Thickness(0, 4, 0, 0) };
+        var footer = new StackPanel { Spacing = 6, Margin = new Thickness(0, 4, 0, 0) };
         foreach (var button in Footer(state, browser))
         {
             var action = button.Action;
@@ -241,11 +241,11 @@ internal static class DoorFaces
             // Only Link keeps its natural width. Any other kind stretches across the card,
             // including a kind that fell through to Ghost.
             if (button.Kind != DoorGuideButtonKind.Link) control.HorizontalAlignment = HorizontalAlignment.Stretch;
-            path2.Children.Add(control);
+            footer.Children.Add(control);
         }
         // An empty footer is left out, so the stack does not add its 12 spacing under the last
         // element.
-        if (path2.Children.Count > 0) stack.Children.Add(path2);
+        if (footer.Children.Count > 0) stack.Children.Add(footer);
 
         root.Child = stack;
         return root;

@@ -340,12 +340,12 @@ public sealed partial class AppSchedulesPage : UserControl
         // NeverRested apps are not crowned, and neither is the website tile for a site already
         // scheduled, matching what Open and AddSite do.
         var crowned = WarriorCaps.RefusalFor(WarriorCaps.ListKind.Schedules, doc.ScheduleCount, warrior) == WarriorCaps.Refusal.NeedsWarrior;
-        var els = new StackPanel { Spacing = 12 };
-        els.Children.Add(SleepKit.SectionLabel(ScheduleWords.EverythingElse(everythingElse.Count)));
+        var elseBox = new StackPanel { Spacing = 12 };
+        elseBox.Children.Add(SleepKit.SectionLabel(ScheduleWords.EverythingElse(everythingElse.Count)));
         var site = ScheduleDraft.TypedSite(typed);
         // The hint shows only after the website tile was clicked while the typed text isn't a
         // website.
-        if (_askedForSite && site is null) els.Children.Add(SleepKit.Callout(new Core.SleepMode.SleepCallout(ScheduleWords.TypeAWebsite, CalloutHue.Brand, SleepGlyph.Alert)));
+        if (_askedForSite && site is null) elseBox.Children.Add(SleepKit.Callout(new Core.SleepMode.SleepCallout(ScheduleWords.TypeAWebsite, CalloutHue.Brand, SleepGlyph.Alert)));
         // The website tile first, then every app without a schedule.
         FrameworkElement add = SleepKit.AddIcon();
         if (crowned && (site is null || ScheduleDraft.ExistingSite(doc, site) is null)) add = ScheduleKit.Crowned(add);
@@ -364,9 +364,9 @@ public sealed partial class AppSchedulesPage : UserControl
             return SleepKit.AppTile(app.Name, icon, app.NeverRested ? ScheduleWords.AlwaysOpen : null, app.NeverRested,
                 false, () => Open(app.Id));
         }));
-        els.Children.Add(SleepKit.TileGrid(tiles));
-        if (everythingElse.Count == 0) els.Children.Add(Text(typed.Length == 0 ? ScheduleWords.NoOtherApps : ScheduleWords.NoAppsMatch(typed), "SXBody", "SXText2Brush"));
-        _body.Children.Add(els);
+        elseBox.Children.Add(SleepKit.TileGrid(tiles));
+        if (everythingElse.Count == 0) elseBox.Children.Add(Text(typed.Length == 0 ? ScheduleWords.NoOtherApps : ScheduleWords.NoAppsMatch(typed), "SXBody", "SXText2Brush"));
+        _body.Children.Add(elseBox);
     }
 
     // A website with a schedule; its use is read under the "site:" id. Click opens its sheet.

@@ -544,19 +544,19 @@ internal sealed class ChallengeView : UserControl
     /// <summary>Where the rules live once the score sits beside them.</summary>
     FrameworkElement DoorsCard(ChallengePageModel m, bool invite)
     {
-        var three = new StackPanel { Spacing = 2 };
-        three.Children.Add(ChallengesKit.ListRow(Lang.T("How it works"),
+        var rows = new StackPanel { Spacing = 2 };
+        rows.Children.Add(ChallengesKit.ListRow(Lang.T("How it works"),
             Lang.T("Ranks, new seeds, joining late"),
             ChallengesKit.GlyphTile(ChallengesKit.BookGlyph, "SXBrandTintBrush", "SXBrandInkBrush"),
             ChallengesKit.Chevron(), ShowRules));
         // The invite row shows the formatted code when there is one. Either way, tapping it copies
         // the full invite.
         if (invite)
-            three.Children.Add(ChallengesKit.ListRow(Lang.T("Invite people"),
+            rows.Children.Add(ChallengesKit.ListRow(Lang.T("Invite people"),
                 m.Code is { } code ? Lang.F("Code {0} · copy the invite", ChallengeFormat.Pretty(code)) : Lang.T("Copy the invite"),
                 ChallengesKit.GlyphTile(ChallengesKit.ShareGlyph, "SXSkyTintBrush", "SXSkyInkBrush"),
                 ChallengesKit.Chevron(), () => CopyInvite(m)));
-        return ChallengesKit.Surface(three, new Thickness(8), 20);
+        return ChallengesKit.Surface(rows, new Thickness(8), 20);
     }
 
     /// <summary>
@@ -770,23 +770,23 @@ internal sealed class ChallengeView : UserControl
         // Only a Ready viewer has a clean-day count here. For any other PageYou state the viewer's
         // run is null.
         var days = (m.You as PageYou.Ready)?.Clean;
-        foreach (var m2 in people)
+        foreach (var member in people)
         {
             // Made it / Joined first, then the clean run where it is known.
-            var line1 = m2.Creator ? Lang.T("Made it") : m2.JoinedAt > 0 ? Lang.F("Joined {0}", ChallengeFormat.MonthDay(m2.JoinedAt, _zone)) : null;
-            int? run = m2.You
+            var line1 = member.Creator ? Lang.T("Made it") : member.JoinedAt > 0 ? Lang.F("Joined {0}", ChallengeFormat.MonthDay(member.JoinedAt, _zone)) : null;
+            int? run = member.You
                 ? days
-                : m2.Streaks is { } spans ? ChallengePageLogic.CurrentDays(spans, m.Now, _zone) : null;
+                : member.Streaks is { } spans ? ChallengePageLogic.CurrentDays(spans, m.Now, _zone) : null;
             // The second line appears only when a run can be known at all, meaning the viewer's
             // own row or a member with streak spans. A null or zero run then reads "Day 0 for
             // now".
-            string? line2 = (m2.You || m2.Streaks is not null)
+            string? line2 = (member.You || member.Streaks is not null)
                 ? (run is > 0 ? (run == 1 ? Lang.T("1 day clean") : Lang.F("{0} days clean", run.Value)) : Lang.T("Day 0 for now")) : null;
             // The two lines are joined with a dot when both exist. Otherwise whichever one exists
             // is used, and the line may be null.
             var line = line1 is not null && line2 is not null ? line1 + " · " + line2 : line1 ?? line2;
-            band.Children.Add(ChallengesKit.ListRow(m2.You ? Lang.F("{0} (you)", m2.Name) : m2.Name, line,
-                ChallengesKit.PersonFace(m2.Face, m2.Name, m2.Id, 40)));
+            band.Children.Add(ChallengesKit.ListRow(member.You ? Lang.F("{0} (you)", member.Name) : member.Name, line,
+                ChallengesKit.PersonFace(member.Face, member.Name, member.Id, 40)));
         }
         if (people.Count == 0)
             band.Children.Add(ChallengesKit.Words(Lang.T("Nobody else yet."), 14, FontWeights.ExtraBold, "SXText3Brush", false));

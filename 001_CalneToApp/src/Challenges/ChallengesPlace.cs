@@ -557,8 +557,8 @@ internal sealed class ChallengesPlace : UserControl
         // A single option gets no segmented control.
         if (filters.Count > 1)
         {
-            var sizes = filters.Select(f => f.Label).ToList();
-            var group = ChallengesKit.Segmented(sizes, filters.FindIndex(f => f.Filter == current), i =>
+            var labels = filters.Select(f => f.Label).ToList();
+            var group = ChallengesKit.Segmented(labels, filters.FindIndex(f => f.Filter == current), i =>
             {
                 _results = filters[i].Filter;
                 Draw();

@@ -459,7 +459,7 @@ internal sealed class LongestBoard : StackPanel
 
         // Your seat keeps its tint; only the hover and press wash differ.
         Brush rest = r.You ? ChallengesKit.B("SXBrandTintBrush") : Theme.Clear;
-        var face2 = new Border
+        var card = new Border
         {
             CornerRadius = new CornerRadius(14),
             Background = rest,
@@ -469,15 +469,15 @@ internal sealed class LongestBoard : StackPanel
         // built with Opens set to false, so it doesn't describe the row as something that opens.
         if (!r.Opens || _open() is null)
         {
-            AutomationProperties.SetName(face2, TopStreaksLogic.Label(r with { Opens = false }));
-            return face2;
+            AutomationProperties.SetName(card, TopStreaksLogic.Label(r with { Opens = false }));
+            return card;
         }
-        var button = new Button { Style = (Style)Application.Current.Resources["SXPlainButton"], Content = face2, CornerRadius = new CornerRadius(14), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Stretch };
+        var button = new Button { Style = (Style)Application.Current.Resources["SXPlainButton"], Content = card, CornerRadius = new CornerRadius(14), HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Stretch };
         AutomationProperties.SetName(button, TopStreaksLogic.Label(r));
         ToolTipService.SetToolTip(button, r.You ? Lang.T("View your profile") : Lang.T("View profile"));
         // The button's rest background is the one picked above, so your own row goes back to its
         // tint after hover or press instead of going clear.
-        Wash(button, face2, rest);
+        Wash(button, card, rest);
         button.Click += (_, _) => Open(r);
         return button;
     }

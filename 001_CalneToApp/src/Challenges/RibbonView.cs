@@ -120,14 +120,14 @@ internal sealed class RibbonView : Grid
             bool passed = _ribbon.Runs.Any(r => d >= r.From && d + 1 <= r.To);
             // Marks is zero-based, so Marks[d] is day d + 1: the segment leading into a missed
             // day is the one dashed.
-            bool partner = _ribbon.Marks[d] == RibbonMark.Missed;
+            bool missed = _ribbon.Marks[d] == RibbonMark.Missed;
             var seg = new Line
             {
                 X1 = X(d), Y1 = Line, X2 = X(d + 1), Y2 = Line,
                 Stroke = passed ? B("SXLeafBrush") : B("SXLineBrush"),
-                StrokeThickness = passed ? Math.Max(4 * s, 2) : partner ? 1.5 : 2
+                StrokeThickness = passed ? Math.Max(4 * s, 2) : missed ? 1.5 : 2
             };
-            if (partner) seg.StrokeDashArray = new DoubleCollection { 2, 3 };
+            if (missed) seg.StrokeDashArray = new DoubleCollection { 2, 3 };
             _canvas.Children.Add(seg);
         }
 

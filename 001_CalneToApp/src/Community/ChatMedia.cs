@@ -313,9 +313,9 @@ namespace CalneTo.App.Community
                 15, ChatColor.Rgb(0xFFFFFF, 1), bold: true));
             head.Children.Add(ChatType.Text(line.Time, 12, ChatColor.Rgb(0xFFFFFF, 0.7)));
             top.Children.Add(head);
-            var close_ = Round("\uE711", Lang.T("Close"), Close);
-            close_.HorizontalAlignment = HorizontalAlignment.Right;
-            top.Children.Add(close_);
+            var closeButton = Round("\uE711", Lang.T("Close"), Close);
+            closeButton.HorizontalAlignment = HorizontalAlignment.Right;
+            top.Children.Add(closeButton);
             Children.Add(top);
 
             // The wide side margins leave room for the arrow buttons that share the stage's row.

@@ -146,7 +146,7 @@ internal sealed class CommunityMenuLayer : Grid
         _menu.Measure(new Windows.Foundation.Size(double.PositiveInfinity, double.PositiveInfinity));
         var size = _menu.DesiredSize;
         var width = Parent is FrameworkElement root ? root.ActualWidth : ActualWidth;
-        var height = Parent is FrameworkElement root2 ? root2.ActualHeight : ActualHeight;
+        var height = Parent is FrameworkElement parent ? parent.ActualHeight : ActualHeight;
         // Outgoing lines put the menu's right edge at the point, while other lines start it 16px
         // to the left. For example, an incoming point (300,400) with a 220x180 menu in a 400x500
         // layer gives x=284 and y=406.

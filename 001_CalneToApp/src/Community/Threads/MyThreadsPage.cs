@@ -177,10 +177,10 @@ internal sealed class MyThreadsPage : ThreadsPageBase
 
         Microsoft.UI.Xaml.Controls.StackPanel meta = new() { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 10 };
 
-        Microsoft.UI.Xaml.Controls.StackPanel as_ = new() { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 5 };
-        as_.Children.Add(ThreadsKit.AliasMark(item.Alias, 16));
-        as_.Children.Add(ThreadsKit.T(ThreadsWords.AsAlias(item.Alias), 13, ThreadsKit.Weight.Medium, ThreadsKit.B("SXText2Brush")));
-        meta.Children.Add(as_);
+        Microsoft.UI.Xaml.Controls.StackPanel byline = new() { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 5 };
+        byline.Children.Add(ThreadsKit.AliasMark(item.Alias, 16));
+        byline.Children.Add(ThreadsKit.T(ThreadsWords.AsAlias(item.Alias), 13, ThreadsKit.Weight.Medium, ThreadsKit.B("SXText2Brush")));
+        meta.Children.Add(byline);
 
         // A post that is still being checked says so in place of its visibility.
         if (item.State is ThreadPostState.Pending or ThreadPostState.Held)

@@ -515,15 +515,15 @@ internal static class ThreadsKit {
 
 		// True when the trimmed alias is not blank; then the alias text is shown and every detail
 		// gets a leading dot.
-		bool anonymous = alias.Trim().Length > 0;
-		if ( anonymous ) byline.Children.Add( Center( T( alias, 13, Weight.Semibold, B( "SXText2Brush" ) ) ) );
+		bool named = alias.Trim().Length > 0;
+		if ( named ) byline.Children.Add( Center( T( alias, 13, Weight.Semibold, B( "SXText2Brush" ) ) ) );
 
 		// With a blank alias the first detail gets no dot, because skip++ reads 0 on that pass:
 		// details "2h" and "urges" give "2h · urges", while alias "Sam" gives "Sam · 2h · urges".
 		// Blank details are skipped and do not count toward skip.
 		int skip = 0;
 		foreach ( string detail in details.Where( d => d.Trim().Length > 0 ) ) {
-			if ( anonymous || skip++ > 0 ) byline.Children.Add( Dot() );
+			if ( named || skip++ > 0 ) byline.Children.Add( Dot() );
 			byline.Children.Add( Center( T( detail, 13, Weight.Regular, B( "SXText3Brush" ) ) ) );
 		}
 
@@ -568,14 +568,14 @@ internal static class ThreadsKit {
 		// The stats row appears only when at least one count is present, and each count becomes
 		// its own button.
 		if ( replies is not null || helpful is not null ) {
-			StackPanel shapes = new() {
+			StackPanel stats = new() {
 				Orientation = Orientation.Horizontal, Spacing = 16,
 				Margin = new Thickness( 0, 10, 0, 0 ),
 				HorizontalAlignment = HorizontalAlignment.Left,
 			};
-			if ( replies is not null ) shapes.Children.Add( Stat( replies, Icon.Replies ) );
-			if ( helpful is not null ) shapes.Children.Add( Stat( helpful, helpful.On ? Icon.HelpfulOn : Icon.Helpful ) );
-			column.Children.Add( shapes );
+			if ( replies is not null ) stats.Children.Add( Stat( replies, Icon.Replies ) );
+			if ( helpful is not null ) stats.Children.Add( Stat( helpful, helpful.On ? Icon.HelpfulOn : Icon.Helpful ) );
+			column.Children.Add( stats );
 		}
 
 		// The column has no background, so its empty areas still pass presses to the opener; only
