@@ -112,7 +112,7 @@ internal static class PeopleKit
 
         // The initials are the bottom layer and stay in place, so they show through whenever the
         // photo layer is missing or transparent.
-        TextBlock ring = new()
+        TextBlock initials = new()
         {
             Text = Initials(name),
             FontFamily = (FontFamily)Microsoft.UI.Xaml.Application.Current.Resources["SXTextBlackFont"],
@@ -122,7 +122,7 @@ internal static class PeopleKit
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        wrap.Children.Add(ring);
+        wrap.Children.Add(initials);
 
         // The photo layer is added only when PersonLogic.Photo returns a string that parses as an
         // absolute URI; otherwise the avatar is the coloured circle with initials alone.
@@ -190,7 +190,7 @@ internal static class PeopleKit
         };
 
         // The face is a Border inside the button; the button's own background shows beneath it as the lip.
-        Border face2 = new()
+        Border front = new()
         {
             Background = face,
             BorderBrush = edge,
@@ -208,7 +208,7 @@ internal static class PeopleKit
         Button button = new()
         {
             Style = (Style)Microsoft.UI.Xaml.Application.Current.Resources["SXPlainButton"],
-            Content = face2,
+            Content = front,
             Background = lipBrush ?? Theme.Clear,
             CornerRadius = new CornerRadius(small ? 12 : 16),
             Padding = new Thickness(0, 0, 0, depth),
@@ -222,15 +222,15 @@ internal static class PeopleKit
         AutomationProperties.SetName(button, Words(state));
         // The hover dimming is skipped while the button is disabled; PointerExited still restores
         // full opacity.
-        button.PointerEntered += (_, _) => { if (button.IsEnabled) { face2.Opacity = 0.92; } };
-        button.PointerExited += (_, _) => { face2.Opacity = 1; };
+        button.PointerEntered += (_, _) => { if (button.IsEnabled) { front.Opacity = 0.92; } };
+        button.PointerExited += (_, _) => { front.Opacity = 1; };
         // Pressing moves the face down by exactly the lip depth, so it covers the lip and looks
         // pushed in.
-        button.PointerPressed += (_, _) => { if (depth > 0) { face2.RenderTransform = new Microsoft.UI.Xaml.Media.TranslateTransform { Y = depth }; } };
-        button.PointerReleased += (_, _) => { face2.RenderTransform = null; };
+        button.PointerPressed += (_, _) => { if (depth > 0) { front.RenderTransform = new Microsoft.UI.Xaml.Media.TranslateTransform { Y = depth }; } };
+        button.PointerReleased += (_, _) => { front.RenderTransform = null; };
         // Lost capture also resets the transform, so the face does not stay pressed if the pointer
         // is released outside the button.
-        button.PointerCaptureLost += (_, _) => { face2.RenderTransform = null; };
+        button.PointerCaptureLost += (_, _) => { front.RenderTransform = null; };
         button.Click += (_, _) => action();
         return button;
     }
@@ -425,7 +425,7 @@ internal static class PeopleKit
     {
         // The four widths in each array take turns by seed, so a list of skeleton rows does not
         // look uniform.
-        double[] w1 = { 120, 96, 140, 84 }, w2 = { 76, 64, 84, 60 };
+        double[] nameWidths = { 120, 96, 140, 84 }, lineWidths = { 76, 64, 84, 60 };
         Grid row = new()
         {
             MinHeight = 64, ColumnSpacing = 12,
@@ -440,8 +440,8 @@ internal static class PeopleKit
         StackPanel column = new() { Spacing = 7, VerticalAlignment = VerticalAlignment.Center };
         // The seed must be non-negative, because % keeps the sign of the left operand in C#; seed
         // 5 gives index 1, which picks widths 96 and 64.
-        column.Children.Add(new Border { Width = w1[seed % 4], Height = 13, CornerRadius = new CornerRadius(6.5), Background = B("SXSunkBrush"), HorizontalAlignment = HorizontalAlignment.Left });
-        column.Children.Add(new Border { Width = w2[seed % 4], Height = 10, CornerRadius = new CornerRadius(5), Background = B("SXSunkBrush"), HorizontalAlignment = HorizontalAlignment.Left });
+        column.Children.Add(new Border { Width = nameWidths[seed % 4], Height = 13, CornerRadius = new CornerRadius(6.5), Background = B("SXSunkBrush"), HorizontalAlignment = HorizontalAlignment.Left });
+        column.Children.Add(new Border { Width = lineWidths[seed % 4], Height = 10, CornerRadius = new CornerRadius(5), Background = B("SXSunkBrush"), HorizontalAlignment = HorizontalAlignment.Left });
         Grid.SetColumn(column, 1);
         row.Children.Add(column);
         return row;
@@ -567,11 +567,11 @@ internal static class PeopleKit
         if (item.About is { } about)
         {
             (string uid, string name, string photo) = about;
-            Grid disc2 = new() { Width = 44, Height = 44 };
-            disc2.Children.Add(Avatar(uid, name, photo, 44));
+            Grid badged = new() { Width = 44, Height = 44 };
+            badged.Children.Add(Avatar(uid, name, photo, 44));
             // The 22-pixel surface ring holds an 18-pixel accent circle, and the -4 margins push
             // it past the avatar's lower right edge.
-            disc2.Children.Add(new Border
+            badged.Children.Add(new Border
             {
                 Width = 22, Height = 22, CornerRadius = new CornerRadius(11),
                 Background = B("SXSurfaceBrush"),
@@ -584,7 +584,7 @@ internal static class PeopleKit
                     Child = Glyph(glyph, 9, acc.Mark.Ink),
                 },
             });
-            disc = disc2;
+            disc = badged;
             // Without an openFace handler the avatar stays a plain element and is not wrapped in a
             // button of its own.
             if (openFace != null)

@@ -568,12 +568,12 @@ internal sealed partial class PersonPage : PeoplePageBase
         })
             reasons.Items.Add(new RadioButton { Content = r.Text, Tag = r.Value });
         body.Children.Add(reasons);
-        StackPanel left = new() { Orientation = Orientation.Horizontal, Spacing = 12, HorizontalAlignment = HorizontalAlignment.Right };
-        left.Children.Add(ShopKit.Sx(Lang.T("Cancel"), ShopKit.Look.Quiet, CloseSheet));
+        StackPanel buttons = new() { Orientation = Orientation.Horizontal, Spacing = 12, HorizontalAlignment = HorizontalAlignment.Right };
+        buttons.Children.Add(ShopKit.Sx(Lang.T("Cancel"), ShopKit.Look.Quiet, CloseSheet));
         Grid holder = new();
         holder.Children.Add(send);
-        left.Children.Add(holder);
-        body.Children.Add(left);
+        buttons.Children.Add(holder);
+        body.Children.Add(buttons);
         // Each selection replaces the button in holder with one wired to the picked reason, which
         // the closure reads when the button is clicked.
         reasons.SelectionChanged += (_, _) =>

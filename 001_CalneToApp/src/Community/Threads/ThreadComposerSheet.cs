@@ -161,13 +161,13 @@ sealed class ThreadComposerSheet : Grid
         Grid.SetRow(_foot, 1); body.Children.Add(_foot);
         // Close can never be disabled: a writer may always close, and
         // the draft is kept.
-        var close2 = ThreadsKit.QuietIcon(ThreadsKit.Icon.Close,
+        var closeButton = ThreadsKit.QuietIcon(ThreadsKit.Icon.Close,
             Lang.T("Close") + " (Esc). " + Lang.T("Your draft is kept."), close);
-        AutomationProperties.SetName(close2, Lang.T("Close"));
-        close2.HorizontalAlignment = HorizontalAlignment.Right;
-        close2.VerticalAlignment = VerticalAlignment.Top;
-        close2.Margin = new Thickness(0, 16, 16, 0);
-        body.Children.Add(close2);
+        AutomationProperties.SetName(closeButton, Lang.T("Close"));
+        closeButton.HorizontalAlignment = HorizontalAlignment.Right;
+        closeButton.VerticalAlignment = VerticalAlignment.Top;
+        closeButton.Margin = new Thickness(0, 16, 16, 0);
+        body.Children.Add(closeButton);
 
         // The same close action goes to JourneySheet as to the overlaid button and Cancel, so
         // every way out ends in the same call.
@@ -244,13 +244,13 @@ sealed class ThreadComposerSheet : Grid
 
         // Fields start from the composer's text, so a redraw after consent, or a reopened sheet,
         // shows the kept draft.
-        var (titleField, title2) = Field(_composer.Title,
+        var (titleField, titleBox) = Field(_composer.Title,
             ThreadsWords.TitleLabel, ThreadsWords.TitlePrompt, title: true);
         // The −4 margins cancel the 4px halo border that Field wraps around each box, so the
         // visible boxes line up with the column edges.
         titleField.Margin = new Thickness(-4, 8, -4, -4);
         col.Children.Add(titleField);
-        _title = title2;
+        _title = titleBox;
         var (body, bodyBox) = Field(_composer.Body,
             ThreadsWords.BodyLabel, ThreadsWords.BodyLabel, title: false);
         body.Margin = new Thickness(-4, 6, -4, -4);
@@ -258,9 +258,9 @@ sealed class ThreadComposerSheet : Grid
 
         // Each keystroke writes straight into the composer and re-runs Checked, so counts, notice
         // and the Post state follow the text with no copy held here.
-        title2.TextChanged += (_, _) =>
+        titleBox.TextChanged += (_, _) =>
         {
-            _composer.Title = title2.Text;
+            _composer.Title = titleBox.Text;
             Checked();
         };
         bodyBox.TextChanged += (_, _) =>
@@ -269,11 +269,11 @@ sealed class ThreadComposerSheet : Grid
             Checked();
         };
         // Focus is tracked because Notice takes it into account.
-        title2.GotFocus += (_, _) => { _titleFocused = true; Checked(); };
-        title2.LostFocus += (_, _) => { _titleFocused = false; Checked(); };
+        titleBox.GotFocus += (_, _) => { _titleFocused = true; Checked(); };
+        titleBox.LostFocus += (_, _) => { _titleFocused = false; Checked(); };
         // The title does not accept returns, so Enter moves the caret to the end of the body
         // instead.
-        title2.KeyDown += (_, e) =>
+        titleBox.KeyDown += (_, e) =>
         {
             if (e.Key != VirtualKey.Enter) return;
             e.Handled = true;
@@ -282,7 +282,7 @@ sealed class ThreadComposerSheet : Grid
         };
         // e.Handled is set before the first await, so the default paste never runs; the handler is
         // async void and finishes after the event returns.
-        title2.Paste += async (_, e) =>
+        titleBox.Paste += async (_, e) =>
         {
             // A title takes one paragraph: the pasted text goes in at
             // the caret as one.
@@ -295,9 +295,9 @@ sealed class ThreadComposerSheet : Grid
                 // The selection start is read before replacing, because setting SelectedText moves
                 // the selection. For example, caret at 5 and 7 pasted characters leave the caret
                 // at 12.
-                var at = title2.SelectionStart;
-                title2.SelectedText = text;
-                title2.Select(at + text.Length, 0);
+                var at = titleBox.SelectionStart;
+                titleBox.SelectedText = text;
+                titleBox.Select(at + text.Length, 0);
             }
             catch (Exception ex) when (ex is UnauthorizedAccessException or
                                            System.Runtime.InteropServices.COMException) { }
@@ -590,7 +590,7 @@ sealed class ThreadComposerSheet : Grid
         chev.VerticalAlignment = VerticalAlignment.Center;
         Grid.SetColumn(chev, 2);
         face.Children.Add(chev);
-        var face2 = new Border
+        var frame = new Border
         {
             CornerRadius = new CornerRadius(FieldRadius), Background = ThreadsKit.B("SXSunkBrush"),
             Child = face, BorderBrush = ThreadsKit.B(_picking ? "SXBrandBrush" : "SXLineSoftBrush"),
@@ -598,18 +598,18 @@ sealed class ThreadComposerSheet : Grid
         };
         // The no-op action leaves opening to the Click handler below, which passes this button as
         // the flyout's anchor.
-        var button = ThreadsKit.Plain(face2, () => { }, ThreadsWords.CommunityLabel, ThreadsWords.CommunityLabel);
+        var button = ThreadsKit.Plain(frame, () => { }, ThreadsWords.CommunityLabel, ThreadsWords.CommunityLabel);
         button.HorizontalAlignment = HorizontalAlignment.Stretch;
         AutomationProperties.SetHelpText(button, name ?? ThreadsWords.PickCommunity);
         button.PointerEntered += (_, _) =>
         {
             // Hover tints the border only while the picker is closed, so the brand border stays
             // while picking.
-            if (!_picking) face2.BorderBrush = Theme.Wash(face2, "SXBrand", 0.5);
+            if (!_picking) frame.BorderBrush = Theme.Wash(frame, "SXBrand", 0.5);
         };
         button.PointerExited += (_, _) =>
         {
-            if (!_picking) face2.BorderBrush = ThreadsKit.B("SXLineSoftBrush");
+            if (!_picking) frame.BorderBrush = ThreadsKit.B("SXLineSoftBrush");
         };
         button.Click += (_, _) => PickCommunity(button);
         _placeHost.Child = button;
@@ -673,10 +673,10 @@ sealed class ThreadComposerSheet : Grid
                 ThreadsKit.B(on ? ink : "SXText2Brush"), 1.8);
             glyph.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(glyph, 1); line.Children.Add(glyph);
-            var stack = ThreadsKit.T(topic.Name, 15, ThreadsKit.Weight.Medium,
+            var label = ThreadsKit.T(topic.Name, 15, ThreadsKit.Weight.Medium,
                 ThreadsKit.B(ink));
-            stack.VerticalAlignment = VerticalAlignment.Center;
-            Grid.SetColumn(stack, 2); line.Children.Add(stack);
+            label.VerticalAlignment = VerticalAlignment.Center;
+            Grid.SetColumn(label, 2); line.Children.Add(label);
 
             // A copy of i for the closure: the for loop's variable is shared across iterations, so
             // using i directly would place every button at the final index.
@@ -766,9 +766,9 @@ sealed class ThreadComposerSheet : Grid
 
         // The timer runs only for a wait refusal whose notice still shows. Once the notice ends
         // or the refusal changes, the next Checked stops it.
-        bool consent = _refusal?.Kind == ComposerRefusalKind.Wait && notice != null;
-        if (consent && !_tick.IsRunning) _tick.Start();
-        else if (!consent && _tick.IsRunning) _tick.Stop();
+        bool waiting = _refusal?.Kind == ComposerRefusalKind.Wait && notice != null;
+        if (waiting && !_tick.IsRunning) _tick.Start();
+        else if (!waiting && _tick.IsRunning) _tick.Stop();
 
         var problems = _composer.Problems;
         // The same CanPost test guards Post, so the button state and the keyboard shortcut cannot

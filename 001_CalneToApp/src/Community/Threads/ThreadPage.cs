@@ -87,7 +87,7 @@ internal sealed class ThreadPage : ThreadsPageBase
 		Grid.SetRow(_foot, 2);
 		_frame.Children.Add(_foot);
 
-		var search = new KeyboardAccelerator
+		var share = new KeyboardAccelerator
 		{
 			Key = VirtualKey.S,
 			Modifiers = VirtualKeyModifiers.Control | VirtualKeyModifiers.Shift,
@@ -95,7 +95,7 @@ internal sealed class ThreadPage : ThreadsPageBase
 
 		// The shortcut is claimed only when no sheet is open, the thread is loaded and has a link.
 		// Otherwise Handled stays false and the keys pass on.
-		search.Invoked += (_, e) =>
+		share.Invoked += (_, e) =>
 		{
 			if (!SheetOpen && _store.Phase == ThreadPhase.Ready && _store.Thread is { } found && Link(found) is { } link)
 			{
@@ -104,7 +104,7 @@ internal sealed class ThreadPage : ThreadsPageBase
 			}
 		};
 
-		KeyboardAccelerators.Add(search);
+		KeyboardAccelerators.Add(share);
 		KeyboardAcceleratorPlacementMode = KeyboardAcceleratorPlacementMode.Hidden;
 
 		Loaded += (_, _) =>
@@ -328,10 +328,10 @@ internal sealed class ThreadPage : ThreadsPageBase
 				VerticalAlignment = VerticalAlignment.Center,
 			};
 
-			if (Link(read) is { } bar)
+			if (Link(read) is { } link)
 			{
 				actions.Children.Add(RoundKey(ThreadsKit.Icon.Share,
-					() => Share(read, bar),
+					() => Share(read, link),
 					ThreadsWords.Share,
 					ThreadsWords.Share + " (Ctrl+Shift+S)"));
 			}
@@ -1043,13 +1043,13 @@ internal sealed class ThreadPage : ThreadsPageBase
 
 		// Held replies show the checking pill and lose the helpful and reply buttons. The overflow
 		// stays.
-		var api = ThreadsRules.ShowsHeld(reply);
+		var held = ThreadsRules.ShowsHeld(reply);
 
-		if (api)
+		if (held)
 		{
-			var held = ThreadsKit.Pill(ThreadsWords.BeingCheckedOnlyYou, ThreadsKit.Icon.Clock, "SXSunkBrush", "SXText2Brush");
-			held.Margin = new(26, 6, 0, 0);
-			column.Children.Add(held);
+			var heldPill = ThreadsKit.Pill(ThreadsWords.BeingCheckedOnlyYou, ThreadsKit.Icon.Clock, "SXSunkBrush", "SXText2Brush");
+			heldPill.Margin = new(26, 6, 0, 0);
+			column.Children.Add(heldPill);
 		}
 
 		var body = ThreadsKit.T(reply.Body ?? "", 15, ThreadsKit.Weight.Regular, ThreadsKit.B("SXTextBrush"), true, 0, 21);
@@ -1066,7 +1066,7 @@ internal sealed class ThreadPage : ThreadsPageBase
 			Margin = new(18, 2, 0, 0),
 		};
 
-		if (!api)
+		if (!held)
 		{
 			action.Children.Add(Quiet(
 				ThreadsWords.HelpfulAction,
