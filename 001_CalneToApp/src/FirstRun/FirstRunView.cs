@@ -296,9 +296,9 @@ public sealed class FirstRunView : Grid
             outcome = await ProtectionCheck.RunAsync(TestProbe.LoadAsync, cancel);
             // The check can settle almost at once; the browser page stays up
             // for three seconds no matter which way it answered.
-            var half = TestShown - (DateTimeOffset.Now - shownAt);
+            var remaining = TestShown - (DateTimeOffset.Now - shownAt);
             // A cancel during the wait throws OperationCanceledException, which is caught below.
-            if (opened && half > TimeSpan.Zero) await Task.Delay(half, cancel);
+            if (opened && remaining > TimeSpan.Zero) await Task.Delay(remaining, cancel);
         }
         catch (OperationCanceledException) { return; }
         // Back or Skip while checking leaves the step; the answer no longer

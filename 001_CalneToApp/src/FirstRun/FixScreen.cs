@@ -219,12 +219,12 @@ public sealed class FixScreen : Grid, IFirstRunScreen
             bool isOpen = row.Layer == open;
             // Only the open row needs its real status. Row uses that status only for the open
             // content, so closed rows just get Checking.
-            Border it = Row(row, isOpen, isOpen ? states.GetValueOrDefault(row.Layer) : SetupStatus.Checking);
+            Border rowCard = Row(row, isOpen, isOpen ? states.GetValueOrDefault(row.Layer) : SetupStatus.Checking);
             // Corners go top-left, top-right, bottom-right, bottom-left. The first row rounds its
             // top and the last row its bottom, and a single row rounds all four. 19 is the card's
             // 20 radius less its 1 border.
-            it.CornerRadius = new CornerRadius(i == 0 ? 19 : 0, i == 0 ? 19 : 0, i == rows.Count - 1 ? 19 : 0, i == rows.Count - 1 ? 19 : 0);
-            _card.Children.Add(it);
+            rowCard.CornerRadius = new CornerRadius(i == 0 ? 19 : 0, i == 0 ? 19 : 0, i == rows.Count - 1 ? 19 : 0, i == rows.Count - 1 ? 19 : 0);
+            _card.Children.Add(rowCard);
         }
     }
 

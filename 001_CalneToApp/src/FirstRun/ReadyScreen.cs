@@ -344,10 +344,10 @@ public sealed class ReadyRowView : Grid
 
             case ReadyRow.Failed:
                 // Failed rows replace the mark with a button that runs the shared fix callback.
-                var failed = Kit.Primary(SetupWords.Fix, (_, _) => _fix());
-                failed.MinHeight = 32;
-                failed.Padding = new Thickness(16, 4, 16, 4);
-                _mark.Children.Add(failed);
+                var fixButton = Kit.Primary(SetupWords.Fix, (_, _) => _fix());
+                fixButton.MinHeight = 32;
+                fixButton.Padding = new Thickness(16, 4, 16, 4);
+                _mark.Children.Add(fixButton);
                 break;
 
             default:

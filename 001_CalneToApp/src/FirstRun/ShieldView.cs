@@ -49,12 +49,12 @@ public sealed class ShieldView : Canvas
         Width = W;
         Height = H;
         bool dark = Theme.Current == ElementTheme.Dark;
-        var pink = dark ? Pieces.Hex(0x2a273a) : Pieces.Hex(0xf3f0ff);
-        var mauve = dark ? Pieces.Hex(0x24603a) : Pieces.Hex(0xbcebc3);
+        var washColor = dark ? Pieces.Hex(0x2a273a) : Pieces.Hex(0xf3f0ff);
+        var fillColor = dark ? Pieces.Hex(0x24603a) : Pieces.Hex(0xbcebc3);
         // Each pair of adjacent stops shares one colour, so the body is a hard split between a
         // wash above and a fill below, placed by the shared offset set in Show.
-        _washTop.Color = _washEnd.Color = pink;
-        _fillStart.Color = _fillEnd.Color = mauve;
+        _washTop.Color = _washEnd.Color = washColor;
+        _fillStart.Color = _fillEnd.Color = fillColor;
 
         // Maps the outline's path coordinates into the box: a point (x, y) lands at ((x - 3.4) s,
         // (y - 1.9) s), with s = W / 17.2, about 7.81.
@@ -97,13 +97,13 @@ public sealed class ShieldView : Canvas
         SetTop(_seal, 5.6);
         Children.Add(_seal);
 
-        const double eside = 78 * K;
-        _ember = new EmberView(eside);
-        // eside is 109.2 px, and left (134.4 - 109.2) / 2 = 12.6 centres it; squash scales about a
+        const double emberSide = 78 * K;
+        _ember = new EmberView(emberSide);
+        // emberSide is 109.2 px, and left (134.4 - 109.2) / 2 = 12.6 centres it; squash scales about a
         // point just below the bottom of its box.
-        _emberMove = new CompositeTransform { CenterX = eside / 2, CenterY = eside * 1.0384615384615385 };
+        _emberMove = new CompositeTransform { CenterX = emberSide / 2, CenterY = emberSide * 1.0384615384615385 };
         _ember.RenderTransform = _emberMove;
-        SetLeft(_ember, (W - eside) / 2);
+        SetLeft(_ember, (W - emberSide) / 2);
         SetTop(_ember, 46.2);
         Children.Add(_ember);
 

@@ -49,11 +49,11 @@ public sealed class SparkLanding : Grid
         AutomationProperties.SetName(this, OnGuardWords.SparkLit);
 
         // The landing ground: a soft green glow whose edge is the feather.
-        Color vi = Pieces.Hex(0x3DB94F, Theme.Current == ElementTheme.Dark ? 41 / 255.0 : .20);
+        Color glowColor = Pieces.Hex(0x3DB94F, Theme.Current == ElementTheme.Dark ? 41 / 255.0 : .20);
         _glowBrush = new RadialGradientBrush();
-        _glowBrush.GradientStops.Add(new GradientStop { Color = vi, Offset = 0 });
-        _glowBrush.GradientStops.Add(new GradientStop { Color = vi, Offset = .30 });
-        _glowBrush.GradientStops.Add(new GradientStop { Color = Color.FromArgb(0, vi.R, vi.G, vi.B), Offset = 1 });
+        _glowBrush.GradientStops.Add(new GradientStop { Color = glowColor, Offset = 0 });
+        _glowBrush.GradientStops.Add(new GradientStop { Color = glowColor, Offset = .30 });
+        _glowBrush.GradientStops.Add(new GradientStop { Color = Color.FromArgb(0, glowColor.R, glowColor.G, glowColor.B), Offset = 1 });
         _glow = new Ellipse { Width = 210, Height = 210, Fill = _glowBrush };
         // 55 + 105 and 43 + 105 put the 210-wide glow's centre at (160, 148), the same centre Show
         // keeps.
@@ -133,17 +133,17 @@ public sealed class SparkLanding : Grid
         _flare.Visibility = flared ? Visibility.Visible : Visibility.Collapsed;
         if (flared) { double fl = System.Math.Min(f.Flare, 1), rr = 10 + 26 * fl; _flare.Width = _flare.Height = 2 * rr; _flare.Opacity = .55 * (1 - fl); Place(_flare, LandX - rr, LandY - rr); }
 
-        (double a, double d)[] spc = [(-155, 20), (-115, 26), (-65, 24), (-25, 18)];
+        (double a, double d)[] speckWays = [(-155, 20), (-115, 26), (-65, 24), (-25, 18)];
         for (int i = 0; i < 4; i++)
         {
             var e = _specks[i];
             e.Visibility = f.Specks < 0 ? Visibility.Collapsed : Visibility.Visible;
             if (f.Specks < 0) continue;
-            double t = Curve.Emph[f.Specks], ang = spc[i].a * System.Math.PI / 180;
+            double t = Curve.Emph[f.Specks], ang = speckWays[i].a * System.Math.PI / 180;
             // The burst offset scales with Curve.Emph while 22 × Specks² pulls the speck down. At
             // Specks 1 with an Emph value of 1, the first speck sits about 18 left of and 14 below
             // the landing point. The 2.5 centres the 5-unit dot.
-            Place(e, LandX + System.Math.Cos(ang) * spc[i].d * t - 2.5, LandY + System.Math.Sin(ang) * spc[i].d * t + 22 * f.Specks * f.Specks - 2.5);
+            Place(e, LandX + System.Math.Cos(ang) * speckWays[i].d * t - 2.5, LandY + System.Math.Sin(ang) * speckWays[i].d * t + 22 * f.Specks * f.Specks - 2.5);
             e.Opacity = 1 - f.Specks * f.Specks;
         }
 

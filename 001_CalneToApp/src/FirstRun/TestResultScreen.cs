@@ -104,10 +104,10 @@ public sealed class TestResultScreen : UserControl, IFirstRunScreen
             // show at full opacity from the start and Tick changes nothing.
             default:
                 var asleep = new EmberView(height: 196, EmberMood.Sleepy);
-                var afk = Pieces.Words(FirstRunWords.TestTitle, FirstRunWords.Offline);
+                var offline = Pieces.Words(FirstRunWords.TestTitle, FirstRunWords.Offline);
                 buttons.Children.Add(Pieces.MomentButton(FirstRunWords.TryAgain, retry));
                 buttons.Children.Add(Pieces.Link(FirstRunWords.SkipTest, carryOn));
-                Content = new CentredMoment(asleep, afk, buttons,
+                Content = new CentredMoment(asleep, offline, buttons,
                     wordsGap: 22, actionsGap: 28, twinkles: false);
                 break;
         }
@@ -228,9 +228,9 @@ public sealed class PassedHero : StackPanel
         _labelMove.X = f.LabelX;
         // Ring centres sit at (156 + push, 77) in the 200 by 180 art space; Ember's left edge also
         // adds push, so both shift together.
-        double push = f.Push, cy = 156 + push, cy2 = 77;
-        Ring(_ring1, f.Ring1, cy, cy2);
-        Ring(_ring2, f.Ring2, cy, cy2);
+        double push = f.Push, cx = 156 + push, cy = 77;
+        Ring(_ring1, f.Ring1, cx, cy);
+        Ring(_ring2, f.Ring2, cx, cy);
         Canvas.SetLeft(_ember, 20 + push);
         Canvas.SetTop(_ember, 14 + f.KipY);
         _ember.Opacity = f.KipAlpha;
