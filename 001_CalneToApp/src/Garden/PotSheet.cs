@@ -70,7 +70,7 @@ internal sealed class PotSheet : StackPanel
     {
         _detail = detail;
         Spacing = 16;
-        string stage = GardenWords.Days(detail.Days, culture);
+        string days = GardenWords.Days(detail.Days, culture);
         string plant = GardenWords.Plant(detail.Stage);
         // A pot with no End is still open, so it shows a "since" line built from its start date
         // instead of a range.
@@ -141,14 +141,14 @@ internal sealed class PotSheet : StackPanel
             _height = e.NewSize.Height;
             Draw(Time);
         };
-        AutomationProperties.SetName(_plot, GardenWords.PotDescription(plant, stage, range));
+        AutomationProperties.SetName(_plot, GardenWords.PotDescription(plant, days, range));
         Children.Add(_plot);
 
         StackPanel heading = new() { Spacing = 3, HorizontalAlignment = HorizontalAlignment.Stretch };
         TextBlock eyebrow = GardenKit.Eyebrow(plant, GardenKit.B("SXLeafInkBrush"));
         eyebrow.HorizontalAlignment = HorizontalAlignment.Center;
         heading.Children.Add(eyebrow);
-        TextBlock title = GardenKit.Fredoka(stage, 34, GardenKit.B("SXTextBrush"));
+        TextBlock title = GardenKit.Fredoka(days, 34, GardenKit.B("SXTextBrush"));
         title.HorizontalAlignment = HorizontalAlignment.Center;
         AutomationProperties.SetHeadingLevel(title, AutomationHeadingLevel.Level2);
         heading.Children.Add(title);

@@ -120,10 +120,10 @@ sealed class Windowsill: Grid
         deck.RowDefinitions.Add(new() { Height = GridLength.Auto });
         deck.RowDefinitions.Add(new() { Height = new(1, GridUnitType.Star) });
         deck.Children.Add(HeroCard());
-        if (Note() is { } nt)
+        if (Note() is { } noteCard)
         {
-            Grid.SetRow(nt, 1);
-            deck.Children.Add(nt);
+            Grid.SetRow(noteCard, 1);
+            deck.Children.Add(noteCard);
         }
 
         var shelf = ShelfCard();
@@ -424,7 +424,7 @@ sealed class Windowsill: Grid
         DateTimeOffset begun = p.StartedAt ?? end - p.Days * GardenLogic.Day;
 
         // The span beneath the measure: the dates the pot covers.
-        string back = GardenWords.Range(begun, end, _facts.Now, _culture);
+        string dates = GardenWords.Range(begun, end, _facts.Now, _culture);
         bool fresh = p.EndedAt is { } ended && _news.Contains(ended);
 
         // Only a sealed or halted mark is shown on the shelf.
@@ -436,10 +436,10 @@ sealed class Windowsill: Grid
             p.Stage,
             p.Best,
             title,
-            back,
+            dates,
             mark is PotMark.Best or PotMark.New ? mark : null,
             room,
-            GardenWords.PotDescription(GardenWords.Plant(p.Stage), title, back),
+            GardenWords.PotDescription(GardenWords.Plant(p.Stage), title, dates),
             () => Pick(key));
     }
 
