@@ -348,7 +348,7 @@ internal static class Art
         // 32 to 88, y 54 to 156 inside the field.
         var placed = new Canvas { RenderTransform = new TranslateTransform { X = -74, Y = 54 } };
         // Only the plant sways, around the stem's foot (134 60).
-        var steamG = new Canvas();
+        var plant = new Canvas();
         // Pot overwrites the given transform's centre, so any centre the caller set is lost; the
         // angle stays the caller's to drive.
         if (sway is not null)
@@ -357,28 +357,28 @@ internal static class Art
             // translate sits on the parent canvas.
             sway.CenterX = 134;
             sway.CenterY = 60;
-            steamG.RenderTransform = sway;
+            plant.RenderTransform = sway;
         }
         // The stem rises from the pivot at 134,60 to 134,18.
-        steamG.Children.Add(Stroke("M134 60C134 46 132 32 134 18", JourneyColors.P(0x4FA82F, 1), 5.5));
+        plant.Children.Add(Stroke("M134 60C134 46 132 32 134 18", JourneyColors.P(0x4FA82F, 1), 5.5));
         // Leaves come in pairs: A and B low on the stem, C and D at its top, each lower one with a
         // paler crest line.
         const string scallopA = "M134 48C128.72 35.28 115.72 32.28 108 42C112.318 47.022 125.318 50.022 134 48Z";
-        steamG.Children.Add(Fill(scallopA, 0x5DBE37, 1));
+        plant.Children.Add(Fill(scallopA, 0x5DBE37, 1));
         var crestA = Stroke("M131.4 47.4Q121.6 42.3 111.6 42.8", JourneyColors.P(0xC4F0A4, 1), 1.6);
         crestA.Opacity = 0.75;
-        steamG.Children.Add(crestA);
+        plant.Children.Add(crestA);
         const string scallopB = "M134 42C145.58 50.22 158.58 45.72 160 33C153.477 30.978 140.477 35.478 134 42Z";
-        steamG.Children.Add(Fill(scallopB, 0x7BD34E, 1));
+        plant.Children.Add(Fill(scallopB, 0x7BD34E, 1));
         var crestB = Stroke("M136.6 41.1Q147.9 40.2 156.4 34.3", JourneyColors.P(0xC4F0A4, 1), 1.6);
         crestB.Opacity = 0.75;
-        steamG.Children.Add(crestB);
+        plant.Children.Add(crestB);
         const string scallopC = "M134 20C124 21 112 15 108 4C121 1 131 9 134 20Z";
-        steamG.Children.Add(Fill(scallopC, 0x7BD34E, 1));
+        plant.Children.Add(Fill(scallopC, 0x7BD34E, 1));
         const string scallopD = "M134 18C138 7 149 0 162 2C160 14 148 21 134 18Z";
-        steamG.Children.Add(Fill(scallopD, 0x5DBE37, 1));
+        plant.Children.Add(Fill(scallopD, 0x5DBE37, 1));
         // The pot stays put while the plant sways.
-        placed.Children.Add(steamG);
+        placed.Children.Add(plant);
         // Pot body, rim and rim shadow are added after the plant group, so the rim (y 56 to 69)
         // covers the stem's foot at y 60 and the pot never turns.
         placed.Children.Add(Fill("M112 64L156 64L150 98C149 102 119 102 118 98Z", 0xE0855A));

@@ -312,9 +312,9 @@ internal sealed class CheckInSheet
         name.TextWrapping = TextWrapping.NoWrap;
         name.Height = 23; name.Padding = new Thickness(2, 0, 2, 0);
         art.Children.Add(name);
-        Border face2 = new() { CornerRadius = new CornerRadius(14), BorderThickness = new Thickness(1.5), Child = art };
+        Border tile = new() { CornerRadius = new CornerRadius(14), BorderThickness = new Thickness(1.5), Child = art };
         // The button stretches so the tiles share the row evenly.
-        Button b = Art.Pressable(face2, () =>
+        Button b = Art.Pressable(tile, () =>
         {
             // The draft decides what pressing mood i does to the chosen mood; all tiles then
             // repaint from it.
@@ -324,10 +324,10 @@ internal sealed class CheckInSheet
         b.HorizontalAlignment = HorizontalAlignment.Stretch;
         b.HorizontalContentAlignment = HorizontalAlignment.Stretch;
         // Hover outlines an unchosen face lightly; leaving repaints the tiles from the chosen mood.
-        b.PointerEntered += (_, _) => { if (_draft.Mood != i) face2.BorderBrush = JourneyColors.P(0xA08CF3, 0.5); };
+        b.PointerEntered += (_, _) => { if (_draft.Mood != i) tile.BorderBrush = JourneyColors.P(0xA08CF3, 0.5); };
         // Refreshing on exit restores the right border whether or not the tile is chosen.
         b.PointerExited += (_, _) => Refresh(noteChanged: false);
-        return (b, face2, name);
+        return (b, tile, name);
     }
 
     /// <summary>One stepper key, a quiet circle with a pure glyph. The icon is redrawn by <see cref="LookStep"/>.</summary>
@@ -496,14 +496,14 @@ internal sealed class CheckInSheet
             // Text = _draft.Note.
             _noteBox.TextChanged += (_, _) => { if (_noteBox != null) _draft.SetNote(_noteBox.Text); }; // remembered for redraws
             note.Children.Add(_noteBox);
-            StackPanel private_ = new() { Orientation = Orientation.Horizontal, Spacing = 6 };
-            FrameworkElement lock_ = Art.Glyph(TrailIcon.Lock, 13, 2.2, JourneyColors.B("SXText3Brush"));
-            lock_.VerticalAlignment = VerticalAlignment.Center;
-            private_.Children.Add(lock_);
+            StackPanel privacy = new() { Orientation = Orientation.Horizontal, Spacing = 6 };
+            FrameworkElement padlock = Art.Glyph(TrailIcon.Lock, 13, 2.2, JourneyColors.B("SXText3Brush"));
+            padlock.VerticalAlignment = VerticalAlignment.Center;
+            privacy.Children.Add(padlock);
             TextBlock lockText = SheetKit.Words(CheckInWords.OnlyYou, 12.5, FontWeights.Bold, "SXText3Brush", false);
             lockText.VerticalAlignment = VerticalAlignment.Center;
-            private_.Children.Add(lockText);
-            note.Children.Add(private_);
+            privacy.Children.Add(lockText);
+            note.Children.Add(privacy);
             _noteRoom.Children.Add(note);
         }
     }

@@ -51,7 +51,7 @@ internal static partial class FriendsSheets
         var here = FriendsLogic.List(read.Friends, myDay);
         // A null filter keeps every listed friend. A non-null set keeps only friends whose Id it
         // contains, so an empty set leaves no rows.
-        var here2 = only == null ? here : [.. here.Where(f => only.Contains(f.Id))];
+        var shown = only == null ? here : [.. here.Where(f => only.Contains(f.Id))];
         // This counts every friend who is not away, hidden ones included, while the ruler below
         // also drops hidden friends.
         var walking = read.Friends.Count(f => !f.Away);
@@ -73,11 +73,11 @@ internal static partial class FriendsSheets
 
         // The crew.
         var rows = new StackPanel();
-        foreach (var f in here2)
+        foreach (var f in shown)
             rows.Children.Add(Row(f, read.SparksLeft, friends, doors));
         // When the filter leaves nobody, a centred note takes the rows' place, so the sheet never
         // ends in an empty gap.
-        if (here2.Count == 0)
+        if (shown.Count == 0)
         {
             var none = Line(FriendsWords.NoneYet, 14, "SXText2Brush", true, true);
             none.Margin = new Thickness(20);
@@ -221,10 +221,10 @@ internal static partial class FriendsSheets
     /// </summary>
     public static FrameworkElement Ruler(IReadOnlyList<TrailFriend> friends, int myDay, EmberStage myStage, double w)
     {
-        // PAD keeps faces off the canvas edges. H is the canvas height, and base_ is the top of
+        // PAD keeps faces off the canvas edges. H is the canvas height, and emberTop is the top of
         // your ember; faces stack upward from there and the washes sit 24 below it.
         const int PAD = 14, H = 92;
-        const int base_ = 46;
+        const int emberTop = 46;
         // A friend with no day counts as day 0. Your own day is included, so the scale always
         // reaches you.
         var top = friends.Select(f => f.Day ?? 0).Append(myDay).Max();
@@ -259,7 +259,7 @@ internal static partial class FriendsSheets
                 Background = JourneyColors.P(JourneyColors.Hue.Of(Chapters.Number(c)).Face),
             };
             Canvas.SetLeft(wash, x0);
-            Canvas.SetTop(wash, base_ + 24);
+            Canvas.SetTop(wash, emberTop + 24);
             canvas.Children.Add(wash);
         }
 
@@ -283,14 +283,14 @@ internal static partial class FriendsSheets
             // The face is 22 wide, so shifting it by 11 centres it on its day. Each level lifts it
             // 18, putting tops at 42, 24 and 6.
             Canvas.SetLeft(face, x - 11);
-            Canvas.SetTop(face, base_ - 4 - level * 18);
+            Canvas.SetTop(face, emberTop - 4 - level * 18);
             canvas.Children.Add(face);
         }
 
         // You, who walk this line too.
         var me = new EmberView(28, EmberMood.Calm, myStage, EmberPose.Idle, EmberWear.None, true, 1.0);
         Canvas.SetLeft(me, Px(myDay) - 14);
-        Canvas.SetTop(me, base_);
+        Canvas.SetTop(me, emberTop);
         canvas.Children.Add(me);
         // The canvas takes no hits and is hidden from the automation tree; the crew rows and the
         // count carry that information instead.

@@ -96,11 +96,11 @@ internal static class PledgeSheet
         eyebrow.TextAlignment = TextAlignment.Center;
         Grid.SetColumn(eyebrow, 1);
         head.Children.Add(eyebrow);
-        var close_ = SheetKit.RoundKey(SheetKit.CrossPath, PledgeWords.Close, close);
-        close_.HorizontalAlignment = HorizontalAlignment.Center;
-        close_.VerticalAlignment = VerticalAlignment.Center;
-        Grid.SetColumn(close_, 2);
-        head.Children.Add(close_);
+        var closeKey = SheetKit.RoundKey(SheetKit.CrossPath, PledgeWords.Close, close);
+        closeKey.HorizontalAlignment = HorizontalAlignment.Center;
+        closeKey.VerticalAlignment = VerticalAlignment.Center;
+        Grid.SetColumn(closeKey, 2);
+        head.Children.Add(closeKey);
         root.Children.Add(head);
 
         // The ember, in the stage it's actually in.
@@ -259,19 +259,19 @@ internal static class PledgeSheet
 
         void Paint()
         {
-            bool sealed_ = phase == Phase.Done;
+            bool isSealed = phase == Phase.Done;
             fill.Children.Clear();
             // Once sealed, the arc is drawn full whatever the hold reports; at progress 0 no arc
             // is added at all.
-            double progress = sealed_ ? 1 : hold.Progress;
+            double progress = isSealed ? 1 : hold.Progress;
             if (progress > 0)
             {
                 fill.Children.Add(SheetKit.Arc(Lane, Track, progress, JourneyColors.P(0xA08CF3u, 1)));
             }
-            disc.Fill = JourneyColors.P(sealed_ ? 0x7DB82Fu : 0xA08CF3u, 1);
-            label.Visibility = sealed_ ? Visibility.Collapsed : Visibility.Visible;
-            check.Visibility = sealed_ ? Visibility.Visible : Visibility.Collapsed;
-            title.Text = sealed_ ? PledgeWords.TitleDone : PledgeWords.Title;
+            disc.Fill = JourneyColors.P(isSealed ? 0x7DB82Fu : 0xA08CF3u, 1);
+            label.Visibility = isSealed ? Visibility.Collapsed : Visibility.Visible;
+            check.Visibility = isSealed ? Visibility.Visible : Visibility.Collapsed;
+            title.Text = isSealed ? PledgeWords.TitleDone : PledgeWords.Title;
             // Keep holding shows only while holding in Ready; otherwise the phase decides, with a
             // failure showing the stored reason.
             status.Text = hold.Holding && phase == Phase.Ready
@@ -293,12 +293,12 @@ internal static class PledgeSheet
             keycap.Visibility = phase == Phase.Ready && !hold.Holding ? Visibility.Visible : Visibility.Collapsed;
             if (coinWords is not null && coins is { } c)
             {
-                coinWords.Text = sealed_ ? PledgeWords.CoinsDone(c) : PledgeWords.Coins(c);
+                coinWords.Text = isSealed ? PledgeWords.CoinsDone(c) : PledgeWords.Coins(c);
             }
-            ember.Mood = sealed_ ? EmberMood.Triumphant : EmberMood.Neutral;
-            ember.Pose = sealed_ ? EmberPose.Cheer : EmberPose.Idle;
+            ember.Mood = isSealed ? EmberMood.Triumphant : EmberMood.Neutral;
+            ember.Pose = isSealed ? EmberPose.Cheer : EmberPose.Idle;
             // The control's name carries the same truth as the status line.
-            AutomationProperties.SetName(ring, sealed_ ? PledgeWords.Made : PledgeWords.HoldName);
+            AutomationProperties.SetName(ring, isSealed ? PledgeWords.Made : PledgeWords.HoldName);
         }
 
         void Press()

@@ -736,13 +736,13 @@ internal sealed class TrailView : Grid
         // day.
         var node = JourneyWords.Node(day.Node, _model);
         var geo = day.Geo;
-        // x is the stone's centre, sd the side it leans to (positive means right), and y the
+        // x is the stone's centre, side the way it leans (positive means right), and y the
         // centre height within the row.
-        double x = TrailLayout.X(geo, w), sd = TrailLayout.Side(geo, w), y = geo.Center;
+        double x = TrailLayout.X(geo, w), side = TrailLayout.Side(geo, w), y = geo.Center;
         var (size, height) = TrailKinds.Face(node.Kind);
 
         // Only kinds TrailKinds counts as behind get tufts.
-        if (TrailKinds.IsBehind(node.Kind)) Tufts(row, node.Day, x, sd, y, w);
+        if (TrailKinds.IsBehind(node.Kind)) Tufts(row, node.Day, x, side, y, w);
 
         if (node.Kind == TrailKind.Today)
         {
@@ -770,12 +770,12 @@ internal sealed class TrailView : Grid
         {
             // Room runs from the stone's outer edge to 28 px short of the column edge, capped at
             // 132: with w 600, x 380 and size 64, the right-side room is 160, so 132.
-            double room = Math.Min(132, (sd > 0 ? w - (x + size / 2) - 28 : x - size / 2 - 28));
+            double room = Math.Min(132, (side > 0 ? w - (x + size / 2) - 28 : x - size / 2 - 28));
             // A right caption starts 14 px past the stone; a left one ends 14 px before it.
-            double cx = sd > 0 ? x + size / 2 + 14 : x - size / 2 - 14 - room;
+            double cx = side > 0 ? x + size / 2 + 14 : x - size / 2 - 14 - room;
             // A stone near the edge can leave negative room, which becomes a zero-width caption.
             var cap = new StackPanel { Spacing = 1, Width = Math.Max(room, 0), IsHitTestVisible = false };
-            var align = sd > 0 ? TextAlignment.Left : TextAlignment.Right;
+            var align = side > 0 ? TextAlignment.Left : TextAlignment.Right;
             cap.Children.Add(Kit.Nunito(caption, 14, FontWeights.Black, "SXTextBrush", true)); ((TextBlock)cap.Children[^1]).TextAlignment = align;
             if (node.CaptionSub is { } sub)
             {
@@ -795,9 +795,9 @@ internal sealed class TrailView : Grid
             var roundish = TrailKinds.IsRound(node.Kind);
             // Round stones put the flag 70% of the radius inward; others put it 9 px inside the
             // edge on the inner side.
-            double inboard = roundish ? x - sd * 0.7 * (size / 2) : x - sd * (size / 2 - 9);
+            double inboard = roundish ? x - side * 0.7 * (size / 2) : x - side * (size / 2 - 9);
             double spineY = roundish ? y - 0.7 * (height / 2) : y - height / 2 + 5;
-            var flag = Art.BestFlag(sd > 0);
+            var flag = Art.BestFlag(side > 0);
             Canvas.SetLeft(flag, inboard - 16); Canvas.SetTop(flag, spineY - 39);
             row.Children.Add(flag);
         }
@@ -819,7 +819,7 @@ internal sealed class TrailView : Grid
     }
 
     /// <summary>Faint tufts beside a stone, on the outer side of the line.</summary>
-    private static void Tufts(Canvas row, int day, double x, double sd, double cy, double w)
+    private static void Tufts(Canvas row, int day, double x, double side, double cy, double w)
     {
         void Dot(Brush brush, double r, double px, double py)
         {
@@ -828,7 +828,7 @@ internal sealed class TrailView : Grid
             row.Children.Add(d);
         }
         // Tufts sit 58 px outward from the stone centre and 14 px below it.
-        double tx = x + sd * 58, ty = cy + 14;
+        double tx = x + side * 58, ty = cy + 14;
         // Tufts too close to either column edge are skipped altogether.
         if (tx <= 22 || tx >= w - 22) return;
         Dot(JourneyColors.TuftA, 9, tx - 7, ty);
@@ -966,8 +966,8 @@ internal sealed class TrailView : Grid
     {
         var pill = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2,
             Padding = new(3, 0, 7, 0), Height = 22 };
-        var apple = Art.Coin(16); apple.VerticalAlignment = VerticalAlignment.Center;
-        pill.Children.Add(apple);
+        var coin = Art.Coin(16); coin.VerticalAlignment = VerticalAlignment.Center;
+        pill.Children.Add(coin);
         var label = Kit.Fredoka(text, 13, "SXSunInkBrush"); label.VerticalAlignment = VerticalAlignment.Center;
         pill.Children.Add(label);
         return new Art.Lip(double.NaN, 22, 11, JourneyColors.B("SXSurfaceBrush"), JourneyColors.SunEdge, 2,
