@@ -163,9 +163,9 @@ internal static class LearnBlocks
                 case LearnMarkdown.Heading heading:
                     // Levels one and two get the Heading style, and anything deeper gets the
                     // Subheading style.
-                    var heading_ = Text(heading.Spans, heading.Level <= 2 ? Style.Heading : Style.Subheading);
-                    heading_.Margin = new(0, 6, 0, 0);
-                    yield return heading_;
+                    var title = Text(heading.Spans, heading.Level <= 2 ? Style.Heading : Style.Subheading);
+                    title.Margin = new(0, 6, 0, 0);
+                    yield return title;
                     break;
 
                 case LearnMarkdown.Paragraph p:

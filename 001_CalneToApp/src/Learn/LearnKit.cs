@@ -864,13 +864,13 @@ internal static class LearnKit
         places.Children.Add(art);
         Grid.SetColumn(words, 1);
         places.Children.Add(words);
-        var body2 = new StackPanel();
-        body2.Children.Add(places);
+        var rows = new StackPanel();
+        rows.Children.Add(places);
         // The resume row needs both an in-progress citation and a resume action. If either is
         // missing, the card ends after the first row.
         if (card.Inside is { } citation && onResume is not null)
         {
-            body2.Children.Add(Hairline());
+            rows.Children.Add(Hairline());
             // Four columns: a 24 progress ring, the eyebrow above a title of at most two lines, a
             // count, and the action word. The whole row becomes one Plain button, named by the
             // citation's description.
@@ -902,11 +902,11 @@ internal static class LearnKit
             verb.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(verb, 3);
             detour.Children.Add(verb);
-            body2.Children.Add(Plain(detour, onResume, citation.Description));
+            rows.Children.Add(Plain(detour, onResume, citation.Description));
         }
         // Zero padding, because both rows carry their own; this lets the hairline run edge to
         // edge.
-        return Card(body2, 0);
+        return Card(rows, 0);
     }
 
     // A contents row: number, course art, title and line, beads, and a chevron.
@@ -1120,10 +1120,10 @@ internal static class LearnKit
         }
         // Uses SelectedCard with 16 padding and a 20 radius; the result is capped at 360 wide and
         // kept at the left.
-        var card2 = SelectedCard(body, M, 20);
-        card2.MaxWidth = 360;
-        card2.HorizontalAlignment = HorizontalAlignment.Left;
-        return card2;
+        var selected = SelectedCard(body, M, 20);
+        selected.MaxWidth = 360;
+        selected.HorizontalAlignment = HorizontalAlignment.Left;
+        return selected;
     }
 
     // One quiet metadata cell: a small glyph then its caption.
@@ -1188,9 +1188,9 @@ internal static class LearnKit
         var head = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
         // The sky offer shows a book, the others a filled crown.
         head.Children.Add(sky ? new Viewbox { Width = 22, Height = 22, Child = Book(B("SXSkyInkBrush")) } : Crown(21, B("SXSunInkBrush"), filled: true));
-        var head2 = Styled(title, "SXSubtitle", "SXTextBrush");
-        head2.VerticalAlignment = VerticalAlignment.Center;
-        head.Children.Add(head2);
+        var heading = Styled(title, "SXSubtitle", "SXTextBrush");
+        heading.VerticalAlignment = VerticalAlignment.Center;
+        head.Children.Add(heading);
         stack.Children.Add(head);
         stack.Children.Add(Styled(line, "SXBody", "SXText2Brush"));
         foreach (var action in actions) stack.Children.Add(action);

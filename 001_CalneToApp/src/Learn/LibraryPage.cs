@@ -82,14 +82,14 @@ internal sealed class LibraryPage : LearnPage
     /// </summary>
     private FrameworkElement Frame(StackPanel column, FrameworkElement? fill)
     {
-        var column2 = new ReadingColumn(820, new Thickness(28, 4, 28, 0));
-        column2.Children.Add(column);
-        column2.VerticalAlignment = VerticalAlignment.Top;
-        if (fill is null) return LearnPage.Scroll(column2);
+        var reading = new ReadingColumn(820, new Thickness(28, 4, 28, 0));
+        reading.Children.Add(column);
+        reading.VerticalAlignment = VerticalAlignment.Top;
+        if (fill is null) return LearnPage.Scroll(reading);
         var grid = new Grid();
         grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-        grid.Children.Add(column2);
+        grid.Children.Add(reading);
         Grid.SetRow(fill, 1);
         grid.Children.Add(fill);
         return grid;
@@ -235,11 +235,11 @@ internal sealed class LibraryPage : LearnPage
                 Background = LearnKit.B("SXCoralTintBrush"),
                 Child = LearnKit.Glyph(LearnKit.PlayGlyph, 16, LearnKit.B("SXCoralInkBrush"), bold: true),
             });
-            var words2 = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-            words2.Children.Add(LearnKit.Styled(LearnWords.OpenPlaylist, "SXSubtitle", "SXTextBrush"));
-            words2.Children.Add(LearnKit.Styled(LearnWords.OpensYouTube, "SXCaption", "SXText3Brush"));
-            Grid.SetColumn(words2, 1);
-            open.Children.Add(words2);
+            var openWords = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+            openWords.Children.Add(LearnKit.Styled(LearnWords.OpenPlaylist, "SXSubtitle", "SXTextBrush"));
+            openWords.Children.Add(LearnKit.Styled(LearnWords.OpensYouTube, "SXCaption", "SXText3Brush"));
+            Grid.SetColumn(openWords, 1);
+            open.Children.Add(openWords);
             var chevron = LearnKit.Glyph(LearnKit.ExternalGlyph, 16, LearnKit.B("SXText3Brush"), bold: true);
             chevron.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(chevron, 2);
