@@ -777,14 +777,14 @@ sealed class ScheduleSheet : Grid
             Place(Shell.Kit.Text(ScheduleWords.From, "SXLabel", "SXText2Brush"), 1, row);
             // A for loop shares one variable across iterations. Without this per-iteration copy,
             // every handler would see the final i.
-            var i0 = i;
+            var index = i;
             Place(TimeButton(window.From, ScheduleWords.TimeStarts(i + 1,
                 SleepWords.Minute(window.From)),
-                m => _draft.SetWindow(i0, new DailyWindow(m, window.To))), 2, row);
+                m => _draft.SetWindow(index, new DailyWindow(m, window.To))), 2, row);
             Place(Shell.Kit.Text(ScheduleWords.To, "SXLabel", "SXText2Brush"), 3, row);
             Place(TimeButton(window.To, ScheduleWords.TimeEnds(i + 1,
                 SleepWords.Minute(window.To)),
-                m => _draft.SetWindow(i0, new DailyWindow(window.From, m))), 4, row);
+                m => _draft.SetWindow(index, new DailyWindow(window.From, m))), 4, row);
             var tail = new StackPanel { Spacing = 0 };
             var length = Shell.Kit.Text(SleepWords.Duration(ScheduleDraft.Length(window)),
                 "SXCaption", "SXText3Brush");
@@ -802,7 +802,7 @@ sealed class ScheduleSheet : Grid
             if (removable)
             {
                 // The remove button's accessible name and tooltip carry the row number.
-                var x = new Button
+                var remove = new Button
                 {
                     Style = (Style)Application.Current.Resources["SXPlainButton"],
                     Width = 30, Height = 30, CornerRadius = new(15),
@@ -810,10 +810,10 @@ sealed class ScheduleSheet : Grid
                     Content = SleepKit.Glyph("\uE894", 10,
                         SleepKit.B("SXText2Brush"), true)
                 };
-                Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(x, ScheduleWords.RemoveTime(i + 1));
-                ToolTipService.SetToolTip(x, ScheduleWords.RemoveTime(i + 1));
-                x.Click += (_, _) => { _draft.RemoveWindow(i0); Draw(); };
-                Place(x, 6, row);
+                Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(remove, ScheduleWords.RemoveTime(i + 1));
+                ToolTipService.SetToolTip(remove, ScheduleWords.RemoveTime(i + 1));
+                remove.Click += (_, _) => { _draft.RemoveWindow(index); Draw(); };
+                Place(remove, 6, row);
             }
         }
         return grid;
