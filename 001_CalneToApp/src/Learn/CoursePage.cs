@@ -45,7 +45,7 @@ internal sealed class CoursePage : LearnPage
 		page.Children.Add(Bar(facts?.Course.Title ?? LearnWords.Course));
 		FrameworkElement body = facts == null
 			? Away(Model.Phase != default, LearnWords.CourseGone, back)
-			: Scroll(Column(Course(facts), 1000, 28));
+			: Scroll(Column(Course(facts), LearnKit.CourseMap, LearnKit.Gutter));
 		Grid.SetRow(body, 1);
 		page.Children.Add(body);
 		Content = page;
@@ -69,7 +69,7 @@ internal sealed class CoursePage : LearnPage
 		if (PageWidth != default)
 		{
 			var split = new Grid { ColumnSpacing = 56 };
-			split.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(340) });
+			split.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(LearnKit.CourseCard) });
 			split.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 			card.VerticalAlignment = VerticalAlignment.Top;
 			split.Children.Add(card);

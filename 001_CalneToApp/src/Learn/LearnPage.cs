@@ -78,7 +78,7 @@ internal abstract class LearnPage : UserControl
     protected virtual void Appeared() { }
 
     // A reading column of the given width and side padding.
-    protected static FrameworkElement Column(UIElement content, double max = 720, double margin = 28) =>
+    protected static FrameworkElement Column(UIElement content, double max = LearnKit.Readable, double margin = LearnKit.Gutter) =>
         new ReadingColumn(max, new Thickness(margin, 0, margin, 0)) { Children = { content } };
 
     /// <summary>
@@ -94,12 +94,12 @@ internal abstract class LearnPage : UserControl
     // with a way back.
     protected FrameworkElement Away(bool gone, string title, Action back)
     {
-        if (!gone) return Column(LearnKit.Ghost(LearnWords.LoadingLesson), max: 720)
+        if (!gone) return Column(LearnKit.Ghost(LearnWords.LoadingLesson), max: LearnKit.Readable)
             .Also(c => c.VerticalAlignment = VerticalAlignment.Center);
         var stack = new StackPanel
         {
             HorizontalAlignment = HorizontalAlignment.Center,
-            VerticalAlignment = VerticalAlignment.Center, MaxWidth = 720,
+            VerticalAlignment = VerticalAlignment.Center, MaxWidth = LearnKit.Readable,
         };
         stack.Children.Add(new EmberView(140, EmberMood.Explain, ember: Stage)
         { HorizontalAlignment = HorizontalAlignment.Center });
@@ -110,7 +110,7 @@ internal abstract class LearnPage : UserControl
         stack.Children.Add(LearnKit.Sx(LearnWords.BackToLearn, ShopKit.Look.Secondary, back)
             .Also(c => { c.HorizontalAlignment = HorizontalAlignment.Center; c.Margin = new(0, 20, 0, 0); }));
         // The side padding of 28 matches the default margin of Column.
-        return new Border { Padding = new Thickness(28, 0, 28, 0), Child = stack };
+        return new Border { Padding = new Thickness(LearnKit.Gutter, 0, LearnKit.Gutter, 0), Child = stack };
     }
 }
 

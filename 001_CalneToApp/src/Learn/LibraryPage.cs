@@ -82,7 +82,7 @@ internal sealed class LibraryPage : LearnPage
     /// </summary>
     private FrameworkElement Frame(StackPanel column, FrameworkElement? fill)
     {
-        var reading = new ReadingColumn(820, new Thickness(28, 4, 28, 0));
+        var reading = new ReadingColumn(LearnKit.Shelf, new Thickness(LearnKit.Gutter, 4, LearnKit.Gutter, 0));
         reading.Children.Add(column);
         reading.VerticalAlignment = VerticalAlignment.Top;
         if (fill is null) return LearnPage.Scroll(reading);
