@@ -101,7 +101,7 @@ internal abstract class LearnPage : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center, MaxWidth = LearnKit.Readable,
         };
-        stack.Children.Add(new EmberView(140, EmberMood.Explain, ember: Stage)
+        stack.Children.Add(new EmberView(LearnKit.EmberEmpty, EmberMood.Explain, ember: Stage)
         { HorizontalAlignment = HorizontalAlignment.Center });
         stack.Children.Add(LearnKit.Heading(title, "SXTitle").Also(t =>
         { t.TextAlignment = TextAlignment.Center; t.Margin = new(0, 18, 0, 0); }));

@@ -171,7 +171,7 @@ internal sealed class LibraryPage : LearnPage
             VerticalAlignment = VerticalAlignment.Center,
             Padding = new Thickness(32, 0, 32, 0),
         };
-        var ember = new EmberView(140, EmberMood.Calm, Stage, EmberPose.Idle, EmberWear.None, active: false) { HorizontalAlignment = HorizontalAlignment.Center };
+        var ember = new EmberView(LearnKit.EmberEmpty, EmberMood.Calm, Stage, EmberPose.Idle, EmberWear.None, active: false) { HorizontalAlignment = HorizontalAlignment.Center };
         column.Children.Add(ember);
         // While refreshing, the title switches to the fetching text, and the explanation line and
         // retry button are left out, so no second retry can start from here during a refresh.
