@@ -374,8 +374,8 @@ public sealed partial class AppSchedulesPage : UserControl
     {
         // Site use is read under "site:" plus the host, the same id AddSite passes to its sheet.
         var card = ScheduleCard.OfSite(rule, minute, CultureInfo.CurrentCulture, UsedSeconds("site:" + rule.Host));
-        return ScheduleKit.Card(rule.Host, card.Line, SleepKit.LetterIcon(rule.Host, 56), card.RestingNow ? ScheduleWords.Resting : null,
-            false, card.RestingNow, ScheduleKit.DayBar(card.Bar, card.Used, card.Rests, card.NowMinute, 10), card.FootLeading, card.FootTrailing, () => AddSite(rule.Host), ScheduleWords.Website);
+        return ScheduleKit.Card(rule.Host, card.Line, SleepKit.LetterIcon(rule.Host, ScheduleKit.CardIcon), card.RestingNow ? ScheduleWords.Resting : null,
+            false, card.RestingNow, ScheduleKit.DayBar(card.Bar, card.Used, card.Rests, card.NowMinute, ScheduleKit.CardBar), card.FootLeading, card.FootTrailing, () => AddSite(rule.Host), ScheduleWords.Website);
     }
 
     private FrameworkElement Card(AppRule rule, PickableApp app, int minute)
@@ -383,11 +383,11 @@ public sealed partial class AppSchedulesPage : UserControl
         var name = app?.Name ?? SleepWords.FallbackName(rule.BundleID);
         // An app missing from this PC gets a letter icon and an Unknown day bar with zero use and
         // no rests; clicking it still opens its sheet.
-        if (app is null) return ScheduleKit.Card(name, ScheduleWords.Line(rule), SleepKit.LetterIcon(name, 56),
-            ScheduleWords.NotOnThisPc, true, true, ScheduleKit.DayBar(ScheduleCard.BarKind.Unknown, 0, Array.Empty<DayPiece>(), null, 10), ScheduleWords.HoldsAgain, "", () => Open(rule.BundleID));
+        if (app is null) return ScheduleKit.Card(name, ScheduleWords.Line(rule), SleepKit.LetterIcon(name, ScheduleKit.CardIcon),
+            ScheduleWords.NotOnThisPc, true, true, ScheduleKit.DayBar(ScheduleCard.BarKind.Unknown, 0, Array.Empty<DayPiece>(), null, ScheduleKit.CardBar), ScheduleWords.HoldsAgain, "", () => Open(rule.BundleID));
         var card = ScheduleCard.Of(rule, UsedSeconds(rule.BundleID), minute, app.NeverRested);
-        return ScheduleKit.Card(name, card.Line, SleepKit.AppIcon(rule.BundleID, name, 56), card.RestingNow ? ScheduleWords.Resting : null,
-            false, card.RestingNow, ScheduleKit.DayBar(card.Bar, card.Used, card.Rests, card.NowMinute, 10), card.FootLeading, card.FootTrailing, () => Open(rule.BundleID));
+        return ScheduleKit.Card(name, card.Line, SleepKit.AppIcon(rule.BundleID, name, ScheduleKit.CardIcon), card.RestingNow ? ScheduleWords.Resting : null,
+            false, card.RestingNow, ScheduleKit.DayBar(card.Bar, card.Used, card.Rests, card.NowMinute, ScheduleKit.CardBar), card.FootLeading, card.FootTrailing, () => Open(rule.BundleID));
     }
 
     // Faded placeholders in the shape of the cards and tiles, while the page has nothing to show yet.
