@@ -887,13 +887,13 @@ internal static class LearnKit
             var ring = Ring(citation.Fraction, L);
             ring.VerticalAlignment = VerticalAlignment.Center;
             detour.Children.Add(ring);
-            var words2 = new StackPanel { Spacing = 1, VerticalAlignment = VerticalAlignment.Center };
-            words2.Children.Add(Overline(citation.Eyebrow));
+            var resumeWords = new StackPanel { Spacing = 1, VerticalAlignment = VerticalAlignment.Center };
+            resumeWords.Children.Add(Overline(citation.Eyebrow));
             var title = Styled(citation.Lesson.Title, "SXLabel", "SXTextBrush");
             title.MaxLines = 2;
-            words2.Children.Add(title);
-            Grid.SetColumn(words2, 1);
-            detour.Children.Add(words2);
+            resumeWords.Children.Add(title);
+            Grid.SetColumn(resumeWords, 1);
+            detour.Children.Add(resumeWords);
             var count = Styled(citation.Detail, "SXCaption", "SXText3Brush");
             count.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(count, 2);
