@@ -1,5 +1,5 @@
 /*
- * Repeat of ThreadSort (the one built is in ThreadModels.2.cs), cut from ThreadsModels.cs so the
+ * Repeat of ThreadSort (the one built is in ThreadSortAndFeed.cs), cut from ThreadsModels.cs so the
  * type is declared once; kept in the tree, out of the build (README).
  */
 namespace CalneTo.Core.Community.Threads;

@@ -1,6 +1,6 @@
 /*
  * Repeat of LeavingVia, LeavingReason and LeavingOutcome (the ones built are in LeavingModel.cs),
- * cut from Me.3.cs so the type is declared once; kept in the tree, out of the build (README).
+ * cut from ProfileEnums.cs so the type is declared once; kept in the tree, out of the build (README).
  */
 namespace CalneTo.Core.Me;
 

@@ -1,5 +1,5 @@
 /*
- * Repeat of ComposerRefusalKind (the one built is in Threads.cs), cut from ThreadComposer.2.cs so
+ * Repeat of ComposerRefusalKind (the one built is in Threads.cs), cut from ThreadTextProblem.cs so
  * the type is declared once; kept in the tree, out of the build (README).
  */
 namespace CalneTo.Core.Community.Threads;
