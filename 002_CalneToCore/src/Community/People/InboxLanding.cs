@@ -3,7 +3,7 @@
  * parameters, into an InboxLanding that names where the app should go. FromScreen and FromType
  * both read parameters through Param, so an absent key and an empty value both count as missing.
  * FromScreen passes a "home" link's tab on to Home, while FromType tries several keys in order
- * through Lookup. Thread ids must pass ThreadId before they route to a thread, and otherwise the
+ * through Lookup. Thread ids must pass IsThreadId before they route to a thread, and otherwise the
  * landing falls back to a tab or the chat. Unknown screens and types land None.
  */
 using System;
