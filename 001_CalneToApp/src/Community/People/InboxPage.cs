@@ -196,7 +196,7 @@ internal sealed class InboxPage : PeoplePageBase
 
         // The commit follows the delay whatever happened in between. This method makes no check
         // for an undo.
-        await Task.Delay(TimeSpan.FromSeconds(5));
+        await Task.Delay(TimeSpan.FromSeconds(InboxCenter.UndoSeconds));
         await _inbox.CommitDelete(item);
     }
 
