@@ -143,16 +143,10 @@ public sealed class EpochMillisecondsJsonConverter : JsonConverter<DateTimeOffse
         return FromMilliseconds(ms);
     }
 
-    private static DateTimeOffset FromExactMilliseconds(decimal ms)
-    {
-        var floor = decimal.Floor(ms);
-        var ticks = (long)floor * TimeSpan.TicksPerMillisecond
-                  + (long)decimal.Round((ms - floor) * TimeSpan.TicksPerMillisecond);
-        return new DateTimeOffset(
-            Math.Clamp(DateTimeOffset.UnixEpoch.UtcTicks + ticks,
-                       DateTimeOffset.MinValue.UtcTicks, DateTimeOffset.MaxValue.UtcTicks),
-            TimeSpan.Zero);
-    }
+    // A decimal holds the ticks exactly, so no split into whole and fraction is needed; inside the
+    // range the sum stays within DateTimeOffset's ticks.
+    private static DateTimeOffset FromExactMilliseconds(decimal ms) =>
+        DateTimeOffset.UnixEpoch.AddTicks((long)decimal.Round(ms * TimeSpan.TicksPerMillisecond));
 
     public override void Write(
         Utf8JsonWriter writer, DateTimeOffset value, JsonSerializerOptions options)
