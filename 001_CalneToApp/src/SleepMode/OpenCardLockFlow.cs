@@ -115,29 +115,7 @@ internal sealed partial class SleepSheet
         /// <summary>No card: support's code or a mail to support, and the way back to the camera.</summary>
         void ShowNoCard()
         {
-            var tile = SleepKit.IconTile("\uE897", SleepKit.Hue.Sky);
-            tile.VerticalAlignment = VerticalAlignment.Top;
-            var words = Kit.Stack(2,
-                Kit.Text(KeyLockWords.SupportTitle, "SXLabel", "SXTextBrush"),
-                Kit.Text(KeyLockWords.SupportLine, "SXBody", "SXText3Brush"));
-            var help = codes
-                ? SleepKit.Secondary(KeyLockWords.UseCode, useCode)
-                : SleepKit.Secondary(LockWords.WriteToSupport, writeToSupport);
-            help.VerticalAlignment = VerticalAlignment.Top;
-            var row = new Grid { ColumnSpacing = 12 };
-            row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            row.Children.Add(tile);
-            Grid.SetColumn(words, 1);
-            row.Children.Add(words);
-            Grid.SetColumn(help, 2);
-            row.Children.Add(help);
-            var card = new Border
-            {
-                Background = SleepKit.B("SXSunkBrush"), CornerRadius = new CornerRadius(16),
-                Padding = new Thickness(16), Child = row,
-            };
+            var card = SupportCard(codes, useCode, writeToSupport);
             var back = SleepKit.Secondary(CardWords.BackToCamera, () =>
             {
                 page = OpenCardPage.Open;

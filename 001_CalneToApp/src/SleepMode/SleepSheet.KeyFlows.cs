@@ -307,6 +307,38 @@ internal sealed partial class SleepSheet : Microsoft.UI.Xaml.Controls.Grid
         }
     }
 
+    /// <summary>The no-key and no-card help: support's code when codes, else a mail to support.</summary>
+    private static Border SupportCard(bool codes, Action useCode, Action writeToSupport)
+    {
+        var tile = SleepKit.IconTile("\uE897", SleepKit.Hue.Sky);
+        tile.VerticalAlignment = VerticalAlignment.Top;
+        var words = Kit.Stack(2,
+        [
+            Kit.Text(KeyLockWords.SupportTitle, "SXLabel", "SXTextBrush"),
+            Kit.Text(KeyLockWords.SupportLine, "SXBody", "SXText3Brush"),
+        ]);
+        // Only one help action is offered, picked by codes.
+        var help = codes
+            ? SleepKit.Secondary(KeyLockWords.UseCode, useCode)
+            : SleepKit.Secondary(LockWords.WriteToSupport, writeToSupport);
+        help.VerticalAlignment = VerticalAlignment.Top;
+        var row = new Grid { ColumnSpacing = 12 };
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        row.Children.Add(tile);
+        Grid.SetColumn(words, 1);
+        row.Children.Add(words);
+        Grid.SetColumn(help, 2);
+        row.Children.Add(help);
+        var card = new Border
+        {
+            Background = SleepKit.B("SXSunkBrush"), CornerRadius = new CornerRadius(16),
+            Padding = new Thickness(16), Child = row,
+        };
+        return card;
+    }
+
     private sealed partial class KeyOpening
     {
         /// <summary>
@@ -452,32 +484,7 @@ internal sealed partial class SleepSheet : Microsoft.UI.Xaml.Controls.Grid
 
         internal void ShowLostKey()
         {
-            var tile = SleepKit.IconTile("\uE897", SleepKit.Hue.Sky);
-            tile.VerticalAlignment = VerticalAlignment.Top;
-            var words = Kit.Stack(2,
-            [
-                Kit.Text(KeyLockWords.SupportTitle, "SXLabel", "SXTextBrush"),
-                Kit.Text(KeyLockWords.SupportLine, "SXBody", "SXText3Brush"),
-            ]);
-            // Only one help action is offered, picked by codes.
-            var help = codes
-                ? SleepKit.Secondary(KeyLockWords.UseCode, useCode)
-                : SleepKit.Secondary(LockWords.WriteToSupport, writeToSupport);
-            help.VerticalAlignment = VerticalAlignment.Top;
-            var row = new Grid { ColumnSpacing = 12 };
-            row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            row.Children.Add(tile);
-            Grid.SetColumn(words, 1);
-            row.Children.Add(words);
-            Grid.SetColumn(help, 2);
-            row.Children.Add(help);
-            var card = new Border
-            {
-                Background = SleepKit.B("SXSunkBrush"), CornerRadius = new CornerRadius(16),
-                Padding = new Thickness(16), Child = row,
-            };
+            var card = SupportCard(codes, useCode, writeToSupport);
             // Back resets page to Open, and the render that follows rebuilds the key entry with
             // the typed text and any earlier answer still in place.
             var back = SleepKit.Secondary(KeyLockWords.BackToKey, () =>
