@@ -29,7 +29,7 @@ public static class StreakBackAsk
     /// <param name="sync">The service the user asked, and the one that holds its answer.</param>
     /// <param name="local">
     /// What this machine already knows of the streak (<b>null</b> if nothing). When it is <b>null</b>, the
-    /// service's own start is waited for and used instead.
+    /// service's own start is waited for and weighed against the moment of asking instead.
     /// </param>
     public static async Task<StreakBack> AskAsync(
         IStreakBackSync sync,
@@ -45,8 +45,10 @@ public static class StreakBackAsk
 
         if (local is null)
         {
-            // Nothing known yet: block until an answer shows up rather than fabricating one.
-            var until = now() + Deadline;
+            // Nothing known yet: block until an answer shows up rather than fabricating one. The
+            // service's start is then weighed against the moment of asking.
+            var asked = now();
+            var until = asked + Deadline;
             while (sync.Start is null && now() < until && !cancel.IsCancellationRequested)
             {
                 try { await wait(Look, cancel); }
@@ -55,8 +57,8 @@ public static class StreakBackAsk
 
             // If the wait times out or is cancelled with no start from the service, the result is
             // Unknown and nothing else is asked.
-            if (sync.Start is not { } fetched) return new StreakBack.Unknown();
-            local = fetched;
+            if (sync.Start is null) return new StreakBack.Unknown();
+            local = asked;
         }
 
         sync.LocalChanged();
