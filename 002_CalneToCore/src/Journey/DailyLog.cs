@@ -51,14 +51,14 @@ public sealed record DailyLog
         => Days.TryGetValue(Key(on, zone), out DailyEntry? e) ? e : new DailyEntry();
 
     /// <summary>
-    /// Every day from <paramref name="streakStartMs"/> on which a check-in
-    /// happened, as <c>streak-day</c> numbers.
+    /// Every golden day (<see cref="DailyEntry.Golden"/>) from <paramref name="streakStartMs"/>,
+    /// as <c>streak-day</c> numbers.
     /// </summary>
     public IReadOnlySet<int> GoldenDays(long? streakStartMs)
         => streakStartMs is null
             ? new HashSet<int>()
             : Days.Values
-                .Where(e => e.CheckedInAt is { } at && at.ToUnixTimeMilliseconds() >= streakStartMs
+                .Where(e => e.Golden && e.CheckedInAt is { } at && at.ToUnixTimeMilliseconds() >= streakStartMs
                     && e.StreakDay is not null)
                 .Select(e => e.StreakDay!.Value)
                 .ToHashSet();

@@ -1,6 +1,7 @@
 /*
  * Tests the journey's own rules in Core: the check-in drawer's save, the day's strip, the trail's
- * next paying stop, the first-run step order and its saved place, and the compiled-in Learn seed.
+ * next paying stop, the first-run step order and its saved place, the streak brought back on first
+ * run, and the compiled-in Learn seed.
  */
 using CalneTo.Core.FirstRun;
 using CalneTo.Core.Journey;
@@ -44,14 +45,19 @@ public sealed class JourneyRulesTests
         Assert.Equal((Next.CheckInLate, Slot.Next), (late.Next, late.CheckIn));
     }
 
-    /// <summary>A streak's golden days are its own check-ins from its start, not the last streak's.</summary>
+    /// <summary>A streak's golden days are its own days with all three in from its start, not the
+    /// last streak's and not a day with a check-in alone.</summary>
     [Fact]
     public void Golden_days_count_from_the_streak_start()
     {
         var start = Day.AddDays(2);
-        var log = new DailyLog()
-            .CheckIn(new CheckInAnswer(true), Day.AddHours(9), Day.AddDays(-5).ToUnixTimeMilliseconds(), 5, TimeZoneInfo.Utc)
-            .CheckIn(new CheckInAnswer(true), start.AddDays(1).AddHours(9), start.ToUnixTimeMilliseconds(), 1, TimeZoneInfo.Utc);
+        static DailyLog Golden(DailyLog log, DateTimeOffset at, long startMs, int day) => log
+            .Pledge(at, startMs, day, TimeZoneInfo.Utc)
+            .ReadOne("psalm-23", at, startMs, day, TimeZoneInfo.Utc)
+            .CheckIn(new CheckInAnswer(true), at, startMs, day, TimeZoneInfo.Utc);
+        var log = Golden(new DailyLog(), Day.AddHours(9), Day.AddDays(-5).ToUnixTimeMilliseconds(), 5);
+        log = Golden(log, start.AddDays(1).AddHours(9), start.ToUnixTimeMilliseconds(), 1)
+            .CheckIn(new CheckInAnswer(true), start.AddDays(2).AddHours(9), start.ToUnixTimeMilliseconds(), 2, TimeZoneInfo.Utc);
 
         Assert.Equal([1], log.GoldenDays(start.ToUnixTimeMilliseconds()));
     }
@@ -85,6 +91,24 @@ public sealed class JourneyRulesTests
             (FirstRunStep.Story, 4), (FirstRunStep.Help, 1), (FirstRunStep.Help, 2)], seen);
         Assert.Equal(FirstRunStep.SwitchOn, run.Step);
         Assert.Equal(FirstRunStep.SwitchOn, reopened.Step);
+    }
+
+    /// <summary>The service's streak start, once synced.</summary>
+    private sealed class SyncedStart(DateTimeOffset start) : IStreakBackSync
+    {
+        public void LocalChanged() { }
+        public Task SyncAsync(CancellationToken cancel) => Task.CompletedTask;
+        public bool Pending => false;
+        public DateTimeOffset? Start => start;
+    }
+
+    /// <summary>With nothing known here, a streak the service began days ago carries on.</summary>
+    [Fact]
+    public async Task First_run_carries_on_the_services_older_streak()
+    {
+        var back = await StreakBackAsk.AskAsync(new SyncedStart(Day), null, now: () => Day.AddDays(3));
+
+        Assert.Equal(new StreakBack.Resumed(Day), back);
     }
 
     /// <summary>The embedded seed decodes and maps to courses of stepped lessons.</summary>
