@@ -69,13 +69,15 @@ public static class AppGuard
 
         var minute = MinuteOfDay(now, zone);
 
-        // Apps that IsSosReach accepts are not let through here. They fall through to the sleep,
-        // new-app and rule checks below.
+        // Apps that IsSosReach accepts are not let through here. As in IsLetThrough, the sleep
+        // window plays no part during SOS, so they fall through to the new-app and rule checks
+        // below.
         if (policy.SosUntil is DateTimeOffset until && until > now
             && !WindowsApps.IsSosReach(app, windowsFolder))
             return new(RestKind.Sos, until);
 
         if (policy.Sleep.On
+            && !(policy.SosUntil > now)
             && Covers(policy.Sleep.Window, minute)
             && !policy.Sleep.AllowApps.Contains(app.Id))
             return new(RestKind.Sleep, NextEnd(policy.Sleep.Window, now, zone));
