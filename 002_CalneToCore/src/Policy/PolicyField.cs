@@ -85,7 +85,7 @@ public readonly record struct PolicyField(PolicyFieldKind Kind, string? Item = n
         PolicyFieldKind.RequireCalneTo => "requireCalneTo",
         PolicyFieldKind.KnownApp => "knownApp:" + Item,
         PolicyFieldKind.Video => "video." + Item,
-        PolicyFieldKind.SiteRule => "site:" + Item,
+        PolicyFieldKind.SiteRule => "siteRule:" + Item,
         _ => throw new ArgumentOutOfRangeException(nameof(Kind)),
     };
 }

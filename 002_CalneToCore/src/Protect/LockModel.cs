@@ -225,8 +225,8 @@ public static class LockModel
 public static class FieldNames
 {
     /// <summary>
-    /// Prefixes are tried in order with ordinal, case-sensitive matching. Site keys show the bare
-    /// remainder and keyword keys are masked. App and known-app ids go through `appName` and fall
+    /// Prefixes are tried in order with ordinal, case-sensitive matching. Site and site-rule keys
+    /// show the bare remainder and keyword keys are masked. App and known-app ids go through `appName` and fall
     /// back to the raw id when it is absent or returns null. Keys that match no prefix and no known
     /// name are shown unchanged.
     /// </summary>
@@ -236,6 +236,7 @@ public static class FieldNames
         if (After(key, "keyword:") is { } word) return Lang.F("The word {0}", Masked(word));
         if (After(key, "allow:") is { } allowed) return Lang.F("Allowing {0}", allowed);
         if (After(key, "app:") is { } app) return Lang.F("{0}’s schedule", appName?.Invoke(app) ?? app);
+        if (After(key, "siteRule:") is { } ruled) return ruled;
         if (After(key, "knownApp:") is { } known)
             return Lang.F("Allowing {0}", appName?.Invoke(known) ?? known);
         return key switch
