@@ -1,7 +1,8 @@
 /*
  * Tests the Core rules the app's Protect, Sleep mode and app-schedule pages rest on: what an
  * uninstaller's exit makes of the Remove page, how support's code answer reads on the code sheet,
- * how a schedule's windows are added and merged, and what Save on Sleep mode means under a lock.
+ * how a schedule's windows are added and merged, what Save on Sleep mode means under a lock, how a
+ * site's schedule waits apart from the site, and what rests an app during an SOS.
  */
 using CalneTo.Core.Guard;
 using CalneTo.Core.Policy;
@@ -83,5 +84,44 @@ public sealed class ProtectRulesTests
         var entry = SiteList.Of("example.com,", new PolicyDocument(), false)!;
         Assert.Equal(["example.com"], entry.Sites);
         Assert.Null(entry.Refusal);
+    }
+
+    /// <summary>A site's schedule and the same site on the blocked list wait apart while the lock is
+    /// unknown: a finished wait on the schedule does not let the site off the list.</summary>
+    [Fact]
+    public void A_site_rule_wait_does_not_free_the_same_blocked_site()
+    {
+        var now = DateTimeOffset.UtcNow;
+        var current = new PolicyDocument();
+        current.Lists.Sites.Add("example.net");
+        current.Sites.Add(new SiteRule("example.net", RuleKind.Always));
+        var noRule = current.Copy();
+        noRule.Sites.Clear();
+        var waited = ((RatchetDecision.Wait)Ratchet.Evaluate(current, noRule, TrustedNow.Trusted(now), "rule-off", lockUnknown: true)).Next;
+
+        var offList = waited.Copy();
+        offList.Lists.Sites.Clear();
+        var later = Ratchet.Evaluate(waited, offList, TrustedNow.Trusted(now + Ratchet.Cooldown + TimeSpan.FromHours(1)), "site-off", lockUnknown: true);
+        Assert.IsType<RatchetDecision.Wait>(later);
+    }
+
+    /// <summary>During an SOS the phone app reaches out through the sleep window; other apps rest
+    /// for the SOS.</summary>
+    [Fact]
+    public void Sos_reach_is_not_rested_for_sleep()
+    {
+        var now = new DateTimeOffset(2025, 3, 10, 23, 0, 0, TimeSpan.Zero);
+        var policy = new PolicyDocument { SosUntil = now.AddHours(1) };
+        policy.Sleep.On = true;
+        policy.Sleep.Window = new DailyWindow(22 * 60, 6 * 60);
+        var phone = new WindowsApp(WindowsApps.PhoneLink,
+            @"C:\Program Files\WindowsApps\Microsoft.YourPhone_1.0_x64__8wekyb3d8bbwe\PhoneExperienceHost.exe",
+            null, "Microsoft.YourPhone_8wekyb3d8bbwe");
+        var other = new WindowsApp("path:game", @"C:\Games\game.exe", null, null);
+        RestReason? Rest(WindowsApp app) => AppGuard.Rest(app, policy, new UsageLedger(), now, TimeZoneInfo.Utc,
+            @"C:\Program Files\CalneTo", @"C:\Windows");
+
+        Assert.Null(Rest(phone));
+        Assert.Equal(RestKind.Sos, Rest(other)?.Kind);
     }
 }
