@@ -111,14 +111,15 @@ public sealed class LeavingModel
         Busy = true;
         // A refusal from an earlier attempt is cleared before the new attempt starts.
         Failed = null;
+        // Set before the report, so a Stay pressed while the report or the delete runs reports
+        // nothing.
+        Settled = true;
         Task sent = Send(Answer(LeavingOutcome.SteppedAside));
         // Waits for whichever comes first, the report or the patience (4 seconds by default). A
         // slow report keeps sending in the background while the delete goes ahead. The wait itself
         // cannot fault, because Send never throws.
         await Task.WhenAny(sent, Task.Delay(patience ?? TimeSpan.FromSeconds(4)));
 
-        // Set before the delete, so a Stay pressed while the delete runs reports nothing.
-        Settled = true;
         string? message = await delete();
         if (message is not null)
         {
