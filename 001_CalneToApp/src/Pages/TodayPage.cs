@@ -1477,8 +1477,8 @@ public sealed partial class TodayPage : UserControl
     {
         // A fix screen already open is kept. The watcher is told to hurry while it shows, and
         // CloseFix tells it to stop.
-        CloseSheet();
         if (_fix is not null) return;
+        CloseSheet();
         _fix = new FixScreen(_watcher, CloseFix);
         var sheet = new Grid
         {
