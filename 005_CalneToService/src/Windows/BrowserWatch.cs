@@ -1,8 +1,9 @@
 /*
  * Answers the agent's questions about programs by asking Windows: which executables are running,
  * which are registered as browsers, and what a file on disk says about its signature, size and
- * timestamp. Running keeps a pid-to-image-path cache across calls, so only processes that appeared
- * since the last snapshot cost an image-path lookup, and pids that vanished are pruned each time.
+ * timestamp. Running keeps an image-path cache by pid and start time across calls, so only processes
+ * that appeared since the last snapshot cost an image-path lookup, and ones that vanished are pruned
+ * each time.
  * Registered, Stamp and Read share no state. Each swallows the file-system, registry and security
  * failures it expects and reports nothing rather than throwing. Read combines the signature
  * inspection with a scan of the file's folder for an engine module.
@@ -28,15 +29,15 @@ namespace CalneTo.Service.Windows;
 [SupportedOSPlatform("windows10.0.19041")]
 internal sealed class BrowserWatch : IProgramReader
 {
-    /// <summary>The cache behind <see cref="Running"/>: the image path of each live process, by pid.</summary>
-    private readonly Dictionary<int, string> _paths = new();
+    /// <summary>The cache behind <see cref="Running"/>: the image path of each live process, by pid and start time.</summary>
+    private readonly Dictionary<(int Pid, DateTime? Started), string> _paths = new();
 
     /// <summary>The images of running programs, from one process snapshot.</summary>
     public List<string> Running()
     {
-        // Every pid seen in this snapshot, used afterwards to drop cache entries for processes
+        // Every process seen in this snapshot, used afterwards to drop cache entries for processes
         // that have exited.
-        var alive = new HashSet<int>();
+        var alive = new HashSet<(int Pid, DateTime? Started)>();
         var processes = Process.GetProcesses();
 
         try
@@ -51,16 +52,21 @@ internal sealed class BrowserWatch : IProgramReader
                     continue;
                 }
 
-                alive.Add(pid);
+                // A pid is unique only for the life of the process behind it, and Windows can hand it to a
+                // new process between two snapshots, so the start time is part of the key. A start
+                // time that can't be read leaves the pid alone as the key.
+                DateTime? started;
+                try { started = process.StartTime; }
+                catch (Exception) { started = null; }
+                var key = (pid, started);
+                alive.Add(key);
 
-                // A pid is unique for the life of the process behind it, so one (pid, path) entry serves every
-                // snapshot until the pid disappears.
-                if (!_paths.ContainsKey(pid))
+                if (!_paths.ContainsKey(key))
                 {
                     // Whatever ImagePath returns is kept as is, so a pid whose path couldn't be
                     // read is not retried while it lives; any null entry is dropped at the OfType
                     // step below.
-                    _paths[pid] = CallerCheck.ImagePath((uint)pid);
+                    _paths[key] = CallerCheck.ImagePath((uint)pid);
                 }
             }
         }
@@ -75,7 +81,7 @@ internal sealed class BrowserWatch : IProgramReader
 
         // ToList copies the stale keys first, because removing from the dictionary while
         // enumerating its Keys would throw.
-        foreach (var gone in _paths.Keys.Where(pid => !alive.Contains(pid)).ToList())
+        foreach (var gone in _paths.Keys.Where(key => !alive.Contains(key)).ToList())
         {
             _paths.Remove(gone);
         }
