@@ -24,8 +24,9 @@ public sealed record Slip(string Id, long AtMs, string? Trigger = null, string? 
 
 /// A local change the server has not seen yet, stored for its
 /// <paramref name="Owner"/>. <paramref name="Auto"/> rides into the
-/// request's <c>auto</c> marker.
-public sealed record PendingSlip(string Owner, Slip Slip, bool Auto);
+/// request's <c>auto</c> marker. <paramref name="Sent"/> marks an edit of an
+/// entry the server already holds, and <paramref name="Gone"/> its delete.
+public sealed record PendingSlip(string Owner, Slip Slip, bool Auto, bool Sent = false, bool Gone = false);
 
 /// The rules the slip tracker lives by, pure: month arithmetic, the
 /// measured spans, the marked days and the picker's limits.
@@ -299,7 +300,9 @@ public sealed class SlipsFiles
     public IReadOnlyList<PendingSlip> Outbox()
         => Read("outbox.json") is JsonArray a
             ? new List<PendingSlip>(a.OfType<JsonObject>().Select(o => Wire.Str(o["owner"]) is { } owner && SlipOf(o["slip"]) is { } s
-                ? new PendingSlip(owner, s, o["auto"] is JsonValue v && v.TryGetValue<bool>(out var auto) && auto)
+                ? new PendingSlip(owner, s, o["auto"] is JsonValue v && v.TryGetValue<bool>(out var auto) && auto,
+                    o["sent"] is JsonValue sv && sv.TryGetValue<bool>(out var sent) && sent,
+                    o["gone"] is JsonValue gv && gv.TryGetValue<bool>(out var gone) && gone)
                 : null).OfType<PendingSlip>()).AsReadOnly()
             : (IReadOnlyList<PendingSlip>)Array.Empty<PendingSlip>();
 
@@ -309,6 +312,8 @@ public sealed class SlipsFiles
             ["owner"] = p.Owner,
             ["slip"] = Json(p.Slip),
             ["auto"] = p.Auto,
+            ["sent"] = p.Sent,
+            ["gone"] = p.Gone,
         }).ToArray()).ToJsonString());
 
     public Dictionary<string, long> Marks()

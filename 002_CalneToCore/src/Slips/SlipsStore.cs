@@ -81,7 +81,7 @@ public sealed class SlipsStore
         if (_owner != account) return; // they switched account while waiting
         // what the server does not know yet rides along; its `at` wins the rest
         IEnumerable<Slip> mine = _outbox
-            .Where(p => p.Owner == account).Select(p => p.Slip)
+            .Where(p => p.Owner == account && !p.Sent).Select(p => p.Slip)
             .Where(s => !server.Any(r => r.Id == s.Id));
         Slips = Sorted(server.Concat(mine));
         _files.SaveList(account, server);
@@ -108,7 +108,7 @@ public sealed class SlipsStore
     }
 
     /// Edit: the local card moves now; an entry still in the backlog is edited
-    /// there, a sent one goes to the server.
+    /// there, a sent one goes to the server, and into the backlog while it can't.
     public async Task EditAsync(Slip slip, DateTimeOffset at, string? trigger, string? notes)
     {
         if (Member() is not { } account) return;
@@ -127,17 +127,27 @@ public sealed class SlipsStore
             _files.SaveOutbox(_outbox);
             await FlushAsync(account).ConfigureAwait(true);
         }
-        else await TryAsync(SlipsApi.Update(slip.Id, next.AtMs, next.Trigger, next.Notes))
-            .ConfigureAwait(true);
+        else if (await TryAsync(SlipsApi.Update(slip.Id, next.AtMs, next.Trigger, next.Notes))
+            .ConfigureAwait(true) is not { } answer || Retry(answer.Status))
+            Enqueue(new PendingSlip(account, next, false, Sent: true));
     }
 
     public async Task DeleteAsync(Slip slip)
     {
         Slips = [.. Slips.Where(s => s.Id != slip.Id)];
         Tell();
-        if (_outbox.RemoveAll(p => p.Slip.Id == slip.Id) > 0)
+        if (_outbox.RemoveAll(p => p.Slip.Id == slip.Id && !p.Sent) > 0)
             _files.SaveOutbox(_outbox);
-        else await TryAsync(SlipsApi.Delete(slip.Id)).ConfigureAwait(true);
+        else
+        {
+            // A sent entry: an edit of it still waiting goes, and the delete waits in the backlog
+            // while it can't be sent.
+            _outbox.RemoveAll(p => p.Slip.Id == slip.Id);
+            if (await TryAsync(SlipsApi.Delete(slip.Id)).ConfigureAwait(true) is not { } answer
+                || Retry(answer.Status))
+                Enqueue(new PendingSlip(_owner!, slip, false, Sent: true, Gone: true));
+            else _files.SaveOutbox(_outbox);
+        }
     }
 
     /// The drop line: guest is its own state (backlog freezes, the ride goes),
@@ -194,7 +204,10 @@ public sealed class SlipsStore
         {
             while (_outbox.FirstOrDefault(p => p.Owner == account) is { } pending)
             {
-                KipAnswer? answer = await TryAsync(SlipsApi.Create(pending.Slip.Id,
+                KipAnswer? answer = await TryAsync(pending.Gone ? SlipsApi.Delete(pending.Slip.Id)
+                    : pending.Sent ? SlipsApi.Update(pending.Slip.Id, pending.Slip.AtMs,
+                        pending.Slip.Trigger, pending.Slip.Notes)
+                    : SlipsApi.Create(pending.Slip.Id,
                     pending.Slip.AtMs, pending.Slip.Trigger, pending.Slip.Notes,
                     pending.Auto)).ConfigureAwait(true);
                 if (answer is null || Retry(answer.Status)) return;
