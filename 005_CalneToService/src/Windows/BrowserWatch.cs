@@ -30,14 +30,14 @@ namespace CalneTo.Service.Windows;
 internal sealed class BrowserWatch : IProgramReader
 {
     /// <summary>The cache behind <see cref="Running"/>: the image path of each live process, by pid and start time.</summary>
-    private readonly Dictionary<(int Pid, DateTime? Started), string> _paths = new();
+    private readonly Dictionary<(int Pid, DateTimeOffset? Started), string> _paths = new();
 
     /// <summary>The images of running programs, from one process snapshot.</summary>
     public List<string> Running()
     {
         // Every process seen in this snapshot, used afterwards to drop cache entries for processes
         // that have exited.
-        var alive = new HashSet<(int Pid, DateTime? Started)>();
+        var alive = new HashSet<(int Pid, DateTimeOffset? Started)>();
         var processes = Process.GetProcesses();
 
         try
@@ -52,13 +52,10 @@ internal sealed class BrowserWatch : IProgramReader
                     continue;
                 }
 
-                // A pid is unique only for the life of the process behind it, and Windows can hand it to a
-                // new process between two snapshots, so the start time is part of the key. A start
-                // time that can't be read leaves the pid alone as the key.
-                DateTime? started;
-                try { started = process.StartTime; }
-                catch (Exception) { started = null; }
-                var key = (pid, started);
+                // A pid is unique only for the life of the process behind it, and Windows can hand it
+                // to a new process between two snapshots, so the start time is part of the key. A
+                // start time that can't be read leaves the pid alone as the key.
+                var key = (pid, ProcessTree.Started((uint)pid));
                 alive.Add(key);
 
                 if (!_paths.ContainsKey(key))
