@@ -227,8 +227,8 @@ public static class FieldNames
     /// <summary>
     /// Prefixes are tried in order with ordinal, case-sensitive matching. Site and site-rule keys
     /// show the bare remainder and keyword keys are masked. App and known-app ids go through
-    /// `appName` and fall back to the raw id when it is absent or returns null. Keys that match no prefix and no known
-    /// name are shown unchanged.
+    /// `appName` and fall back to the raw id when it is absent or returns null. Keys that match no
+    /// prefix and no known name are shown unchanged.
     /// </summary>
     public static string Title(string key, Func<string, string?>? appName = null)
     {
